@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class CircleEnvirClearner : MonoBehaviour
+{
+    void Start()
+    {
+
+    }
+
+    void Update()
+    {
+
+    }
+}
