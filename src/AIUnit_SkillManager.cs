@@ -264,8 +264,7 @@ public class AIUnit_SkillManager : MonoBehaviour
     private List<SkillConfig> GetAvailableSkills()
     {
         List<SkillConfig> available = new List<SkillConfig>();
-        var gps = GlobalSettings.GamePlaySettings;
-        var difficultyManager = gps.mapScr.gameProgressScr.difficultyManager;
+        var difficultyManager = GlobalSettings.GamePlaySettings.mapScr.gameProgressScr.difficultyManager;
         // --- 判断是否为Boss ---
         bool isBoss = controllerScript.myUnitType == Basic_CharactorController.unitType.Boss;
 
@@ -414,10 +413,9 @@ public class AIUnit_SkillManager : MonoBehaviour
             return;
         }
 
-        var gps = GlobalSettings.GamePlaySettings;
         // Bosses report 10 to the difficulty manager and other units report 5, each with 3.0.
         int src = controller.myUnitType == Basic_CharactorController.unitType.Boss ? 10 : 5;
-        gps.mapScr.gameProgressScr.difficultyManager.DoAttack(src, 3.0f);
+        GlobalSettings.GamePlaySettings.mapScr.gameProgressScr.difficultyManager.DoAttack(src, 3.0f);
 
         //执行技能
         instantiatedSkills[skillIndex].DoSkill(self, null);

@@ -282,7 +282,7 @@ public class Basic_BodyManager : MonoBehaviour
             propBlock.SetFloat(GreyscaleBlendID, .6f);
 
             // Bosses turn grey but never fade out.
-            if (basicCtrlr.myUnitType != Basic_CharactorController.UnitType.Boss)
+            if (basicCtrlr.myUnitType != Basic_CharactorController.unitType.Boss)
             {
                 propBlock.SetFloat(FadeOnID, 1f);
                 propBlock.SetFloat(FadeAmountID, Mathf.Clamp01(fadeValue));
@@ -338,7 +338,7 @@ public class Basic_BodyManager : MonoBehaviour
     {
         float alpha = basicCtrlr.visualAlpha;
 
-        if (isDead && basicCtrlr.myUnitType != Basic_CharactorController.UnitType.Boss)
+        if (isDead && basicCtrlr.myUnitType != Basic_CharactorController.unitType.Boss)
         {
             // The fade lowers alpha from the original towards 0. For example, fadeValue 0.5 with
             // an original alpha of 1 gives 0.5. Min keeps any lower alpha the controller asks for.

@@ -341,7 +341,7 @@ public class Basic_BuffManager : MonoBehaviour
         {
             if (_activeBuffs[i] != null)
             {
-                if (!onDeath || _activeBuffs[i].allowedTargetState == TargetState.OnlyAlive)
+                if (!onDeath || _activeBuffs[i].allowedTargetState == Basic_Buff.TargetStateCondition.AliveOnly)
                 {
                     _activeBuffs[i].ForceEnd();
                 }

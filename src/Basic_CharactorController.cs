@@ -640,7 +640,7 @@ public class Basic_CharactorController : MonoBehaviour
         }
     }
 
-    public void SetAction(bool bl)
+    public void SetAction(bool isDo)
     {
         // 检查自身是否有效 (Unity 特有检查)
         // (this == null) 处理 C# 对象被销毁但引用还在的情况 (虽然不常见)
@@ -651,7 +651,7 @@ public class Basic_CharactorController : MonoBehaviour
             return;
         }
 
-        isAction = bl;
+        isAction = isDo;
     }
 
     /// <summary>
@@ -1835,7 +1835,7 @@ public class Basic_CharactorController : MonoBehaviour
     }
 
     public bool GetInjuerd(int Atk, Basic_CharactorController other_basicChr, float Fr, Vector2 force,
-        DamageType dmgType, ElementType elementType, bool strike, bool playHit, bool makeTeetered, bool mad,
+        DamageType dmgType, ElementType elementType, bool strike, bool playHit, bool makeTeetered = false, bool mad = false,
         bool applyBurn = false, bool applyIce = false, bool applyLight = false, bool applyNuc = false)
     {
         // Zero attack is reported as a hit without any effect: no dodge roll, no sound and no

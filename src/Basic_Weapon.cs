@@ -653,7 +653,7 @@ public class Basic_Weapon : MonoBehaviour
         /// Fires an extra bullet without spending ammo. With useDamage false the bullet keeps
         /// whatever damage it already has. Element rates are not set here.
         /// </summary>
-        public void CreateTheBullet(GameObject wp, float r, GameObject blt, bool playAnim, bool playGunFire, bool useDamage, bool playAudio = false)
+        public void CreateTheBullet(GameObject wp, float r, GameObject blt, bool playAnim = false, bool playGunFire = true, bool useDamage = true, bool playAudio = false)
         {
             if (playAudio && ActiveAudio[0] != null)
             {
@@ -1733,7 +1733,7 @@ public class Basic_Weapon : MonoBehaviour
     /// <summary>
     /// 武器与头部朝向目标点的转向处理。
     /// </summary>
-    public void Turning(Vector3 ToPos, bool bl1, bool bl2, bool bl3)
+    public void Turning(Vector3 ToPos, bool bl1 = true, bool bl2 = true, bool bl3 = true)
     {
         Vector3 chrPos = charactor_Obj.transform.position;
 

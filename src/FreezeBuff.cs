@@ -18,7 +18,7 @@ public class FreezeBuff : Basic_Buff
         {
             duration = (target.isAction || (target.aIBasic != null && target.aIBasic.isAttack)) ? 0.2f : bossFreezeTime;
         }
-        else if (target.myUnitType == Basic_CharactorController.unitType.Player)
+        else if (target.myUnitType == Basic_CharactorController.unitType.Hero)
         {
             duration = heroFreezeTime;
         }

@@ -227,8 +227,3 @@ public enum ItemRarity
 }
 #endregion
 
-public enum InputDeviceType
-{
-    KeyboardMouse, // 键盘+鼠标组合
-    Gamepad        // 游戏手柄 (Steam Input 目标)
-}

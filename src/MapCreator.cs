@@ -2994,7 +2994,7 @@ public void MapClear()
         for (int i = heroes.transform.childCount - 1; i >= 0; i--)
         {
             Basic_CharactorController ch = heroes.transform.GetChild(i).GetComponent<Basic_CharactorController>();
-            if (ch != null && ch.myUnitType != Basic_CharactorController.unitType.Player) 
+            if (ch != null && ch.myUnitType != Basic_CharactorController.unitType.Hero) 
                 Destroy(ch.gameObject);
         }
 

@@ -77,7 +77,7 @@ public class NucDebuff : Basic_Buff
             Vector2.zero,
             DamageType.Elemental,
             ElementType.Nuclear,
-            false);
+            false, false);
     }
 
     private void UpdateVisuals()

@@ -131,7 +131,7 @@ public class PauseWeaponModOne : MonoBehaviour,
 
         if (contentText != null)
         {
-            string fullDes = _data.GetModFullDescription(useColors: true);
+            string fullDes = _data.GetModFullDescription(showCompatibility: true);
             contentText.text = $"<color=#FFFFFF>{fullDes}</color>";
         }
 

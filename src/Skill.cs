@@ -256,7 +256,7 @@ public class UpgradeSkill_Basic : MonoBehaviour
                 }
             }
             // An element type not listed here leaves the icon from the previous skill shown.
-            if (skillElementType == ElementType.Fire)
+            if (skillElementType == ElementType.Burn)
             {
                 pointerSrc.skillPannelScr.elementIcon.sprite = GlobalSettings.GamePlaySettings.gameProgressScr.burnIcon;
                 pointerSrc.skillPannelScr.elementIcon.SetNativeSize();

@@ -36,7 +36,7 @@ public class SkillTreeHeaderUI : MonoBehaviour
         // 3. 从中央管理器直接读取预解析好的数字
         var p = UnlockDataManager.Instance.GetTypeUnlockProgress(dataTypeName);
         string categoryNameStr = GlobalSettings.GamePlaySettings.GetGameString(categoryNameID);
-        string formattedNum = $"<color={highlightColor}>{p.unlocked}/{p.total}</color>";
+        string formattedNum = $"<color={highlightColor}>{p.current}/{p.total}</color>";
         
         // The format string takes {0} as the category name and {1} as the colored count, for
         // example "3/10".

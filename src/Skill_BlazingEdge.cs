@@ -128,10 +128,10 @@ public class Skill_BlazingEdge : UpgradeSkill_Basic
     private void DoGiveElementBuff(Basic_CharactorController basScr, DamageType dmgType, bool strike = false)
     {
         // Only bullet damage rolls; <= means a rate of 1 always triggers.
-        if (dmgType == DamageType.bullet && Random.value <= trigRate[level])
+        if (dmgType == DamageType.Firearm && Random.value <= trigRate[level])
         {
             Basic_Buff newBuff = null;
-            if (buffElementType == ElementType.Fire)
+            if (buffElementType == ElementType.Burn)
             {
                 newBuff = CharatorController2D.Battle.GiveBuff(
                 GlobalSettings.GamePlaySettings.gameProgressScr.burnBuff,
@@ -179,7 +179,7 @@ public class Skill_BlazingEdge : UpgradeSkill_Basic
         }
         Debug.Log("有目标死亡");
         // Any element other than Fire looks for the freeze debuff id, Nuclear included.
-        string targetBurnId = (buffElementType == ElementType.Fire ? "BurningDeBuff" : "FreezeDebuff");
+        string targetBurnId = (buffElementType == ElementType.Burn ? "BurningDeBuff" : "FreezeDebuff");
         bool hasBuff = false;
         var buffs = victim.buffManager.GetActiveBuffs();
         for (int i = 0; i < buffs.Count; i++)

@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using static UnityEngine.GraphicsBuffer;
-using static CharatorController2D;
+using CharatorController2D;
 
 /// <summary>
 /// Critical hits on enemies leave ground fire under the target. From level index 1 they also spawn

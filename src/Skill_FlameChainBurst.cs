@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using static UnityEngine.GraphicsBuffer;
-using static CharatorController2D;
+using CharatorController2D;
 
 /// <summary>
 /// When an attack sequence ends with a combo of at least minComboTrigger, a ring of fire spawns

@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using static UnityEngine.GraphicsBuffer;
-using static CharatorController2D;
+using CharatorController2D;
 
 /// <summary>
 /// During a slash dash, flames are dropped every creationDistance along the path. At level index 2

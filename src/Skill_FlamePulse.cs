@@ -2,7 +2,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using static UnityEngine.GraphicsBuffer;
-using static CharatorController2D;
+using CharatorController2D;
 
 /// <summary>
 /// Every heal grants a heat buff scaled by level. At level index 2, a heal that reaches full health

@@ -108,7 +108,7 @@ public class Skill_MagneticCircuit : UpgradeSkill_Basic
         for (int i = 0; i < BulletManager.activeBullets.Count; i++)
         {
             Bullet_Basic bullet = BulletManager.activeBullets[i];
-            if (bullet == null || bullet.team != 1 || bullet.damageType != DamageType.SwordwaveRangeDmg || !bullet.areaDamage)
+            if (bullet == null || bullet.team != 1 || bullet.damageType != DamageType.Melee || !bullet.areaDamage)
                 continue;
 
             // 检测子弹坐标附近 1.5 倍半径内的掉落物

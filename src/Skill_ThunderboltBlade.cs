@@ -115,7 +115,7 @@ public class Skill_ThunderboltBlade : UpgradeSkill_Basic
 	{
 		// Only Legion-type damage can start a chain; Random.value is in [0,1], so rate 1 always
 		// triggers.
-		if (dmgType == DamageType.Legion && Random.value <= trigRate[level])
+		if (dmgType == DamageType.Firearm && Random.value <= trigRate[level])
 		{
             Basic_Buff newBuff = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.lightBuff, bdHero, basScr);
 

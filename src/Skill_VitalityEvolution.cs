@@ -183,7 +183,7 @@ public class Skill_VitalityEvolution : UpgradeSkill_Basic
         {
             foreach (var modifier in existingBuff.Modifiers)
             {
-                if (modifier.TargetStat == StatType.HealthMax)
+                if (modifier.TargetStat == StatType.MoreHp)
                 {
                     modifier.Value = totalBonus;
                     // Only the first HealthMax modifier is updated.

@@ -672,7 +672,7 @@ public class UnlockDataManager : MonoBehaviour
         {
             if (entry.UnLock == 0 && entry.isFound == 0)
             {
-                if (entry.Type == "Weapon" || entry.Type == "Relic" || entry.Type == "WeaponModule")
+                if (entry.Type == "Weapon" || entry.Type == "Relic" || entry.Type == "WeaponMod")
                 {
                     int reqLevel = GetUnlockPointByAddress(entry.SOAddress);
                     return reqLevel == targetPoint;
