@@ -1,0 +1,203 @@
+// The stand-in's frame loop: what the Unity player does each frame (Start, FixedUpdate with the
+// physics step, input, Update, timers, coroutines, animation, LateUpdate, end of frame, destroys).
+// The start (play/) and the tests drive it with Frame/Frames/Seconds.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public static partial class EngineLoop
+    {
+        static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        static readonly List<MonoBehaviour> startQueue = new List<MonoBehaviour>();
+        static readonly List<Coroutine> coroutines = new List<Coroutine>();
+        static readonly List<Object> destroyQueue = new List<Object>();
+        static readonly List<(float time, Action action)> scheduled = new List<(float, Action)>();
+        static readonly List<InvokeEntry> invokes = new List<InvokeEntry>();
+        static bool orderDirty;
+
+        class InvokeEntry { public MonoBehaviour target; public string method; public float time; public float repeat; public bool cancelled; }
+
+        /// <summary>Exceptions thrown by game code inside the loop (Unity logs them and goes on).</summary>
+        public static readonly List<Exception> Exceptions = new List<Exception>();
+
+        public static float DefaultFrameTime = 1f / 60f;
+
+        internal static void Register(MonoBehaviour mb)
+        {
+            var attr = mb.GetType().GetCustomAttribute<DefaultExecutionOrder>(true);
+            mb.executionOrder = attr?.order ?? 0;
+            behaviours.Add(mb);
+            orderDirty = true;
+        }
+        internal static void Unregister(MonoBehaviour mb) { behaviours.Remove(mb); startQueue.Remove(mb); }
+        internal static void QueueStart(MonoBehaviour mb) => startQueue.Add(mb);
+        internal static void AddCoroutine(Coroutine c) => coroutines.Add(c);
+        internal static void QueueDestroy(Object o) { if (!destroyQueue.Contains(o)) destroyQueue.Add(o); }
+        internal static void Schedule(float time, Action action) => scheduled.Add((time, action));
+
+        internal static void AddInvoke(MonoBehaviour mb, string method, float delay, float repeat)
+            => invokes.Add(new InvokeEntry { target = mb, method = method, time = Time.time + delay, repeat = repeat });
+        internal static void CancelInvokes(MonoBehaviour mb, string method = null)
+        {
+            foreach (var e in invokes) if (e.target == (object)mb && (method == null || e.method == method)) e.cancelled = true;
+        }
+        internal static bool IsInvoking(MonoBehaviour mb, string method)
+            => invokes.Any(e => !e.cancelled && e.target == (object)mb && (method == null || e.method == method));
+
+        public static void ReportException(Exception e)
+        {
+            Exceptions.Add(e);
+            Debug.LogException(e);
+        }
+
+        static void Safe(Action a)
+        {
+            try { a(); }
+            catch (TargetInvocationException e) { ReportException(e.InnerException ?? e); }
+            catch (Exception e) { ReportException(e); }
+        }
+
+        // partial hooks filled by the other parts of the stand-in
+        static partial void PhysicsStep(float dt);
+        static partial void InputUpdate();
+        static partial void AnimationUpdate(float dt);
+        /// <summary>Parts of the stand-in clear their state here on Reset.</summary>
+        internal static event Action Resetting;
+
+        static MonoBehaviour[] Ordered()
+        {
+            if (orderDirty)
+            {
+                var sorted = behaviours.Select((b, i) => (b, i)).OrderBy(p => p.b.executionOrder).ThenBy(p => p.i).Select(p => p.b).ToList();
+                behaviours.Clear(); behaviours.AddRange(sorted);
+                orderDirty = false;
+            }
+            return behaviours.ToArray();
+        }
+
+        static void RunStarts()
+        {
+            while (startQueue.Count > 0)
+            {
+                var batch = startQueue.OrderBy(b => b.executionOrder).ToArray();
+                startQueue.Clear();
+                foreach (var mb in batch)
+                {
+                    mb.startQueued = false;
+                    if (mb.destroyed || mb.started) continue;
+                    if (!mb.isActiveAndEnabled) continue; // queued again by its next OnEnable
+                    mb.started = true;
+                    Messages.Call(mb, "Start");
+                }
+            }
+        }
+
+        static void CallAll(string message)
+        {
+            foreach (var mb in Ordered())
+            {
+                if (!mb.started || mb.destroyed || !mb.isActiveAndEnabled) continue;
+                var m = Messages.Find(mb.GetType(), message, 0);
+                if (m == null) continue;
+                Safe(() => m.Invoke(mb, null));
+            }
+        }
+
+        static void ResumeCoroutines(Coroutine.Wait phase)
+        {
+            foreach (var c in coroutines.ToArray())
+                if (c.Ready(phase)) c.Step();
+            coroutines.RemoveAll(c => c.done);
+        }
+
+        static void RunTimers()
+        {
+            var due = scheduled.Where(s => s.time <= Time.time).ToList();
+            scheduled.RemoveAll(s => s.time <= Time.time);
+            foreach (var s in due) Safe(s.action);
+            foreach (var e in invokes.ToArray())
+            {
+                if (e.cancelled || e.time > Time.time) continue;
+                if (e.target.destroyed) { e.cancelled = true; continue; }
+                if (e.repeat > 0f) e.time += e.repeat; else e.cancelled = true;
+                var m = Messages.Find(e.target.GetType(), e.method, 0);
+                if (m == null) { Debug.LogError($"Trying to Invoke method: {e.target.GetType().Name}.{e.method} couldn't be called."); continue; }
+                Safe(() => m.Invoke(e.target, null));
+            }
+            invokes.RemoveAll(e => e.cancelled);
+        }
+
+        static void ProcessDestroys()
+        {
+            while (destroyQueue.Count > 0)
+            {
+                var batch = destroyQueue.ToArray();
+                destroyQueue.Clear();
+                foreach (var o in batch) Safe(o.DestroyNow);
+            }
+        }
+
+        /// <summary>Runs one frame of dt real seconds.</summary>
+        public static void Frame(float dt = -1f)
+        {
+            if (dt < 0f) dt = DefaultFrameTime;
+            Time.BeginFrame(dt);
+            while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)
+            {
+                Time.BeginFixedStep();
+                RunStarts();
+                CallAll("FixedUpdate");
+                Safe(() => PhysicsStep(Time.fixedDeltaTime));
+                ResumeCoroutines(Coroutine.Wait.FixedUpdate);
+                Time.EndFixedStep();
+            }
+            Safe(() => InputUpdate());
+            RunStarts();
+            CallAll("Update");
+            RunTimers();
+            ResumeCoroutines(Coroutine.Wait.NextFrame);
+            Safe(() => AnimationUpdate(Time.deltaTime));
+            RunStarts();
+            CallAll("LateUpdate");
+            ResumeCoroutines(Coroutine.Wait.EndOfFrame);
+            ProcessDestroys();
+        }
+
+        public static void Frames(int count, float dt = -1f) { for (int i = 0; i < count; i++) Frame(dt); }
+
+        /// <summary>Runs frames until the given real (unscaled) seconds have passed.</summary>
+        public static void Seconds(float seconds, float dt = -1f)
+        {
+            if (dt < 0f) dt = DefaultFrameTime;
+            float end = Time.realtimeSinceStartup + seconds - dt * 0.5f;
+            while (Time.realtimeSinceStartup < end) Frame(dt);
+        }
+
+        /// <summary>Runs frames until the condition holds or the real seconds run out; tells which.</summary>
+        public static bool RunUntil(Func<bool> condition, float maxSeconds, float dt = -1f)
+        {
+            if (dt < 0f) dt = DefaultFrameTime;
+            float end = Time.realtimeSinceStartup + maxSeconds;
+            while (!condition())
+            {
+                if (Time.realtimeSinceStartup >= end) return false;
+                Frame(dt);
+            }
+            return true;
+        }
+
+        /// <summary>Destroys every object and clears the loop and the clocks (a fresh player).</summary>
+        public static void Reset()
+        {
+            foreach (var g in GameObject.All.Where(g => g.transform.parent == null).ToArray()) Safe(g.DestroyNow);
+            GameObject.All.Clear();
+            behaviours.Clear(); startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear(); scheduled.Clear(); invokes.Clear();
+            Exceptions.Clear();
+            Time.ResetClock();
+            Resetting?.Invoke();
+        }
+    }
+}
