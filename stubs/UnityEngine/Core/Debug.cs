@@ -24,7 +24,7 @@ namespace UnityEngine
 
         public void Log(LogType logType, object message)
         {
-            if (!logEnabled || logType > filterLogType) return;
+            if (!logEnabled || (logType != LogType.Exception && (filterLogType == LogType.Exception || logType > filterLogType))) return;
             string text = (logType == LogType.Log ? "" : logType + ": ") + message;
             lines.Add(text);
             if (lines.Count > 10000) lines.RemoveRange(0, 5000);

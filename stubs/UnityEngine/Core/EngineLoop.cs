@@ -140,9 +140,29 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Continuations of awaits in game code run in the frame loop, as on Unity's main thread.</summary>
+        sealed class EngineContext : System.Threading.SynchronizationContext
+        {
+            internal readonly List<(System.Threading.SendOrPostCallback, object)> posted = new List<(System.Threading.SendOrPostCallback, object)>();
+            public override void Post(System.Threading.SendOrPostCallback d, object state) { lock (posted) posted.Add((d, state)); }
+            public override void Send(System.Threading.SendOrPostCallback d, object state) => d(state);
+            internal void RunPosted()
+            {
+                (System.Threading.SendOrPostCallback, object)[] batch;
+                lock (posted) { batch = posted.ToArray(); posted.Clear(); }
+                foreach (var (d, state) in batch) Safe(() => d(state));
+            }
+        }
+        static readonly EngineContext context = new EngineContext();
+        internal static void UseEngineContext()
+        {
+            if (System.Threading.SynchronizationContext.Current != context) System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+        }
+
         /// <summary>Runs one frame of dt real seconds.</summary>
         public static void Frame(float dt = -1f)
         {
+            UseEngineContext();
             if (dt < 0f) dt = DefaultFrameTime;
             Time.BeginFrame(dt);
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.time)
@@ -159,6 +179,7 @@ namespace UnityEngine
             CallAll("Update");
             RunTimers();
             ResumeCoroutines(Coroutine.Wait.NextFrame);
+            context.RunPosted();
             Safe(() => AnimationUpdate(Time.deltaTime));
             RunStarts();
             CallAll("LateUpdate");
@@ -196,6 +217,7 @@ namespace UnityEngine
             GameObject.All.Clear();
             behaviours.Clear(); startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear(); scheduled.Clear(); invokes.Clear();
             Exceptions.Clear();
+            lock (context.posted) context.posted.Clear();
             Time.ResetClock();
             Resetting?.Invoke();
         }

@@ -153,6 +153,7 @@ namespace UnityEngine
         static void Run(MonoBehaviour mb, MethodInfo m, object[] args)
         {
             object result;
+            EngineLoop.UseEngineContext();
             try { result = m.Invoke(mb, args); }
             catch (TargetInvocationException e) { EngineLoop.ReportException(e.InnerException ?? e); return; }
             if (result is IEnumerator routine && mb.go != null && mb.go.activeInHierarchy) mb.StartCoroutine(routine);
