@@ -1,0 +1,233 @@
+// Stand-in for Unity's ResourceManager operation handles (UnityEngine.ResourceManagement,
+// com.unity.addressables): AsyncOperationHandle and AsyncOperationHandle<T> with Status, Result,
+// Completed, Task, WaitForCompletion and reference counting; a handle is an IEnumerator, so a
+// coroutine may yield it. Operations finish in the frame loop (see Addressables.cs).
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace UnityEngine.ResourceManagement.AsyncOperations
+{
+    public enum AsyncOperationStatus { None, Succeeded, Failed }
+
+    /// <summary>The operation behind the handles: one per request, shared by copies of its handle.</summary>
+    internal abstract class Operation
+    {
+        internal int version = 1;
+        internal int refCount = 1;
+        internal bool done;
+        internal AsyncOperationStatus status;
+        internal Exception exception;
+        internal string debugName;
+        internal abstract object ResultObject { get; }
+        internal abstract Task<object> TaskObject { get; }
+        internal abstract void Finish();
+        internal abstract void AddCompleted(Delegate callback);
+        internal abstract void RemoveCompleted(Delegate callback);
+
+        internal void Release()
+        {
+            if (--refCount > 0) return;
+            version++; // every handle to it is now invalid
+        }
+    }
+
+    internal sealed class Operation<T> : Operation
+    {
+        internal T result;
+        Func<Operation<T>, T> work;
+        readonly List<Delegate> completed = new List<Delegate>();
+        TaskCompletionSource<T> tcs;
+        TaskCompletionSource<object> tcsObject;
+
+        internal override object ResultObject => result;
+
+        /// <summary>An operation that runs its work when the loop finishes it.</summary>
+        internal Operation(string debugName, Func<Operation<T>, T> work)
+        {
+            this.debugName = debugName;
+            this.work = work;
+        }
+
+        /// <summary>An operation already failed (a key that names nothing).</summary>
+        internal Operation(string debugName, Exception exception)
+        {
+            this.debugName = debugName;
+            this.exception = exception;
+            status = AsyncOperationStatus.Failed;
+            done = true;
+        }
+
+        internal AsyncOperationHandle<T> Handle => new AsyncOperationHandle<T>(this);
+
+        internal override void Finish()
+        {
+            if (done) return;
+            try
+            {
+                result = work(this);
+                if (status == AsyncOperationStatus.None) status = AsyncOperationStatus.Succeeded;
+            }
+            catch (Exception e)
+            {
+                exception = e;
+                status = AsyncOperationStatus.Failed;
+                Debug.LogError(e.ToString());
+            }
+            work = null;
+            done = true;
+            var callbacks = completed.ToArray();
+            completed.Clear();
+            foreach (var c in callbacks) Invoke(c);
+            tcs?.TrySetResult(result);
+            tcsObject?.TrySetResult(result);
+        }
+
+        void Invoke(Delegate callback)
+        {
+            try
+            {
+                if (callback is Action<AsyncOperationHandle<T>> typed) typed(Handle);
+                else ((Action<AsyncOperationHandle>)callback)(Handle);
+            }
+            catch (Exception e) { EngineLoop.ReportException(e); }
+        }
+
+        internal override void AddCompleted(Delegate callback)
+        {
+            if (callback == null) return;
+            if (!done) { completed.Add(callback); return; }
+            // as Addressables does, a callback added to a finished operation runs on the next update
+            int v = version;
+            EngineLoop.Schedule(float.MinValue, () => { if (version == v) Invoke(callback); });
+        }
+        internal override void RemoveCompleted(Delegate callback) => completed.Remove(callback);
+
+        internal Task<T> Task
+        {
+            get
+            {
+                if (tcs == null) { tcs = new TaskCompletionSource<T>(); if (done) tcs.SetResult(result); }
+                return tcs.Task;
+            }
+        }
+        internal override Task<object> TaskObject
+        {
+            get
+            {
+                if (tcsObject == null) { tcsObject = new TaskCompletionSource<object>(); if (done) tcsObject.SetResult(result); }
+                return tcsObject.Task;
+            }
+        }
+    }
+
+    public struct AsyncOperationHandle<TObject> : IEnumerator
+    {
+        readonly Operation<TObject> op;
+        readonly int version;
+
+        internal AsyncOperationHandle(Operation<TObject> op) { this.op = op; version = op.version; }
+
+        Operation<TObject> Op
+        {
+            get
+            {
+                if (op == null || op.version != version) throw new Exception("Attempting to use an invalid operation handle");
+                return op;
+            }
+        }
+        internal Operation Operation => op;
+        internal int Version => version;
+
+        public bool IsValid() => op != null && op.version == version;
+        public bool IsDone => !IsValid() || op.done;
+        public AsyncOperationStatus Status => Op.status;
+        public TObject Result => Op.result;
+        public float PercentComplete => Op.done ? 1f : 0f;
+        public Exception OperationException => Op.exception;
+        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
+        public Task<TObject> Task => Op.Task;
+
+        public event Action<AsyncOperationHandle<TObject>> Completed
+        {
+            add => Op.AddCompleted(value);
+            remove => Op.RemoveCompleted(value);
+        }
+
+        /// <summary>Finishes the operation at once and gives its result.</summary>
+        public TObject WaitForCompletion()
+        {
+            Op.Finish();
+            return op.result;
+        }
+
+        public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => new AsyncOperationHandle(handle.op, handle.version);
+
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+    }
+
+    public struct AsyncOperationHandle : IEnumerator
+    {
+        readonly Operation op;
+        readonly int version;
+
+        internal AsyncOperationHandle(Operation op, int version) { this.op = op; this.version = version; }
+
+        Operation Op
+        {
+            get
+            {
+                if (op == null || op.version != version) throw new Exception("Attempting to use an invalid operation handle");
+                return op;
+            }
+        }
+        internal Operation Operation => op;
+        internal int Version => version;
+
+        public bool IsValid() => op != null && op.version == version;
+        public bool IsDone => !IsValid() || op.done;
+        public AsyncOperationStatus Status => Op.status;
+        public object Result => Op.ResultObject;
+        public float PercentComplete => Op.done ? 1f : 0f;
+        public Exception OperationException => Op.exception;
+        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
+        public Task<object> Task => Op.TaskObject;
+
+        public event Action<AsyncOperationHandle> Completed
+        {
+            add => Op.AddCompleted(value);
+            remove => Op.RemoveCompleted(value);
+        }
+
+        public object WaitForCompletion()
+        {
+            Op.Finish();
+            return op.ResultObject;
+        }
+
+        object IEnumerator.Current => null;
+        bool IEnumerator.MoveNext() => !IsDone;
+        void IEnumerator.Reset() { }
+    }
+}
+
+namespace UnityEngine.ResourceManagement.ResourceLocations
+{
+    /// <summary>Where an asset of the registry is found: its address and type.</summary>
+    public interface IResourceLocation
+    {
+        string PrimaryKey { get; }
+        string InternalId { get; }
+        Type ResourceType { get; }
+    }
+
+    internal sealed class ResourceLocation : IResourceLocation
+    {
+        public string PrimaryKey { get; internal set; }
+        public string InternalId { get; internal set; }
+        public Type ResourceType { get; internal set; }
+    }
+}
