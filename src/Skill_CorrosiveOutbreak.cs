@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Pool;
 
 public class Skill_CorrosiveOutbreak : UpgradeSkill_Basic
 {
