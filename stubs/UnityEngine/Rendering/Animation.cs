@@ -1,0 +1,173 @@
+// Stand-in for UnityEngine.Animator, AnimatorStateInfo, AnimationClip and RuntimeAnimatorController:
+// nothing is animated. A controller's states are its clips (state name = clip name, the first clip
+// is the default state); an Animator knows its current state, which Play switches, and that
+// state's time, which the frame loop advances by dt * speed (unscaled dt for UnscaledTime).
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum AnimatorUpdateMode { Normal, AnimatePhysics, UnscaledTime }
+
+    public partial class AnimationClip : Object
+    {
+        [SerializeField] float m_Length = 1f;
+        [SerializeField] bool m_Loop;
+
+        /// <summary>Seconds. Unity derives it from the clip's curves; the stand-in's clips are given it (1 by default).</summary>
+        public float length { get => m_Length; set => m_Length = value; }
+        /// <summary>The clip's "Loop Time" setting.</summary>
+        public bool isLooping { get => m_Loop; set => m_Loop = value; }
+    }
+
+    /// <summary>A controller whose states are its clips, named as they are; the first is the default state.</summary>
+    public partial class RuntimeAnimatorController : Object
+    {
+        [SerializeField] AnimationClip[] m_Clips = new AnimationClip[0];
+        public RuntimeAnimatorController() { }
+        public RuntimeAnimatorController(string name, params AnimationClip[] clips) { this.name = name; m_Clips = clips ?? new AnimationClip[0]; }
+        public AnimationClip[] animationClips { get => m_Clips; set => m_Clips = value ?? new AnimationClip[0]; }
+
+        internal AnimationClip FindState(int hash)
+        {
+            foreach (var c in m_Clips)
+                if (c != null && (Animator.StringToHash(c.name) == hash || Animator.FullPathHash(c.name) == hash)) return c;
+            return null;
+        }
+        internal AnimationClip DefaultState => m_Clips.Length > 0 ? m_Clips[0] : null;
+    }
+
+    public struct AnimatorStateInfo
+    {
+        internal AnimationClip clip;
+        internal float stateTime;
+
+        public int shortNameHash => clip != null ? Animator.StringToHash(clip.name) : 0;
+        public int fullPathHash => clip != null ? Animator.FullPathHash(clip.name) : 0;
+        public float length => clip != null ? clip.length : 0f;
+        public bool loop => clip != null && clip.isLooping;
+        /// <summary>Time in the state over the clip's length: 1 after one play-through, going on past it as in Unity.</summary>
+        public float normalizedTime => clip != null && clip.length > 0f ? stateTime / clip.length : 0f;
+        public bool IsName(string name) => clip != null && (name == clip.name || name == Animator.BaseLayer + "." + clip.name);
+    }
+
+    public struct AnimatorClipInfo
+    {
+        internal AnimationClip m_Clip;
+        internal float m_Weight;
+        public AnimationClip clip => m_Clip;
+        public float weight => m_Weight;
+    }
+
+    public partial class Animator : Behaviour
+    {
+        internal const string BaseLayer = "Base Layer";
+        static readonly List<Animator> all = new List<Animator>();
+
+        [SerializeField] RuntimeAnimatorController m_Controller;
+        [SerializeField] AnimatorUpdateMode m_UpdateMode;
+        [SerializeField] bool m_KeepStateOnDisable;
+
+        [NonSerialized] bool registered, on, resetOnEnable = true;
+        [NonSerialized] AnimationClip state;
+        [NonSerialized] float stateTime;
+        [NonSerialized] float m_Speed = 1f;
+
+        public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set { m_Controller = value; Rebind(); } }
+        public AnimatorUpdateMode updateMode { get => m_UpdateMode; set => m_UpdateMode = value; }
+        public bool keepAnimatorStateOnDisable { get => m_KeepStateOnDisable; set => m_KeepStateOnDisable = value; }
+        public float speed { get => m_Speed; set => m_Speed = value; }
+
+        static readonly Dictionary<string, int> hashes = new Dictionary<string, int>();
+        internal static int FullPathHash(string stateName) => StringToHash(BaseLayer + "." + stateName);
+
+        /// <summary>CRC-32 of the name's UTF-8 bytes, the hash Unity uses.</summary>
+        public static int StringToHash(string name)
+        {
+            name ??= "";
+            lock (hashes) if (hashes.TryGetValue(name, out int h)) return h;
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in System.Text.Encoding.UTF8.GetBytes(name))
+            {
+                crc ^= b;
+                for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? (crc >> 1) ^ 0xEDB88320u : crc >> 1;
+            }
+            int hash = unchecked((int)~crc);
+            lock (hashes) hashes[name] = hash;
+            return hash;
+        }
+
+        public void Play(string stateName) => Play(StringToHash(stateName), -1, float.NegativeInfinity);
+        public void Play(string stateName, int layer) => Play(StringToHash(stateName), layer, float.NegativeInfinity);
+        public void Play(string stateName, int layer, float normalizedTime) => Play(StringToHash(stateName), layer, normalizedTime);
+        /// <summary>Switches to the state at once; without a normalizedTime a different state starts at 0 and the same
+        /// state goes on. Hash 0 means the current state, as in Unity.</summary>
+        public void Play(int stateNameHash, int layer, float normalizedTime) => GoTo(stateNameHash, layer, normalizedTime);
+        bool GoTo(int stateNameHash, int layer, float normalizedTime)
+        {
+            var target = stateNameHash == 0 ? state : m_Controller != null ? m_Controller.FindState(stateNameHash) : null;
+            if (target == null || layer > 0)
+            {
+                Debug.LogWarning($"Animator.GotoState: State could not be found ({name})");
+                return false;
+            }
+            if (float.IsNegativeInfinity(normalizedTime)) { if (target != state) stateTime = 0f; }
+            else stateTime = normalizedTime * target.length;
+            state = target;
+            return true;
+        }
+        /// <summary>The stand-in makes no blend: the state switches at once, as with Play.</summary>
+        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
+            => Play(StringToHash(stateName), layer, normalizedTimeOffset);
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
+        {
+            if (GoTo(StringToHash(stateName), layer, 0f)) stateTime = fixedTimeOffset;
+        }
+
+        public bool HasState(int layerIndex, int stateID) => layerIndex == 0 && m_Controller != null && m_Controller.FindState(stateID) != null;
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
+            => layerIndex == 0 ? new AnimatorStateInfo { clip = state, stateTime = stateTime } : default;
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
+            => layerIndex == 0 && state != null ? new[] { new AnimatorClipInfo { m_Clip = state, m_Weight = 1f } } : new AnimatorClipInfo[0];
+
+        /// <summary>Back to the default state at its start.</summary>
+        public void Rebind()
+        {
+            state = m_Controller != null ? m_Controller.DefaultState : null;
+            stateTime = 0f;
+        }
+        /// <summary>Advances the current state by deltaTime * speed.</summary>
+        public void Update(float deltaTime) { if (state != null) stateTime += deltaTime * m_Speed; }
+        public void InterruptMatchTarget() { }
+
+        internal override void OnAdded() { if (!registered) { registered = true; all.Add(this); } }
+        internal override void DestroyFromObject() { all.Remove(this); base.DestroyFromObject(); }
+        internal override void OnHierarchyActivate()
+        {
+            if (on || !enabled || go == null || !go.activeInHierarchy) return;
+            on = true;
+            if (resetOnEnable) Rebind();
+            resetOnEnable = false;
+        }
+        internal override void OnHierarchyDeactivate()
+        {
+            if (!on) return;
+            on = false;
+            if (!m_KeepStateOnDisable) resetOnEnable = true;
+        }
+
+        internal static void UpdateAll(float scaledDt)
+        {
+            foreach (var a in all.ToArray())
+                if (!a.destroyed && a.on && a.isActiveAndEnabled)
+                    a.Update(a.m_UpdateMode == AnimatorUpdateMode.UnscaledTime ? Time.unscaledDeltaTime : scaledDt);
+        }
+        internal static void ResetAll() => all.Clear();
+    }
+
+    public static partial class EngineLoop
+    {
+        static partial void AnimationUpdate(float dt) => Animator.UpdateAll(dt);
+    }
+}
