@@ -2,10 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using AOTScripts.Tool.ECS;
-using Projectiles;
-using Tayx.Graphy;
-using Spine.Unity;
 
 /// <summary>
 /// Emitter that waits a set or random delay after enabling, then spawns one pooled projectile and

@@ -3,7 +3,6 @@ using System.Security.Cryptography;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
-using UnityEngine.UIElements;
 
 /// <summary>
 /// Holds the live copy of each stored setting; UseSetting rereads every stored value and overwrites

@@ -1,4 +1,3 @@
-using GameDefinition;
 using GlobalSettings;
 using Steamworks;
 using UnityEngine;

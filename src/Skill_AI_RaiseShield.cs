@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using CharatorController2D;
-using AI;
 using UnityEngine.UI;
 using System;
 

@@ -1,6 +1,5 @@
 using System.Collections;
 using CharatorController2D;
-using AI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using System.Collections.Generic;

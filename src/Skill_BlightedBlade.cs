@@ -1,5 +1,4 @@
 using UnityEngine;
-using GamePlaySettingsManage;
 
 /// <summary>
 /// Upgrade skill that, for a while after an execution, sets nucRate to 1 on every normal or

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using CharatorController2D;
-using ObjectPool.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
 

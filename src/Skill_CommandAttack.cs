@@ -1,5 +1,4 @@
 using CharatorController2D;
-using ObjectPool.Core;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.InputSystem; // 必须引用

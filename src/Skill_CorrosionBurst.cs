@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using GamePlaySettingsManage;
 
 /// <summary>
 /// Upgrade skill that drops poison fog on critical hits and, from level 3, grants invincibility on

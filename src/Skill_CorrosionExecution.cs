@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using GamePlaySettingsManage;
 
 /// <summary>
 /// Upgrade skill that summons rotworms on executions and, from level 3, on the death of any enemy

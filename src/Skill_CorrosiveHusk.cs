@@ -1,5 +1,4 @@
 using UnityEngine;
-using GamePlaySettingsManage;
 
 /// <summary>
 /// Upgrade skill that may summon rotworms when the hero completes certain interactions.

@@ -1,8 +1,6 @@
 using System.Collections;
 using CharatorController2D;
-using EasyButtons;
 using UnityEngine;
-using AYellowpaper.SerializedCollections;
 
 [CreateAssetMenu(fileName = "NewFireSprint", menuName = "自定义技能/烈焰冲锋_最终修复版")]
 public class Skill_FireSprint : SkillBase

@@ -1,5 +1,4 @@
 using CharatorController2D;
-using EasyButtons;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

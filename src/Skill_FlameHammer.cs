@@ -1,6 +1,5 @@
 using System.Collections;
 using CharatorController2D;
-using EasyButtons;
 using UnityEngine;
 using System.Collections.Generic;
 

@@ -1,4 +1,3 @@
-using POpool;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using CharatorController;
 using System.Collections.Generic;
 
 [CreateAssetMenu(fileName = "NewSnowWolfAssault", menuName = "自定义技能/雪狼-Z形突袭(带随机时间)")]

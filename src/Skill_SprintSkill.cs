@@ -1,5 +1,3 @@
-using AdvancedCombatSystem;
-using AIBehavior;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

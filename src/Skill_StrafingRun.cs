@@ -1,4 +1,3 @@
-using CharatorController;
 using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;

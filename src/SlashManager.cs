@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.U2D;
 using CharatorController2D;
-using Prime31;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;
 using TMPro;

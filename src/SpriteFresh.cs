@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.UIElements;
 using UnityEngine.Tilemaps;
 using Pathfinding;
 using static UnityEngine.UI.GridLayoutGroup;

@@ -2,7 +2,6 @@ using LitJson;
 using System;
 using System.IO;
 using UnityEngine;
-using UnityEngine.UIElements;
 
 public class StringsReader : MonoBehaviour
 {

@@ -4,7 +4,6 @@ using System.IO;
 using LitJson;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UIElements;
 using UnityEngine.UI;
 using TMPro;
 

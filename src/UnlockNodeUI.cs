@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
-using ProjectCore;
 
 /// <summary>
 /// Hex-grid skill node. A node can be bought when it is at the origin (0,0) or touches an unlocked

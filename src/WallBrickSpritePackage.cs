@@ -3,7 +3,7 @@ using UnityEngine.Tilemaps;
 using TMPro;
 using LitJson;
 using UnityEngine.SceneManagement;
-using EnumCollections;using UnityEngine.U2D;
+using UnityEngine.U2D;
 using UnityEngine.UI;
 
 

@@ -3,7 +3,6 @@ using UnityEngine.UI;
 using UnityEngine.EventSystems;
 using System.Text;
 using GlobalSettings;
-using GameDefinition;
 
 /// <summary>
 /// Node for one weapon card: shows stats and lock state, and unlocks the weapon once it is held for

@@ -11,19 +11,14 @@ using UnityEngine.UI;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Text; // 添加缺失的using语句
-using UnityEngine.UIElements;
 using System.Linq;
 using UnityEngine.Audio;
-using UnityEngine.Rendering.Universal.Internal;
 using Steamworks;
 using UnityEngine.SceneManagement;
 using UnityEngine.AddressableAssets;
-using Pathfinding; // A*几近插件
 using System.Diagnostics;
-using UnityEngine.Playables;
 using TMPro;
 using UnityEngine.Animations;
-using static UnityEngine.Rendering.DebugUI;
 
 /// <summary>
 /// 怪物属性类型
