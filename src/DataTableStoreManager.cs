@@ -8,7 +8,6 @@ using UnityEngine.ResourceManagement.AsyncOperations;
 using System.IO;
 using System.Linq;
 using System;
-using UnityEngine.Animations;
 
 /// <summary>
 /// Shop popup that draws one distinct reward per UI slot from the master table, spins the slots

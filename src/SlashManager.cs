@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.U2D;
 using CharatorController2D;
 using UnityEngine.Rendering.Universal;
 using UnityEngine.UI;

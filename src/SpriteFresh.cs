@@ -1,7 +1,5 @@
 using UnityEngine;
-using UnityEngine.Tilemaps;
 using Pathfinding;
-using static UnityEngine.UI.GridLayoutGroup;
 using System;
 
 /// <summary>

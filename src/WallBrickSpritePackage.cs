@@ -1,9 +1,7 @@
 using UnityEngine;
-using UnityEngine.Tilemaps;
 using TMPro;
 using LitJson;
 using UnityEngine.SceneManagement;
-using UnityEngine.U2D;
 using UnityEngine.UI;
 
 

@@ -18,7 +18,6 @@ using UnityEngine.SceneManagement;
 using UnityEngine.AddressableAssets;
 using System.Diagnostics;
 using TMPro;
-using UnityEngine.Animations;
 
 /// <summary>
 /// 怪物属性类型
