@@ -1738,19 +1738,19 @@ public class Basic_CharactorController : MonoBehaviour
 
     public void QuickInvicible()
     {
-        Buff_TempInvinsible buff = CharatorController2D.Battle.GiveBuff(buffManager.buff, this, this);
+        Basic_Buff buff = CharatorController2D.Battle.GiveBuff(buffManager.buff, this, this);
         buff.duration = 0.3f;
     }
 
     public void QuickInvicibleForTime(float f)
     {
-        Buff_TempInvinsible buff = CharatorController2D.Battle.GiveBuff(buffManager.buff, this, this);
+        Basic_Buff buff = CharatorController2D.Battle.GiveBuff(buffManager.buff, this, this);
         buff.duration = f;
     }
 
     public void QuickInvicibleForTimeNoEffect(float f)
     {
-        Buff_TempInvinsible buff = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.invicibleNoEffect, this, this);
+        Basic_Buff buff = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.invicibleNoEffect, this, this);
         buff.duration = f;
     }
 
@@ -1815,22 +1815,22 @@ public class Basic_CharactorController : MonoBehaviour
     {
         if (applyBurn)
         {
-            Buff_Burn buff1 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.burnBuff, other, this);
+            Basic_Buff buff1 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.burnBuff, other, this);
         }
 
         if (applyIce)
         {
-            Buff_Ice buff2 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.iceBuff, other, this);
+            Basic_Buff buff2 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.iceBuff, other, this);
         }
 
         if (applyLight)
         {
-            Buff_Light buff3 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.lightBuff, other, this);
+            Basic_Buff buff3 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.lightBuff, other, this);
         }
 
         if (applyNuc)
         {
-            Buff_Nuc buff4 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.nucBuff, other, this);
+            Basic_Buff buff4 = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.nucBuff, other, this);
         }
     }
 

@@ -58,7 +58,7 @@ public class InstantBuffPickup : MonoBehaviour
 
         // 3. 通过项目原生 Battle 引擎实例化并挂载 Buff
         // 参数逻辑：自定义预制体，目标，施加者(通常也是目标自己)
-        Buff targetBuff = Battle.GiveBuff(buffPrefab, target, target);
+        Basic_Buff targetBuff = Battle.GiveBuff(buffPrefab, target, target);
         
         // 额外赋值持续时间
         targetBuff.duration = duration;
