@@ -69,8 +69,9 @@ namespace UnityEngine
         [SerializeField] bool m_KeepStateOnDisable;
 
         [NonSerialized] bool registered, on, resetOnEnable = true;
-        [NonSerialized] AnimationClip state;
-        [NonSerialized] float stateTime;
+        /// <summary>Current state and its time per layer; layer 0 is the base layer, others are added as played.</summary>
+        [NonSerialized] AnimationClip[] states = new AnimationClip[1];
+        [NonSerialized] float[] times = new float[1];
         [NonSerialized] float m_Speed = 1f;
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set { m_Controller = value; Rebind(); } }
@@ -105,15 +106,17 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer, float normalizedTime) => GoTo(stateNameHash, layer, normalizedTime);
         bool GoTo(int stateNameHash, int layer, float normalizedTime)
         {
-            var target = stateNameHash == 0 ? state : m_Controller != null ? m_Controller.FindState(stateNameHash) : null;
-            if (target == null || layer > 0)
+            if (layer < 0) layer = 0;
+            if (layer >= states.Length) { Array.Resize(ref states, layer + 1); Array.Resize(ref times, layer + 1); }
+            var target = stateNameHash == 0 ? states[layer] : m_Controller != null ? m_Controller.FindState(stateNameHash) : null;
+            if (target == null)
             {
                 Debug.LogWarning($"Animator.GotoState: State could not be found ({name})");
                 return false;
             }
-            if (float.IsNegativeInfinity(normalizedTime)) { if (target != state) stateTime = 0f; }
-            else stateTime = normalizedTime * target.length;
-            state = target;
+            if (float.IsNegativeInfinity(normalizedTime)) { if (target != states[layer]) times[layer] = 0f; }
+            else times[layer] = normalizedTime * target.length;
+            states[layer] = target;
             return true;
         }
         /// <summary>The stand-in makes no blend: the state switches at once, as with Play.</summary>
@@ -121,24 +124,24 @@ namespace UnityEngine
             => Play(StringToHash(stateName), layer, normalizedTimeOffset);
         public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
         {
-            if (GoTo(StringToHash(stateName), layer, 0f)) stateTime = fixedTimeOffset;
+            if (GoTo(StringToHash(stateName), layer, 0f)) times[Math.Max(0, layer)] = fixedTimeOffset;
         }
 
-        public bool HasState(int layerIndex, int stateID) => layerIndex == 0 && m_Controller != null && m_Controller.FindState(stateID) != null;
+        public bool HasState(int layerIndex, int stateID) => layerIndex >= 0 && m_Controller != null && m_Controller.FindState(stateID) != null;
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
-            => layerIndex == 0 ? new AnimatorStateInfo { clip = state, stateTime = stateTime } : default;
+            => layerIndex >= 0 && layerIndex < states.Length ? new AnimatorStateInfo { clip = states[layerIndex], stateTime = times[layerIndex] } : default;
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex)
-            => layerIndex == 0 && state != null ? new[] { new AnimatorClipInfo { m_Clip = state, m_Weight = 1f } } : new AnimatorClipInfo[0];
+            => layerIndex >= 0 && layerIndex < states.Length && states[layerIndex] != null ? new[] { new AnimatorClipInfo { m_Clip = states[layerIndex], m_Weight = 1f } } : new AnimatorClipInfo[0];
 
         /// <summary>Back to the default state at its start.</summary>
         public void Rebind()
         {
-            state = m_Controller != null ? m_Controller.DefaultState : null;
-            stateTime = 0f;
+            states = new AnimationClip[] { m_Controller != null ? m_Controller.DefaultState : null };
+            times = new float[1];
         }
         /// <summary>Advances the current state by deltaTime * speed.</summary>
-        public void Update(float deltaTime) { if (state != null) stateTime += deltaTime * m_Speed; }
+        public void Update(float deltaTime) { for (int i = 0; i < states.Length; i++) if (states[i] != null) times[i] += deltaTime * m_Speed; }
         public void InterruptMatchTarget() { }
 
         internal override void OnAdded() { if (!registered) { registered = true; all.Add(this); } }
