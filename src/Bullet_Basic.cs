@@ -2871,7 +2871,7 @@ public class Bullet_Basic : MonoBehaviour
 
             case HookState.PullingSelf:
                 // 拽动主控者向投掷点靠近时：尖端停留在投掷点，人向投掷点推
-                Vector2 pDir = _hookHitPos - (Vector2)ownerBasicChr.transform.position;
+                Vector2 pDir = (Vector2)_hookHitPos - (Vector2)ownerBasicChr.transform.position;
                 float pDist = pDir.magnitude;
                 if (pDist > hookStopDis)
                 {
