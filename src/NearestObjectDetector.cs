@@ -99,8 +99,8 @@ public class NearestObjectDetector : MonoBehaviour
 
         // 平滑转向
         currentRotation = Mathf.LerpAngle(
-            current: currentRotation,
-            target: adjustedTargetRotation,
+            a: currentRotation,
+            b: adjustedTargetRotation,
             t: Time.deltaTime * rotationSmoothing
         );
 
