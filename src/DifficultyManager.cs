@@ -16,11 +16,11 @@ public class DifficultyManager : MonoBehaviour
     [Tooltip("火力上限(每局初始值)")] public float maxFireThreshold = 30f;
     [Tooltip("敌人攻击间隔倍率")] public float enemyFocreAttackTimeRate = 1f;
 
-    [Header("各难度数值(简单,普通,困难)")]
-    public float[] unitSpeedRates = { 0.9f, 1f, 1.1f };
-    public float[] bulletSpeedRates = { 0.8f, 1f, 1.15f };
-    public float[] maxFireThresholds = { 20f, 30f, 45f };
-    public float[] enemyFocreAttackTimeRates = { 1.4f, 1f, 0.75f };
+    // 各难度数值(简单,普通,困难)
+    private static readonly float[] unitSpeedRates = { 0.9f, 1f, 1.1f };
+    private static readonly float[] bulletSpeedRates = { 0.8f, 1f, 1.15f };
+    private static readonly float[] maxFireThresholds = { 20f, 30f, 45f };
+    private static readonly float[] enemyFocreAttackTimeRates = { 1.4f, 1f, 0.75f };
 
     // x: 火力值, y: 退火时刻
     private readonly List<Vector2> fireInUse = new List<Vector2>();

@@ -23,10 +23,8 @@ public class EnemyPutter : MonoBehaviour
 
     [Header("投放数量")]
     [Tooltip("每关基础怪物数量")] public float defaultCounts = 25f;
-    [Tooltip("基础空地数量")] public float defaultSpaces = 500f;
+    [Tooltip("基础空地数量")] public float defaultSpaces = 700f;
     [Tooltip("怪物密度(空地数/基础空地数)")] public float enmeyRate = 1f;
-    [Tooltip("出生点保护距离(格)")] public int birthProtect = 6;
-    [Tooltip("商店关区域光强度")] public float storeLightIntensity = 0.3f;
 
     [Header("局内对象")]
     public List<GameObject> inGameEnemy = new List<GameObject>();
@@ -35,6 +33,11 @@ public class EnemyPutter : MonoBehaviour
 
     [Tooltip("本关怪物投放设定(含实际投放量)")]
     public ChapterEnemyData.enemySetting[] enemiesSet = new ChapterEnemyData.enemySetting[0];
+
+    // 出生点保护距离(格)
+    private const int birthProtect = 6;
+    // 商店关(篝火熄灭前)区域光强度
+    private const float storeLightIntensity = 0.3f;
 
     private ChapterManager Chapters => GlobalSettings.GamePlaySettings.gameProgressScr.chapterManager;
 
@@ -126,7 +129,7 @@ public class EnemyPutter : MonoBehaviour
             }
             else if (data.enemyData != null)
             {
-                yield return StartCoroutine(PutChapterEnemies(data.enemyData));
+                yield return PutChapterEnemies(data.enemyData);
             }
 
             if (data.chestData != null) PutChests(data.chestData);
@@ -400,7 +403,8 @@ public class EnemyPutter : MonoBehaviour
     /// <summary>
     /// Cell kinds of the placement settings, which follow the mapArray2DFunc codes: 0 legal ground
     /// (MapCreator.IsWorldPositionLegal), 3 wall not tagged 5 or 6, 5 and 6 those wall tags, 10
-    /// platform (mapArray2D 2), others an open cell with that function code; -1 any cell.
+    /// platform (mapArray2D 2), others a cell of the plan's floor (or water) with that function
+    /// code; -1 any cell.
     /// </summary>
     private bool CellIs(int i, int j, int code)
     {
@@ -420,7 +424,7 @@ public class EnemyPutter : MonoBehaviour
             case 10:
                 return a == 2;
             default:
-                return a != 1 && a != 3 && f == code;
+                return f == code && (a == FloorId || f == 8);
         }
     }
 

@@ -7,7 +7,6 @@ using UnityEngine;
 /// </summary>
 public class SeaBrickSetting : MonoBehaviour
 {
-    [Tooltip("矩阵位置")] public Vector2 mapXY;
     [Tooltip("水面贴图")] public SpriteRenderer waterRdr;
     [Tooltip("内部水面")] public Sprite[] middleWater;
     [Tooltip("岸边水面")] public Sprite[] shoreWater;
@@ -15,9 +14,6 @@ public class SeaBrickSetting : MonoBehaviour
     [Tooltip("下岸边")] public GameObject downShore;
     [Tooltip("左岸边")] public GameObject leftShore;
     [Tooltip("右岸边")] public GameObject rightShore;
-
-    [Header("临近判定")]
-    public bool upWater, downWater, leftWater, rightWater;
 
     void Awake()
     {
@@ -33,12 +29,10 @@ public class SeaBrickSetting : MonoBehaviour
         MapCreator map = GlobalSettings.GamePlaySettings.mapScr;
         int x = Mathf.RoundToInt(transform.position.x / map.cellWidth);
         int y = Mathf.RoundToInt(transform.position.y / map.cellWidth);
-        mapXY = new Vector2(x, y);
-
-        upWater = IsWater(map, x, y + 1);
-        downWater = IsWater(map, x, y - 1);
-        leftWater = IsWater(map, x - 1, y);
-        rightWater = IsWater(map, x + 1, y);
+        bool upWater = IsWater(map, x, y + 1);
+        bool downWater = IsWater(map, x, y - 1);
+        bool leftWater = IsWater(map, x - 1, y);
+        bool rightWater = IsWater(map, x + 1, y);
 
         if (upShore != null) upShore.SetActive(!upWater);
         if (downShore != null) downShore.SetActive(!downWater);
