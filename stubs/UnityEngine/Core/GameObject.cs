@@ -99,6 +99,7 @@ namespace UnityEngine
             foreach (RequireComponent r in componentType.GetCustomAttributes(typeof(RequireComponent), true))
                 foreach (var req in r.Types) if (req != null && GetComponent(req) == null && !req.IsAbstract) AddComponent(req);
             var c = (Component)Serializer.NewInstance(componentType);
+            Serializer.ApplyDefaults(c);
             AttachComponent(c);
             c.OnAdded();
             if (activeInHierarchy) c.OnHierarchyActivate();

@@ -61,6 +61,7 @@ namespace UnityEngine
                 // an asset (ScriptableObject and the like): a copy of its serialized state
                 var copy = (Object)Serializer.NewInstance(original.GetType());
                 Serializer.CopyFields(original, copy, new Dictionary<Object, Object>());
+                Serializer.ApplyDefaults(copy);
                 copy.name = original.name + "(Clone)";
                 return copy;
             }
@@ -68,7 +69,7 @@ namespace UnityEngine
             GameObject clone = GameObject.CloneHierarchy(srcGo, map);
             foreach (var pair in map)
             {
-                if (pair.Key is Component c) Serializer.CopyFields(c, pair.Value, map);
+                if (pair.Key is Component c) { Serializer.CopyFields(c, pair.Value, map); Serializer.ApplyDefaults(pair.Value); }
                 if (pair.Key is Transform t) ((Transform)pair.Value).CopyLocalFrom(t);
             }
             clone.name = srcGo.name + "(Clone)";

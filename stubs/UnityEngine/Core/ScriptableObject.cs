@@ -11,6 +11,7 @@ namespace UnityEngine
         {
             var so = (ScriptableObject)Serializer.NewInstance(type);
             so.name = "";
+            Serializer.ApplyDefaults(so);
             so.SendLifecycle("Awake");
             so.SendLifecycle("OnEnable");
             return so;

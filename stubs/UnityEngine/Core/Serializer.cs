@@ -44,6 +44,36 @@ namespace UnityEngine
             return !t.IsAbstract && !t.IsInterface && t.IsDefined(typeof(SerializableAttribute), false);
         }
 
+        /// <summary>
+        /// What Unity's deserialization leaves in a scene or prefab object: serialized strings,
+        /// arrays, lists and serializable classes are never null (empty string, empty collection,
+        /// an instance with its own defaults).
+        /// </summary>
+        internal static void ApplyDefaults(object obj, int depth = 0)
+        {
+            if (obj == null || depth > 7 || IsStandIn(obj.GetType())) return;
+            foreach (var f in SerializedFields(obj.GetType()))
+            {
+                Type t = f.FieldType;
+                if (IsStandIn(f.DeclaringType)) continue;
+                if (typeof(Object).IsAssignableFrom(t) || t.IsPrimitive || t.IsEnum || typeof(Delegate).IsAssignableFrom(t)) continue;
+                object v = f.GetValue(obj);
+                if (v == null)
+                {
+                    if (t == typeof(string)) v = "";
+                    else if (t.IsArray) v = Array.CreateInstance(t.GetElementType(), 0);
+                    else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) v = Activator.CreateInstance(t);
+                    else if (!t.IsAbstract && !t.IsInterface && Serializable(t))
+                    {
+                        try { v = NewInstance(t); } catch (MissingMethodException) { continue; }
+                    }
+                    if (v == null) continue;
+                    f.SetValue(obj, v);
+                }
+                if (!(v is string) && !(v is System.Collections.IEnumerable) && !t.IsValueType) ApplyDefaults(v, depth + 1);
+            }
+        }
+
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map, int depth = 0)
         {
             foreach (var f in SerializedFields(src.GetType()))
