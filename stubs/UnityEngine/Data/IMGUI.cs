@@ -10,6 +10,7 @@ namespace UnityEngine
     public sealed partial class Event
     {
         public EventType type { get; set; } = EventType.Layout;
+        public KeyCode keyCode { get; set; }
         public static Event current { get; set; } = new Event();
     }
 
