@@ -18,6 +18,43 @@ namespace UnityEngine
         public float length { get => m_Length; set => m_Length = value; }
         /// <summary>The clip's "Loop Time" setting.</summary>
         public bool isLooping { get => m_Loop; set => m_Loop = value; }
+
+        [SerializeField] List<AnimationEvent> m_Events = new List<AnimationEvent>();
+        public AnimationEvent[] events { get => m_Events.ToArray(); set => m_Events = new List<AnimationEvent>(value ?? new AnimationEvent[0]); }
+        public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); m_Events.Sort((a, b) => a.time.CompareTo(b.time)); }
+
+        /// <summary>Sends the events whose time the state passed going from time a to time b.</summary>
+        internal void FireEvents(Animator animator, float a, float b)
+        {
+            if (m_Events.Count == 0 || b < a) return;
+            if (m_Loop && length > 0f)
+            {
+                int cycleA = (int)Math.Floor(a / length), cycleB = (int)Math.Floor(b / length);
+                for (int c = cycleA; c <= cycleB; c++)
+                    Fire(animator, c == cycleA ? a - c * length : -1f, c == cycleB ? b - c * length : length, c == cycleA && a == 0f);
+            }
+            else Fire(animator, a, Math.Min(b, length), a == 0f);
+        }
+
+        void Fire(Animator animator, float from, float to, bool includeStart)
+        {
+            foreach (var e in m_Events.ToArray())
+                if ((e.time > from && e.time <= to) || (includeStart && e.time == 0f))
+                    animator.SendAnimationEvent(e);
+        }
+    }
+
+    /// <summary>A call a clip makes at its time: a method on the animator's GameObject, by name.</summary>
+    [Serializable]
+    public sealed class AnimationEvent
+    {
+        public float time;
+        public string functionName = "";
+        public string stringParameter = "";
+        public float floatParameter;
+        public int intParameter;
+        public Object objectReferenceParameter;
+        public AnimationEvent() { }
     }
 
     /// <summary>A controller whose states are its clips, named as they are; the first is the default state.</summary>
@@ -141,7 +178,47 @@ namespace UnityEngine
             times = new float[1];
         }
         /// <summary>Advances the current state by deltaTime * speed.</summary>
-        public void Update(float deltaTime) { for (int i = 0; i < states.Length; i++) if (states[i] != null) times[i] += deltaTime * m_Speed; }
+        public void Update(float deltaTime)
+        {
+            for (int i = 0; i < states.Length; i++)
+            {
+                var clip = states[i];
+                if (clip == null) continue;
+                float from = times[i];
+                times[i] += deltaTime * m_Speed;
+                clip.FireEvents(this, from, times[i]);
+            }
+        }
+
+        internal void SendAnimationEvent(AnimationEvent e)
+        {
+            if (go == null || !go.activeInHierarchy || string.IsNullOrEmpty(e.functionName)) return;
+            bool any = false;
+            foreach (var mb in go.GetComponents<MonoBehaviour>())
+            {
+                foreach (object arg in new object[] { e, e.objectReferenceParameter, e.stringParameter, e.floatParameter, e.intParameter, null })
+                {
+                    if (arg == null && e.objectReferenceParameter != null) continue;
+                    if (SendMessageTo(mb, e.functionName, arg)) { any = true; break; }
+                }
+            }
+            if (!any) Debug.LogError($"'{name}' AnimationEvent '{e.functionName}' has no receiver!");
+        }
+
+        static bool SendMessageTo(MonoBehaviour mb, string method, object arg)
+        {
+            for (Type t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (var m in t.GetMethods(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    if (m.Name != method) continue;
+                    var ps = m.GetParameters();
+                    if (arg == null ? ps.Length != 0 : ps.Length != 1 || !ps[0].ParameterType.IsInstanceOfType(arg)) continue;
+                    try { m.Invoke(mb, arg == null ? null : new[] { arg }); }
+                    catch (System.Reflection.TargetInvocationException x) { EngineLoop.ReportException(x.InnerException ?? x); }
+                    return true;
+                }
+            return false;
+        }
         public void InterruptMatchTarget() { }
 
         internal override void OnAdded() { if (!registered) { registered = true; all.Add(this); } }
