@@ -29,6 +29,7 @@ namespace UnityEngine
             lines.Add(text);
             if (lines.Count > 10000) lines.RemoveRange(0, 5000);
             output?.WriteLine(text);
+            Application.RaiseLog(message?.ToString() ?? "Null", logType);
         }
     }
 

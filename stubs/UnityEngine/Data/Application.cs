@@ -12,6 +12,11 @@ namespace UnityEngine
     {
         static string streamingAssets;
 
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        /// <summary>Raised for each message that passes Debug's logger.</summary>
+        public static event LogCallback logMessageReceived;
+        internal static void RaiseLog(string condition, LogType type) => logMessageReceived?.Invoke(condition, "", type);
+
         /// <summary>The folder "StreamingAssets" beside the running program (or beside the entry
         /// assembly); the host may set another folder (null goes back to the default).</summary>
         public static string streamingAssetsPath
