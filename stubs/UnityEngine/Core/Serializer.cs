@@ -40,7 +40,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)) return true;
             if (t.IsArray) return t.GetArrayRank() == 1 && Serializable(t.GetElementType());
             if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(t.GetGenericArguments()[0]);
-            if (IsStandIn(t)) return !typeof(Delegate).IsAssignableFrom(t);
+            if (IsStandIn(t) && t.IsValueType) return true;
             return !t.IsAbstract && !t.IsInterface && t.IsDefined(typeof(SerializableAttribute), false);
         }
 
