@@ -8,12 +8,18 @@ namespace Play
 {
     public static partial class Content
     {
+        static partial void RegisterMenu();
+        static partial void RegisterHeroes();
+        static partial void RegisterWorld();
         static partial void RegisterItems();
 
         public static void Register()
         {
             foreach (var path in new[] { "zwzt4.ttf", "zwzt2.ttf", "jf-openhuninn-2.1.ttf", "jf-openhuninn-2.0.ttf", "Bangers-Regular.ttf", "Anton-Regular.ttf" })
                 Add("Assets/_GameAssets/Fonts/" + path, Placeholders.Font(path));
+            RegisterMenu();
+            RegisterHeroes();
+            RegisterWorld();
             RegisterItems();
         }
 
