@@ -1,0 +1,491 @@
+// The start's World area, enemy part: the enemy prefabs the chapters put (table IDs 1001-1004 and
+// the boss 1005, each a Basic_CharactorController on team 2 driven by AIUnit_Basic with a Seeker,
+// a weapon firing pooled bullets, AI data, attack and skill managers), the boss's second phase
+// and voice, the drops (experience, coins, ammo, hearts in DropPackages) and the chapter enemy
+// data (kinds with their counts and values, the boss and the value that brings it).
+using System.Collections.Generic;
+using Pathfinding;
+using UnityEngine;
+
+namespace Play
+{
+    public static partial class SceneBuilder
+    {
+        /// <summary>The enemy prefabs by table ID (1001-1005; 1005 is the boss).</summary>
+        public static readonly Dictionary<int, GameObject> EnemyPrefabs = new Dictionary<int, GameObject>();
+
+        static partial void BuildEnemies() => WorldEnemies.Build();
+    }
+
+    public static class WorldEnemies
+    {
+        static int Layer(string name) => LayerMask.NameToLayer(name);
+        static GameObject Once(string name, System.Func<GameObject> make) => WorldParts.Once(name, make);
+
+        public static void Build()
+        {
+            // the units were made with the chapter data (BuildMap); the shelf gets its art now
+            WorldParts.Fill();
+        }
+
+        // ---------------- chapter enemy data ----------------
+        public static ChapterEnemyData ChapterEnemies()
+        {
+            SceneBuilder.EnemyPrefabs.Clear();
+            guns.Clear();
+            var grunt = Unit(1001, "Grunt", Basic_CharactorController.unitType.Malou, AI("GruntAI", EnemyAIData.AIAttackType.CloseTo), Pistol(), 11f);
+            var rifle = Unit(1002, "Rifleman", Basic_CharactorController.unitType.Malou, AI("RiflemanAI", EnemyAIData.AIAttackType.KeepDistance), Rifle(), 10f);
+            var charger = Unit(1003, "Charger", Basic_CharactorController.unitType.Malou, AI("ChargerAI", EnemyAIData.AIAttackType.DirectClose), Pistol(), 14f);
+            var elite = Unit(1004, "Elite", Basic_CharactorController.unitType.Elite, AI("EliteAI", EnemyAIData.AIAttackType.RandomStill), Rifle(), 10f);
+            var boss = Boss();
+            var data = ScriptableObject.CreateInstance<ChapterEnemyData>();
+            data.name = "ChapterEnemies";
+            data.enemiesSet = new[]
+            {
+                Kind(grunt, 1f, 2, 6), Kind(rifle, 1f, 1, 5), Kind(charger, 1.5f, 1, 4), Kind(elite, 4f, 0, 1, true),
+            };
+            data.BossType = boss;
+            data.BossComingVaule = 20f;
+            data.EnemyCountRate = 0.4f;
+            return data;
+        }
+
+        static ChapterEnemyData.enemySetting Kind(GameObject unit, float value, int min, int max, bool elite = false)
+            => new ChapterEnemyData.enemySetting { enmeyType = unit, value = value, minCount = min, maxCount = max, isElite = elite };
+
+        static EnemyAIData AI(string name, EnemyAIData.AIAttackType attack)
+        {
+            var d = ScriptableObject.CreateInstance<EnemyAIData>();
+            d.name = name;
+            d.refreshFrameRate = 3;
+            d.myAIFreeType = EnemyAIData.AIFreeType.RandomPatrol;
+            d.myAIAttackType = attack;
+            d.myAIAlertType = EnemyAIData.AIAlertType.GoCheck;
+            d.myEyeSightType = EnemyAIData.EyeSightType.Circle;
+            d.attackBufferTime = 0.3f;
+            d.findWayPatient = 3f;
+            d.holdTime1 = new Vector2(0.8f, 1.6f);
+            d.holdTime2 = new Vector2(0.5f, 1.2f);
+            d.attackTimeMaxMax = 3f;
+            d.attackTimeMax = 1f;
+            d.attackAim = true;
+            d.eyeSightRange = 45;
+            d.hangRange = new Vector2(4f, 12f);
+            d.crawDis = 10f;
+            d.aimSpeed = 10f;
+            d.attackRange = 30;
+            d.attackDesire = 0.6f;
+            d.fireValue = 5f;
+            d.backFireTime = 1.5f;
+            return d;
+        }
+
+        // ---------------- units ----------------
+        /// <summary>
+        /// An enemy unit: body on the Alive layer (capsule, trigger circle, rigidbody), an animated
+        /// character child, one weapon on a weapon root, AI with seeker and destination setter,
+        /// attack and skill managers, water splashes, and its drops.
+        /// </summary>
+        static GameObject Unit(int id, string name, Basic_CharactorController.unitType type, EnemyAIData ai, WeaponScriptObject weapon, float speed)
+        {
+            var go = Body(name, 2, type, new[] { weapon }, speed, typeof(AIUnit_Basic), typeof(Seeker), typeof(AIDestinationSetter),
+                typeof(AI_AttackManager), typeof(AIUnit_SkillManager), typeof(CharacterWaterEffects));
+            var c = go.GetComponent<Basic_CharactorController>();
+            c.NameID = id;
+            c.isAI = true;
+            c.expPackage = Drops("ExpPackage", ExpPrefab(), 2, 4);
+            c.coinPackage = Drops("CoinPackage", CoinPrefab(), 1, 3);
+            c.ammoPackage = Drops("AmmoPackage", AmmoPrefab(), 1, 2);
+            c.excuteDropThings = Drops("HeartPackage", HeartPrefab(), 1, 1);
+            c.MoveOption.seekerScript = go.GetComponent<Seeker>();
+            var w = c.weapon_Scr[0];
+
+            var aiScr = go.GetComponent<AIUnit_Basic>();
+            c.aIBasic = aiScr;
+            w.aiBasic = aiScr;
+            aiScr.myAIData = ai;
+            aiScr.controllerScript = c;
+            aiScr.basicWp = new[] { w };
+            aiScr.seeker = go.GetComponent<Seeker>();
+            aiScr.desSetter = go.GetComponent<AIDestinationSetter>();
+            aiScr.attackManager = go.GetComponent<AI_AttackManager>();
+            aiScr.aiSkillManager = go.GetComponent<AIUnit_SkillManager>();
+            aiScr.searchTime = 0.3f;
+            aiScr.reachDistanceThreshold = 2f;
+            aiScr.turnDelataTimeMax = 0.3f;
+            go.GetComponent<AI_AttackManager>().attack = new AI_AttackManager.bossAttack[0];
+            var skills = go.GetComponent<AIUnit_SkillManager>();
+            skills.self = go;
+            skills.controllerScript = c;
+            skills.aiBasic = aiScr;
+            skills.skills = new List<SkillConfig>();
+            var water = go.GetComponent<CharacterWaterEffects>();
+            water.walkSplashPrefab = WorldParts.Effect("WalkSplash");
+            water.idleSplashPrefab = WorldParts.Effect("IdleSplash");
+            SceneBuilder.EnemyPrefabs[id] = go;
+            return go;
+        }
+
+        /// <summary>
+        /// A unit's body: the controller on the Alive layer (capsule, trigger circle, rigidbody,
+        /// buff manager), an animated character child, and its weapons on a weapon root.
+        /// </summary>
+        public static GameObject Body(string name, int team, Basic_CharactorController.unitType type, WeaponScriptObject[] weapons, float speed,
+            params System.Type[] extra)
+        {
+            var go = WorldParts.Prefab(name, typeof(Basic_CharactorController), typeof(Basic_BuffManager), typeof(Rigidbody2D),
+                typeof(CapsuleCollider2D), typeof(CircleCollider2D), typeof(RecyclableObject));
+            foreach (var t in extra) go.AddComponent(t);
+            go.layer = Layer("Alive");
+            var rb = go.GetComponent<Rigidbody2D>();
+            rb.gravityScale = 0f;
+            rb.drag = 5f;
+            var body = go.GetComponent<CapsuleCollider2D>();
+            body.size = new Vector2(1.6f, 2.4f);
+            var hit = go.GetComponent<CircleCollider2D>();
+            hit.isTrigger = true;
+            hit.radius = 1.4f;
+
+            var c = go.GetComponent<Basic_CharactorController>();
+            c.myUnitType = type;
+            c.team = team;
+            c.canMove = true;
+            c.rig2D = rb;
+            c.collider2d = body;
+            c.trigger2d = hit;
+            c.aSpeed = 5f;
+            c.desTime = 3f;
+            c.deadCreateDelay = 0.3f;
+            c.teeteredTime = 3f;
+            c.teeterHPRate = 0.3f;
+            c.healthMax = 60;
+            c.healthReal = 60;
+            c.slashOffSet = 2f;
+            c.UISprite = Placeholders.Sprite(name + "_UI");
+            c.icon = Placeholders.Sprite(name + "_Icon");
+            c.hitFx = new[] { WorldParts.Effect("HitFx") };
+            c.deadThings = new GameObject[0];
+            c.hittedAudio = new[] { Placeholders.Clip("UnitHit", 0.2f) };
+            c.deadAudio = new[] { Placeholders.Clip("UnitDead", 0.5f) };
+            c.excuteKilledAudio = new[] { Placeholders.Clip("UnitExecuted", 0.5f) };
+            c.spuerShootedAudio = new[] { Placeholders.Clip("UnitSuperShot", 0.5f) };
+            c.excutedAudio = new[] { Placeholders.Clip("UnitExecute", 0.5f) };
+            c.deadBlood = WorldParts.Effect("Blood", 5f);
+            c.deadFx = WorldParts.Effect("DeadFx");
+
+            // the animated character (AnimationManager clips are the animator's states)
+            c.charBody = SceneBuilder.Child(go, "Body");
+            var ani = SceneBuilder.Child(c.charBody, "Character", typeof(SpriteRenderer), typeof(AnimationManager));
+            ani.GetComponent<SpriteRenderer>().sprite = Placeholders.Sprite(name);
+            c.aniCharactor = ani;
+            var am = ani.GetComponent<AnimationManager>();
+            am.idleClip = Placeholders.Anim(name + "_Idle", 1f, true);
+            am.walkClip = Placeholders.Anim(name + "_Walk", 0.6f, true);
+            am.walkBackClip = Placeholders.Anim(name + "_WalkBack", 0.6f, true);
+            am.hittedClip = Placeholders.Anim(name + "_Hitted", 0.3f);
+            am.shootClip = Placeholders.Anim(name + "_Shoot", 0.3f);
+            am.deadClip = Placeholders.Anim(name + "_Dead", 0.6f);
+            am.teeterClip = Placeholders.Anim(name + "_Teeter", 0.6f, true);
+            am.introShowClip = Placeholders.Anim(name + "_Intro", 0.5f);
+            am.isWeaponRootOpen = true;
+            am.ExcuteClip = new AnimationManager.ExcuteAnimationClip[0];
+            am.chopClip = new AnimationClip[0];
+            SceneBuilder.AnimatorWith(ani, am.idleClip, am.walkClip, am.walkBackClip, am.hittedClip, am.shootClip, am.deadClip,
+                am.teeterClip, am.introShowClip);
+            c.headRoot = SceneBuilder.Child(c.charBody, "Head").transform;
+
+            // weapons
+            c.weaponRootObj = SceneBuilder.Child(go, "WeaponRoot");
+            c.weapon_obj = new GameObject[weapons.Length];
+            c.weapon_Scr = new Basic_Weapon[weapons.Length];
+            for (int i = 0; i < weapons.Length; i++)
+            {
+                c.weapon_Scr[i] = Weapon(c, c.weaponRootObj, weapons[i], "Weapon" + (i + 1));
+                c.weapon_obj[i] = c.weapon_Scr[i].gameObject;
+            }
+            c.MoveOption = new Basic_CharactorController.MoveOps
+            {
+                moveSpeed = speed, charactor_Obj = go, basicController = c, PlayMoveOpsAnim = true,
+            };
+
+            var buffs = go.GetComponent<Basic_BuffManager>();
+            buffs.baseScr = c;
+            buffs.buff = InvinciblePrefab();
+            return go;
+        }
+
+        /// <summary>The boss (table 1005, "Iron Warden"): a heavier unit with a second phase and voice lines.</summary>
+        static GameObject Boss()
+        {
+            var go = Unit(1005, "IronWarden", Basic_CharactorController.unitType.Boss, BossAI(), Rifle(), 9f);
+            var c = go.GetComponent<Basic_CharactorController>();
+            go.transform.localScale = new Vector3(1.6f, 1.6f, 1f);
+            c.shoutAudio = Placeholders.Clip("BossShout", 1f);
+            c.BossTempToTeeterDeltaHp = 200f;
+            c.desTime = 6f;
+            var phase = go.AddComponent<Boss_2rdState>();
+            c.boss2rdState = phase;
+            phase.controllerScript = c;
+            phase.aiBasic = c.aIBasic;
+            phase.hpRate = 1.5f;
+            phase.phaseChangeDuration = 2f;
+            phase.DeltaSpeed = 2f;
+            phase.slashOffSet = 2.5f;
+            phase.phaseChangeClip = Placeholders.Anim("IronWarden_PhaseChange", 2f);
+            phase.transAudio = Placeholders.Clip("BossTransform", 1f);
+            phase.walkClip = Placeholders.Anim("IronWarden2_Walk", 0.6f, true);
+            phase.walkBackClip = Placeholders.Anim("IronWarden2_WalkBack", 0.6f, true);
+            phase.idleClip = Placeholders.Anim("IronWarden2_Idle", 1f, true);
+            phase.hittedClip = Placeholders.Anim("IronWarden2_Hitted", 0.3f);
+            phase.shootClip = Placeholders.Anim("IronWarden2_Shoot", 0.3f);
+            phase.deadClip = Placeholders.Anim("IronWarden2_Dead", 1f);
+            phase.teeterClip = Placeholders.Anim("IronWarden2_Teeter", 0.6f, true);
+            phase.VFX = WorldParts.Effect("BossPhaseFx", 1f);
+            phase.dropExp = Drops("ExpPackage", ExpPrefab(), 2, 4);
+            phase.dropExpCount = 5;
+            phase.drapAmmo = Drops("AmmoPackage", AmmoPrefab(), 1, 2);
+            phase.dropAmmoCount = 3;
+            phase.hidableParts = new List<PhaseChangeHidablePart>();
+            var anim = c.aniCharactor.GetComponent<Animator>();
+            var am = c.aniCharactor.GetComponent<AnimationManager>();
+            anim.runtimeAnimatorController = Placeholders.Controller("IronWarden", am.idleClip, am.walkClip, am.walkBackClip, am.hittedClip,
+                am.shootClip, am.deadClip, am.teeterClip, am.introShowClip, phase.phaseChangeClip, phase.walkClip, phase.walkBackClip,
+                phase.idleClip, phase.hittedClip, phase.shootClip, phase.deadClip, phase.teeterClip);
+            var voice = go.AddComponent<BossVoice>();
+            voice.baseScr = c;
+            voice.introAudioBaseNames = new[] { "Warden_Intro" };
+            voice.phaseTransitionAudioBaseNames = new[] { "Warden_Phase" };
+            voice.deathAudioBaseNames = new[] { "Warden_Death" };
+            voice.excutedAudioBaseNames = new[] { "Warden_Executed" };
+            voice.skillVoices = new List<BossVoice.SkillVoiceMapping>();
+            return go;
+        }
+
+        static EnemyAIData BossAI()
+        {
+            var d = AI("BossAI", EnemyAIData.AIAttackType.CloseTo);
+            d.eyeSightRange = 60;
+            d.attackRange = 40;
+            d.myEyeSightType = EnemyAIData.EyeSightType.Unshaded;
+            return d;
+        }
+
+        // ---------------- weapons and bullets ----------------
+        static Basic_Weapon Weapon(Basic_CharactorController owner, GameObject root, WeaponScriptObject data, string name)
+        {
+            var go = SceneBuilder.Child(root, name, typeof(Basic_Weapon));
+            var w = go.GetComponent<Basic_Weapon>();
+            w.charactor_Obj = owner.gameObject;
+            w.controllerScript = owner;
+            w.isAim = true;
+            w.Dofire.weaponData = data;
+            w.Dofire.BasicWp = w;
+            w.Dofire.Self = go;
+            w.Dofire.level = 1;
+            w.Dofire.ActiveAudio = data != null ? data.fireAudio : new[] { Placeholders.Clip("EmptyFire", 0.1f) };
+            w.gunTrans = SceneBuilder.Child(go, "GunTrans");
+            w.gunRdr = WorldParts.Sprite(w.gunTrans, "Gun");
+            w.gun = w.gunRdr.gameObject;
+            w.gunMng = BodyPart(w.gun, owner);
+            w.leftHandRdr = WorldParts.Sprite(w.gunTrans, "LeftHandBound");
+            w.leftHandMng = BodyPart(w.leftHandRdr.gameObject, owner);
+            w.leftHandPos = w.leftHandRdr.gameObject;
+            w.rightHandRdr = WorldParts.Sprite(w.gunTrans, "RightHandBound");
+            w.rightHandMng = BodyPart(w.rightHandRdr.gameObject, owner);
+            w.rightHandPos = w.rightHandRdr.gameObject;
+            w.firePos = SceneBuilder.Child(w.gunTrans, "FirePos");
+            w.firePos.transform.localPosition = new Vector3(-1.5f, 0f, 0f);
+            w.shellPos = SceneBuilder.Child(w.gunTrans, "ShellPos");
+            w.enemy = new List<GameObject>();
+            if (data != null) SceneBuilder.AnimatorWith(go, data.idleClip, data.standFireClip, data.moveFireClip, data.reloadClip, data.chargeClip);
+            else SceneBuilder.AnimatorWith(go, Placeholders.Anim("WeaponIdle", 1f, true), Placeholders.Anim("WeaponReload", 0.5f));
+            w.weaponAnimator = go.GetComponent<Animator>();
+            return w;
+        }
+
+        static Basic_BodyManager BodyPart(GameObject go, Basic_CharactorController owner)
+        {
+            var b = go.AddComponent<Basic_BodyManager>();
+            b.charactor_Obj = owner.gameObject;
+            b.basicCtrlr = owner;
+            b.spriteRenderer = go.GetComponent<SpriteRenderer>();
+            return b;
+        }
+
+        public static WeaponScriptObject Pistol() => Gun("EnemyPistol", 9001, 1, 0.8f, 12, 10, 60f);
+        static WeaponScriptObject Rifle() => Gun("EnemyRifle", 9002, 3, 1.6f, 18, 8, 75f);
+
+        static readonly Dictionary<string, WeaponScriptObject> guns = new Dictionary<string, WeaponScriptObject>();
+
+        /// <summary>An enemy gun: fire mode 1 (single) or 3 (burst of three), its own bullet.</summary>
+        static WeaponScriptObject Gun(string name, int id, int mode, float cd, int ammo, int damage, float bulletSpeed)
+        {
+            if (guns.TryGetValue(name, out var g) && g != null) return g;
+            var d = ScriptableObject.CreateInstance<WeaponScriptObject>();
+            d.name = name;
+            d.id = id;
+            d.type = WeaponType.Pistol;
+            d.weaponSprite = Placeholders.Sprite(name);
+            d.weaponSpriteAnim = new[] { Placeholders.Sprite(name + "_Empty"), Placeholders.Sprite(name) };
+            d.bullet = Launcher(name + "_Shot", Bullet(name + "_Bullet", bulletSpeed));
+            d.gunFire = WorldParts.Effect("GunFire", 0.1f);
+            d.fireMode = mode;
+            d.ammoCost = 1;
+            d.ammoRoom = ammo;
+            d.canReload = true;
+            d.reloadTime = 1.5f;
+            d.fireCDMx = cd;
+            d.burstCount = 3;
+            d.burstCDMx = 0.15f;
+            d.fireRandomRange = 4f;
+            d.multibullets = 1;
+            d.damageType = DamageType.Firearm;
+            d.bulletDamage = damage;
+            d.fireValue = 5f;
+            d.flyTimeScale = 1f;
+            d.bulletSpeedScale = 1f;
+            d.fireAudio = new[] { Placeholders.Clip(name + "_Fire", 0.2f) };
+            d.standFireClip = Placeholders.Anim(name + "_StandFire", 0.2f);
+            d.moveFireClip = Placeholders.Anim(name + "_MoveFire", 0.2f);
+            d.idleClip = Placeholders.Anim(name + "_Idle", 1f, true);
+            d.chargeClip = Placeholders.Anim(name + "_Charge", 0.5f);
+            d.reloadClip = Placeholders.Anim(name + "_Reload", 0.5f);
+            d.intrinsicMods = new WeaponModSO[0];
+            d.initialMods = new WeaponModSO[0];
+            guns[name] = d;
+            return d;
+        }
+
+        /// <summary>A shot: the pooled emitter group the weapon spawns (BulletsCreate with one BulletCreate).</summary>
+        public static GameObject Launcher(string name, GameObject bullet) => Once("launcher:" + name, () =>
+        {
+            var go = WorldParts.Prefab(name, typeof(BulletsCreate), typeof(RecyclableObject));
+            var group = go.GetComponent<BulletsCreate>();
+            group.bullets = new List<GameObject>();
+            group.bounceTime = -1;
+            var emitter = SceneBuilder.Child(go, "Emitter", typeof(BulletCreate)).GetComponent<BulletCreate>();
+            emitter.fatherScr = group;
+            emitter.bullet = bullet;
+            return go;
+        });
+
+        /// <summary>A pooled bullet on the Bullet layer that flies straight and hits bodies and walls.</summary>
+        public static GameObject Bullet(string name, float speed, float radius = 0.5f, float flyTime = 1.5f) => Once("bullet:" + name, () =>
+        {
+            var go = WorldParts.Prefab(name, typeof(Bullet_Basic), typeof(RecyclableObject), typeof(SpriteRenderer));
+            go.layer = Layer("Bullet");
+            var b = go.GetComponent<Bullet_Basic>();
+            b.spriteRenderer = go.GetComponent<SpriteRenderer>();
+            b.speed = speed;
+            b.speedScale = 1f;
+            b.bulletSpeedScale = 1f;
+            b.flyTime = flyTime;
+            b.flyTimeScale = 1f;
+            b.lifeTimeScale = 1f;
+            b.R = radius;
+            b.maxEnvironmentR = 2f;
+            b.bodyColliderEpx = true;
+            b.wallColliderEpx = true;
+            b.canHitWallJump = false;
+            b.canHitLiveJump = false;
+            b.pushForce = 1f;
+            b.uopTime = 0.1f;
+            b.damageType = DamageType.Firearm;
+            b.elementType = ElementType.Normal;
+            b.hitDust = WorldParts.Effect("BulletDust", 0.2f);
+            b.hitEnemyEf = WorldParts.Effect("BulletHit", 0.2f);
+            b.enemy = new List<GameObject>();
+            b.hittedOthers = new List<Bullet_Basic.otherHit>();
+            return go;
+        });
+
+        // ---------------- buffs ----------------
+        static GameObject InvinciblePrefab() => Once("EnemyInvincible", () =>
+        {
+            var go = WorldParts.Prefab("EnemyInvincible", typeof(InvincibleBuff));
+            var b = go.GetComponent<InvincibleBuff>();
+            b.buffId = "Invincible";
+            b.duration = 0.3f;
+            b.Modifiers = new StatModifier[0];
+            return go;
+        });
+
+        static GameObject HealPrefab() => Once("HeartHeal", () =>
+        {
+            var go = WorldParts.Prefab("HeartHeal", typeof(HealthBuff));
+            var b = go.GetComponent<HealthBuff>();
+            b.buffId = "HeartHeal";
+            b.duration = 0.1f;
+            b.healthToRestore = 20;
+            b.Modifiers = new StatModifier[0];
+            return go;
+        });
+
+        // ---------------- drops ----------------
+        /// <summary>A drop bundle: scatters count pickups around where it is spawned, then recycles.</summary>
+        public static GameObject Drops(string name, GameObject pickup, int min, int max) => Once("drops:" + name, () =>
+        {
+            var go = WorldParts.Prefab(name, typeof(DropPackage), typeof(RecyclableObject));
+            go.GetComponent<DropPackage>().dropSet = new[]
+            {
+                new DropPackage.dropSetting
+                {
+                    objType = pickup, minCount = min, maxCount = max, createRate = 100, pushForce = 1f,
+                    xOffsetRange = new Vector2(-1.5f, 1.5f), yOffsetRange = new Vector2(-1.5f, 1.5f),
+                },
+            };
+            return go;
+        });
+
+        static GameObject Pickup(string name, System.Type kind)
+        {
+            var go = WorldParts.Prefab(name, typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), kind);
+            go.layer = Layer("Item");
+            go.GetComponent<Rigidbody2D>().gravityScale = 0f;
+            var d = go.GetComponent<DropItemController>();
+            d.disableAdhesionTime = 0.5f;
+            d.acceleration = 5f;
+            d.maxSpeed = 60f;
+            d.minDistanceToDestroy = 1f;
+            return go;
+        }
+
+        public static GameObject ExpPrefab() => Once("ExpPickup", () =>
+        {
+            var go = Pickup("ExpPickup", typeof(Exp_Basic));
+            var e = go.GetComponent<Exp_Basic>();
+            e.expValue = 5;
+            e.dropScr = go.GetComponent<DropItemController>();
+            return go;
+        });
+
+        public static GameObject CoinPrefab() => Once("CoinPickup", () =>
+        {
+            var go = Pickup("CoinPickup", typeof(Coin_Basic));
+            var c = go.GetComponent<Coin_Basic>();
+            c.coinValue = 1;
+            c.dropScr = go.GetComponent<DropItemController>();
+            return go;
+        });
+
+        public static GameObject AmmoPrefab() => Once("AmmoPickup", () =>
+        {
+            var go = Pickup("AmmoPickup", typeof(Ammo_Basic));
+            var a = go.GetComponent<Ammo_Basic>();
+            a.ammoType = 1;
+            a.ammoValue = 20;
+            a.dropScr = go.GetComponent<DropItemController>();
+            return go;
+        });
+
+        public static GameObject HeartPrefab() => Once("HeartPickup", () =>
+        {
+            var go = Pickup("HeartPickup", typeof(HeartPickup));
+            var h = go.GetComponent<HeartPickup>();
+            h.dropScr = go.GetComponent<DropItemController>();
+            h.healingBuffPrefab = HealPrefab();
+            h.healthValue = 20;
+            return go;
+        });
+    }
+}
