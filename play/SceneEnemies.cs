@@ -74,7 +74,7 @@ namespace Play
             d.crawDis = 10f;
             d.aimSpeed = 10f;
             d.attackRange = 30;
-            d.attackDesire = 0.6f;
+            d.attackDesire = 60f;
             d.fireValue = 5f;
             d.backFireTime = 1.5f;
             return d;
@@ -89,14 +89,14 @@ namespace Play
         static GameObject Unit(int id, string name, Basic_CharactorController.unitType type, EnemyAIData ai, WeaponScriptObject weapon, float speed)
         {
             var go = Body(name, 2, type, new[] { weapon }, speed, typeof(AIUnit_Basic), typeof(Seeker), typeof(AIDestinationSetter),
-                typeof(AI_AttackManager), typeof(AIUnit_SkillManager), typeof(CharacterWaterEffects));
+                typeof(AI_AttackManager), typeof(CharacterWaterEffects));
             var c = go.GetComponent<Basic_CharactorController>();
             c.NameID = id;
             c.isAI = true;
             c.expPackage = Drops("ExpPackage", ExpPrefab(), 2, 4);
             c.coinPackage = Drops("CoinPackage", CoinPrefab(), 1, 3);
             c.ammoPackage = Drops("AmmoPackage", AmmoPrefab(), 1, 2);
-            c.excuteDropThings = Drops("HeartPackage", HeartPrefab(), 1, 1);
+            c.excuteDropThings = ExecutionDrops();
             c.MoveOption.seekerScript = go.GetComponent<Seeker>();
             var w = c.weapon_Scr[0];
 
@@ -109,21 +109,31 @@ namespace Play
             aiScr.seeker = go.GetComponent<Seeker>();
             aiScr.desSetter = go.GetComponent<AIDestinationSetter>();
             aiScr.attackManager = go.GetComponent<AI_AttackManager>();
-            aiScr.aiSkillManager = go.GetComponent<AIUnit_SkillManager>();
             aiScr.searchTime = 0.3f;
             aiScr.reachDistanceThreshold = 2f;
             aiScr.turnDelataTimeMax = 0.3f;
             go.GetComponent<AI_AttackManager>().attack = new AI_AttackManager.bossAttack[0];
-            var skills = go.GetComponent<AIUnit_SkillManager>();
-            skills.self = go;
-            skills.controllerScript = c;
-            skills.aiBasic = aiScr;
-            skills.skills = new List<SkillConfig>();
             var water = go.GetComponent<CharacterWaterEffects>();
             water.walkSplashPrefab = WorldParts.Effect("WalkSplash");
             water.idleSplashPrefab = WorldParts.Effect("IdleSplash");
             SceneBuilder.EnemyPrefabs[id] = go;
             return go;
+        }
+
+        /// <summary>
+        /// Gives a unit its skills: an AIUnit_SkillManager casting them (a unit without skills has
+        /// none, as one with an empty list would seal its plain attacks after six idle seconds).
+        /// </summary>
+        public static AIUnit_SkillManager Skills(GameObject unit, params SkillConfig[] skills)
+        {
+            var c = unit.GetComponent<Basic_CharactorController>();
+            var m = unit.GetComponent<AIUnit_SkillManager>() ?? unit.AddComponent<AIUnit_SkillManager>();
+            m.self = unit;
+            m.controllerScript = c;
+            m.aiBasic = c.aIBasic;
+            c.aIBasic.aiSkillManager = m;
+            m.skills = new List<SkillConfig>(skills);
+            return m;
         }
 
         /// <summary>
@@ -161,6 +171,7 @@ namespace Play
             c.healthMax = 60;
             c.healthReal = 60;
             c.slashOffSet = 2f;
+            c.bossState = 1;
             c.UISprite = Placeholders.Sprite(name + "_UI");
             c.icon = Placeholders.Sprite(name + "_Icon");
             c.hitFx = new[] { WorldParts.Effect("HitFx") };
@@ -253,10 +264,11 @@ namespace Play
                 phase.idleClip, phase.hittedClip, phase.shootClip, phase.deadClip, phase.teeterClip);
             var voice = go.AddComponent<BossVoice>();
             voice.baseScr = c;
-            voice.introAudioBaseNames = new[] { "Warden_Intro" };
-            voice.phaseTransitionAudioBaseNames = new[] { "Warden_Phase" };
-            voice.deathAudioBaseNames = new[] { "Warden_Death" };
-            voice.excutedAudioBaseNames = new[] { "Warden_Executed" };
+            // the voice lines the InGame area registers under the BossVoice addresses
+            voice.introAudioBaseNames = new[] { "Boss_Intro" };
+            voice.phaseTransitionAudioBaseNames = new[] { "Boss_Phase" };
+            voice.deathAudioBaseNames = new[] { "Boss_Death" };
+            voice.excutedAudioBaseNames = new[] { "Boss_Executed" };
             voice.skillVoices = new List<BossVoice.SkillVoiceMapping>();
             return go;
         }
@@ -434,6 +446,18 @@ namespace Play
                     xOffsetRange = new Vector2(-1.5f, 1.5f), yOffsetRange = new Vector2(-1.5f, 1.5f),
                 },
             };
+            return go;
+        });
+
+        /// <summary>What an executed enemy drops: ammo (scaled by the executor's excuteDropAmmoRate) and a heart.</summary>
+        static GameObject ExecutionDrops() => Once("drops:Execution", () =>
+        {
+            var go = Drops("ExecutionDrops", AmmoPrefab(), 2, 3);
+            var p = go.GetComponent<DropPackage>();
+            var heart = p.dropSet[0];
+            heart.objType = HeartPrefab();
+            heart.minCount = heart.maxCount = 1;
+            p.dropSet = new[] { p.dropSet[0], heart };
             return go;
         });
 

@@ -331,11 +331,11 @@ namespace Play
 
         static GameObject AreaLight() => Once("AreaLight", () => WorldParts.Prefab("AreaLight", typeof(Light2D), typeof(AreaLightManager)));
 
-        /// <summary>A destructible crate: LiveObject on the environment layer, dropping coins when broken.</summary>
+        /// <summary>A destructible crate: LiveObject on the layer bullets and blasts break, dropping coins when broken.</summary>
         static GameObject Prop() => Once("Crate", () =>
         {
             var go = WorldParts.Prefab("Crate", typeof(LiveObject), typeof(Block_Basic), typeof(BoxCollider2D), typeof(SpriteRenderer));
-            go.layer = Layer("EnviromentObj");
+            go.layer = Layer("CanBeatObj");
             go.GetComponent<BoxCollider2D>().size = new Vector2(2f, 2f);
             var live = go.GetComponent<LiveObject>();
             live.healthMax = 30;
