@@ -80,6 +80,7 @@ namespace Play
                 if (!f.IsInitOnly) { f.SetValue(null, Copy(value)); continue; }
                 var current = f.GetValue(null);
                 if (current is IDictionary d && value is IDictionary dv) { d.Clear(); foreach (DictionaryEntry e in dv) d.Add(e.Key, e.Value); }
+                else if (current is Array a && value is Array av) Array.Copy(av, a, av.Length);
                 else if (current is IList l && value is IList lv) { l.Clear(); foreach (var e in lv) l.Add(e); }
                 else if (current != null && IsSet(current.GetType())) { current.GetType().GetMethod("Clear").Invoke(current, null); foreach (var e in (IEnumerable)value) current.GetType().GetMethod("Add").Invoke(current, new[] { e }); }
             }
