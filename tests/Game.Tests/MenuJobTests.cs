@@ -1,0 +1,232 @@
+// Job tests of the menu area (shared/jobs.md J1-J5, J22, J23): the player boots the start's scene and
+// goes through the loading screen, language choice, logo, any key, menus and hero select with the
+// stand-in's keyboard and UI clicks; results are read from the game's state and its save files.
+using System.IO;
+using System.Linq;
+using GlobalSettings;
+using Play;
+using Steamworks;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    static class MenuPlayer
+    {
+        public static GameProgressControll Gpc => SceneBuilder.Gpc;
+        public static OptionManager Options => Gpc.optionManager;
+        public static string Selected => EventSystem.current.currentSelectedGameObject?.name;
+
+        public static void Click(string name) => Click(Script.FindActive(name));
+        public static void Click(GameObject go) { UIInput.Click(go); GameHost.Run(0.1f); }
+        public static void Tap(Key key) { InputTestDriver.Tap(key); GameHost.Run(0.1f); }
+
+        /// <summary>A returning player: the save holds these values (written by the game's own API), then a restart.</summary>
+        public static void BootWithSave(params (string key, object value)[] save)
+        {
+            GameHost.Boot();
+            foreach (var (key, value) in save) GamePlaySettings.WriteSetting(key, value);
+            GameHost.Boot(wipeSaves: false);
+        }
+
+        /// <summary>From the boot to the main menu: a new player picks a language, the logo plays, any key.</summary>
+        public static void ToMenu(int language = 2)
+        {
+            GameHost.RunUntil(() => InGameData.nowProgress == 1 || Gpc.firstLanguageManager.languagePanel.activeSelf, 5f, "language panel or logo");
+            if (Gpc.firstLanguageManager.languagePanel.activeSelf) Click("Language_" + language);
+            GameHost.RunUntil(() => InGameData.nowProgress == 1, 5f, "the any-key screen");
+            Tap(Key.Space);
+            GameHost.RunUntil(() => Selected == "StartButton", 2f, "the main menu");
+        }
+
+        /// <summary>Options → the page's tab.</summary>
+        public static void OpenOptions(string page)
+        {
+            Click("OptionsButton");
+            Click(page + "Tab");
+        }
+
+        public static void StartRun(int players)
+        {
+            Click("StartButton");
+            GameHost.RunUntil(() => Selected == "HeroSlot_1", 2f, "hero select");
+            if (players == 2) Tap(Key.RightShift);
+            for (int p = 0; p < players; p++)
+            {
+                Click(SceneBuilder.HeroSlots[p].gameObject);
+                Click("GoButton");
+            }
+            GameHost.RunUntil(() => Gpc.state == 1 && Gpc.inGameRoot.activeInHierarchy && GamePlaySettings.mapScr.hero1Scr != null
+                && GamePlaySettings.mapScr.heroP1.activeInHierarchy, 30f, "the run");
+            GameHost.Run(2f);
+        }
+
+        public static bool IsShown(MenuAnimaController m) => m.animator.GetCurrentAnimatorStateInfo(0).IsName(m.inClip.name);
+    }
+
+    public class MenuJobTests
+    {
+        [Fact]
+        public void J1_settings_changed_in_the_options_are_in_the_save_after_a_restart()
+        {
+            GameHost.Boot();
+            MenuPlayer.ToMenu();
+            var o = MenuPlayer.Options;
+            MenuPlayer.OpenOptions("Display");
+            o.languageDropdown.value = 0;               // the dropdown's item picked
+            MenuPlayer.Click("FullscreenToggle");
+            o.resolutionDropdown.value = 5;
+            o.fpsDropdown.value = 1;
+            MenuPlayer.Click("VSyncToggle");
+            MenuPlayer.Click("CameraShakeToggle");
+            Assert.True(Screen.width == 1280 && !Screen.fullScreen);
+            MenuPlayer.Tap(Key.Escape);
+            MenuPlayer.Click("GameTab");
+            MenuPlayer.Click("Difficulty_Hard");
+            MenuPlayer.Click("AutoWeaponToggle");
+            MenuPlayer.Tap(Key.Escape);
+            MenuPlayer.Click("AudioTab");
+            o.musicSlider.value = 0.3f;                 // the slider dragged
+            o.sfxSlider.value = 0.5f;
+
+            GameHost.Boot(wipeSaves: false);
+            GameHost.Run(1.5f);
+            var expected = new[] { ("language", "0"), ("fullscreen", "False"), ("resolution", "5"), ("MaxFPS", "1"), ("VSync", "True"),
+                ("CameraShake", "False"), ("Difficulty", "2"), ("OutChangeToBaseWeapon", "False"), ("music", "0.3"), ("sound", "0.5") };
+            foreach (var (key, value) in expected) Assert.Equal((key, value), (key, GamePlaySettings.GetSettingValue(key)));
+            var set = MenuPlayer.Gpc.setObj;
+            Assert.Equal((0, 60, 1, false, false, 2, 0.3f), (GamePlaySettings.language, Application.targetFrameRate, QualitySettings.vSyncCount,
+                set.CameraShake, set.autoChangeToBaseWeapon, MenuPlayer.Gpc.difficultyManager.difficulty, MenuPlayer.Gpc.audioManager.bgmVolume));
+            Assert.Equal(0, MenuPlayer.Options.languageDropdown.value);
+        }
+
+        [Fact]
+        public void J2_labels_change_language_with_the_setting()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1), ("language", 0));
+            GameHost.Run(1f);
+            var start = Script.FindActive("StartButton").GetComponentInChildren<TMPro.TMP_Text>();
+            var heroName = SceneBuilder.HeroSlots[0].NameText;
+            var title = Script.FindActive("TitleLogo").GetComponent<Image>();
+            Assert.Equal(("开始", "徘徊者", "Title_简体中文"), (start.text, heroName.text, title.sprite.name));
+            Assert.Equal("按右Shift加入玩家2", Script.FindActive("P2JoinText").GetComponent<Text>().text);
+
+            MenuPlayer.ToMenu();
+            MenuPlayer.OpenOptions("Display");
+            MenuPlayer.Options.languageDropdown.value = 2;
+            Assert.Equal(("Start", "Wanderer", "Title_English"), (start.text, heroName.text, title.sprite.name));
+            MenuPlayer.Tap(Key.Escape);
+            MenuPlayer.Tap(Key.Escape);
+            MenuPlayer.Click("StartButton");
+            MenuPlayer.Tap(Key.RightShift);
+            Assert.Contains("Press R-Shift to remove Player 2", Script.FindActive("P2JoinText").GetComponent<Text>().text);
+        }
+
+        [Fact]
+        public void J3_a_key_rebound_in_the_options_fires_its_action_after_a_restart()
+        {
+            GameHost.Boot();
+            MenuPlayer.ToMenu();
+            MenuPlayer.OpenOptions("Controls");
+            // Rows follow SettingsMenuUI's list: MOVE_1, Shoot, Reload, ...
+            var reload = Script.FindActive("Rows").transform.GetChild(2).GetComponent<RebindActionUI>();
+            MenuPlayer.Click(reload.rebindButton.gameObject);
+            MenuPlayer.Tap(Key.G);
+            Assert.Equal("G", reload.keyboardText.text);
+
+            GameHost.Boot(wipeSaves: false);
+            GameHost.Run(0.5f);
+            int fired = 0;
+            InputManager.Instance.PlayerInputActions.Player.Reload.performed += _ => fired++;
+            MenuPlayer.Tap(Key.G);
+            InputTestDriver.Tap(InputTestDriver.mouse.middleButton);
+            GameHost.Run(0.1f);
+            Assert.Equal(1, fired);
+        }
+
+        [Fact]
+        public void J4_logo_any_key_main_menu_options_and_back()
+        {
+            GameHost.Boot();
+            var gpc = MenuPlayer.Gpc;
+            GameHost.RunUntil(() => gpc.firstLanguageManager.languagePanel.activeSelf, 3f, "the language panel");
+            Assert.Equal((0, "Language_0"), (InGameData.nowProgress, MenuPlayer.Selected));
+            MenuPlayer.Click("Language_2");
+            GameHost.Run(1f);
+            MenuPlayer.Tap(Key.Space);                  // too early: the logo is still on
+            Assert.Equal(0, InGameData.nowProgress);
+            GameHost.RunUntil(() => InGameData.nowProgress == 1, 5f, "the any-key screen");
+            Assert.True(Script.FindActive("MenuFire").activeSelf);
+            Assert.False(MenuPlayer.IsShown(SceneBuilder.MainMenu));
+            MenuPlayer.Tap(Key.Space);
+            GameHost.Run(0.5f);
+            Assert.Equal((2, true, false, "StartButton"), (InGameData.nowProgress, MenuPlayer.IsShown(SceneBuilder.MainMenu),
+                gpc.globalListener.anyKeyObject.activeSelf, MenuPlayer.Selected));
+
+            MenuPlayer.Click("OptionsButton");
+            Assert.Equal((true, "DisplayTab"), (gpc.optionManager.gameObject.activeSelf, MenuPlayer.Selected));
+            MenuPlayer.Tap(Key.Escape);
+            Assert.Equal((false, "OptionsButton"), (gpc.optionManager.gameObject.activeSelf, MenuPlayer.Selected));
+        }
+
+        /// <summary>Needs the World, Heroes and InGame areas (the heroes on the slots, the map, the run's UI).</summary>
+        [Fact]
+        public void J5_two_players_choose_heroes_and_the_run_starts_with_them()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1));
+            MenuPlayer.ToMenu();
+            MenuPlayer.StartRun(players: 2);
+            var map = GamePlaySettings.mapScr;
+            Assert.Equal((1, false), (MenuPlayer.Gpc.state, MenuPlayer.Gpc.isSinglePlayer));
+            Assert.Equal((SceneBuilder.HeroSlots[0].heroOBJ, SceneBuilder.HeroSlots[1].heroOBJ), (map.heroP1, map.heroP2));
+            Assert.True(map.heroP1.activeInHierarchy && map.heroP2.activeInHierarchy);
+            Assert.Equal("P2", map.hero2Scr.keyListener._unityPlayerInput.currentControlScheme);
+        }
+
+        /// <summary>Needs the World, Heroes, InGame and Items areas (the camp, the weapon data).</summary>
+        [Fact]
+        public void J22_a_weapon_unlocked_with_points_in_the_camp_is_saved_and_badges_show_new_items()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1), ("GrowPoint", 150));
+            MenuPlayer.ToMenu();
+            MenuPlayer.StartRun(players: 1);
+            var unlocks = UnlockDataManager.Instance;
+            Assert.Equal(1, unlocks.ExecutePityUnlock(3));  // the chapter-1 mod is pulled forward
+            Assert.Equal(1, unlocks.PopNewDiscoveriesCount()); // the SMG, unlockable now
+            GamePlaySettings.inGameEvents.inGameUI.SetBuildingUIToggle(InGameUIManager.BuildingUIType.Warehouse, true);
+            GameHost.Run(1f);
+            var panel = SceneBuilder.WarehousePanel.transform;
+            Assert.True(panel.Find("WeaponTab/NewBadge").gameObject.activeSelf && panel.Find("ModTab/NewBadge").gameObject.activeSelf);
+
+            EventSystem.current.SetSelectedGameObject(panel.Find("WeaponPage/Card_SMG").gameObject);
+            InputTestDriver.Press(Key.Enter);           // hold to unlock
+            GameHost.Run(1.5f);
+            InputTestDriver.Release(Key.Enter);
+            GameHost.Run(0.2f);
+            Assert.Equal(("50", 50), (GamePlaySettings.GetSettingValue("GrowPoint"), unlocks.currentGrowPoints));
+
+            GameHost.Boot(wipeSaves: false);
+            Assert.True(UnlockDataManager.Instance.IsUnlockedByAddress("Weapon/SMG"));
+            Assert.Equal(50, UnlockDataManager.Instance.currentGrowPoints);
+        }
+
+        [Fact]
+        public void J23_achievements_are_kept_after_a_restart_store_page_and_community_links_open()
+        {
+            SteamUserStats.ResetAllStats(true);         // a new account on the platform too
+            GameHost.Boot();
+            MenuPlayer.ToMenu();                        // hero select unlocks the second hero: ACH_2, ACH_25
+            foreach (var b in new[] { "StoreButton", "DiscordButton", "XButton", "BilibiliButton", "QQButton" }) MenuPlayer.Click(b);
+            Assert.Equal(480u, SteamFriends.StoreOverlayRequests.Single().appId.m_AppId);
+            Assert.Equal(4, Application.OpenedURLs.Count);
+            Assert.Equal(Object.FindObjectOfType<CommunityLinks>().qqGroupNumber, GUIUtility.systemCopyBuffer);
+
+            GameHost.Boot(wipeSaves: false);
+            Assert.Equal((1, 1), (PlayerPrefs.GetInt("Ach_ACH_2"), PlayerPrefs.GetInt("Ach_ACH_25")));
+            Assert.True(SteamUserStats.GetAchievement("ACH_2", out bool achieved) && achieved);
+        }
+    }
+}
