@@ -23,9 +23,10 @@ namespace Play
         /// stands for), Gpc.selectHeroList (the same objects, parented to Gpc.heroListRoot at Gpc.heroRoot[heroID])
         /// and Gpc.selectHero (the tutorial's hero).</summary>
         public static HeroSlot[] HeroSlots;
-        /// <summary>The camp's growth panels (under the InGame root); the InGame area gives them to InGameUIManager
-        /// (skillGrowthPanel, weaponUpgradePanel, relicUpgradePanel).</summary>
-        public static BuildingUIPanelController SkillGrowthPanel, WarehousePanel, RelicGrowthPanel;
+        /// <summary>The camp's growth panels with their cards (under the InGame root, each its own canvas); the InGame
+        /// area gives them to InGameUIManager as skillGrowthPanel, weaponUpgradePanel and relicUpgradePanel (and may
+        /// move them under its canvas).</summary>
+        public static BuildingUIPanelController SkillTreePanel, WarehousePanel, RelicResearchPanel;
         public static MenuAnimaController MainMenu, HeroSelectMenu;
         /// <summary>The options UI (OptionManager), also for a pause menu that opens the settings.</summary>
         public static GameObject OptionUI;
@@ -391,9 +392,9 @@ namespace Play
             UI(bar, "ProgressBarReal", typeof(Image));
 
             // Mutations: a hex tree from (0,0).
-            SkillGrowthPanel = GrowthPanel(growth, "SkillGrowthPanel", "Mutation");
-            var tree = UI(SkillGrowthPanel.gameObject, "Tree", typeof(SkillTreeManager));
-            tree.GetComponent<SkillTreeManager>().headerUI = SkillGrowthPanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
+            SkillTreePanel = GrowthPanel(growth, "SkillTreePanel", "Mutation");
+            var tree = UI(SkillTreePanel.gameObject, "Tree", typeof(SkillTreeManager));
+            tree.GetComponent<SkillTreeManager>().headerUI = SkillTreePanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
             var mutations = new (string address, int skillNum, int q, int r)[] { ("Mutation/Rebirth", 2, 0, 0), ("Mutation/VitalityEvolution", 93, 1, 0), ("Mutation/WrathfulStrike", 94, 0, 1) };
             foreach (var m in mutations)
             {
@@ -405,8 +406,8 @@ namespace Play
                 node.skillPrefab = Asset<GameObject>(m.address);
                 node.tipPanelPrefab = tip;
                 node.progressBarPrefab = bar;
-                node.uiOverlayContainer = (RectTransform)SkillGrowthPanel.transform;
-                if (SkillGrowthPanel.firstButton == null) SkillGrowthPanel.firstButton = node.gameObject;
+                node.uiOverlayContainer = (RectTransform)SkillTreePanel.transform;
+                if (SkillTreePanel.firstButton == null) SkillTreePanel.firstButton = node.gameObject;
             }
 
             // Warehouse: weapons and weapon mods, one tab each.
@@ -436,19 +437,19 @@ namespace Play
             modPage.SetActive(false);
 
             // Relics
-            RelicGrowthPanel = GrowthPanel(growth, "RelicGrowthPanel", "Relic");
-            var relicPage = UI(RelicGrowthPanel.gameObject, "RelicPage", typeof(RelicUnlockManager));
-            relicPage.GetComponent<RelicUnlockManager>().headerUI = RelicGrowthPanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
+            RelicResearchPanel = GrowthPanel(growth, "RelicResearchPanel", "Relic");
+            var relicPage = UI(RelicResearchPanel.gameObject, "RelicPage", typeof(RelicUnlockManager));
+            relicPage.GetComponent<RelicUnlockManager>().headerUI = RelicResearchPanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
             foreach (var a in new[] { "Relic/MeatCan", "Relic/AmmoBox", "Relic/InvestmentAgreement" })
             {
                 var card = Card<RelicUnlockNodeUI>(relicPage, "Card_" + a.Substring(6));
                 card.relicData = Asset<RelicData>(a);
                 card.autoAddress = a;
                 card.tipPanelPrefab = tip;
-                card.uiOverlayContainer = (RectTransform)RelicGrowthPanel.transform;
-                if (RelicGrowthPanel.firstButton == null) RelicGrowthPanel.firstButton = card.gameObject;
+                card.uiOverlayContainer = (RectTransform)RelicResearchPanel.transform;
+                if (RelicResearchPanel.firstButton == null) RelicResearchPanel.firstButton = card.gameObject;
             }
-            Tab(RelicGrowthPanel.gameObject, "RelicTab", "Relic", relicPage, null);
+            Tab(RelicResearchPanel.gameObject, "RelicTab", "Relic", relicPage, null);
         }
 
         /// <summary>A building panel as InGameUIManager.Start leaves it (InitializePanel): active, canvas off.</summary>
