@@ -75,7 +75,7 @@ namespace Play
             var heroGroup = heroGo.GetComponent<CanvasGroup>();
             mainGroup.interactable = heroGroup.interactable = false;
 
-            MainMenuPage(gpc, mainGo, optionGo, fire);
+            MainMenuPage(gpc, mainGo, optionGo);
             var optionFirst = Options(gpc, optionGo, mainGo.GetComponent<HomeUIManager>());
             mainGo.transform.Find("OptionsButton").gameObject.AddComponent<UIButtonMenuSwitcher>().firstButton = optionFirst;
             HeroSelect(gpc, heroGo);
@@ -160,7 +160,7 @@ namespace Play
         }
 
         // ---------------- main menu ----------------
-        static void MainMenuPage(GameProgressControll gpc, GameObject main, GameObject optionGo, GameObject fire)
+        static void MainMenuPage(GameProgressControll gpc, GameObject main, GameObject optionGo)
         {
             var home = main.GetComponent<HomeUIManager>();
             var links = main.GetComponent<CommunityLinks>();
