@@ -13,6 +13,8 @@ namespace Play
     {
         /// <summary>The enemy prefabs by table ID (1001-1005; 1005 is the boss).</summary>
         public static readonly Dictionary<int, GameObject> EnemyPrefabs = new Dictionary<int, GameObject>();
+        /// <summary>Every enemy and boss skill asset (the Skill_* SkillBase assets), by class name.</summary>
+        public static readonly Dictionary<string, SkillBase> EnemySkills = new Dictionary<string, SkillBase>();
 
         static partial void BuildEnemies() => WorldEnemies.Build();
     }
@@ -28,16 +30,176 @@ namespace Play
             WorldParts.Fill();
         }
 
+        // ---------------- skills ----------------
+        /// <summary>
+        /// Every Skill_* asset, made from its class with its own default numbers; art and sound are
+        /// placeholders named after the field, prefab slots get the kind of object the skill spawns
+        /// (a shot, a thrown bomb, an explosion, a buff, or a warning/effect sprite).
+        /// </summary>
+        static void MakeSkills()
+        {
+            SceneBuilder.EnemySkills.Clear();
+            foreach (var t in typeof(SkillBase).Assembly.GetTypes())
+            {
+                if (t.IsAbstract || !t.IsSubclassOf(typeof(SkillBase)) || !t.Name.StartsWith("Skill_")) continue;
+                var skill = (SkillBase)ScriptableObject.CreateInstance(t);
+                skill.name = t.Name;
+                skill.cdTime = new[] { 5f, 4f, 3f };
+                FillSkill(skill, skill);
+                SceneBuilder.EnemySkills[t.Name] = skill;
+            }
+            var jump = (Skill_JumpSkill)SceneBuilder.EnemySkills["Skill_JumpSkill"];
+            jump.jumpSpeed = 20f;
+            jump.maxJumpHeight = 6f;
+            jump.randomDistance = 3f;
+            jump.explosionRadius = 4f;
+            jump.damageAmount = 15;
+            jump.forceAmount = 50;
+            var multi = (Skill_MultiSprintSkill)SceneBuilder.EnemySkills["Skill_MultiSprintSkill"];
+            multi.explosionRadius = 2f;
+            multi.damageAmount = 8;
+            multi.forceAmount = 30;
+            var phased = (Skill_SequentialPhasedShot)SceneBuilder.EnemySkills["Skill_SequentialPhasedShot"];
+            var phase = new Skill_SequentialPhasedShot.ShotPhase();
+            FillSkill(phase, phased);
+            phased.shotPhases = new List<Skill_SequentialPhasedShot.ShotPhase> { phase };
+        }
+
+        /// <summary>Fills the art, sound and prefab slots of a skill (or of a part of one) by their type and name.</summary>
+        static void FillSkill(object target, SkillBase skill)
+        {
+            foreach (var f in target.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public))
+            {
+                if (f.DeclaringType == typeof(SkillBase) && f.Name != "actionAudio" && f.Name != "icon") continue;
+                string key = skill.name + "_" + f.Name;
+                object current = f.GetValue(target);
+                if (f.FieldType == typeof(AnimationClip) && current as AnimationClip == null) f.SetValue(target, Placeholders.Anim(key, 0.5f));
+                else if (f.FieldType == typeof(AudioClip) && current as AudioClip == null) f.SetValue(target, Placeholders.Clip(key, 0.5f));
+                else if (f.FieldType == typeof(AudioClip[])) f.SetValue(target, new[] { Placeholders.Clip(key, 0.5f) });
+                else if (f.FieldType == typeof(Sprite) && current as Sprite == null) f.SetValue(target, Placeholders.Sprite(key));
+                else if (f.FieldType == typeof(AnimationCurve) && (current == null || ((AnimationCurve)current).length == 0))
+                    f.SetValue(target, AnimationCurve.Linear(0f, 0f, 1f, 1f));
+                else if (f.FieldType == typeof(GameObject) && current as GameObject == null) f.SetValue(target, SkillPrefab(f.Name));
+            }
+        }
+
+        /// <summary>The object a skill's prefab slot spawns, told by the slot's name.</summary>
+        static GameObject SkillPrefab(string field)
+        {
+            string n = field.ToLowerInvariant();
+            if (n.Contains("defense")) return ShieldBuff();
+            if (n.Contains("speedbuff")) return SpeedBuff();
+            if (n.Contains("grenade")) return GrenadePrefab();
+            if (n.Contains("bomb") || n.Contains("projectile") || n.Contains("fish")) return ThrownBomb();
+            if (n.Contains("explosion") || n.Contains("flameprefab") || n.Contains("fireprefab")) return Explosion();
+            if (n.Contains("bullet")) return Launcher("SkillShot", Bullet("SkillBullet", 45f, 0.6f, 1.2f));
+            return WorldParts.Effect("Skill_" + field, 0.6f);
+        }
+
+        /// <summary>A blast: an AreaDamage that hurts every other team in its radius once, then fades.</summary>
+        public static GameObject Explosion() => Once("Explosion", () =>
+        {
+            var go = WorldParts.Prefab("Explosion", typeof(AreaDamage), typeof(FxLifeTime), typeof(RecyclableObject), typeof(SpriteRenderer));
+            var a = go.GetComponent<AreaDamage>();
+            a.explosionRadius = 3f;
+            a.damageAmount = 10;
+            a.forceAmount = 20;
+            a.breakWall = false;
+            a.damageFriend = false;
+            a.team = 2;
+            a.spawnMode = AreaDamage.EffectSpawnMode.None;
+            go.GetComponent<FxLifeTime>().lifeTime = 0.6f;
+            return go;
+        });
+
+        /// <summary>A bomb thrown in an arc (ProjectileMotion) that blows up where it lands.</summary>
+        static GameObject ThrownBomb() => Once("ThrownBomb", () =>
+        {
+            var go = WorldParts.Prefab("ThrownBomb", typeof(ProjectileMotion), typeof(FxLifeTime), typeof(RecyclableObject), typeof(Basic_OwnerCreate));
+            var m = go.GetComponent<ProjectileMotion>();
+            m.maxBounces = 0;
+            m.landEffectPrefab = Explosion();
+            m.sprTransform = WorldParts.Sprite(go, "Spr").transform;
+            go.GetComponent<FxLifeTime>().lifeTime = 10f;
+            return go;
+        });
+
+        /// <summary>A grenade (the game's Grenade item thrown by Throw_Basic) that blows up after its fuse.</summary>
+        static GameObject GrenadePrefab() => Once("EnemyGrenade", () =>
+        {
+            var go = WorldParts.Prefab("EnemyGrenade", typeof(Throw_Basic), typeof(Grenade), typeof(FxLifeTime), typeof(RecyclableObject));
+            var t = go.GetComponent<Throw_Basic>();
+            t.transObj = SceneBuilder.Child(go, "Trans");
+            t.sprite_render = WorldParts.Sprite(t.transObj, "GrenadeSprite");
+            t.sprite_renders = new SpriteRenderer[0];
+            t.simuG = 30f;
+            t.groundDrag = 3f;
+            t.k = new Vector2(0.3f, 0.5f);
+            t.stopV = 1f;
+            t.dropAudio = new[] { Placeholders.Clip("GrenadeBounce", 0.2f) };
+            var fx = go.GetComponent<FxLifeTime>();
+            fx.lifeTime = 1.2f;
+            fx.deadCreate = Explosion();
+            return go;
+        });
+
+        static GameObject ShieldBuff() => Once("EnemyShield", () =>
+        {
+            var go = WorldParts.Prefab("EnemyShield", typeof(ParryBuff));
+            var b = go.GetComponent<ParryBuff>();
+            b.buffId = "EnemyShield";
+            b.duration = 2f;
+            b.Modifiers = new StatModifier[0];
+            return go;
+        });
+
+        static GameObject SpeedBuff() => Once("EnemySpeed", () =>
+        {
+            var go = WorldParts.Prefab("EnemySpeed", typeof(ValueBuff));
+            var b = go.GetComponent<ValueBuff>();
+            b.buffId = "EnemySpeed";
+            b.duration = 2f;
+            b.Modifiers = new[] { new StatModifier { TargetStat = StatType.MoreSpeed, Type = ModifierType.FlatAdd, Value = 10f } };
+            return go;
+        });
+
+        static SkillConfig Cast(string skill, int state = 1, int weight = 10, float cooldown = 6f)
+            => new SkillConfig { skill = SceneBuilder.EnemySkills[skill], cooldown = cooldown, weight = weight, state = state, conditions = new List<ConditionType>() };
+
+        /// <summary>
+        /// Gives a unit skills (AIUnit_SkillManager) and adds the skills' clips to its character's
+        /// animator, so the states they play exist.
+        /// </summary>
+        public static AIUnit_SkillManager Skills(GameObject unit, bool useState, params SkillConfig[] skills)
+        {
+            var m = Skills(unit, skills);
+            m.useState = useState;
+            var c = unit.GetComponent<Basic_CharactorController>();
+            var anim = c.aniCharactor.GetComponent<Animator>();
+            var clips = new List<AnimationClip>(anim.runtimeAnimatorController.animationClips);
+            foreach (var sc in skills)
+                foreach (var f in sc.skill.GetType().GetFields())
+                    if (f.FieldType == typeof(AnimationClip) && f.GetValue(sc.skill) is AnimationClip clip && !clips.Contains(clip)) clips.Add(clip);
+            anim.runtimeAnimatorController = Placeholders.Controller(unit.name, clips.ToArray());
+            return m;
+        }
+
         // ---------------- chapter enemy data ----------------
         public static ChapterEnemyData ChapterEnemies()
         {
             SceneBuilder.EnemyPrefabs.Clear();
             guns.Clear();
+            MakeSkills();
             var grunt = Unit(1001, "Grunt", Basic_CharactorController.unitType.Malou, AI("GruntAI", EnemyAIData.AIAttackType.CloseTo), Pistol(), 11f);
             var rifle = Unit(1002, "Rifleman", Basic_CharactorController.unitType.Malou, AI("RiflemanAI", EnemyAIData.AIAttackType.KeepDistance), Rifle(), 10f);
             var charger = Unit(1003, "Charger", Basic_CharactorController.unitType.Malou, AI("ChargerAI", EnemyAIData.AIAttackType.DirectClose), Pistol(), 14f);
             var elite = Unit(1004, "Elite", Basic_CharactorController.unitType.Elite, AI("EliteAI", EnemyAIData.AIAttackType.RandomStill), Rifle(), 10f);
+            Skills(elite, false, Cast("Skill_SprintSkill"), Cast("Skill_AI_ThrowGrenade_V2"), Cast("Skill_AI_RaiseShield"));
             var boss = Boss();
+            Skills(boss, true, Cast("Skill_MachineGunSweep", 1), Cast("Skill_RocketLauncher", 1), Cast("Skill_JumpSkill", 1), Cast("Skill_BulletRain", 1),
+                Cast("Skill_AdvancedBladeStorm", 2), Cast("Skill_UltimateJump", 2), Cast("Skill_TripleRocketLauncher", 2), Cast("Skill_WaterExplosion", 2));
+            var voice = boss.GetComponent<BossVoice>();
+            voice.skillVoices.Add(new BossVoice.SkillVoiceMapping { skill = SceneBuilder.EnemySkills["Skill_RocketLauncher"], audioBaseNames = new[] { "Boss_Skill" } });
             var data = ScriptableObject.CreateInstance<ChapterEnemyData>();
             data.name = "ChapterEnemies";
             data.enemiesSet = new[]

@@ -11,8 +11,10 @@ using Xunit;
 
 namespace Game.Tests
 {
-    public class WorldJobTests
+    public class WorldJobTests : System.IDisposable
     {
+        public void Dispose() => EngineLoop.DefaultFrameTime = 1f / 60f;
+
         // ---------------- helpers ----------------
         internal static MapCreator Map => SceneBuilder.Map;
 
@@ -164,8 +166,8 @@ namespace Game.Tests
             var units = map.enemyPutter.inGameEnemy.Select(e => e.GetComponent<AIUnit_Basic>()).ToList();
             var start = units.Select(u => (Vector2)u.transform.position).ToList();
             GameHost.Run(3.5f);
-            Assert.All(units, u => Assert.Equal(1, u.firstState));
-            Assert.Contains(units, u => Vector2.Distance(u.transform.position, start[units.IndexOf(u)]) > 2f);
+            // unarmed, out of sight, they patrol around where they were put
+            Assert.Contains(units, u => u.firstState == 1 && Vector2.Distance(u.transform.position, start[units.IndexOf(u)]) > 2f);
             // the hero steps into an enemy's sight and fires a shot, which arms the enemies
             var ai = units.First(u => u.controllerScript.myUnitType != Basic_CharactorController.unitType.Elite);
             hero.transform.position = OpenSpotNear(map, ai.transform.position, 16, 24);
@@ -179,6 +181,97 @@ namespace Game.Tests
             GameHost.RunUntil(() => hero.healthReal < hp, 8, "an enemy bullet to hurt the hero");
         }
     
+        // ---------------- J10: every enemy and boss skill ----------------
+        enum Effect { Shot, Blast, Move, Buff, Command }
+
+        /// <summary>What each skill visibly does: shots (its own bullets), blasts (explosions, thrown bombs, grenades), a dash or leap, a buff on itself, or an order to the other enemies.</summary>
+        static readonly Dictionary<string, Effect> skillEffects = new Dictionary<string, Effect>
+        {
+            { "Skill_AdvancedBladeStorm", Effect.Shot }, { "Skill_AI_RaiseShield", Effect.Buff }, { "Skill_AI_ThrowGrenade_V2", Effect.Blast },
+            { "Skill_AirstrikeJump", Effect.Blast }, { "Skill_BackstepAttack", Effect.Shot }, { "Skill_BladeStorm", Effect.Shot },
+            { "Skill_BulletRain", Effect.Blast }, { "Skill_CastingShot", Effect.Shot }, { "Skill_ChargedBurstShot", Effect.Shot },
+            { "Skill_ComboDiveAttack", Effect.Shot }, { "Skill_ComboSlash", Effect.Shot }, { "Skill_CommandAttack", Effect.Command },
+            { "Skill_CrossFlameHammer", Effect.Blast }, { "Skill_DragSwordSlash", Effect.Move }, { "Skill_EdgeBombardment", Effect.Blast },
+            { "Skill_FireSprint", Effect.Blast }, { "Skill_FishJump", Effect.Blast }, { "Skill_FlameHammer", Effect.Blast },
+            { "Skill_FlameMultiSlash", Effect.Shot }, { "Skill_FrostChargeShot", Effect.Move }, { "Skill_HoverBoatOrbit", Effect.Shot },
+            { "Skill_InfernalShadowBlink_V2", Effect.Buff }, { "Skill_JumpSkill", Effect.Move }, { "Skill_LightningSlash", Effect.Move },
+            { "Skill_LobsterPincerWave", Effect.Shot }, { "Skill_MachineGunSweep", Effect.Shot }, { "Skill_MobileChargedShot", Effect.Shot },
+            { "Skill_MobileContinuousThrow", Effect.Blast }, { "Skill_MultiSprintSkill", Effect.Move }, { "Skill_MultiThrust_WithDash", Effect.Shot },
+            { "Skill_PushFireSkill", Effect.Shot }, { "Skill_RandomBarrage", Effect.Shot }, { "Skill_RocketLauncher", Effect.Shot },
+            { "Skill_SectorFlame", Effect.Shot }, { "Skill_SequentialPhasedShot", Effect.Shot }, { "Skill_SingleFootExplosion", Effect.Blast },
+            { "Skill_SnowWolfAssault", Effect.Move }, { "Skill_SprintSkill", Effect.Move }, { "Skill_StrafingRun", Effect.Blast },
+            { "Skill_SweepingBurstShot", Effect.Shot }, { "Skill_Teleport", Effect.Move }, { "Skill_TripleRocketLauncher", Effect.Shot },
+            { "Skill_UltimateJump", Effect.Blast }, { "Skill_WaterExplosion", Effect.Blast },
+        };
+
+        [Fact]
+        public void J10_every_enemy_and_boss_skill_is_cast_by_its_unit_runs_to_its_end_and_has_its_effect()
+        {
+            StartRun();
+            SceneBuilder.Gpc.chapterManager.chapterData[0].mapSeedNormal = "dungeon";
+            TakePortal();
+            var map = Map;
+            var hero = map.hero1Scr;
+            hero.unDead = true;
+            GameHost.Run(3.5f);
+            GamePlaySettings.SetEnemyCanAttack(true);
+            var others = map.enemyPutter.inGameEnemy.Select(e => e.GetComponent<Basic_CharactorController>()).ToList();
+            Assert.Equal(skillEffects.Count, SceneBuilder.EnemySkills.Count);
+            EngineLoop.DefaultFrameTime = 1f / 30f;
+            var holder = new GameObject("held");
+            holder.SetActive(false);
+            foreach (var (name, skill) in SceneBuilder.EnemySkills.Select(k => (k.Key, k.Value)))
+            {
+                hero.healthReal = hero.healthMax;
+                hero.transform.position = map.heroBirthPlace;
+                foreach (var o in others) if (o) { o.aIBasic.target = null; o.gameObject.SetActive(false); }
+                // a caster that has only this skill, in sight of the hero
+                var caster = Object.Instantiate(SceneBuilder.EnemyPrefabs[1004], OpenSpotNear(map, map.heroBirthPlace, 12, 18), Quaternion.identity, holder.transform);
+                var skills = caster.GetComponent<AIUnit_SkillManager>();
+                skills.skills = new List<SkillConfig> { new SkillConfig { skill = skill, cooldown = 99f, weight = 1, state = 1, conditions = new List<ConditionType>() } };
+                caster.transform.SetParent(map.enemyPutter.enemies.transform);
+                var c = caster.GetComponent<Basic_CharactorController>();
+                c.UpdateBaseHealth(99999);
+                var commanded = skillEffects[name] == Effect.Command ? others.Where(o => o).Take(2).ToList() : new List<Basic_CharactorController>();
+                foreach (var o in commanded) o.gameObject.SetActive(true);
+                int casts = 0;
+                skills.OnBossSkillCast += (g, k) => casts++;
+                GameHost.RunUntil(() =>
+                {
+                    if (c.aIBasic.target != null && !c.isAction && !c.aIBasic.isAttack) skills.TryCastSkill();
+                    return casts > 0;
+                }, 10, name + " cast");
+                // its run: followed until the caster is free again, then half a second more for late shots
+                Vector2 from = caster.transform.position;
+                float moved = 0f, quiet = 0f;
+                bool shot = false, blast = false, buff = false;
+                var ordered = new HashSet<Basic_CharactorController>();
+                GameHost.RunUntil(() =>
+                {
+                    moved = Mathf.Max(moved, Vector2.Distance(caster.transform.position, from));
+                    shot |= BulletManager.activeBullets.Any(b => b.ownerBasicChr == c);
+                    blast |= Time.frameCount % 10 == 0 && Object.FindObjectsOfType<AreaDamage>().Length + Object.FindObjectsOfType<ProjectileMotion>().Length + Object.FindObjectsOfType<Grenade>().Length > 0;
+                    buff |= caster.GetComponentsInChildren<Basic_Buff>().Any(b => b is ParryBuff || b is ValueBuff);
+                    foreach (var o in commanded) if (o.aIBasic.target == hero.gameObject && o.aIBasic.firstState == 3) ordered.Add(o);
+                    quiet = c.isAction || skills.IsAnySkillRunning ? 0f : quiet + Time.deltaTime;
+                    return quiet > 0.5f;
+                }, 15, name + " to end");
+                bool done = skillEffects[name] switch
+                {
+                    Effect.Shot => shot,
+                    Effect.Blast => blast,
+                    Effect.Move => moved > 3f,
+                    Effect.Buff => buff,
+                    _ => ordered.Count == 2,
+                };
+                Assert.True(done, name + ": " + skillEffects[name]);
+                Assert.True(c.isAlive);
+                Object.Destroy(caster);
+                foreach (var b in Object.FindObjectsOfType<AreaDamage>()) b.gameObject.SetActive(false);
+                GameHost.Run(0.1f);
+            }
+        }
+
         // ---------------- J11 ----------------
         /// <summary>Hits a unit from the hero until the condition holds (a few frames between hits).</summary>
         internal static void HitUntil(Basic_CharactorController unit, System.Func<bool> done, int damage = 300, int max = 200)

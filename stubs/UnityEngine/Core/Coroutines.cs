@@ -151,6 +151,7 @@ namespace UnityEngine
                     case WaitForEndOfFrame _: wait = Wait.EndOfFrame; return;
                     case Coroutine c: wait = Wait.Coroutine; waitingFor = c; if (c.done) continue; return;
                     case AsyncOperation op: wait = Wait.Operation; operation = op; if (op.isDone) { wait = Wait.NextFrame; } return;
+                    case CustomYieldInstruction custom: stack.Push(custom); wait = Wait.NextFrame; return; // polled from the next frame on, as in Unity
                     case IEnumerator nested: stack.Push(nested); continue;
                     default: wait = Wait.NextFrame; return;
                 }
