@@ -1,0 +1,144 @@
+// Rules and branches the World jobs rest on: A* paths around walls, enemy putting and the boss
+// mark, portal data, difficulty budget, chapter order, wall and drop rules, the last chapter's win.
+using System.Collections.Generic;
+using System.Linq;
+using GlobalSettings;
+using Pathfinding;
+using Play;
+using UnityEngine;
+using Xunit;
+using static Game.Tests.WorldJobTests;
+
+namespace Game.Tests
+{
+    public class WorldRulesTests
+    {
+        [Fact]
+        public void A_seeker_path_between_two_points_with_a_wall_between_them_goes_around_the_wall()
+        {
+            var map = StartStage();
+            var seeker = map.enemyPutter.inGameEnemy[0].GetComponent<Seeker>();
+            var hits = new RaycastHit2D[1];
+            var floor = map.spaceNodes.Select(n => n + Vector2.one * map.cellWidth * 0.5f).Where(n => map.Is3x3AreaWalkable(n)).ToList();
+            Vector2 a = map.heroBirthPlace;
+            // a floor point the straight line to which crosses a wall
+            var b = floor.First(n => Vector2.Distance(a, n) > 30f && Physics2D.RaycastNonAlloc(a, n - a, hits, Vector2.Distance(a, n), GamePlaySettings.wallMask) > 0);
+            var path = PathBetween(seeker, a, b);
+            Assert.NotNull(path);
+            Assert.True(Vector2.Distance(path.endPoint, b) < map.cellWidth);
+            float length = 0f;
+            for (int i = 1; i < path.vectorPath.Count; i++)
+            {
+                Vector2 p = path.vectorPath[i - 1], q = path.vectorPath[i];
+                length += Vector2.Distance(p, q);
+                Assert.Equal(0, Physics2D.RaycastNonAlloc(p, q - p, hits, Vector2.Distance(p, q), GamePlaySettings.wallMask));
+            }
+            Assert.True(length > Vector2.Distance(a, b));
+            Assert.All(path.path, n => Assert.True(n.Walkable));
+        }
+
+        [Fact]
+        public void Enemies_are_put_by_kind_within_their_counts_with_values_toward_the_boss_and_a_store_stage_holds_them_back()
+        {
+            var map = StartStage();
+            var cm = SceneBuilder.Gpc.chapterManager;
+            var set = map.enemyPutter.enemiesSet;
+            var counts = map.enemyPutter.inGameEnemy.GroupBy(e => e.GetComponent<Basic_CharactorController>().NameID).ToDictionary(g => g.Key, g => g.Count());
+            float value = 0f;
+            foreach (var k in set)
+            {
+                int id = k.enmeyType.GetComponent<Basic_CharactorController>().NameID;
+                counts.TryGetValue(id, out int n);
+                Assert.Equal(k.realCount, n);
+                Assert.InRange(n, k.minCount, k.maxCount);
+                value += n * k.value;
+            }
+            Assert.Equal(value, cm.enemyValue);
+            // the portal's icon tells what comes next: a battle, then the boss once the mark is reached
+            Assert.Equal(1, MapRNGManager.Instance.GenerateDoorData().mapTypeIndex);
+            cm.enemyValue = map.chapterData.enemyData.BossComingVaule;
+            Assert.Equal(2, MapRNGManager.Instance.GenerateDoorData().mapTypeIndex);
+            // the first stage of a later chapter is a store: a campfire near the heroes, enemies held back
+            cm.currentChapter = 1;
+            cm.currentStage = -1;
+            cm.enemyValue = 0;
+            map.PreNextMap();
+            GameHost.RunUntil(() => !map.isMapDone, 2, "the map to unload");
+            GameHost.RunUntil(() => map.isMapDone && map.enemyPutDone, 30, "the store stage");
+            Assert.True(map.createStore);
+            Assert.NotNull(Object.FindObjectOfType<CampFire>());
+            Assert.False(map.enemyPutter.enemies.activeSelf);
+            Assert.Equal(0.3f, map.areaLight.GetComponent<UnityEngine.Rendering.Universal.Light2D>().intensity, 3);
+        }
+
+        [Fact]
+        public void Difficulty_sets_the_rates_and_the_attack_budget_and_the_next_chapters_are_shuffled_not_the_current()
+        {
+            GameHost.Boot();
+            var gpc = SceneBuilder.Gpc;
+            var d = gpc.difficultyManager;
+            d.SetDifficulty(7);
+            Assert.Equal(2, d.difficulty);
+            Assert.Equal(1.1f, d.unitSpeedRate);
+            Assert.Equal(45f, d.maxFireThreshold);
+            d.SetDifficulty(-1);
+            Assert.Equal(0, d.difficulty);
+            gpc.inGameEvents.maxFireThreshold = 10f;
+            Assert.True(d.TryAttack());
+            d.DoAttack(10f, 1f);
+            Assert.False(d.TryAttack());
+            GameHost.Run(1.1f);
+            Assert.True(d.TryAttack());
+            var cm = gpc.chapterManager;
+            var first = cm.chapterData[0];
+            var all = cm.chapterData.ToList();
+            cm.currentChapter = 0;
+            cm.ShuffleChapters();
+            Assert.Same(first, cm.chapterData[0]);
+            Assert.Equal(all.OrderBy(c => c.name), cm.chapterData.OrderBy(c => c.name));
+        }
+
+        [Fact]
+        public void Border_walls_never_break_walls_by_a_tree_do_not_and_drops_wait_for_the_hero_to_come_near()
+        {
+            var map = StartStage();
+            var hero = map.hero1Scr;
+            var border = map.GetBrickAt(0, 10);
+            border.BrickDestroy_NoUpdate();
+            Assert.True(border.gameObject.activeSelf);
+            Assert.False(border.canBeDestroy);
+            Assert.Equal(1, map.mapArray2D[0, 10]);
+            foreach (var tree in Object.FindObjectsOfType<TreeWallBlocker>())
+                foreach (var w in tree.processedWalls)
+                {
+                    var brick = w.GetComponent<WallBrickSetting>();
+                    CharatorController2D.Battle.TriggerExplosion(hero, 1, brick.transform, 1f, 1, 0, null, true, true);
+                    Assert.True(w.activeSelf);
+                }
+            // a drop far from the hero stays put until the area is cleared, then flies to the hero
+            var coinBag = Object.Instantiate(WorldEnemiesCoinBag(), hero.transform.position + new Vector3(30f, 0f, 0f), Quaternion.identity, map.dropThings.transform);
+            coinBag.GetComponent<DropPackage>().InitAndDrop();
+            GameHost.Run(2f);
+            Assert.Equal(0, hero.backPackScr.coin);
+            SceneBuilder.Gpc.inGameEvents.areaClear = true;
+            GameHost.RunUntil(() => hero.backPackScr.coin > 0, 5, "the coins");
+        }
+
+        static GameObject WorldEnemiesCoinBag() => WorldEnemies.Drops("CoinPackage", WorldEnemies.CoinPrefab(), 1, 3);
+
+        [Fact]
+        public void The_boss_of_the_last_chapter_wins_the_run()
+        {
+            var boss = GoToBoss();
+            var ev = SceneBuilder.Gpc.inGameEvents;
+            SceneBuilder.Gpc.chapterManager.currentChapter = 6;
+            HitUntil(boss, () => boss.bossState == 2);
+            GameHost.RunUntil(() => !boss.boss2rdState.isChangingPhase, 5, "the phase change");
+            HitUntil(boss, () => boss.healthReal <= boss.healthMax * boss.teeterHPRate);
+            boss.excuteKilled(Map.hero1Scr);
+            GameHost.RunUntil(() => ev.isGameCompleted, 8, "the victory");
+            Assert.True(ev.GameOverMenu.activeSelf);
+            Assert.Equal(0f, Time.timeScale);
+        }
+    }
+}
