@@ -925,6 +925,7 @@ public class Basic_Weapon : MonoBehaviour
                         // A melee hit lands 0.06 s after the trigger through a pausable wait.
                         // OnDisable's StopAllCoroutines cancels a pending hit.
                         BasicWp.myCoroutine = BasicWp.StartCoroutine(DelayCreateBullet(0.06f, Self, FireRandomRange));
+                        BasicWp.ResetFireCD();
                     }
                     else
                     {

@@ -182,8 +182,8 @@ public class HeroSkillManager : MonoBehaviour
             // be buffered for retry on later frames.
             if (config.actionInstance.triggered)
             {
-                TryCastSkill(config);
                 ClickCheck(config);
+                TryCastSkill(config);
             }
 
             else if (config.hasBufferedInput)

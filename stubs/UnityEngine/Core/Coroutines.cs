@@ -151,6 +151,8 @@ namespace UnityEngine
                     case WaitForEndOfFrame _: wait = Wait.EndOfFrame; return;
                     case Coroutine c: wait = Wait.Coroutine; waitingFor = c; if (c.done) continue; return;
                     case AsyncOperation op: wait = Wait.Operation; operation = op; if (op.isDone) { wait = Wait.NextFrame; } return;
+                    // as in Unity, a custom yield instruction is first checked on a later frame, never at the yield itself
+                    case CustomYieldInstruction custom: stack.Push(custom); wait = Wait.NextFrame; return;
                     case IEnumerator nested: stack.Push(nested); continue;
                     default: wait = Wait.NextFrame; return;
                 }
