@@ -55,8 +55,12 @@ namespace Play
             gpc.nucBuff = SceneBuilder.BuffPrefabs["NucDebuff"];
             gpc.forceBuff = SceneBuilder.BuffPrefabs["Buff_FadingForce"];
             gpc.lvUpBuff = SceneBuilder.BuffPrefabs["ValueBuff_LevelUp"];
-            foreach (var icon in new[] { "burnIcon", "iceIcon", "lightIcon", "nucIcon", "windIcon", "normalIcon" })
-                typeof(GameProgressControll).GetField(icon).SetValue(gpc, Placeholders.Sprite(icon));
+            gpc.burnIcon = Placeholders.Sprite("BurnIcon");
+            gpc.iceIcon = Placeholders.Sprite("IceIcon");
+            gpc.lightIcon = Placeholders.Sprite("LightIcon");
+            gpc.nucIcon = Placeholders.Sprite("NucIcon");
+            gpc.windIcon = Placeholders.Sprite("WindIcon");
+            gpc.normalIcon = Placeholders.Sprite("NormalIcon");
 
             SceneBuilder.Handgun = HandgunData();
             Skills();
@@ -81,11 +85,10 @@ namespace Play
             gpc.selectHeroList = SceneBuilder.Heroes;
             gpc.selectHero = SceneBuilder.Heroes[0];
 
-            // The Menu area's hero slots (built before this area) stand for these heroes.
-            var slots = typeof(SceneBuilder).GetField("HeroSlots", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as HeroSlot[];
-            if (slots != null)
-                for (int i = 0; i < slots.Length && i < SceneBuilder.Heroes.Length; i++)
-                    if (slots[i] != null) slots[i].heroOBJ = SceneBuilder.Heroes[i];
+            // The Menu area's hero slots (built before this area, in heroNumber order) stand for these heroes.
+            if (SceneBuilder.HeroSlots != null)
+                for (int i = 0; i < SceneBuilder.HeroSlots.Length && i < SceneBuilder.Heroes.Length; i++)
+                    SceneBuilder.HeroSlots[i].heroOBJ = SceneBuilder.Heroes[i];
 
             FillShelf();
         }
@@ -290,7 +293,6 @@ namespace Play
             w.firePos.transform.localPosition = new Vector3(-1.5f, 0f, 0f);
             w.shellPos = SceneBuilder.Child(w.gun, "ShellPos");
             w.enemy = new List<GameObject>();
-            w.aiBasic = null;
             var clips = new List<AnimationClip> { Anim("Weapon_Idle", 1f, true) };
             if (data != null) clips.AddRange(new[] { data.idleClip, data.standFireClip, data.moveFireClip, data.reloadClip, data.chargeClip });
             SceneBuilder.AnimatorWith(go, clips.ToArray());
@@ -613,7 +615,7 @@ namespace Play
             }, true);
             Buff<NucDebuff>("NucDebuff", "Nuclear", 6f, b => { b.damagePerStack = 5; b.tickInterval = 2f; b.MaxStacks = 5; }, true);
             Buff<Buff_FadingForce>("Buff_FadingForce", "Force", 0.25f, b => { b.allowedTargetState = Basic_Buff.TargetStateCondition.Both; b.startForceMagnitude = 20f; });
-            Buff<ValueBuff>("ValueBuff_LevelUp", "LevelUp", 1.5f, b => b.Modifiers = new[] { Mod(StatType.MoreSpeed, ModifierType.FlatAdd, 3f) });
+            Buff<ValueBuff>("ValueBuff_LevelUp", "LevelUp", 1.5f);
             Buff<ValueBuff>("ValueBuff_ChopSlow", "ChopSlow", 0.3f, b => b.Modifiers = new[] { Mod(StatType.SpeedRate, ModifierType.PercentMultiply, 0.6f) });
             Buff<ValueBuff>("ValueBuff_CycloneSpeed", "CycloneSpeed", 3f, b => b.Modifiers = new[] { Mod(StatType.SpeedRate, ModifierType.PercentAdd, 30f) });
             Buff<ValueBuff>("ValueBuff", "Haste", 4f, b =>

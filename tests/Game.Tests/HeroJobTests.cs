@@ -65,27 +65,25 @@ namespace Game.Tests
             throw new InvalidOperationException("no open floor around the hero");
         }
 
-        /// <summary>The player puts the mouse on a world point, following it while the camera settles.</summary>
+        /// <summary>The player puts the mouse on a world point, following it while the camera moves, until the hero aims there.</summary>
         public static void Aim(Vector2 world)
         {
-            for (int i = 0; i < 10; i++) { InputTestDriver.MoveMouse(GamePlaySettings.camera.WorldToScreenPoint(world)); EngineLoop.Frame(); }
+            for (int i = 0; i < 60 && (i < 3 || Vector2.Distance(Map.hero1Scr.weaponToPos, world) > 0.3f); i++)
+            {
+                InputTestDriver.MoveMouse(GamePlaySettings.camera.WorldToScreenPoint(world));
+                EngineLoop.Frame();
+            }
         }
 
-        public static void Hold(ButtonControlRef b, float seconds) { InputTestDriver.Press(b.Control); GameHost.Run(seconds); InputTestDriver.Release(b.Control); GameHost.Run(0.05f); }
+        /// <summary>Holds a mouse button (left: fire, right: Skill1) for the seconds given.</summary>
+        public static void Hold(UnityEngine.InputSystem.Controls.ButtonControl b, float seconds) { InputTestDriver.Press(b); GameHost.Run(seconds); InputTestDriver.Release(b); GameHost.Run(0.05f); }
         public static void Press(Key key) { InputTestDriver.Press(key); GameHost.Run(0.05f); InputTestDriver.Release(key); GameHost.Run(0.05f); }
-        public static ButtonControlRef Fire => new ButtonControlRef(Mouse.current.leftButton);
-    }
-
-    public readonly struct ButtonControlRef
-    {
-        public readonly UnityEngine.InputSystem.Controls.ButtonControl Control;
-        public ButtonControlRef(UnityEngine.InputSystem.Controls.ButtonControl c) { Control = c; }
+        public static UnityEngine.InputSystem.Controls.ButtonControl Fire => Mouse.current.leftButton;
+        public static UnityEngine.InputSystem.Controls.ButtonControl Skill1 => Mouse.current.rightButton;
     }
 
     public class HeroJobTests
     {
-        static void Click(Key key) { InputTestDriver.Press(key); GameHost.Run(0.05f); InputTestDriver.Release(key); GameHost.Run(0.05f); }
-
         static int Ammo(Basic_CharactorController h) => h.weapon_Scr[h.weapon_Active].Dofire.ammoRoomNow;
 
         /// <summary>Fires the active weapon (held for 'hold' seconds) and returns the rounds spent.</summary>
@@ -123,7 +121,7 @@ namespace Game.Tests
                 [4] = h => Shoot(h, 0.05f) == 1,                                 // melee: one blow a click
                 [5] = h => Shoot(h, 0.3f) == 0 && Shoot(h, 1.2f) >= 2,           // gatling: spins up first
                 [6] = h => Shoot(h, 0.1f) == 0 && Shoot(h, 0.5f) == 1,           // charge: fires on release after the minimum charge
-                [7] = h => Shoot(h, 0.15f) == 0 && Shoot(h, 0.9f) >= 1,          // revolver: fires once fully charged           // revolver: fires when charged
+                [7] = h => Shoot(h, 0.15f) == 0 && Shoot(h, 0.9f) >= 1,          // revolver: fires once fully charged
             };
             foreach (var (mode, fires) in expected)
             {
@@ -151,7 +149,7 @@ namespace Game.Tests
             Assert.Equal(0, Ammo(hero));
             GameHost.RunUntil(() => Ammo(hero) == hero.weapon_Scr[0].Dofire.ammoRoom, 3f, "the reload");
         }
-    
+
         [Fact]
         public void J8_a_chop_hits_then_two_staggered_enemies_are_executed_in_one_chain_and_the_combo_counts_two()
         {
@@ -162,7 +160,7 @@ namespace Game.Tests
 
             // the melee chop (Space with no staggered enemy about): a shockwave toward the aim hurts the enemy
             HeroPlayer.Aim(a.transform.position);
-            Click(Key.Space);
+            HeroPlayer.Press(Key.Space);
             GameHost.RunUntil(() => a.healthReal < 30, 1f, "the chop to hit");
 
             // gunfire staggers both (the hero's shots make hit enemies teeter once their HP is low)
@@ -178,7 +176,7 @@ namespace Game.Tests
             int combo = -1;
             slash.onSequenceEnd += n => combo = n;
             HeroPlayer.Aim(a.transform.position);
-            Click(Key.Space);
+            HeroPlayer.Press(Key.Space);
             GameHost.RunUntil(() => combo >= 0, 4f, "the execution chain to end");
             Assert.True(a.excuteDead && b.excuteDead, "both executed");
             Assert.Equal(2, combo);
@@ -186,7 +184,7 @@ namespace Game.Tests
             Assert.Equal("2", slash.charScr.playerUIManager.slashComboUIMng.textShower._legacyText.text);
             Assert.False(slash.isSlash);
         }
-    
+
         [Fact]
         public void J12_every_buff_changes_what_it_names_then_it_reverts_and_stacks_are_capped()
         {
@@ -210,7 +208,7 @@ namespace Game.Tests
                 ("ParryBuff", hero, 0.5f, null, () => !hero.canBeHit, () => hero.canBeHit),
                 ("RollBuff", hero, 0.5f, null, () => hero.gameObject.layer == LayerMask.NameToLayer("Unbeatable") && hero.rig2D.drag == 4f,
                     () => hero.gameObject.layer == LayerMask.NameToLayer("Alive") && hero.rig2D.drag == 25f),
-                ("ValueBuff_LevelUp", hero, 0.5f, null, () => bm.MoreSpeed == 3f, () => bm.MoreSpeed == 0f),
+                ("ValueBuff_ChopSlow", hero, 0.5f, null, () => bm.SpeedPercentMultiplier == 0.6f, () => bm.SpeedPercentMultiplier == 1f),
                 ("InfiniteAmmoBuff", hero, 1f, () => pistol.Dofire.ammoRoomNow = 1, () => pistol.Dofire.ammoRoomNow == 12 && bm.weaponSpeedRate == 1.5f,
                     () => bm.weaponSpeedRate == 1f),
                 ("Buff_BladeLock", hero, 0.5f, null, () => hero.slashManager.slashEnergy == hero.slashManager.slashEnergyMax, () => hero.slashManager.slashEnergy == 0f),
@@ -334,7 +332,7 @@ namespace Game.Tests
                 float cooldown = skills.skills[0].currentCooldown;
                 Assert.True(cooldown > 0f && cooldown <= skills.skills[0].cooldownTime, name + " cooling down");
                 GameHost.Run(0.3f);
-                HeroPlayer.Hold(new ButtonControlRef(Mouse.current.rightButton), 0.1f);
+                HeroPlayer.Hold(HeroPlayer.Skill1, 0.1f);
                 Assert.True(n + 1 == casts, $"{name}: the second press is refused");
                 Assert.True(skills.skills[0].currentCooldown < cooldown, name + ": the second press does not restart it");
             }

@@ -50,8 +50,11 @@ namespace Game.Tests
             Assert.Equal(50f, loot.GetDynamicWeight(8089, "Weapon ", 100));
             loot.RecordDrop(8089, "Weapon");
             Assert.Equal((25f, 100f), (loot.GetDynamicWeight(8089, "Weapon", 100), loot.GetDynamicWeight(8090, "Weapon", 100)));
-            SceneBuilder.Gpc.state = 0;
-            SceneBuilder.Gpc.goInGameSet();
+            var gpc = SceneBuilder.Gpc;
+            gpc.InGameToMenu();
+            GameHost.RunUntil(() => gpc.state == 0, 5f, "the menu");
+            gpc.selectHeroP1 = SceneBuilder.Heroes[0];
+            gpc.goInGameSet();
             Assert.Equal(100f, loot.GetDynamicWeight(8089, "Weapon", 100));
         }
 
@@ -62,14 +65,14 @@ namespace Game.Tests
             var slot = hero.skillMng.skills[0];
             int casts = 0;
             hero.skillMng.skillOn += () => casts++;
-            HeroPlayer.Hold(new ButtonControlRef(Mouse.current.rightButton), 0.1f);
+            HeroPlayer.Hold(HeroPlayer.Skill1, 0.1f);
             GameHost.Run(slot.cooldownTime + 0.5f);
             Assert.Equal(1, casts);
 
-            HeroPlayer.Hold(new ButtonControlRef(Mouse.current.rightButton), 0.1f);
+            HeroPlayer.Hold(HeroPlayer.Skill1, 0.1f);
             Assert.Equal(2, casts);
             GameHost.RunUntil(() => slot.currentCooldown < 0.15f, 3f, "the end of the cooldown");
-            HeroPlayer.Hold(new ButtonControlRef(Mouse.current.rightButton), 0.05f);
+            HeroPlayer.Hold(HeroPlayer.Skill1, 0.05f);
             Assert.Equal(2, casts);
             GameHost.RunUntil(() => casts == 3, 0.5f, "the buffered press to cast");
         }
@@ -86,10 +89,15 @@ namespace Game.Tests
             gun.ammoRoom = 1;
             gun.canReload = false;
             hero.weapon_Scr[1].ActiveWeapon(gun);
-            HeroPlayer.Press(Key.Digit2);
-            HeroPlayer.Press(Key.Digit1);
+            InputTestDriver.Press(Key.Digit2);
+            EngineLoop.Frame();
+            InputTestDriver.Press(Key.Digit1);
+            EngineLoop.Frame();
+            InputTestDriver.Release(Key.Digit1);
+            InputTestDriver.Release(Key.Digit2);
             Assert.Equal(1, hero.weapon_Active);
 
+            SceneBuilder.Gpc.SetAutoChangeToBaseWeapon(false);
             GameHost.Run(0.2f);
             HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
             GameHost.Run(0.4f);
