@@ -1,0 +1,361 @@
+// The start's stand-in for the item prefabs of the game's scene: the drop templates
+// GameProgressControll hands out (weapon, relic, mod and usable-item containers), the usable-item
+// and mutation assets the tables name, the relic buffs, and the chests, shops and machines the map
+// places (published in ChestPrefabs and ShopPrefabs for the map's chapter data).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Play
+{
+    public static partial class SceneBuilder
+    {
+        public static GameObject HealthPotionItem, GrenadeItem;
+        /// <summary>Chests by their script's name: DataTableChest, CustomWeightedChest, UniversalChest, Item_Chest, ChestChallenge, RelicChest, Item_RelicRewardChest, RelicSlotChest.</summary>
+        public static Dictionary<string, GameObject> ChestPrefabs;
+        /// <summary>Shops by their script's name: StoreManager (the merchant's mat), GachaMachine, GachaTableMachine, WeaponUpgradeStation.</summary>
+        public static Dictionary<string, GameObject> ShopPrefabs;
+        /// <summary>Weapons lying on the ground, by weapon id (their quality is rolled in Start).</summary>
+        public static Dictionary<int, GameObject> WeaponDrops;
+        public static GameObject CloudShopUI, RelicSlotMachineUI, PriceLabelUI;
+
+        /// <summary>The item prefabs' own inactive shelf: unlike the scene's prefab root, the auto-wiring leaves
+        /// them alone, so a prefab slot left empty (a chest without a reward screen) stays empty.</summary>
+        static Transform itemShelf;
+
+        static GameObject Shelf(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(itemShelf, false);
+            foreach (var t in components) go.AddComponent(t);
+            return go;
+        }
+
+        static partial void BuildItems()
+        {
+            var shelf = new GameObject("ItemPrefabs");
+            shelf.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(shelf);
+            itemShelf = shelf.transform;
+            var relics = new List<RelicData> { Content.MeatCan, Content.AmmoBox, Content.InvestmentAgreement };
+            var weapons = new List<WeaponScriptObject> { Content.Shotgun, Content.Rifle, Content.SMG };
+            var mods = new List<WeaponModSO> { Content.TwinBarrel, Content.HomingChip, Content.DrillBullet };
+
+            // ---- relic buffs: permanent, one merged copy; the buff multiplies by the relics owned ----
+            Content.MeatCan.buffPrefab = RelicBuff<RelicBuff_MeatCan>("RelicBuff_MeatCan", b => b.healAmount = 20);
+            Content.AmmoBox.buffPrefab = RelicBuff<RelicBuff_AmmoBox>("RelicBuff_AmmoBox", b => b.ammoRestorePercent = 0.2f);
+            Content.InvestmentAgreement.buffPrefab = RelicBuff<RelicBuff_InvestmentAgreement>("RelicBuff_InvestmentAgreement", b => b.interestPercent = 0.05f);
+
+            // ---- usable items (UsableItem/*) ----
+            var heal = Shelf("Buff_HealthPotion", typeof(HealthBuff)).GetComponent<HealthBuff>();
+            heal.healthToRestore = 30;
+            heal.duration = 0.5f;
+            heal.stackingBehavior = Basic_Buff.StackingBehavior.Independent;
+            heal.Modifiers = new StatModifier[0];
+            HealthPotionItem = Shelf("UsableItem/HealthPotion", typeof(HealthPotion));
+            var potion = HealthPotionItem.GetComponent<HealthPotion>();
+            potion.nameID = 7101; potion.price = 40; potion.hpPoint = 30; potion.BuffPrefab = heal.gameObject;
+            potion.itemSprite = Placeholders.Sprite("HealthPotion");
+            Content.Add("UsableItem/HealthPotion", HealthPotionItem);
+
+            var blast = Shelf("Grenade_Explosion", typeof(AreaDamage), typeof(FxLifeTime), typeof(RecyclableObject));
+            var area = blast.GetComponent<AreaDamage>();
+            area.explosionRadius = 4f; area.damageAmount = 40; area.damageFriend = false; area.breakWall = true;
+            blast.GetComponent<FxLifeTime>().lifeTime = 0.5f;
+            GrenadeItem = Shelf("UsableItem/Grenade", typeof(Grenade), typeof(Throw_Basic), typeof(FxLifeTime), typeof(RecyclableObject));
+            var grenade = GrenadeItem.GetComponent<Grenade>();
+            grenade.nameID = 7102; grenade.price = 40; grenade.itemSprite = Placeholders.Sprite("Grenade");
+            Thrown(GrenadeItem.GetComponent<Throw_Basic>(), height: 1f, up: 20f);
+            var fuse = GrenadeItem.GetComponent<FxLifeTime>();
+            fuse.lifeTime = 1.2f; fuse.deadCreate = blast;
+            Content.Add("UsableItem/Grenade", GrenadeItem);
+
+            // ---- the drop templates GameProgressControll hands to chests, shops and swaps ----
+            Gpc.weaponPrefab = WeaponDrop("Item_Weapon", 0);
+            Gpc.relicPrefab = RelicDrop("Item_Relic", false, null);
+            Gpc.modPrefab = Pickup("Item_WeaponMod", typeof(WeaponModContainer));
+            Gpc.modPrefab.GetComponent<WeaponModContainer>().spriteRenderer = Visual(Gpc.modPrefab);
+            Gpc.modPrefab.GetComponent<BeOperational>().canRecycle = true;
+            Gpc.modPrefab.GetComponent<WeaponModContainer>().acitonAudio = Placeholders.Clip("ModGet");
+            // A relic dropped from the inventory (Basic_RelicInventory.DropRelic) lies in the world to be bought back.
+            foreach (var r in relics)
+            {
+                var world = Shelf("WorldRelic_" + r.relicName, typeof(SpriteRenderer), typeof(CircleCollider2D), typeof(WorldRelic));
+                world.GetComponent<CircleCollider2D>().isTrigger = true;
+                world.GetComponent<CircleCollider2D>().radius = 2f;
+                world.GetComponent<SpriteRenderer>().sprite = r.icon;
+                world.GetComponent<WorldRelic>().data = r;
+                r.worldRelicPrefab = world;
+            }
+            Gpc.itemContainerPrefab = ItemDrop("Item_Usable", HealthPotionItem);
+            WeaponDrops = weapons.ToDictionary(w => w.id, w => WeaponDrop("Drop_" + w.name.Substring(7), w.id));
+
+            // ---- mutations (Mutation/*): level-up cards, cloned inactive under a card and activated there ----
+            var hpBuff = Shelf("Buff_VitalityEvolution", typeof(ValueBuff)).GetComponent<ValueBuff>();
+            hpBuff.duration = -1f;
+            hpBuff.Modifiers = new[] { new StatModifier { TargetStat = StatType.MoreHp, Type = ModifierType.FlatAdd, Value = 0f } };
+            var rebirth = Mutation<Skill_Rebirth>("Mutation/Rebirth", 2, strain.Red);
+            var vitality = Mutation<Skill_VitalityEvolution>("Mutation/VitalityEvolution", 93, strain.Green);
+            vitality.hpBuffPrefab = hpBuff.gameObject;
+            var wrath = Mutation<Skill_WrathfulStrike>("Mutation/WrathfulStrike", 94, strain.Blue);
+            wrath.wrathShockwavePrefabs = new GameObject[0];
+            var cards = new UpgradeSkill_Basic[] { rebirth, vitality, wrath };
+            foreach (var c in cards) c.neighborAddresses = cards.Where(o => o != c).Select(o => o.mySOAddress).ToList();
+
+            // ---- the lists the managers read in Awake ----
+            var managers = Gpc.audioManager.gameObject;
+            var weaponList = managers.GetComponent<WeaponDataManager>().allWeaponAssets;
+            foreach (var w in weapons) if (!weaponList.Contains(w)) weaponList.Add(w);
+            managers.GetComponent<WeaponModDatabase>().allMods.AddRange(mods);
+
+            // ---- UI the machines and reward chests open ----
+            PriceLabelUI = UI(PrefabRoot.gameObject, "PriceLabel", typeof(RelicUiManager));
+            PriceLabelUI.GetComponent<RelicUiManager>().priceText = Label(PriceLabelUI, "Price");
+            CloudShopUI = RewardUI<DataTableStoreManager>("ChooseStore", (m, slots) =>
+            {
+                m.uiSlots = slots;
+                m.titleText = Label(m.gameObject, "Title");
+                m.recycleButton = ButtonOn(m.gameObject, "Recycle", null);
+                m.recycleButtonText = Label(m.recycleButton.gameObject, "RecycleText");
+            });
+            RelicSlotMachineUI = RewardUI<RelicStoreManager>("RelicSlotMachine", (m, slots) =>
+            {
+                m.uiSlots = slots;
+                m.relicPool = new List<RelicData>(relics);
+                m.weaponPool = new List<WeaponScriptObject>();
+                m.modPool = new List<WeaponModSO>();
+                m.rollingSpriteLibrary = relics.Select(r => r.icon).ToArray();
+            });
+
+            // ---- chests ----
+            ChestPrefabs = new Dictionary<string, GameObject>();
+            var tableChest = Chest<DataTableChest>();
+            tableChest.GetComponent<DataTableChest>().chestRenderer = tableChest.GetComponent<SpriteRenderer>();
+            // A mutation from a chest is granted through the level-up card's link to the hero,
+            // which a chest does not have (GiveSkill finds no hero), so this chest drops items.
+            tableChest.GetComponent<DataTableChest>().dropMutation = false;
+
+            var weighted = Chest<CustomWeightedChest>().GetComponent<CustomWeightedChest>();
+            weighted.dropCount = 2;
+            weighted.dropPool = new List<CustomWeightedChest.DropRewardEntry>
+            {
+                new CustomWeightedChest.DropRewardEntry { noteName = "Shotgun", globalID = 8089, weight = 100 },
+                new CustomWeightedChest.DropRewardEntry { noteName = "MeatCan", globalID = 7020, weight = 60 },
+                new CustomWeightedChest.DropRewardEntry { noteName = "HealthPotion", globalID = 7101, weight = 100 },
+            };
+            var slotChest = Chest<CustomWeightedChest>("RelicSlotChest").GetComponent<CustomWeightedChest>();
+            slotChest.dropPool = new List<CustomWeightedChest.DropRewardEntry>();
+            slotChest.rewardUIPrefab = RelicSlotMachineUI;
+
+            FillPools(Chest<UniversalChest>().GetComponent<UniversalChest>(), relics, weapons, mods);
+            var challenge = Chest<UniversalChest>("ChestChallenge", typeof(ChestChallenge));
+            FillPools(challenge.GetComponent<UniversalChest>(), relics, weapons, mods);
+            challenge.GetComponent<ChestChallenge>().enemyLayer = LayerMask.GetMask("Alive");
+            challenge.GetComponent<ChestChallenge>().obstacleLayer = LayerMask.GetMask("Wall");
+
+            var itemChest = Chest<Item_Chest>().GetComponent<Item_Chest>();
+            itemChest.outPutObj = WeaponDrops.Values.Concat(new[] { ItemDrop("Drop_HealthPotion", HealthPotionItem) }).ToArray();
+
+            var relicChest = Chest<RelicChest>().GetComponent<RelicChest>();
+            relicChest.uiPrefab = PriceLabelUI;
+            relicChest.relicPrefabs = new[] { RelicDrop("Drop_FreeRelic", true, relics) };
+
+            var rewardChest = Chest<Item_RelicRewardChest>().GetComponent<Item_RelicRewardChest>();
+            rewardChest.rewardUIPrefab = CloudShopUI;
+
+            // ---- shops ----
+            ShopPrefabs = new Dictionary<string, GameObject>();
+            var storeItem = Pickup("StoreItem", typeof(StoreItem));
+            storeItem.GetComponent<StoreItem>().itemPrefab = HealthPotionItem;
+            storeItem.GetComponent<StoreItem>().spriteRenderer = storeItem.AddComponent<SpriteRenderer>();
+            var store = Shelf("Store", typeof(StoreManager));
+            var mat = Child(store, "Mats", typeof(SpriteRenderer));
+            mat.GetComponent<SpriteRenderer>().sprite = Placeholders.Sprite("StoreMat");
+            mat.transform.localScale = new Vector3(4f, 3.524685f, 1f);
+            var merchant = Child(store, "Merchant", typeof(SpriteRenderer), typeof(MerchantController));
+            merchant.transform.localPosition = new Vector3(0f, 2.5f, 0f);
+            store.GetComponent<StoreManager>().storeItemPrefab = storeItem;
+            ShopPrefabs["StoreManager"] = store;
+
+            var gacha = Shop<GachaMachine>().GetComponent<GachaMachine>();
+            gacha.uiPrefab = PriceLabelUI;
+            gacha.relicPool = new List<RelicData>(relics);
+            gacha.weaponPool = new List<WeaponScriptObject>(weapons);
+            gacha.modPool = new List<WeaponModSO>(mods);
+            gacha.usableItemPool = new List<GameObject> { HealthPotionItem, GrenadeItem };
+            gacha.machineRenderer = gacha.GetComponent<SpriteRenderer>();
+            var tableGacha = Shop<GachaTableMachine>().GetComponent<GachaTableMachine>();
+            tableGacha.uiPrefab = PriceLabelUI;
+            tableGacha.fallbackPrefab = ItemDrop("Drop_FallbackPotion", HealthPotionItem);
+            tableGacha.machineRenderer = tableGacha.GetComponent<SpriteRenderer>();
+            tableGacha.dropMutation = false;
+            Shop<WeaponUpgradeStation>();
+        }
+
+        // ---------------- helpers ----------------
+        static GameObject RelicBuff<T>(string name, Action<T> set) where T : Basic_Buff
+        {
+            var b = Shelf(name, typeof(T)).GetComponent<T>();
+            b.duration = -1f;
+            b.stackingBehavior = Basic_Buff.StackingBehavior.Unique;
+            b.Modifiers = new StatModifier[0];
+            set(b);
+            return b.gameObject;
+        }
+
+        /// <summary>An object the hero's Item_Getter finds: a trigger on the Item layer with a BeOperational.</summary>
+        static GameObject Pickup(string name, params Type[] components)
+        {
+            var go = Shelf(name, new[] { typeof(BeOperational) }.Concat(components).ToArray());
+            go.layer = LayerMask.NameToLayer("Item");
+            var col = go.AddComponent<CircleCollider2D>();
+            col.isTrigger = true;
+            col.radius = 1.5f;
+            return go;
+        }
+
+        /// <summary>A pickup thrown out of a chest (Item_ChestOutPut) with its sprite on a moving child.</summary>
+        static SpriteRenderer Visual(GameObject go)
+        {
+            var visual = Child(go, "Visual", typeof(SpriteRenderer));
+            go.AddComponent<RecyclableObject>();
+            var t = go.AddComponent<Item_ChestOutPut>();
+            t.transObj = visual;
+            t.sprite_render = visual.GetComponent<SpriteRenderer>();
+            Thrown(t, 0f, 0f);
+            return t.sprite_render;
+        }
+
+        static void Thrown(Throw_Basic t, float height, float up)
+        {
+            if (t.transObj == null) t.transObj = Child(t.gameObject, "Visual", typeof(SpriteRenderer));
+            t.simuG = 60f; t.groundDrag = 3f; t.k = new Vector2(0.3f, 0.5f); t.stopV = 5f;
+            t.height = height; t.heightVelocity = up;
+            t.dropAudio = new AudioClip[0];
+        }
+
+        static GameObject WeaponDrop(string name, int id)
+        {
+            var go = Pickup(name, typeof(Item_Weapon));
+            var w = go.GetComponent<Item_Weapon>();
+            w.itemName = id;
+            w.sprRdr = Visual(go);
+            w.pickUpAudio = Placeholders.Clip("WeaponPickUp");
+            var op = go.GetComponent<BeOperational>();
+            op.optionCode = w;
+            op.canRecycle = true;
+            return go;
+        }
+
+        static GameObject RelicDrop(string name, bool free, List<RelicData> pool)
+        {
+            var go = Pickup(name, typeof(RelicContainer));
+            var r = go.GetComponent<RelicContainer>();
+            r.spriteRenderer = Visual(go);
+            r.isFree = free;
+            r.acitonAudio = Placeholders.Clip("RelicGet");
+            r.randomRelicPool = pool != null ? new List<RelicData>(pool) : new List<RelicData>();
+            go.GetComponent<BeOperational>().canRecycle = !free;
+            return go;
+        }
+
+        /// <summary>A usable item on the ground; ItemContainer needs its item prefab already in Awake.</summary>
+        static GameObject ItemDrop(string name, GameObject item)
+        {
+            var go = Pickup(name, typeof(ItemContainer));
+            var c = go.GetComponent<ItemContainer>();
+            c.itemPrefab = item;
+            c.acitonAudio = Placeholders.Clip("ItemPickUp");
+            c.spriteRenderer = Visual(go);
+            return go;
+        }
+
+        static T Mutation<T>(string address, int skillNum, strain strain) where T : UpgradeSkill_Basic
+        {
+            var go = Shelf(address, typeof(UpgradeSkill_Pointer), typeof(T));
+            go.SetActive(false);
+            var skill = go.GetComponent<T>();
+            var pointer = go.GetComponent<UpgradeSkill_Pointer>();
+            pointer.myCode = skill;
+            skill.pointerSrc = pointer;
+            skill.skillNum = skillNum;
+            skill.myStrain = strain;
+            skill.skillElementType = ElementType.Normal;
+            skill.mySOAddress = address;
+            skill.skillIcon = Placeholders.Sprite(address.Substring(9));
+            skill.neighborAddresses = new List<string>();
+            Content.Add(address, go);
+            return skill;
+        }
+
+        static GameObject Chest<T>(string name = null, params Type[] extra) where T : MonoBehaviour
+        {
+            var go = Pickup(name ?? typeof(T).Name, new[] { typeof(SpriteRenderer), typeof(T) }.Concat(extra).ToArray());
+            go.GetComponent<SpriteRenderer>().sprite = Placeholders.Sprite(go.name);
+            // every chest script names its sprite after opening "openedSprite" and its sound "openAudio"
+            typeof(T).GetField("openedSprite")?.SetValue(go.GetComponent<T>(), Placeholders.Sprite(go.name + "_Open"));
+            typeof(T).GetField("openAudio")?.SetValue(go.GetComponent<T>(), Placeholders.Clip("ChestOpen"));
+            ChestPrefabs[go.name] = go;
+            return go;
+        }
+
+        static GameObject Shop<T>() where T : MonoBehaviour
+        {
+            var go = Pickup(typeof(T).Name, typeof(SpriteRenderer), typeof(T));
+            go.GetComponent<SpriteRenderer>().sprite = Placeholders.Sprite(go.name);
+            ShopPrefabs[go.name] = go;
+            return go;
+        }
+
+        static void FillPools(UniversalChest c, List<RelicData> relics, List<WeaponScriptObject> weapons, List<WeaponModSO> mods)
+        {
+            c.relicPool = new List<RelicData>(relics);
+            c.weaponPool = new List<WeaponScriptObject>(weapons);
+            c.modPool = new List<WeaponModSO>(mods);
+            c.dropPackagePool = new List<GameObject>();
+            c.usableItemPool = new List<GameObject> { HealthPotionItem, GrenadeItem };
+            c.chestRenderer = c.GetComponent<SpriteRenderer>();
+        }
+
+        /// <summary>A reward screen of three slot-machine cards; a card's button picks its reward.</summary>
+        static GameObject RewardUI<T>(string name, Action<T, RewardUISlot[]> set) where T : MonoBehaviour
+        {
+            var root = UI(PrefabRoot.gameObject, name, typeof(T));
+            var slots = new RewardUISlot[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var card = UI(root, "Card" + i, typeof(Image), typeof(RewardUISlot));
+                slots[i] = card.GetComponent<RewardUISlot>();
+                slots[i].backgroundImage = card.GetComponent<Image>();
+                slots[i].selectButton = ButtonOn(card, "Select", null);
+                ClickWire.On(slots[i].selectButton, slots[i], nameof(RewardUISlot.OnSlotClicked));
+            }
+            set(root.GetComponent<T>(), slots);
+            return root;
+        }
+    }
+
+    /// <summary>
+    /// The start's stand-in for a button's persistent onClick entry in a prefab: the editor keeps
+    /// "call this method on that script" in the prefab, so each copy calls its own script.
+    /// </summary>
+    public sealed class ClickWire : MonoBehaviour
+    {
+        public Button button;
+        public MonoBehaviour target;
+        public string method;
+
+        public static void On(Button button, MonoBehaviour target, string method)
+        {
+            var w = button.gameObject.AddComponent<ClickWire>();
+            w.button = button; w.target = target; w.method = method;
+        }
+
+        void Awake()
+        {
+            button.onClick.AddListener(() => target.SendMessage(method));
+        }
+    }
+}
