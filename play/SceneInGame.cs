@@ -1,0 +1,505 @@
+// The start's stand-in for the in-run part of the scene: the event manager of a run (InGameEvents),
+// the in-run canvas under the InGame root (HUD of each player, damage numbers, HP bars, boss panel,
+// pause menu, game-over screen, level-up cards, tutorial UI, growth panels), the hit stop and audio
+// links on the managers, the level-up perk cards (one prefab per mutation skill) and the voice
+// clips the bosses and the merchant load by address.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace Play
+{
+    public static partial class SceneBuilder
+    {
+        // ---------------- hand-offs (read by the other areas) ----------------
+        public static InGameEvents InGameEventsScr;
+        public static InGameUIManager InGameUI;
+        public static UpgradeManager UpgradeMng;
+        public static TutorialManager TutorialMng;
+        /// <summary>The pause menu root, and the roots the Items area fills with weapon-mod slots (one per weapon entry).</summary>
+        public static GameObject PauseMenu;
+        public static GameObject[] PauseWeaponSlotRoots;
+        /// <summary>The camp's growth panels (SkillGrowth, Warehouse, RelicGrowth): others put their contents inside.</summary>
+        public static BuildingUIPanelController SkillGrowthPanel, WeaponUpgradePanel, RelicUpgradePanel;
+        /// <summary>Tutorial spawns: the World area sets these in its build (it runs before this one).</summary>
+        public static GameObject TutorialSmallSoldier, TutorialFatSoldier, TutorialBug, TutorialOldSoldier,
+            TutorialOldSoldierInvincible, TutorialChest, TutorialPortal, TutorialPortalOut;
+        /// <summary>The level-up card prefab of each mutation skill, by class name (Skill_Rebirth ...).</summary>
+        public static readonly Dictionary<string, GameObject> PerkPrefabs = new Dictionary<string, GameObject>();
+        /// <summary>Voice lines (base names) registered under the BossVoice addresses; the merchant's are given to the Items area.</summary>
+        public static readonly string[] BossVoiceNames = { "Boss_Intro", "Boss_Skill", "Boss_Phase", "Boss_Death", "Boss_Executed" };
+        public static readonly string[] MerchantVoiceNames = { "Merchant_Hello", "Merchant_Thanks", "Merchant_NoMoney", "Merchant_Bye" };
+
+        const string VoicePath = "Assets/_GameAssets/_Audio/SFX/Unit/Enemy/BossVoice/";
+
+        static partial void BuildInGame()
+        {
+            relicIconPrefab = tipPrefab = null;
+            var events = Root("InGameEvents", true, typeof(InGameEvents), typeof(InGameLogDisplay));
+            var ev = InGameEventsScr = events.GetComponent<InGameEvents>();
+            Gpc.inGameEvents = ev;
+            ev.playerInputActions = Gpc.playerInput.actions;
+            if (Gpc.mapCreator != null) Gpc.mapCreator.inGameScr = ev;
+            Gpc.audioManager.GetComponent<HitStopController>().ingameEvent = ev;
+            WireAudio();
+
+            // ---- the in-run canvas ----
+            var canvasGo = UI(Gpc.inGameRoot, "InGameCanvas", typeof(Canvas), typeof(CanvasScaler), typeof(GraphicRaycaster));
+            var canvas = InGameCanvas = canvasGo.GetComponent<Canvas>();
+            canvas.renderMode = RenderMode.ScreenSpaceOverlay;
+            canvas.worldCamera = UICamera;
+            ev.inGameCanvas = (RectTransform)canvasGo.transform;
+
+            var ui = InGameUI = canvasGo.AddComponent<InGameUIManager>();
+            ev.inGameUI = ui;
+            ui.canvas = canvas;
+            ui.canvasRectTransform = ev.inGameCanvas;
+
+            var fight = ev.FightUI = UI(canvasGo, "FightUI");
+            ui.stageAndTime = Label(fight, "StageAndTime");
+            ui.FPSText = Label(fight, "FPSText");
+            ui.crosshair = Rt(fight, "UICrosshair");
+            ui.playInGameInfos = new[] { PlayerHud(fight, 0), PlayerHud(fight, 1) };
+            ui.damageTextRoot = Rt(canvasGo, "DamageTextRoot");
+            ui.rewardUIRoot = Rt(canvasGo, "RewardUIRoot");
+            ui.rewardUIRoot.gameObject.SetActive(false);
+
+            var stageShow = UI(canvasGo, "StageShow");
+            ui.stageShowText = Label(stageShow, "StageShowText");
+            ui.stageShowManager = MenuAnim(stageShow, "StageShow");
+
+            // boss panel, KO banner
+            var boss = ui.bossUIObj = UI(canvasGo, "BossUI", typeof(BossUIManager));
+            ui.bossUIScr = boss.GetComponent<BossUIManager>();
+            ui.BossText = Ltt(boss, "BossText");
+            ui.BossSprite = UI<Image>(boss, "BossSprite");
+            boss.SetActive(false);
+            ui.BossKOUI = UI(canvasGo, "BossKOUI", typeof(CanvasGroup));
+            Label(ui.BossKOUI, "KOText", "K.O.");
+            ui.BossKOUI.SetActive(false);
+
+            // prefabs: HP bars and floating texts
+            ui.enemyHpBar = HpBarPrefab("EnemyHPBar", false);
+            ui.heroHpBar = HpBarPrefab("HeroHPBar", true);
+            ui.damageText = FloatTextPrefab("DamageText");
+            ui.damageTextStrike = FloatTextPrefab("DamageTextStrike");
+            ui.slowText = FloatTextPrefab("SlowText");
+            ui.normalText = FloatTextPrefab("NormalText");
+
+            // camp growth panels
+            ui.skillGrowthPanel = SkillGrowthPanel = GrowthPanel(canvasGo, "SkillGrowthPanel");
+            ui.weaponUpgradePanel = WeaponUpgradePanel = GrowthPanel(canvasGo, "WeaponUpgradePanel");
+            ui.relicUpgradePanel = RelicUpgradePanel = GrowthPanel(canvasGo, "RelicUpgradePanel");
+
+            BuildUpgradeUI(canvasGo, ev);
+            BuildPauseMenu(canvasGo, ev);
+            BuildGameOver(canvasGo, ev);
+
+            ev.SkillUI = UI(canvasGo, "SkillUI");
+            ev.SkillUI.SetActive(false);
+            var bossIntro = UI(canvasGo, "BossIntroUI");
+            ev.bossIntroUI = MenuAnim(bossIntro, "BossIntro");
+            bossIntro.SetActive(false);
+
+            BuildTutorial(canvasGo);
+            RegisterVoices();
+        }
+
+        // ---------------- audio ----------------
+        /// <summary>AudioManager's roots (the Music and Sound children of Managers) and the silent fallback source.</summary>
+        static void WireAudio()
+        {
+            var am = Gpc.audioManager;
+            am.musicRoot = am.transform.Find("Music").gameObject;
+            am.soundRoot = am.transform.Find("Sound").gameObject;
+            am.emptySource = Child(am.gameObject, "EmptySource", typeof(AudioSource)).GetComponent<AudioSource>();
+            am.emptySource.playOnAwake = false;
+        }
+
+        /// <summary>
+        /// The voice clips BossVoice and MerchantVoice load by address: the base file and the _EN one,
+        /// each clip named as the line (it is played by that name from the "Sound" label). Boss prefabs
+        /// made by the World area that have no lines get the boss lines.
+        /// </summary>
+        static void RegisterVoices()
+        {
+            foreach (var n in BossVoiceNames.Concat(MerchantVoiceNames))
+            {
+                Content.Add(VoicePath + n + ".WAV", Placeholders.Clip(n, 1.5f));
+                Content.Add(VoicePath + n + "_EN.WAV", Placeholders.Clip(n + "_EN", 1.5f));
+            }
+            foreach (var bv in PrefabRoot.GetComponentsInChildren<BossVoice>(true))
+            {
+                if (bv.introAudioBaseNames == null || bv.introAudioBaseNames.Length == 0) bv.introAudioBaseNames = new[] { BossVoiceNames[0] };
+                if (bv.phaseTransitionAudioBaseNames == null || bv.phaseTransitionAudioBaseNames.Length == 0) bv.phaseTransitionAudioBaseNames = new[] { BossVoiceNames[2] };
+                if (bv.deathAudioBaseNames == null || bv.deathAudioBaseNames.Length == 0) bv.deathAudioBaseNames = new[] { BossVoiceNames[3] };
+                if (bv.excutedAudioBaseNames == null || bv.excutedAudioBaseNames.Length == 0) bv.excutedAudioBaseNames = new[] { BossVoiceNames[4] };
+                if (bv.baseScr == null) bv.baseScr = bv.GetComponentInParent<Basic_CharactorController>();
+            }
+        }
+
+        // ---------------- HUD of one player ----------------
+        static PlayInGameInfo PlayerHud(GameObject parent, int index)
+        {
+            var go = UI(parent, "P" + (index + 1) + "Info", typeof(PlayInGameInfo));
+            var p = go.GetComponent<PlayInGameInfo>();
+            var hp = UI(go, "HP");
+            p.hpBack = Rt(hp, "HpBack");
+            p.hpMask = Rt(hp, "HpMask");
+            p.hpWhite = Rt(p.hpMask.gameObject, "HpWhite");
+            p.hpContent = Rt(p.hpMask.gameObject, "HpContent");
+            p.armorBack = Rt(hp, "ArmorBack");
+            p.armorContent = Rt(hp, "ArmorContent");
+            p.hpBlack = Rt(hp, "HpBlack");
+            p.hpLText = Ltt(hp, "HpText");
+            p.hpText = p.hpLText.GetComponent<Text>();
+            p.hpTextRect = (RectTransform)p.hpText.transform;
+
+            var weapons = UI(go, "Weapons");
+            p.weaponImage = new Image[3];
+            p.ammoText = new Text[3];
+            for (int i = 0; i < 3; i++)
+            {
+                p.weaponImage[i] = UI<Image>(weapons, "WeaponImage" + i);
+                p.ammoText[i] = Label(weapons, "AmmoText" + i);
+            }
+            p.ammoUI = new PlayInGameInfo.AmmoUI[2];
+            for (int i = 0; i < 2; i++)
+                p.ammoUI[i] = new PlayInGameInfo.AmmoUI { imageBack = UI<Image>(weapons, "AmmoBack" + i), image = UI<Image>(weapons, "Ammo" + i) };
+
+            var lv = UI(go, "Level");
+            p.lvText = Label(lv, "LvText", "1");
+            p.LvNumber = Number(lv, "LvNumber", p.lvText);
+            p.expBar = UI<Image>(lv, "ExpBar");
+
+            var slash = UI(go, "Slash");
+            p.slashCross = Rt(slash, "SlashCross");
+            p.slashEnergy = Label(slash, "SlashEnergy");
+            p.slashEnergyUI = Rt(slash, "SlashEnergyUI");
+            p.swordUI = Rt(slash, "SwordUI");
+            p.swordUIGreen = UI<Image>(p.swordUI.gameObject, "SwordGreen");
+            p.swordUIRed = UI<Image>(p.swordUI.gameObject, "SwordRed");
+            p.swordCircle = UI<Image>(p.swordUI.gameObject, "SwordCircle");
+
+            p.coin = Label(go, "Coin", "0");
+            var items = UI(go, "Items");
+            p.itemUI = new PlayerUIManager.ItemUI[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var slot = UI(items, "ItemSlot" + i);
+                p.itemUI[i] = new PlayerUIManager.ItemUI { container = slot, image = UI<Image>(slot, "Icon"), name = Label(slot, "Name"), ctrlText = Label(slot, "Keys") };
+            }
+
+            // crosshair with its reload ring, the execution frame, the combo counter
+            var cross = UI(go, "Crosshair", typeof(CrossHairPlay), typeof(ReloadProgressUI));
+            p.crosshair = (RectTransform)cross.transform;
+            p.crossHairPlay = cross.GetComponent<CrossHairPlay>();
+            p.crossHairPlay.idleClip = Placeholders.Anim("Crosshair_Idle", 0.5f, true);
+            p.crossHairPlay.shootClip = Placeholders.Anim("Crosshair_Shoot", 0.1f);
+            p.crossHairPlay.animator = AnimatorWith(cross, p.crossHairPlay.idleClip, p.crossHairPlay.shootClip);
+            var reload = p.crossHairPlay.myReloadSrc = cross.GetComponent<ReloadProgressUI>();
+            reload.crosshairRootObj = UI(cross, "CrossGraphic", typeof(Image));
+            reload.reloadRootObj = UI(cross, "ReloadRoot");
+            reload.reloadFillImage = UI<Image>(reload.reloadRootObj, "ReloadFill");
+            reload.reloadRootObj.SetActive(false);
+            reload.slashImage = UI(cross, "SlashImage", typeof(Image));
+            reload.slashImage.SetActive(false);
+            p.slashcrosshair = Rt(go, "SlashCrosshair");
+
+            var combo = UI(go, "SlashCombo", typeof(SlashComboUIMng));
+            var cm = p.slashComboUIMng = combo.GetComponent<SlashComboUIMng>();
+            cm.Root = UI(combo, "Root");
+            cm.textShower = Ltt(cm.Root, "ComboText");
+            cm.show = Placeholders.Anim("Combo_Show", 0.3f);
+            cm.newNumber = Placeholders.Anim("Combo_New", 0.2f);
+            cm.fade = Placeholders.Anim("Combo_Fade", 0.3f);
+            cm.animator = AnimatorWith(combo, cm.show, cm.newNumber, cm.fade);
+
+            p.skillHUD = UI(go, "SkillHUD", typeof(Image), typeof(SkillHUDManager)).GetComponent<SkillHUDManager>();
+            p.skillHUD.skillHUDPrefab = UIPrefab("SkillOneHUD", typeof(SkillOneHUD));
+            p.relicHUD = UI(go, "RelicHUD", typeof(Image), typeof(RelicHUDManager)).GetComponent<RelicHUDManager>();
+            p.relicHUD.relicHUDPrefab = RelicIconPrefab();
+            go.SetActive(false);
+            return p;
+        }
+
+        // ---------------- level-up cards ----------------
+        static void BuildUpgradeUI(GameObject canvasGo, InGameEvents ev)
+        {
+            var up = ev.UpgradeUI = UI(canvasGo, "UpgradeUI", typeof(UpgradeManager));
+            var mng = UpgradeMng = ev.upgradeManager = Gpc.upgradeManager = up.GetComponent<UpgradeManager>();
+            ev.UpUIAnima = MenuAnim(up, "UpgradeUI");
+            mng.titleText = Label(up, "Title");
+            mng.lvText = Label(up, "Level");
+            mng.hero1Image = UI<Image>(up, "Hero1Image");
+            mng.hero2Image = UI<Image>(up, "Hero2Image");
+            mng.strainSprite = new[] { Placeholders.Sprite("Strain_Red"), Placeholders.Sprite("Strain_Blue"), Placeholders.Sprite("Strain_Green") };
+            var reroll = ButtonOn(up, "RerollButton", () => mng.MoneyFreshPool());
+            mng.FreshText = Label(reroll.gameObject, "RerollText");
+            mng.skillPannels = new SkillPannel[3];
+            for (int i = 0; i < 3; i++) mng.skillPannels[i] = Card(up, i, mng);
+            up.SetActive(false);
+            BuildPerks();
+        }
+
+        static SkillPannel Card(GameObject parent, int i, UpgradeManager mng)
+        {
+            var go = UI(parent, "SkillCard" + i, typeof(Image), typeof(Button), typeof(SkillPannel), typeof(InstantButtonTrigger), typeof(ButtonManager));
+            var trig = go.GetComponent<InstantButtonTrigger>();
+            trig.normalClip = Placeholders.Anim("Card_Normal", 0.2f, true);
+            trig.highlightedClip = Placeholders.Anim("Card_Highlighted", 0.2f, true);
+            trig.selectedClip = Placeholders.Anim("Card_Selected", 0.3f);
+            trig.buttonAnimator = AnimatorWith(go, trig.normalClip, trig.highlightedClip, trig.selectedClip, Placeholders.Anim("Normal"),
+                Placeholders.Anim("Highlighted"), Placeholders.Anim("Pressed"), Placeholders.Anim("Selected"));
+            var bm = go.GetComponent<ButtonManager>();
+            bm.buttonTrigger = trig;
+            bm.myAnimator = trig.buttonAnimator;
+            var c = go.GetComponent<SkillPannel>();
+            c.upgradeMng = mng;
+            c.btm = bm;
+            c.skillNameText = Ltt(go, "SkillName").GetComponent<Text>();
+            c.levelText = Label(go, "LevelText");
+            c.skillContentText = Ltt(go, "SkillContent").GetComponent<Text>();
+            c.strainText = Label(go, "StrainText");
+            c.skillIcon = UI<Image>(go, "SkillIcon");
+            c.levelImage = Enumerable.Range(0, 3).Select(k => UI<Image>(go, "LevelPip" + k)).ToArray();
+            c.levelOnImage = Placeholders.Sprite("LevelPip_On");
+            c.levelOffImage = Placeholders.Sprite("LevelPip_Off");
+            return c;
+        }
+
+        // ---------------- pause menu ----------------
+        static void BuildPauseMenu(GameObject canvasGo, InGameEvents ev)
+        {
+            var pause = PauseMenu = ev.PausUI = UI(canvasGo, "PauseUI", typeof(CanvasGroup), typeof(HomeUIManager), typeof(PauseManager));
+            var home = ev.pauseScr = pause.GetComponent<HomeUIManager>();
+            var homeGo = UI(pause, "PauseHome", typeof(CanvasGroup));
+            home.homeCanvasGroup = homeGo.GetComponent<CanvasGroup>();
+            ButtonOn(homeGo, "ResumeButton", () => ev.PauseBack());
+            home.homeOptionUi = ButtonOn(homeGo, "OptionsButton", () => home.OpenOptionUI()).gameObject;
+            ButtonOn(homeGo, "SkillsButton", () => pause.GetComponent<PauseManager>().OpenskillPanelUI());
+            ButtonOn(homeGo, "RestartButton", () => Gpc.Restart());
+            ButtonOn(homeGo, "MenuButton", () => Gpc.InGameToMenu());
+            home.optionUI = UI(pause, "PauseOptions");
+            ButtonOn(home.optionUI, "OptionsBackButton", () => home.CloseOptionUI());
+            home.optionUI.SetActive(false);
+            var pm = pause.GetComponent<PauseManager>();
+            pm.skillPanel = UI(pause, "SkillPanel");
+            ButtonOn(pm.skillPanel, "SkillPanelBack", () => pm.CloseskillPanelUI());
+            pm.skillPanel.SetActive(false);
+
+            // hero portrait, level, active skills
+            var info = UI(pause, "CharacterInfo", typeof(PauseMenuCharacterInfo));
+            var ci = ev.pauseMng = info.GetComponent<PauseMenuCharacterInfo>();
+            ci.heroAvatarImage = UI<Image>(info, "Avatar");
+            ci.heroAvatarImageBack = UI<Image>(info, "AvatarBack");
+            ci.levelText = Label(info, "Level");
+            ci.levelSpriteScr = Number(info, "LevelNumber", ci.levelText);
+            ci.skillDisplays = Enumerable.Range(0, 2).Select(k => new PauseMenuCharacterInfo.SkillDisplayUI
+            {
+                skillIcon = UI<Image>(info, "Skill" + k + "Icon"),
+                skillNameText = Ltt(info, "Skill" + k + "Name").GetComponent<Text>(),
+                skillContentText = Ltt(info, "Skill" + k + "Content").GetComponent<Text>(),
+            }).ToArray();
+
+            // weapons, relics, mods in the backpack
+            var overlay = Rt(pause, "WindowsContainer");
+            var weapons = UI(pause, "Weapons");
+            PauseWeaponSlotRoots = new GameObject[3];
+            for (int i = 0; i < 3; i++)
+            {
+                var w = UI(weapons, "Weapon" + i, typeof(PauseUI_Weapon)).GetComponent<PauseUI_Weapon>();
+                w.number = i;
+                w.spr = UI<Image>(w.gameObject, "Icon");
+                w.wpName = Ltt(w.gameObject, "Name").GetComponent<Text>();
+                w.slotsRoot = PauseWeaponSlotRoots[i] = UI(w.gameObject, "Slots");
+            }
+            var relics = UI(pause, "Relics", typeof(Relic_Display_Manager)).GetComponent<Relic_Display_Manager>();
+            relics.relicIconPrefab = RelicIconPrefab();
+            relics.container = relics.transform;
+            relics.uiOverlayContainer = overlay;
+            var mods = UI(pause, "Mods", typeof(WeaponMod_Display_Manager)).GetComponent<WeaponMod_Display_Manager>();
+            mods.modIconPrefab = UIPrefab("PauseWeaponModOne", typeof(Image), typeof(PauseWeaponModOne));
+            var modOne = mods.modIconPrefab.GetComponent<PauseWeaponModOne>();
+            modOne.modImage = mods.modIconPrefab.GetComponent<Image>();
+            modOne.countText = Label(mods.modIconPrefab, "Count");
+            mods.tipPanelPrefab = TipPrefab();
+            mods.container = mods.transform;
+            mods.uiOverlayContainer = overlay;
+            var skillOne = UIPrefab("PauseSkillOne", typeof(Image), typeof(PauseSkillOne)).GetComponent<PauseSkillOne>();
+            skillOne.skillImage = skillOne.GetComponent<Image>();
+            skillOne.levelImage = Enumerable.Range(0, 3).Select(k => UI<Image>(skillOne.gameObject, "Pip" + k)).ToArray();
+            skillOne.tipPanelPrefab = TipPrefab();
+            pause.SetActive(false);
+        }
+
+        static void BuildGameOver(GameObject canvasGo, InGameEvents ev)
+        {
+            var go = ev.GameOverMenu = UI(canvasGo, "GameOverMenu", typeof(GameOverUIManager));
+            var g = go.GetComponent<GameOverUIManager>();
+            g.loseTitle = Label(go, "LoseTitle", "Defeat").gameObject;
+            g.winTitle = Label(go, "WinTitle", "Victory").gameObject;
+            g.firstSelect = ButtonOn(go, "RestartButton", () => Gpc.Restart()).gameObject;
+            ButtonOn(go, "MenuButton", () => Gpc.InGameToMenu());
+            go.SetActive(false);
+        }
+
+        // ---------------- tutorial ----------------
+        static void BuildTutorial(GameObject canvasGo)
+        {
+            var go = UI(canvasGo, "Tutorial", typeof(TutorialManager));
+            var t = TutorialMng = Gpc.tutorialMng = go.GetComponent<TutorialManager>();
+            t.tutorialUIParent = UI(go, "TutorialUI");
+            t.infoPanel = UI(t.tutorialUIParent, "InfoPanel");
+            t.tutorialInfoText = Label(t.infoPanel, "TutorialInfoText");
+            t.speakTextRoot = UI(t.tutorialUIParent, "SpeakRoot");
+            t.speakText = Label(t.speakTextRoot, "SpeakText");
+            t.tabText = Label(t.tutorialUIParent, "TabText");
+            t.tutorialUIParent.SetActive(false);
+            var input = Gpc.playerInput.actions;
+            t.pickItemAction = InputActionReference.Create(input.FindAction("Player/Excute"));
+            t.skipTextAction = InputActionReference.Create(input.FindAction("UI/Submit"));
+            t.skipAllDialogues = true;
+            t.tutorialSteps = new[]
+            {
+                Step(TutorialManager.TutorialTaskType.CompleteBasicMovement, 2, 0, 100101, input, "Player/Move"),
+                Step(TutorialManager.TutorialTaskType.KillEnemyWithPistol, 1, 0, 100102, input, "Player/Fire"),
+                Step(TutorialManager.TutorialTaskType.KillEnemyWithMelee, 1, 1, 100103, input, "Player/Excute"),
+            };
+            t.milestones = new TutorialManager.MilestoneData[0];
+            t.smallSoldier = TutorialSmallSoldier;
+            t.fatSoldier = TutorialFatSoldier;
+            t.bug = TutorialBug;
+            t.oldSoldier = TutorialOldSoldier;
+            t.oldSoldierInvicible = TutorialOldSoldierInvincible;
+            t.chest = TutorialChest;
+            t.portal = TutorialPortal;
+            t.portalOut = TutorialPortalOut;
+
+            // the opening comic: plays its clip, whose last frame calls FinishComic
+            var comic = t.comicUIPrefab = UIPrefab("ComicUI", typeof(ComicUISrc));
+            AnimatorWith(comic, Placeholders.Anim("Comic_Play", 3f).WithEvent(3f, "FinishComic"));
+        }
+
+        static TutorialManager.TutorialStep Step(TutorialManager.TutorialTaskType type, int countMax, int typeID, int textID, InputActionAsset input, string action)
+            => new TutorialManager.TutorialStep
+            {
+                taskType = type, countMax = countMax, typeID = typeID, titleTextID = 93, goalTextID = textID, infoTextID = textID * 10 + 1,
+                inputAction = new[] { InputActionReference.Create(input.FindAction(action)) }, speakTextID = new int[0],
+            };
+
+        // ---------------- small builders ----------------
+        static RectTransform Rt(GameObject parent, string name) => (RectTransform)UI(parent, name).transform;
+
+        /// <summary>A Text with its language script (the game sets such texts by string id).</summary>
+        static LegacyTextTransfer Ltt(GameObject parent, string name)
+            => UI(parent, name, typeof(Text), typeof(LegacyTextTransfer)).GetComponent<LegacyTextTransfer>();
+
+        static SpriteNumber Number(GameObject parent, string name, Text text)
+        {
+            var n = UI(parent, name, typeof(SpriteNumber)).GetComponent<SpriteNumber>();
+            n.Text = text;
+            n.numberImage = UI<Image>(n.gameObject, "Ones");
+            n.numberImage2 = UI<Image>(n.gameObject, "Tens");
+            n.sprData = ScriptableObject.CreateInstance<SpriteNumberDATA>();
+            n.sprData.name = "SpriteNumberData";
+            n.sprData.numberSprite = Enumerable.Range(0, 10).Select(d => Placeholders.Sprite("Number_" + d)).ToArray();
+            return n;
+        }
+
+        static MenuAnimaController MenuAnim(GameObject go, string prefix)
+        {
+            var m = go.AddComponent<MenuAnimaController>();
+            m.outIdleClip = Placeholders.Anim(prefix + "_OutIdle", 0.1f, true);
+            m.inClip = Placeholders.Anim(prefix + "_In", 0.25f);
+            m.quickInClip = Placeholders.Anim(prefix + "_QuickIn", 0.1f);
+            m.outClip = Placeholders.Anim(prefix + "_Out", 0.25f);
+            m.freshClip = Placeholders.Anim(prefix + "_Fresh", 0.25f);
+            m.animator = AnimatorWith(go, m.outIdleClip, m.inClip, m.quickInClip, m.outClip, m.freshClip);
+            return m;
+        }
+
+        static BuildingUIPanelController GrowthPanel(GameObject parent, string name)
+        {
+            var go = UI(parent, name, typeof(Canvas), typeof(GraphicRaycaster), typeof(CanvasGroup), typeof(BuildingUIPanelController));
+            var p = go.GetComponent<BuildingUIPanelController>();
+            p.canvas = go.GetComponent<Canvas>();
+            p.raycaster = go.GetComponent<GraphicRaycaster>();
+            p.canvasGroup = go.GetComponent<CanvasGroup>();
+            p.firstButton = ButtonOn(go, "CloseButton", () => p.ClosePanel()).gameObject;
+            return p;
+        }
+
+        /// <summary>A UI prefab (with a RectTransform) under the prefab root.</summary>
+        static GameObject UIPrefab(string name, params Type[] components)
+        {
+            var go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(PrefabRoot, false);
+            foreach (var t in components) go.AddComponent(t);
+            return go;
+        }
+
+        static GameObject HpBarPrefab(string name, bool hero)
+        {
+            var go = UIPrefab(name, typeof(RecyclableObject), typeof(EnemyHPBar));
+            var b = go.GetComponent<EnemyHPBar>();
+            b.isHeroBar = hero;
+            b.uiTrans = (RectTransform)go.transform;
+            b.root = UI(go, "Root");
+            b.nameText = Label(b.root, "Name");
+            b.blackBar = UI<Image>(b.root, "BlackBar");
+            b.healthBarInner = UI<Image>(b.root, "Inner");
+            b.healthBarWhite = UI<Image>(b.root, "White");
+            b.healthBarRed = UI<Image>(b.root, "Red");
+            b.hpValueText = Label(b.root, "HpValue");
+            b.hpValueTextShadow = Label(b.root, "HpValueShadow");
+            b.layerText = Label(b.root, "Layers");
+            b.breakLine = Rt(b.root, "BreakLine");
+            b.armorRoot = Rt(b.root, "Armor");
+            b.armorBackRect = Rt(b.armorRoot.gameObject, "ArmorBack");
+            b.armorFrontRect = Rt(b.armorRoot.gameObject, "ArmorFront");
+            return go;
+        }
+
+        static GameObject FloatTextPrefab(string name)
+        {
+            var go = UIPrefab(name, typeof(Text), typeof(LegacyTextTransfer), typeof(DamageShower));
+            var d = go.GetComponent<DamageShower>();
+            d.textBrowser = go.GetComponent<Text>();
+            d.textShower = go.GetComponent<LegacyTextTransfer>();
+            d.uiTrans = (RectTransform)go.transform;
+            d.offSet = new Vector2(0.5f, 0.5f);
+            return go;
+        }
+
+        static GameObject relicIconPrefab, tipPrefab;
+        static GameObject RelicIconPrefab()
+        {
+            if (relicIconPrefab != null) return relicIconPrefab;
+            var go = relicIconPrefab = UIPrefab("PauseRelicOne", typeof(Image), typeof(PauseRelicOne));
+            var r = go.GetComponent<PauseRelicOne>();
+            r.relicImage = go.GetComponent<Image>();
+            r.countText = Label(go, "Count");
+            r.tipPanelPrefab = TipPrefab();
+            return go;
+        }
+
+        static GameObject TipPrefab()
+        {
+            if (tipPrefab != null) return tipPrefab;
+            tipPrefab = UIPrefab("TipPanel", typeof(Image));
+            Label(tipPrefab, "TitleText");
+            Label(tipPrefab, "ContentText");
+            return tipPrefab;
+        }
+
+        // ---------------- perks ----------------
+        static void BuildPerks()
+        {
+            PerkPrefabs.Clear();
+        }
+    }
+}
