@@ -26,6 +26,17 @@ namespace Play
 
         public static void Build()
         {
+            // the tutorial's spawns (read by the InGame area's TutorialManager); its chest is the Items area's
+            var e = SceneBuilder.EnemyPrefabs;
+            SceneBuilder.TutorialSmallSoldier = e[1001];
+            SceneBuilder.TutorialFatSoldier = e[1002];
+            SceneBuilder.TutorialBug = e[1003];
+            SceneBuilder.TutorialOldSoldier = e[1004];
+            var undying = Unit(1004, "OldSoldierInvincible", Basic_CharactorController.unitType.Elite, AI("OldSoldierAI", EnemyAIData.AIAttackType.CloseTo), Rifle(), 10f, false);
+            undying.GetComponent<Basic_CharactorController>().unDead = true;
+            SceneBuilder.TutorialOldSoldierInvincible = undying;
+            SceneBuilder.TutorialPortal = SceneBuilder.PortalPrefab;
+            SceneBuilder.TutorialPortalOut = WorldMap.PortalOut();
             // the units were made with the chapter data (BuildMap); the shelf gets its art now
             WorldParts.Fill();
         }
@@ -248,7 +259,7 @@ namespace Play
         /// character child, one weapon on a weapon root, AI with seeker and destination setter,
         /// attack and skill managers, water splashes, and its drops.
         /// </summary>
-        static GameObject Unit(int id, string name, Basic_CharactorController.unitType type, EnemyAIData ai, WeaponScriptObject weapon, float speed)
+        static GameObject Unit(int id, string name, Basic_CharactorController.unitType type, EnemyAIData ai, WeaponScriptObject weapon, float speed, bool listed = true)
         {
             var go = Body(name, 2, type, new[] { weapon }, speed, typeof(AIUnit_Basic), typeof(Seeker), typeof(AIDestinationSetter),
                 typeof(AI_AttackManager), typeof(CharacterWaterEffects));
@@ -278,7 +289,7 @@ namespace Play
             var water = go.GetComponent<CharacterWaterEffects>();
             water.walkSplashPrefab = WorldParts.Effect("WalkSplash");
             water.idleSplashPrefab = WorldParts.Effect("IdleSplash");
-            SceneBuilder.EnemyPrefabs[id] = go;
+            if (listed) SceneBuilder.EnemyPrefabs[id] = go;
             return go;
         }
 

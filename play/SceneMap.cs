@@ -398,6 +398,15 @@ namespace Play
             return go;
         });
 
+        /// <summary>The tutorial's way out: a portal that resets the run to its start (backToMenu).</summary>
+        public static GameObject PortalOut() => Once("Door_Out", () =>
+        {
+            var go = UnityEngine.Object.Instantiate(Portal(), WorldParts.Shelf);
+            go.name = "Door_Out";
+            go.GetComponent<Door_Basic>().backToMenu = true;
+            return go;
+        });
+
         /// <summary>The portal to the next map: an operable door that plays its exit clip.</summary>
         static GameObject Portal() => Once("Door_Basic", () =>
         {
@@ -446,6 +455,7 @@ namespace Play
     public static class WorldParts
     {
         static GameObject shelf;
+        public static Transform Shelf => shelf.transform;
         static readonly Dictionary<string, GameObject> made = new Dictionary<string, GameObject>();
 
         public static void Begin()
