@@ -410,7 +410,8 @@ namespace Game.Tests
             Assert.False(crate.gameObject.activeSelf);
             GameHost.Run(0.2f);
             Assert.Contains(Object.FindObjectsOfType<Coin_Basic>(), c => Vector2.Distance(c.transform.position, crate.transform.position) < 4f);
-            // trees keep the walls around them from breaking
+            // trees stand on the map and keep the walls around them from breaking
+            Assert.NotEmpty(Object.FindObjectsOfType<TreeWallBlocker>());
             foreach (var tree in Object.FindObjectsOfType<TreeWallBlocker>())
                 foreach (var w in tree.processedWalls) Assert.False(w.GetComponent<WallBrickSetting>().canBeDestroy);
             // weather: the storm starts rain and darkens the light; clouds drift over the map

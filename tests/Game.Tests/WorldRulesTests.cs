@@ -108,13 +108,16 @@ namespace Game.Tests
             Assert.True(border.gameObject.activeSelf);
             Assert.False(border.canBeDestroy);
             Assert.Equal(1, map.mapArray2D[0, 10]);
-            foreach (var tree in Object.FindObjectsOfType<TreeWallBlocker>())
-                foreach (var w in tree.processedWalls)
-                {
-                    var brick = w.GetComponent<WallBrickSetting>();
-                    CharatorController2D.Battle.TriggerExplosion(hero, 1, brick.transform, 1f, 1, 0, null, true, true);
-                    Assert.True(w.activeSelf);
-                }
+            // a tree put on the ground beside a wall keeps that wall from breaking
+            var treePrefab = map.chapterData.envirData.envirSet.Select(e => e.objType).First(o => o.GetComponent<TreeWallBlocker>());
+            var wall = map.mapObjArray.Select(w => w.GetComponent<WallBrickSetting>())
+                .First(b => b.gameObject.activeSelf && b.isCol && CharatorController2D.Battle.IsDestructibleWall(b) && b.mapXY.x > 2 && map.mapArray2D[(int)b.mapXY.x + 1, (int)b.mapXY.y] != 1);
+            var tree = Object.Instantiate(treePrefab, wall.transform.position + new Vector3(map.cellWidth, 0f, 0f), Quaternion.identity, map.environments.transform);
+            GameHost.Run(0.1f);
+            Assert.Contains(wall.gameObject, tree.GetComponent<TreeWallBlocker>().processedWalls);
+            CharatorController2D.Battle.TriggerExplosion(hero, 1, wall.transform, 1f, 1, 0, null, true, true);
+            Assert.True(wall.gameObject.activeSelf);
+            Assert.Equal(1, map.mapArray2D[(int)wall.mapXY.x, (int)wall.mapXY.y]);
             // a drop far from the hero stays put until the area is cleared, then flies to the hero
             var coinBag = Object.Instantiate(WorldEnemiesCoinBag(), hero.transform.position + new Vector3(30f, 0f, 0f), Quaternion.identity, map.dropThings.transform);
             coinBag.GetComponent<DropPackage>().InitAndDrop();
