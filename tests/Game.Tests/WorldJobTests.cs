@@ -75,8 +75,9 @@ namespace Game.Tests
         }
 
         // ---------------- J6 ----------------
+        /// <summary>The chests are the Items area's (put through SceneBuilder.ChestData).</summary>
         [Fact]
-        public void J6_each_map_plan_gives_walls_and_a_walkable_grid_joining_the_hero_to_the_enemies()
+        public void J6_each_map_plan_gives_walls_and_a_walkable_grid_joining_the_hero_to_the_enemies_with_chests_on_the_ground()
         {
             var map = StartStage();
             var chapter = SceneBuilder.Gpc.chapterManager.chapterData[0];
@@ -101,6 +102,9 @@ namespace Game.Tests
                     Assert.True(path != null && Vector2.Distance(path.endPoint, e.transform.position) < map.cellWidth, plan + ": path to " + e.name);
                     foreach (var node in path.path) Assert.True(node.Walkable);
                 }
+                // the chapter's chests stand on open ground
+                Assert.NotEmpty(map.enemyPutter.inGameChest);
+                Assert.All(map.enemyPutter.inGameChest, c => Assert.True(Floor(map, c.transform.position), plan + ": chest on floor"));
                 // the hero's 3x3 birth area is clear ground; the fog mask (twice the map) is on the fog's material
                 Assert.True(Vector2.Distance(map.heroBirthPlace, map.heroP1.transform.position) < map.cellWidth);
                 Assert.True(map.Is3x3AreaWalkable(map.heroBirthPlace));

@@ -37,8 +37,9 @@ namespace Game.Tests
             Assert.All(path.path, n => Assert.True(n.Walkable));
         }
 
+        /// <summary>The store's merchant is the Items area's (put through SceneBuilder.NpcData).</summary>
         [Fact]
-        public void Enemies_are_put_by_kind_within_their_counts_with_values_toward_the_boss_and_a_store_stage_holds_them_back()
+        public void Enemies_are_put_by_kind_within_their_counts_with_values_toward_the_boss_and_a_store_stage_holds_them_back_until_its_campfire_is_used()
         {
             var map = StartStage();
             var cm = SceneBuilder.Gpc.chapterManager;
@@ -69,6 +70,14 @@ namespace Game.Tests
             Assert.NotNull(Object.FindObjectOfType<CampFire>());
             Assert.False(map.enemyPutter.enemies.activeSelf);
             Assert.Equal(0.3f, map.areaLight.GetComponent<UnityEngine.Rendering.Universal.Light2D>().intensity, 3);
+            // using the campfire ends the rest: the light comes back, the enemies wake, the merchant leaves
+            var seller = map.enemyPutter.Npcs.GetComponent<NpcManager>().seller;
+            Assert.NotNull(seller);
+            Object.FindObjectOfType<CampFire>().GetComponent<BeOperational>().DoOption(map.heroP1);
+            GameHost.Run(0.5f);
+            Assert.True(map.enemyPutter.enemies.activeSelf);
+            Assert.Equal(1f, map.areaLight.GetComponent<UnityEngine.Rendering.Universal.Light2D>().intensity);
+            Assert.True(seller == null);
         }
 
         [Fact]
