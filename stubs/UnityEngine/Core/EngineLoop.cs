@@ -10,7 +10,11 @@ namespace UnityEngine
 {
     public static partial class EngineLoop
     {
-        static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        /// <summary>The behaviours having each per-frame message, with the message bound to them.</summary>
+        sealed class Entry { public MonoBehaviour mb; public Action call; public long seq; }
+        static readonly string[] frameMessages = { "FixedUpdate", "Update", "LateUpdate" };
+        static readonly List<Entry>[] frameLists = { new List<Entry>(), new List<Entry>(), new List<Entry>() };
+        static long registered;
         static readonly List<MonoBehaviour> startQueue = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<Object> destroyQueue = new List<Object>();
@@ -29,10 +33,17 @@ namespace UnityEngine
         {
             var attr = mb.GetType().GetCustomAttribute<DefaultExecutionOrder>(true);
             mb.executionOrder = attr?.order ?? 0;
-            behaviours.Add(mb);
+            long seq = registered++;
+            for (int i = 0; i < frameMessages.Length; i++)
+            {
+                var m = Messages.Find(mb.GetType(), frameMessages[i], 0);
+                if (m == null) continue;
+                Action call = m.ReturnType == typeof(void) ? (Action)m.CreateDelegate(typeof(Action), mb) : () => m.Invoke(mb, null);
+                frameLists[i].Add(new Entry { mb = mb, call = call, seq = seq });
+            }
             orderDirty = true;
         }
-        internal static void Unregister(MonoBehaviour mb) { behaviours.Remove(mb); startQueue.Remove(mb); }
+        internal static void Unregister(MonoBehaviour mb) { startQueue.Remove(mb); orderDirty = true; }
         internal static void QueueStart(MonoBehaviour mb) => startQueue.Add(mb);
         internal static void AddCoroutine(Coroutine c) => coroutines.Add(c);
         internal static void QueueDestroy(Object o) { if (!destroyQueue.Contains(o)) destroyQueue.Add(o); }
@@ -67,15 +78,16 @@ namespace UnityEngine
         /// <summary>Parts of the stand-in clear their state here on Reset.</summary>
         internal static event Action Resetting;
 
-        static MonoBehaviour[] Ordered()
+        static void SortFrameLists()
         {
-            if (orderDirty)
+            if (!orderDirty) return;
+            for (int i = 0; i < frameLists.Length; i++)
             {
-                var sorted = behaviours.Select((b, i) => (b, i)).OrderBy(p => p.b.executionOrder).ThenBy(p => p.i).Select(p => p.b).ToList();
-                behaviours.Clear(); behaviours.AddRange(sorted);
-                orderDirty = false;
+                var sorted = frameLists[i].Where(e => !e.mb.destroyed).OrderBy(e => e.mb.executionOrder).ThenBy(e => e.seq).ToList();
+                frameLists[i].Clear();
+                frameLists[i].AddRange(sorted);
             }
-            return behaviours.ToArray();
+            orderDirty = false;
         }
 
         static void RunStarts()
@@ -95,14 +107,20 @@ namespace UnityEngine
             }
         }
 
-        static void CallAll(string message)
+        /// <summary>Calls one per-frame message on every started, active and enabled behaviour having it.</summary>
+        static void CallAll(int message)
         {
-            foreach (var mb in Ordered())
+            SortFrameLists();
+            var list = frameLists[message];
+            int count = list.Count; // behaviours added during the pass start next frame
+            for (int k = 0; k < count && k < list.Count; k++)
             {
+                var e = list[k];
+                var mb = e.mb;
                 if (!mb.started || mb.destroyed || !mb.isActiveAndEnabled) continue;
-                var m = Messages.Find(mb.GetType(), message, 0);
-                if (m == null) continue;
-                Safe(() => m.Invoke(mb, null));
+                try { e.call(); }
+                catch (TargetInvocationException x) { ReportException(x.InnerException ?? x); }
+                catch (Exception x) { ReportException(x); }
             }
         }
 
@@ -169,20 +187,20 @@ namespace UnityEngine
             {
                 Time.BeginFixedStep();
                 RunStarts();
-                CallAll("FixedUpdate");
+                CallAll(0);
                 Safe(() => PhysicsStep(Time.fixedDeltaTime));
                 ResumeCoroutines(Coroutine.Wait.FixedUpdate);
                 Time.EndFixedStep();
             }
             Safe(() => InputUpdate());
             RunStarts();
-            CallAll("Update");
+            CallAll(1);
             RunTimers();
             ResumeCoroutines(Coroutine.Wait.NextFrame);
             context.RunPosted();
             Safe(() => AnimationUpdate(Time.deltaTime));
             RunStarts();
-            CallAll("LateUpdate");
+            CallAll(2);
             ResumeCoroutines(Coroutine.Wait.EndOfFrame);
             ProcessDestroys();
         }
@@ -215,7 +233,8 @@ namespace UnityEngine
         {
             foreach (var g in GameObject.All.Where(g => g.transform.parent == null).ToArray()) Safe(g.DestroyNow);
             GameObject.All.Clear();
-            behaviours.Clear(); startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear(); scheduled.Clear(); invokes.Clear();
+            foreach (var l in frameLists) l.Clear();
+            startQueue.Clear(); coroutines.Clear(); destroyQueue.Clear(); scheduled.Clear(); invokes.Clear();
             Exceptions.Clear();
             lock (context.posted) context.posted.Clear();
             Time.ResetClock();
