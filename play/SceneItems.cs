@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -170,13 +171,22 @@ namespace Play
             var storeItem = Pickup("StoreItem", typeof(StoreItem));
             storeItem.GetComponent<StoreItem>().itemPrefab = HealthPotionItem;
             storeItem.GetComponent<StoreItem>().spriteRenderer = storeItem.AddComponent<SpriteRenderer>();
-            var store = Shelf("Store", typeof(StoreManager));
+            storeItem.GetComponent<StoreItem>().failAudio = Placeholders.Clip("BuyFail");
+            // the merchant stands on the store's root; its mat below holds the goods (StoreManager lays them out on its bounds)
+            var store = Shelf("Store", typeof(SpriteRenderer), typeof(StoreManager), typeof(MerchantController), typeof(MerchantVoice));
+            store.GetComponent<SpriteRenderer>().sprite = Placeholders.Sprite("Merchant");
             var mat = Child(store, "Mats", typeof(SpriteRenderer));
-            mat.GetComponent<SpriteRenderer>().sprite = Placeholders.Sprite("StoreMat");
+            mat.GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(300, 230), new Rect(0, 0, 300, 230), new Vector2(0.5f, 0.5f), 100f);
+            mat.transform.localPosition = new Vector3(0f, -6f, 0f);
             mat.transform.localScale = new Vector3(4f, 3.524685f, 1f);
-            var merchant = Child(store, "Merchant", typeof(SpriteRenderer), typeof(MerchantController));
-            merchant.transform.localPosition = new Vector3(0f, 2.5f, 0f);
             store.GetComponent<StoreManager>().storeItemPrefab = storeItem;
+            var voice = store.GetComponent<MerchantVoice>();
+            voice.merchantController = store.GetComponent<MerchantController>();
+            var lines = Published<string[]>("MerchantVoiceNames") ?? new string[4];
+            voice.openingLineAudioBaseNames = new[] { lines[0] };
+            voice.purchaseSuccessAudioBaseNames = new[] { lines[1] };
+            voice.purchaseFailAudioBaseNames = new[] { lines[2] };
+            voice.departureAudioBaseNames = new[] { lines[3] };
             ShopPrefabs["StoreManager"] = store;
 
             var gacha = Shop<GachaMachine>().GetComponent<GachaMachine>();
@@ -192,6 +202,119 @@ namespace Play
             tableGacha.machineRenderer = tableGacha.GetComponent<SpriteRenderer>();
             tableGacha.dropMutation = false;
             Shop<WeaponUpgradeStation>();
+
+            LinkOtherAreas(weapons);
+        }
+
+        /// <summary>A field another area publishes on SceneBuilder, looked up by name so each area also builds alone.</summary>
+        static T Published<T>(string field) where T : class
+            => typeof(SceneBuilder).GetField(field, BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as T;
+
+        /// <summary>The links to the Heroes, World and InGame areas' objects, set from here since Items builds last.</summary>
+        static void LinkOtherAreas(List<WeaponScriptObject> weapons)
+        {
+            // the shots: the heroes' bullet (the handgun's) fired by each weapon's own emitters
+            var handgun = Published<WeaponScriptObject>("Handgun");
+            var bullet = handgun?.bullet?.GetComponentInChildren<BulletCreate>(true)?.bullet;
+            foreach (var w in weapons)
+            {
+                if (bullet != null) w.bullet = Launcher(w.name.Substring(7) + "Shot", bullet, w.multibullets, w.fireRandomRange);
+                if (handgun != null) { w.gunFire = handgun.gunFire; w.chargeStartAudio = handgun.chargeStartAudio; w.chargeEndAudio = handgun.chargeEndAudio; }
+            }
+            if (handgun != null)
+            {
+                var list = Gpc.audioManager.GetComponent<WeaponDataManager>().allWeaponAssets;
+                if (!list.Contains(handgun)) list.Insert(0, handgun);
+            }
+
+            // the heroes' relic inventory and weapon popups (the one on the ground beside the one in hand)
+            foreach (var hero in Published<GameObject[]>("Heroes") ?? new GameObject[0])
+            {
+                if (hero.GetComponent<Basic_RelicInventory>() == null) hero.AddComponent<Basic_RelicInventory>();
+                var getter = hero.GetComponent<Item_Getter>();
+                if (getter == null || getter.getWeaponUI == null || getter.weaponInfo != null) continue;
+                var canvas = getter.getWeaponUI.parent.gameObject;
+                var inHand = WeaponInfo(canvas, "WeaponInfo_InHand", getter, true, null);
+                getter.weaponInfo = WeaponInfo(canvas, "WeaponInfo_Ground", getter, false, inHand);
+            }
+
+            // the map's reward chests, the chests put on each map, the store stage's merchant
+            var putter = Published<EnemyPutter>("Putter");
+            if (putter != null)
+                putter.rewardChests = new[] { "DataTableChest", "CustomWeightedChest", "Item_RelicRewardChest", "RelicSlotChest" }.Select(n => ChestPrefabs[n]).ToArray();
+            var chestData = Published<ChapterChestData>("ChestData");
+            if (chestData != null)
+                chestData.chestSet = chestData.chestSet.Concat(new[] { "UniversalChest", "Item_Chest", "RelicChest", "ChestChallenge" }.Select(n => ChestPrefabs[n])
+                    .Concat(new[] { "GachaMachine", "GachaTableMachine", "WeaponUpgradeStation" }.Select(n => ShopPrefabs[n]))
+                    .Select(p => new ChapterChestData.chesttSetting
+                    {
+                        chestType = p, countRange = new Vector2(0, 1), maxCount = 1, birPrc = 2, birPrcFast = 100,
+                        mySurroundType = ChapterChestData.chesttSetting.surroundType.无, mapType = ChapterChestData.chesttSetting.surroundType.空地,
+                    })).ToArray();
+            var npcData = Published<ChapterNPCData>("NpcData");
+            if (npcData != null)
+                npcData.npcSet = npcData.npcSet.Concat(new[] { new ChapterNPCData.npcSetting { npcType = ShopPrefabs["StoreManager"], value = 1f, minCount = 1, maxCount = 1 } }).ToArray();
+
+            // the pause menu's four mod slots under each weapon entry (slot 3 takes overlimit mods), and its weapon popup
+            var slotRoots = Published<GameObject[]>("PauseWeaponSlotRoots") ?? new GameObject[0];
+            var pauseMenu = Published<GameObject>("PauseMenu");
+            var pauseInfo = pauseMenu != null ? WeaponInfo(pauseMenu, "WeaponInfo_Pause", null, true, null) : null;
+            foreach (var root in slotRoots)
+            {
+                var entry = root.GetComponentInParent<PauseUI_Weapon>(true);
+                if (entry == null) continue;
+                if (entry.weaponScr == null) entry.weaponScr = pauseInfo;
+                for (int i = 0; i < 4; i++)
+                {
+                    var slot = UI(root, "ModSlot" + i, typeof(Image), typeof(UI_WeaponModSlot)).GetComponent<UI_WeaponModSlot>();
+                    slot.parentWeaponUI = entry;
+                    slot.slotIndex = i;
+                    slot.modIcon = UI<Image>(slot.gameObject, "ModIcon");
+                    ((RectTransform)slot.transform).anchoredPosition = new Vector2(120f + 70f * i, -40f);
+                }
+            }
+        }
+
+        /// <summary>A shot: a pooled emitter group with one emitter per bullet, fanned over the weapon's spread.</summary>
+        static GameObject Launcher(string name, GameObject bullet, int count, float spread)
+        {
+            var go = Shelf(name, typeof(BulletsCreate), typeof(RecyclableObject));
+            var group = go.GetComponent<BulletsCreate>();
+            group.bullets = new List<GameObject>();
+            group.bounceTime = -1;
+            group.isMadHit = -1;
+            for (int i = 0; i < count; i++)
+            {
+                var emitter = Child(go, "Emitter" + i, typeof(BulletCreate));
+                if (count > 1) emitter.transform.localRotation = Quaternion.Euler(0f, 0f, Mathf.Lerp(-spread, spread, i / (count - 1f)));
+                var e = emitter.GetComponent<BulletCreate>();
+                e.fatherScr = group;
+                e.bullet = bullet;
+                e.randomAngleRange = count > 1 ? spread / count : 0f;
+            }
+            return go;
+        }
+
+        /// <summary>A weapon card: box, quality, name, rarity, picture and the five stat lines.</summary>
+        static WeaponInfoUI WeaponInfo(GameObject parent, string name, Item_Getter getter, bool inHand, WeaponInfoUI other)
+        {
+            var go = UI(parent, name, typeof(WeaponInfoUI));
+            var w = go.GetComponent<WeaponInfoUI>();
+            w.inhand = inHand;
+            w.itemGetter = getter;
+            w.weaponInfo_inHand = other;
+            w.weaponInfoRoot = UI(go, "Root").GetComponent<RectTransform>();
+            var root = w.weaponInfoRoot.gameObject;
+            Text Line(string n) => UI(root, n, typeof(Text), typeof(LegacyTextTransfer)).GetComponent<Text>();
+            w.getWeapon = new WeaponInfoUI.WeaponInfo
+            {
+                boxImage = UI<Image>(root, "Box"), qualityImage = UI<Image>(root, "Quality"), Image = UI<Image>(root, "Picture"),
+                Name = Line("Name"), Rare = Line("Rare"), Atk = Line("Atk"), Ammo = Line("Ammo"), Interval = Line("Crit"),
+                CritAmount = Line("CritAmount"), Scattering = Line("Scattering"), handle = Label(root, "Handle"),
+            };
+            w.rareSpr = Enumerable.Range(0, 5).Select(q => Placeholders.Sprite("WeaponBox_" + q)).ToArray();
+            root.SetActive(false);
+            return w;
         }
 
         // ---------------- helpers ----------------

@@ -1,0 +1,367 @@
+// Job tests of the Items area (shared/jobs.md J15-J20): a run is started as the player starts it,
+// then the chests, shops, drops and items the map would place are put beside the hero, and the
+// player walks up and presses the interaction key (E), uses items (F), opens the pause menu and
+// drags mods. Results are read from the game's own state.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using GlobalSettings;
+using Play;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.InputSystem;
+using Xunit;
+using Xunit.Abstractions;
+
+namespace Game.Tests
+{
+    public static class ItemPlayer
+    {
+        public static MapCreator Map => GamePlaySettings.mapScr;
+
+        /// <summary>A map object (chest, shop, drop) put on open floor a few units from the hero, as the map puts it.</summary>
+        public static GameObject Put(Basic_CharactorController hero, GameObject prefab, float dist = 4f)
+        {
+            var go = UnityEngine.Object.Instantiate(prefab, HeroPlayer.Spot(hero.transform.position, dist), Quaternion.identity, Map.chests.transform);
+            GameHost.Run(0.1f);
+            return go;
+        }
+
+        /// <summary>The hero walks up to it (stands beside it) and presses E.</summary>
+        public static void Use(Basic_CharactorController hero, GameObject target)
+        {
+            hero.transform.position = target.transform.position + new Vector3(0.8f, 0f, 0f);
+            GameHost.Run(0.3f);
+            HeroPlayer.Press(Key.E);
+            GameHost.Run(0.3f);
+        }
+
+        /// <summary>What has been thrown out onto the map (chest and shop output), once it has landed.</summary>
+        public static List<T> Dropped<T>() where T : Component
+        {
+            GameHost.Run(1.5f);
+            return Map.dropThings.GetComponentsInChildren<T>().ToList();
+        }
+
+        public static void Seed() => UnityEngine.Random.InitState(12345);
+
+        /// <summary>The global id (tables' Global_ID) of what a thrown-out pickup holds.</summary>
+        public static int IdOf(Component c) => c is Item_Weapon w ? w.weaponData.id : c is RelicContainer r ? r.relicData.nameID
+            : c is WeaponModContainer m ? m.modData.modID : ((ItemContainer)c).itemPrefab.GetComponent<ItemUse>().nameID;
+
+        /// <summary>Every pickup lying on the map after its throw (weapons, relics, mods, usable items), by its global id.</summary>
+        public static List<int> DroppedIds()
+        {
+            GameHost.Run(1.5f);
+            return Map.dropThings.GetComponentsInChildren<Component>().Where(c => c is Item_Weapon || c is RelicContainer || c is WeaponModContainer || c is ItemContainer)
+                .Select(IdOf).ToList();
+        }
+
+        public static Basic_Weapon Held(Basic_CharactorController h) => h.weapon_Scr[h.weapon_Active];
+    }
+
+    public class ItemJobTests
+    {
+        [Fact]
+        public void J16_a_dropped_weapon_has_a_quality_its_card_shows_it_the_hero_takes_it_swaps_it_and_upgrades_it()
+        {
+            var hero = HeroPlayer.StartRun();
+            ItemPlayer.Seed();
+
+            // a shotgun on the ground: its quality is rolled and its damage scaled by it
+            var shotgun = ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[8089]).GetComponent<Item_Weapon>();
+            Assert.InRange(shotgun.level, 0, 4);
+            Assert.Equal(8, shotgun.ammo);
+
+            // beside it the card pops up with its stats; E takes it into the free slot 2
+            hero.transform.position = shotgun.transform.position + Vector3.right;
+            GameHost.Run(0.3f);
+            var card = hero.itemGetter.weaponInfo;
+            Assert.True(card.weaponInfoRoot.gameObject.activeSelf, "the weapon card shows");
+            Assert.Equal($"Attack:{shotgun.writeDamage}×5", card.getWeapon.Atk.text);
+            int level = shotgun.level;
+            HeroPlayer.Press(Key.E);
+            Assert.Equal(1, hero.weapon_Active);
+            Assert.Equal(8089, ItemPlayer.Held(hero).weaponID);
+            Assert.Equal(level, ItemPlayer.Held(hero).Dofire.level);
+
+            // a rifle fills slot 3; then an SMG is swapped for the rifle in hand, which is thrown down
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[8090]));
+            Assert.Equal(new[] { 8088, 8089, 8090 }, hero.weapon_Scr.Select(w => w.weaponID));
+            var smg = ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[8091]).GetComponent<Item_Weapon>();
+            ItemPlayer.Use(hero, smg.gameObject);
+            Assert.Equal(8091, ItemPlayer.Held(hero).weaponID);
+            Assert.Equal(8090, smg.weaponData.id);
+
+            // the upgrade station: coins for one quality step, damage rolled for the new quality
+            hero.backPackScr.coin = 1000;
+            var held = ItemPlayer.Held(hero);
+            int before = held.Dofire.level;
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ShopPrefabs["WeaponUpgradeStation"]));
+            Assert.Equal(before + 1, held.Dofire.level);
+            Assert.Equal(1000 - new[] { 150, 200, 300, 400 }[before], hero.backPackScr.coin);
+        }
+    
+        [Fact]
+        public void J15_relics_from_a_chest_a_sale_the_slot_machine_and_the_inventory_are_owned_listed_and_work_on_the_next_map()
+        {
+            var map = WorldJobTests.StartStage();
+            var hero = map.hero1Scr;
+            ItemPlayer.Seed();
+            var pack = hero.backPackScr;
+            pack.coin = 1000;
+
+            // the relic chest takes its 50 coins and throws out a free relic; E takes it and its buff
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["RelicChest"]));
+            Assert.Equal(950, pack.coin);
+            var free = ItemPlayer.Dropped<RelicContainer>().Single();
+            var first = free.relicData;
+            ItemPlayer.Use(hero, free.gameObject);
+            Assert.Equal(950, pack.coin);
+            Assert.Equal(new[] { first }, pack.ownedRelics);
+            Assert.NotNull(hero.buffManager.FindBuff(first.buffPrefab.name));
+
+            // a meat can for sale costs its price
+            var sale = ItemPlayer.Put(hero, SceneBuilder.Gpc.relicPrefab);
+            sale.GetComponent<RelicContainer>().Initialize(Content.MeatCan);
+            ItemPlayer.Use(hero, sale);
+            Assert.Equal(870, pack.coin);
+            Assert.Contains(Content.MeatCan, pack.ownedRelics);
+
+            // the slot machine: the reels roll with the game paused; a card's button gives that relic, free
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["RelicSlotChest"]));
+            Assert.True(GamePlaySettings.isPause);
+            var reels = GamePlaySettings.inGameEvents.inGameUI.rewardUIRoot.GetComponentInChildren<RelicStoreManager>();
+            GameHost.Run(2.7f);
+            UIInput.Click(reels.uiSlots[0].selectButton.gameObject);
+            Assert.False(GamePlaySettings.isPause);
+            var won = ItemPlayer.Dropped<RelicContainer>().Single();
+            Assert.True(won.isFree);
+            ItemPlayer.Use(hero, won.gameObject);
+            Assert.Equal(3, pack.ownedRelics.Count);
+            Assert.Equal(870, pack.coin);
+
+            // the relic inventory: a relic lying in the world is bought with E in its reach (legacy input)
+            var world = ItemPlayer.Put(hero, Content.AmmoBox.worldRelicPrefab);
+            hero.transform.position = world.transform.position;
+            GameHost.Run(0.2f);
+            HeroPlayer.Press(Key.E);
+            Assert.Equal(790, pack.coin);
+            Assert.Equal(1, hero.GetComponent<Basic_RelicInventory>().ownedRelics[Content.AmmoBox]);
+            Assert.NotNull(hero.buffManager.FindBuff("RelicBuff_AmmoBox"));
+
+            // the next map: each meat can heals 20, each ammo box refills a fifth of every magazine, each agreement pays 5% interest
+            int Count(int id) => pack.ownedRelics.Count(r => r.nameID == id);
+            hero.healthReal = 40;
+            var gun = hero.weapon_Scr[0];
+            gun.Dofire.ammoRoomNow = 1;
+            int coins = pack.coin;
+            map.enemyPutter.putDoors(1, new List<Vector2>());
+            WorldJobTests.TakePortal();
+            Assert.Equal(Mathf.Min(hero.healthMax, 40 + 20 * Count(7020)), hero.healthReal);
+            Assert.Equal(Mathf.Min(gun.Dofire.ammoRoom, 1 + Mathf.RoundToInt(gun.Dofire.ammoRoom * 0.2f * Count(7021))), gun.Dofire.ammoRoomNow);
+            Assert.Equal(coins + (Count(7037) > 0 ? Mathf.Max(1, Mathf.FloorToInt(coins * 0.05f * Count(7037))) : 0), pack.coin);
+
+            // the pause menu lists one icon per kind of relic owned
+            GameHost.Run(1f);
+            HeroPlayer.Press(Key.Escape);
+            GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
+            var icons = UnityEngine.Object.FindObjectOfType<Relic_Display_Manager>().GetComponentsInChildren<PauseRelicOne>();
+            Assert.Equal(pack.ownedRelics.Select(r => r.nameID).Distinct().Count(), icons.Length);
+        }
+        static void L(object x) => System.IO.File.AppendAllText("/work/tmp/items/log.txt", x + "\n");
+        [Fact]
+        public void J17_mods_are_bought_dragged_or_submitted_into_a_weapon_and_taken_out_and_each_changes_the_shots()
+        {
+            var hero = HeroPlayer.StartRun();
+            ItemPlayer.Seed();
+            var pack = hero.backPackScr;
+            pack.coin = 1000;
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[8089]));
+            var shotgun = hero.weapon_Scr[1];
+            var pistol = hero.weapon_Scr[0];
+
+            // bought off the ground for their price, into the backpack
+            foreach (var mod in new[] { Content.TwinBarrel, Content.HomingChip, Content.DrillBullet })
+            {
+                var m = ItemPlayer.Put(hero, SceneBuilder.Gpc.modPrefab);
+                m.GetComponent<WeaponModContainer>().Initialize(mod);
+                ItemPlayer.Use(hero, m);
+            }
+            Assert.Equal(1000 - 100 - 120 - 120, pack.coin);
+            Assert.Equal(3, pack.ownedWeaponMods.Count);
+
+            // pause menu, mouse: the twin barrel dragged onto the shotgun's first slot (+50% magazine), the drill onto its second
+            HeroPlayer.Press(Key.Escape);
+            GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
+            UI_WeaponModSlot Slot(int weapon, int index) => UnityEngine.Object.FindObjectsOfType<UI_WeaponModSlot>().First(x => x.parentWeaponUI.number == weapon && x.slotIndex == index);
+            PauseWeaponModOne Icon(WeaponModSO m) => UnityEngine.Object.FindObjectsOfType<PauseWeaponModOne>().First(i => i.GetModData() == m);
+            UIInput.Drag(Icon(Content.TwinBarrel).gameObject, Slot(1, 0).gameObject);
+            UIInput.Drag(Icon(Content.DrillBullet).gameObject, Slot(1, 1).gameObject);
+            Assert.Equal(new[] { Content.TwinBarrel, Content.DrillBullet, null, null }, shotgun._modManager.slots);
+            Assert.Equal(12, shotgun.Dofire.ammoRoom);
+            Assert.Equal(new[] { Content.HomingChip }, pack.ownedWeaponMods);
+
+            // gamepad: submit on the chip jumps to the first free slot, submit there installs it
+            var pad = InputTestDriver.AddGamepad();
+            EventSystem.current.SetSelectedGameObject(Icon(Content.HomingChip).gameObject);
+            UIInput.Submit();
+            var chipSlot = EventSystem.current.currentSelectedGameObject.GetComponent<UI_WeaponModSlot>();
+            UIInput.Submit();
+            var chipped = chipSlot.GetWeapon();
+            Assert.Equal(Content.HomingChip, chipped._modManager.slots[chipSlot.slotIndex]);
+            Assert.Empty(pack.ownedWeaponMods);
+            HeroPlayer.Press(Key.Escape);
+            GameHost.RunUntil(() => !GamePlaySettings.isPause, 1f, "the game again");
+
+            // twin barrel: each trigger pull fires a second shot (twice the pellets) and spends a second round
+            var enemy = HeroPlayer.Enemy(hero, 9f, hp: 2000);
+            HeroPlayer.Aim(enemy.transform.position);
+            int ammo = shotgun.Dofire.ammoRoomNow;
+            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+            Assert.Equal(10, ItemPlayer.Map.bullets.GetComponentsInChildren<Bullet_Basic>().Length);
+            Assert.Equal(ammo - 2, shotgun.Dofire.ammoRoomNow);
+
+            // drill: a pellet that hits stays in the enemy (off the map) and bites it again every 0.25 s
+            GameHost.RunUntil(() => enemy.healthReal < 2000, 1f, "a pellet to hit");
+            Assert.Contains(ItemPlayer.Map.bullets.GetComponentsInChildren<Bullet_Basic>(), b => b.transform.position.x == -999f);
+            int hp = enemy.healthReal;
+            GameHost.Run(0.6f);
+            Assert.True(enemy.healthReal < hp, "the drill keeps biting");
+
+            // homing chip: the chipped weapon's bullets track
+            GameHost.Run(1.5f);
+            HeroPlayer.Press(chipped == pistol ? Key.Digit1 : Key.Digit2);
+            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+            Assert.All(ItemPlayer.Map.bullets.GetComponentsInChildren<Bullet_Basic>(), b => Assert.True(b.isTracking));
+
+            // gamepad X on a filled slot takes the mod back out: the magazine is as before
+            HeroPlayer.Press(Key.Escape);
+            GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
+            EventSystem.current.SetSelectedGameObject(Slot(1, 0).gameObject);
+            InputTestDriver.Press(pad.buttonWest);
+            GameHost.Run(0.05f);
+            InputTestDriver.Release(pad.buttonWest);
+            Assert.Null(shotgun._modManager.slots[0]);
+            Assert.Equal(8, shotgun.Dofire.ammoRoom);
+            Assert.Equal(new[] { Content.TwinBarrel }, pack.ownedWeaponMods);
+        }
+        [Fact]
+        public void J17_every_mod_logic_changes_the_fire_mode_the_shots_or_what_a_hit_does()
+        {
+            var hero = HeroPlayer.StartRun();
+            ItemPlayer.Seed();
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[8089]));
+            var gun = hero.weapon_Scr[1];
+            var enemy = HeroPlayer.Enemy(hero, 9f, hp: 100000);
+            HeroPlayer.Aim(enemy.transform.position);
+            var shot = SceneBuilder.Handgun.bullet;
+            var sound = Placeholders.Clip("ModExtraShot");
+
+            // a mod running one logic (its custom action spawning 'spawn' on a hit), alone in the shotgun's first slot
+            void Install(string logic, int mode = -1, GameObject spawn = null, float value = 0f, AudioClip[] sounds = null)
+            {
+                var m = ScriptableObject.CreateInstance<WeaponModSO>();
+                m.modID = 6900;
+                m.overrideFireMode = mode;
+                m.logicScriptNames = new List<string> { logic };
+                m.extraFireSounds = sounds ?? new AudioClip[0];
+                m.effectGroups = new List<ModEffectGroup> { new ModEffectGroup {
+                    condition = new ModConditionConfig { type = ModConditionType.Constant },
+                    actions = new List<ModActionConfig> { new ModActionConfig { type = ModActionType.CustomLogic, effectPrefab = spawn, value = value } } } };
+                for (int i = 0; i < 4; i++) gun._modManager.slots[i] = null;
+                Assert.True(gun._modManager.TryInstallMod(m, 0));
+                gun.Dofire.ammoRoomNow = gun.Dofire.ammoRoom;
+                GameHost.Run(0.7f);
+            }
+            int Fire(float hold)
+            {
+                int before = gun.Dofire.ammoRoomNow;
+                HeroPlayer.Hold(HeroPlayer.Fire, hold);
+                GameHost.Run(0.7f);
+                return before - gun.Dofire.ammoRoomNow;
+            }
+            bool Spawned(Func<BulletsCreate, bool> match) => UnityEngine.Object.FindObjectsOfType<BulletsCreate>(true).Any(match);
+
+            Install("Mod_AutoFire", mode: 2);                       // automatic: fires while held
+            Assert.Equal(2, gun.Dofire.FireMode);
+            Assert.True(Fire(0.7f) >= 2);
+            Install("Mod_ChargeBurstSeven");                         // seven more rounds after each shot
+            Assert.Equal(8, Fire(0.05f));
+            Install("Mod_ChargeDelayedTwin");                        // a twin round 0.125 s after each shot
+            Assert.Equal(2, Fire(0.05f));
+            Install("Mod_ChargeConverter", mode: 6);                 // a charge gun with no charge time gets 0.75 s
+            Assert.Equal(0.75f, gun.Dofire.ChargeTime);
+            Assert.Equal(0, Fire(0.1f));
+            Assert.Equal(1, Fire(0.5f));
+            Install("Mod_Gatlin", mode: 5);                          // a gatling with no spin-up gets 0.5 s
+            Assert.Equal(0.5f, gun.Dofire.ChargeTime);
+            Install("Mod_ElectromagneticCoil");                      // charge on release, one more round per 0.25 s held
+            Assert.Equal(6, gun.Dofire.FireMode);
+            Assert.True(Fire(1.1f) >= 4);
+            Install("Mod_ParticleCompression");                      // charge: more damage and a bigger bullet per 0.2 s held
+            HeroPlayer.Hold(HeroPlayer.Fire, 0.5f);
+            var launcher = gun.Dofire.nowBulletLuncher.GetComponent<BulletsCreate>();
+            Assert.True(launcher.Damage > gun.Dofire.writeDamage && launcher.scale > 1f, "a compressed shot");
+            Install("Mod_GamblerResort");                            // the magazine's last round never misses
+            gun.Dofire.ammoRoomNow = 1;
+            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+            Assert.True(gun.Dofire.nowBulletLuncher.GetComponent<BulletsCreate>().sureStrike);
+            Install("Mod_ExtraSoundLogic", sounds: new[] { sound }); // the mod's own fire sound with each shot
+            Fire(0.05f);
+            Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(true), a => a.clip == sound);
+
+            // on a hit: split shots that spare the enemy hit, a gravity shot at the hit point with the action's damage
+            Install("Mod_AssassinAmmo", spawn: shot);
+            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+            GameHost.RunUntil(() => Spawned(b => b.ignoreTargetOnce == enemy.gameObject && b.isChildBullet), 1f, "a split shot");
+            Install("Mod_GravitySuppression", spawn: shot, value: 7f);
+            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+            GameHost.RunUntil(() => Spawned(b => b.Damage == 7 && b.scale == 0.5f && b.isChildBullet), 1f, "a gravity shot");
+        }
+        [Fact]
+        public void J18_every_chest_throws_out_an_item_of_its_table_or_pool_and_the_loot_history_counts_it()
+        {
+            var map = WorldJobTests.StartStage();
+            var hero = map.hero1Scr;
+            ItemPlayer.Seed();
+            var table = Tables.Master().Where(r => r.Level.Split('|').Contains("1") && r.Type != "Hero" && r.Type != "Mutation"
+                && UnlockDataManager.Instance.IsUnlockedByAddress(r.SOAddress)).Select(r => r.Global_ID).ToList();
+            List<int> Open(string chest) { ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs[chest])); var ids = ItemPlayer.DroppedIds(); foreach (Transform t in map.dropThings.transform) UnityEngine.Object.Destroy(t.gameObject); return ids; }
+
+            // the master table's chest: one unlocked item of this chapter's rows, recorded in the loot history (its weight halves)
+            var fromTable = Assert.Single(Open("DataTableChest"));
+            Assert.Contains(fromTable, table);
+            var row = Tables.Master().First(r => r.Global_ID == fromTable);
+            Assert.Equal(row.Weight * 0.5f, LootManager.Instance.GetDynamicWeight(fromTable, row.Type, row.Weight));
+
+            // the weighted chest: two draws from its own list (shotgun, meat can, health potion)
+            var weighted = Open("CustomWeightedChest");
+            Assert.Equal(2, weighted.Count);
+            Assert.All(weighted, id => Assert.Contains(id, new[] { 8089, 7020, 7101 }));
+
+            // the universal chest: one of its relics, weapons, mods or usable items
+            var pools = new[] { 7020, 7021, 7037, 8089, 8090, 8091, 6001, 6002, 6003, 7101, 7102 };
+            Assert.Contains(Assert.Single(Open("UniversalChest")), pools);
+
+            // the item chest: one of its prefabs, and a research point
+            int points = GamePlaySettings.inGameEvents.rPointSave;
+            Assert.Contains(Assert.Single(Open("Item_Chest")), new[] { 8089, 8090, 8091, 7101 });
+            Assert.Equal(points + 1, GamePlaySettings.inGameEvents.rPointSave);
+
+            // the challenge chest: E calls the chapter's elites; once they and every living body near it (the hero too:
+            // one layer holds heroes and enemies) are dead or gone, it opens by itself
+            var challenge = ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["ChestChallenge"]);
+            int enemies = map.enemyPutter.inGameEnemy.Count;
+            ItemPlayer.Use(hero, challenge);
+            Assert.Empty(ItemPlayer.DroppedIds());
+            Assert.Equal(enemies + 6, map.enemyPutter.inGameEnemy.Count);
+            Assert.All(map.enemyPutter.inGameEnemy.Skip(enemies), e => Assert.Equal(Basic_CharactorController.unitType.Elite, e.GetComponent<Basic_CharactorController>().myUnitType));
+            foreach (var e in map.enemyPutter.inGameEnemy.Where(e => e != null && Vector2.Distance(e.transform.position, challenge.transform.position) < 16f).ToList())
+                WorldJobTests.HitUntil(e.GetComponent<Basic_CharactorController>(), () => !e.GetComponent<Basic_CharactorController>().isAlive);
+            hero.transform.position = HeroPlayer.Spot(challenge.transform.position, 17f);
+            GameHost.RunUntil(() => challenge.GetComponent<ChestChallenge>().isFinished, 2f, "the challenge to end");
+            Assert.Contains(Assert.Single(ItemPlayer.DroppedIds()), pools);
+        }
+    }
+}
