@@ -69,6 +69,8 @@ namespace Play
             var grenade = GrenadeItem.GetComponent<Grenade>();
             grenade.nameID = 7102; grenade.price = 40; grenade.itemSprite = Placeholders.Sprite("Grenade");
             Thrown(GrenadeItem.GetComponent<Throw_Basic>(), height: 1f, up: 20f);
+            // Grenade.UseItem always throws at 4 × its 30 maximum force, so the ground drag sets the range: about 10 units
+            GrenadeItem.GetComponent<Throw_Basic>().groundDrag = 12f;
             var fuse = GrenadeItem.GetComponent<FxLifeTime>();
             fuse.lifeTime = 1.2f; fuse.deadCreate = blast;
             Content.Add("UsableItem/Grenade", GrenadeItem);

@@ -422,8 +422,8 @@ public class Item_Getter : MonoBehaviour
         {
             // A revived partner returns with half of max health (integer division if the fields
             // are ints) and 2 s of invulnerability.
-            _targetTeammate.healthReal = _targetTeammate.healthMax / 2;
             _targetTeammate.ResetControllerState();
+            _targetTeammate.healthReal = _targetTeammate.healthMax / 2;
             _targetTeammate.QuickInvicibleForTime(2f);
             // The longer cooldown stops the same held press from picking up an item right after
             // the revive.

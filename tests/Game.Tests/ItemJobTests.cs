@@ -169,7 +169,6 @@ namespace Game.Tests
             var icons = UnityEngine.Object.FindObjectOfType<Relic_Display_Manager>().GetComponentsInChildren<PauseRelicOne>();
             Assert.Equal(pack.ownedRelics.Select(r => r.nameID).Distinct().Count(), icons.Length);
         }
-        static void L(object x) => System.IO.File.AppendAllText("/work/tmp/items/log.txt", x + "\n");
         [Fact]
         public void J17_mods_are_bought_dragged_or_submitted_into_a_weapon_and_taken_out_and_each_changes_the_shots()
         {
@@ -362,6 +361,135 @@ namespace Game.Tests
             hero.transform.position = HeroPlayer.Spot(challenge.transform.position, 17f);
             GameHost.RunUntil(() => challenge.GetComponent<ChestChallenge>().isFinished, 2f, "the challenge to end");
             Assert.Contains(Assert.Single(ItemPlayer.DroppedIds()), pools);
+        }
+        [Fact]
+        public void J19_the_merchant_the_cloud_shop_and_the_gacha_machines_take_coins_for_items_and_refuse_too_few()
+        {
+            var hero = HeroPlayer.StartRun();
+            ItemPlayer.Seed();
+            var pack = hero.backPackScr;
+            var map = ItemPlayer.Map;
+
+            // the merchant lays out goods from the master table on its mat, priced for the chapter
+            var store = ItemPlayer.Put(hero, SceneBuilder.ShopPrefabs["StoreManager"], 8f);
+            GameHost.Run(0.5f);
+            var goods = store.GetComponentsInChildren<StoreItem>();
+            Assert.Equal(3, goods.Length);
+            int refused = 0, sold = 0;
+            var merchant = store.GetComponent<MerchantController>();
+            merchant.OnPurchaseFailNotEnoughMoney += () => refused++;
+            merchant.OnPurchaseSuccess += () => sold++;
+
+            // too few coins: refused, nothing changes hands
+            pack.coin = 0;
+            ItemPlayer.Use(hero, goods[0].gameObject);
+            Assert.Equal(1, refused);
+            Assert.True(goods[0] != null && goods[0].GetComponent<BeOperational>().canBeOption);
+
+            // enough: the price is paid and the item is thrown out
+            pack.coin = 500;
+            int price = goods[0].finalPrice;
+            ItemPlayer.Use(hero, goods[0].gameObject);
+            Assert.Equal(500 - price, pack.coin);
+            Assert.Equal(1, sold);
+            Assert.Single(ItemPlayer.DroppedIds());
+
+            // the gacha machine: 50 coins a pull, then 75; a pull it cannot pay is refused
+            pack.coin = 200;
+            var gacha = ItemPlayer.Put(hero, SceneBuilder.ShopPrefabs["GachaMachine"]);
+            ItemPlayer.Use(hero, gacha);
+            Assert.Equal(150, pack.coin);
+            ItemPlayer.Use(hero, gacha);
+            Assert.Equal(75, pack.coin);
+            pack.coin = 100;
+            ItemPlayer.Use(hero, gacha);
+            Assert.Equal(100, pack.coin);
+            Assert.Equal(3, ItemPlayer.DroppedIds().Count);
+
+            // the table gacha: one pull for 50 coins gives a table item (or its fallback potion)
+            foreach (Transform t in map.dropThings.transform) UnityEngine.Object.Destroy(t.gameObject);
+            var tableGacha = ItemPlayer.Put(hero, SceneBuilder.ShopPrefabs["GachaTableMachine"]);
+            ItemPlayer.Use(hero, tableGacha);
+            Assert.Equal(50, pack.coin);
+            var pulled = Assert.Single(ItemPlayer.DroppedIds());
+            Assert.Contains(pulled, Tables.Master().Select(r => r.Global_ID));
+
+            // the cloud shop (a reward chest): three cards roll with the game paused; the first card's item is given free
+            foreach (Transform t in map.dropThings.transform) UnityEngine.Object.Destroy(t.gameObject);
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["Item_RelicRewardChest"]));
+            Assert.True(GamePlaySettings.isPause);
+            var shop = GamePlaySettings.inGameEvents.inGameUI.rewardUIRoot.GetComponentInChildren<DataTableStoreManager>();
+            GameHost.RunUntil(() => shop.recycleButton.gameObject.activeSelf, 8f, "the cards to stop");
+            UIInput.Click(shop.uiSlots[0].selectButton.gameObject);
+            Assert.False(GamePlaySettings.isPause);
+            Assert.Contains(Assert.Single(ItemPlayer.DroppedIds()), Tables.Master().Select(r => r.Global_ID));
+            Assert.Equal(50, pack.coin);
+        }
+        [Fact]
+        public void J20_items_go_into_the_bag_are_chosen_used_and_thrown_and_a_partner_is_revived()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1));
+            MenuPlayer.ToMenu();
+            MenuPlayer.StartRun(players: 2);
+            GamePlaySettings.SetEnemyCanAttack(true);
+            GameHost.Run(3.2f);
+            var map = ItemPlayer.Map;
+            var (p1, p2) = (map.hero1Scr, map.hero2Scr);
+            var bag = p1.itemManager;
+            GameObject Item(GameObject use)
+            {
+                var c = ItemPlayer.Put(p1, SceneBuilder.Gpc.itemContainerPrefab);
+                c.GetComponent<ItemContainer>().itemPrefab = use;
+                c.GetComponent<ItemContainer>().Initialize();
+                return c;
+            }
+            void Key(Key k) => HeroPlayer.Press(k);
+
+            // the bag: a potion and a grenade picked up with E; the first is chosen; R and Q move the choice
+            ItemPlayer.Use(p1, Item(SceneBuilder.HealthPotionItem));
+            ItemPlayer.Use(p1, Item(SceneBuilder.GrenadeItem));
+            Assert.Equal(new[] { SceneBuilder.HealthPotionItem, SceneBuilder.GrenadeItem }, bag.items);
+            Assert.Equal(0, bag.currentSelectedItemIndex);
+            Key(UnityEngine.InputSystem.Key.R);
+            Assert.Equal(1, bag.currentSelectedItemIndex);
+            Key(UnityEngine.InputSystem.Key.Q);
+            Assert.Equal(0, bag.currentSelectedItemIndex);
+
+            // use (F): the potion heals 30 and leaves the bag
+            p1.healthReal = 40;
+            Key(UnityEngine.InputSystem.Key.F);
+            Assert.Equal(70, p1.healthReal);
+            Assert.Equal(new[] { SceneBuilder.GrenadeItem }, bag.items);
+
+            // throw (F): the grenade flies toward the aim and blows up beside the enemy there
+            var enemy = HeroPlayer.Enemy(p1, 9f, hp: 200);
+            HeroPlayer.Aim(enemy.transform.position);
+            Key(UnityEngine.InputSystem.Key.F);
+            Assert.Empty(bag.items);
+            Assert.Equal(-1, bag.currentSelectedItemIndex);
+            GameHost.RunUntil(() => enemy.healthReal < 200, 2f, "the grenade's blast");
+
+            // a full bag (three items): the fourth takes the chosen slot and the old item is left on the ground
+            for (int i = 0; i < 3; i++) ItemPlayer.Use(p1, Item(SceneBuilder.HealthPotionItem));
+            var swap = Item(SceneBuilder.GrenadeItem);
+            ItemPlayer.Use(p1, swap);
+            Assert.Equal(new[] { SceneBuilder.GrenadeItem, SceneBuilder.HealthPotionItem, SceneBuilder.HealthPotionItem }, bag.items);
+            Assert.Equal(SceneBuilder.HealthPotionItem, swap.GetComponent<ItemContainer>().itemPrefab);
+
+            // co-op revive: P1 holds E beside the fallen P2 for two seconds; P2 stands up with half its health
+            p2.GetInjuerd(10000, enemy, 0f, Vector2.zero, DamageType.Firearm, ElementType.Normal, false, true);
+            GameHost.Run(1f);
+            Assert.False(p2.isAlive);
+            p1.transform.position = p2.transform.position + Vector3.right;
+            GameHost.Run(0.3f);
+            Assert.StartsWith("[E] Revive P2", p1.itemGetter.promptText.text);
+            InputTestDriver.Press(UnityEngine.InputSystem.Key.E);
+            GameHost.Run(1.5f);
+            Assert.False(p2.isAlive);
+            GameHost.Run(0.8f);
+            InputTestDriver.Release(UnityEngine.InputSystem.Key.E);
+            Assert.True(p2.isAlive);
+            Assert.Equal(p2.healthMax / 2, p2.healthReal);
         }
     }
 }
