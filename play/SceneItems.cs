@@ -272,7 +272,7 @@ namespace Play
                     slot.parentWeaponUI = entry;
                     slot.slotIndex = i;
                     slot.modIcon = UI<Image>(slot.gameObject, "ModIcon");
-                    ((RectTransform)slot.transform).anchoredPosition = new Vector2(120f + 70f * i, -40f);
+                    ((RectTransform)slot.transform).anchoredPosition = new Vector2(120f + 70f * i, -40f - 90f * entry.number);
                 }
             }
         }

@@ -27,10 +27,10 @@ namespace Game.Tests
             return go;
         }
 
-        /// <summary>The hero walks up to it (stands beside it) and presses E.</summary>
+        /// <summary>The hero walks onto it (so it is the nearest thing to take) and presses E.</summary>
         public static void Use(Basic_CharactorController hero, GameObject target)
         {
-            hero.transform.position = target.transform.position + new Vector3(0.8f, 0f, 0f);
+            hero.transform.position = target.transform.position;
             GameHost.Run(0.3f);
             HeroPlayer.Press(Key.E);
             GameHost.Run(0.3f);
