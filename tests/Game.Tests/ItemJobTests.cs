@@ -11,7 +11,6 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
 using Xunit;
-using Xunit.Abstractions;
 
 namespace Game.Tests
 {
@@ -63,6 +62,78 @@ namespace Game.Tests
     public class ItemJobTests
     {
         [Fact]
+        public void J15_relics_from_a_chest_a_sale_the_slot_machine_and_the_inventory_are_owned_listed_and_work_on_the_next_map()
+        {
+            var map = WorldJobTests.StartStage();
+            var hero = map.hero1Scr;
+            ItemPlayer.Seed();
+            var pack = hero.backPackScr;
+            pack.coin = 1000;
+
+            // the relic chest takes its 50 coins and throws out a free relic; E takes it and its buff
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["RelicChest"]));
+            Assert.Equal(950, pack.coin);
+            var free = ItemPlayer.Dropped<RelicContainer>().Single();
+            var first = free.relicData;
+            ItemPlayer.Use(hero, free.gameObject);
+            Assert.Equal(950, pack.coin);
+            Assert.Equal(new[] { first }, pack.ownedRelics);
+            Assert.NotNull(hero.buffManager.FindBuff(first.buffPrefab.name));
+
+            // a meat can and an ammo box for sale cost their price
+            foreach (var relic in new[] { Content.MeatCan, Content.AmmoBox })
+            {
+                var sale = ItemPlayer.Put(hero, SceneBuilder.Gpc.relicPrefab);
+                sale.GetComponent<RelicContainer>().Initialize(relic);
+                ItemPlayer.Use(hero, sale);
+                Assert.Contains(relic, pack.ownedRelics);
+            }
+            Assert.Equal(790, pack.coin);
+
+            // the slot machine: the reels roll with the game paused; a card's button gives that relic, free
+            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["RelicSlotChest"]));
+            Assert.True(GamePlaySettings.isPause);
+            var reels = GamePlaySettings.inGameEvents.inGameUI.rewardUIRoot.GetComponentInChildren<RelicStoreManager>();
+            GameHost.Run(2.7f);
+            UIInput.Click(reels.uiSlots[0].selectButton.gameObject);
+            Assert.False(GamePlaySettings.isPause);
+            var won = ItemPlayer.Dropped<RelicContainer>().Single();
+            Assert.True(won.isFree);
+            ItemPlayer.Use(hero, won.gameObject);
+            Assert.Equal(4, pack.ownedRelics.Count);
+            Assert.Equal(790, pack.coin);
+
+            // the relic inventory: a relic lying in the world is bought with E in its reach (legacy input)
+            var world = ItemPlayer.Put(hero, Content.InvestmentAgreement.worldRelicPrefab);
+            hero.transform.position = world.transform.position;
+            GameHost.Run(0.2f);
+            HeroPlayer.Press(Key.E);
+            Assert.Equal(640, pack.coin);
+            Assert.Equal(1, hero.GetComponent<Basic_RelicInventory>().ownedRelics[Content.InvestmentAgreement]);
+            Assert.NotNull(hero.buffManager.FindBuff("RelicBuff_InvestmentAgreement"));
+
+            // the next map: each meat can heals 20, each ammo box refills a fifth of every magazine, each agreement
+            // in the backpack pays 5% interest (at least one coin, so also for the inventory's agreement)
+            int Count(int id) => pack.ownedRelics.Count(r => r.nameID == id);
+            hero.healthReal = 40;
+            var gun = hero.weapon_Scr[0];
+            gun.Dofire.ammoRoomNow = 1;
+            int coins = pack.coin;
+            map.enemyPutter.putDoors(1, new List<Vector2>());
+            WorldJobTests.TakePortal();
+            Assert.Equal(Mathf.Min(hero.healthMax, 40 + 20 * Count(7020)), hero.healthReal);
+            Assert.Equal(Mathf.Min(gun.Dofire.ammoRoom, 1 + Mathf.RoundToInt(gun.Dofire.ammoRoom * 0.2f * Count(7021))), gun.Dofire.ammoRoomNow);
+            Assert.Equal(coins + Mathf.Max(1, Mathf.FloorToInt(coins * 0.05f * Count(7037))), pack.coin);
+
+            // the pause menu lists one icon per kind of relic owned
+            GameHost.Run(1f);
+            HeroPlayer.Press(Key.Escape);
+            GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
+            var icons = UnityEngine.Object.FindObjectOfType<Relic_Display_Manager>().GetComponentsInChildren<PauseRelicOne>();
+            Assert.Equal(pack.ownedRelics.Select(r => r.nameID).Distinct().Count(), icons.Length);
+        }
+
+        [Fact]
         public void J16_a_dropped_weapon_has_a_quality_its_card_shows_it_the_hero_takes_it_swaps_it_and_upgrades_it()
         {
             var hero = HeroPlayer.StartRun();
@@ -102,73 +173,7 @@ namespace Game.Tests
             Assert.Equal(1000 - new[] { 150, 200, 300, 400 }[before], hero.backPackScr.coin);
         }
     
-        [Fact]
-        public void J15_relics_from_a_chest_a_sale_the_slot_machine_and_the_inventory_are_owned_listed_and_work_on_the_next_map()
-        {
-            var map = WorldJobTests.StartStage();
-            var hero = map.hero1Scr;
-            ItemPlayer.Seed();
-            var pack = hero.backPackScr;
-            pack.coin = 1000;
 
-            // the relic chest takes its 50 coins and throws out a free relic; E takes it and its buff
-            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["RelicChest"]));
-            Assert.Equal(950, pack.coin);
-            var free = ItemPlayer.Dropped<RelicContainer>().Single();
-            var first = free.relicData;
-            ItemPlayer.Use(hero, free.gameObject);
-            Assert.Equal(950, pack.coin);
-            Assert.Equal(new[] { first }, pack.ownedRelics);
-            Assert.NotNull(hero.buffManager.FindBuff(first.buffPrefab.name));
-
-            // a meat can for sale costs its price
-            var sale = ItemPlayer.Put(hero, SceneBuilder.Gpc.relicPrefab);
-            sale.GetComponent<RelicContainer>().Initialize(Content.MeatCan);
-            ItemPlayer.Use(hero, sale);
-            Assert.Equal(870, pack.coin);
-            Assert.Contains(Content.MeatCan, pack.ownedRelics);
-
-            // the slot machine: the reels roll with the game paused; a card's button gives that relic, free
-            ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["RelicSlotChest"]));
-            Assert.True(GamePlaySettings.isPause);
-            var reels = GamePlaySettings.inGameEvents.inGameUI.rewardUIRoot.GetComponentInChildren<RelicStoreManager>();
-            GameHost.Run(2.7f);
-            UIInput.Click(reels.uiSlots[0].selectButton.gameObject);
-            Assert.False(GamePlaySettings.isPause);
-            var won = ItemPlayer.Dropped<RelicContainer>().Single();
-            Assert.True(won.isFree);
-            ItemPlayer.Use(hero, won.gameObject);
-            Assert.Equal(3, pack.ownedRelics.Count);
-            Assert.Equal(870, pack.coin);
-
-            // the relic inventory: a relic lying in the world is bought with E in its reach (legacy input)
-            var world = ItemPlayer.Put(hero, Content.AmmoBox.worldRelicPrefab);
-            hero.transform.position = world.transform.position;
-            GameHost.Run(0.2f);
-            HeroPlayer.Press(Key.E);
-            Assert.Equal(790, pack.coin);
-            Assert.Equal(1, hero.GetComponent<Basic_RelicInventory>().ownedRelics[Content.AmmoBox]);
-            Assert.NotNull(hero.buffManager.FindBuff("RelicBuff_AmmoBox"));
-
-            // the next map: each meat can heals 20, each ammo box refills a fifth of every magazine, each agreement pays 5% interest
-            int Count(int id) => pack.ownedRelics.Count(r => r.nameID == id);
-            hero.healthReal = 40;
-            var gun = hero.weapon_Scr[0];
-            gun.Dofire.ammoRoomNow = 1;
-            int coins = pack.coin;
-            map.enemyPutter.putDoors(1, new List<Vector2>());
-            WorldJobTests.TakePortal();
-            Assert.Equal(Mathf.Min(hero.healthMax, 40 + 20 * Count(7020)), hero.healthReal);
-            Assert.Equal(Mathf.Min(gun.Dofire.ammoRoom, 1 + Mathf.RoundToInt(gun.Dofire.ammoRoom * 0.2f * Count(7021))), gun.Dofire.ammoRoomNow);
-            Assert.Equal(coins + (Count(7037) > 0 ? Mathf.Max(1, Mathf.FloorToInt(coins * 0.05f * Count(7037))) : 0), pack.coin);
-
-            // the pause menu lists one icon per kind of relic owned
-            GameHost.Run(1f);
-            HeroPlayer.Press(Key.Escape);
-            GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
-            var icons = UnityEngine.Object.FindObjectOfType<Relic_Display_Manager>().GetComponentsInChildren<PauseRelicOne>();
-            Assert.Equal(pack.ownedRelics.Select(r => r.nameID).Distinct().Count(), icons.Length);
-        }
         [Fact]
         public void J17_mods_are_bought_dragged_or_submitted_into_a_weapon_and_taken_out_and_each_changes_the_shots()
         {
@@ -245,6 +250,7 @@ namespace Game.Tests
             Assert.Equal(8, shotgun.Dofire.ammoRoom);
             Assert.Equal(new[] { Content.TwinBarrel }, pack.ownedWeaponMods);
         }
+
         [Fact]
         public void J17_every_mod_logic_changes_the_fire_mode_the_shots_or_what_a_hit_does()
         {
@@ -318,6 +324,7 @@ namespace Game.Tests
             HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
             GameHost.RunUntil(() => Spawned(b => b.Damage == 7 && b.scale == 0.5f && b.isChildBullet), 1f, "a gravity shot");
         }
+
         [Fact]
         public void J18_every_chest_throws_out_an_item_of_its_table_or_pool_and_the_loot_history_counts_it()
         {
@@ -362,6 +369,7 @@ namespace Game.Tests
             GameHost.RunUntil(() => challenge.GetComponent<ChestChallenge>().isFinished, 2f, "the challenge to end");
             Assert.Contains(Assert.Single(ItemPlayer.DroppedIds()), pools);
         }
+
         [Fact]
         public void J19_the_merchant_the_cloud_shop_and_the_gacha_machines_take_coins_for_items_and_refuse_too_few()
         {
@@ -425,6 +433,7 @@ namespace Game.Tests
             Assert.Contains(Assert.Single(ItemPlayer.DroppedIds()), Tables.Master().Select(r => r.Global_ID));
             Assert.Equal(50, pack.coin);
         }
+
         [Fact]
         public void J20_items_go_into_the_bag_are_chosen_used_and_thrown_and_a_partner_is_revived()
         {
