@@ -96,14 +96,15 @@ namespace Play
             WeaponDrops = weapons.ToDictionary(w => w.id, w => WeaponDrop("Drop_" + w.name.Substring(7), w.id));
 
             // ---- mutations (Mutation/*): level-up cards, cloned inactive under a card and activated there ----
-            var hpBuff = Shelf("Buff_VitalityEvolution", typeof(ValueBuff)).GetComponent<ValueBuff>();
-            hpBuff.duration = -1f;
-            hpBuff.Modifiers = new[] { new StatModifier { TargetStat = StatType.MoreHp, Type = ModifierType.FlatAdd, Value = 0f } };
-            var rebirth = Mutation<Skill_Rebirth>("Mutation/Rebirth", 2, strain.Red);
-            var vitality = Mutation<Skill_VitalityEvolution>("Mutation/VitalityEvolution", 93, strain.Green);
-            vitality.hpBuffPrefab = hpBuff.gameObject;
-            var wrath = Mutation<Skill_WrathfulStrike>("Mutation/WrathfulStrike", 94, strain.Blue);
-            wrath.wrathShockwavePrefabs = new GameObject[0];
+            var rebirth = Mutation<Skill_Rebirth>("Mutation/Rebirth", 2, strain.Red, null);
+            var vitality = Mutation<Skill_VitalityEvolution>("Mutation/VitalityEvolution", 93, strain.Green, s =>
+            {
+                var hpBuff = Shelf("Buff_VitalityEvolution", typeof(ValueBuff)).GetComponent<ValueBuff>();
+                hpBuff.duration = -1f;
+                hpBuff.Modifiers = new[] { new StatModifier { TargetStat = StatType.MoreHp, Type = ModifierType.FlatAdd, Value = 0f } };
+                s.hpBuffPrefab = hpBuff.gameObject;
+            });
+            var wrath = Mutation<Skill_WrathfulStrike>("Mutation/WrathfulStrike", 94, strain.Blue, s => s.wrathShockwavePrefabs = new GameObject[0]);
             var cards = new UpgradeSkill_Basic[] { rebirth, vitality, wrath };
             foreach (var c in cards) c.neighborAddresses = cards.Where(o => o != c).Select(o => o.mySOAddress).ToList();
 
@@ -397,8 +398,19 @@ namespace Play
             return go;
         }
 
-        static T Mutation<T>(string address, int skillNum, strain strain) where T : UpgradeSkill_Basic
+        /// <summary>
+        /// A table mutation's card. The InGame area builds a card for every mutation skill (PerkPrefabs, with the
+        /// prefabs each one spawns); when it has, that card is this address's asset, so the address has one card.
+        /// </summary>
+        static T Mutation<T>(string address, int skillNum, strain strain, Action<T> fill) where T : UpgradeSkill_Basic
         {
+            var perks = Published<Dictionary<string, GameObject>>("PerkPrefabs");
+            if (perks != null && perks.TryGetValue(typeof(T).Name, out var card))
+            {
+                card.GetComponent<T>().mySOAddress = address;
+                Content.Add(address, card);
+                return card.GetComponent<T>();
+            }
             var go = Shelf(address, typeof(UpgradeSkill_Pointer), typeof(T));
             go.SetActive(false);
             var skill = go.GetComponent<T>();
@@ -411,6 +423,7 @@ namespace Play
             skill.mySOAddress = address;
             skill.skillIcon = Placeholders.Sprite(address.Substring(9));
             skill.neighborAddresses = new List<string>();
+            fill?.Invoke(skill);
             Content.Add(address, go);
             return skill;
         }
