@@ -9,6 +9,7 @@ using System.Linq;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
+using static Play.SceneBuilder;
 
 namespace Play
 {
@@ -22,8 +23,6 @@ namespace Play
         /// <summary>The pause menu root, and the roots the Items area fills with weapon-mod slots (one per weapon entry).</summary>
         public static GameObject PauseMenu;
         public static GameObject[] PauseWeaponSlotRoots;
-        /// <summary>The camp's growth panels (SkillGrowth, Warehouse, RelicGrowth): others put their contents inside.</summary>
-        public static BuildingUIPanelController SkillGrowthPanel, WeaponUpgradePanel, RelicUpgradePanel;
         /// <summary>Tutorial spawns: the World area sets these in its build (it runs before this one).</summary>
         public static GameObject TutorialSmallSoldier, TutorialFatSoldier, TutorialBug, TutorialOldSoldier,
             TutorialOldSoldierInvincible, TutorialChest, TutorialPortal, TutorialPortalOut;
@@ -33,11 +32,21 @@ namespace Play
         public static readonly string[] BossVoiceNames = { "Boss_Intro", "Boss_Skill", "Boss_Phase", "Boss_Death", "Boss_Executed" };
         public static readonly string[] MerchantVoiceNames = { "Merchant_Hello", "Merchant_Thanks", "Merchant_NoMoney", "Merchant_Bye" };
 
+        static partial void BuildInGame() => InGameParts.Build();
+    }
+
+    /// <summary>The builders of the in-run part of the scene.</summary>
+
+    static class InGameParts
+    {
         const string VoicePath = "Assets/_GameAssets/_Audio/SFX/Unit/Enemy/BossVoice/";
 
-        static partial void BuildInGame()
+        public static void Build()
         {
             relicIconPrefab = tipPrefab = null;
+            shelf = new GameObject("InGamePrefabs");
+            shelf.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(shelf);
             var events = Root("InGameEvents", true, typeof(InGameEvents), typeof(InGameLogDisplay));
             var ev = InGameEventsScr = events.GetComponent<InGameEvents>();
             Gpc.inGameEvents = ev;
@@ -58,11 +67,13 @@ namespace Play
             ui.canvas = canvas;
             ui.canvasRectTransform = ev.inGameCanvas;
 
+            // The fight overlay (stage and time): the game hides it for loading, upgrades and pauses and shows it
+            // again only when those close, so the players' HUD blocks sit beside it on the canvas.
             var fight = ev.FightUI = UI(canvasGo, "FightUI");
             ui.stageAndTime = Label(fight, "StageAndTime");
             ui.FPSText = Label(fight, "FPSText");
             ui.crosshair = Rt(fight, "UICrosshair");
-            ui.playInGameInfos = new[] { PlayerHud(fight, 0), PlayerHud(fight, 1) };
+            ui.playInGameInfos = new[] { PlayerHud(canvasGo, 0), PlayerHud(canvasGo, 1) };
             ui.damageTextRoot = Rt(canvasGo, "DamageTextRoot");
             ui.rewardUIRoot = Rt(canvasGo, "RewardUIRoot");
             ui.rewardUIRoot.gameObject.SetActive(false);
@@ -89,10 +100,11 @@ namespace Play
             ui.slowText = FloatTextPrefab("SlowText");
             ui.normalText = FloatTextPrefab("NormalText");
 
-            // camp growth panels
-            ui.skillGrowthPanel = SkillGrowthPanel = GrowthPanel(canvasGo, "SkillGrowthPanel");
-            ui.weaponUpgradePanel = WeaponUpgradePanel = GrowthPanel(canvasGo, "WeaponUpgradePanel");
-            ui.relicUpgradePanel = RelicUpgradePanel = GrowthPanel(canvasGo, "RelicUpgradePanel");
+            // the camp's growth panels (the Menu area builds them under the InGame root)
+            var panels = Gpc.inGameRoot.GetComponentsInChildren<BuildingUIPanelController>(true);
+            ui.skillGrowthPanel = panels.FirstOrDefault(p => p.name == "SkillTreePanel");
+            ui.weaponUpgradePanel = panels.FirstOrDefault(p => p.name == "WarehousePanel");
+            ui.relicUpgradePanel = panels.FirstOrDefault(p => p.name == "RelicResearchPanel");
 
             BuildUpgradeUI(canvasGo, ev);
             BuildPauseMenu(canvasGo, ev);
@@ -106,6 +118,7 @@ namespace Play
 
             BuildTutorial(canvasGo);
             RegisterVoices();
+            FillShelf();
         }
 
         // ---------------- audio ----------------
@@ -120,24 +133,30 @@ namespace Play
         }
 
         /// <summary>
-        /// The voice clips BossVoice and MerchantVoice load by address: the base file and the _EN one,
-        /// each clip named as the line (it is played by that name from the "Sound" label). Boss prefabs
-        /// made by the World area that have no lines get the boss lines.
+        /// The voice clips BossVoice and MerchantVoice load by address: the base file and the _EN one, each
+        /// clip named as the line (it is played by that name from the "Sound" label). The lines are those
+        /// the voices already made name (the bosses of the World area), those given to voices with none,
+        /// and MerchantVoiceNames, for the merchant the Items area makes after this area.
         /// </summary>
         static void RegisterVoices()
         {
-            foreach (var n in BossVoiceNames.Concat(MerchantVoiceNames))
-            {
-                Content.Add(VoicePath + n + ".WAV", Placeholders.Clip(n, 1.5f));
-                Content.Add(VoicePath + n + "_EN.WAV", Placeholders.Clip(n + "_EN", 1.5f));
-            }
-            foreach (var bv in PrefabRoot.GetComponentsInChildren<BossVoice>(true))
+            var names = new HashSet<string>(BossVoiceNames.Concat(MerchantVoiceNames));
+            foreach (var bv in Resources.FindObjectsOfTypeAll<BossVoice>())
             {
                 if (bv.introAudioBaseNames == null || bv.introAudioBaseNames.Length == 0) bv.introAudioBaseNames = new[] { BossVoiceNames[0] };
                 if (bv.phaseTransitionAudioBaseNames == null || bv.phaseTransitionAudioBaseNames.Length == 0) bv.phaseTransitionAudioBaseNames = new[] { BossVoiceNames[2] };
                 if (bv.deathAudioBaseNames == null || bv.deathAudioBaseNames.Length == 0) bv.deathAudioBaseNames = new[] { BossVoiceNames[3] };
                 if (bv.excutedAudioBaseNames == null || bv.excutedAudioBaseNames.Length == 0) bv.excutedAudioBaseNames = new[] { BossVoiceNames[4] };
-                if (bv.baseScr == null) bv.baseScr = bv.GetComponentInParent<Basic_CharactorController>();
+                names.UnionWith(bv.introAudioBaseNames.Concat(bv.phaseTransitionAudioBaseNames).Concat(bv.deathAudioBaseNames).Concat(bv.excutedAudioBaseNames)
+                    .Concat(bv.skillVoices.SelectMany(m => m.audioBaseNames ?? new string[0])));
+            }
+            foreach (var mv in Resources.FindObjectsOfTypeAll<MerchantVoice>())
+                names.UnionWith(new[] { mv.openingLineAudioBaseNames, mv.purchaseSuccessAudioBaseNames, mv.purchaseFailAudioBaseNames, mv.departureAudioBaseNames }
+                    .Where(a => a != null).SelectMany(a => a));
+            foreach (var n in names)
+            {
+                Content.Add(VoicePath + n + ".WAV", Placeholders.Clip(n, 1.5f));
+                Content.Add(VoicePath + n + "_EN.WAV", Placeholders.Clip(n + "_EN", 1.5f));
             }
         }
 
@@ -422,17 +441,6 @@ namespace Play
             return m;
         }
 
-        static BuildingUIPanelController GrowthPanel(GameObject parent, string name)
-        {
-            var go = UI(parent, name, typeof(Canvas), typeof(GraphicRaycaster), typeof(CanvasGroup), typeof(BuildingUIPanelController));
-            var p = go.GetComponent<BuildingUIPanelController>();
-            p.canvas = go.GetComponent<Canvas>();
-            p.raycaster = go.GetComponent<GraphicRaycaster>();
-            p.canvasGroup = go.GetComponent<CanvasGroup>();
-            p.firstButton = ButtonOn(go, "CloseButton", () => p.ClosePanel()).gameObject;
-            return p;
-        }
-
         /// <summary>A UI prefab (with a RectTransform) under the prefab root.</summary>
         static GameObject UIPrefab(string name, params Type[] components)
         {
@@ -497,9 +505,211 @@ namespace Play
         }
 
         // ---------------- perks ----------------
+        /// <summary>The skill numbers the tables and strings give the three table mutations (2000+n names, 3000+n texts).</summary>
+        static readonly Dictionary<string, int> TableSkillNums = new Dictionary<string, int>
+        { ["Skill_Rebirth"] = 2, ["Skill_VitalityEvolution"] = 93, ["Skill_WrathfulStrike"] = 94 };
+
+        /// <summary>
+        /// One level-up card prefab per mutation skill (UpgradeSkill_Basic subclass): the skill with its
+        /// pointer, its values per level and the prefabs it spawns or gives (buffs, effects, drops, units),
+        /// kept inactive as SkillPannel.SetSlot expects (it wires the clone, then shows it). The table's
+        /// mutations are registered under their addresses ("Mutation/&lt;name&gt;").
+        /// </summary>
         static void BuildPerks()
         {
             PerkPrefabs.Clear();
+            var types = typeof(UpgradeSkill_Basic).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(UpgradeSkill_Basic))).OrderBy(t => t.Name);
+            int next = 100;
+            foreach (var t in types)
+            {
+                string shortName = t.Name.Substring("Skill_".Length);
+                var go = ShelfPrefab("Perk_" + shortName, typeof(UpgradeSkill_Pointer));
+                go.SetActive(false);
+                var skill = (UpgradeSkill_Basic)go.AddComponent(t);
+                var pointer = go.GetComponent<UpgradeSkill_Pointer>();
+                pointer.myCode = skill;
+                skill.pointerSrc = pointer;
+                skill.skillNum = TableSkillNums.TryGetValue(t.Name, out int num) ? num : next++;
+                skill.myStrain = (strain)(47 + skill.skillNum % 3);
+                skill.skillElementType = ElementOf(shortName);
+                skill.skillIcon = Placeholders.Sprite("PerkIcon_" + shortName);
+                skill.mySOAddress = "Mutation/" + shortName;
+                PerkValues(skill, shortName);
+                PerkPrefabSlots(skill, shortName);
+                PerkPrefabs[t.Name] = go;
+                Content.Add(skill.mySOAddress, go);
+            }
+            var table = TableSkillNums.Keys.Select(k => "Mutation/" + k.Substring(6)).ToList();
+            foreach (var k in TableSkillNums.Keys)
+                PerkPrefabs[k].GetComponent<UpgradeSkill_Basic>().neighborAddresses = table.Where(a => a != "Mutation/" + k.Substring(6)).ToList();
+            // the Menu area's skill-tree nodes show these cards
+            foreach (var node in Gpc.inGameRoot.GetComponentsInChildren<UnlockNodeUI>(true))
+                if (node.skillPrefab == null && PerkPrefabs.TryGetValue("Skill_" + node.soAddress.Replace("Mutation/", ""), out var card)) node.skillPrefab = card;
+        }
+
+        static ElementType ElementOf(string n) =>
+            n.Contains("Flame") || n.Contains("Blaz") || n.Contains("Ember") || n.Contains("Rebirth") ? ElementType.Burn :
+            n.Contains("Frost") ? ElementType.Ice :
+            n.Contains("Lightning") || n.Contains("Storm") || n.Contains("Thunder") || n.Contains("Electr") || n.Contains("Magnetic") ? ElementType.Lightning :
+            n.Contains("Corros") || n.Contains("Blight") || n.Contains("Toxic") || n.Contains("Infect") ? ElementType.Nuclear :
+            n.Contains("Gale") || n.Contains("Wind") || n.Contains("Void") ? ElementType.Wind : ElementType.Normal;
+
+        static void Set(object o, string field, object value) => o.GetType().GetField(field).SetValue(o, value);
+
+        /// <summary>The per-level values the inspector gives the skills whose arrays have no default.</summary>
+        static void PerkValues(UpgradeSkill_Basic s, string n)
+        {
+            switch (n)
+            {
+                case "BlazingEdge": Set(s, "trigRate", new[] { 0.3f, 0.4f, 0.5f }); Set(s, "buffTime", new[] { 3f, 4f, 5f }); Set(s, "stackTime", new[] { 3, 4, 5 }); break;
+                case "ThunderboltBlade": Set(s, "trigRate", new[] { 0.3f, 0.4f, 0.5f }); Set(s, "linkTime", new[] { 2, 3, 4 }); break;
+                case "LightningBurst": Set(s, "chainCount", new[] { 2, 3, 4 }); break;
+                case "Singlehanded": Set(s, "ammoUpRate", new[] { 20f, 35f, 50f }); break;
+                case "Weaponeer": Set(s, "addRate", new[] { 20f, 30f, 40f }); Set(s, "killCountMax", 3); break;
+                case "FlameExecution": Set(s, "pathFireDuration", new[] { 2f, 3f, 4f }); Set(s, "targetLayer", (LayerMask)LayerMask.GetMask("Alive")); break;
+                case "MagneticCircuit": Set(s, "itemLayer", (LayerMask)LayerMask.GetMask("Item")); break;
+            }
+        }
+
+        /// <summary>
+        /// The prefab slots of a skill: buffs (a slot named for a buff), ally units (worms), drops (packages of
+        /// ammo, health, shield, crystal pickups), the weapon drop, and the effects it spawns (one named prefab
+        /// per slot; level arrays hold it at every level).
+        /// </summary>
+        static void PerkPrefabSlots(UpgradeSkill_Basic s, string n)
+        {
+            foreach (var f in s.GetType().GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.DeclaredOnly))
+            {
+                if (f.FieldType == typeof(GameObject)) f.SetValue(s, PerkSlot(n, f.Name));
+                else if (f.FieldType == typeof(GameObject[])) { var p = PerkSlot(n, f.Name); f.SetValue(s, new[] { p, p, p }); }
+            }
+        }
+
+        static GameObject PerkSlot(string perk, string field)
+        {
+            string name = "Perk_" + perk + "_" + field;
+            string lf = field.ToLowerInvariant();
+            if (lf.Contains("buff")) return PerkBuff(perk, name);
+            if (lf.Contains("worm")) return AllyUnit();
+            if (lf.Contains("dropweapon")) return Gpc.weaponPrefab;
+            if (lf.StartsWith("ammo") || lf.StartsWith("health") || lf.StartsWith("shield") || lf.StartsWith("crystal") || lf.StartsWith("drop"))
+                return PerkDrop(name, lf.StartsWith("health") ? typeof(HeartPickup) : typeof(Ammo_Basic));
+            var fx = ShelfPrefab(name, typeof(RecyclableObject), typeof(FxLifeTime), typeof(SpriteRenderer));
+            fx.GetComponent<FxLifeTime>().lifeTime = 0.5f;
+            if (perk == "ElectromagneticRetribution") fx.AddComponent<LightningGenerator>();
+            else if (perk == "Intimidation") fx.AddComponent<Fear_Effect>();
+            else if (perk == "WarCry") fx.AddComponent<WarCry_Effect>();
+            else fx.AddComponent<Basic_OwnerCreate>();
+            return fx;
+        }
+
+        /// <summary>The buff a skill gives: its kind and the stats it changes (the skill's values fill them in order).</summary>
+        static GameObject PerkBuff(string perk, string name)
+        {
+            (Type type, StatType[] stats) spec = perk switch
+            {
+                "DoubleGuard" => (typeof(InvincibleBuff), new StatType[0]),
+                "InfiniteFirepower" when name.Contains("infinite") => (typeof(InfiniteAmmoBuff), new StatType[0]),
+                "InstantReflex" => (typeof(Buff_BladeLock), new StatType[0]),
+                "RebelConversion" => (typeof(Buff_RebelConversion), new StatType[0]),
+                "ThunderboltBlade" => (typeof(ParalysisBuff), new StatType[0]),
+                "FrostAura" => (typeof(Buff_FrostAura_Hero), new StatType[0]),
+                "Fortitude" or "VitalityEvolution" => (typeof(ValueBuff), new[] { StatType.MoreHp }),
+                "Singlehanded" or "LoneRanger" => (typeof(ValueBuff), new[] { StatType.AmmoTotalRate }),
+                "Evasion" => (typeof(ValueBuff), new[] { StatType.DodgeTotalRate }),
+                "AmmoOverflow" or "LastStand" => (typeof(ValueBuff), new[] { StatType.GunAtk }),
+                "AdrenalineRush" => (typeof(ValueBuff), new[] { StatType.MeleeAtk, StatType.GunAtk }),
+                "FlamePulse" => (typeof(ValueBuff), new[] { StatType.MeleeAtk }),
+                "FlameBurst" or "VoidDash" => (typeof(ValueBuff), new[] { StatType.StrikeRate }),
+                "EmergencyResponse" => (typeof(ValueBuff), new[] { StatType.WeaponSpeedRate, StatType.Skill1CdSpeedRate, StatType.Skill2CdSpeedRate }),
+                "StormOverflow" => (typeof(ValueBuff), new[] { StatType.WeaponSpeedRate, StatType.SpeedRate }),
+                "InfiniteFirepower" or "FrostChainBurst" => (typeof(ValueBuff), new[] { StatType.WeaponSpeedRate }),
+                "EnergySiphon" => (typeof(ValueBuff), new[] { StatType.MoreArmor }),
+                _ => (typeof(ValueBuff), new[] { StatType.MoreSpeed }),
+            };
+            var go = ShelfPrefab(name, spec.type);
+            var b = (Basic_Buff)go.GetComponent(spec.type);
+            b.buffId = name;
+            b.duration = 5f;
+            b.stackingBehavior = Basic_Buff.StackingBehavior.Unique;
+            // a buff the skill gives no value keeps the inspector's
+            b.Modifiers = spec.stats.Select(st => new StatModifier { TargetStat = st, Type = ModifierType.FlatAdd, Value = st == StatType.MoreSpeed ? 2f : 0f }).ToArray();
+            if (b is Buff_FrostAura_Hero aura) aura.targetLayerMask = LayerMask.GetMask("Alive");
+            return go;
+        }
+
+        /// <summary>A unit the skill calls to its side: the first small enemy of the first chapter (PutAUnit sets its team).</summary>
+        static GameObject AllyUnit()
+        {
+            var data = Gpc.chapterManager.chapterData;
+            return data != null && data.Length > 0 && data[0]?.enemyData?.enemiesSet?.Length > 0 ? data[0].enemyData.enemiesSet[0].enmeyType : null;
+        }
+
+        /// <summary>A drop package that scatters a pickup (ammo or a heart) where the skill drops it.</summary>
+        static GameObject PerkDrop(string name, Type kind)
+        {
+            var pickup = ShelfPrefab(name + "_Pickup", typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), kind);
+            pickup.layer = LayerMask.NameToLayer("Item");
+            pickup.GetComponent<Rigidbody2D>().gravityScale = 0f;
+            var d = pickup.GetComponent<DropItemController>();
+            d.disableAdhesionTime = 0.5f;
+            d.acceleration = 5f;
+            d.maxSpeed = 60f;
+            d.minDistanceToDestroy = 1f;
+            if (pickup.TryGetComponent<Ammo_Basic>(out var a)) { a.ammoType = 1; a.ammoValue = 10; a.dropScr = d; }
+            if (pickup.TryGetComponent<HeartPickup>(out var h))
+            {
+                h.dropScr = d;
+                h.healthValue = 10;
+                var heal = ShelfPrefab(name + "_Heal", typeof(HealthBuff));
+                var hb = heal.GetComponent<HealthBuff>();
+                hb.buffId = name + "_Heal";
+                hb.duration = 0.1f;
+                hb.healthToRestore = 10;
+                hb.Modifiers = new StatModifier[0];
+                h.healingBuffPrefab = heal;
+            }
+            var go = ShelfPrefab(name, typeof(DropPackage), typeof(RecyclableObject));
+            go.GetComponent<DropPackage>().dropSet = new[]
+            {
+                new DropPackage.dropSetting { objType = pickup, minCount = 1, maxCount = 1, createRate = 100, pushForce = 1f,
+                    xOffsetRange = new Vector2(-1f, 1f), yOffsetRange = new Vector2(-1f, 1f) },
+            };
+            return go;
+        }
+
+        // ---------------- the area's prefab shelf ----------------
+        static GameObject shelf;
+
+        /// <summary>A prefab on the area's own inactive shelf (the scene's AutoWire does not reach it).</summary>
+        static GameObject ShelfPrefab(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.transform.SetParent(shelf.transform, false);
+            foreach (var t in components) if (go.GetComponent(t) == null) go.AddComponent(t);
+            return go;
+        }
+
+        /// <summary>
+        /// Placeholder art and sound for the shelf's scripts; a prefab slot (GameObject field) left unset stays
+        /// empty, as in a Unity prefab, instead of holding an empty child the game would spawn.
+        /// </summary>
+        static void FillShelf()
+        {
+            foreach (var mb in shelf.GetComponentsInChildren<MonoBehaviour>(true))
+            {
+                if (mb.GetType().Assembly != typeof(GameProgressControll).Assembly) continue;
+                var empty = new List<System.Reflection.FieldInfo>();
+                for (var t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                    foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                        if (f.FieldType == typeof(GameObject) && f.GetValue(mb) as GameObject == null) empty.Add(f);
+                AutoWire.Fill(mb);
+                foreach (var f in empty)
+                {
+                    if (f.GetValue(mb) is GameObject child && child != null) UnityEngine.Object.DestroyImmediate(child);
+                    f.SetValue(mb, null);
+                }
+            }
         }
     }
 }

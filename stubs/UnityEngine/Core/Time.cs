@@ -18,7 +18,9 @@ namespace UnityEngine
         public static float timeSinceLevelLoad => t - sinceLevel;
         public static float fixedTime => ft;
         public static float fixedUnscaledTime => ft;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        static float fixedDt = 0.02f;
+        /// <summary>As Unity's time manager, kept at 0.0001 s at least (a zero step would never end a frame).</summary>
+        public static float fixedDeltaTime { get => fixedDt; set => fixedDt = value < 0.0001f ? 0.0001f : value; }
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static bool inFixedTimeStep => inFixed;
