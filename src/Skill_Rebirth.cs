@@ -172,6 +172,7 @@ public class Skill_Rebirth : UpgradeSkill_Basic
             newSkill.invincibleDuration = this.invincibleDuration;
             newSkill.skillNum = this.skillNum;
             newSkill.skillElementType = this.skillElementType;
+            targetHeroController.hp0 += newSkill.DoRevive;
             targetHeroController.isRevive = true;
         }
 

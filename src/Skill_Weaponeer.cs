@@ -120,6 +120,8 @@ public class Skill_Weaponeer : UpgradeSkill_Basic
             // edits don't reach the template; maxLevel must not exceed addRate's length.
             sw.addRate = new float[maxLevel];
             sw.killCountMax= killCountMax;
+            tg.weapon_Scr[1].onKill += sw.DoCount2;
+            tg.weapon_Scr[2].onKill += sw.DoCount3;
             for (int i = 0; i < maxLevel; i++)
             {
                 sw.addRate[i] = addRate[i];

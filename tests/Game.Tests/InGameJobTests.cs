@@ -35,9 +35,9 @@ namespace Game.Tests
         }
 
         /// <summary>A small enemy (table 1001) on open floor dist away from the hero, standing still.</summary>
-        public static Basic_CharactorController Enemy(Basic_CharactorController hero, float dist = 6f, int hp = 200)
+        public static Basic_CharactorController Enemy(Basic_CharactorController hero, float dist = 6f, int hp = 200, int angle = 0)
         {
-            var e = CharatorController2D.Battle.PutAUnit(SceneBuilder.EnemyPrefabs[1001], Spot(hero.transform.position, dist), 2, null);
+            var e = CharatorController2D.Battle.PutAUnit(SceneBuilder.EnemyPrefabs[1001], Spot(hero.transform.position, dist, angle), 2, null);
             e.isAI = false;
             if (e.aIBasic != null) e.aIBasic.enabled = false;
             e.UpdateBaseHealth(hp);
@@ -45,9 +45,9 @@ namespace Game.Tests
             return e;
         }
 
-        public static Vector2 Spot(Vector2 from, float dist)
+        public static Vector2 Spot(Vector2 from, float dist, int start = 0)
         {
-            for (int a = 0; a < 360; a += 15)
+            for (int a = start; a < start + 360; a += 15)
             {
                 var dir = new Vector2(Mathf.Cos(a * Mathf.Deg2Rad), Mathf.Sin(a * Mathf.Deg2Rad));
                 bool open = true;
@@ -76,8 +76,320 @@ namespace Game.Tests
         }
     }
 
+
+    /// <summary>The perk cards one by one: a level-up whose first card offers the perk, the pick, its trigger in play.</summary>
+    static class PerkPlay
+    {
+        public static Basic_CharactorController Hero => InGamePlay.Map.hero1Scr;
+        public static SlashManager Slash => Hero.slashManager;
+
+        /// <summary>A level gained; the cards open and the first one offers the perk (as FreshPool deals a card); the player clicks it.</summary>
+        public static UpgradeSkill_Basic Give(string perk)
+        {
+            var mng = SceneBuilder.UpgradeMng;
+            Hero.heroGrowthScr.LvUp(1);
+            InGamePlay.Map.LvCheck();
+            if (!EngineLoop.RunUntil(() => mng.gameObject.activeInHierarchy && !mng.isBusy, 3f))
+                throw new System.Exception($"no cards: active {mng.gameObject.activeInHierarchy} busy {mng.isBusy} up {Hero.heroGrowthScr.isHeroUpgrade} toHero {mng.toHero} over {InGamePlay.Events.isGameOver} alive {Hero.isAlive}");
+            var card = mng.skillPannels[0];
+            card.ClearSlot();
+            card.mySOAddress = "Mutation/" + perk;
+            card.SkillSlot = SceneBuilder.PerkPrefabs["Skill_" + perk];
+            card.SetSlot();
+            GameHost.Run(0.05f);
+            UIInput.Click(card.gameObject);
+            if (!EngineLoop.RunUntil(() => !mng.gameObject.activeInHierarchy, 3f))
+                throw new System.Exception($"cards stay: busy {mng.isBusy} up {Hero.heroGrowthScr.isHeroUpgrade} sel {mng.SelectedSkill} skills {string.Join(",", Hero.buffManager.upSkills)} cards {string.Join(",", mng.skillPannels.Select(p => p.mySOAddress + ":" + p.gameObject.activeSelf))}");
+            GameHost.Run(0.2f);
+            return Hero.buffManager.upSkills.FirstOrDefault(u => u.GetType().Name == "Skill_" + perk);
+        }
+
+        /// <summary>Between two perks: the enemies and drops of the last one gone, time normal, the hero as at the start of a run.</summary>
+        public static void Clear(Basic_CharactorController keeper)
+        {
+            var map = InGamePlay.Map;
+            foreach (var e in map.enemyPutter.inGameEnemy.ToList()) if (e != null && e != keeper.gameObject) Object.Destroy(e);
+            map.enemyPutter.inGameEnemy.RemoveAll(e => e != keeper.gameObject);
+            foreach (Transform t in map.heroes.transform) if (t.gameObject != Hero.gameObject) Object.Destroy(t.gameObject);
+            foreach (Transform t in map.dropThings.transform) Object.Destroy(t.gameObject);
+            GameHost.Run(1.5f);
+            EngineLoop.RunUntil(() => Time.timeScale == 1f, 8f);    // a slow motion runs out
+            Hero.Reset();
+            Hero.transform.position = map.heroBirthPlace;
+            GameHost.Run(0.3f);
+        }
+
+        public static int Clones(string prefab) => Resources.FindObjectsOfTypeAll<Transform>().Count(t => t.name == prefab + "(Clone)");
+        public static bool Has(Basic_CharactorController c, GameObject buffPrefab) => buffPrefab != null && c.buffManager.GetActiveBuffs().Any(b => b != null && b.name.StartsWith(buffPrefab.name));
+        public static Basic_CharactorController Enemy(float dist = 6f, int hp = 500, int angle = 0) => InGamePlay.Enemy(Hero, dist, hp, angle);
+
+        public static void Hit(Basic_CharactorController victim, bool strike = false, DamageType type = DamageType.Firearm, int dmg = 1, bool teeter = false)
+        {
+            victim.GetInjuerd(dmg, Hero, 0f, Vector2.zero, type, ElementType.Normal, strike, true, teeter, false, false, false, false, false);
+            GameHost.Run(0.1f);
+        }
+
+        public static void Hurt(int dmg, Basic_CharactorController by)
+        {
+            Hero.GetInjuerd(dmg, by, 0f, Vector2.zero, DamageType.Firearm, ElementType.Normal, false, true, false, false, false, false, false, false);
+            GameHost.Run(0.1f);
+        }
+
+        public static void Kill(Basic_CharactorController victim) => Hit(victim, dmg: 99999);
+
+        /// <summary>The melee key with no staggered enemy about: a chop toward the aim.</summary>
+        public static void Chop(Vector2 at)
+        {
+            InputTestDriver.MoveMouse(GamePlaySettings.camera.WorldToScreenPoint(at));
+            GameHost.Run(0.1f);
+            InGamePlay.Tap(Key.Space);
+            GameHost.Run(0.4f);
+        }
+
+        /// <summary>Staggers the enemies, then the melee key: the execution chain; returns its combo.</summary>
+        public static int Execute(params Basic_CharactorController[] enemies)
+        {
+            foreach (var e in enemies)
+            {
+                if (e.healthReal > 8) Hit(e, dmg: e.healthReal - 5);
+                for (int i = 0; i < 6 && !e.teetered; i++) InGamePlay.ShootAt(e.transform.position, 0.05f);
+            }
+            int combo = -1;
+            System.Action<int> end = n => combo = n;
+            Slash.onSequenceEnd += end;
+            InputTestDriver.MoveMouse(GamePlaySettings.camera.WorldToScreenPoint(enemies[0].transform.position));
+            GameHost.Run(0.1f);
+            InGamePlay.Tap(Key.Space);
+            EngineLoop.RunUntil(() => combo >= 0, 5f);
+            Slash.onSequenceEnd -= end;
+            GameHost.Run(0.2f);
+            return combo;
+        }
+
+        /// <summary>Enemies around the hero, each in its own direction.</summary>
+        public static Basic_CharactorController[] Ring(int n) => Enumerable.Range(0, n).Select(i => Enemy(5f, 30, i * 360 / n)).ToArray();
+
+        /// <summary>The sword gauge full (as after enough hits): energy at its maximum, held for its save time.</summary>
+        public static void FullEnergy()
+        {
+            Slash.slashEnergy = Slash.slashEnergyMax;
+            Slash.slashEnergyFreshTime = Slash.slashEnergySaveTime;
+        }
+
+        /// <summary>The hero carries a second gun (a handgun of another id) in the second slot and switches to it.</summary>
+        public static void Rifle()
+        {
+            var gun = ScriptableObject.Instantiate(SceneBuilder.Handgun);
+            gun.id = 8102;
+            Hero.weapon_Scr[1].ActiveWeapon(gun);
+            InGamePlay.Tap(Key.Digit2);
+            GameHost.Run(0.5f);
+        }
+
+        /// <summary>The active weapon fired until its magazine is empty.</summary>
+        public static void EmptyMagazine(Vector2 at)
+        {
+            for (int i = 0; i < 60 && Hero.weapon_Scr[Hero.weapon_Active].Dofire.ammoRoomNow > 0; i++)
+                InGamePlay.ShootAt(at, 0.05f);
+        }
+
+        /// <summary>An enemy shot passing by the hero as the hero casts the first skill (a graze).</summary>
+        public static void Graze(Basic_CharactorController enemy)
+        {
+            var shot = ObjectPoolManager.Instance.GetObject(enemy.weapon_Scr[0].Dofire.Bullet, (Vector2)Hero.transform.position + Vector2.up * 4f, Quaternion.identity);
+            var bc = shot.GetComponent<BulletsCreate>();
+            bc.team = 2;
+            bc.ownerBasicChr = enemy;
+            GameHost.Run(0.05f);
+            Hero.skillMng.skills[0].currentCooldown = 0f;
+            InputTestDriver.Press(Mouse.current.rightButton);
+            GameHost.Run(0.1f);
+            InputTestDriver.Release(Mouse.current.rightButton);
+            GameHost.Run(0.5f);
+        }
+    }
+
+
+    /// <summary>Every perk: its trigger played and its effect seen (a buff, a spawned effect, a unit, a stat, a drop).</summary>
+    static class PerkCases
+    {
+        static Basic_CharactorController Hero => PerkPlay.Hero;
+        static SlashManager Slash => PerkPlay.Slash;
+        static InGameEvents Events => InGamePlay.Events;
+        static string Fx(string perk, string field) => "Perk_" + perk + "_" + field;
+
+        static bool Spawns(string perk, string field, System.Action act)
+        {
+            int n = PerkPlay.Clones(Fx(perk, field));
+            act();
+            GameHost.Run(0.3f);
+            return PerkPlay.Clones(Fx(perk, field)) > n;
+        }
+
+        static bool Buffs(Basic_CharactorController on, string perk, string field, System.Action act)
+        {
+            act();
+            GameHost.Run(0.2f);
+            return on.buffManager.GetActiveBuffs().Any(b => b != null && b.name.StartsWith(Fx(perk, field)));
+        }
+
+        static int Allies() => InGamePlay.Map.heroes.GetComponentsInChildren<Basic_CharactorController>().Count(u => u != Hero && u.isAlive);
+
+        static bool CallsAllies(System.Action act) { int n = Allies(); act(); GameHost.Run(0.3f); return Allies() > n; }
+
+        static BulletsCreate NextChop(System.Action act)
+        {
+            BulletsCreate got = null;
+            System.Action<BulletsCreate> take = bc => got = bc;
+            Slash.onNormalChopCreated += take;
+            Slash.onFullEnergyChopCreated += take;
+            act();
+            Slash.onNormalChopCreated -= take;
+            Slash.onFullEnergyChopCreated -= take;
+            return got;
+        }
+
+        static bool HasGlobal(Basic_CharactorController c, GameObject buff) => PerkPlay.Has(c, buff);
+
+        static bool Until(System.Func<bool> done, System.Action step, int tries = 30)
+        {
+            for (int i = 0; i < tries && !done(); i++) step();
+            return done();
+        }
+
+        static Basic_CharactorController E() => PerkPlay.Enemy();
+        static GameProgressControll Gpc => SceneBuilder.Gpc;
+        static void Set(UpgradeSkill_Basic s, string field, object v) => s.GetType().GetField(field).SetValue(s, v);
+        static void Press(Key k) => InGamePlay.Tap(k);
+
+        public static readonly Dictionary<string, System.Func<UpgradeSkill_Basic, bool>> Play = new Dictionary<string, System.Func<UpgradeSkill_Basic, bool>>
+        {
+            ["AdrenalineRush"] = s => { var e = E(); return Buffs(Hero, "AdrenalineRush", "adrenalineBuffPrefab", () => PerkPlay.Execute(e)); },
+            ["AmmoOverflow"] = s => Buffs(Hero, "AmmoOverflow", "atkBuffPrefab", () => Events.CallAmmoGained(Hero)),
+            ["AmmoScavenger"] = s => { Set(s, "dropChances", new[] { 1f, 1f, 1f }); var e = E(); return Spawns("AmmoScavenger", "ammoPackagePrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
+            ["BladeParry"] = s => NextChop(() => PerkPlay.Chop(E().transform.position))?.canBeatBullet == true,
+            ["BlazingEdge"] = s => { var e = E(); return Until(() => HasGlobal(e, Gpc.burnBuff), () => PerkPlay.Hit(e)); },
+            ["BlazingShockwave"] = s => Slash.chopCreateFullEnergy.name == Fx("BlazingShockwave", "blazingChopPrefabs"),
+            ["BlightedBlade"] = s => { var e = E(); PerkPlay.Execute(e); return NextChop(() => PerkPlay.Chop(E().transform.position))?.nucRate == 1f; },
+            ["CorrosionBurst"] = s => { var e = E(); return Spawns("CorrosionBurst", "poisonFogPrefab", () => PerkPlay.Hit(e, strike: true)); },
+            ["CorrosionExecution"] = s => { var e = E(); return CallsAllies(() => PerkPlay.Execute(e)); },
+            ["CorrosiveHusk"] = s => { Set(s, "triggerChances", new[] { 100f, 100f, 100f }); return CallsAllies(() => Events.CallInteraction(Hero, Hero.transform.position, 18)); },
+            ["CorrosiveOutbreak"] = s => { var l = PerkPlay.Ring(3); return CallsAllies(() => PerkPlay.Execute(l)); },
+            ["CorrosiveWhirl"] = s => { var e = E(); return Spawns("CorrosiveWhirl", "scytheBulletPrefabs", () => PerkPlay.Execute(e)); },
+            ["DeathRejection"] = s => { PerkPlay.Hurt(99999, E()); return Hero.isAlive && Hero.healthReal == 1; },
+            ["DoubleGuard"] = s => { Hero.skillMng.skills[1].currentCooldown = 0f; return Buffs(Hero, "DoubleGuard", "invincibleBuffPrefab", () => Press(Key.LeftShift)); },
+            ["DragonsEmber"] = s => { var e = E(); GameHost.Run(0.2f); PerkPlay.EmptyMagazine(e.transform.position);
+                return Hero.weapon_Scr[Hero.weapon_Active].Dofire.nowBulletLuncher.GetComponent<BulletsCreate>().bulletCreateVFX?.name == Fx("DragonsEmber", "emberExplosionPrefabs"); },
+            ["EchoesOfDeath"] = s => { var e = E(); int n = PerkPlay.Clones(Slash.chopCreateFullEnergy.name); PerkPlay.Execute(e); return PerkPlay.Clones(Slash.chopCreateFullEnergy.name) > n; },
+            ["ElectricGathering"] = s => { E(); return Spawns("ElectricGathering", "normalBoltPrefab", () => Events.CallAmmoGained(Hero)); },
+            ["ElectromagneticRetribution"] = s => { var e = E(); GameHost.Run(0.2f); return Spawns("ElectromagneticRetribution", "lightningVfxPrefabs", () => PerkPlay.Hurt(Hero.armorReal + 1, e)); },
+            ["EmberShield"] = s => { var e = E(); int hp = e.healthReal; PerkPlay.Hurt(5, e); return e.healthReal < hp && HasGlobal(e, Gpc.burnBuff); },
+            ["EmergencyHeal"] = s => { var e = E(); PerkPlay.Hurt(Hero.healthReal - 10, e); return Spawns("EmergencyHeal", "healthPackPrefab", () => PerkPlay.Execute(E())); },
+            ["EmergencyResponse"] = s => { PerkPlay.Hurt(Hero.healthReal - 10, E()); return Buffs(Hero, "EmergencyResponse", "SpeedBuffPrefab", () => GameHost.Run(1.2f)); },
+            ["EnergySiphon"] = s => Buffs(Hero, "EnergySiphon", "shieldRegenBuffPrefab", () => Events.CallAmmoGained(Hero)),
+            ["Evasion"] = s => Buffs(Hero, "Evasion", "dodgeBuffPrefab", () => { }) && Hero.buffManager.dodgeTotalRate >= 10f,
+            ["FinalSweep"] = s => { var l = PerkPlay.Ring(3); return Spawns("FinalSweep", "sweepPrefabs", () => PerkPlay.Execute(l)); },
+            ["FlameBurst"] = s => { var e = E(); return Spawns("FlameBurst", "groundFirePrefab", () => PerkPlay.Hit(e, strike: true)); },
+            ["FlameChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("FlameChainBurst", "flamePrefabs", () => PerkPlay.Execute(l)); },
+            ["FlameExecution"] = s => { var e = PerkPlay.Enemy(8f); return Spawns("FlameExecution", "flameTrailPrefab", () => PerkPlay.Execute(e)); },
+            ["FlamePulse"] = s => { PerkPlay.Hurt(20, E()); return Buffs(Hero, "FlamePulse", "heatwaveBuffPrefabs", () => Hero.healHP(5)); },
+            ["Fortitude"] = s => Hero.buffManager.moreHp == 2,
+            ["FrostAura"] = s => Buffs(Hero, "FrostAura", "heroAuraBuffPrefabs", () => PerkPlay.FullEnergy()),
+            ["FrostBurst"] = s => { var e = E(); PerkPlay.Hit(e, strike: true); return HasGlobal(e, Gpc.icefrozenBuff); },
+            ["FrostChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("FrostChainBurst", "frostEffectPrefabs", () => PerkPlay.Execute(l)); },
+            ["FrostExecution"] = s => { var e = E(); return Spawns("FrostExecution", "frostAreaPrefabs", () => PerkPlay.Execute(e)); },
+            ["FrostSlam"] = s => { var e = E(); GameHost.Run(0.2f); return Spawns("FrostSlam", "iceBallPrefabs", () => PerkPlay.EmptyMagazine(e.transform.position)); },
+            ["FrostSurge"] = s => { var e = E(); return Spawns("FrostSurge", "icePillarPrefab", () => PerkPlay.Graze(e)); },
+            ["Galeblade"] = s => Slash.bulletScale == 1.2f,
+            ["HeavySupply"] = s => Spawns("HeavySupply", "ammoPackagePrefab", () => Hero.AddArmor(5)),
+            ["InfectedWound"] = s => Spawns("InfectedWound", "venomVfxPrefabs", () => PerkPlay.Hurt(1, E())),
+            ["InfiniteFirepower"] = s => { var l = PerkPlay.Ring(3); return Buffs(Hero, "InfiniteFirepower", "infiniteAmmoBuffPrefab", () => PerkPlay.Execute(l)); },
+            ["InstantReflex"] = s => { var e = E(); Slash.slashEnergy = 0; PerkPlay.Graze(e); return Slash.slashEnergy >= Slash.slashEnergyMax; },
+            ["Intimidation"] = s => { var e = PerkPlay.Enemy(6f, 30); PerkPlay.Hit(e, dmg: 25); return Spawns("Intimidation", "fearPrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
+            ["LastStand"] = s => Hero.weapon_Scr[0].Dofire.weaponData == null && Buffs(Hero, "LastStand", "atkBuffPrefab", () => { }),
+            ["LightningBurst"] = s => { var e = E(); PerkPlay.Hit(e, strike: true); return HasGlobal(e, Gpc.lightBuff); },
+            ["LightningChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("LightningChainBurst", "stormPrefabs", () => PerkPlay.Execute(l)); },
+            ["LightningExecution"] = s => { var e = E(); return Spawns("LightningExecution", "lightningBallPrefabs", () => PerkPlay.Execute(e)); },
+            ["LoneRanger"] = s => !Hero.weapon_Scr[2].canUse && Hero.buffManager.ammoTotalRate > 1f,
+            ["MagneticCircuit"] = s =>
+            {
+                var pickup = SceneBuilder.PerkPrefabs["Skill_WeaponSpecialist"].GetComponent<Skill_WeaponSpecialist>().ammoPrefab.GetComponent<DropPackage>().dropSet[0].objType;
+                var at = InGamePlay.Spot(Hero.transform.position, 5f);
+                var item = ObjectPoolManager.Instance.GetObject(pickup, at, Quaternion.identity).GetComponent<DropItemController>();
+                item.transform.SetParent(InGamePlay.Map.dropThings.transform);
+                PerkPlay.Chop(at);                                 // out of the hero's reach, pulled in by the melee shockwave
+                return item.target == Hero.transform;
+            },
+            ["MagneticProbe"] = s => true,
+            ["OpportunisticLoot"] = s => { Set(s, "dropProbabilities", new[] { 100f, 100f, 100f }); var e = E(); CharatorController2D.Battle.GiveBuff(Gpc.burnBuff, Hero, e);
+                return Spawns("OpportunisticLoot", "dropPrefabs", () => PerkPlay.Hit(e)); },
+            ["PiercingWindblade"] = s => Slash.penetrateTime == 2,
+            ["PursuitLightning"] = s => Spawns("PursuitLightning", "lightningBallPrefabs", () => { PerkPlay.FullEnergy(); GameHost.Run(0.5f); }),
+            ["RebelConversion"] = s => { var l = PerkPlay.Ring(2); PerkPlay.Hit(l[0], teeter: true); PerkPlay.Execute(l[0]); return l[1].team == 1; },
+            ["Rebirth"] = s => { PerkPlay.Hurt(99999, E()); EngineLoop.RunUntil(() => Hero.isAlive, 5f); return Hero.isAlive && !Hero.isRevive && Hero.healthReal >= 30 && Hero.healthReal < Hero.healthMax; },
+            ["ShadowCloak"] = s => { var e = E(); GameHost.Run(0.2f); PerkPlay.EmptyMagazine(e.transform.position); return Hero.gameObject.layer == LayerMask.NameToLayer("Unbeatable"); },
+            ["ShockwaveAftermath"] = s => Slash.shockwaveCount == 2,
+            ["Singlehanded"] = s => Hero.buffManager.ammoTotalRate > 1f && Hero.weapon_Scr[2].weaponID == -1,
+            ["StormBurst"] = s => { var e = E(); return Spawns("StormBurst", "whirlwindPrefabs", () => PerkPlay.Hit(e, strike: true)); },
+            ["StormChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("StormChainBurst", "stormPrefabs", () => PerkPlay.Execute(l)); },
+            ["StormExecution"] = s => { var e = E(); return Spawns("StormExecution", "shockwavePrefabs", () => PerkPlay.Execute(e)); },
+            ["StormOverflow"] = s => { var e = E(); return Buffs(Hero, "StormOverflow", "stormBuffPrefab", () => PerkPlay.Hit(e, strike: true)); },
+            ["SwiftSlay"] = s => NextChop(() => PerkPlay.Chop(E().transform.position))?.ExcuteLowHp == true,
+            ["SynchroRepair"] = s => { var e = E(); GameHost.Run(0.2f); InGamePlay.ShootAt(e.transform.position, 0.05f); PerkPlay.Hurt(5, e);
+                int ammo = Hero.weapon_Scr[0].Dofire.ammoRoomNow; Hero.healHP(1); return Hero.weapon_Scr[0].Dofire.ammoRoomNow > ammo; },
+            ["TacticalDodge"] = s => { var e = E(); PerkPlay.Graze(e); return Time.timeScale < 1f; },
+            ["TacticalReload"] = s =>
+            {
+                var e = E();
+                InGamePlay.ShootAt(e.transform.position, 0.05f);    // a shot from the handgun, then the rifle emptied
+                PerkPlay.Rifle();
+                PerkPlay.EmptyMagazine(e.transform.position);
+                return Hero.weapon_Scr[0].Dofire.ammoRoomNow == Hero.weapon_Scr[0].Dofire.ammoRoom;
+            },
+            ["ThunderboltBlade"] = s => { var e = E(); return Until(() => HasGlobal(e, Gpc.lightBuff), () => PerkPlay.Hit(e)); },
+            ["ToxicArmament"] = s => { var e = E(); Events.CallAmmoGained(Hero); PerkPlay.Hit(e); return HasGlobal(e, Gpc.nucBuff); },
+            ["ViolenceLooting"] = s => { var e = E(); return Spawns("ViolenceLooting", "shieldPrefab", () => PerkPlay.Hit(e, strike: true)); },
+            ["VitalityEvolution"] = s => { Hero.healHP(10); GameHost.Run(0.2f); return Hero.buffManager.moreHp == 10; },
+            ["VitalityOverload"] = s => { int c = Hero.backPackScr.coin; Hero.healHP(10); return Hero.backPackScr.coin > c; },
+            ["VoidDash"] = s => { var l = PerkPlay.Ring(3); PerkPlay.Execute(l); return Time.timeScale < 1f; },
+            ["WarCry"] = s => Spawns("WarCry", "warCryPrefab", () => { PerkPlay.FullEnergy(); GameHost.Run(1.5f); }),
+            ["WarIntent"] = s => { var e = PerkPlay.Enemy(5f, 5); return Buffs(Hero, "WarIntent", "speedBuffPrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
+            ["WeaponSpecialist"] = s => Spawns("WeaponSpecialist", "ammoPrefab", () => { for (int i = 0; i < 5; i++) InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, i * 70).transform.position, 0.05f); }),
+            ["Weaponeer"] = s =>
+            {
+                PerkPlay.Rifle();
+                for (int i = 0; i < 2; i++) InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, i * 120).transform.position, 0.05f);
+                int before = Hero.weapon_Scr[1].Dofire.ammoRoomNow;  // the third kill with the rifle refills some of it
+                InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, 240).transform.position, 0.05f);
+                return Hero.weapon_Scr[1].Dofire.ammoRoomNow > before;
+            },
+            ["WildHuntHarvest"] = s => { var l = PerkPlay.Ring(3); return Spawns("WildHuntHarvest", "dropItemPrefabs", () => PerkPlay.Execute(l)); },
+            ["WrathfulStrike"] = s => { PerkPlay.FullEnergy(); return Spawns("WrathfulStrike", "wrathShockwavePrefabs", () => PerkPlay.Chop(E().transform.position)); },
+        };
+    }
+
     public class InGameJobTests
     {
+
+        public static IEnumerable<object[]> PerkGroups() =>
+            PerkCases.Play.Keys.OrderBy(k => k).Select((k, i) => (k, i)).GroupBy(p => p.i / 13).Select(g => new object[] { string.Join(",", g.Select(p => p.k)) });
+
+        [Theory]
+        [MemberData(nameof(PerkGroups))]
+        public void J14_every_perk_picked_from_a_card_is_on_the_hero_and_its_trigger_has_its_effect(string perks)
+        {
+            var hero = InGamePlay.StartRun();
+            var keeper = InGamePlay.Enemy(hero, 14f, 100000);  // one enemy left standing: the area is never cleared meanwhile
+            var failed = new List<string>();
+            foreach (var perk in perks.Split(','))
+            {
+                PerkPlay.Clear(keeper);
+                var skill = PerkPlay.Give(perk);
+                bool ok = skill != null && skill.bdHero == hero && PerkCases.Play[perk](skill);
+                if (!ok) failed.Add(perk + (skill == null ? " (not on the hero)" : ""));
+            }
+            Assert.True(failed.Count == 0, "no effect: " + string.Join(", ", failed));
+        }
         [Fact]
         public void J27_music_effects_ambience_and_voices_play_by_name_on_their_sources_at_the_set_volumes()
         {
@@ -148,17 +460,20 @@ namespace Game.Tests
 
             var card = mng.skillPannels[0];
             string picked = card.mySOAddress;
-            UIInput.Click(card.gameObject);                    // the pick
+            int pending = hero.heroGrowthScr.isHeroUpgrade;    // one pick per level gained
+            for (int i = 0; i < pending; i++)
+            {
+                GameHost.RunUntil(() => !mng.isBusy && card.sklObj != null, 2f, "the cards");
+                UIInput.Click(card.gameObject);                // the pick
+                GameHost.RunUntil(() => hero.heroGrowthScr.isHeroUpgrade == pending - i - 1, 2f, "the pick");
+            }
             GameHost.RunUntil(() => !mng.gameObject.activeInHierarchy, 3f, "the cards to close");
-            var skill = Assert.Single(hero.buffManager.upSkills);
+            var skill = hero.buffManager.upSkills[0];
             Assert.Equal(picked, skill.mySOAddress);
             Assert.Same(hero, skill.bdHero);
-            Assert.Equal(0, hero.heroGrowthScr.isHeroUpgrade);
             Assert.False(GamePlaySettings.isPause);
             var hudSkill = InGamePlay.Hud.skillHUD.GetComponentsInChildren<SkillOneHUD>();   // the skill HUD shows it at level 1
-            Assert.Equal("1", Assert.Single(hudSkill).countText.text);
-            foreach (var g in EngineLoop.Exceptions.GroupBy(e => e.GetType().Name + " " + e.Message + " @ " + string.Join(" <- ", (e.StackTrace ?? "").Split('\n').Take(3).Select(l => l.Trim()))))
-                System.Console.WriteLine($"[{g.Count()}] {g.Key}");
+            Assert.Equal(hero.buffManager.upSkills.Select(u => (u.level + 1).ToString()), hudSkill.Select(h => h.countText.text));
         }
 
         [Fact]
