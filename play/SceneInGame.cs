@@ -379,24 +379,33 @@ namespace Play
             t.tabText = Label(t.tutorialUIParent, "TabText");
             t.tutorialUIParent.SetActive(false);
             var input = Gpc.playerInput.actions;
-            t.pickItemAction = InputActionReference.Create(input.FindAction("Player/Excute"));
+            t.pickItemAction = InputActionReference.Create(input.FindAction("Player/Option"));
             t.skipTextAction = InputActionReference.Create(input.FindAction("UI/Submit"));
             t.skipAllDialogues = true;
             t.tutorialSteps = new[]
             {
                 Step(TutorialManager.TutorialTaskType.CompleteBasicMovement, 2, 0, 100101, input, "Player/Move"),
                 Step(TutorialManager.TutorialTaskType.KillEnemyWithPistol, 1, 0, 100102, input, "Player/Fire"),
-                Step(TutorialManager.TutorialTaskType.KillEnemyWithMelee, 1, 1, 100103, input, "Player/Excute"),
+                Step(TutorialManager.TutorialTaskType.UseSkill, 2, 0, 100103, input, "Player/Skill1"),
             };
             t.milestones = new TutorialManager.MilestoneData[0];
-            t.smallSoldier = TutorialSmallSoldier;
-            t.fatSoldier = TutorialFatSoldier;
-            t.bug = TutorialBug;
-            t.oldSoldier = TutorialOldSoldier;
-            t.oldSoldierInvicible = TutorialOldSoldierInvincible;
+            // the World area's units and portal unless it hands the tutorial its own; the way out is that portal
+            // leading back to the start of the game (Door_Basic.backToMenu)
+            GameObject Unit(int id) => EnemyPrefabs.TryGetValue(id, out var u) ? u : null;
+            t.smallSoldier = TutorialSmallSoldier ?? Unit(1001);
+            t.fatSoldier = TutorialFatSoldier ?? Unit(1002);
+            t.bug = TutorialBug ?? Unit(1003);
+            t.oldSoldier = TutorialOldSoldier ?? Unit(1004);
+            t.oldSoldierInvicible = TutorialOldSoldierInvincible ?? Unit(1004);
             t.chest = TutorialChest;
-            t.portal = TutorialPortal;
+            t.portal = TutorialPortal ?? PortalPrefab;
             t.portalOut = TutorialPortalOut;
+            if (t.portalOut == null && PortalPrefab != null)
+            {
+                t.portalOut = UnityEngine.Object.Instantiate(PortalPrefab, shelf.transform);
+                t.portalOut.name = "Door_TutorialOut";
+                t.portalOut.GetComponent<Door_Basic>().backToMenu = true;
+            }
 
             // the opening comic: plays its clip, whose last frame calls FinishComic
             var comic = t.comicUIPrefab = UIPrefab("ComicUI", typeof(ComicUISrc));

@@ -370,6 +370,48 @@ namespace Game.Tests
 
     public class InGameJobTests
     {
+        [Fact]
+        public void J24_the_tutorial_counts_its_tasks_opens_the_way_out_and_saves_the_beginner_flag()
+        {
+            GameHost.Boot();
+            MenuPlayer.ToMenu();
+            Assert.Equal("0", GamePlaySettings.GetSettingValue("beginner"));
+            MenuPlayer.Click("StartButton");                  // a new player starts straight into the tutorial, after its comic
+            var ev = InGamePlay.Events;
+            var t = SceneBuilder.TutorialMng;
+            GameHost.RunUntil(() => ev.inTutorial && t.currentStepIndex == 0 && !t.isCinematicPlaying, 20f, "the first task");
+            var hero = InGamePlay.Map.hero1Scr;
+
+            InputTestDriver.Press(Key.D);                     // walk: one count every 5 units
+            GameHost.RunUntil(() => t.tutorialSteps[0].state == 2, 8f, "the walk");
+            InputTestDriver.Release(Key.D);
+            Assert.Contains("(2/2)", t.tutorialInfoText.text);
+
+            GameHost.RunUntil(() => t.currentStepIndex == 1 && t.tutorialSteps[1].state == 1 && InGamePlay.Map.enemyPutter.inGameEnemy.Count > 0, 6f, "the soldier");
+            var soldier = InGamePlay.Map.enemyPutter.inGameEnemy[0].GetComponent<Basic_CharactorController>();
+            for (int i = 0; i < 40 && soldier.isAlive; i++) InGamePlay.ShootAt(soldier.transform.position, 0.1f);
+            GameHost.RunUntil(() => t.tutorialSteps[1].state == 2, 3f, "the handgun kill counted");
+
+            GameHost.RunUntil(() => t.currentStepIndex == 2 && t.tutorialSteps[2].state == 1, 6f, "the skill task");
+            for (int i = 0; i < 2; i++)                       // the first skill, twice
+            {
+                hero.skillMng.skills[0].currentCooldown = 0f;
+                InputTestDriver.Press(Mouse.current.rightButton);
+                GameHost.Run(0.1f);
+                InputTestDriver.Release(Mouse.current.rightButton);
+                GameHost.Run(1.2f);
+            }
+            Assert.Equal(2, t.tutorialSteps[2].count);
+
+            GameHost.RunUntil(() => GamePlaySettings.GetSettingValue("beginner") == "1", 5f, "the flag saved");
+            var save = System.IO.Directory.GetFiles(GameHost.SaveFolder, "GlobalSetting.json", System.IO.SearchOption.AllDirectories).Single();
+            Assert.Matches("\"beginner\",\\s*\"value\"\\s*:\\s*\"?1\"?", System.IO.File.ReadAllText(save));
+            Door_Basic way = null;                            // the way out: the portal back to the start of the game
+            GameHost.RunUntil(() => (way = Object.FindObjectsOfType<Door_Basic>().FirstOrDefault(d => d.backToMenu)) != null, 3f, "the way out");
+            way.GetComponent<BeOperational>().DoOption(hero.gameObject);
+            GameHost.RunUntil(() => !ev.inTutorial && InGamePlay.Map.isMapDone && !t.gameObject.activeSelf, 20f, "the game after the tutorial");
+        }
+
 
         public static IEnumerable<object[]> PerkGroups() =>
             PerkCases.Play.Keys.OrderBy(k => k).Select((k, i) => (k, i)).GroupBy(p => p.i / 13).Select(g => new object[] { string.Join(",", g.Select(p => p.k)) });
