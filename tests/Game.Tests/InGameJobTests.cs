@@ -552,6 +552,27 @@ namespace Game.Tests
             var g = hero.heroGrowthScr;
             Assert.Equal((float)(g.expNow - g.expLv.Take(g.lvNow - 1).Sum()) / g.expLv[g.lvNow - 1], hud.expBar.fillAmount, 3);
 
+            hero.backPackScr.coin += 2 * Content.MeatCan.price;   // two of one relic bought: one icon counting two
+            for (int i = 0; i < 2; i++)
+            {
+                var relic = Object.Instantiate(SceneBuilder.Gpc.relicPrefab, hero.transform.position, Quaternion.identity);
+                relic.GetComponent<RelicContainer>().Initialize(Content.MeatCan);
+                relic.GetComponent<BeOperational>().DoOption(hero.gameObject);
+                GameHost.Run(0.2f);
+            }
+            var icon = Assert.Single(hud.relicHUD.GetComponentsInChildren<PauseRelicOne>());
+            Assert.Equal("x2", icon.countText.text);
+            Assert.Same(Content.MeatCan.icon, icon.relicImage.sprite);
+
+            var potion = Object.Instantiate(SceneBuilder.Gpc.itemContainerPrefab, hero.transform.position, Quaternion.identity);
+            potion.GetComponent<BeOperational>().DoOption(hero.gameObject);   // an item in the bag: its icon in the first slot, the keys under it
+            GameHost.Run(0.3f);
+            var slot = hud.itemUI[0];
+            Assert.True(slot.image.gameObject.activeSelf);
+            Assert.Same(hero.itemManager.items[0].GetComponent<ItemUse>().itemSprite, slot.image.sprite);
+            Assert.Contains("[F]", slot.ctrlText.text);
+            Assert.False(hud.itemUI[1].image.gameObject.activeSelf);
+
             var slash = hero.slashManager;                    // the sword gauge follows the slash energy
             Assert.Equal(slash.slashEnergy >= slash.slashEnergyMax ? 0.07f : Mathf.Lerp(0.07f, 0.43f, slash.slashEnergy / slash.slashEnergyMax), hud.swordUIGreen.fillAmount, 3);
         }
