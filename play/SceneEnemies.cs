@@ -636,8 +636,9 @@ namespace Play
 
         static GameObject Pickup(string name, System.Type kind)
         {
-            var go = WorldParts.Prefab(name, typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), kind);
+            var go = WorldParts.Prefab(name, typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), typeof(CircleCollider2D), kind);
             go.layer = Layer("Item");
+            go.GetComponent<CircleCollider2D>().isTrigger = true;
             go.GetComponent<Rigidbody2D>().gravityScale = 0f;
             var d = go.GetComponent<DropItemController>();
             d.disableAdhesionTime = 0.5f;

@@ -322,7 +322,9 @@ namespace Play
             s.buff = SceneBuilder.BuffPrefabs["InvincibleBuff"];
             s.lowSpeedBuff = SceneBuilder.BuffPrefabs["ValueBuff_ChopSlow"];
             s.chopCreate = Launcher("ChopWave", Bullet("ChopWaveBullet", 50f, 1.5f, 0.2f, DamageType.Melee));
-            s.chopCreateFullEnergy = Launcher("ChopWaveFull", Bullet("ChopWaveFullBullet", 60f, 2.5f, 0.3f, DamageType.Melee));
+            var fullWave = Bullet("ChopWaveFullBullet", 60f, 2.5f, 0.3f, DamageType.Melee);
+            fullWave.GetComponent<Bullet_Basic>().areaDamage = true;   // the full-energy wave hits all in its reach
+            s.chopCreateFullEnergy = Launcher("ChopWaveFull", fullWave);
             s.healHeart = Heart();
             s.excuteAudio = new[] { Clip("Execute") };
             s.chopAudio = new[] { Clip("Chop") };

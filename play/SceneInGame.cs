@@ -658,8 +658,9 @@ namespace Play
         /// <summary>A drop package that scatters a pickup (ammo or a heart) where the skill drops it.</summary>
         static GameObject PerkDrop(string name, Type kind)
         {
-            var pickup = ShelfPrefab(name + "_Pickup", typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), kind);
+            var pickup = ShelfPrefab(name + "_Pickup", typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), typeof(CircleCollider2D), kind);
             pickup.layer = LayerMask.NameToLayer("Item");
+            pickup.GetComponent<CircleCollider2D>().isTrigger = true;
             pickup.GetComponent<Rigidbody2D>().gravityScale = 0f;
             var d = pickup.GetComponent<DropItemController>();
             d.disableAdhesionTime = 0.5f;

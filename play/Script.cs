@@ -3,6 +3,7 @@
 //   press|release|tap <Key>            a keyboard key (Key names: Space, W, Escape, Enter, Digit1...)
 //   hold <Key> <seconds>               press now, release after the seconds
 //   mouse <x> <y>                      move the mouse to a screen point
+//   aim                                move the mouse onto the nearest enemy of the first hero
 //   button <left|right|middle> [up]    press (or release) a mouse button
 //   pad <control> [value]              gamepad button/trigger press (value 0 releases)
 //   click <object name>                a UI click on the active object of that name
@@ -78,6 +79,12 @@ namespace Play
                     var control = pad.GetType().GetProperty(arg)?.GetValue(pad) as UnityEngine.InputSystem.Controls.ButtonControl;
                     float v = w.Length > 2 ? F(w[2]) : 1f;
                     if (control != null) { if (v > 0) InputTestDriver.Press(control); else InputTestDriver.Release(control); }
+                    break;
+                case "aim":                                         // the player looks for the nearest enemy and points at it
+                    var hero = GlobalSettings.GamePlaySettings.mapScr?.hero1Scr;
+                    var foe = hero == null ? null : UnityEngine.Object.FindObjectsOfType<Basic_CharactorController>().Where(u => u.isAlive && u.team != hero.team)
+                        .OrderBy(u => Vector2.Distance(u.transform.position, hero.transform.position)).FirstOrDefault();
+                    if (foe != null) InputTestDriver.MoveMouse(GlobalSettings.GamePlaySettings.camera.WorldToScreenPoint(foe.transform.position));
                     break;
                 case "click": UIInput.Click(FindActive(arg)); break;
                 case "select": EventSystem.current.SetSelectedGameObject(FindActive(arg)); break;

@@ -94,7 +94,8 @@ public class EnemyPutter : MonoBehaviour
     /// enemies, chest and portals. A store stage (first stage of chapters after the first) gets
     /// the campfire and merchant, and its enemies wait inactive until the campfire is used. A boss
     /// stage gets the boss alone, as far from the heroes as the map allows. A stage left without
-    /// enemies (the base camp) gets its portal at once, since no clear will ever spawn one.
+    /// enemies (the base camp) gets its portal at once, since no clear will ever spawn one. The
+    /// base camp is the rest station: opening it marks what the save now unlocks as new.
     /// </summary>
     public IEnumerator Reset()
     {
@@ -146,6 +147,13 @@ public class EnemyPutter : MonoBehaviour
             if (inGameEnemy.Count == 0) putDoors(1, new List<Vector2>());
         }
 
+        if (InCamp && UnlockDataManager.Instance != null)
+        {
+            // 休息站开启：新英雄、突变与新可解锁的物品标记为新发现，供红点显示
+            UnlockDataManager.Instance.CheckAndMarkNewHeroUnlocks();
+            UnlockDataManager.Instance.UpdateMutationDiscoveryStatus();
+            UnlockDataManager.Instance.PopNewDiscoveriesCount();
+        }
         mapCreator.enemyPutDone = true;
     }
 

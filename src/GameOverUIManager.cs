@@ -6,7 +6,7 @@ using UnityEngine.UI;
 /// The end-of-run screen (InGameEvents.GameOverMenu). InGameEvents calls FreshUI after a defeat and
 /// WinFresh after the final boss; both show the run's numbers and settle it into the save: the
 /// conquest points of the run go to UnlockDataManager, kills to the "TotalKills" count, the
-/// deepest progress to "farLevel", and on a win each hero is recorded in "HeroesWon".
+/// deepest progress to "farLevel" (a run that got no deeper gets the pity unlock), and on a win each hero is recorded in "HeroesWon".
 /// </summary>
 public class GameOverUIManager : MonoBehaviour
 {
@@ -69,6 +69,11 @@ public class GameOverUIManager : MonoBehaviour
         if (events.runMaxProgress > farLevel)
         {
             GlobalSettings.GamePlaySettings.WriteSetting("farLevel", events.runMaxProgress);
+        }
+        else if (UnlockDataManager.Instance != null)
+        {
+            // 保底：没有走得更远的一局，把下一关的至多三个道具提前
+            UnlockDataManager.Instance.ExecutePityUnlock(3);
         }
 
         if (EventSystem.current != null && firstSelect != null)

@@ -317,7 +317,8 @@ namespace Game.Tests
                 var at = InGamePlay.Spot(Hero.transform.position, 5f);
                 var item = ObjectPoolManager.Instance.GetObject(pickup, at, Quaternion.identity).GetComponent<DropItemController>();
                 item.transform.SetParent(InGamePlay.Map.dropThings.transform);
-                PerkPlay.Chop(at);                                 // out of the hero's reach, pulled in by the melee shockwave
+                PerkPlay.FullEnergy();
+                PerkPlay.Chop(at);                                 // out of the hero's reach, pulled in by the full-energy wave
                 return item.target == Hero.transform;
             },
             ["MagneticProbe"] = s => true,

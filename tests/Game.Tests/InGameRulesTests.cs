@@ -104,6 +104,7 @@ namespace Game.Tests
             Assert.True(over.loseTitle.activeSelf && !over.winTitle.activeSelf);
             Assert.Equal(("1", ev.rPointSave.ToString()), (over.killText.text, over.pointText.text));
             Assert.Equal(points + ev.rPointSave, UnlockDataManager.Instance.currentGrowPoints);
+            Assert.True(UnlockDataManager.Instance.IsNewDiscovery("WeaponMod/DrillBullet")); // no deeper than before: the pity unlock
             InGamePlay.Tap(Key.Escape);                      // no pause over the defeat screen
             Assert.False(ev.isPause);
         }

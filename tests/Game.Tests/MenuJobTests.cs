@@ -194,12 +194,11 @@ namespace Game.Tests
             MenuPlayer.ToMenu();
             MenuPlayer.StartRun(players: 1);
             var unlocks = UnlockDataManager.Instance;
-            Assert.Equal(1, unlocks.ExecutePityUnlock(3));  // the chapter-1 mod is pulled forward
-            Assert.Equal(1, unlocks.PopNewDiscoveriesCount()); // the SMG, unlockable now
+            Assert.True(unlocks.IsNewDiscovery("Weapon/SMG")); // opening the camp marks the SMG, unlockable now, as new
             GamePlaySettings.inGameEvents.inGameUI.SetBuildingUIToggle(InGameUIManager.BuildingUIType.Warehouse, true);
             GameHost.Run(1f);
             var panel = SceneBuilder.WarehousePanel.transform;
-            Assert.True(panel.Find("WeaponTab/NewBadge").gameObject.activeSelf && panel.Find("ModTab/NewBadge").gameObject.activeSelf);
+            Assert.True(panel.Find("WeaponTab/NewBadge").gameObject.activeSelf && !panel.Find("ModTab/NewBadge").gameObject.activeSelf);
 
             EventSystem.current.SetSelectedGameObject(panel.Find("WeaponPage/Card_SMG").gameObject);
             InputTestDriver.Press(Key.Enter);           // hold to unlock
