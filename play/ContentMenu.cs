@@ -21,9 +21,10 @@ namespace Play
                 data.heroShow = Placeholders.Sprite("HeroShow_" + n);
                 data.skill1_Sprite = Placeholders.Sprite("HeroSkill1_" + n);
                 data.skill2_Sprite = Placeholders.Sprite("HeroSkill2_" + n);
-                // Names are 2000 + number, texts 3000 + number (HeroChooseManager.SetHeroUIInfo).
-                data.skill1_StringNumber = n * 10 + 1;
-                data.skill2_StringNumber = n * 10 + 2;
+                // Names are 2000 + number, texts 3000 + number (HeroChooseManager.SetHeroUIInfo):
+                // the texts of the hero's two skills (SceneHeroes, name ids 2101-2104).
+                data.skill1_StringNumber = 100 + n * 2 - 1;
+                data.skill2_StringNumber = 100 + n * 2;
                 HeroUIData[n - 1] = data;
                 Add(data.name, data);
             }
