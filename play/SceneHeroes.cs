@@ -492,51 +492,24 @@ namespace Play
             return d;
         }
 
-        /// <summary>A shot: the pooled emitter group (BulletsCreate) with one BulletCreate that spawns the bullet.</summary>
-        static GameObject Launcher(string name, GameObject bullet, int damage = 0) => Once(name, () =>
+        /// <summary>A shot: the world's emitter group (WorldEnemies.Launcher), not a mad hit, with the group's damage.</summary>
+        static GameObject Launcher(string name, GameObject bullet, int damage = 0)
         {
-            var go = Prefab(name, typeof(BulletsCreate), typeof(RecyclableObject));
-            var group = go.GetComponent<BulletsCreate>();
-            group.bullets = new List<GameObject>();
-            group.bounceTime = -1;
+            var group = WorldEnemies.Launcher(name, bullet).GetComponent<BulletsCreate>();
             group.isMadHit = -1;
             group.Damage = damage;
-            var emitter = SceneBuilder.Child(go, "Emitter", typeof(BulletCreate)).GetComponent<BulletCreate>();
-            emitter.fatherScr = group;
-            emitter.bullet = bullet;
-            return go;
-        });
+            return group.gameObject;
+        }
 
-        /// <summary>A pooled bullet on the Bullet layer that flies straight and hits bodies and walls.</summary>
-        static GameObject Bullet(string name, float speed, float radius, float flyTime, DamageType type) => Once(name, () =>
+        /// <summary>The world's pooled bullet (WorldEnemies.Bullet) with a light push, a short pool time and the hero's damage type.</summary>
+        static GameObject Bullet(string name, float speed, float radius, float flyTime, DamageType type)
         {
-            var go = Prefab(name, typeof(Bullet_Basic), typeof(RecyclableObject), typeof(SpriteRenderer));
-            go.layer = Layer("Bullet");
-            var b = go.GetComponent<Bullet_Basic>();
-            b.spriteRenderer = go.GetComponent<SpriteRenderer>();
-            b.speed = speed;
-            b.speedScale = 1f;
-            b.bulletSpeedScale = 1f;
-            b.flyTime = flyTime;
-            b.flyTimeScale = 1f;
-            b.lifeTimeScale = 1f;
-            b.R = radius;
-            b.maxEnvironmentR = 2f;
-            b.bodyColliderEpx = true;
-            b.wallColliderEpx = true;
-            b.canHitWallJump = false;
-            b.canHitLiveJump = false;
+            var b = WorldEnemies.Bullet(name, speed, radius, flyTime).GetComponent<Bullet_Basic>();
             b.pushForce = 0.05f;
-            b.uopTime = 0.1f;
             b.inPoolTime = 0.3f;
             b.damageType = type;
-            b.elementType = ElementType.Normal;
-            b.hitDust = Effect("BulletDust", 0.2f);
-            b.hitEnemyEf = Effect("BulletHit", 0.2f);
-            b.enemy = new List<GameObject>();
-            b.hittedOthers = new List<Bullet_Basic.otherHit>();
-            return go;
-        });
+            return b.gameObject;
+        }
 
         static GameObject Effect(string name, float life = 0.5f) => Once(name, () =>
         {
