@@ -251,7 +251,7 @@ namespace Play
                     .Concat(new[] { "GachaMachine", "GachaTableMachine", "WeaponUpgradeStation" }.Select(n => ShopPrefabs[n]))
                     .Select(p => new ChapterChestData.chesttSetting
                     {
-                        chestType = p, countRange = new Vector2(0, 1), maxCount = 1, birPrc = 2, birPrcFast = 100,
+                        chestType = p, countRange = new Vector2(1, 1), maxCount = 1, birPrc = 2, birPrcFast = 100,
                         mySurroundType = ChapterChestData.chesttSetting.surroundType.无, mapType = ChapterChestData.chesttSetting.surroundType.空地,
                     })).ToArray();
             var npcData = Published<ChapterNPCData>("NpcData");

@@ -1842,7 +1842,7 @@ public IEnumerator FixNarrowPassages()
     int[,] tempMap = (int[,])mapArray2D.Clone();
     List<Vector2Int> targetsToRepair = new List<Vector2Int>();
     
-    // 阶段一：地对角错开法
+    // 阶段一：地对角错开法 (opened cells drop their wall tags, as in phase two)
     for (int i = 1; i < mapLength - 1; i++)
     {
         for (int j = 1; j < mapWidth - 1; j++)
@@ -1855,14 +1855,20 @@ public IEnumerator FixNarrowPassages()
                     if (UnityEngine.Random.Range(0, 2) == 0 && j > 1)
                     {
                         mapArray2D[i - 1, j - 1] = 0;
+                        mapArray2DFunc[i - 1, j - 1] = 0;
                         mapArray2D[i, j - 1] = 0;
+                        mapArray2DFunc[i, j - 1] = 0;
                         mapArray2D[i - 1, j] = 0;
+                        mapArray2DFunc[i - 1, j] = 0;
                     }
                     else if (i < mapWidth -2)
                     {
                         mapArray2D[i + 1, j + 1] = 0;
+                        mapArray2DFunc[i + 1, j + 1] = 0;
                         mapArray2D[i, j + 1] = 0; 
+                        mapArray2DFunc[i, j + 1] = 0;
                         mapArray2D[i + 1, j] = 0;
+                        mapArray2DFunc[i + 1, j] = 0;
                     }
                 }
                 
@@ -1872,14 +1878,20 @@ public IEnumerator FixNarrowPassages()
                     if (UnityEngine.Random.Range(0, 2) == 0 && j > 1)
                     {
                         mapArray2D[i - 1, j + 1] = 0;
+                        mapArray2DFunc[i - 1, j + 1] = 0;
                         mapArray2D[i - 1, j] = 0; 
+                        mapArray2DFunc[i - 1, j] = 0;
                         mapArray2D[i, j + 1] = 0; 
+                        mapArray2DFunc[i, j + 1] = 0;
                     }
                     else if (j < mapWidth - 2)
                     {
                         mapArray2D[i + 1, j - 1] = 0;
+                        mapArray2DFunc[i + 1, j - 1] = 0;
                         mapArray2D[i + 1, j] = 0;
+                        mapArray2DFunc[i + 1, j] = 0;
                         mapArray2D[i, j + 1] = 0;
+                        mapArray2DFunc[i, j + 1] = 0;
                     }
                 }
                 
