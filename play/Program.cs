@@ -21,8 +21,9 @@ namespace Play
             var script = Script.Load(scriptPath);
             if (seconds < 0) seconds = (script.steps.Count > 0 ? script.steps[script.steps.Count - 1].time : 0f) + 1f;
 
-            // The player's Documents folder, where the game keeps its save, as on a desktop machine.
-            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
+            // The player's Documents folder, where the game keeps its save, as on a desktop machine
+            // (a missing one would make the game's save path relative to the working folder).
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify));
             Host.Boot();
             script.Run(seconds, title => Console.Write(Report.Screen(title)));
             Console.Write(Report.Screen("end"));

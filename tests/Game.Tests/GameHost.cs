@@ -18,6 +18,7 @@ namespace Game.Tests
         {
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("UNITY_STANDIN_DATA", Path.Combine(Home, "standin"));
+            Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", SaveFolder);
         }
 
         public static string SaveFolder => Path.Combine(Home, "Documents");

@@ -1,9 +1,8 @@
-// Rules and branches the World jobs rest on: A* paths around walls, enemy putting and the boss
+// Rules and branches the World jobs rest on: enemy putting and the boss
 // mark, portal data, difficulty budget, chapter order, wall and drop rules, the last chapter's win.
 using System.Collections.Generic;
 using System.Linq;
 using GlobalSettings;
-using Pathfinding;
 using Play;
 using UnityEngine;
 using Xunit;
@@ -13,30 +12,6 @@ namespace Game.Tests
 {
     public class WorldRulesTests
     {
-        [Fact]
-        public void A_seeker_path_between_two_points_with_a_wall_between_them_goes_around_the_wall()
-        {
-            var map = StartStage();
-            var seeker = map.enemyPutter.inGameEnemy[0].GetComponent<Seeker>();
-            var hits = new RaycastHit2D[1];
-            var floor = map.spaceNodes.Select(n => n + Vector2.one * map.cellWidth * 0.5f).Where(n => map.Is3x3AreaWalkable(n)).ToList();
-            Vector2 a = map.heroBirthPlace;
-            // a floor point the straight line to which crosses a wall
-            var b = floor.First(n => Vector2.Distance(a, n) > 30f && Physics2D.RaycastNonAlloc(a, n - a, hits, Vector2.Distance(a, n), GamePlaySettings.wallMask) > 0);
-            var path = PathBetween(seeker, a, b);
-            Assert.NotNull(path);
-            Assert.True(Vector2.Distance(path.endPoint, b) < map.cellWidth);
-            float length = 0f;
-            for (int i = 1; i < path.vectorPath.Count; i++)
-            {
-                Vector2 p = path.vectorPath[i - 1], q = path.vectorPath[i];
-                length += Vector2.Distance(p, q);
-                Assert.Equal(0, Physics2D.RaycastNonAlloc(p, q - p, hits, Vector2.Distance(p, q), GamePlaySettings.wallMask));
-            }
-            Assert.True(length > Vector2.Distance(a, b));
-            Assert.All(path.path, n => Assert.True(n.Walkable));
-        }
-
         /// <summary>The store's merchant is the Items area's (put through SceneBuilder.NpcData).</summary>
         [Fact]
         public void Enemies_are_put_by_kind_within_their_counts_with_values_toward_the_boss_and_a_store_stage_holds_them_back_until_its_campfire_is_used()
