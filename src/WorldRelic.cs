@@ -26,7 +26,7 @@ public class WorldRelic : MonoBehaviour
             // interaction for everyone.
             playerInRange = other.GetComponent<Basic_CharactorController>();
             canInteract = true;
-            GlobalSettings.GamePlaySettings.inGameEvents.inGameUI.FlowText(null, gameObject, Color.white, "按E购买 " + data.relicName, 35);
+            GlobalSettings.GamePlaySettings.inGameEvents.inGameUI.FlowText(GlobalSettings.GamePlaySettings.inGameEvents.inGameUI.slowText, gameObject, Color.white, "按E购买 " + data.relicName, 35);
         }
     }
 
@@ -66,7 +66,7 @@ public class WorldRelic : MonoBehaviour
         }
         else
         {
-            GlobalSettings.GamePlaySettings.inGameEvents.inGameUI.FlowText(null, playerInRange.gameObject, Color.red, "金币不足！", 35);
+            GlobalSettings.GamePlaySettings.inGameEvents.inGameUI.FlowText(GlobalSettings.GamePlaySettings.inGameEvents.inGameUI.slowText, playerInRange.gameObject, Color.red, "金币不足！", 35);
         }
     }
 }

@@ -103,10 +103,18 @@ namespace Game.Tests
             Assert.Equal(4, pack.ownedRelics.Count);
             Assert.Equal(790, pack.coin);
 
-            // the relic inventory: a relic lying in the world is bought with E in its reach (legacy input)
+            // the relic inventory: a relic lying in the world shows its buy prompt in its reach, refuses a
+            // buyer short of coins with a text, and is bought with E (legacy input)
             var world = ItemPlayer.Put(hero, Content.InvestmentAgreement.worldRelicPrefab);
             hero.transform.position = world.transform.position;
             GameHost.Run(0.2f);
+            pack.coin = 0;
+            HeroPlayer.Press(Key.E);
+            var texts = SceneBuilder.InGameUI.damageTextRoot.GetComponentsInChildren<DamageShower>().Select(d => d.textBrowser.text);
+            Assert.Contains("按E购买 " + Content.InvestmentAgreement.relicName, texts);
+            Assert.Contains("金币不足！", texts);
+            Assert.Empty(EngineLoop.Exceptions);
+            pack.coin = 790;
             HeroPlayer.Press(Key.E);
             Assert.Equal(640, pack.coin);
             Assert.Equal(1, hero.GetComponent<Basic_RelicInventory>().ownedRelics[Content.InvestmentAgreement]);
