@@ -118,6 +118,7 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
             }
 
             chrScr.slashManager.slashEnergy = chrScr.slashManager.slashEnergyMax;
+            chrScr.slashManager.slashEnergyFreshTime = chrScr.slashManager.slashEnergySaveTime;
             chrScr.slashManager.quickSlashArea = empoweredSlashArea;
             // Zero reduction means slashes cost no energy for the rest of the empowered window,
             // which begins with a full bar.

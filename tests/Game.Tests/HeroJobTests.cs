@@ -309,7 +309,9 @@ namespace Game.Tests
                 ("HeroSkill_RaiseShield", null, () => !hero.canBeHit && hero.buffManager.GetActiveBuffs().Any(b => b is ParryBuff)),
                 ("HeroSkill_MagneticOverload", () => item = Item(hero, 7f), () => item.target == hero.transform && item.disableAdhesionTimer > 0f),
                 ("HeroSkill_ScrapStorm", () => item = Item(hero, 7f), () => !item.enabled && item.target == hero.transform),
-                ("HeroSkill_DemonSlayerSlash", null, () => hero.slashManager.slashEnergy == hero.slashManager.slashEnergyMax && hero.slashManager.quickSlashArea == 80f),
+                ("HeroSkill_DemonSlayerSlash", () => hero.slashManager.slashEnergyFreshTime = 0f, // no recent shot holds the bar: the skill does
+                    () => skills.skills[0].currentCooldown < skills.skills[0].cooldownTime - 0.5f // still full half a second into the window
+                    && hero.slashManager.slashEnergy == hero.slashManager.slashEnergyMax && hero.slashManager.quickSlashArea == 80f),
                 ("HeroSkill_FullFire_Refactored", () => pistol.Dofire.ammoRoomNow = 0, () => pistol.Dofire.ammoRoomNow == pistol.Dofire.ammoRoom
                     && hero.buffManager.GetActiveBuffs().Any(b => b is InfiniteAmmoBuff)),
                 ("HeroSkill_Roll", null, () => hero.gameObject.layer == LayerMask.NameToLayer("Unbeatable") && Moved() > 3f),
