@@ -335,6 +335,7 @@ namespace Game.Tests
             Assert.Equal(1, SceneBuilder.Gpc.chapterManager.currentChapter);
             Assert.Equal(0, SceneBuilder.Gpc.chapterManager.currentStage);
             Assert.False(ev.isBossDead);
+            Assert.Empty(EngineLoop.Exceptions);
         }
     
         // ---------------- J21 ----------------

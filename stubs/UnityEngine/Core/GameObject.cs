@@ -256,11 +256,19 @@ namespace UnityEngine
         {
             if (destroyed) return;
             if (activeInHierarchy) NotifyDeactivate();
-            foreach (var ch in transform.Children().ToArray()) ch.gameObject.DestroyNow();
-            foreach (var c in components.ToArray()) c.DestroyFromObject();
-            transform.SetParentRaw(null);
-            destroyed = true;
-            All.Remove(this);
+            // every OnDestroy of the hierarchy runs while all its components are still found (as in Unity), then they are gone
+            var doomed = new List<GameObject>();
+            void Walk(GameObject g) { foreach (var ch in g.transform.Children().ToArray()) Walk(ch.gameObject); doomed.Add(g); }
+            Walk(this);
+            foreach (var g in doomed) foreach (var c in g.components.ToArray()) (c as MonoBehaviour)?.SendOnDestroy();
+            foreach (var g in doomed)
+            {
+                if (g.destroyed) continue;
+                foreach (var c in g.components.ToArray()) c.DestroyFromObject();
+                g.transform.SetParentRaw(null);
+                g.destroyed = true;
+                All.Remove(g);
+            }
         }
     }
 }

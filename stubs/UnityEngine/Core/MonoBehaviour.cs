@@ -10,7 +10,7 @@ namespace UnityEngine
 {
     public partial class MonoBehaviour : Behaviour
     {
-        [NonSerialized] internal bool awoken, onEnabledCalled, started, startQueued;
+        [NonSerialized] internal bool awoken, onEnabledCalled, started, startQueued, destroyCalled;
         [NonSerialized] internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         [NonSerialized] internal int executionOrder;
 
@@ -47,12 +47,20 @@ namespace UnityEngine
             StopAllCoroutines();
         }
 
-        internal override void DestroyFromObject()
+        /// <summary>OnDestroy, once, while the behaviour and the components beside it are still found (as in Unity).</summary>
+        internal void SendOnDestroy()
         {
-            if (destroyed) return;
+            if (destroyed || destroyCalled) return;
+            destroyCalled = true;
             StopAllCoroutines();
             EngineLoop.CancelInvokes(this);
             if (awoken) Messages.Call(this, "OnDestroy");
+        }
+
+        internal override void DestroyFromObject()
+        {
+            if (destroyed) return;
+            SendOnDestroy();
             destroyed = true;
             EngineLoop.Unregister(this);
         }
