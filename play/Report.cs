@@ -19,6 +19,7 @@ namespace Play
                 .Concat(Object.FindObjectsOfType<TMP_Text>().Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}"))
                 .Distinct().Take(40).ToList();
             if (texts.Count > 0) sb.AppendLine("  texts: " + string.Join(" | ", texts));
+            if (GUI.drawn.Count > 0) sb.AppendLine("  GUI: " + string.Join(" | ", GUI.drawn.Select(Clean)));
             var menus = Object.FindObjectsOfType<MenuAnimaController>()
                 .Select(m => (m, state: m.animator != null ? m.animator.GetCurrentAnimatorClipInfo(0).FirstOrDefault().clip : null))
                 .Where(p => p.state != null && (p.state == p.m.inClip || p.state == p.m.quickInClip))

@@ -2,6 +2,7 @@
 // player's hands would. One command a line: "<seconds> <command> [args]", '#' starts a comment.
 //   press|release|tap <Key>            a keyboard key (Key names: Space, W, Escape, Enter, Digit1...)
 //   hold <Key> <seconds>               press now, release after the seconds
+//   type <text>                        types the text (letters, digits, spaces), a key every 0.1 s
 //   mouse <x> <y>                      move the mouse to a screen point
 //   aim                                move the mouse onto the nearest enemy of the first hero
 //   button <left|right|middle> [up]    press (or release) a mouse button
@@ -68,6 +69,15 @@ namespace Play
                     var key = ParseKey(arg);
                     InputTestDriver.Press(key);
                     pending.Add((step.time + float.Parse(w[2], CultureInfo.InvariantCulture), () => InputTestDriver.Release(key)));
+                    break;
+                case "type":
+                    var text = string.Join(" ", w.Skip(1));
+                    for (int i = 0; i < text.Length; i++)
+                    {
+                        var k = ParseKey(text[i] == ' ' ? "Space" : char.IsDigit(text[i]) ? "Digit" + text[i] : text[i].ToString());
+                        pending.Add((step.time + i * 0.1f, () => InputTestDriver.Press(k)));
+                        pending.Add((step.time + i * 0.1f + 0.05f, () => InputTestDriver.Release(k)));
+                    }
                     break;
                 case "mouse": InputTestDriver.MoveMouse(new Vector2(F(w[1]), F(w[2]))); break;
                 case "button":

@@ -62,6 +62,7 @@ namespace Game.Tests
         }
 
         public static void Tap(Key key) { InputTestDriver.Press(key); GameHost.Run(0.05f); InputTestDriver.Release(key); GameHost.Run(0.05f); }
+        public static void Type(string letters) { foreach (char c in letters) Tap(Key.A + (c - 'a')); }
 
         public static void Click(string name) { UIInput.Click(Script.FindActive(name)); GameHost.Run(0.05f); }
 
@@ -613,6 +614,19 @@ namespace Game.Tests
             Cursor.visible = false;
             InGamePlay.Tap(Key.Backquote);                   // the developer console opens (the cursor shows for it)
             Assert.True(Cursor.visible);
+            InGamePlay.Type("letmein");                      // a wrong code typed and entered is refused
+            Assert.Contains("letmein", GUI.drawn);
+            InGamePlay.Tap(Key.Enter);
+            Assert.Contains("<color=red>Unknown command or invalid code!</color>", GUI.drawn);
+            Assert.False(ev.canCheat);
+            InGamePlay.Type("lock");                         // LOCK by a click on Execute, right of the field
+            InputTestDriver.MoveMouse(new Vector2(Screen.width / 2f + 175f, Screen.height - 144f));
+            HeroPlayer.Hold(Mouse.current.leftButton, 0.05f);
+            Assert.Contains("<color=red>Cheat mode locked.</color>", GUI.drawn);
+            InGamePlay.Type("debugshow");                    // debugshow shows the log and closes the console
+            InGamePlay.Tap(Key.Enter);
+            Assert.True(InGameLogDisplay.Instance.showLog);
+            Assert.DoesNotContain("debugshow", GUI.drawn);
         }
     }
 }

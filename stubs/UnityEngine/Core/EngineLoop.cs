@@ -1,5 +1,5 @@
 // The stand-in's frame loop: what the Unity player does each frame (Start, FixedUpdate with the
-// physics step, input, Update, timers, coroutines, animation, LateUpdate, end of frame, destroys).
+// physics step, input, Update, timers, coroutines, animation, LateUpdate, OnGUI, end of frame, destroys).
 // The start (play/) and the tests drive it with Frame/Frames/Seconds.
 using System;
 using System.Collections.Generic;
@@ -12,8 +12,8 @@ namespace UnityEngine
     {
         /// <summary>The behaviours having each per-frame message, with the message bound to them.</summary>
         sealed class Entry { public MonoBehaviour mb; public Action call; public long seq; }
-        static readonly string[] frameMessages = { "FixedUpdate", "Update", "LateUpdate" };
-        static readonly List<Entry>[] frameLists = { new List<Entry>(), new List<Entry>(), new List<Entry>() };
+        static readonly string[] frameMessages = { "FixedUpdate", "Update", "LateUpdate", "OnGUI" };
+        static readonly List<Entry>[] frameLists = { new List<Entry>(), new List<Entry>(), new List<Entry>(), new List<Entry>() };
         static long registered;
         static readonly List<MonoBehaviour> startQueue = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
@@ -75,6 +75,7 @@ namespace UnityEngine
         static partial void PhysicsStep(float dt);
         static partial void InputUpdate();
         static partial void AnimationUpdate(float dt);
+        static partial void GUIUpdate();
         /// <summary>Parts of the stand-in clear their state here on Reset.</summary>
         internal static event Action Resetting;
 
@@ -201,6 +202,7 @@ namespace UnityEngine
             Safe(() => AnimationUpdate(Time.deltaTime));
             RunStarts();
             CallAll(2);
+            Safe(() => GUIUpdate());
             ResumeCoroutines(Coroutine.Wait.EndOfFrame);
             ProcessDestroys();
         }
