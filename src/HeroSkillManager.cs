@@ -178,8 +178,8 @@ public class HeroSkillManager : MonoBehaviour
         {
             if (config.actionInstance == null || config.skill == null) continue;
 
-            // On a fresh press the skill is cast first; if it is still cooling down, the press may
-            // be buffered for retry on later frames.
+            // A fresh press is first checked for buffering (only while the skill cools down), then
+            // cast if ready; a buffered press is retried on later frames.
             if (config.actionInstance.triggered)
             {
                 ClickCheck(config);

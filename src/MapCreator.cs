@@ -3001,7 +3001,7 @@ public void MapClear()
         {
             Destroy(bullets.transform.GetChild(i).gameObject);
         }
-        // Children of the hero group are destroyed only when they are not of unit type Player, so
+        // Children of the hero group are destroyed only when they are not of unit type Hero, so
         // the player heroes survive the level change.
         for (int i = heroes.transform.childCount - 1; i >= 0; i--)
         {

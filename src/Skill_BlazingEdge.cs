@@ -127,7 +127,7 @@ public class Skill_BlazingEdge : UpgradeSkill_Basic
 
     private void DoGiveElementBuff(Basic_CharactorController basScr, DamageType dmgType, bool strike = false)
     {
-        // Only bullet damage rolls; <= means a rate of 1 always triggers.
+        // Only firearm damage rolls; <= means a rate of 1 always triggers.
         if (dmgType == DamageType.Firearm && Random.value <= trigRate[level])
         {
             Basic_Buff newBuff = null;
@@ -178,7 +178,7 @@ public class Skill_BlazingEdge : UpgradeSkill_Basic
             return;
         }
         Debug.Log("有目标死亡");
-        // Any element other than Fire looks for the freeze debuff id, Nuclear included.
+        // Any element other than Burn looks for the freeze debuff id, Nuclear included.
         string targetBurnId = (buffElementType == ElementType.Burn ? "BurningDeBuff" : "FreezeDebuff");
         bool hasBuff = false;
         var buffs = victim.buffManager.GetActiveBuffs();

@@ -113,7 +113,7 @@ public class Skill_ThunderboltBlade : UpgradeSkill_Basic
 	/// </summary>
 	private void DoGiveElementBuff(Basic_CharactorController basScr, DamageType dmgType, bool strike = false)
 	{
-		// Only Legion-type damage can start a chain; Random.value is in [0,1], so rate 1 always
+		// Only firearm damage can start a chain; Random.value is in [0,1], so rate 1 always
 		// triggers.
 		if (dmgType == DamageType.Firearm && Random.value <= trigRate[level])
 		{

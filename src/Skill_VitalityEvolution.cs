@@ -186,7 +186,7 @@ public class Skill_VitalityEvolution : UpgradeSkill_Basic
                 if (modifier.TargetStat == StatType.MoreHp)
                 {
                     modifier.Value = totalBonus;
-                    // Only the first HealthMax modifier is updated.
+                    // Only the first MoreHp modifier is updated.
                     break;
                 }
             }
