@@ -298,12 +298,16 @@ namespace Play
             var homeGo = UI(pause, "PauseHome", typeof(CanvasGroup));
             home.homeCanvasGroup = homeGo.GetComponent<CanvasGroup>();
             ButtonOn(homeGo, "ResumeButton", () => ev.PauseBack());
-            home.homeOptionUi = ButtonOn(homeGo, "OptionsButton", () => home.OpenOptionUI()).gameObject;
+            var options = ButtonOn(homeGo, "OptionsButton", () => home.OpenOptionUI());
+            home.homeOptionUi = options.gameObject;
             ButtonOn(homeGo, "SkillsButton", () => pause.GetComponent<PauseManager>().OpenskillPanelUI());
             ButtonOn(homeGo, "RestartButton", () => Gpc.Restart());
             ButtonOn(homeGo, "MenuButton", () => Gpc.InGameToMenu());
-            home.optionUI = UI(pause, "PauseOptions");
-            ButtonOn(home.optionUI, "OptionsBackButton", () => home.CloseOptionUI());
+            MenuParts.Stack(homeGo);
+            // The options in a run: the main menu's, on their own OptionManager (filled from the save when shown). On the
+            // tabs Escape is the pause key, which the pause keeps from resuming while they are open (PauseBack).
+            home.optionUI = UI(pause, "PauseOptions", typeof(CanvasGroup), typeof(OptionManager));
+            options.gameObject.AddComponent<UIButtonMenuSwitcher>().firstButton = MenuParts.Options(Gpc, home.optionUI, home, cancelCloses: false);
             home.optionUI.SetActive(false);
             var pm = pause.GetComponent<PauseManager>();
             pm.skillPanel = UI(pause, "SkillPanel");

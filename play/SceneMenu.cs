@@ -76,6 +76,7 @@ namespace Play
             mainGroup.interactable = heroGroup.interactable = false;
 
             MainMenuPage(gpc, mainGo, optionGo);
+            gpc.optionManager = optionGo.GetComponent<OptionManager>();
             var optionFirst = Options(gpc, optionGo, mainGo.GetComponent<HomeUIManager>());
             mainGo.transform.Find("OptionsButton").gameObject.AddComponent<UIButtonMenuSwitcher>().firstButton = optionFirst;
             HeroSelect(gpc, heroGo);
@@ -125,6 +126,7 @@ namespace Play
             var curtain = UI(canvas.gameObject, "LoadingCurtain", typeof(CanvasGroup));
             gpc.loadingAnimator = Menu(curtain, null, curtain.GetComponent<CanvasGroup>(), null);
             var art = UI(curtain, "LoadingArt", typeof(Image), typeof(LoadingShaderEventProxy));
+            art.GetComponent<Image>().raycastTarget = false; // art only: clicks go through to the menus below
             gpc.artLoadingScr = art.GetComponent<LoadingShaderEventProxy>();
             gpc.artLoadingScr.loadDrawImage = art.GetComponent<Image>();
         }
@@ -142,6 +144,7 @@ namespace Play
                 var b = MenuButton(panel, "Language_" + i, Languages[i], -1, () => flm.ChooseLanguage(lan));
                 if (i == 0) flm.firstSelect = b.gameObject;
             }
+            Stack(panel);
             flm.languagePanel = panel;
             gpc.firstLanguageManager = flm;
         }
@@ -179,6 +182,7 @@ namespace Play
             MenuButton(main, "BilibiliButton", "Bilibili", -1, links.OnClickBilibili);
             MenuButton(main, "QQButton", "QQ", -1, links.OnClickQQ);
             MenuButton(main, "QuitButton", "Quit", -1, gpc.quitGame);
+            Stack(main);
 
             home.homeCanvasGroup = main.GetComponent<CanvasGroup>();
             home.homeOptionUi = options.gameObject;
@@ -186,11 +190,11 @@ namespace Play
         }
 
         // ---------------- options ----------------
-        /// <summary>Builds the options and returns the control selected when they open.</summary>
-        static GameObject Options(GameProgressControll gpc, GameObject optionGo, HomeUIManager home)
+        /// <summary>Builds the options on optionGo's OptionManager (the main menu's, or the pause menu's in a run), closed by
+        /// home's CloseOptionUI (and by Cancel on the tabs if cancelCloses), and returns the control selected when they open.</summary>
+        internal static GameObject Options(GameProgressControll gpc, GameObject optionGo, HomeUIManager home, bool cancelCloses = true)
         {
             var om = optionGo.GetComponent<OptionManager>();
-            gpc.optionManager = om;
             var root = UI(optionGo, "RootPanel");
             om.rootPanel = root;
             string[] pages = { "Display", "Game", "Audio", "Controls" };
@@ -204,7 +208,7 @@ namespace Play
                 tabs[i] = MenuButton(root, pages[i] + "Tab", pages[i], -1, () => om.OpenPanelAndCloseRoot(n));
             }
             var rootBack = MenuButton(root, "BackButton", "Back", -1, home.CloseOptionUI);
-            rootBack.gameObject.AddComponent<CancelButtonHandler>();
+            if (cancelCloses) rootBack.gameObject.AddComponent<CancelButtonHandler>();
 
             // Display
             var display = om.Panel[0];
@@ -228,10 +232,8 @@ namespace Play
 
             // Audio
             var audio = om.Panel[2];
-            om.musicSlider = UI<Slider>(audio, "MusicSlider");
-            om.musicSlider.onValueChanged.AddListener(gpc.SetMusicVolume);
-            om.sfxSlider = UI<Slider>(audio, "SoundSlider");
-            om.sfxSlider.onValueChanged.AddListener(gpc.SetSoundVolume);
+            om.musicSlider = Slider(audio, "MusicSlider", gpc.SetMusicVolume);
+            om.sfxSlider = Slider(audio, "SoundSlider", gpc.SetSoundVolume);
 
             // Controls: one rebind row per action for the player shown, reset
             var controls = om.Panel[3];
@@ -244,7 +246,9 @@ namespace Play
             SetField(smu, "rebindRowPrefab", RebindRow());
             SetField(smu, "separatorPrefab", UI(PrefabRoot.gameObject, "Separator", typeof(Image)));
 
-            // Each page: the first control is selected on opening; Back (or Cancel) returns to the tabs.
+            // Each page: the first control is selected on opening; Back (or Cancel) returns to the tabs. The tabs and each
+            // page's controls stand in a column.
+            Stack(root);
             GameObject[] firsts = { om.languageDropdown.gameObject, game.transform.GetChild(0).GetChild(0).gameObject, om.musicSlider.gameObject, smu.P1UI.gameObject };
             for (int i = 0; i < pages.Length; i++)
             {
@@ -253,6 +257,7 @@ namespace Play
                 back.gameObject.AddComponent<UIButtonMenuSwitcher>().firstButton = tabs[i].gameObject;
                 // On the key page Escape cancels a rebind (RebindActionUI), so Cancel does not also leave the page.
                 if (om.Panel[i] != controls) back.gameObject.AddComponent<CancelButtonHandler>();
+                Stack(om.Panel[i]);
             }
             return tabs[0].gameObject;
         }
@@ -264,6 +269,34 @@ namespace Play
             d.AddOptions(new List<string>(options));
             d.onValueChanged.AddListener(onChange);
             return d;
+        }
+
+        /// <summary>A slider as the editor makes one: the background, the fill in its area, the handle in its slide area (a
+        /// drag sets the value along that area).</summary>
+        static Slider Slider(GameObject parent, string name, UnityEngine.Events.UnityAction<float> onChange)
+        {
+            var s = UI<Slider>(parent, name);
+            ((RectTransform)s.transform).sizeDelta = new Vector2(160f, 20f);
+            Area(s.gameObject, "Background", new Vector2(0f, 0.25f), new Vector2(1f, 0.75f), Vector2.zero).gameObject.AddComponent<Image>();
+            var fillArea = Area(s.gameObject, "Fill Area", new Vector2(0f, 0.25f), new Vector2(1f, 0.75f), new Vector2(-20f, 0f));
+            fillArea.anchoredPosition = new Vector2(-5f, 0f);
+            s.fillRect = (RectTransform)UI(fillArea.gameObject, "Fill", typeof(Image)).transform;
+            s.fillRect.sizeDelta = new Vector2(10f, 0f);
+            var slideArea = Area(s.gameObject, "Handle Slide Area", Vector2.zero, Vector2.one, new Vector2(-20f, 0f));
+            s.handleRect = (RectTransform)UI(slideArea.gameObject, "Handle", typeof(Image)).transform;
+            s.handleRect.sizeDelta = new Vector2(20f, 0f);
+            s.targetGraphic = s.handleRect.GetComponent<Image>();
+            s.onValueChanged.AddListener(onChange);
+            return s;
+        }
+
+        static RectTransform Area(GameObject parent, string name, Vector2 anchorMin, Vector2 anchorMax, Vector2 sizeDelta)
+        {
+            var rt = (RectTransform)UI(parent, name).transform;
+            rt.anchorMin = anchorMin;
+            rt.anchorMax = anchorMax;
+            rt.sizeDelta = sizeDelta;
+            return rt;
         }
 
         static Toggle Toggle(GameObject parent, string name)
@@ -297,6 +330,7 @@ namespace Play
                 o.myInt = value;
                 t.onValueChanged.AddListener(_ => o.WriteSetInt(value));
             }
+            Stack(group, row: true);
         }
 
         static GameObject RebindRow()
@@ -342,6 +376,8 @@ namespace Play
                 HeroSlots[i] = slot;
             }
             hcm.heroSlots = HeroSlots;
+            Stack(slots, row: true);
+            ((RectTransform)go.transform).anchoredPosition = new Vector2(0f, -150f);
 
             var info = UI(hs, "HeroInfo");
             hcm.heroInformation = info;
@@ -368,6 +404,7 @@ namespace Play
 
             var back = MenuButton(hs, "BackButton", "Back", -1, () => { HeroSelectMenu.ShowOut(); SceneBuilder.MainMenu.ShowIn(); });
             back.gameObject.AddComponent<CancelButtonHandler>();
+            ((RectTransform)back.transform).anchoredPosition = new Vector2(0f, -300f);
         }
 
         /// <summary>The join key of player 2 (right Shift, or the pad's right stick press).</summary>
@@ -490,7 +527,7 @@ namespace Play
         {
             var go = UI(parent, name, typeof(Image), typeof(Button), typeof(CanvasGroup));
             AnimatorWith(go, ButtonStates());
-            go.AddComponent<ButtonManager>();
+            SetField(go.AddComponent<ButtonManager>(), "myButton", go.GetComponent<Button>());
             return go.AddComponent<T>();
         }
 
@@ -525,6 +562,18 @@ namespace Play
             return m;
         }
 
+        /// <summary>The controls stand in a column (or a row), apart, as the scene places them: navigation finds its
+        /// neighbours by position.</summary>
+        internal static void Stack(GameObject go, bool row = false)
+        {
+            var g = row ? (HorizontalOrVerticalLayoutGroup)go.AddComponent<HorizontalLayoutGroup>() : go.AddComponent<VerticalLayoutGroup>();
+            g.spacing = 10f;
+            g.childAlignment = TextAnchor.MiddleCenter;
+            g.childControlWidth = g.childControlHeight = g.childForceExpandWidth = g.childForceExpandHeight = false;
+            var fit = go.AddComponent<ContentSizeFitter>();
+            fit.horizontalFit = fit.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
+        }
+
         static AnimationClip Clip(string name, float seconds, bool loop = false)
             => new AnimationClip { name = name, length = seconds, isLooping = loop };
 
@@ -536,7 +585,7 @@ namespace Play
         {
             var b = ButtonOn(parent, name, onClick);
             AnimatorWith(b.gameObject, ButtonStates());
-            b.gameObject.AddComponent<ButtonManager>();
+            SetField(b.gameObject.AddComponent<ButtonManager>(), "myButton", b); // its Reset() takes the button beside it
             if (text != null) TextLabel(b.gameObject, "Label", textId).text = text;
             return b;
         }

@@ -36,7 +36,7 @@ namespace Game.Tests
             InGamePlay.Tap(Key.Escape);
             GameHost.Run(0.3f);
             Assert.True(ev.isPause && ev.pauseScr.nowLayer == 1);
-            InGamePlay.Click("OptionsBackButton");
+            UIInput.Click(ev.pauseScr.optionUI.transform.Find("RootPanel/BackButton").gameObject);
             Assert.Equal("OptionsButton", EventSystem.current.currentSelectedGameObject.name);
             InGamePlay.Tap(Key.Escape);
             GameHost.Run(0.3f);

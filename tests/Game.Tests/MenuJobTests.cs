@@ -9,6 +9,7 @@ using Steamworks;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 using UnityEngine.UI;
 using Xunit;
 
@@ -23,6 +24,17 @@ namespace Game.Tests
         public static void Click(string name) => Click(Script.FindActive(name));
         public static void Click(GameObject go) { UIInput.Click(go); GameHost.Run(0.1f); }
         public static void Tap(Key key) { InputTestDriver.Tap(key); GameHost.Run(0.1f); }
+        /// <summary>A key, pad button or stick direction held for a moment: the UI's navigation reads it while held.</summary>
+        public static void Hold(ButtonControl button) { InputTestDriver.Press(button); GameHost.Run(0.1f); InputTestDriver.Release(button); GameHost.Run(0.1f); }
+        public static void Hold(Key key) => Hold(InputTestDriver.keyboard[key]);
+
+        /// <summary>The mouse grips the slider's handle and drags it along its slide area to the value.</summary>
+        public static void DragSlider(Slider slider, float value)
+        {
+            var area = (RectTransform)slider.handleRect.parent;
+            UIInput.Drag(UIInput.ScreenCenter(slider.handleRect.gameObject), UIInput.ScreenCenter(area.gameObject) + Vector2.right * area.rect.width * (value - 0.5f));
+            GameHost.Run(0.1f);
+        }
 
         /// <summary>A returning player: the save holds these values (written by the game's own API), then a restart.</summary>
         public static void BootWithSave(params (string key, object value)[] save)
@@ -59,6 +71,11 @@ namespace Game.Tests
                 Click(SceneBuilder.HeroSlots[p].gameObject);
                 Click("GoButton");
             }
+            WaitForRun();
+        }
+
+        public static void WaitForRun()
+        {
             GameHost.RunUntil(() => Gpc.state == 1 && Gpc.inGameRoot.activeInHierarchy && GamePlaySettings.mapScr.hero1Scr != null
                 && GamePlaySettings.mapScr.heroP1.activeInHierarchy, 30f, "the run");
             GameHost.Run(2f);
@@ -70,9 +87,9 @@ namespace Game.Tests
     public class MenuJobTests
     {
         [Fact]
-        public void J1_settings_changed_in_the_options_are_in_the_save_after_a_restart()
+        public void J1_settings_changed_in_the_options_and_in_a_run_s_pause_menu_are_in_the_save_after_a_restart()
         {
-            GameHost.Boot();
+            MenuPlayer.BootWithSave(("beginner", 1));
             MenuPlayer.ToMenu();
             var o = MenuPlayer.Options;
             MenuPlayer.OpenOptions("Display");
@@ -89,8 +106,15 @@ namespace Game.Tests
             MenuPlayer.Click("AutoWeaponToggle");
             MenuPlayer.Tap(Key.Escape);
             MenuPlayer.Click("AudioTab");
-            o.musicSlider.value = 0.3f;                 // the slider dragged
-            o.sfxSlider.value = 0.5f;
+            MenuPlayer.DragSlider(o.sfxSlider, 0.5f);
+            MenuPlayer.Tap(Key.Escape);
+            MenuPlayer.Tap(Key.Escape);
+            MenuPlayer.StartRun(players: 1);
+            MenuPlayer.Tap(Key.Escape);                 // the pause menu's options, in the run
+            MenuPlayer.Click("OptionsButton");
+            MenuPlayer.Click("AudioTab");
+            MenuPlayer.DragSlider(Script.FindActive("MusicSlider").GetComponent<Slider>(), 0.3f);
+            Assert.Equal(0.3f, MenuPlayer.Gpc.audioManager.bgmVolume);
 
             GameHost.Boot(wipeSaves: false);
             GameHost.Run(1.5f);
@@ -154,8 +178,12 @@ namespace Game.Tests
             var gpc = MenuPlayer.Gpc;
             GameHost.RunUntil(() => gpc.firstLanguageManager.languagePanel.activeSelf, 3f, "the language panel");
             Assert.Equal((0, "Language_0"), (InGameData.nowProgress, MenuPlayer.Selected));
-            MenuPlayer.Click("Language_2");
-            GameHost.Run(1f);
+            MenuPlayer.Hold(Key.DownArrow);             // the keyboard alone: arrows and Enter
+            MenuPlayer.Hold(Key.DownArrow);
+            Assert.Equal("Language_2", MenuPlayer.Selected);
+            MenuPlayer.Hold(Key.Enter);
+            Assert.Equal(2, GamePlaySettings.language);
+            GameHost.Run(0.8f);
             MenuPlayer.Tap(Key.Space);                  // too early: the logo is still on
             Assert.Equal(0, InGameData.nowProgress);
             GameHost.RunUntil(() => InGameData.nowProgress == 1, 5f, "the any-key screen");
@@ -166,7 +194,8 @@ namespace Game.Tests
             Assert.Equal((2, true, false, "StartButton"), (InGameData.nowProgress, MenuPlayer.IsShown(SceneBuilder.MainMenu),
                 gpc.globalListener.anyKeyObject.activeSelf, MenuPlayer.Selected));
 
-            MenuPlayer.Click("OptionsButton");
+            MenuPlayer.Hold(Key.DownArrow);
+            MenuPlayer.Hold(Key.Enter);
             Assert.Equal((true, "DisplayTab"), (gpc.optionManager.gameObject.activeSelf, MenuPlayer.Selected));
             MenuPlayer.Tap(Key.Escape);
             Assert.Equal((false, "OptionsButton"), (gpc.optionManager.gameObject.activeSelf, MenuPlayer.Selected));
@@ -177,8 +206,22 @@ namespace Game.Tests
         public void J5_two_players_choose_heroes_and_the_run_starts_with_them()
         {
             MenuPlayer.BootWithSave(("beginner", 1));
-            MenuPlayer.ToMenu();
-            MenuPlayer.StartRun(players: 2);
+            var pad = InputTestDriver.AddGamepad();     // player 1 on the pad, player 2 on the keyboard
+            GameHost.RunUntil(() => InGameData.nowProgress == 1, 5f, "the any-key screen");
+            MenuPlayer.Hold(pad.buttonSouth);
+            GameHost.RunUntil(() => MenuPlayer.Selected == "StartButton", 2f, "the main menu");
+            MenuPlayer.Hold(pad.leftStick.down);
+            Assert.Equal("OptionsButton", MenuPlayer.Selected);
+            MenuPlayer.Hold(pad.leftStick.up);
+            MenuPlayer.Hold(pad.buttonSouth);
+            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.Tap(Key.RightShift);             // player 2 joins
+            MenuPlayer.Hold(pad.buttonSouth);           // player 1 takes the first hero and goes on
+            MenuPlayer.Hold(pad.buttonSouth);
+            MenuPlayer.Hold(Key.RightArrow);            // player 2 the second
+            MenuPlayer.Hold(Key.Enter);
+            MenuPlayer.Hold(Key.Enter);
+            MenuPlayer.WaitForRun();
             var map = GamePlaySettings.mapScr;
             Assert.Equal((1, false), (MenuPlayer.Gpc.state, MenuPlayer.Gpc.isSinglePlayer));
             Assert.Equal((SceneBuilder.HeroSlots[0].heroOBJ, SceneBuilder.HeroSlots[1].heroOBJ), (map.heroP1, map.heroP2));

@@ -433,6 +433,17 @@ namespace UnityEngine.InputSystem
             if (hadSources && m_Enabled && m_Phase != InputActionPhase.Waiting) m_NeedsEvaluation = true;
         }
 
+        /// <summary>The device's controls count as at rest for the next evaluation: the event that brought the device in (a
+        /// control scheme switch) then reaches the action, as in Unity, which switches before the event's state is applied.</summary>
+        internal void TakeDeviceFromRest(InputDevice device)
+        {
+            if (!m_Enabled) return;
+            EnsureResolved();
+            foreach (var s in m_Sources)
+                if (s.control != null ? s.control.device == device : s.composite.parts.Exists(p => p.control.device == device))
+                { s.lastValue = s.ZeroValue(); s.lastMagnitude = 0f; }
+        }
+
         // ---------------- evaluation ----------------
         internal static void ProcessAll()
         {

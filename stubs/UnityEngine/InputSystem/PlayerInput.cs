@@ -1,12 +1,14 @@
 // Stand-in for UnityEngine.InputSystem.PlayerInput (Input System package): a MonoBehaviour giving
 // one player an actions asset (a copy when another active player already uses it), a player index,
-// and an InputUser paired on enable with the devices of the default or first usable control scheme.
-// Controls-changed notices go out as OnControlsChanged messages (SendMessages/BroadcastMessages)
-// or onControlsChanged (InvokeCSharpEvents); action callbacks reach onActionTriggered
-// (InvokeCSharpEvents).
+// and an InputUser paired on enable with the devices of the default or first usable control scheme;
+// a lone player switches to the scheme of a device no one has when that device is used (unless
+// neverAutoSwitchControlSchemes). Controls-changed notices go out as OnControlsChanged messages
+// (SendMessages/BroadcastMessages) or onControlsChanged (InvokeCSharpEvents); action callbacks reach
+// onActionTriggered (InvokeCSharpEvents).
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine.InputSystem.LowLevel;
 using UnityEngine.InputSystem.Users;
 using UnityEngine.InputSystem.Utilities;
 
@@ -140,12 +142,20 @@ namespace UnityEngine.InputSystem
             ActivateInput();
             s_All.Add(this);
             s_All.Sort((a, b) => a.m_PlayerIndex.CompareTo(b.m_PlayerIndex));
+            if (m_NeverAutoSwitchControlSchemes) return;
+            InputUser.onUnpairedDeviceUsed += OnUnpairedDeviceUsed;
+            InputUser.listenForUnpairedDeviceActivity++;
         }
 
         void OnDisable()
         {
             m_Active = false;
             s_All.Remove(this);
+            if (!m_NeverAutoSwitchControlSchemes)
+            {
+                InputUser.onUnpairedDeviceUsed -= OnUnpairedDeviceUsed;
+                InputUser.listenForUnpairedDeviceActivity--;
+            }
             DeactivateInput();
             if (m_InputUser.valid) m_InputUser.UnpairDevicesAndRemoveUser();
             m_InputUser = default;
@@ -215,6 +225,23 @@ namespace UnityEngine.InputSystem
             if (chosen == null) { chosen = def >= 0 ? schemes[def] : schemes[0]; picked = new List<InputDevice>(); }
             foreach (var d in picked) InputUser.PerformPairingWithDevice(d, m_InputUser);
             m_InputUser.ActivateControlScheme(chosen.Value);
+        }
+
+        /// <summary>Automatic control scheme switching, for a lone player only: a device no one has, used, brings in the
+        /// first control scheme that takes it (with the other unpaired and the player's devices).</summary>
+        void OnUnpairedDeviceUsed(InputControl control, InputEventPtr eventPtr)
+        {
+            if (s_All.Count != 1 || m_Actions == null) return;
+            var device = control.device;
+            var available = InputUser.GetUnpairedInputDevices().Where(d => d != device).Prepend(device).Concat(devices).ToList();
+            foreach (var s in m_Actions.m_ControlSchemes)
+            {
+                var picked = s.PickDevicesFrom(available);
+                if (picked == null || !picked.Contains(device)) continue;
+                SwitchCurrentControlScheme(s.name, picked.ToArray());
+                foreach (var a in m_Actions) a.TakeDeviceFromRest(device);
+                return;
+            }
         }
 
         void OnActionTriggered(InputAction.CallbackContext ctx)

@@ -1,7 +1,8 @@
 // Stand-in for UnityEngine.UI.Slider and Scrollbar: the value clamped to its range (slider: rounded
 // with wholeNumbers; scrollbar: 0..1 in numberOfSteps), onValueChanged only when the value changes;
-// the slider steps on Move left/right (up/down) and follows a pointer press or drag along its track;
-// the fill and handle rects follow the value as in Unity.
+// the slider steps on Move left/right (up/down) and follows a pointer press or drag along its handle's
+// slide area (a press on the handle keeps the point it grips); the fill and handle rects follow the
+// value as in Unity.
 using System;
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
@@ -77,6 +78,7 @@ namespace UnityEngine.UI
         }
 
         RectTransform Track => (m_HandleRect != null ? m_HandleRect.parent : m_FillRect != null ? m_FillRect.parent : null) as RectTransform;
+        Vector2 m_Offset;
 
         void UpdateDrag(PointerEventData eventData, Camera cam)
         {
@@ -84,7 +86,7 @@ namespace UnityEngine.UI
             if (track == null || track.rect.size[axis] <= 0f) return;
             if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(track, eventData.position, cam, out Vector2 local)) return;
             local -= track.rect.position;
-            float val = Mathf.Clamp01(local[axis] / track.rect.size[axis]);
+            float val = Mathf.Clamp01((local - m_Offset)[axis] / track.rect.size[axis]);
             normalizedValue = reverseValue ? 1f - val : val;
         }
 
@@ -94,7 +96,14 @@ namespace UnityEngine.UI
         {
             if (!MayDrag(eventData)) return;
             base.OnPointerDown(eventData);
-            UpdateDrag(eventData, eventData.pressEventCamera);
+            // a press on the handle keeps its grip (the value follows the drag); elsewhere the value jumps to the press
+            m_Offset = Vector2.zero;
+            Vector2 press = eventData.pointerPressRaycast.screenPosition;
+            if (Track != null && m_HandleRect != null && RectTransformUtility.RectangleContainsScreenPoint(m_HandleRect, press, eventData.enterEventCamera))
+            {
+                if (RectTransformUtility.ScreenPointToLocalPointInRectangle(m_HandleRect, press, eventData.pressEventCamera, out Vector2 local)) m_Offset = local;
+            }
+            else UpdateDrag(eventData, eventData.pressEventCamera);
         }
 
         public virtual void OnDrag(PointerEventData eventData)

@@ -67,10 +67,11 @@ namespace UnityEngine.EventSystems
         {
             if (go.transform is RectTransform rt)
             {
+                var canvas = go.GetComponentInParent<Canvas>();
+                canvas?.rootCanvas.DriveRoot();         // placed for the screen as it is now, as the raycast finds it
                 var corners = new Vector3[4];
                 rt.GetWorldCorners(corners);
                 Vector3 c = (corners[0] + corners[2]) * 0.5f;
-                var canvas = go.GetComponentInParent<Canvas>();
                 return RectTransformUtility.WorldToScreenPoint(canvas != null ? canvas.EventCamera : null, c);
             }
             return go.transform.position;
