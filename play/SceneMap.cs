@@ -163,8 +163,31 @@ namespace Play
             campEnemies.enemiesSet = new ChapterEnemyData.enemySetting[0];
             campEnemies.BossComingVaule = float.MaxValue;
             chapters.baseCampData = Chapter("BaseCamp", 3010, "basecamp", "basecamp", false, Pack("PackCamp"), campEnemies);
-            chapters.baseCampData.chestData = null;
+            chapters.baseCampData.chestData = CampBuildings();
             chapters.tutorialData = Chapter("Tutorial", 3011, "cave", "caveboss", false, Pack("PackTutorial"), campEnemies);
+        }
+
+        /// <summary>
+        /// The camp's buildings, one per building screen InGameUIManager opens (weapon warehouse, skill and
+        /// mutation research, relic research), each in its own ring of cells around the heroes' birth so
+        /// that no two stand on one spot, the outer two beyond the camp portal's ring (up to 6 cells).
+        /// </summary>
+        static ChapterChestData CampBuildings()
+        {
+            var d = ScriptableObject.CreateInstance<ChapterChestData>();
+            d.name = "CampBuildings";
+            ChapterChestData.chesttSetting Set(InGameUIManager.BuildingUIType type, int nameId, int from, int to) => new ChapterChestData.chesttSetting
+            {
+                chestType = Building(type, nameId), countRange = new Vector2(1, 1), maxCount = 1, birPrc = from, birPrcFast = to,
+                mySurroundType = ChapterChestData.chesttSetting.surroundType.无, mapType = ChapterChestData.chesttSetting.surroundType.空地,
+            };
+            d.chestSet = new[]
+            {
+                Set(InGameUIManager.BuildingUIType.Warehouse, 336, 7, 8),
+                Set(InGameUIManager.BuildingUIType.SkillGrowth, 334, 9, 10),
+                Set(InGameUIManager.BuildingUIType.RelicGrowth, 338, 11, 12),
+            };
+            return d;
         }
 
         static ChapterData Chapter(string name, int nameId, string normal, string boss, bool water, MapManagerPack pack, ChapterEnemyData enemies)
@@ -407,10 +430,11 @@ namespace Play
             return go;
         });
 
-        /// <summary>The portal to the next map: an operable door that plays its exit clip.</summary>
+        /// <summary>The portal to the next map: an operable door (on the Item layer the hero's Item_Getter searches) that plays its exit clip.</summary>
         static GameObject Portal() => Once("Door_Basic", () =>
         {
             var go = WorldParts.Prefab("Door_Basic", typeof(Door_Basic), typeof(BeOperational), typeof(SpriteRenderer), typeof(CircleCollider2D));
+            go.layer = Layer("Item");
             go.GetComponent<CircleCollider2D>().isTrigger = true;
             go.GetComponent<CircleCollider2D>().radius = 3f;
             var op = go.GetComponent<BeOperational>();
@@ -429,11 +453,26 @@ namespace Play
             return go;
         });
 
-        /// <summary>The store stage's campfire: operable; using it lights the map, wakes the enemies and sends the merchant away.</summary>
+        /// <summary>A camp building: operable (on the Item layer); E opens its screen; its new badge shows what can be unlocked.</summary>
+        static GameObject Building(InGameUIManager.BuildingUIType type, int nameId) => Once("Building_" + type, () =>
+        {
+            var go = WorldParts.Prefab("Building_" + type, typeof(BeOperational), typeof(BuildingInteractController), typeof(SpriteRenderer), typeof(CircleCollider2D));
+            go.layer = Layer("Item");
+            go.GetComponent<CircleCollider2D>().isTrigger = true;
+            var b = go.GetComponent<BuildingInteractController>();
+            b.uiType = type;
+            b.buildingNameID = nameId;
+            b.buildingInfoID = nameId + 1;
+            b.newNotifier = Sprite(go, "NewNotifier").gameObject;
+            return go;
+        });
+
+        /// <summary>The store stage's campfire: operable (on the Item layer); using it lights the map, wakes the enemies and sends the merchant away.</summary>
         static GameObject CampFire() => Once("CampFire", () =>
         {
             var go = WorldParts.Prefab("CampFire", typeof(BeOperational), typeof(CampFire), typeof(CampManager), typeof(Light2D),
                 typeof(SpriteRenderer), typeof(CircleCollider2D));
+            go.layer = Layer("Item");
             go.GetComponent<CircleCollider2D>().isTrigger = true;
             go.GetComponent<BeOperational>().useNum = 1;
             var fire = go.GetComponent<CampFire>();

@@ -409,7 +409,7 @@ namespace Game.Tests
             Assert.Matches("\"beginner\",\\s*\"value\"\\s*:\\s*\"?1\"?", System.IO.File.ReadAllText(save));
             Door_Basic way = null;                            // the way out: the portal back to the start of the game
             GameHost.RunUntil(() => (way = Object.FindObjectsOfType<Door_Basic>().FirstOrDefault(d => d.backToMenu)) != null, 3f, "the way out");
-            way.GetComponent<BeOperational>().DoOption(hero.gameObject);
+            WorldJobTests.PressE(hero, way.gameObject);
             GameHost.RunUntil(() => !ev.inTutorial && InGamePlay.Map.isMapDone && !t.gameObject.activeSelf, 20f, "the game after the tutorial");
         }
 

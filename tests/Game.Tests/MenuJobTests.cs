@@ -195,8 +195,18 @@ namespace Game.Tests
             MenuPlayer.StartRun(players: 1);
             var unlocks = UnlockDataManager.Instance;
             Assert.True(unlocks.IsNewDiscovery("Weapon/SMG")); // opening the camp marks the SMG, unlockable now, as new
-            GamePlaySettings.inGameEvents.inGameUI.SetBuildingUIToggle(InGameUIManager.BuildingUIType.Warehouse, true);
+            var ui = GamePlaySettings.inGameEvents.inGameUI;
+            var buildings = Object.FindObjectsOfType<BuildingInteractController>();
             GameHost.Run(1f);
+            Assert.True(buildings.Single(b => b.uiType == InGameUIManager.BuildingUIType.Warehouse).newNotifier.activeSelf);
+            foreach (var type in new[] { InGameUIManager.BuildingUIType.SkillGrowth, InGameUIManager.BuildingUIType.RelicGrowth, InGameUIManager.BuildingUIType.Warehouse })
+            {                                           // E at each building of the camp opens its screen; Escape closes it
+                Assert.False(ui.IsAnyBuildingUIOpen());
+                WorldJobTests.PressE(GamePlaySettings.mapScr.hero1Scr, buildings.Single(b => b.uiType == type).gameObject);
+                GameHost.Run(1f);
+                Assert.True(ui.GetBuildingUI(type).canvas.enabled && ui.GetBuildingUI(type).gameObject.activeInHierarchy);
+                if (type != InGameUIManager.BuildingUIType.Warehouse) { MenuPlayer.Tap(Key.Escape); GameHost.Run(1f); }
+            }
             var panel = SceneBuilder.WarehousePanel.transform;
             Assert.True(panel.Find("WeaponTab/NewBadge").gameObject.activeSelf && !panel.Find("ModTab/NewBadge").gameObject.activeSelf);
 

@@ -7,6 +7,7 @@ using GlobalSettings;
 using Pathfinding;
 using Play;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using Xunit;
 
 namespace Game.Tests
@@ -33,12 +34,24 @@ namespace Game.Tests
             return Map;
         }
 
-        /// <summary>The hero steps through the map's portal; waits for the next map.</summary>
+        /// <summary>The player walks up to the object (the hero is put beside it) and, once its prompt shows, presses E.</summary>
+        internal static void PressE(Basic_CharactorController hero, GameObject obj)
+        {
+            hero.transform.position = obj.transform.position + Vector3.down;
+            var getter = hero.GetComponent<Item_Getter>();
+            GameHost.RunUntil(() => getter.item == obj && getter.promptTextFather.gameObject.activeSelf, 3, "the prompt of " + obj.name);
+            InputTestDriver.Press(Key.E);
+            GameHost.Run(0.05f);
+            InputTestDriver.Release(Key.E);
+            GameHost.Run(0.05f);
+        }
+
+        /// <summary>The hero steps through the map's portal with E; waits for the next map.</summary>
         internal static void TakePortal()
         {
             var door = Object.FindObjectOfType<Door_Basic>();
             Assert.NotNull(door);
-            door.GetComponent<BeOperational>().DoOption(Map.heroP1);
+            PressE(Map.hero1Scr, door.gameObject);
             GameHost.RunUntil(() => !Map.isMapDone, 5, "the map to unload");
             GameHost.RunUntil(() => Map.isMapDone, 30, "the next map");
         }

@@ -48,7 +48,7 @@ namespace Game.Tests
             // using the campfire ends the rest: the light comes back, the enemies wake, the merchant leaves
             var seller = map.enemyPutter.Npcs.GetComponent<NpcManager>().seller;
             Assert.NotNull(seller);
-            Object.FindObjectOfType<CampFire>().GetComponent<BeOperational>().DoOption(map.heroP1);
+            PressE(map.hero1Scr, Object.FindObjectOfType<CampFire>().gameObject);
             GameHost.Run(0.5f);
             Assert.True(map.enemyPutter.enemies.activeSelf);
             Assert.Equal(1f, map.areaLight.GetComponent<UnityEngine.Rendering.Universal.Light2D>().intensity);
