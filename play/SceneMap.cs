@@ -170,7 +170,7 @@ namespace Play
         /// <summary>
         /// The camp's buildings, one per building screen InGameUIManager opens (weapon warehouse, skill and
         /// mutation research, relic research), each in its own ring of cells around the heroes' birth so
-        /// that no two stand on one spot, the outer two beyond the camp portal's ring (up to 6 cells).
+        /// that no two stand on one spot, all beyond the camp portal's ring (up to 6 cells).
         /// </summary>
         static ChapterChestData CampBuildings()
         {

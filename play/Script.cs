@@ -10,6 +10,11 @@
 //   select <object name>               the EventSystem selects it
 //   submit | cancel                    UI submit / cancel on the selected object
 //   show                               prints what the player sees
+//   repeat <from> until <condition>    plays the steps from the time <from> to here again until the player sees
+//                                      the condition (a minute at most); the later steps wait. Conditions: foe (an
+//                                      enemy stands), nofoe (none stands), text <words> (a text on screen holds them)
+//   walkto <object name>               walks with W A S D round the walls (the map's grid) to the object's side
+//                                      (half a minute at most, waiting for it to appear); the later steps wait
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -41,18 +46,113 @@ namespace Play
             return s;
         }
 
-        /// <summary>Runs the frame loop, doing each step at its time (seconds since the start).</summary>
+        /// <summary>
+        /// Runs the frame loop, doing each step at its time (seconds since the start); after a repeat or
+        /// a walk the later steps run as much later as it took.
+        /// </summary>
         public void Run(float untilSeconds, Action<string> show)
         {
             var pending = new List<(float time, Action act)>();
             int next = 0;
-            while (Time.realtimeSinceStartup < untilSeconds)
+            float late = 0f, repeating = -1f;
+            (float time, Func<bool> on) walk = (0f, null);
+            while (Time.realtimeSinceStartup < untilSeconds + late)
             {
                 float now = Time.realtimeSinceStartup;
-                while (next < steps.Count && steps[next].time <= now) Do(steps[next++], pending, show);
+                if (walk.on != null && !walk.on()) { late = now - walk.time; walk.on = null; }
+                while (walk.on == null && next < steps.Count && steps[next].time + late <= now)
+                {
+                    var step = steps[next++];
+                    if (step.words[0] == "walkto") walk = (step.time, WalkTo(step.words[1], now + 30f));
+                    else if (step.words[0] != "repeat") Do(step, pending, show);
+                    else if (Sees(step.words.Skip(3).ToArray()) || now - repeating > 60f && repeating >= 0f) repeating = -1f;
+                    else
+                    {
+                        if (repeating < 0f) repeating = now;
+                        float from = F(step.words[1]);
+                        next = steps.FindIndex(s => s.time >= from);
+                        late = now - from;
+                        break;
+                    }
+                }
                 foreach (var p in pending.Where(p => p.time <= now).ToList()) { pending.Remove(p); p.act(); }
                 EngineLoop.Frame();
             }
+        }
+
+        /// <summary>What the player sees: foe, nofoe, text &lt;words&gt;.</summary>
+        static bool Sees(string[] c) => c[0] switch
+        {
+            "foe" => Foe() != null,
+            "nofoe" => Foe() == null,
+            "text" => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.enabled ? t.text : "")
+                .Concat(UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.enabled ? t.text : "")).Any(t => t != null && t.Contains(string.Join(" ", c.Skip(1)))),
+            _ => throw new FormatException("unknown condition: " + c[0]),
+        };
+
+        /// <summary>The living enemy nearest the first hero.</summary>
+        static Basic_CharactorController Foe()
+        {
+            var hero = GlobalSettings.GamePlaySettings.mapScr?.hero1Scr;
+            return hero == null ? null : UnityEngine.Object.FindObjectsOfType<Basic_CharactorController>().Where(u => u.isAlive && u.team != hero.team)
+                .OrderBy(u => Vector2.Distance(u.transform.position, hero.transform.position)).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The player walks to the object: each frame the movement keys toward the next open cell on a
+        /// shortest way round the walls, until beside it. A cell the hero stops in front of (a crate) is
+        /// walked round from then on.
+        /// </summary>
+        static Func<bool> WalkTo(string name, float giveUp)
+        {
+            var blocked = new HashSet<Vector2Int>();
+            Vector2 last = Vector2.zero;
+            float still = 0f;
+            return () =>
+            {
+                var hero = GlobalSettings.GamePlaySettings.mapScr?.heroP1;
+                var target = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+                bool going = Time.realtimeSinceStartup < giveUp && (hero == null || target == null || Vector2.Distance(hero.transform.position, target.position) > 1.5f);
+                Vector2 way = Vector2.zero;
+                if (going && hero != null && target != null)
+                {
+                    Vector2 at = hero.transform.position;
+                    var (next, cell) = NextCell(at, target.position, blocked);
+                    way = next - at;
+                    still = Vector2.Distance(at, last) < 0.01f ? still + Time.deltaTime : 0f;
+                    if (still > 0.5f) { blocked.Add(cell); still = 0f; }
+                    last = at;
+                }
+                foreach (var (key, on) in new[] { (Key.D, way.x > 0.5f), (Key.A, way.x < -0.5f), (Key.W, way.y > 0.5f), (Key.S, way.y < -0.5f) })
+                    if (on != InputTestDriver.keyboard[key].isPressed) { if (on) InputTestDriver.Press(key); else InputTestDriver.Release(key); }
+                return going;
+            };
+        }
+
+        /// <summary>The centre of the next cell on a shortest way over the open cells of the map's grid (the goal itself in its own cell), and that cell.</summary>
+        static (Vector2, Vector2Int) NextCell(Vector2 from, Vector2 goal, HashSet<Vector2Int> blocked)
+        {
+            var g = AstarPath.active.data.gridGraph;
+            Vector2 corner = (Vector2)g.center - new Vector2(g.width, g.depth) * g.nodeSize / 2f;
+            Vector2Int Cell(Vector2 p) => new Vector2Int(Mathf.FloorToInt((p.x - corner.x) / g.nodeSize), Mathf.FloorToInt((p.y - corner.y) / g.nodeSize));
+            Vector2Int start = Cell(from), end = Cell(goal);
+            var toward = new Dictionary<Vector2Int, Vector2Int> { [end] = end };
+            var queue = new Queue<Vector2Int>();
+            queue.Enqueue(end);                                 // searched from the goal: each cell finds its step toward it
+            while (queue.Count > 0 && !toward.ContainsKey(start))
+            {
+                var c = queue.Dequeue();
+                foreach (var d in new[] { Vector2Int.up, Vector2Int.down, Vector2Int.left, Vector2Int.right })
+                {
+                    var n = c + d;
+                    var node = g.GetNode(n.x, n.y);
+                    if (node == null || toward.ContainsKey(n) || n != start && (!node.Walkable || blocked.Contains(n))) continue;
+                    toward[n] = c;
+                    queue.Enqueue(n);
+                }
+            }
+            if (!toward.TryGetValue(start, out var step) || step == end) return (goal, end);
+            return (corner + ((Vector2)step + new Vector2(0.5f, 0.5f)) * g.nodeSize, step);
         }
 
         static void Do((float time, string[] words) step, List<(float, Action)> pending, Action<string> show)
@@ -67,7 +167,7 @@ namespace Play
                 case "hold":
                     var key = ParseKey(arg);
                     InputTestDriver.Press(key);
-                    pending.Add((step.time + float.Parse(w[2], CultureInfo.InvariantCulture), () => InputTestDriver.Release(key)));
+                    pending.Add((Time.realtimeSinceStartup + float.Parse(w[2], CultureInfo.InvariantCulture), () => InputTestDriver.Release(key)));
                     break;
                 case "mouse": InputTestDriver.MoveMouse(new Vector2(F(w[1]), F(w[2]))); break;
                 case "button":
@@ -81,9 +181,7 @@ namespace Play
                     if (control != null) { if (v > 0) InputTestDriver.Press(control); else InputTestDriver.Release(control); }
                     break;
                 case "aim":                                         // the player looks for the nearest enemy and points at it
-                    var hero = GlobalSettings.GamePlaySettings.mapScr?.hero1Scr;
-                    var foe = hero == null ? null : UnityEngine.Object.FindObjectsOfType<Basic_CharactorController>().Where(u => u.isAlive && u.team != hero.team)
-                        .OrderBy(u => Vector2.Distance(u.transform.position, hero.transform.position)).FirstOrDefault();
+                    var foe = Foe();
                     if (foe != null) InputTestDriver.MoveMouse(GlobalSettings.GamePlaySettings.camera.WorldToScreenPoint(foe.transform.position));
                     break;
                 case "click": UIInput.Click(FindActive(arg)); break;

@@ -34,12 +34,13 @@ namespace Game.Tests
             return Map;
         }
 
-        /// <summary>The player walks up to the object (the hero is put beside it) and, once its prompt shows, presses E.</summary>
+        /// <summary>The player walks up to the object (the hero is put on its spot) and, once its prompt shows, presses E.</summary>
         internal static void PressE(Basic_CharactorController hero, GameObject obj)
         {
-            hero.transform.position = obj.transform.position + Vector3.down;
+            hero.transform.position = obj.transform.position;
             var getter = hero.GetComponent<Item_Getter>();
-            GameHost.RunUntil(() => getter.item == obj && getter.promptTextFather.gameObject.activeSelf, 3, "the prompt of " + obj.name);
+            bool shown = EngineLoop.RunUntil(() => getter.item == obj && getter.promptTextFather.gameObject.activeSelf, 3);
+            Assert.True(shown, $"the prompt of {obj.name} (seen: {getter.item?.name}, hero unoperable {hero.unoperable}, paused {hero.isPause})");
             InputTestDriver.Press(Key.E);
             GameHost.Run(0.05f);
             InputTestDriver.Release(Key.E);
