@@ -13,8 +13,9 @@
 //   repeat <from> until <condition>    plays the steps from the time <from> to here again until the player sees
 //                                      the condition (a minute at most); the later steps wait. Conditions: foe (an
 //                                      enemy stands), nofoe (none stands), text <words> (a text on screen holds them)
-//   walkto <object name>               walks with W A S D round the walls (the map's grid) to the object's side
-//                                      (half a minute at most, waiting for it to appear); the later steps wait
+//   walkto <object name|foe> [seconds] walks with W A S D round the walls (the map's grid) to the side of the
+//                                      object (or the nearest enemy), for the seconds at most (30, waiting for it
+//                                      to appear); the later steps wait
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -56,14 +57,14 @@ namespace Play
             int next = 0;
             float late = 0f, repeating = -1f;
             (float time, Func<bool> on) walk = (0f, null);
-            while (Time.realtimeSinceStartup < untilSeconds + late)
+            while (walk.on != null || Time.realtimeSinceStartup < untilSeconds + late)
             {
                 float now = Time.realtimeSinceStartup;
                 if (walk.on != null && !walk.on()) { late = now - walk.time; walk.on = null; }
                 while (walk.on == null && next < steps.Count && steps[next].time + late <= now)
                 {
                     var step = steps[next++];
-                    if (step.words[0] == "walkto") walk = (step.time, WalkTo(step.words[1], now + 30f));
+                    if (step.words[0] == "walkto") walk = (step.time, WalkTo(step.words[1], now + (step.words.Length > 2 ? F(step.words[2]) : 30f)));
                     else if (step.words[0] != "repeat") Do(step, pending, show);
                     else if (Sees(step.words.Skip(3).ToArray()) || now - repeating > 60f && repeating >= 0f) repeating = -1f;
                     else
@@ -99,19 +100,19 @@ namespace Play
         }
 
         /// <summary>
-        /// The player walks to the object: each frame the movement keys toward the next open cell on a
-        /// shortest way round the walls, until beside it. A cell the hero stops in front of (a crate) is
-        /// walked round from then on.
+        /// The player walks to the object (foe: the nearest enemy): each frame the movement keys toward
+        /// the next open cell on a shortest way round the walls, until beside it. A cell the hero stops
+        /// in front of for half a second (a crate) is walked round from then on.
         /// </summary>
         static Func<bool> WalkTo(string name, float giveUp)
         {
             var blocked = new HashSet<Vector2Int>();
             Vector2 last = Vector2.zero;
-            float still = 0f;
+            float since = 0f;
             return () =>
             {
                 var hero = GlobalSettings.GamePlaySettings.mapScr?.heroP1;
-                var target = UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
+                var target = name == "foe" ? Foe()?.transform : UnityEngine.Object.FindObjectsOfType<Transform>().FirstOrDefault(t => t.name == name);
                 bool going = Time.realtimeSinceStartup < giveUp && (hero == null || target == null || Vector2.Distance(hero.transform.position, target.position) > 1.5f);
                 Vector2 way = Vector2.zero;
                 if (going && hero != null && target != null)
@@ -119,9 +120,13 @@ namespace Play
                     Vector2 at = hero.transform.position;
                     var (next, cell) = NextCell(at, target.position, blocked);
                     way = next - at;
-                    still = Vector2.Distance(at, last) < 0.01f ? still + Time.deltaTime : 0f;
-                    if (still > 0.5f) { blocked.Add(cell); still = 0f; }
-                    last = at;
+                    since += Time.deltaTime;
+                    if (since > 0.5f)
+                    {
+                        if (Vector2.Distance(at, last) < 1f) blocked.Add(cell);
+                        last = at;
+                        since = 0f;
+                    }
                 }
                 foreach (var (key, on) in new[] { (Key.D, way.x > 0.5f), (Key.A, way.x < -0.5f), (Key.W, way.y > 0.5f), (Key.S, way.y < -0.5f) })
                     if (on != InputTestDriver.keyboard[key].isPressed) { if (on) InputTestDriver.Press(key); else InputTestDriver.Release(key); }
