@@ -6,13 +6,13 @@ namespace Play
 {
     public static partial class Content
     {
-        /// <summary>The hero-select data, in heroNumber order (1, 2), as the hero slots take them.</summary>
+        /// <summary>The hero-select data, in heroNumber order (1-6), as the hero slots take them.</summary>
         public static HeroChooseUIData[] HeroUIData;
 
         static partial void RegisterMenu()
         {
-            HeroUIData = new HeroChooseUIData[2];
-            for (int n = 1; n <= 2; n++)
+            HeroUIData = new HeroChooseUIData[6];
+            for (int n = 1; n <= HeroUIData.Length; n++)
             {
                 var data = ScriptableObject.CreateInstance<HeroChooseUIData>();
                 data.name = "HeroUI_" + n;
@@ -21,10 +21,7 @@ namespace Play
                 data.heroShow = Placeholders.Sprite("HeroShow_" + n);
                 data.skill1_Sprite = Placeholders.Sprite("HeroSkill1_" + n);
                 data.skill2_Sprite = Placeholders.Sprite("HeroSkill2_" + n);
-                // Names are 2000 + number, texts 3000 + number (HeroChooseManager.SetHeroUIInfo):
-                // the texts of the hero's two skills (SceneHeroes, name ids 2101-2104).
-                data.skill1_StringNumber = 100 + n * 2 - 1;
-                data.skill2_StringNumber = 100 + n * 2;
+                // skill1_StringNumber and skill2_StringNumber are the hero's two skills' (set with the skills, SceneHeroes)
                 HeroUIData[n - 1] = data;
                 Add(data.name, data);
             }

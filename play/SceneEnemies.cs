@@ -1,9 +1,10 @@
 // The start's World area, enemy part: the enemy prefabs the chapters put (table IDs 1001-1004 and
-// the boss 1005, each a Basic_CharactorController on team 2 driven by AIUnit_Basic with a Seeker,
+// the bosses 1005-1011, each a Basic_CharactorController on team 2 driven by AIUnit_Basic with a Seeker,
 // a weapon firing pooled bullets, AI data, attack and skill managers), the boss's second phase
-// and voice, the drops (experience, coins, ammo, hearts in DropPackages) and the chapter enemy
-// data (kinds with their counts and values, the boss and the value that brings it).
+// and voice, the drops (experience, coins, ammo, hearts in DropPackages) and each chapter's enemy
+// data (kinds with their counts and values, its elite's skills, its boss and the value that brings it).
 using System.Collections.Generic;
+using System.Linq;
 using Pathfinding;
 using UnityEngine;
 
@@ -11,7 +12,7 @@ namespace Play
 {
     public static partial class SceneBuilder
     {
-        /// <summary>The enemy prefabs by table ID (1001-1005; 1005 is the boss).</summary>
+        /// <summary>The enemy prefabs by table ID (1001-1011; 1005-1011 are the chapters' bosses, 1004 the first chapter's elite).</summary>
         public static readonly Dictionary<int, GameObject> EnemyPrefabs = new Dictionary<int, GameObject>();
         /// <summary>Every enemy and boss skill asset (the Skill_* SkillBase assets), by class name.</summary>
         public static readonly Dictionary<string, SkillBase> EnemySkills = new Dictionary<string, SkillBase>();
@@ -196,7 +197,31 @@ namespace Play
         }
 
         // ---------------- chapter enemy data ----------------
-        public static ChapterEnemyData ChapterEnemies()
+        /// <summary>
+        /// Each chapter's own elite and boss (with its two phases' skills), among the small enemies all chapters
+        /// share. Chapter 1 has the elite (table 1004) and the Iron Warden (1005); the others have bosses 1006-1011.
+        /// </summary>
+        static readonly (string[] elite, int bossId, string boss, string[] phase1, string[] phase2)[] chapterUnits =
+        {
+            (new[] { "Skill_SprintSkill", "Skill_AI_ThrowGrenade_V2", "Skill_AI_RaiseShield" }, 1005, "IronWarden",
+                new[] { "Skill_MachineGunSweep", "Skill_RocketLauncher", "Skill_JumpSkill", "Skill_BulletRain" },
+                new[] { "Skill_AdvancedBladeStorm", "Skill_UltimateJump", "Skill_TripleRocketLauncher", "Skill_WaterExplosion" }),
+            (new[] { "Skill_BackstepAttack", "Skill_CastingShot" }, 1006, "SkyMarshal",
+                new[] { "Skill_StrafingRun", "Skill_AirstrikeJump" }, new[] { "Skill_EdgeBombardment", "Skill_HoverBoatOrbit" }),
+            (new[] { "Skill_ComboSlash", "Skill_DragSwordSlash" }, 1007, "SandReaver",
+                new[] { "Skill_BladeStorm", "Skill_MultiThrust_WithDash" }, new[] { "Skill_ComboDiveAttack", "Skill_SweepingBurstShot" }),
+            (new[] { "Skill_FrostChargeShot", "Skill_SnowWolfAssault" }, 1008, "FrostTyrant",
+                new[] { "Skill_ChargedBurstShot", "Skill_MobileChargedShot" }, new[] { "Skill_SequentialPhasedShot", "Skill_RandomBarrage" }),
+            (new[] { "Skill_FishJump", "Skill_LobsterPincerWave" }, 1009, "TideLord",
+                new[] { "Skill_MobileContinuousThrow", "Skill_SingleFootExplosion" }, new[] { "Skill_PushFireSkill" }),
+            (new[] { "Skill_CommandAttack", "Skill_MultiSprintSkill" }, 1010, "StormKnight",
+                new[] { "Skill_LightningSlash", "Skill_Teleport" }, new[] { "Skill_InfernalShadowBlink_V2" }),
+            (new[] { "Skill_FireSprint", "Skill_SectorFlame" }, 1011, "FlameWarlord",
+                new[] { "Skill_FlameHammer", "Skill_FlameMultiSlash" }, new[] { "Skill_CrossFlameHammer" }),
+        };
+
+        /// <summary>The enemy data of each chapter, in chapter order.</summary>
+        public static ChapterEnemyData[] ChapterEnemies()
         {
             SceneBuilder.EnemyPrefabs.Clear();
             guns.Clear();
@@ -204,22 +229,26 @@ namespace Play
             var grunt = Unit(1001, "Grunt", Basic_CharactorController.unitType.Malou, AI("GruntAI", EnemyAIData.AIAttackType.CloseTo), Pistol(), 11f);
             var rifle = Unit(1002, "Rifleman", Basic_CharactorController.unitType.Malou, AI("RiflemanAI", EnemyAIData.AIAttackType.KeepDistance), Rifle(), 10f);
             var charger = Unit(1003, "Charger", Basic_CharactorController.unitType.Malou, AI("ChargerAI", EnemyAIData.AIAttackType.DirectClose), Pistol(), 14f);
-            var elite = Unit(1004, "Elite", Basic_CharactorController.unitType.Elite, AI("EliteAI", EnemyAIData.AIAttackType.RandomStill), Rifle(), 10f);
-            Skills(elite, false, Cast("Skill_SprintSkill"), Cast("Skill_AI_ThrowGrenade_V2"), Cast("Skill_AI_RaiseShield"));
-            var boss = Boss();
-            Skills(boss, true, Cast("Skill_MachineGunSweep", 1), Cast("Skill_RocketLauncher", 1), Cast("Skill_JumpSkill", 1), Cast("Skill_BulletRain", 1),
-                Cast("Skill_AdvancedBladeStorm", 2), Cast("Skill_UltimateJump", 2), Cast("Skill_TripleRocketLauncher", 2), Cast("Skill_WaterExplosion", 2));
-            var voice = boss.GetComponent<BossVoice>();
-            voice.skillVoices.Add(new BossVoice.SkillVoiceMapping { skill = SceneBuilder.EnemySkills["Skill_RocketLauncher"], audioBaseNames = new[] { "Boss_Skill" } });
-            var data = ScriptableObject.CreateInstance<ChapterEnemyData>();
-            data.name = "ChapterEnemies";
-            data.enemiesSet = new[]
+            var data = new ChapterEnemyData[chapterUnits.Length];
+            for (int i = 0; i < data.Length; i++)
             {
-                Kind(grunt, 1f, 2, 6), Kind(rifle, 1f, 1, 5), Kind(charger, 1.5f, 1, 4), Kind(elite, 4f, 0, 1, true),
-            };
-            data.BossType = boss;
-            data.BossComingVaule = 20f;
-            data.EnemyCountRate = 0.4f;
+                var u = chapterUnits[i];
+                var elite = Unit(1004, i == 0 ? "Elite" : "Elite" + (i + 1), Basic_CharactorController.unitType.Elite, AI("EliteAI", EnemyAIData.AIAttackType.RandomStill), Rifle(), 10f, i == 0);
+                Skills(elite, false, u.elite.Select(k => Cast(k)).ToArray());
+                var boss = Boss(u.bossId, u.boss);
+                Skills(boss, true, u.phase1.Select(k => Cast(k, 1)).Concat(u.phase2.Select(k => Cast(k, 2))).ToArray());
+                var voice = boss.GetComponent<BossVoice>();
+                voice.skillVoices.Add(new BossVoice.SkillVoiceMapping { skill = SceneBuilder.EnemySkills[u.phase1[0]], audioBaseNames = new[] { "Boss_Skill" } });
+                data[i] = ScriptableObject.CreateInstance<ChapterEnemyData>();
+                data[i].name = "ChapterEnemies" + (i + 1);
+                data[i].enemiesSet = new[]
+                {
+                    Kind(grunt, 1f, 2, 6), Kind(rifle, 1f, 1, 5), Kind(charger, 1.5f, 1, 4), Kind(elite, 4f, 0, 1, true),
+                };
+                data[i].BossType = boss;
+                data[i].BossComingVaule = 20f;
+                data[i].EnemyCountRate = 0.4f;
+            }
             return data;
         }
 
@@ -398,10 +427,10 @@ namespace Play
             return go;
         }
 
-        /// <summary>The boss (table 1005, "Iron Warden"): a heavier unit with a second phase and voice lines.</summary>
-        static GameObject Boss()
+        /// <summary>A chapter's boss (table 1005, "Iron Warden", and 1006-1011): a heavier unit with a second phase and voice lines.</summary>
+        static GameObject Boss(int id, string name)
         {
-            var go = Unit(1005, "IronWarden", Basic_CharactorController.unitType.Boss, BossAI(), Rifle(), 9f);
+            var go = Unit(id, name, Basic_CharactorController.unitType.Boss, BossAI(), Rifle(), 9f);
             var c = go.GetComponent<Basic_CharactorController>();
             go.transform.localScale = new Vector3(1.6f, 1.6f, 1f);
             c.shoutAudio = Placeholders.Clip("BossShout", 1f);
@@ -415,15 +444,16 @@ namespace Play
             phase.phaseChangeDuration = 2f;
             phase.DeltaSpeed = 2f;
             phase.slashOffSet = 2.5f;
-            phase.phaseChangeClip = Placeholders.Anim("IronWarden_PhaseChange", 2f);
+            phase.phaseChangeClip = Placeholders.Anim(name + "_PhaseChange", 2f);
             phase.transAudio = Placeholders.Clip("BossTransform", 1f);
-            phase.walkClip = Placeholders.Anim("IronWarden2_Walk", 0.6f, true);
-            phase.walkBackClip = Placeholders.Anim("IronWarden2_WalkBack", 0.6f, true);
-            phase.idleClip = Placeholders.Anim("IronWarden2_Idle", 1f, true);
-            phase.hittedClip = Placeholders.Anim("IronWarden2_Hitted", 0.3f);
-            phase.shootClip = Placeholders.Anim("IronWarden2_Shoot", 0.3f);
-            phase.deadClip = Placeholders.Anim("IronWarden2_Dead", 1f);
-            phase.teeterClip = Placeholders.Anim("IronWarden2_Teeter", 0.6f, true);
+            AnimationClip Phase2(string clip, float seconds, bool loop = false) => Placeholders.Anim(name + "2_" + clip, seconds, loop);
+            phase.walkClip = Phase2("Walk", 0.6f, true);
+            phase.walkBackClip = Phase2("WalkBack", 0.6f, true);
+            phase.idleClip = Phase2("Idle", 1f, true);
+            phase.hittedClip = Phase2("Hitted", 0.3f);
+            phase.shootClip = Phase2("Shoot", 0.3f);
+            phase.deadClip = Phase2("Dead", 1f);
+            phase.teeterClip = Phase2("Teeter", 0.6f, true);
             phase.VFX = WorldParts.Effect("BossPhaseFx", 1f);
             phase.dropExp = Drops("ExpPackage", ExpPrefab(), 2, 4);
             phase.dropExpCount = 5;
@@ -432,7 +462,7 @@ namespace Play
             phase.hidableParts = new List<PhaseChangeHidablePart>();
             var anim = c.aniCharactor.GetComponent<Animator>();
             var am = c.aniCharactor.GetComponent<AnimationManager>();
-            anim.runtimeAnimatorController = Placeholders.Controller("IronWarden", am.idleClip, am.walkClip, am.walkBackClip, am.hittedClip,
+            anim.runtimeAnimatorController = Placeholders.Controller(name, am.idleClip, am.walkClip, am.walkBackClip, am.hittedClip,
                 am.shootClip, am.deadClip, am.teeterClip, am.introShowClip, phase.phaseChangeClip, phase.walkClip, phase.walkBackClip,
                 phase.idleClip, phase.hittedClip, phase.shootClip, phase.deadClip, phase.teeterClip);
             var voice = go.AddComponent<BossVoice>();

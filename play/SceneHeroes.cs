@@ -1,5 +1,5 @@
-// The start's stand-in for the game's hero prefabs and what they carry: two heroes (heroNumber 1
-// and 2) waiting on the hero stand, each a Basic_CharactorController with its parts (input through
+// The start's stand-in for the game's hero prefabs and what they carry: six heroes (heroNumber 1
+// to 6) waiting on the hero stand, each a Basic_CharactorController with its parts (input through
 // PlayerInput, three weapon slots with the handgun, slash and execution, skills, buffs, growth, bag,
 // its own HUD canvas), the twelve hero active skill assets, and the buff prefabs
 // GameProgressControll hands out. Built in code with placeholder art, wired as in the editor.
@@ -14,11 +14,11 @@ namespace Play
 {
     public static partial class SceneBuilder
     {
-        /// <summary>The hero objects in heroNumber order (1, 2): the HeroSlots' heroOBJ and Gpc.selectHeroList.</summary>
+        /// <summary>The hero objects in heroNumber order (1-6): the HeroSlots' heroOBJ and Gpc.selectHeroList.</summary>
         public static GameObject[] Heroes;
         /// <summary>The handgun every hero holds in slot 0 (WeaponScriptObject id 8088, pistalWeaponData).</summary>
         public static WeaponScriptObject Handgun;
-        /// <summary>The twelve hero active skill assets, by class name (hero 1 has Roll and FullFire, hero 2 RaiseShield and DemonSlayerSlash).</summary>
+        /// <summary>The twelve hero active skill assets, by class name; each hero carries two of them (HeroParts.Build).</summary>
         public static readonly Dictionary<string, SkillBase> HeroSkills = new Dictionary<string, SkillBase>();
         /// <summary>A buff prefab for every Basic_Buff subclass, by class name (the ones the heroes, their skills and Gpc use among them).</summary>
         public static readonly Dictionary<string, GameObject> BuffPrefabs = new Dictionary<string, GameObject>();
@@ -70,8 +70,8 @@ namespace Play
             var list = SceneBuilder.Root("HeroList");
             var stands = gpc.heroRoot;
             gpc.heroListRoot = list.transform;
-            gpc.heroRoot = new Transform[2];
-            for (int i = 0; i < 2; i++)
+            gpc.heroRoot = new Transform[Content.HeroUIData.Length];
+            for (int i = 0; i < gpc.heroRoot.Length; i++)
             {
                 gpc.heroRoot[i] = SceneBuilder.Child(list, "HeroStand_" + i).transform;
                 gpc.heroRoot[i].position = stands != null && i < stands.Length && stands[i] != null ? stands[i].position : new Vector3(i * 6f - 3f, -1f, 0f);
@@ -81,6 +81,10 @@ namespace Play
             {
                 Hero(1, "Hero_1", 100, 2, 16f, s["HeroSkill_Roll"], s["HeroSkill_FullFire_Refactored"]),
                 Hero(2, "Hero_2", 120, 3, 14f, s["HeroSkill_RaiseShield"], s["HeroSkill_DemonSlayerSlash"]),
+                Hero(3, "Hero_3", 90, 2, 17f, s["HeroSkill_FireShot"], s["HeroSkill_TimeStop"]),
+                Hero(4, "Hero_4", 100, 2, 16f, s["HeroSkill_DashFire"], s["HeroSkill_CycloneBurst"]),
+                Hero(5, "Hero_5", 130, 4, 13f, s["HeroSkill_ArmorBurst"], s["HeroSkill_ScrapStorm"]),
+                Hero(6, "Hero_6", 95, 2, 17f, s["HeroSkill_DashThenShootVFX"], s["HeroSkill_MagneticOverload"]),
             };
             gpc.selectHeroList = SceneBuilder.Heroes;
             gpc.selectHero = SceneBuilder.Heroes[0];
@@ -137,7 +141,8 @@ namespace Play
             // identity and stats
             c.NameID = 11000 + number;
             c.heroID = number - 1;
-            c.styeColor = number == 1 ? new Color(1f, 0.6f, 0.2f) : new Color(0.3f, 0.7f, 1f);
+            c.styeColor = new[] { new Color(1f, 0.6f, 0.2f), new Color(0.3f, 0.7f, 1f), new Color(0.9f, 0.3f, 0.3f), new Color(0.4f, 0.9f, 0.4f),
+                new Color(0.8f, 0.5f, 1f), new Color(1f, 0.9f, 0.3f) }[number - 1];
             c.myUnitType = Basic_CharactorController.unitType.Hero;
             c.team = 1;
             c.healthMax = c.healthReal = hp;
@@ -224,7 +229,11 @@ namespace Play
 
             Slash(c, slash, name);
 
-            // skills: slot 0 on Skill1 (ready at the start), slot 1 the ultimate on Skill2
+            // skills: slot 0 on Skill1 (ready at the start), slot 1 the ultimate on Skill2; hero select shows their
+            // names and texts (string numbers 2000 + n and 3000 + n, n = the skill's nameID - 2000)
+            var ui = Content.HeroUIData[number - 1];
+            ui.skill1_StringNumber = skill1.nameID - 2000;
+            ui.skill2_StringNumber = skill2.nameID - 2000;
             skills.baseScr = c;
             skills.completeAudio = Clip("SkillReady");
             var hud = Hud(c, name);

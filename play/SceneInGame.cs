@@ -514,21 +514,17 @@ namespace Play
         }
 
         // ---------------- perks ----------------
-        /// <summary>The skill numbers the tables and strings give the three table mutations (2000+n names, 3000+n texts).</summary>
-        static readonly Dictionary<string, int> TableSkillNums = new Dictionary<string, int>
-        { ["Skill_Rebirth"] = 2, ["Skill_VitalityEvolution"] = 93, ["Skill_WrathfulStrike"] = 94 };
-
         /// <summary>
         /// One level-up card prefab per mutation skill (UpgradeSkill_Basic subclass): the skill with its
         /// pointer, its values per level and the prefabs it spawns or gives (buffs, effects, drops, units),
-        /// kept inactive as SkillPannel.SetSlot expects (it wires the clone, then shows it). The table's
-        /// mutations are registered under their addresses ("Mutation/&lt;name&gt;").
+        /// kept inactive as SkillPannel.SetSlot expects (it wires the clone, then shows it), registered under
+        /// its address ("Mutation/&lt;name&gt;") with the skill number the master table gives it.
         /// </summary>
         static void BuildPerks()
         {
             PerkPrefabs.Clear();
             var types = typeof(UpgradeSkill_Basic).Assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(UpgradeSkill_Basic))).OrderBy(t => t.Name);
-            int next = 100;
+            var tableNums = Content.Mutations.ToDictionary(m => m.address, m => m.skillNum);
             foreach (var t in types)
             {
                 string shortName = t.Name.Substring("Skill_".Length);
@@ -538,7 +534,7 @@ namespace Play
                 var pointer = go.GetComponent<UpgradeSkill_Pointer>();
                 pointer.myCode = skill;
                 skill.pointerSrc = pointer;
-                skill.skillNum = TableSkillNums.TryGetValue(t.Name, out int num) ? num : next++;
+                skill.skillNum = tableNums["Mutation/" + shortName];
                 skill.myStrain = (strain)(47 + skill.skillNum % 3);
                 skill.skillElementType = ElementOf(shortName);
                 skill.skillIcon = Placeholders.Sprite("PerkIcon_" + shortName);
@@ -548,12 +544,12 @@ namespace Play
                 PerkPrefabs[t.Name] = go;
                 Content.Add(skill.mySOAddress, go);
             }
-            var table = TableSkillNums.Keys.Select(k => "Mutation/" + k.Substring(6)).ToList();
-            foreach (var k in TableSkillNums.Keys)
-                PerkPrefabs[k].GetComponent<UpgradeSkill_Basic>().neighborAddresses = table.Where(a => a != "Mutation/" + k.Substring(6)).ToList();
-            // the Menu area's skill-tree nodes show these cards
+            // the Menu area's research tree shows these cards; a card's neighbours (the draw's second card) are the nodes beside it there
             foreach (var node in Gpc.inGameRoot.GetComponentsInChildren<UnlockNodeUI>(true))
+            {
                 if (node.skillPrefab == null && PerkPrefabs.TryGetValue("Skill_" + node.soAddress.Replace("Mutation/", ""), out var card)) node.skillPrefab = card;
+                node.SyncNeighborsToSkill();
+            }
         }
 
         static ElementType ElementOf(string n) =>

@@ -1,6 +1,6 @@
 // The start's stand-in for the item prefabs of the game's scene: the drop templates
 // GameProgressControll hands out (weapon, relic, mod and usable-item containers), the usable-item
-// and mutation assets the tables name, the relic buffs, and the chests, shops and machines the map
+// assets the tables name, the relic buffs, and the chests, shops and machines the map
 // places (published in ChestPrefabs and ShopPrefabs for the map's chapter data).
 using System;
 using System.Collections.Generic;
@@ -40,9 +40,9 @@ namespace Play
             shelf.SetActive(false);
             UnityEngine.Object.DontDestroyOnLoad(shelf);
             itemShelf = shelf.transform;
-            var relics = new List<RelicData> { Content.MeatCan, Content.AmmoBox, Content.InvestmentAgreement };
-            var weapons = new List<WeaponScriptObject> { Content.Shotgun, Content.Rifle, Content.SMG };
-            var mods = new List<WeaponModSO> { Content.TwinBarrel, Content.HomingChip, Content.DrillBullet };
+            var relics = Content.Relics;
+            var weapons = Content.Weapons;
+            var mods = Content.Mods;
 
             // ---- relic buffs: permanent, one merged copy; the buff multiplies by the relics owned ----
             Content.MeatCan.buffPrefab = RelicBuff<RelicBuff_MeatCan>("RelicBuff_MeatCan", b => b.healAmount = 20);
@@ -94,19 +94,6 @@ namespace Play
             }
             Gpc.itemContainerPrefab = ItemDrop("Item_Usable", HealthPotionItem);
             WeaponDrops = weapons.ToDictionary(w => w.id, w => WeaponDrop("Drop_" + w.name.Substring(7), w.id));
-
-            // ---- mutations (Mutation/*): level-up cards, cloned inactive under a card and activated there ----
-            var rebirth = Mutation<Skill_Rebirth>("Mutation/Rebirth", 2, strain.Red, null);
-            var vitality = Mutation<Skill_VitalityEvolution>("Mutation/VitalityEvolution", 93, strain.Green, s =>
-            {
-                var hpBuff = Shelf("Buff_VitalityEvolution", typeof(ValueBuff)).GetComponent<ValueBuff>();
-                hpBuff.duration = -1f;
-                hpBuff.Modifiers = new[] { new StatModifier { TargetStat = StatType.MoreHp, Type = ModifierType.FlatAdd, Value = 0f } };
-                s.hpBuffPrefab = hpBuff.gameObject;
-            });
-            var wrath = Mutation<Skill_WrathfulStrike>("Mutation/WrathfulStrike", 94, strain.Blue, s => s.wrathShockwavePrefabs = new GameObject[0]);
-            var cards = new UpgradeSkill_Basic[] { rebirth, vitality, wrath };
-            foreach (var c in cards) c.neighborAddresses = cards.Where(o => o != c).Select(o => o.mySOAddress).ToList();
 
             // ---- the lists the managers read in Awake ----
             var managers = Gpc.audioManager.gameObject;
@@ -206,7 +193,7 @@ namespace Play
             tableGacha.dropMutation = false;
             Shop<WeaponUpgradeStation>();
 
-            LinkOtherAreas(weapons);
+            LinkOtherAreas(weapons, mods);
         }
 
         /// <summary>A field another area publishes on SceneBuilder, looked up by name so each area also builds alone.</summary>
@@ -214,9 +201,9 @@ namespace Play
             => typeof(SceneBuilder).GetField(field, BindingFlags.Public | BindingFlags.Static)?.GetValue(null) as T;
 
         /// <summary>The links to the Heroes, World and InGame areas' objects, set from here since Items builds last.</summary>
-        static void LinkOtherAreas(List<WeaponScriptObject> weapons)
+        static void LinkOtherAreas(List<WeaponScriptObject> weapons, List<WeaponModSO> mods)
         {
-            // the shots: the heroes' bullet (the handgun's) fired by each weapon's own emitters
+            // the shots: the heroes' bullet (the handgun's) fired by each weapon's own emitters, and the handgun's shot spawned by a mod's hit
             var handgun = Published<WeaponScriptObject>("Handgun");
             var bullet = handgun?.bullet?.GetComponentInChildren<BulletCreate>(true)?.bullet;
             foreach (var w in weapons)
@@ -224,6 +211,8 @@ namespace Play
                 if (bullet != null) w.bullet = Launcher(w.name.Substring(7) + "Shot", bullet, w.multibullets, w.fireRandomRange);
                 if (handgun != null) { w.gunFire = handgun.gunFire; w.chargeStartAudio = handgun.chargeStartAudio; w.chargeEndAudio = handgun.chargeEndAudio; }
             }
+            foreach (var action in mods.SelectMany(m => m.effectGroups).SelectMany(g => g.actions))
+                if (action.type == ModActionType.CustomLogic && handgun != null) action.effectPrefab = handgun.bullet;
             if (handgun != null)
             {
                 var list = Gpc.audioManager.GetComponent<WeaponDataManager>().allWeaponAssets;
@@ -396,36 +385,6 @@ namespace Play
             c.acitonAudio = Placeholders.Clip("ItemPickUp");
             c.spriteRenderer = Visual(go);
             return go;
-        }
-
-        /// <summary>
-        /// A table mutation's card. The InGame area builds a card for every mutation skill (PerkPrefabs, with the
-        /// prefabs each one spawns); when it has, that card is this address's asset, so the address has one card.
-        /// </summary>
-        static T Mutation<T>(string address, int skillNum, strain strain, Action<T> fill) where T : UpgradeSkill_Basic
-        {
-            var perks = Published<Dictionary<string, GameObject>>("PerkPrefabs");
-            if (perks != null && perks.TryGetValue(typeof(T).Name, out var card))
-            {
-                card.GetComponent<T>().mySOAddress = address;
-                Content.Add(address, card);
-                return card.GetComponent<T>();
-            }
-            var go = Shelf(address, typeof(UpgradeSkill_Pointer), typeof(T));
-            go.SetActive(false);
-            var skill = go.GetComponent<T>();
-            var pointer = go.GetComponent<UpgradeSkill_Pointer>();
-            pointer.myCode = skill;
-            skill.pointerSrc = pointer;
-            skill.skillNum = skillNum;
-            skill.myStrain = strain;
-            skill.skillElementType = ElementType.Normal;
-            skill.mySOAddress = address;
-            skill.skillIcon = Placeholders.Sprite(address.Substring(9));
-            skill.neighborAddresses = new List<string>();
-            fill?.Invoke(skill);
-            Content.Add(address, go);
-            return skill;
         }
 
         static GameObject Chest<T>(string name = null, params Type[] extra) where T : MonoBehaviour

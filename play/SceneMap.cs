@@ -155,7 +155,7 @@ namespace Play
             chapters.chapterData = new ChapterData[plans.Length];
             for (int i = 0; i < plans.Length; i++)
             {
-                var c = Chapter("Chapter" + (i + 1), 3001 + i, plans[i].normal, plans[i].boss, plans[i].water, Pack("Pack" + (i + 1)), enemyData);
+                var c = Chapter("Chapter" + (i + 1), 3001 + i, plans[i].normal, plans[i].boss, plans[i].water, Pack("Pack" + (i + 1)), enemyData[i]);
                 chapters.chapterData[i] = c;
             }
             var campEnemies = ScriptableObject.CreateInstance<ChapterEnemyData>();

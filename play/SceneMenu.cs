@@ -5,6 +5,7 @@
 // panels (meta-progression cards), built in code with placeholder art.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using Steamworks;
 using TMPro;
@@ -395,27 +396,25 @@ namespace Play
             SkillTreePanel = GrowthPanel(growth, "SkillTreePanel", "Mutation");
             var tree = UI(SkillTreePanel.gameObject, "Tree", typeof(SkillTreeManager));
             tree.GetComponent<SkillTreeManager>().headerUI = SkillTreePanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
-            var mutations = new (string address, int skillNum, int q, int r)[] { ("Mutation/Rebirth", 2, 0, 0), ("Mutation/VitalityEvolution", 93, 1, 0), ("Mutation/WrathfulStrike", 94, 0, 1) };
-            foreach (var m in mutations)
+            foreach (var m in Content.Mutations)
             {
                 var node = Card<UnlockNodeUI>(tree, "Node_" + m.address.Substring(9));
                 node.soAddress = m.address;
                 node.skillNum = m.skillNum;
-                node.q = m.q;
-                node.r = m.r;
                 node.skillPrefab = Asset<GameObject>(m.address);
                 node.tipPanelPrefab = tip;
                 node.progressBarPrefab = bar;
                 node.uiOverlayContainer = (RectTransform)SkillTreePanel.transform;
                 if (SkillTreePanel.firstButton == null) SkillTreePanel.firstButton = node.gameObject;
             }
+            tree.GetComponent<SkillTreeManager>().UpdateEditorLayout();   // the editor's hex layout: each node's q, r and place
 
             // Warehouse: weapons and weapon mods, one tab each.
             WarehousePanel = GrowthPanel(growth, "WarehousePanel", "Weapon");
             WarehousePanel.gameObject.AddComponent<WeaponUnlockManager>().headerUI = WarehousePanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
             var weaponPage = UI(WarehousePanel.gameObject, "WeaponPage");
             var modPage = UI(WarehousePanel.gameObject, "ModPage", typeof(WeaponModUnlockManager));
-            foreach (var a in new[] { "Weapon/Shotgun", "Weapon/Rifle", "Weapon/SMG" })
+            foreach (var a in Content.Weapons.Select(w => w.name))
             {
                 var card = Card<WeaponUnlockNodeUI>(weaponPage, "Card_" + a.Substring(7));
                 card.weaponData = Asset<WeaponScriptObject>(a);
@@ -424,7 +423,7 @@ namespace Play
                 card.uiOverlayContainer = (RectTransform)WarehousePanel.transform;
                 if (WarehousePanel.firstButton == null) WarehousePanel.firstButton = card.gameObject;
             }
-            foreach (var a in new[] { "WeaponMod/TwinBarrel", "WeaponMod/HomingChip", "WeaponMod/DrillBullet" })
+            foreach (var a in Content.Mods.Select(m => m.name))
             {
                 var card = Card<WeaponModUnlockNodeUI>(modPage, "Card_" + a.Substring(10));
                 card.modData = Asset<WeaponModSO>(a);
@@ -440,7 +439,7 @@ namespace Play
             RelicResearchPanel = GrowthPanel(growth, "RelicResearchPanel", "Relic");
             var relicPage = UI(RelicResearchPanel.gameObject, "RelicPage", typeof(RelicUnlockManager));
             relicPage.GetComponent<RelicUnlockManager>().headerUI = RelicResearchPanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
-            foreach (var a in new[] { "Relic/MeatCan", "Relic/AmmoBox", "Relic/InvestmentAgreement" })
+            foreach (var a in Content.Relics.Select(r => r.name))
             {
                 var card = Card<RelicUnlockNodeUI>(relicPage, "Card_" + a.Substring(6));
                 card.relicData = Asset<RelicData>(a);

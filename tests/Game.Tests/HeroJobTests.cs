@@ -289,14 +289,10 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J13_each_of_the_twelve_hero_skills_acts_on_a_press_and_its_cooldown_blocks_a_second_press()
+        public void J13_each_of_the_twelve_hero_skills_is_a_heros_and_acts_on_a_press_and_its_cooldown_blocks_a_second_press()
         {
-            var hero = HeroPlayer.StartRun();
-            var skills = hero.skillMng;
-            int casts = 0;
-            skills.skillOn += () => casts++;
-            var enemy = HeroPlayer.Enemy(hero, 12f, hp: 100000);
-            var pistol = hero.weapon_Scr[0];
+            Basic_CharactorController hero = null, enemy = null;
+            Basic_Weapon pistol = null;
             DropItemController item = null;
             Vector2 p0 = default;
             float Moved() => Vector2.Distance(p0, hero.transform.position);
@@ -316,26 +312,40 @@ namespace Game.Tests
                 ("HeroSkill_DashThenShootVFX", null, () => Moved() > 3f),
                 ("HeroSkill_TimeStop", null, () => GamePlaySettings.bulletTimeTargetScale < 1f && !hero.canBeHit),
             };
-            foreach (var (name, before, acted) in checks)
+            // each hero of hero select carries two of them: the first on Skill1 (right button), its ultimate on Skill2 (left Shift)
+            var pressed = new List<string>();
+            for (int number = 1, heroes = 1; number <= heroes; number++)
             {
-                GameHost.RunUntil(() => !hero.isAction && hero.unoperable == 0, 6f, "the hero free before " + name);
-                skills.skills[0].skill = SceneBuilder.HeroSkills[name];
-                skills.InitializeSkills();
-                before?.Invoke();
-                HeroPlayer.Aim(enemy.transform.position);
-                p0 = hero.transform.position;
-                int n = casts;
-                InputTestDriver.Press(Mouse.current.rightButton);
-                GameHost.RunUntil(acted, 1.5f, name + " to act");
-                InputTestDriver.Release(Mouse.current.rightButton);
-                Assert.True(n + 1 == casts, $"{name} cast once");
-                float cooldown = skills.skills[0].currentCooldown;
-                Assert.True(cooldown > 0f && cooldown <= skills.skills[0].cooldownTime, name + " cooling down");
-                GameHost.Run(0.3f);
-                HeroPlayer.Hold(HeroPlayer.Skill1, 0.1f);
-                Assert.True(n + 1 == casts, $"{name}: the second press is refused");
-                Assert.True(skills.skills[0].currentCooldown < cooldown, name + ": the second press does not restart it");
+                hero = HeroPlayer.StartRun(number);
+                heroes = SceneBuilder.Heroes.Length;
+                var skills = hero.skillMng;
+                int casts = 0;
+                skills.skillOn += () => casts++;
+                enemy = HeroPlayer.Enemy(hero, 12f, hp: 100000);
+                pistol = hero.weapon_Scr[0];
+                for (int slot = 0; slot < 2; slot++)
+                {
+                    var (name, before, acted) = checks.Single(c => SceneBuilder.HeroSkills[c.skill] == skills.skills[slot].skill);
+                    var button = slot == 0 ? HeroPlayer.Skill1 : Keyboard.current[Key.LeftShift];
+                    GameHost.RunUntil(() => !hero.isAction && hero.unoperable == 0 && skills.skills[slot].currentCooldown <= 0f, 40f, "the hero free before " + name);
+                    before?.Invoke();
+                    HeroPlayer.Aim(enemy.transform.position);
+                    p0 = hero.transform.position;
+                    int n = casts;
+                    InputTestDriver.Press(button);
+                    GameHost.RunUntil(acted, 1.5f, name + " to act");
+                    InputTestDriver.Release(button);
+                    Assert.True(n + 1 == casts, $"{name} cast once");
+                    float cooldown = skills.skills[slot].currentCooldown;
+                    Assert.True(cooldown > 0f && cooldown <= skills.skills[slot].cooldownTime, name + " cooling down");
+                    GameHost.Run(0.3f);
+                    HeroPlayer.Hold(button, 0.1f);
+                    Assert.True(n + 1 == casts, $"{name}: the second press is refused");
+                    Assert.True(skills.skills[slot].currentCooldown < cooldown, name + ": the second press does not restart it");
+                    pressed.Add(name);
+                }
             }
+            Assert.Equal(SceneBuilder.HeroSkills.Keys.OrderBy(k => k), pressed.OrderBy(k => k));
         }
     }
 }

@@ -186,6 +186,31 @@ namespace Game.Tests
             Assert.Equal("P2", map.hero2Scr.keyListener._unityPlayerInput.currentControlScheme);
         }
 
+        [Fact]
+        public void J5_heroes_past_the_first_unlock_with_the_saves_progress_and_show_their_skills()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1), ("farLevel", 2));
+            MenuPlayer.ToMenu();
+            MenuPlayer.Click("StartButton");
+            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            // each hero the progress reaches (its level in the table) shows its name and two skills; the others the lock and no GO
+            var hcm = MenuPlayer.Gpc.outUIMng.heroChooseMng;
+            var slots = SceneBuilder.HeroSlots;
+            var open = slots.Select(h => UnlockDataManager.Instance.GetUnlockPointByAddress("HeroUI_" + h.data.heroNumber) <= 2).ToArray();
+            Assert.Equal(new[] { true, false }, open.Distinct());
+            for (int i = 0; i < slots.Length; i++)
+            {
+                MenuPlayer.Click(slots[i].gameObject);
+                Assert.Equal((open[i], !open[i], open[i]), (hcm.heroInformation.activeSelf, hcm.heroLock.activeSelf, hcm.goMng.gameObject.activeSelf));
+                if (open[i]) Assert.DoesNotContain("#MISSING", hcm.heroNameText.text + hcm.skill1Name.text + hcm.skill1Info.text + hcm.skill2Name.text + hcm.skill2Info.text);
+            }
+            // the last hero reached goes into the run
+            var last = slots[System.Array.LastIndexOf(open, true)];
+            MenuPlayer.Click(last.gameObject);
+            MenuPlayer.Click("GoButton");
+            GameHost.RunUntil(() => MenuPlayer.Gpc.state == 1 && GamePlaySettings.mapScr.heroP1 == last.heroOBJ && last.heroOBJ.activeInHierarchy, 30f, "the run");
+        }
+
         /// <summary>Needs the World, Heroes, InGame and Items areas (the camp, the weapon data).</summary>
         [Fact]
         public void J22_a_weapon_unlocked_with_points_in_the_camp_is_saved_and_badges_show_new_items()
