@@ -147,6 +147,8 @@ namespace Play
             challenge.GetComponent<ChestChallenge>().obstacleLayer = LayerMask.GetMask("Wall");
 
             var itemChest = Chest<Item_Chest>().GetComponent<Item_Chest>();
+            itemChest.itemName = 198;   // its prompt, "Open": BeOperational copies it from its optionCode in Start
+            itemChest.GetComponent<BeOperational>().optionCode = itemChest;
             itemChest.outPutObj = WeaponDrops.Values.Concat(new[] { ItemDrop("Drop_HealthPotion", HealthPotionItem) }).ToArray();
 
             var relicChest = Chest<RelicChest>().GetComponent<RelicChest>();

@@ -113,7 +113,7 @@ namespace Game.Tests
             Assert.Equal(1, Shoot(hero, 0.05f));
             GameHost.RunUntil(() => enemy.healthReal < enemy.healthMax, 1f, "the bullet to hit");
 
-            // every other fire mode, on a gun of that mode in slot 2 (keys 2 and 1 switch)
+            // every other fire mode, on the start's weapon of that mode, picked up from its drop (E) into the hand; keys 1 and 2 or 3 switch
             var expected = new Dictionary<int, Func<Basic_CharactorController, bool>>
             {
                 [2] = h => Shoot(h, 0.6f) >= 2,                                 // automatic: fires while held
@@ -125,20 +125,22 @@ namespace Game.Tests
             };
             foreach (var (mode, fires) in expected)
             {
-                var gun = ScriptableObject.Instantiate(SceneBuilder.Handgun);
-                gun.id = 8100 + mode;
-                gun.fireMode = mode;
-                gun.ammoRoom = 30;
-                hero.weapon_Scr[1].ActiveWeapon(gun);
-                HeroPlayer.Press(Key.Digit2);
-                Assert.Equal(1, hero.weapon_Active);
-                Assert.True(hero.weapon_obj[1].activeSelf && !hero.weapon_obj[0].activeSelf, "slot 2 in hand");
-                GameHost.Run(0.3f);
-                Assert.True(fires(hero), "fire mode " + mode);
+                var gun = Content.Weapons.First(w => w.fireMode == mode);
+                ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[gun.id]));
+                int slot = hero.weapon_Active;
+                Assert.Equal(gun.id, hero.weapon_Scr[slot].weaponID);
                 HeroPlayer.Press(Key.Digit1);
                 Assert.Equal(0, hero.weapon_Active);
-                GameHost.Run(0.2f);
+                GameHost.Run(0.3f);
+                HeroPlayer.Press(Key.Digit1 + slot);
+                Assert.Equal(slot, hero.weapon_Active);
+                Assert.True(hero.weapon_obj[slot].activeSelf && !hero.weapon_obj[0].activeSelf, "the weapon in hand");
+                HeroPlayer.Aim(enemy.transform.position);
+                GameHost.Run(0.3f);
+                Assert.True(fires(hero), "fire mode " + mode);
             }
+            HeroPlayer.Press(Key.Digit1);
+            GameHost.Run(0.2f);
 
             // reload (middle button): the magazine empties, then refills after the reload time
             Shoot(hero, 0.05f);

@@ -424,8 +424,10 @@ namespace Game.Tests
             var hero = InGamePlay.StartRun();
             var keeper = InGamePlay.Enemy(hero, 14f, 100000);  // one enemy left standing: the area is never cleared meanwhile
             var failed = new List<string>();
+            var table = Tables.Master().Where(r => r.Type == "Mutation").Select(r => r.SOAddress).ToList();   // the draw's and research screen's table
             foreach (var perk in perks.Split(','))
             {
+                Assert.Contains("Mutation/" + perk, table);
                 PerkPlay.Clear(keeper);
                 var skill = PerkPlay.Give(perk);
                 bool ok = skill != null && skill.bdHero == hero && PerkCases.Play[perk](skill);
@@ -487,6 +489,7 @@ namespace Game.Tests
             GameHost.RunUntil(() => mng.gameObject.activeInHierarchy && !mng.isBusy, 8f, "the level-up cards");
             string[] Dealt() => mng.skillPannels.Where(p => p.gameObject.activeSelf).Select(p => p.mySOAddress).ToArray();
             Assert.Equal(3, Dealt().Distinct().Count());
+            var first = Dealt();
             Assert.True(GamePlaySettings.isPause);
 
             int coins = hero.backPackScr.coin;                 // too few coins: the reroll is refused
@@ -495,11 +498,10 @@ namespace Game.Tests
             Assert.Equal(coins, hero.backPackScr.coin);
             hero.backPackScr.coin = 30;
             InGamePlay.Click("RerollButton");                  // 20 coins for the first reroll, 40 for the next
-            GameHost.RunUntil(() => !mng.isBusy, 2f, "the new cards");
-            GameHost.Run(0.2f);
+            // three other cards: the table's draw holds more than three
+            GameHost.RunUntil(() => !mng.isBusy && Dealt().Length == 3 && !Dealt().Intersect(first).Any(), 2f, "three new cards");
             Assert.Equal(10, hero.backPackScr.coin);
             Assert.Contains("40/10", mng.FreshText.text);
-            Assert.Equal(3, Dealt().Length);
 
             var card = mng.skillPannels[0];
             string picked = card.mySOAddress;
@@ -517,6 +519,30 @@ namespace Game.Tests
             Assert.False(GamePlaySettings.isPause);
             var hudSkill = InGamePlay.Hud.skillHUD.GetComponentsInChildren<SkillOneHUD>();   // the skill HUD shows it at level 1
             Assert.Equal(hero.buffManager.upSkills.Select(u => (u.level + 1).ToString()), hudSkill.Select(h => h.countText.text));
+        }
+
+        [Fact]
+        public void J14_a_locked_mutation_is_bought_with_research_points_in_the_camp()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1), ("GrowPoint", 100));
+            MenuPlayer.ToMenu();
+            MenuPlayer.StartRun(players: 1);
+            var unlocks = UnlockDataManager.Instance;
+            var locked = Tables.Master().Where(r => r.Type == "Mutation" && !unlocks.IsUnlockedByAddress(r.SOAddress)).ToList();
+            Assert.NotEmpty(locked);
+            // the research screen: the locked card beside the unlocked ones, held (Enter) until it is bought
+            GamePlaySettings.inGameEvents.inGameUI.SetBuildingUIToggle(InGameUIManager.BuildingUIType.SkillGrowth, true);
+            GameHost.Run(1f);
+            var node = SceneBuilder.SkillTreePanel.GetComponentsInChildren<UnlockNodeUI>().First(n => locked.Any(r => r.SOAddress == n.soAddress) && n.canBeUnlocked);
+            int price = unlocks.GetPriceByAddress(node.soAddress);
+            EventSystem.current.SetSelectedGameObject(node.gameObject);
+            InputTestDriver.Press(Key.Enter);
+            GameHost.Run(1.6f);
+            InputTestDriver.Release(Key.Enter);
+            GameHost.Run(0.2f);
+            Assert.True(unlocks.IsUnlockedByAddress(node.soAddress));
+            Assert.Equal(100 - price, unlocks.currentGrowPoints);
+            Assert.True(price > 0, "a locked card has its price");
         }
 
         [Fact]

@@ -57,6 +57,18 @@ namespace Game.Tests
         }
 
         public static Basic_Weapon Held(Basic_CharactorController h) => h.weapon_Scr[h.weapon_Active];
+
+        /// <summary>The pause menu's mod slot of a weapon entry, and the bag's icon of a mod.</summary>
+        public static UI_WeaponModSlot ModSlot(int weapon, int index) => UnityEngine.Object.FindObjectsOfType<UI_WeaponModSlot>().First(x => x.parentWeaponUI.number == weapon && x.slotIndex == index);
+        public static PauseWeaponModOne ModIcon(WeaponModSO m) => UnityEngine.Object.FindObjectsOfType<PauseWeaponModOne>().First(i => i.GetModData() == m);
+
+        /// <summary>A mod put on the ground for sale (as shops and chests put it: given its mod at once) and bought with E.</summary>
+        public static void BuyMod(Basic_CharactorController hero, WeaponModSO mod)
+        {
+            var m = UnityEngine.Object.Instantiate(SceneBuilder.Gpc.modPrefab, HeroPlayer.Spot(hero.transform.position, 4f), Quaternion.identity, Map.chests.transform);
+            m.GetComponent<WeaponModContainer>().Initialize(mod);
+            Use(hero, m);
+        }
     }
 
     public class ItemJobTests
@@ -186,20 +198,15 @@ namespace Game.Tests
             var pistol = hero.weapon_Scr[0];
 
             // bought off the ground for their price, into the backpack
-            foreach (var mod in new[] { Content.TwinBarrel, Content.HomingChip, Content.DrillBullet })
-            {
-                var m = ItemPlayer.Put(hero, SceneBuilder.Gpc.modPrefab);
-                m.GetComponent<WeaponModContainer>().Initialize(mod);
-                ItemPlayer.Use(hero, m);
-            }
+            foreach (var mod in new[] { Content.TwinBarrel, Content.HomingChip, Content.DrillBullet }) ItemPlayer.BuyMod(hero, mod);
             Assert.Equal(1000 - 100 - 120 - 120, pack.coin);
             Assert.Equal(3, pack.ownedWeaponMods.Count);
 
             // pause menu, mouse: the twin barrel dragged onto the shotgun's first slot (+50% magazine), the drill onto its second
             HeroPlayer.Press(Key.Escape);
             GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
-            UI_WeaponModSlot Slot(int weapon, int index) => UnityEngine.Object.FindObjectsOfType<UI_WeaponModSlot>().First(x => x.parentWeaponUI.number == weapon && x.slotIndex == index);
-            PauseWeaponModOne Icon(WeaponModSO m) => UnityEngine.Object.FindObjectsOfType<PauseWeaponModOne>().First(i => i.GetModData() == m);
+            var Slot = (Func<int, int, UI_WeaponModSlot>)ItemPlayer.ModSlot;
+            var Icon = (Func<WeaponModSO, PauseWeaponModOne>)ItemPlayer.ModIcon;
             UIInput.Drag(Icon(Content.TwinBarrel).gameObject, Slot(1, 0).gameObject);
             UIInput.Drag(Icon(Content.DrillBullet).gameObject, Slot(1, 1).gameObject);
             Assert.Equal(new[] { Content.TwinBarrel, Content.DrillBullet, null, null }, shotgun._modManager.slots);
@@ -252,32 +259,33 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J17_every_mod_logic_changes_the_fire_mode_the_shots_or_what_a_hit_does()
+        public void J17_every_mod_logic_is_a_mod_of_the_start_and_changes_the_fire_mode_the_shots_or_what_a_hit_does()
         {
             var hero = HeroPlayer.StartRun();
             ItemPlayer.Seed();
+            hero.backPackScr.coin = 5000;
             ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[8089]));
             var gun = hero.weapon_Scr[1];
             var enemy = HeroPlayer.Enemy(hero, 9f, hp: 100000);
-            HeroPlayer.Aim(enemy.transform.position);
-            var shot = SceneBuilder.Handgun.bullet;
-            var sound = Placeholders.Clip("ModExtraShot");
+            var installed = new List<string>();
 
-            // a mod running one logic (its custom action spawning 'spawn' on a hit), alone in the shotgun's first slot
-            void Install(string logic, int mode = -1, GameObject spawn = null, float value = 0f, AudioClip[] sounds = null)
+            // the start's mod running the logic (one the shops, chests and warehouse offer), bought and dragged in the
+            // pause menu onto the shotgun's first slot
+            WeaponModSO Install(string logic)
             {
-                var m = ScriptableObject.CreateInstance<WeaponModSO>();
-                m.modID = 6900;
-                m.overrideFireMode = mode;
-                m.logicScriptNames = new List<string> { logic };
-                m.extraFireSounds = sounds ?? new AudioClip[0];
-                m.effectGroups = new List<ModEffectGroup> { new ModEffectGroup {
-                    condition = new ModConditionConfig { type = ModConditionType.Constant },
-                    actions = new List<ModActionConfig> { new ModActionConfig { type = ModActionType.CustomLogic, effectPrefab = spawn, value = value } } } };
-                for (int i = 0; i < 4; i++) gun._modManager.slots[i] = null;
-                Assert.True(gun._modManager.TryInstallMod(m, 0));
+                var mod = Content.Mods.Single(m => m.logicScriptNames.Contains(logic));
+                ItemPlayer.BuyMod(hero, mod);
+                HeroPlayer.Press(Key.Escape);
+                GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
+                UIInput.Drag(ItemPlayer.ModIcon(mod).gameObject, ItemPlayer.ModSlot(1, 0).gameObject);
+                HeroPlayer.Press(Key.Escape);
+                GameHost.RunUntil(() => !GamePlaySettings.isPause, 1f, "the game again");
+                Assert.Same(mod, gun._modManager.slots[0]);
+                installed.Add(logic);
+                HeroPlayer.Aim(enemy.transform.position);
                 gun.Dofire.ammoRoomNow = gun.Dofire.ammoRoom;
                 GameHost.Run(0.7f);
+                return mod;
             }
             int Fire(float hold)
             {
@@ -288,19 +296,19 @@ namespace Game.Tests
             }
             bool Spawned(Func<BulletsCreate, bool> match) => UnityEngine.Object.FindObjectsOfType<BulletsCreate>(true).Any(match);
 
-            Install("Mod_AutoFire", mode: 2);                       // automatic: fires while held
+            Install("Mod_AutoFire");                                 // automatic: fires while held
             Assert.Equal(2, gun.Dofire.FireMode);
             Assert.True(Fire(0.7f) >= 2);
             Install("Mod_ChargeBurstSeven");                         // seven more rounds after each shot
             Assert.Equal(8, Fire(0.05f));
             Install("Mod_ChargeDelayedTwin");                        // a twin round 0.125 s after each shot
             Assert.Equal(2, Fire(0.05f));
-            Install("Mod_ChargeConverter", mode: 6);                 // a charge gun with no charge time gets 0.75 s
+            Install("Mod_ChargeConverter");                          // a charge gun with no charge time gets 0.75 s
             Assert.Equal(0.75f, gun.Dofire.ChargeTime);
             Assert.Equal(0, Fire(0.1f));
             Assert.Equal(1, Fire(0.5f));
-            Install("Mod_Gatlin", mode: 5);                          // a gatling with no spin-up gets 0.5 s
-            Assert.Equal(0.5f, gun.Dofire.ChargeTime);
+            Install("Mod_Gatlin");                                   // a gatling with no spin-up gets 0.5 s
+            Assert.Equal((5, 0.5f), (gun.Dofire.FireMode, gun.Dofire.ChargeTime));
             Install("Mod_ElectromagneticCoil");                      // charge on release, one more round per 0.25 s held
             Assert.Equal(6, gun.Dofire.FireMode);
             Assert.True(Fire(1.1f) >= 4);
@@ -312,17 +320,21 @@ namespace Game.Tests
             gun.Dofire.ammoRoomNow = 1;
             HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
             Assert.True(gun.Dofire.nowBulletLuncher.GetComponent<BulletsCreate>().sureStrike);
-            Install("Mod_ExtraSoundLogic", sounds: new[] { sound }); // the mod's own fire sound with each shot
+            var sound = Install("Mod_ExtraSoundLogic").extraFireSounds[0]; // the mod's own fire sound with each shot
             Fire(0.05f);
             Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(true), a => a.clip == sound);
 
             // on a hit: split shots that spare the enemy hit, a gravity shot at the hit point with the action's damage
-            Install("Mod_AssassinAmmo", spawn: shot);
+            Install("Mod_AssassinAmmo");
             HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
             GameHost.RunUntil(() => Spawned(b => b.ignoreTargetOnce == enemy.gameObject && b.isChildBullet), 1f, "a split shot");
-            Install("Mod_GravitySuppression", spawn: shot, value: 7f);
+            var gravity = Install("Mod_GravitySuppression").effectGroups.SelectMany(g => g.actions).Single(a => a.type == ModActionType.CustomLogic);
             HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
-            GameHost.RunUntil(() => Spawned(b => b.Damage == 7 && b.scale == 0.5f && b.isChildBullet), 1f, "a gravity shot");
+            GameHost.RunUntil(() => Spawned(b => b.Damage == (int)gravity.value && b.scale == 0.5f && b.isChildBullet), 1f, "a gravity shot");
+
+            // with the twin barrel, homing chip and drill of the test above, every Mod_ logic of the game
+            var logics = typeof(IWeaponModLogic).Assembly.GetTypes().Where(t => t.Name.StartsWith("Mod_")).Select(t => t.Name);
+            Assert.Equal(logics.OrderBy(n => n), installed.Concat(new[] { "Mod_TwinBarrel", "Mod_HomingChip", "Mod_DrillBullet" }).OrderBy(n => n));
         }
 
         [Fact]
@@ -347,12 +359,12 @@ namespace Game.Tests
             Assert.All(weighted, id => Assert.Contains(id, new[] { 8089, 7020, 7101 }));
 
             // the universal chest: one of its relics, weapons, mods or usable items
-            var pools = new[] { 7020, 7021, 7037, 8089, 8090, 8091, 6001, 6002, 6003, 7101, 7102 };
+            var pools = Content.Relics.Select(r => r.nameID).Concat(Content.Weapons.Select(w => w.id)).Concat(Content.Mods.Select(m => m.modID)).Concat(new[] { 7101, 7102 }).ToList();
             Assert.Contains(Assert.Single(Open("UniversalChest")), pools);
 
             // the item chest: one of its prefabs, and a research point
             int points = GamePlaySettings.inGameEvents.rPointSave;
-            Assert.Contains(Assert.Single(Open("Item_Chest")), new[] { 8089, 8090, 8091, 7101 });
+            Assert.Contains(Assert.Single(Open("Item_Chest")), Content.Weapons.Select(w => w.id).Append(7101));
             Assert.Equal(points + 1, GamePlaySettings.inGameEvents.rPointSave);
 
             // the challenge chest: E calls the chapter's elites; once they and every living body near it (the hero too:

@@ -209,7 +209,7 @@ namespace Game.Tests
         };
 
         [Fact]
-        public void J10_every_enemy_and_boss_skill_is_cast_by_its_unit_runs_to_its_end_and_has_its_effect()
+        public void J10_every_enemy_and_boss_skill_is_carried_by_a_chapters_unit_runs_to_its_end_and_has_its_effect()
         {
             StartRun();
             SceneBuilder.Gpc.chapterManager.chapterData[0].mapSeedNormal = "dungeon";
@@ -220,58 +220,89 @@ namespace Game.Tests
             GameHost.Run(3.5f);
             GamePlaySettings.SetEnemyCanAttack(true);
             var others = map.enemyPutter.inGameEnemy.Select(e => e.GetComponent<Basic_CharactorController>()).ToList();
-            Assert.Equal(skillEffects.Count, SceneBuilder.EnemySkills.Count);
             EngineLoop.DefaultFrameTime = 1f / 30f;
-            var holder = new GameObject("held");
-            holder.SetActive(false);
-            foreach (var (name, skill) in SceneBuilder.EnemySkills.Select(k => (k.Key, k.Value)))
+            // the units of the chapters' enemy data that carry skills (each chapter's elite and boss) carry every skill
+            var carriers = SceneBuilder.Gpc.chapterManager.chapterData.Select(c => c.enemyData)
+                .SelectMany(d => d.enemiesSet.Select(k => k.enmeyType).Append(d.BossType)).Distinct()
+                .Where(u => u.GetComponent<AIUnit_SkillManager>() != null).ToList();
+            SkillConfig[] Carried(GameObject unit) => unit.GetComponent<AIUnit_SkillManager>().skills.ToArray();
+            Assert.Equal(skillEffects.Keys.OrderBy(k => k), carriers.SelectMany(u => Carried(u).Select(k => k.skill.name)).OrderBy(k => k));
+            foreach (var unit in carriers)
             {
-                hero.healthReal = hero.healthMax;
                 hero.transform.position = map.heroBirthPlace;
-                foreach (var o in others) if (o) { o.aIBasic.target = null; o.gameObject.SetActive(false); }
-                // a caster that has only this skill, in sight of the hero
-                var caster = Object.Instantiate(SceneBuilder.EnemyPrefabs[1004], OpenSpotNear(map, map.heroBirthPlace, 12, 18), Quaternion.identity, holder.transform);
-                var skills = caster.GetComponent<AIUnit_SkillManager>();
-                skills.skills = new List<SkillConfig> { new SkillConfig { skill = skill, cooldown = 99f, weight = 1, state = 1, conditions = new List<ConditionType>() } };
-                caster.transform.SetParent(map.enemyPutter.enemies.transform);
+                // a carrier in sight of the hero; a commander has two others to order
+                var spot = OpenSpotNear(map, map.heroBirthPlace, 12, 18);
+                var caster = Object.Instantiate(unit, spot, Quaternion.identity, map.enemyPutter.enemies.transform);
                 var c = caster.GetComponent<Basic_CharactorController>();
-                c.UpdateBaseHealth(99999);
-                var commanded = skillEffects[name] == Effect.Command ? others.Where(o => o).Take(2).ToList() : new List<Basic_CharactorController>();
-                foreach (var o in commanded) o.gameObject.SetActive(true);
-                int casts = 0;
-                skills.OnBossSkillCast += (g, k) => casts++;
-                GameHost.RunUntil(() =>
+                var skills = caster.GetComponent<AIUnit_SkillManager>();
+                bool boss = c.myUnitType == Basic_CharactorController.unitType.Boss;
+                if (!boss) c.UpdateBaseHealth(99999);
+                var commanded = Carried(unit).Any(k => skillEffects[k.skill.name] == Effect.Command) ? others.Where(o => o).Take(2).ToList() : new List<Basic_CharactorController>();
+                foreach (var o in others) if (o) { o.aIBasic.target = null; o.gameObject.SetActive(commanded.Contains(o)); }
+                if (boss)
                 {
-                    if (c.aIBasic.target != null && !c.isAction && !c.aIBasic.isAttack) skills.TryCastSkill();
-                    return casts > 0;
-                }, 10, name + " cast");
-                // its run: followed until the caster is free again, then half a second more for late shots
-                Vector2 from = caster.transform.position;
-                float moved = 0f, quiet = 0f;
-                bool shot = false, blast = false, buff = false;
-                var ordered = new HashSet<Basic_CharactorController>();
-                GameHost.RunUntil(() =>
+                    bool intro = false;
+                    c.aIBasic.OnBossIntro += () => intro = true;
+                    GameHost.RunUntil(() => intro && c.unoperable == 0, 5, "the boss's intro");
+                }
+                SkillBase cast = null;
+                skills.OnBossSkillCast += (g, k) => cast = k;
+                var left = Carried(unit).ToList();
+                while (left.Count > 0)
                 {
-                    moved = Mathf.Max(moved, Vector2.Distance(caster.transform.position, from));
-                    shot |= BulletManager.activeBullets.Any(b => b.ownerBasicChr == c);
-                    blast |= Time.frameCount % 10 == 0 && Object.FindObjectsOfType<AreaDamage>().Length + Object.FindObjectsOfType<ProjectileMotion>().Length + Object.FindObjectsOfType<Grenade>().Length > 0;
-                    buff |= caster.GetComponentsInChildren<Basic_Buff>().Any(b => b is ParryBuff || b is ValueBuff);
-                    foreach (var o in commanded) if (o.aIBasic.target == hero.gameObject && o.aIBasic.firstState == 3) ordered.Add(o);
-                    quiet = c.isAction || skills.IsAnySkillRunning ? 0f : quiet + Time.deltaTime;
-                    return quiet > 0.5f;
-                }, 15, name + " to end");
-                bool done = skillEffects[name] switch
-                {
-                    Effect.Shot => shot,
-                    Effect.Blast => blast,
-                    Effect.Move => moved > 3f,
-                    Effect.Buff => buff,
-                    _ => ordered.Count == 2,
-                };
-                Assert.True(done, name + ": " + skillEffects[name]);
-                Assert.True(c.isAlive);
+                    // a boss's second-phase skills once its first phase's are done: the hero's hits bring it to its mark
+                    if (boss && left.All(k => k.state == 2) && c.bossState == 1)
+                    {
+                        HitUntil(c, () => c.bossState == 2);
+                        GameHost.RunUntil(() => !c.boss2rdState.isChangingPhase, 5, "the phase change");
+                    }
+                    // each skill from where the carrier was put, in sight of the hero
+                    hero.healthReal = hero.healthMax;
+                    hero.transform.position = map.heroBirthPlace;
+                    caster.transform.position = spot;
+                    // one skill at a time: the others wait on their cooldowns while it runs
+                    GameHost.RunUntil(() =>
+                    {
+                        if (cast == null && c.aIBasic.target != null && !c.isAction && c.unoperable == 0 && !c.aIBasic.isAttack)
+                        {
+                            skills.SetAllSkillsCooldown(0f);
+                            skills.TryCastSkill();
+                        }
+                        skills.SetAllSkillsCooldown(99f);
+                        return cast != null;
+                    }, 10, unit.name + " to cast");
+                    string name = cast.name.Replace("(Clone)", "");
+                    cast = null;
+                    // its run: followed until the caster is free again, then half a second more for late shots
+                    Vector2 from = caster.transform.position;
+                    float moved = 0f, quiet = 0f;
+                    bool shot = false, blast = false, buff = false;
+                    var ordered = new HashSet<Basic_CharactorController>();
+                    GameHost.RunUntil(() =>
+                    {
+                        moved = Mathf.Max(moved, Vector2.Distance(caster.transform.position, from));
+                        shot |= BulletManager.activeBullets.Any(b => b.ownerBasicChr == c);
+                        blast |= Time.frameCount % 10 == 0 && Object.FindObjectsOfType<AreaDamage>().Length + Object.FindObjectsOfType<ProjectileMotion>().Length + Object.FindObjectsOfType<Grenade>().Length > 0;
+                        buff |= caster.GetComponentsInChildren<Basic_Buff>().Any(b => b is ParryBuff || b is ValueBuff);
+                        foreach (var o in commanded) if (o.aIBasic.target == hero.gameObject && o.aIBasic.firstState == 3) ordered.Add(o);
+                        quiet = c.isAction || skills.IsAnySkillRunning ? 0f : quiet + Time.deltaTime;
+                        return quiet > 0.5f;
+                    }, 15, name + " to end");
+                    bool done = skillEffects[name] switch
+                    {
+                        Effect.Shot => shot,
+                        Effect.Blast => blast,
+                        Effect.Move => moved > 3f,
+                        Effect.Buff => buff,
+                        _ => ordered.Count == 2,
+                    };
+                    Assert.True(done, name + ": " + skillEffects[name]);
+                    Assert.True(c.isAlive);
+                    left.RemoveAll(k => k.skill.name == name);
+                    foreach (var b in Object.FindObjectsOfType<AreaDamage>()) b.gameObject.SetActive(false);
+                    GameHost.Run(0.1f);
+                }
                 Object.Destroy(caster);
-                foreach (var b in Object.FindObjectsOfType<AreaDamage>()) b.gameObject.SetActive(false);
                 GameHost.Run(0.1f);
             }
         }
