@@ -264,12 +264,7 @@ namespace Game.Tests
 
             // relics act when a new map starts (MapCreator raises MapResetEvent), and no more once the relic's buff is gone
             var relics = new[] { "RelicBuff_MeatCan", "RelicBuff_AmmoBox", "RelicBuff_InvestmentAgreement" }.Select(r => Battle.GiveBuff(prefabs[r], hero, hero)).ToArray();
-            foreach (int id in new[] { 7020, 7021, 7037 })
-            {
-                var relic = ScriptableObject.CreateInstance<RelicData>();
-                relic.nameID = id;
-                hero.backPackScr.ownedRelics.Add(relic);
-            }
+            hero.backPackScr.ownedRelics.AddRange(Content.Relics);   // one of each (the relic buffs count the owned copies)
             var newMap = typeof(MapCreator).GetField("MapResetEvent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             (int, int, int) NewMap()
             {

@@ -176,14 +176,12 @@ namespace Game.Tests
             Slash.slashEnergyFreshTime = Slash.slashEnergySaveTime;
         }
 
-        /// <summary>The hero carries a second gun (a handgun of another id) in the second slot and switches to it.</summary>
+        /// <summary>The hero takes the start's rifle from its drop (E) into the second slot, in hand.</summary>
         public static void Rifle()
         {
-            var gun = ScriptableObject.Instantiate(SceneBuilder.Handgun);
-            gun.id = 8102;
-            Hero.weapon_Scr[1].ActiveWeapon(gun);
-            InGamePlay.Tap(Key.Digit2);
+            ItemPlayer.Use(Hero, ItemPlayer.Put(Hero, SceneBuilder.WeaponDrops[Content.Rifle.id]));
             GameHost.Run(0.5f);
+            if (Hero.weapon_Scr[1].weaponID != Content.Rifle.id) throw new System.Exception("the rifle is not in the second slot");
         }
 
         /// <summary>The active weapon fired until its magazine is empty.</summary>
