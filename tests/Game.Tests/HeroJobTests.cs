@@ -105,7 +105,7 @@ namespace Game.Tests
             InputTestDriver.Release(Key.D);
             Assert.True(hero.transform.position.x - start.x > 2f, "the hero walks right");
 
-            var enemy = HeroPlayer.Enemy(hero, 10f);
+            var enemy = HeroPlayer.Enemy(hero, 10f, hp: 100000);   // a target that outlasts every weapon's shots (no level-up pauses the run)
             HeroPlayer.Aim(enemy.transform.position);
             Assert.True(Vector2.Distance(hero.weaponToPos, enemy.transform.position) < 0.5f, "the hero aims at the mouse");
 
