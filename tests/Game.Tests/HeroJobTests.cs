@@ -105,7 +105,7 @@ namespace Game.Tests
             InputTestDriver.Release(Key.D);
             Assert.True(hero.transform.position.x - start.x > 2f, "the hero walks right");
 
-            var enemy = HeroPlayer.Enemy(hero, 10f);
+            var enemy = HeroPlayer.Enemy(hero, 10f, hp: 100000);   // a target that outlasts every weapon's shots (no level-up pauses the run)
             HeroPlayer.Aim(enemy.transform.position);
             Assert.True(Vector2.Distance(hero.weaponToPos, enemy.transform.position) < 0.5f, "the hero aims at the mouse");
 
@@ -113,7 +113,7 @@ namespace Game.Tests
             Assert.Equal(1, Shoot(hero, 0.05f));
             GameHost.RunUntil(() => enemy.healthReal < enemy.healthMax, 1f, "the bullet to hit");
 
-            // every other fire mode, on a gun of that mode in slot 2 (keys 2 and 1 switch)
+            // every other fire mode, on the start's weapon of that mode, picked up from its drop (E) into the hand; keys 1 and 2 or 3 switch
             var expected = new Dictionary<int, Func<Basic_CharactorController, bool>>
             {
                 [2] = h => Shoot(h, 0.6f) >= 2,                                 // automatic: fires while held
@@ -125,20 +125,22 @@ namespace Game.Tests
             };
             foreach (var (mode, fires) in expected)
             {
-                var gun = ScriptableObject.Instantiate(SceneBuilder.Handgun);
-                gun.id = 8100 + mode;
-                gun.fireMode = mode;
-                gun.ammoRoom = 30;
-                hero.weapon_Scr[1].ActiveWeapon(gun);
-                HeroPlayer.Press(Key.Digit2);
-                Assert.Equal(1, hero.weapon_Active);
-                Assert.True(hero.weapon_obj[1].activeSelf && !hero.weapon_obj[0].activeSelf, "slot 2 in hand");
-                GameHost.Run(0.3f);
-                Assert.True(fires(hero), "fire mode " + mode);
+                var gun = Content.Weapons.First(w => w.fireMode == mode);
+                ItemPlayer.Use(hero, ItemPlayer.Put(hero, SceneBuilder.WeaponDrops[gun.id]));
+                int slot = hero.weapon_Active;
+                Assert.Equal(gun.id, hero.weapon_Scr[slot].weaponID);
                 HeroPlayer.Press(Key.Digit1);
                 Assert.Equal(0, hero.weapon_Active);
-                GameHost.Run(0.2f);
+                GameHost.Run(0.3f);
+                HeroPlayer.Press(Key.Digit1 + slot);
+                Assert.Equal(slot, hero.weapon_Active);
+                Assert.True(hero.weapon_obj[slot].activeSelf && !hero.weapon_obj[0].activeSelf, "the weapon in hand");
+                HeroPlayer.Aim(enemy.transform.position);
+                GameHost.Run(0.3f);
+                Assert.True(fires(hero), "fire mode " + mode);
             }
+            HeroPlayer.Press(Key.Digit1);
+            GameHost.Run(0.2f);
 
             // reload (middle button): the magazine empties, then refills after the reload time
             Shoot(hero, 0.05f);
@@ -262,12 +264,7 @@ namespace Game.Tests
 
             // relics act when a new map starts (MapCreator raises MapResetEvent), and no more once the relic's buff is gone
             var relics = new[] { "RelicBuff_MeatCan", "RelicBuff_AmmoBox", "RelicBuff_InvestmentAgreement" }.Select(r => Battle.GiveBuff(prefabs[r], hero, hero)).ToArray();
-            foreach (int id in new[] { 7020, 7021, 7037 })
-            {
-                var relic = ScriptableObject.CreateInstance<RelicData>();
-                relic.nameID = id;
-                hero.backPackScr.ownedRelics.Add(relic);
-            }
+            hero.backPackScr.ownedRelics.AddRange(Content.Relics);   // one of each (the relic buffs count the owned copies)
             var newMap = typeof(MapCreator).GetField("MapResetEvent", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
             (int, int, int) NewMap()
             {
@@ -289,14 +286,10 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J13_each_of_the_twelve_hero_skills_acts_on_a_press_and_its_cooldown_blocks_a_second_press()
+        public void J13_each_of_the_twelve_hero_skills_is_a_heros_and_acts_on_a_press_and_its_cooldown_blocks_a_second_press()
         {
-            var hero = HeroPlayer.StartRun();
-            var skills = hero.skillMng;
-            int casts = 0;
-            skills.skillOn += () => casts++;
-            var enemy = HeroPlayer.Enemy(hero, 12f, hp: 100000);
-            var pistol = hero.weapon_Scr[0];
+            Basic_CharactorController hero = null, enemy = null;
+            Basic_Weapon pistol = null;
             DropItemController item = null;
             Vector2 p0 = default;
             float Moved() => Vector2.Distance(p0, hero.transform.position);
@@ -318,26 +311,40 @@ namespace Game.Tests
                 ("HeroSkill_DashThenShootVFX", null, () => Moved() > 3f),
                 ("HeroSkill_TimeStop", null, () => GamePlaySettings.bulletTimeTargetScale < 1f && !hero.canBeHit),
             };
-            foreach (var (name, before, acted) in checks)
+            // each hero of hero select carries two of them: the first on Skill1 (right button), its ultimate on Skill2 (left Shift)
+            var pressed = new List<string>();
+            for (int number = 1, heroes = 1; number <= heroes; number++)
             {
-                GameHost.RunUntil(() => !hero.isAction && hero.unoperable == 0, 6f, "the hero free before " + name);
-                skills.skills[0].skill = SceneBuilder.HeroSkills[name];
-                skills.InitializeSkills();
-                before?.Invoke();
-                HeroPlayer.Aim(enemy.transform.position);
-                p0 = hero.transform.position;
-                int n = casts;
-                InputTestDriver.Press(Mouse.current.rightButton);
-                GameHost.RunUntil(acted, 1.5f, name + " to act");
-                InputTestDriver.Release(Mouse.current.rightButton);
-                Assert.True(n + 1 == casts, $"{name} cast once");
-                float cooldown = skills.skills[0].currentCooldown;
-                Assert.True(cooldown > 0f && cooldown <= skills.skills[0].cooldownTime, name + " cooling down");
-                GameHost.Run(0.3f);
-                HeroPlayer.Hold(HeroPlayer.Skill1, 0.1f);
-                Assert.True(n + 1 == casts, $"{name}: the second press is refused");
-                Assert.True(skills.skills[0].currentCooldown < cooldown, name + ": the second press does not restart it");
+                hero = HeroPlayer.StartRun(number);
+                heroes = SceneBuilder.Heroes.Length;
+                var skills = hero.skillMng;
+                int casts = 0;
+                skills.skillOn += () => casts++;
+                enemy = HeroPlayer.Enemy(hero, 12f, hp: 100000);
+                pistol = hero.weapon_Scr[0];
+                for (int slot = 0; slot < 2; slot++)
+                {
+                    var (name, before, acted) = checks.Single(c => SceneBuilder.HeroSkills[c.skill] == skills.skills[slot].skill);
+                    var button = slot == 0 ? HeroPlayer.Skill1 : Keyboard.current[Key.LeftShift];
+                    GameHost.RunUntil(() => !hero.isAction && hero.unoperable == 0 && skills.skills[slot].currentCooldown <= 0f, 40f, "the hero free before " + name);
+                    before?.Invoke();
+                    HeroPlayer.Aim(enemy.transform.position);
+                    p0 = hero.transform.position;
+                    int n = casts;
+                    InputTestDriver.Press(button);
+                    GameHost.RunUntil(acted, 1.5f, name + " to act");
+                    InputTestDriver.Release(button);
+                    Assert.True(n + 1 == casts, $"{name} cast once");
+                    float cooldown = skills.skills[slot].currentCooldown;
+                    Assert.True(cooldown > 0f && cooldown <= skills.skills[slot].cooldownTime, name + " cooling down");
+                    GameHost.Run(0.3f);
+                    HeroPlayer.Hold(button, 0.1f);
+                    Assert.True(n + 1 == casts, $"{name}: the second press is refused");
+                    Assert.True(skills.skills[slot].currentCooldown < cooldown, name + ": the second press does not restart it");
+                    pressed.Add(name);
+                }
             }
+            Assert.Equal(SceneBuilder.HeroSkills.Keys.OrderBy(k => k), pressed.OrderBy(k => k));
         }
     }
 }
