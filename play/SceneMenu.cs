@@ -219,16 +219,18 @@ namespace Play
             om.fullscreenToggle = Toggle(display, "FullscreenToggle");
             om.fullscreenToggle.onValueChanged.AddListener(gpc.SetFullScreen);
             om.fpsDropdown = Dropdown(display, "FpsDropdown", new[] { "30", "60", "120", "144", "Unlimited" }, gpc.OnFpsChanged);
-            om.vSyncToggle = BoolOption(display, "VSyncToggle", "VSync");
-            om.cameraShakeToggle = BoolOption(display, "CameraShakeToggle", "CameraShake");
+            om.vSyncToggle = BoolOption(display, "VSyncToggle", "VSync", 400);
+            om.cameraShakeToggle = BoolOption(display, "CameraShakeToggle", "CameraShake", 401);
             MenuButton(display, "ApplyButton", "Apply", -1, om.OnManualScreenSettingChanged);
 
             // Game: difficulty and fire style (one toggle per value), auto switch to the handgun
             var game = om.Panel[1];
-            IntOptions(game, "Difficulty", new[] { "Easy", "Normal", "Hard" });
-            IntOptions(game, "FireStyle", new[] { "Manual", "AutoPress", "AutoAim" });
+            IntOptions(game, "Difficulty", new[] { "Easy", "Normal", "Hard" }, 402);
+            IntOptions(game, "FireStyle", new[] { "Manual", "AutoPress", "AutoAim" }, 405);
             var autoWeapon = Toggle(game, "AutoWeaponToggle");
-            autoWeapon.gameObject.AddComponent<OptionUIBool>().settingKey = "OutChangeToBaseWeapon";
+            var autoOption = autoWeapon.gameObject.AddComponent<OptionUIBool>();
+            autoOption.settingKey = "OutChangeToBaseWeapon";
+            autoOption.descriptionID = 408;
             autoWeapon.onValueChanged.AddListener(gpc.SetAutoChangeToBaseWeapon);
 
             // Audio
@@ -307,18 +309,19 @@ namespace Play
             return t;
         }
 
-        /// <summary>A toggle that writes a "True"/"False" setting itself (OptionUIBool.WriteSet).</summary>
-        static Toggle BoolOption(GameObject parent, string name, string key)
+        /// <summary>A toggle that writes a "True"/"False" setting itself (OptionUIBool.WriteSet); selected, it shows its description.</summary>
+        static Toggle BoolOption(GameObject parent, string name, string key, int descriptionID)
         {
             var t = Toggle(parent, name);
             var o = t.gameObject.AddComponent<OptionUIBool>();
             o.settingKey = key;
+            o.descriptionID = descriptionID;
             t.onValueChanged.AddListener(o.WriteSet);
             return t;
         }
 
-        /// <summary>One toggle per value of an int setting, in a group: the one turned on writes its value.</summary>
-        static void IntOptions(GameObject parent, string key, string[] names)
+        /// <summary>One toggle per value of an int setting, in a group: the one turned on writes its value; each shows its description (from the first number on).</summary>
+        static void IntOptions(GameObject parent, string key, string[] names, int firstDescriptionID)
         {
             var group = UI(parent, key + "Group", typeof(ToggleGroup));
             for (int i = 0; i < names.Length; i++)
@@ -329,6 +332,7 @@ namespace Play
                 var o = t.gameObject.AddComponent<OptionUIBool>();
                 o.settingKey = key;
                 o.myInt = value;
+                o.descriptionID = firstDescriptionID + i;
                 t.onValueChanged.AddListener(_ => o.WriteSetInt(value));
             }
             Stack(group, row: true);
@@ -430,7 +434,7 @@ namespace Play
             UI(bar, "ProgressBarReal", typeof(Image));
 
             // Mutations: a hex tree from (0,0).
-            SkillTreePanel = GrowthPanel(growth, "SkillTreePanel", "Mutation");
+            SkillTreePanel = GrowthPanel(growth, "SkillTreePanel", "Mutation", 334, 357);
             var tree = UI(SkillTreePanel.gameObject, "Tree", typeof(SkillTreeManager));
             tree.GetComponent<SkillTreeManager>().headerUI = SkillTreePanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
             foreach (var m in Content.Mutations)
@@ -447,7 +451,7 @@ namespace Play
             tree.GetComponent<SkillTreeManager>().UpdateEditorLayout();   // the editor's hex layout: each node's q, r and place
 
             // Warehouse: weapons and weapon mods, one tab each.
-            WarehousePanel = GrowthPanel(growth, "WarehousePanel", "Weapon");
+            WarehousePanel = GrowthPanel(growth, "WarehousePanel", "Weapon", 336, 61);
             WarehousePanel.gameObject.AddComponent<WeaponUnlockManager>().headerUI = WarehousePanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
             var weaponPage = UI(WarehousePanel.gameObject, "WeaponPage");
             var modPage = UI(WarehousePanel.gameObject, "ModPage", typeof(WeaponModUnlockManager));
@@ -473,7 +477,7 @@ namespace Play
             modPage.SetActive(false);
 
             // Relics
-            RelicResearchPanel = GrowthPanel(growth, "RelicResearchPanel", "Relic");
+            RelicResearchPanel = GrowthPanel(growth, "RelicResearchPanel", "Relic", 338, 193);
             var relicPage = UI(RelicResearchPanel.gameObject, "RelicPage", typeof(RelicUnlockManager));
             relicPage.GetComponent<RelicUnlockManager>().headerUI = RelicResearchPanel.GetComponentInChildren<SkillTreeHeaderUI>(true);
             foreach (var a in Content.Relics.Select(r => r.name))
@@ -488,8 +492,8 @@ namespace Play
             Tab(RelicResearchPanel.gameObject, "RelicTab", "Relic", relicPage, null);
         }
 
-        /// <summary>A building panel as InGameUIManager.Start leaves it (InitializePanel): active, canvas off.</summary>
-        static BuildingUIPanelController GrowthPanel(GameObject parent, string name, string dataType)
+        /// <summary>A building panel as InGameUIManager.Start leaves it (InitializePanel): active, canvas off; its header names the building and the category it counts.</summary>
+        static BuildingUIPanelController GrowthPanel(GameObject parent, string name, string dataType, int roomNameID, int categoryNameID)
         {
             var go = UI(parent, name, typeof(Canvas), typeof(GraphicRaycaster), typeof(CanvasGroup), typeof(BuildingUIPanelController));
             var p = go.GetComponent<BuildingUIPanelController>();
@@ -502,6 +506,8 @@ namespace Play
             var header = Label(go, "Header").gameObject.AddComponent<SkillTreeHeaderUI>();
             header.headerText = header.GetComponent<Text>();
             header.dataTypeName = dataType;
+            header.roomNameID = roomNameID;
+            header.categoryNameID = categoryNameID;
             Label(go, "Points").gameObject.AddComponent<ResearchPointsTextUpdater>()._textComponent = go.transform.Find("Points").GetComponent<Text>();
             var back = MenuButton(go, "BackButton", "Back", -1, p.ClosePanel);
             back.gameObject.AddComponent<CancelButtonHandler>();

@@ -291,6 +291,7 @@ namespace Game.Tests
             Basic_CharactorController hero = null, enemy = null;
             Basic_Weapon pistol = null;
             DropItemController item = null;
+            HeroSkillManager.SkillConfig config = null;
             Vector2 p0 = default;
             float Moved() => Vector2.Distance(p0, hero.transform.position);
             var checks = new (string skill, Action before, Func<bool> acted)[]
@@ -303,7 +304,7 @@ namespace Game.Tests
                 ("HeroSkill_MagneticOverload", () => item = Item(hero, 7f), () => item.target == hero.transform && item.disableAdhesionTimer > 0f),
                 ("HeroSkill_ScrapStorm", () => item = Item(hero, 7f), () => !item.enabled && item.target == hero.transform),
                 ("HeroSkill_DemonSlayerSlash", () => hero.slashManager.slashEnergyFreshTime = 0f, // no recent shot holds the bar: the skill does
-                    () => skills.skills[0].currentCooldown < skills.skills[0].cooldownTime - 0.5f // still full half a second into the window
+                    () => config.currentCooldown < config.cooldownTime - 0.5f // still full half a second into the window
                     && hero.slashManager.slashEnergy == hero.slashManager.slashEnergyMax && hero.slashManager.quickSlashArea == 80f),
                 ("HeroSkill_FullFire_Refactored", () => pistol.Dofire.ammoRoomNow = 0, () => pistol.Dofire.ammoRoomNow == pistol.Dofire.ammoRoom
                     && hero.buffManager.GetActiveBuffs().Any(b => b is InfiniteAmmoBuff)),
@@ -324,7 +325,8 @@ namespace Game.Tests
                 pistol = hero.weapon_Scr[0];
                 for (int slot = 0; slot < 2; slot++)
                 {
-                    var (name, before, acted) = checks.Single(c => SceneBuilder.HeroSkills[c.skill] == skills.skills[slot].skill);
+                    config = skills.skills[slot];
+                    var (name, before, acted) = checks.Single(c => SceneBuilder.HeroSkills[c.skill] == config.skill);
                     var button = slot == 0 ? HeroPlayer.Skill1 : Keyboard.current[Key.LeftShift];
                     GameHost.RunUntil(() => !hero.isAction && hero.unoperable == 0 && skills.skills[slot].currentCooldown <= 0f, 40f, "the hero free before " + name);
                     before?.Invoke();

@@ -529,8 +529,9 @@ namespace Game.Tests
             var unlocks = UnlockDataManager.Instance;
             var locked = Tables.Master().Where(r => r.Type == "Mutation" && !unlocks.IsUnlockedByAddress(r.SOAddress)).ToList();
             Assert.NotEmpty(locked);
-            // the research screen: the locked card beside the unlocked ones, held (Enter) until it is bought
-            GamePlaySettings.inGameEvents.inGameUI.SetBuildingUIToggle(InGameUIManager.BuildingUIType.SkillGrowth, true);
+            // E at the research building, then the locked card beside the unlocked ones, held (Enter) until it is bought
+            var lab = Object.FindObjectsOfType<BuildingInteractController>().Single(b => b.uiType == InGameUIManager.BuildingUIType.SkillGrowth);
+            WorldJobTests.PressE(GamePlaySettings.mapScr.hero1Scr, lab.gameObject);
             GameHost.Run(1f);
             var node = SceneBuilder.SkillTreePanel.GetComponentsInChildren<UnlockNodeUI>().First(n => locked.Any(r => r.SOAddress == n.soAddress) && n.canBeUnlocked);
             int price = unlocks.GetPriceByAddress(node.soAddress);
