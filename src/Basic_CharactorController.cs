@@ -3,7 +3,6 @@ using System.Collections;
 using JetBrains.Annotations;
 using Pathfinding;
 using UnityEngine;
-using UnityEngine.Serialization;
 using Debug = UnityEngine.Debug;
 using UnityEngine.Events;
 

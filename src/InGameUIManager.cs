@@ -2,7 +2,6 @@ using System;
 using System.Security;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
-using UnityEngine.Scripting;
 using UnityEngine.ResourceManagement.AsyncOperations;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;

@@ -48,25 +48,11 @@ namespace UnityEngine
         public override bool keepWaiting => !predicate();
     }
 
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-
     /// <summary>Waits until an engine operation is done (scene loads, resource requests).</summary>
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
         public float progress => isDone ? 1f : 0f;
-        public int priority { get; set; }
-        public bool allowSceneActivation { get; set; } = true;
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value(this); else onDone += value; }
-            remove { onDone -= value; }
-        }
         Action<AsyncOperation> onDone;
         internal void Finish() { isDone = true; onDone?.Invoke(this); onDone = null; }
     }

@@ -10,8 +10,6 @@ namespace UnityEngine
     public interface ILogger
     {
         bool logEnabled { get; set; }
-        LogType filterLogType { get; set; }
-        void Log(LogType logType, object message);
     }
 
     public class Logger : ILogger
@@ -37,29 +35,13 @@ namespace UnityEngine
     {
         static readonly Logger logger = new Logger();
         public static ILogger unityLogger => logger;
-        public static Logger Output => logger;
-        public static bool isDebugBuild => false;
-        public static bool developerConsoleVisible { get; set; }
 
         public static void Log(object message) => logger.Log(LogType.Log, message);
-        public static void Log(object message, Object context) => logger.Log(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => logger.Log(LogType.Log, string.Format(format, args));
         public static void LogWarning(object message) => logger.Log(LogType.Warning, message);
         public static void LogWarning(object message, Object context) => logger.Log(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => logger.Log(LogType.Warning, string.Format(format, args));
         public static void LogError(object message) => logger.Log(LogType.Error, message);
         public static void LogError(object message, Object context) => logger.Log(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => logger.Log(LogType.Error, string.Format(format, args));
         public static void LogException(Exception exception) => logger.Log(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => logger.Log(LogType.Exception, exception);
-        public static void Assert(bool condition) { if (!condition) logger.Log(LogType.Assert, "Assertion failed"); }
-        public static void Assert(bool condition, object message) { if (!condition) logger.Log(LogType.Assert, message); }
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
-        public static void Break() { }
     }
 }

@@ -1,6 +1,6 @@
 // The stand-in's frame loop: what the Unity player does each frame (Start, FixedUpdate with the
 // physics step, input, Update, timers, coroutines, animation, LateUpdate, OnGUI, end of frame, destroys).
-// The start (play/) and the tests drive it with Frame/Frames/Seconds.
+// The start (play/) and the tests drive it with Frame, Seconds and RunUntil.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -55,8 +55,6 @@ namespace UnityEngine
         {
             foreach (var e in invokes) if (e.target == (object)mb && (method == null || e.method == method)) e.cancelled = true;
         }
-        internal static bool IsInvoking(MonoBehaviour mb, string method)
-            => invokes.Any(e => !e.cancelled && e.target == (object)mb && (method == null || e.method == method));
 
         public static void ReportException(Exception e)
         {
@@ -206,8 +204,6 @@ namespace UnityEngine
             ResumeCoroutines(Coroutine.Wait.EndOfFrame);
             ProcessDestroys();
         }
-
-        public static void Frames(int count, float dt = -1f) { for (int i = 0; i < count; i++) Frame(dt); }
 
         /// <summary>Runs frames until the given real (unscaled) seconds have passed.</summary>
         public static void Seconds(float seconds, float dt = -1f)

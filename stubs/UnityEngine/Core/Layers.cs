@@ -22,8 +22,6 @@ namespace UnityEngine
         public int value { get => m_Mask; set => m_Mask = value; }
         public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
-
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
         public static int GetMask(params string[] layerNames)
         {
@@ -37,14 +35,7 @@ namespace UnityEngine
     public struct SortingLayer
     {
         static readonly string[] names = { "Default", "BaseGround" };
-        public int id { get; private set; }
-        public string name => IDToName(id);
-        public int value => id;
-        public static SortingLayer[] layers { get { var l = new SortingLayer[names.Length]; for (int i = 0; i < l.Length; i++) l[i].id = i; return l; } }
         public static int NameToID(string name) => Math.Max(0, Array.IndexOf(names, name));
         public static string IDToName(int id) => id >= 0 && id < names.Length ? names[id] : "";
-        public static int GetLayerValueFromID(int id) => id;
-        public static int GetLayerValueFromName(string name) => NameToID(name);
-        public static bool IsValid(int id) => id >= 0 && id < names.Length;
     }
 }

@@ -14,8 +14,6 @@ namespace UnityEngine
         [NonSerialized] internal readonly List<Coroutine> coroutines = new List<Coroutine>();
         [NonSerialized] internal int executionOrder;
 
-        public bool useGUILayout { get; set; } = true;
-
         internal override void OnHierarchyActivate()
         {
             if (destroyed || go == null || !go.activeInHierarchy) return;
@@ -80,18 +78,7 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = Messages.Find(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null) { Debug.LogError($"Coroutine '{methodName}' couldn't be started!"); return null; }
-            return StartCoroutine((IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
-        }
         public void StopCoroutine(Coroutine routine) { routine?.Stop(); }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var c in coroutines.ToArray()) if (c.root == routine) c.Stop();
-        }
         public void StopCoroutine(string methodName)
         {
             foreach (var c in coroutines.ToArray()) if (c.methodName == methodName) c.Stop();
@@ -103,13 +90,8 @@ namespace UnityEngine
 
         // ---------------- Invoke ----------------
         public void Invoke(string methodName, float time) => EngineLoop.AddInvoke(this, methodName, time, -1f);
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => EngineLoop.CancelInvokes(this);
         public void CancelInvoke(string methodName) => EngineLoop.CancelInvokes(this, methodName);
-        public bool IsInvoking() => EngineLoop.IsInvoking(this, null);
-        public bool IsInvoking(string methodName) => EngineLoop.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     /// <summary>Finds and calls Unity's message methods by name, public or private, in the class chain.</summary>
@@ -130,8 +112,6 @@ namespace UnityEngine
             cache[key] = m;
             return m;
         }
-
-        internal static bool Has(MonoBehaviour mb, string name) => Find(mb.GetType(), name, 0) != null;
 
         /// <summary>Calls a message with no argument; a returned IEnumerator runs as a coroutine.</summary>
         internal static void Call(MonoBehaviour mb, string name)

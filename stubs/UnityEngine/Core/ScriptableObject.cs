@@ -16,13 +16,6 @@ namespace UnityEngine
             so.SendLifecycle("OnEnable");
             return so;
         }
-        public static ScriptableObject CreateInstance(string className)
-        {
-            foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
-                foreach (var t in asm.GetTypes())
-                    if (t.Name == className && typeof(ScriptableObject).IsAssignableFrom(t)) return CreateInstance(t);
-            return null;
-        }
 
         internal void SendLifecycle(string message)
         {

@@ -9,21 +9,16 @@ namespace UnityEngine
         public static float timeScale { get => scale; set => scale = value < 0f ? 0f : value; }
         public static float deltaTime => inFixed ? fixedDeltaTime : dt;
         public static float unscaledDeltaTime => inFixed ? fixedUnscaledDeltaTime : udt;
-        public static float smoothDeltaTime => dt;
         public static float time => inFixed ? ft : t;
         public static float unscaledTime => ut;
         public static float realtimeSinceStartup => real;
         public static double realtimeSinceStartupAsDouble => real;
-        public static double timeAsDouble => time;
-        public static float timeSinceLevelLoad => t - sinceLevel;
         public static float fixedTime => ft;
-        public static float fixedUnscaledTime => ft;
         static float fixedDt = 0.02f;
         /// <summary>As Unity's time manager, kept at 0.0001 s at least (a zero step would never end a frame).</summary>
         public static float fixedDeltaTime { get => fixedDt; set => fixedDt = value < 0.0001f ? 0.0001f : value; }
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
-        public static bool inFixedTimeStep => inFixed;
         public static int frameCount { get; private set; }
 
         internal static void BeginFrame(float realDt)

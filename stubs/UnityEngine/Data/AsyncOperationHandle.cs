@@ -1,6 +1,6 @@
 // Stand-in for Unity's ResourceManager operation handles (UnityEngine.ResourceManagement,
-// com.unity.addressables): AsyncOperationHandle and AsyncOperationHandle<T> with Status, Result,
-// Completed, Task, WaitForCompletion and reference counting; a handle is an IEnumerator, so a
+// com.unity.addressables): AsyncOperationHandle and AsyncOperationHandle<T> with Status, Result
+// and reference counting; a handle is an IEnumerator, so a
 // coroutine may yield it. Operations finish in the frame loop (see Addressables.cs).
 using System;
 using System.Collections;
@@ -21,10 +21,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         internal Exception exception;
         internal string debugName;
         internal abstract object ResultObject { get; }
-        internal abstract Task<object> TaskObject { get; }
         internal abstract void Finish();
-        internal abstract void AddCompleted(Delegate callback);
-        internal abstract void RemoveCompleted(Delegate callback);
 
         internal void Release()
         {
@@ -94,30 +91,12 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             catch (Exception e) { EngineLoop.ReportException(e); }
         }
 
-        internal override void AddCompleted(Delegate callback)
-        {
-            if (callback == null) return;
-            if (!done) { completed.Add(callback); return; }
-            // as Addressables does, a callback added to a finished operation runs on the next update
-            int v = version;
-            EngineLoop.Schedule(float.MinValue, () => { if (version == v) Invoke(callback); });
-        }
-        internal override void RemoveCompleted(Delegate callback) => completed.Remove(callback);
-
         internal Task<T> Task
         {
             get
             {
                 if (tcs == null) { tcs = new TaskCompletionSource<T>(); if (done) tcs.SetResult(result); }
                 return tcs.Task;
-            }
-        }
-        internal override Task<object> TaskObject
-        {
-            get
-            {
-                if (tcsObject == null) { tcsObject = new TaskCompletionSource<object>(); if (done) tcsObject.SetResult(result); }
-                return tcsObject.Task;
             }
         }
     }
@@ -144,16 +123,7 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public bool IsDone => !IsValid() || op.done;
         public AsyncOperationStatus Status => Op.status;
         public TObject Result => Op.result;
-        public float PercentComplete => Op.done ? 1f : 0f;
-        public Exception OperationException => Op.exception;
-        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
         public Task<TObject> Task => Op.Task;
-
-        public event Action<AsyncOperationHandle<TObject>> Completed
-        {
-            add => Op.AddCompleted(value);
-            remove => Op.RemoveCompleted(value);
-        }
 
         /// <summary>Finishes the operation at once and gives its result.</summary>
         public TObject WaitForCompletion()
@@ -193,20 +163,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public object Result => Op.ResultObject;
         public float PercentComplete => Op.done ? 1f : 0f;
         public Exception OperationException => Op.exception;
-        public string DebugName => IsValid() ? op.debugName : "InvalidHandle";
-        public Task<object> Task => Op.TaskObject;
-
-        public event Action<AsyncOperationHandle> Completed
-        {
-            add => Op.AddCompleted(value);
-            remove => Op.RemoveCompleted(value);
-        }
-
-        public object WaitForCompletion()
-        {
-            Op.Finish();
-            return op.ResultObject;
-        }
 
         object IEnumerator.Current => null;
         bool IEnumerator.MoveNext() => !IsDone;
@@ -219,9 +175,6 @@ namespace UnityEngine.ResourceManagement.ResourceLocations
     /// <summary>Where an asset of the registry is found: its address and type.</summary>
     public interface IResourceLocation
     {
-        string PrimaryKey { get; }
-        string InternalId { get; }
-        Type ResourceType { get; }
     }
 
     internal sealed class ResourceLocation : IResourceLocation

@@ -1,8 +1,7 @@
-// Stand-in for UnityEngine.JsonUtility: Unity's serializer rules on JSON. Public and
-// [SerializeField] fields (base class first) of serializable types: primitives, strings, enums
+// Stand-in for UnityEngine.JsonUtility.FromJson: Unity's serializer rules on reading JSON. Public
+// and [SerializeField] fields (base class first) of serializable types: primitives, strings, enums
 // (as numbers), [Serializable] classes and structs, one-dimensional arrays and List<T>; references
-// to UnityEngine.Object are written as {"instanceID":n} and not read back. The top level must be
-// a JSON object.
+// to UnityEngine.Object are not read. The top level must be a JSON object.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -15,20 +14,8 @@ namespace UnityEngine
 {
     public static class JsonUtility
     {
-        const int MaxDepth = 10;
         static readonly Assembly standIn = typeof(Object).Assembly;
         static readonly Dictionary<Type, FieldInfo[]> fieldCache = new Dictionary<Type, FieldInfo[]>();
-
-        public static string ToJson(object obj) => ToJson(obj, false);
-        public static string ToJson(object obj, bool prettyPrint)
-        {
-            if (obj == null) return "";
-            if (obj is Object && !(obj is MonoBehaviour || obj is ScriptableObject))
-                throw new ArgumentException("JsonUtility.ToJson does not support engine types.");
-            var sb = new StringBuilder();
-            WriteObject(sb, obj, obj.GetType(), prettyPrint, 0);
-            return sb.ToString();
-        }
 
         public static T FromJson<T>(string json) => (T)FromJson(json, typeof(T));
         public static object FromJson(string json, Type type)
@@ -40,15 +27,6 @@ namespace UnityEngine
             object target = NewInstance(type);
             Read(json, target);
             return target;
-        }
-
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (string.IsNullOrEmpty(json)) return;
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            if (objectToOverwrite is Object && !(objectToOverwrite is MonoBehaviour || objectToOverwrite is ScriptableObject))
-                throw new ArgumentException("Engine types cannot be overwritten from JSON outside of the Editor.");
-            Read(json, objectToOverwrite);
         }
 
         // ---------------- fields ----------------
@@ -97,91 +75,6 @@ namespace UnityEngine
         {
             try { return Activator.CreateInstance(t, true); }
             catch (MissingMethodException) { return System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(t); }
-        }
-
-        // ---------------- writing ----------------
-        static void Indent(StringBuilder sb, bool pretty, int level)
-        {
-            if (!pretty) return;
-            sb.Append('\n').Append(' ', level * 4);
-        }
-
-        static void WriteObject(StringBuilder sb, object obj, Type type, bool pretty, int level)
-        {
-            var fields = level > MaxDepth ? Array.Empty<FieldInfo>() : Fields(type);
-            if (fields.Length == 0) { sb.Append("{}"); return; }
-            sb.Append('{');
-            for (int i = 0; i < fields.Length; i++)
-            {
-                if (i > 0) sb.Append(',');
-                Indent(sb, pretty, level + 1);
-                WriteString(sb, fields[i].Name);
-                sb.Append(pretty ? ": " : ":");
-                WriteValue(sb, fields[i].GetValue(obj), fields[i].FieldType, pretty, level + 1);
-            }
-            Indent(sb, pretty, level);
-            sb.Append('}');
-        }
-
-        static void WriteValue(StringBuilder sb, object v, Type type, bool pretty, int level)
-        {
-            var c = CultureInfo.InvariantCulture;
-            if (type == typeof(string)) { WriteString(sb, (string)v ?? ""); return; }
-            if (type == typeof(bool)) { sb.Append((bool)v ? "true" : "false"); return; }
-            if (type == typeof(float)) { sb.Append(Real(((float)v).ToString("R", c))); return; }
-            if (type == typeof(double)) { sb.Append(Real(((double)v).ToString("R", c))); return; }
-            if (type == typeof(char)) { sb.Append((int)(char)v); return; }
-            if (type.IsEnum) { sb.Append(Convert.ToInt64(v, c).ToString(c)); return; }
-            if (type.IsPrimitive) { sb.Append(Convert.ToString(v, c)); return; }
-            if (typeof(Object).IsAssignableFrom(type))
-            {
-                var o = v as Object;
-                sb.Append(pretty ? "{\"instanceID\": " : "{\"instanceID\":").Append(o is null ? 0 : o.GetInstanceID()).Append('}');
-                return;
-            }
-            if (type.IsArray || IsList(type))
-            {
-                Type e = ElementOf(type);
-                var items = (IList)v;
-                if (items == null || items.Count == 0) { sb.Append("[]"); return; }
-                sb.Append('[');
-                for (int i = 0; i < items.Count; i++)
-                {
-                    if (i > 0) sb.Append(',');
-                    Indent(sb, pretty, level + 1);
-                    WriteValue(sb, items[i], e, pretty, level + 1);
-                }
-                Indent(sb, pretty, level);
-                sb.Append(']');
-                return;
-            }
-            // Unity has no null for serializable classes: a missing one is written as a new one
-            WriteObject(sb, v ?? NewInstance(type), type, pretty, level);
-        }
-
-        static string Real(string s) => s.IndexOfAny(new[] { '.', 'E', 'e', 'N', 'I' }) < 0 ? s + ".0" : s;
-
-        static void WriteString(StringBuilder sb, string s)
-        {
-            sb.Append('"');
-            foreach (char ch in s)
-            {
-                switch (ch)
-                {
-                    case '"': sb.Append("\\\""); break;
-                    case '\\': sb.Append("\\\\"); break;
-                    case '\n': sb.Append("\\n"); break;
-                    case '\r': sb.Append("\\r"); break;
-                    case '\t': sb.Append("\\t"); break;
-                    case '\b': sb.Append("\\b"); break;
-                    case '\f': sb.Append("\\f"); break;
-                    default:
-                        if (ch < 0x20) sb.Append("\\u").Append(((int)ch).ToString("x4"));
-                        else sb.Append(ch);
-                        break;
-                }
-            }
-            sb.Append('"');
         }
 
         // ---------------- reading ----------------

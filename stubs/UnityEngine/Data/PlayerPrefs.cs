@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.PlayerPrefs: int, float and string values by key, kept in the file
+// Stand-in for UnityEngine.PlayerPrefs: int and string values by key, kept in the file
 // PlayerPrefs.json of Application.persistentDataPath (read on first use, written on every change).
 using System;
 using System.Collections.Generic;
@@ -63,15 +63,11 @@ namespace UnityEngine
         public static void SetInt(string key, int value) => Set(key, value);
         public static int GetInt(string key, int defaultValue) => Get(key, defaultValue);
         public static int GetInt(string key) => Get(key, 0);
-        public static void SetFloat(string key, float value) => Set(key, value);
-        public static float GetFloat(string key, float defaultValue) => Get(key, defaultValue);
-        public static float GetFloat(string key) => Get(key, 0f);
         public static void SetString(string key, string value) => Set(key, value ?? "");
         public static string GetString(string key, string defaultValue) => Get(key, defaultValue);
         public static string GetString(string key) => Get(key, "");
         public static bool HasKey(string key) => Values.ContainsKey(key);
         public static void DeleteKey(string key) { if (Values.Remove(key)) Write(); }
-        public static void DeleteAll() { Values.Clear(); Write(); }
         public static void Save() => Write();
 
         /// <summary>Forgets the values in memory; the next use reads the file again (a restart).</summary>

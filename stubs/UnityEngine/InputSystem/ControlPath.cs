@@ -142,9 +142,6 @@ namespace UnityEngine.InputSystem
             return t;
         }
 
-        public static string ToHumanReadableString(string path, HumanReadableStringOptions options = HumanReadableStringOptions.None, InputControl control = null)
-            => ToHumanReadableString(path, out _, out _, options, control);
-
         public static string ToHumanReadableString(string path, out string deviceLayoutName, out string controlPath,
             HumanReadableStringOptions options = HumanReadableStringOptions.None, InputControl control = null)
         {

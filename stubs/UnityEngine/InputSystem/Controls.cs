@@ -25,13 +25,9 @@ namespace UnityEngine.InputSystem
         public string layout => LayoutName(GetType());
         public InputDevice device => m_Device;
         public InputControl parent => m_Parent;
-        public ReadOnlyArray<InputControl> children => new ReadOnlyArray<InputControl>(m_Children.ToArray());
         public string path => m_Parent == null ? "/" + m_Name : m_Parent.path + "/" + m_Name;
         public bool synthetic => m_Synthetic;
         public bool noisy => m_Noisy;
-        public ReadOnlyArray<string> usages => new ReadOnlyArray<string>(m_Usages ?? new string[0]);
-        public ReadOnlyArray<string> aliases => new ReadOnlyArray<string>(m_Aliases ?? new string[0]);
-        public abstract Type valueType { get; }
 
         public abstract object ReadValueAsObject();
         public virtual float EvaluateMagnitude() => 0f;
@@ -67,7 +63,6 @@ namespace UnityEngine.InputSystem
 
     public abstract class InputControl<TValue> : InputControl where TValue : struct
     {
-        public override Type valueType => typeof(TValue);
         internal abstract TValue Current { get; }
         public TValue ReadValue() => Current;
         public TValue value => Current;
@@ -101,7 +96,6 @@ namespace UnityEngine.InputSystem.Controls
     public class KeyControl : ButtonControl
     {
         public Key keyCode { get; internal set; }
-        public int scanCode => (int)keyCode;
     }
 
     public class AnyKeyControl : ButtonControl { }

@@ -18,12 +18,6 @@ namespace UnityEngine.InputSystem
         internal int m_LastUpdateCount = -1;
 
         public int deviceId => m_DeviceId;
-        public bool added => m_Added;
-        public bool enabled => m_Added;
-        public double lastUpdateTime => m_LastUpdateTime;
-        public bool wasUpdatedThisFrame => m_LastUpdateCount == InputSystem.s_UpdateCount;
-        public ReadOnlyArray<InputControl> allControls => new ReadOnlyArray<InputControl>(m_All.ToArray());
-        public override Type valueType => typeof(byte[]);
         public override object ReadValueAsObject() => null;
 
         public virtual void MakeCurrent() { }
@@ -103,8 +97,6 @@ namespace UnityEngine.InputSystem
                 return m_Keys[i];
             }
         }
-
-        public KeyControl spaceKey => this[Key.Space];
         public KeyControl enterKey => this[Key.Enter];
         public KeyControl escapeKey => this[Key.Escape];
         public KeyControl backquoteKey => this[Key.Backquote];

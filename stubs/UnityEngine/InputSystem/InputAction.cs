@@ -66,14 +66,10 @@ namespace UnityEngine.InputSystem
         public InputActionType type => m_Type;
         public Guid id => Guid.TryParse(m_Id, out var g) ? g : default;
         public string expectedControlType { get => m_ExpectedControlType; set => m_ExpectedControlType = value; }
-        public string processors => m_Processors;
-        public string interactions => m_Interactions;
         public bool wantsInitialStateCheck { get => m_Type == InputActionType.Value || m_InitialStateCheck; set => m_InitialStateCheck = value; }
         /// <summary>The map the action is part of; null for an action made on its own.</summary>
         public InputActionMap actionMap => m_ActionMap != null && m_ActionMap.m_SingletonAction == this ? null : m_ActionMap;
         public bool enabled => m_Enabled;
-        public InputActionPhase phase => m_Enabled ? m_Phase : InputActionPhase.Disabled;
-        public bool inProgress => IsInProgress();
         public InputControl activeControl => m_Enabled && m_Phase != InputActionPhase.Waiting ? m_ActiveControl : null;
         public bool triggered => WasPerformedThisFrame();
 
@@ -85,21 +81,6 @@ namespace UnityEngine.InputSystem
                 var list = new List<InputBinding>();
                 foreach (int i in BindingIndicesInMap()) list.Add(map.m_Bindings[i]);
                 return new ReadOnlyArray<InputBinding>(list.ToArray());
-            }
-        }
-
-        public ReadOnlyArray<InputControl> controls
-        {
-            get
-            {
-                EnsureResolved();
-                var list = new List<InputControl>();
-                foreach (var s in m_Sources)
-                {
-                    if (s.control != null) { if (!list.Contains(s.control)) list.Add(s.control); }
-                    else foreach (var p in s.composite.parts) if (!list.Contains(p.control)) list.Add(p.control);
-                }
-                return new ReadOnlyArray<InputControl>(list.ToArray());
             }
         }
 
@@ -204,12 +185,7 @@ namespace UnityEngine.InputSystem
             }
             return Convert<TValue>(m_Value, m_ActiveControl);
         }
-
-        public object ReadValueAsObject() => m_Enabled && m_Phase != InputActionPhase.Waiting ? m_Value : null;
         public bool IsPressed() => m_Enabled && m_IsPressed;
-        public bool IsInProgress() => m_Enabled && (m_Phase == InputActionPhase.Started || m_Phase == InputActionPhase.Performed);
-        public bool WasPressedThisFrame() => m_Enabled && m_PressedUpdate == InputSystem.s_UpdateCount;
-        public bool WasReleasedThisFrame() => m_Enabled && m_ReleasedUpdate == InputSystem.s_UpdateCount;
         public bool WasPerformedThisFrame() => m_Enabled && m_PerformedUpdate == InputSystem.s_UpdateCount;
 
         internal TValue Convert<TValue>(object value, InputControl control) where TValue : struct
@@ -556,22 +532,9 @@ namespace UnityEngine.InputSystem
             }
 
             public InputAction action => m_Action;
-            public InputActionPhase phase => m_Phase;
             public InputControl control => m_Control;
             public bool started => m_Phase == InputActionPhase.Started;
             public bool performed => m_Phase == InputActionPhase.Performed;
-            public bool canceled => m_Phase == InputActionPhase.Canceled;
-            public double time => m_Time;
-            public double startTime => m_StartTime;
-            public double duration => m_Time - m_StartTime;
-            public Type valueType => m_Value?.GetType();
-            public TValue ReadValue<TValue>() where TValue : struct => m_Value == null ? default : m_Action.Convert<TValue>(m_Value, m_Control);
-            public object ReadValueAsObject() => m_Value;
-            public bool ReadValueAsButton()
-            {
-                float m = m_Value is float f ? Mathf.Abs(f) : m_Value is Vector2 v ? v.magnitude : 0f;
-                return m >= InputSystem.DefaultButtonPressPoint;
-            }
             public override string ToString() => $"{{ action={m_Action} phase={m_Phase} control={m_Control} value={m_Value} }}";
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for UnityEngine.InputSystem.InputActionAsset and InputActionReference (Input System
-// package): action maps and control schemes read from and written to the .inputactions JSON that
+// package): action maps and control schemes read from the .inputactions JSON that
 // Unity's editor and code generator use ({"name","maps":[{"name","id","actions":[...],
 // "bindings":[...]}],"controlSchemes":[{"name","bindingGroup","devices":[...]}]}).
 using System;
@@ -16,15 +16,11 @@ namespace UnityEngine.InputSystem
 {
     public class InputActionAsset : ScriptableObject, IInputActionCollection2
     {
-        public const string Extension = "inputactions";
 
         [SerializeField] internal List<InputActionMap> m_ActionMaps = new List<InputActionMap>();
         [SerializeField] internal List<InputControlScheme> m_ControlSchemes = new List<InputControlScheme>();
         [NonSerialized] internal InputBinding? m_BindingMask;
         [NonSerialized] internal InputDevice[] m_Devices;
-
-        public bool enabled => m_ActionMaps.Any(m => m.enabled);
-        public ReadOnlyArray<InputActionMap> actionMaps => new ReadOnlyArray<InputActionMap>(m_ActionMaps.ToArray());
         public ReadOnlyArray<InputControlScheme> controlSchemes => new ReadOnlyArray<InputControlScheme>(m_ControlSchemes.ToArray());
         public IEnumerable<InputBinding> bindings => m_ActionMaps.SelectMany(m => m.m_Bindings).ToArray();
 
@@ -39,8 +35,6 @@ namespace UnityEngine.InputSystem
             get => m_Devices != null ? new ReadOnlyArray<InputDevice>(m_Devices) : (ReadOnlyArray<InputDevice>?)null;
             set { m_Devices = value?.ToArray(); InputSystem.BindingsChanged(); }
         }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public InputActionMap FindActionMap(string nameOrId, bool throwIfNotFound = false)
         {
@@ -83,12 +77,6 @@ namespace UnityEngine.InputSystem
             }
             action = null;
             return -1;
-        }
-
-        public InputControlScheme? FindControlScheme(string name)
-        {
-            int i = FindControlSchemeIndex(name);
-            return i >= 0 ? m_ControlSchemes[i] : (InputControlScheme?)null;
         }
         public int FindControlSchemeIndex(string name)
             => m_ControlSchemes.FindIndex(s => string.Equals(s.name, name, StringComparison.OrdinalIgnoreCase));
@@ -207,76 +195,6 @@ namespace UnityEngine.InputSystem
             => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
         static bool Bool(JsonElement e, string name)
             => e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && (v.ValueKind == JsonValueKind.True || (v.ValueKind == JsonValueKind.String && v.GetString() == "true"));
-
-        public string ToJson()
-        {
-            using var ms = new MemoryStream();
-            using (var w = new Utf8JsonWriter(ms, new JsonWriterOptions { Indented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping }))
-            {
-                w.WriteStartObject();
-                w.WriteString("name", name);
-                w.WriteStartArray("maps");
-                foreach (var m in m_ActionMaps)
-                {
-                    w.WriteStartObject();
-                    w.WriteString("name", m.m_Name);
-                    w.WriteString("id", m.m_Id);
-                    w.WriteStartArray("actions");
-                    foreach (var a in m.m_Actions)
-                    {
-                        w.WriteStartObject();
-                        w.WriteString("name", a.m_Name);
-                        w.WriteString("type", a.m_Type.ToString());
-                        w.WriteString("id", a.m_Id);
-                        w.WriteString("expectedControlType", a.m_ExpectedControlType ?? "");
-                        w.WriteString("processors", a.m_Processors ?? "");
-                        w.WriteString("interactions", a.m_Interactions ?? "");
-                        w.WriteBoolean("initialStateCheck", a.m_InitialStateCheck);
-                        w.WriteEndObject();
-                    }
-                    w.WriteEndArray();
-                    w.WriteStartArray("bindings");
-                    foreach (var b in m.m_Bindings)
-                    {
-                        w.WriteStartObject();
-                        w.WriteString("name", b.m_Name ?? "");
-                        w.WriteString("id", b.m_Id);
-                        w.WriteString("path", b.m_Path ?? "");
-                        w.WriteString("interactions", b.m_Interactions ?? "");
-                        w.WriteString("processors", b.m_Processors ?? "");
-                        w.WriteString("groups", b.m_Groups ?? "");
-                        w.WriteString("action", b.m_Action ?? "");
-                        w.WriteBoolean("isComposite", b.m_IsComposite);
-                        w.WriteBoolean("isPartOfComposite", b.m_IsPartOfComposite);
-                        w.WriteEndObject();
-                    }
-                    w.WriteEndArray();
-                    w.WriteEndObject();
-                }
-                w.WriteEndArray();
-                w.WriteStartArray("controlSchemes");
-                foreach (var s in m_ControlSchemes)
-                {
-                    w.WriteStartObject();
-                    w.WriteString("name", s.name);
-                    w.WriteString("bindingGroup", s.bindingGroup);
-                    w.WriteStartArray("devices");
-                    foreach (var d in s.deviceRequirements)
-                    {
-                        w.WriteStartObject();
-                        w.WriteString("devicePath", d.controlPath);
-                        w.WriteBoolean("isOptional", d.isOptional);
-                        w.WriteBoolean("isOR", d.isOR);
-                        w.WriteEndObject();
-                    }
-                    w.WriteEndArray();
-                    w.WriteEndObject();
-                }
-                w.WriteEndArray();
-                w.WriteEndObject();
-            }
-            return Encoding.UTF8.GetString(ms.ToArray());
-        }
     }
 
     public class InputActionReference : ScriptableObject
@@ -284,8 +202,6 @@ namespace UnityEngine.InputSystem
         [SerializeField] internal InputActionAsset m_Asset;
         [SerializeField] internal string m_ActionId;
         [NonSerialized] InputAction m_Action;
-
-        public InputActionAsset asset => m_Asset;
         public InputAction action
         {
             get
@@ -302,8 +218,6 @@ namespace UnityEngine.InputSystem
             m_ActionId = action?.id.ToString();
             name = action == null ? "" : (action.actionMap != null ? $"{action.actionMap.name}/{action.name}" : action.name);
         }
-        public void Set(InputActionAsset asset, string mapName, string actionName)
-            => Set(asset.FindActionMap(mapName, true).FindAction(actionName, true));
 
         public static InputActionReference Create(InputAction action)
         {
@@ -312,9 +226,6 @@ namespace UnityEngine.InputSystem
             r.Set(action);
             return r;
         }
-
-        public InputAction ToInputAction() => action;
-        public static implicit operator InputAction(InputActionReference reference) => reference?.action;
         public override string ToString() => m_Action != null ? m_Action.ToString() : base.ToString();
     }
 }

@@ -48,7 +48,6 @@ namespace UnityEngine.InputSystem
         public Guid id => Guid.TryParse(m_Id, out var g) ? g : default;
         public InputActionAsset asset => m_Asset;
         public bool enabled => m_Actions.Any(a => a.m_Enabled);
-        public ReadOnlyArray<InputAction> actions => new ReadOnlyArray<InputAction>(m_Actions.ToArray());
         public ReadOnlyArray<InputBinding> bindings => new ReadOnlyArray<InputBinding>(m_Bindings.ToArray());
         IEnumerable<InputBinding> IInputActionCollection2.bindings => bindings;
         public ReadOnlyArray<InputControlScheme> controlSchemes => m_Asset != null ? m_Asset.controlSchemes : new ReadOnlyArray<InputControlScheme>(new InputControlScheme[0]);
@@ -78,8 +77,6 @@ namespace UnityEngine.InputSystem
             if (m_Asset != null && m_Asset.m_BindingMask.HasValue && !m_Asset.m_BindingMask.Value.Matches(b, true)) return false;
             return true;
         }
-
-        public InputAction this[string actionNameOrId] => FindAction(actionNameOrId, true);
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -156,10 +153,6 @@ namespace UnityEngine.InputSystem
 
         public string name => m_Name;
         public string bindingGroup { get => m_BindingGroup; set => m_BindingGroup = value; }
-        public ReadOnlyArray<DeviceRequirement> deviceRequirements => new ReadOnlyArray<DeviceRequirement>(m_DeviceRequirements ?? new DeviceRequirement[0]);
-
-        public bool SupportsDevice(InputDevice device)
-            => (m_DeviceRequirements ?? new DeviceRequirement[0]).Any(r => InputControlPath.Matches(r.controlPath, device));
 
         /// <summary>Devices out of the given ones that meet the requirements; null when a required one is missing.</summary>
         internal List<InputDevice> PickDevicesFrom(IList<InputDevice> available)
@@ -196,7 +189,6 @@ namespace UnityEngine.InputSystem
             public string controlPath { get => m_ControlPath; set => m_ControlPath = value; }
             public bool isOptional { get => m_IsOptional; set => m_IsOptional = value; }
             public bool isOR { get => m_IsOR; set => m_IsOR = value; }
-            public bool isAND { get => !m_IsOR; set => m_IsOR = !value; }
             public bool Equals(DeviceRequirement other) => m_ControlPath == other.m_ControlPath && m_IsOptional == other.m_IsOptional && m_IsOR == other.m_IsOR;
             public override bool Equals(object obj) => obj is DeviceRequirement d && Equals(d);
             public override int GetHashCode() => (m_ControlPath ?? "").GetHashCode();

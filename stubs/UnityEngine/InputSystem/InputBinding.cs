@@ -39,23 +39,16 @@ namespace UnityEngine.InputSystem
             set => m_Id = value.ToString();
         }
         public string path { get => m_Path; set => m_Path = value; }
-        public string interactions { get => m_Interactions; set => m_Interactions = value; }
-        public string processors { get => m_Processors; set => m_Processors = value; }
         public string groups { get => m_Groups; set => m_Groups = value; }
-        public string action { get => m_Action; set => m_Action = value; }
         public bool isComposite { get => m_IsComposite; set => m_IsComposite = value; }
         public bool isPartOfComposite { get => m_IsPartOfComposite; set => m_IsPartOfComposite = value; }
         public string overridePath { get => m_OverridePath; set => m_OverridePath = value; }
-        public string overrideInteractions { get => m_OverrideInteractions; set => m_OverrideInteractions = value; }
-        public string overrideProcessors { get => m_OverrideProcessors; set => m_OverrideProcessors = value; }
         public string effectivePath => m_OverridePath ?? m_Path;
         public string effectiveInteractions => m_OverrideInteractions ?? m_Interactions;
         public string effectiveProcessors => m_OverrideProcessors ?? m_Processors;
         public bool hasOverrides => m_OverridePath != null || m_OverrideInteractions != null || m_OverrideProcessors != null;
 
         public static InputBinding MaskByGroup(string group) => new InputBinding { groups = group };
-        public static InputBinding MaskByGroups(params string[] groups)
-            => new InputBinding { groups = string.Join(Separator.ToString(), groups.Where(g => !string.IsNullOrEmpty(g))) };
 
         internal static bool ListsShareElement(string a, string b)
         {
@@ -131,7 +124,5 @@ namespace UnityEngine.InputSystem
                && string.Equals(m_Action, other.m_Action, StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => obj is InputBinding b && Equals(b);
         public override int GetHashCode() => (effectivePath ?? "").ToLowerInvariant().GetHashCode();
-        public static bool operator ==(InputBinding a, InputBinding b) => a.Equals(b);
-        public static bool operator !=(InputBinding a, InputBinding b) => !a.Equals(b);
     }
 }

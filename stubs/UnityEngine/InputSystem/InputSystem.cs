@@ -27,8 +27,6 @@ namespace UnityEngine.InputSystem
         internal static readonly List<InputDevice> s_Devices = new List<InputDevice>();
         static readonly List<(InputDevice device, Action apply)> s_Queue = new List<(InputDevice, Action)>();
         static int s_NextDeviceId = 1;
-
-        public static ReadOnlyArray<InputDevice> devices => new ReadOnlyArray<InputDevice>(s_Devices.ToArray());
         public static event Action<InputDevice, InputDeviceChange> onDeviceChange;
         public static event Action<InputEventPtr, InputDevice> onEvent;
         public static event Action<object, InputActionChange> onActionChange;
@@ -62,20 +60,6 @@ namespace UnityEngine.InputSystem
         public static TDevice AddDevice<TDevice>(string name = null) where TDevice : InputDevice
             => (TDevice)AddDevice((InputDevice)Activator.CreateInstance(typeof(TDevice)), name);
 
-        public static InputDevice AddDevice(string layout, string name = null, string variants = null)
-        {
-            var d = CreateDevice(layout);
-            if (d == null) throw new ArgumentException($"Cannot find layout '{layout}'", nameof(layout));
-            return AddDevice(d, name);
-        }
-
-        public static void AddDevice(InputDevice device)
-        {
-            if (device == null) throw new ArgumentNullException(nameof(device));
-            if (device.m_Added) return;
-            AddDevice(device, device.m_Name);
-        }
-
         static InputDevice AddDevice(InputDevice device, string name)
         {
             string baseName = string.IsNullOrEmpty(name) ? device.layout : name;
@@ -93,28 +77,6 @@ namespace UnityEngine.InputSystem
             RaiseDeviceChange(device, InputDeviceChange.Added);
             return device;
         }
-
-        public static void RemoveDevice(InputDevice device)
-        {
-            if (device == null || !s_Devices.Remove(device)) return;
-            device.m_Added = false;
-            device.OnRemoved();
-            s_Queue.RemoveAll(q => q.device == device);
-            BindingsChanged();
-            InputUser.OnDeviceRemoved(device);
-            RaiseDeviceChange(device, InputDeviceChange.Removed);
-        }
-
-        public static TDevice GetDevice<TDevice>() where TDevice : InputDevice
-        {
-            TDevice best = null;
-            foreach (var d in s_Devices)
-                if (d is TDevice t && (best == null || t.m_LastUpdateTime >= best.m_LastUpdateTime)) best = t;
-            return best;
-        }
-
-        /// <summary>Runs an input update now (Unity's manual update); the frame loop runs one per frame.</summary>
-        public static void Update() => RunUpdate();
 
         internal static void QueueChange(InputDevice device, Action apply)
         {

@@ -1,7 +1,7 @@
 // The host's hand on the Input System stand-in (no Unity counterpart): the start (play/) and the
 // tests press and release keys and buttons, move sticks, triggers and the mouse, and plug gamepads
-// in and out. Changes are queued and take effect in the next input phase of the frame loop
-// (EngineLoop.Frame, or InputSystem.Update() at once), in the order they were made.
+// in. Changes are queued and take effect in the next input phase of the frame loop
+// (EngineLoop.Frame), in the order they were made.
 using System;
 using UnityEngine.InputSystem.Controls;
 
@@ -13,7 +13,6 @@ namespace UnityEngine.InputSystem
         public static Mouse mouse => Mouse.current ?? InputSystem.AddDevice<Mouse>();
 
         public static Gamepad AddGamepad(string name = null) => InputSystem.AddDevice<Gamepad>(name);
-        public static void RemoveDevice(InputDevice device) => InputSystem.RemoveDevice(device);
 
         public static void Press(Key key) => Press(keyboard[key]);
         public static void Release(Key key) => Release(keyboard[key]);
@@ -74,35 +73,5 @@ namespace UnityEngine.InputSystem
         }
 
         public static void MoveMouse(Vector2 position) => Set(mouse.position, position);
-        public static void MoveMouseBy(Vector2 delta)
-        {
-            var m = mouse;
-            InputSystem.QueueChange(m, () =>
-            {
-                m.delta.x.m_Value += delta.x; m.delta.y.m_Value += delta.y;
-                m.position.x.m_Value += delta.x; m.position.y.m_Value += delta.y;
-            });
-        }
-        /// <summary>Wheel movement for this frame (Unity reports 120 per notch on most platforms; any value works).</summary>
-        public static void Scroll(Vector2 scroll)
-        {
-            var m = mouse;
-            InputSystem.QueueChange(m, () => { m.scroll.x.m_Value += scroll.x; m.scroll.y.m_Value += scroll.y; });
-        }
-
-        public static void SetStick(StickControl stick, Vector2 value) => Set(stick, value);
-
-        /// <summary>Releases every key and button and centres every stick of the device.</summary>
-        public static void ReleaseAll(InputDevice device)
-        {
-            InputSystem.QueueChange(device, () =>
-            {
-                foreach (var c in device.m_All)
-                    if (c is AxisControl a && a.m_Compute == null && !(c.parent is Vector2Control v && c.device is Pointer pp && v == pp.position)) a.m_Value = 0f;
-            });
-        }
-
-        /// <summary>What the game last set with Gamepad.SetMotorSpeeds.</summary>
-        public static Vector2 GetMotorSpeeds(Gamepad gamepad) => new Vector2(gamepad.m_LowMotor, gamepad.m_HighMotor);
     }
 }

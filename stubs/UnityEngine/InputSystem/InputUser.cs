@@ -44,14 +44,9 @@ namespace UnityEngine.InputSystem.Users
         UserData Data { get { uint id = m_Id; return id == InvalidId ? null : s_Users.Find(u => u.id == id); } }
 
         public bool valid => Data != null;
-        public uint id => m_Id;
         public int index { get { uint id = m_Id; return s_Users.FindIndex(u => u.id == id); } }
         public ReadOnlyArray<InputDevice> pairedDevices => new ReadOnlyArray<InputDevice>(Data?.devices.ToArray() ?? new InputDevice[0]);
-        public ReadOnlyArray<InputDevice> lostDevices => new ReadOnlyArray<InputDevice>(Data?.lost.ToArray() ?? new InputDevice[0]);
-        public IInputActionCollection actions => Data?.actions;
         public InputControlScheme? controlScheme => Data?.scheme;
-
-        public static ReadOnlyArray<InputUser> all => new ReadOnlyArray<InputUser>(s_Users.Select(u => new InputUser(u.id)).ToArray());
         public static event Action<InputUser, InputUserChange, InputDevice> onChange;
         public static event Action<InputControl, InputEventPtr> onUnpairedDeviceUsed;
         public static int listenForUnpairedDeviceActivity { get; set; }
@@ -123,15 +118,6 @@ namespace UnityEngine.InputSystem.Users
             return new ControlSchemeChangeSyntax(this);
         }
 
-        public void UnpairDevice(InputDevice device)
-        {
-            var data = Data;
-            if (data == null || !data.devices.Remove(device)) return;
-            UpdateActionsDevices();
-            Notify(this, InputUserChange.DeviceUnpaired, device);
-            Notify(this, InputUserChange.ControlsChanged, null);
-        }
-
         public void UnpairDevices()
         {
             var data = Data;
@@ -154,12 +140,6 @@ namespace UnityEngine.InputSystem.Users
             Notify(this, InputUserChange.Removed, null);
         }
 
-        public static InputUser? FindUserPairedToDevice(InputDevice device)
-        {
-            var d = s_Users.Find(u => u.devices.Contains(device));
-            return d != null ? new InputUser(d.id) : (InputUser?)null;
-        }
-
         public static ReadOnlyArray<InputDevice> GetUnpairedInputDevices()
             => new ReadOnlyArray<InputDevice>(InputSystem.s_Devices.Where(d => !s_Users.Any(u => u.devices.Contains(d))).ToArray());
 
@@ -167,19 +147,6 @@ namespace UnityEngine.InputSystem.Users
         {
             var data = Data;
             if (data?.actions != null) data.actions.devices = new ReadOnlyArray<InputDevice>(data.devices.ToArray());
-        }
-
-        internal static void OnDeviceRemoved(InputDevice device)
-        {
-            foreach (var data in s_Users.ToArray())
-            {
-                if (!data.devices.Remove(device)) continue;
-                data.lost.Add(device);
-                var user = new InputUser(data.id);
-                user.UpdateActionsDevices();
-                Notify(user, InputUserChange.DeviceLost, device);
-                Notify(user, InputUserChange.ControlsChanged, null);
-            }
         }
 
         /// <summary>With listenForUnpairedDeviceActivity on, a press on a device no user has raises onUnpairedDeviceUsed.</summary>
@@ -210,15 +177,6 @@ namespace UnityEngine.InputSystem.Users
         {
             readonly InputUser m_User;
             internal ControlSchemeChangeSyntax(InputUser user) { m_User = user; }
-            /// <summary>Pairs the unpaired devices the active scheme can use.</summary>
-            public ControlSchemeChangeSyntax AndPairRemainingDevices()
-            {
-                var scheme = m_User.controlScheme;
-                if (!scheme.HasValue) return this;
-                foreach (var d in GetUnpairedInputDevices())
-                    if (scheme.Value.SupportsDevice(d)) PerformPairingWithDevice(d, m_User);
-                return this;
-            }
         }
     }
 }

@@ -27,13 +27,8 @@ namespace UnityEngine
         {
             get { var m = Mouse.current; if (m == null) return Vector3.zero; var p = m.position.ReadValue(); return new Vector3(p.x, p.y, 0f); }
         }
-
-        public static bool GetMouseButton(int button) => MouseButton(button)?.isPressed ?? false;
         public static bool GetMouseButtonDown(int button) => MouseButton(button)?.wasPressedThisFrame ?? false;
-        public static bool GetMouseButtonUp(int button) => MouseButton(button)?.wasReleasedThisFrame ?? false;
-        public static bool GetKey(KeyCode key) => Control(key)?.isPressed ?? false;
         public static bool GetKeyDown(KeyCode key) => Control(key)?.wasPressedThisFrame ?? false;
-        public static bool GetKeyUp(KeyCode key) => Control(key)?.wasReleasedThisFrame ?? false;
 
         static ButtonControl MouseButton(int button)
         {

@@ -21,11 +21,7 @@ namespace UnityEngine.InputSystem.LowLevel
         readonly double m_Time;
         readonly bool m_Valid;
         internal InputEventPtr(FourCC type, int deviceId, double time) { m_Type = type; m_DeviceId = deviceId; m_Time = time; m_Valid = true; handled = false; }
-
-        public bool valid => m_Valid;
         public FourCC type => m_Type;
-        public int deviceId => m_DeviceId;
-        public double time => m_Time;
         public bool handled { get; set; }
         public bool IsA<TOtherEvent>() where TOtherEvent : struct, IInputEventTypeInfo
             => m_Valid && m_Type == default(TOtherEvent).typeStatic;

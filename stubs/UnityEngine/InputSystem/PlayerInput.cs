@@ -67,17 +67,13 @@ namespace UnityEngine.InputSystem
         }
 
         public PlayerNotifications notificationBehavior { get => m_NotificationBehavior; set => m_NotificationBehavior = value; }
-        public string defaultControlScheme { get => m_DefaultControlScheme; set => m_DefaultControlScheme = value; }
         public string defaultActionMap { get => m_DefaultActionMap; set => m_DefaultActionMap = value; }
-        public bool neverAutoSwitchControlSchemes { get => m_NeverAutoSwitchControlSchemes; set => m_NeverAutoSwitchControlSchemes = value; }
         /// <summary>The player's camera (split-screen and pointer input use it; kept as set).</summary>
         public Camera camera { get => m_Camera; set => m_Camera = value; }
         public int playerIndex => m_PlayerIndex;
         public InputUser user => m_InputUser;
         public ReadOnlyArray<InputDevice> devices => m_InputUser.valid ? m_InputUser.pairedDevices : new ReadOnlyArray<InputDevice>(new InputDevice[0]);
         public string currentControlScheme => m_InputUser.valid ? m_InputUser.controlScheme?.name : null;
-        public bool inputIsActive => m_InputActive;
-        public bool hasMissingRequiredDevices => false;
 
         public InputActionMap currentActionMap
         {
@@ -89,11 +85,6 @@ namespace UnityEngine.InputSystem
                 if (m_InputActive) m_CurrentActionMap?.Enable();
             }
         }
-
-        public static ReadOnlyArray<PlayerInput> all => new ReadOnlyArray<PlayerInput>(s_All.ToArray());
-        public static bool isSinglePlayer => s_All.Count <= 1;
-        public static PlayerInput GetPlayerByIndex(int playerIndex) => s_All.FirstOrDefault(p => p.m_PlayerIndex == playerIndex);
-        public static PlayerInput FindFirstPairedToDevice(InputDevice device) => s_All.FirstOrDefault(p => p.devices.Contains(device));
 
         public void SwitchCurrentActionMap(string mapNameOrId)
         {
@@ -113,14 +104,6 @@ namespace UnityEngine.InputSystem
         {
             m_CurrentActionMap?.Disable();
             m_InputActive = false;
-        }
-
-        public bool SwitchCurrentControlScheme(params InputDevice[] devices)
-        {
-            if (m_Actions == null || devices == null || devices.Length == 0) return false;
-            foreach (var s in m_Actions.controlSchemes)
-                if (s.PickDevicesFrom(devices) != null) { SwitchCurrentControlScheme(s.name, devices); return true; }
-            return false;
         }
 
         public void SwitchCurrentControlScheme(string controlScheme, params InputDevice[] devices)

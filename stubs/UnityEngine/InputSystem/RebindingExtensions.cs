@@ -44,29 +44,6 @@ namespace UnityEngine.InputSystem
             });
         }
 
-        public static void ApplyBindingOverride(this InputAction action, string newPath, string group = null, string path = null)
-            => action.ApplyBindingOverride(new InputBinding { m_OverridePath = newPath, m_Groups = group, m_Path = path });
-
-        /// <summary>Applies the override to every binding of the action the mask (groups, path, id...) matches.</summary>
-        public static void ApplyBindingOverride(this InputAction action, InputBinding bindingOverride)
-        {
-            if (action == null) throw new ArgumentNullException(nameof(action));
-            var mask = bindingOverride;
-            mask.m_OverridePath = null; mask.m_OverrideInteractions = null; mask.m_OverrideProcessors = null;
-            var bs = action.bindings;
-            for (int i = 0; i < bs.Count; i++)
-                if (mask.Matches(bs[i])) action.ApplyBindingOverride(i, bindingOverride);
-        }
-
-        public static void RemoveBindingOverride(this InputAction action, int bindingIndex)
-            => SetBinding(action, bindingIndex, b => { b.m_OverridePath = null; b.m_OverrideInteractions = null; b.m_OverrideProcessors = null; return b; });
-
-        public static void RemoveBindingOverride(this InputAction action, InputBinding bindingMask)
-        {
-            var bs = action.bindings;
-            for (int i = 0; i < bs.Count; i++) if (bindingMask.Matches(bs[i])) action.RemoveBindingOverride(i);
-        }
-
         public static void RemoveAllBindingOverrides(this InputAction action)
         {
             var map = action.GetOrCreateActionMap();
@@ -82,24 +59,6 @@ namespace UnityEngine.InputSystem
         public static void RemoveAllBindingOverrides(this IInputActionCollection2 actions)
         {
             foreach (var a in actions.ToArray()) a.RemoveAllBindingOverrides();
-        }
-
-        public static int GetBindingIndex(this InputAction action, InputBinding bindingMask)
-        {
-            var bs = action.bindings;
-            for (int i = 0; i < bs.Count; i++) if (bindingMask.Matches(bs[i])) return i;
-            return -1;
-        }
-
-        public static int GetBindingIndex(this InputAction action, string group = null, string path = null)
-            => action.GetBindingIndex(new InputBinding { m_Groups = group, m_Path = path });
-
-        public static int GetBindingIndexForControl(this InputAction action, InputControl control)
-        {
-            var bs = action.bindings;
-            for (int i = 0; i < bs.Count; i++)
-                if (!bs[i].isComposite && InputControlPath.Matches(bs[i].effectivePath, control)) return i;
-            return -1;
         }
 
         // ---------------- override JSON ----------------
@@ -156,18 +115,11 @@ namespace UnityEngine.InputSystem
         }
 
         public static string SaveBindingOverridesAsJson(this IInputActionCollection2 actions) => WriteOverrides(actions.ToArray());
-        public static string SaveBindingOverridesAsJson(this InputAction action) => WriteOverrides(new[] { action });
 
         public static void LoadBindingOverridesFromJson(this IInputActionCollection2 actions, string json, bool removeExisting = true)
         {
             if (removeExisting) actions.RemoveAllBindingOverrides();
             ReadOverrides(actions.ToArray(), json);
-        }
-
-        public static void LoadBindingOverridesFromJson(this InputAction action, string json, bool removeExisting = true)
-        {
-            if (removeExisting) action.RemoveAllBindingOverrides();
-            ReadOverrides(new[] { action }, json);
         }
 
         // ---------------- display strings ----------------
@@ -259,18 +211,7 @@ namespace UnityEngine.InputSystem
             InputControl m_Selected;
             double m_StartTime = -1, m_LastMatchTime = -1;
             bool m_Started, m_Completed, m_Canceled;
-
-            public InputAction action => m_Action;
-            public InputBinding? bindingMask => m_BindingMask;
-            public ReadOnlyArray<InputControl> candidates => new ReadOnlyArray<InputControl>(m_Candidates.ToArray());
-            public ReadOnlyArray<float> scores => new ReadOnlyArray<float>(m_Scores.ToArray());
             public InputControl selectedControl => m_Selected;
-            public bool started => m_Started;
-            public bool completed => m_Completed;
-            public bool canceled => m_Canceled;
-            public double startTime => m_StartTime;
-            public float timeout => m_Timeout;
-            public string expectedControlType => m_ExpectedLayout;
 
             public RebindingOperation WithAction(InputAction action)
             {
@@ -279,8 +220,6 @@ namespace UnityEngine.InputSystem
                 else if (m_ExpectedLayout == null && action != null && action.type == InputActionType.Button) m_ExpectedLayout = "Button";
                 return this;
             }
-            public RebindingOperation WithExpectedControlType(string layoutName) { m_ExpectedLayout = layoutName; return this; }
-            public RebindingOperation WithExpectedControlType<TControl>() where TControl : InputControl => WithExpectedControlType(InputControl.LayoutName(typeof(TControl)));
             public RebindingOperation WithTargetBinding(int bindingIndex)
             {
                 m_TargetBindingIndex = bindingIndex;
@@ -291,22 +230,11 @@ namespace UnityEngine.InputSystem
             }
             public RebindingOperation WithBindingMask(InputBinding? bindingMask) { m_BindingMask = bindingMask; return this; }
             public RebindingOperation WithBindingGroup(string group) => WithBindingMask(new InputBinding { groups = group });
-            public RebindingOperation WithoutGeneralizingPathOfSelectedControl() { m_Generalize = false; return this; }
-            public RebindingOperation WithRebindAddingNewBinding(string group = null) { m_AddNewBinding = true; if (group != null) WithBindingGroup(group); return this; }
-            public RebindingOperation WithMagnitudeHavingToBeGreaterThan(float magnitude) { m_Magnitude = magnitude; return this; }
-            public RebindingOperation WithoutIgnoringNoisyControls() { m_IgnoreNoisy = false; return this; }
-            public RebindingOperation WithControlsHavingToMatchPath(string path) { m_Include.Add(path); return this; }
             public RebindingOperation WithControlsExcluding(string path) { m_Exclude.Add(path); return this; }
             public RebindingOperation WithCancelingThrough(string binding) { m_Cancel.Add(binding); return this; }
-            public RebindingOperation WithCancelingThrough(InputControl control) { m_Cancel.Add(control.path); return this; }
-            public RebindingOperation WithMatchingEventsBeingSuppressed(bool value = true) => this;
             public RebindingOperation WithTimeout(float timeInSeconds) { m_Timeout = timeInSeconds; return this; }
             public RebindingOperation OnComplete(Action<RebindingOperation> callback) { m_OnComplete = callback; return this; }
             public RebindingOperation OnCancel(Action<RebindingOperation> callback) { m_OnCancel = callback; return this; }
-            public RebindingOperation OnPotentialMatch(Action<RebindingOperation> callback) { m_OnPotentialMatch = callback; return this; }
-            public RebindingOperation OnGeneratePath(Func<InputControl, string> callback) { m_OnGeneratePath = callback; return this; }
-            public RebindingOperation OnApplyBinding(Action<RebindingOperation, string> callback) { m_OnApplyBinding = callback; return this; }
-            public RebindingOperation OnMatchWaitForAnother(float seconds) { m_WaitAfterMatch = seconds; return this; }
 
             public RebindingOperation Start()
             {
@@ -350,23 +278,6 @@ namespace UnityEngine.InputSystem
             {
                 if (m_Candidates.Contains(control)) return;
                 m_Candidates.Add(control); m_Scores.Add(score);
-            }
-            public void RemoveCandidate(InputControl control)
-            {
-                int i = m_Candidates.IndexOf(control);
-                if (i >= 0) { m_Candidates.RemoveAt(i); m_Scores.RemoveAt(i); }
-            }
-
-            public RebindingOperation Reset()
-            {
-                s_Active.Remove(this);
-                m_Started = m_Completed = m_Canceled = false;
-                m_Candidates.Clear(); m_Scores.Clear(); m_Selected = null;
-                m_Include.Clear(); m_Exclude.Clear(); m_Cancel.Clear();
-                m_TargetBindingIndex = -1; m_BindingMask = null; m_ExpectedLayout = null; m_Timeout = 0; m_WaitAfterMatch = 0;
-                m_OnComplete = m_OnCancel = m_OnPotentialMatch = null; m_OnGeneratePath = null; m_OnApplyBinding = null;
-                m_Generalize = true; m_AddNewBinding = false;
-                return this;
             }
 
             public void Dispose()

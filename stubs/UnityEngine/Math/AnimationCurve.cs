@@ -45,8 +45,6 @@ namespace UnityEngine
 
         public int length { get { return m_Keys.Length; } }
 
-        public Keyframe this[int index] { get { return m_Keys[index]; } }
-
         public float Evaluate(float time)
         {
             int n = m_Keys.Length;

@@ -20,7 +20,6 @@ namespace UnityEngine
         public bool isLooping { get => m_Loop; set => m_Loop = value; }
 
         [SerializeField] List<AnimationEvent> m_Events = new List<AnimationEvent>();
-        public AnimationEvent[] events { get => m_Events.ToArray(); set => m_Events = new List<AnimationEvent>(value ?? new AnimationEvent[0]); }
         public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); m_Events.Sort((a, b) => a.time.CompareTo(b.time)); }
 
         /// <summary>Sends the events whose time the state passed going from time a to time b.</summary>
@@ -78,13 +77,8 @@ namespace UnityEngine
     {
         internal AnimationClip clip;
         internal float stateTime;
-
-        public int shortNameHash => clip != null ? Animator.StringToHash(clip.name) : 0;
         public int fullPathHash => clip != null ? Animator.FullPathHash(clip.name) : 0;
-        public float length => clip != null ? clip.length : 0f;
         public bool loop => clip != null && clip.isLooping;
-        /// <summary>Time in the state over the clip's length: 1 after one play-through, going on past it as in Unity.</summary>
-        public float normalizedTime => clip != null && clip.length > 0f ? stateTime / clip.length : 0f;
         public bool IsName(string name) => clip != null && (name == clip.name || name == Animator.BaseLayer + "." + clip.name);
     }
 
@@ -93,7 +87,6 @@ namespace UnityEngine
         internal AnimationClip m_Clip;
         internal float m_Weight;
         public AnimationClip clip => m_Clip;
-        public float weight => m_Weight;
     }
 
     public partial class Animator : Behaviour
@@ -113,7 +106,6 @@ namespace UnityEngine
 
         public RuntimeAnimatorController runtimeAnimatorController { get => m_Controller; set { m_Controller = value; Rebind(); } }
         public AnimatorUpdateMode updateMode { get => m_UpdateMode; set => m_UpdateMode = value; }
-        public bool keepAnimatorStateOnDisable { get => m_KeepStateOnDisable; set => m_KeepStateOnDisable = value; }
         public float speed { get => m_Speed; set => m_Speed = value; }
 
         static readonly Dictionary<string, int> hashes = new Dictionary<string, int>();
@@ -155,13 +147,6 @@ namespace UnityEngine
             else times[layer] = normalizedTime * target.length;
             states[layer] = target;
             return true;
-        }
-        /// <summary>The stand-in makes no blend: the state switches at once, as with Play.</summary>
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
-            => Play(StringToHash(stateName), layer, normalizedTimeOffset);
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-        {
-            if (GoTo(StringToHash(stateName), layer, 0f)) times[Math.Max(0, layer)] = fixedTimeOffset;
         }
 
         public bool HasState(int layerIndex, int stateID) => layerIndex >= 0 && m_Controller != null && m_Controller.FindState(stateID) != null;

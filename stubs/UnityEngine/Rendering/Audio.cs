@@ -21,9 +21,6 @@ namespace UnityEngine
             => new AudioClip { name = name, m_Samples = lengthSamples, m_Channels = channels, m_Frequency = frequency };
 
         public float length => m_Frequency > 0 ? (float)m_Samples / m_Frequency : 0f;
-        public int samples => m_Samples;
-        public int channels => m_Channels;
-        public int frequency => m_Frequency;
         public AudioDataLoadState loadState => state;
         public bool LoadAudioData() { state = AudioDataLoadState.Loaded; return true; }
     }
@@ -136,6 +133,5 @@ namespace UnityEngine.Audio
     /// <summary>Stand-in for a group of an AudioMixer.</summary>
     public partial class AudioMixerGroup : Object
     {
-        public AudioMixer audioMixer { get; set; }
     }
 }

@@ -15,9 +15,6 @@ namespace UnityEngine
         [SerializeField] bool m_Orthographic;
         [SerializeField] float m_OrthographicSize = 5f;
         [SerializeField] float m_FieldOfView = 60f;
-        [SerializeField] float m_Depth;
-        [SerializeField] Color m_BackgroundColor = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
-        [SerializeField] int m_CullingMask = -1;
         [SerializeField] RenderTexture m_TargetTexture;
 
         /// <summary>The first enabled camera, on an active object, tagged "MainCamera".</summary>
@@ -36,16 +33,11 @@ namespace UnityEngine
 
         public bool orthographic { get => m_Orthographic; set => m_Orthographic = value; }
         public float orthographicSize { get => m_OrthographicSize; set => m_OrthographicSize = value; }
-        public float fieldOfView { get => m_FieldOfView; set => m_FieldOfView = value; }
-        public float depth { get => m_Depth; set => m_Depth = value; }
-        public Color backgroundColor { get => m_BackgroundColor; set => m_BackgroundColor = value; }
-        public int cullingMask { get => m_CullingMask; set => m_CullingMask = value; }
         public RenderTexture targetTexture { get => m_TargetTexture; set => m_TargetTexture = value; }
         public int pixelWidth => m_TargetTexture != null ? m_TargetTexture.width : Screen.width;
         public int pixelHeight => m_TargetTexture != null ? m_TargetTexture.height : Screen.height;
         /// <summary>Width over height of what it renders to, unless set.</summary>
         public float aspect { get => aspectOverride ?? (pixelHeight > 0 ? (float)pixelWidth / pixelHeight : 1f); set => aspectOverride = value; }
-        public void ResetAspect() => aspectOverride = null;
 
         // camera space: x right, y up, z forward (distance in front of the camera)
         Vector3 ToCamera(Vector3 world) => Quaternion.Inverse(transform.rotation) * (world - transform.position);

@@ -26,10 +26,7 @@ namespace UnityEngine
             if (!byName.TryGetValue(name, out var s)) { s = new Shader { name = name }; byName[name] = s; }
             return s;
         }
-        public static void SetGlobalFloat(string name, float value) => globalFloats[PropertyToID(name)] = value;
         public static void SetGlobalFloat(int nameID, float value) => globalFloats[nameID] = value;
-        public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
-        public static float GetGlobalFloat(int nameID) => globalFloats.TryGetValue(nameID, out var v) ? v : 0f;
     }
 
     /// <summary>Property values by id, shared by Material and MaterialPropertyBlock.</summary>
@@ -40,7 +37,6 @@ namespace UnityEngine
         internal readonly Dictionary<int, Vector4> vectors = new Dictionary<int, Vector4>();
         internal readonly Dictionary<int, Texture> textures = new Dictionary<int, Texture>();
         internal bool IsEmpty => floats.Count == 0 && colors.Count == 0 && vectors.Count == 0 && textures.Count == 0;
-        internal bool Has(int id) => floats.ContainsKey(id) || colors.ContainsKey(id) || vectors.ContainsKey(id) || textures.ContainsKey(id);
         internal void Clear() { floats.Clear(); colors.Clear(); vectors.Clear(); textures.Clear(); }
         internal void CopyFrom(PropertyStore o)
         {
@@ -55,7 +51,6 @@ namespace UnityEngine
     public partial class Material
     {
         static readonly int ColorId = Shader.PropertyToID("_Color");
-        static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         [System.NonSerialized] internal PropertyStore props = new PropertyStore();
         [System.NonSerialized] readonly HashSet<string> keywords = new HashSet<string>();
@@ -71,26 +66,17 @@ namespace UnityEngine
         }
 
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
-
-        public bool HasProperty(string name) => props.Has(Shader.PropertyToID(name));
-        public bool HasProperty(int nameID) => props.Has(nameID);
         public void SetFloat(string name, float value) => props.floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => props.floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => props.floats.TryGetValue(nameID, out var v) ? v : 0f;
         public void SetColor(string name, Color value) => props.colors[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => props.colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => props.colors.TryGetValue(nameID, out var v) ? v : (nameID == ColorId ? Color.white : default);
         public void SetTexture(string name, Texture value) => props.textures[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => props.textures[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => props.textures.TryGetValue(nameID, out var v) ? v : null;
 
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
@@ -99,17 +85,9 @@ namespace UnityEngine
 
         public bool isEmpty => props.IsEmpty;
         public void Clear() => props.Clear();
-        public void SetFloat(string name, float value) => props.floats[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => props.floats[nameID] = value;
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
-        public float GetFloat(int nameID) => props.floats.TryGetValue(nameID, out var v) ? v : 0f;
         public void SetColor(string name, Color value) => props.colors[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => props.colors[nameID] = value;
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public Color GetColor(int nameID) => props.colors.TryGetValue(nameID, out var v) ? v : default;
-        public void SetTexture(string name, Texture value) => props.textures[Shader.PropertyToID(name)] = value;
         public void SetTexture(int nameID, Texture value) => props.textures[nameID] = value;
-        public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
-        public Texture GetTexture(int nameID) => props.textures.TryGetValue(nameID, out var v) ? v : null;
     }
 }

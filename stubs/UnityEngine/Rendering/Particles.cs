@@ -19,7 +19,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode;
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public float constant { get => constantMax; set => constantMin = constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -30,8 +29,6 @@ namespace UnityEngine
             public ParticleSystemGradientMode mode;
             public Color colorMin, colorMax;
             public MinMaxGradient(Color color) { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
-            public Color color { get => colorMax; set => colorMin = colorMax = value; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
@@ -40,10 +37,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal MainModule(ParticleSystem ps) { this.ps = ps; }
-            public float duration { get => ps.m_Duration; set => ps.m_Duration = value; }
-            public bool loop { get => ps.m_Loop; set => ps.m_Loop = value; }
-            public bool playOnAwake { get => ps.m_PlayOnAwake; set => ps.m_PlayOnAwake = value; }
-            public float simulationSpeed { get => ps.m_SimulationSpeed; set => ps.m_SimulationSpeed = value; }
             public MinMaxCurve startLifetime { get => ps.m_StartLifetime; set => ps.m_StartLifetime = value; }
             public MinMaxGradient startColor { get => ps.m_StartColor; set => ps.m_StartColor = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => ps.m_SimulationSpace; set => ps.m_SimulationSpace = value; }
@@ -54,7 +47,6 @@ namespace UnityEngine
         {
             readonly ParticleSystem ps;
             internal EmissionModule(ParticleSystem ps) { this.ps = ps; }
-            public bool enabled { get => ps.m_EmissionEnabled; set => ps.m_EmissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => ps.m_RateOverTime; set => ps.m_RateOverTime = value; }
         }
 
@@ -65,7 +57,6 @@ namespace UnityEngine
         [SerializeField] MinMaxCurve m_StartLifetime = 5f;
         [SerializeField] MinMaxGradient m_StartColor = Color.white;
         [SerializeField] ParticleSystemSimulationSpace m_SimulationSpace;
-        [SerializeField] bool m_EmissionEnabled = true;
         [SerializeField] MinMaxCurve m_RateOverTime = 10f;
 
         // the play clock: emitting from Play until stopped (or until duration unless looping);
@@ -104,7 +95,6 @@ namespace UnityEngine
             if (withChildren) foreach (var c in Children()) c.Play(false);
         }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             Advance();

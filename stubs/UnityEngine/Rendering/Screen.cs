@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Screen, Resolution, Cursor, QualitySettings, Gizmos and ColorUtility:
+// Stand-in for UnityEngine.Screen, Cursor, QualitySettings, Gizmos and ColorUtility:
 // settings kept as set (screen 1920x1080 by default), gizmo calls drawing nothing, HTML colour
 // strings parsed for real.
 using System;
@@ -9,14 +9,6 @@ namespace UnityEngine
 {
     public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
 
-    public struct Resolution
-    {
-        public int width { get; set; }
-        public int height { get; set; }
-        public int refreshRate { get; set; }
-        public override string ToString() => $"{width} x {height} @ {refreshRate}Hz";
-    }
-
     public static class Screen
     {
         static int w = 1920, h = 1080;
@@ -24,23 +16,8 @@ namespace UnityEngine
 
         public static int width => w;
         public static int height => h;
-        public static float dpi => 96f;
         public static bool fullScreen { get => mode != FullScreenMode.Windowed; set => mode = value ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed; }
-        public static FullScreenMode fullScreenMode { get => mode; set => mode = value; }
-        public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
-        /// <summary>A plain list of common display modes, smallest first, as the display would offer.</summary>
-        public static Resolution[] resolutions
-        {
-            get
-            {
-                int[,] list = { { 800, 600 }, { 1024, 768 }, { 1280, 720 }, { 1366, 768 }, { 1600, 900 }, { 1920, 1080 }, { 2560, 1440 }, { 3840, 2160 } };
-                var r = new Resolution[list.GetLength(0)];
-                for (int i = 0; i < r.Length; i++) r[i] = new Resolution { width = list[i, 0], height = list[i, 1], refreshRate = 60 };
-                return r;
-            }
-        }
         public static void SetResolution(int width, int height, FullScreenMode fullscreenMode) { w = width; h = height; mode = fullscreenMode; }
-        public static void SetResolution(int width, int height, bool fullscreen) => SetResolution(width, height, fullscreen ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed);
         internal static void ResetState() { w = 1920; h = 1080; mode = FullScreenMode.FullScreenWindow; }
     }
 
@@ -110,16 +87,6 @@ namespace UnityEngine
             if (hex.Length == 6) v = (v << 8) | 0xFF;
             color = new Color32((byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v);
             return true;
-        }
-        public static string ToHtmlStringRGB(Color color)
-        {
-            Color32 c = color;
-            return $"{c.r:X2}{c.g:X2}{c.b:X2}";
-        }
-        public static string ToHtmlStringRGBA(Color color)
-        {
-            Color32 c = color;
-            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
         }
     }
 }

@@ -56,8 +56,6 @@ namespace UnityEngine
 
         public Texture2D texture => m_Texture;
         public Rect rect => m_Rect;
-        /// <summary>In pixels from the rect's bottom-left corner, as Unity gives it.</summary>
-        public Vector2 pivot => m_Pivot;
         public float pixelsPerUnit => m_PixelsPerUnit;
         public Bounds bounds
         {

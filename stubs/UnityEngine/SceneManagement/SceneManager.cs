@@ -15,16 +15,11 @@ namespace UnityEngine.SceneManagement
         public string name => SceneManager.NameOf(handle);
         public int buildIndex => handle - 1;
         public bool isLoaded => handle > 0 && SceneManager.loaded.Contains(handle);
-        public string path => name == null ? null : "Assets/Scenes/" + name + ".unity";
-        public int rootCount => GetRootGameObjects().Length;
-        public bool IsValid() => handle > 0;
         public GameObject[] GetRootGameObjects()
         {
             int h = handle;
             return GameObject.All.Where(g => g.transform.parent == null && g.sceneValue.handle == h).ToArray();
         }
-        public static bool operator ==(Scene a, Scene b) => a.handle == b.handle;
-        public static bool operator !=(Scene a, Scene b) => a.handle != b.handle;
         public override bool Equals(object o) => o is Scene s && s.handle == handle;
         public override int GetHashCode() => handle;
     }
@@ -47,26 +42,14 @@ namespace UnityEngine.SceneManagement
         }
 
         internal static string NameOf(int handle) => handle > 0 && handle <= buildScenes.Count ? buildScenes[handle - 1].name : null;
-
-        public static int sceneCount => loaded.Count;
-        public static int sceneCountInBuildSettings => buildScenes.Count;
         public static Scene GetActiveScene() => new Scene { handle = active };
-        public static bool SetActiveScene(Scene scene)
-        {
-            if (!scene.isLoaded) return false;
-            var old = GetActiveScene(); active = scene.handle; activeSceneChanged?.Invoke(old, scene); return true;
-        }
         public static Scene GetSceneAt(int index) => index >= 0 && index < loaded.Count ? new Scene { handle = loaded[index] } : default;
         public static Scene GetSceneByName(string name) => new Scene { handle = loaded.FirstOrDefault(h => NameOf(h) == name) };
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene { handle = loaded.Contains(buildIndex + 1) ? buildIndex + 1 : 0 };
 
         public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => Load(buildScenes.FindIndex(s => s.name == sceneName) + 1, mode);
         public static void LoadScene(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) => Load(sceneBuildIndex + 1, mode);
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneName, mode); return new AsyncOperation(); }
         public static AsyncOperation LoadSceneAsync(int sceneBuildIndex, LoadSceneMode mode = LoadSceneMode.Single) { LoadScene(sceneBuildIndex, mode); return new AsyncOperation(); }
         public static AsyncOperation UnloadSceneAsync(string sceneName) { Unload(GetSceneByName(sceneName)); return new AsyncOperation(); }
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex) { Unload(GetSceneByBuildIndex(sceneBuildIndex)); return new AsyncOperation(); }
-        public static AsyncOperation UnloadSceneAsync(Scene scene) { Unload(scene); return new AsyncOperation(); }
 
         static void Load(int handle, LoadSceneMode mode)
         {
@@ -96,7 +79,5 @@ namespace UnityEngine.SceneManagement
             if (active == scene.handle) active = loaded.FirstOrDefault();
             sceneUnloaded?.Invoke(scene);
         }
-
-        internal static void Reset() { buildScenes.Clear(); loaded.Clear(); active = 0; }
     }
 }

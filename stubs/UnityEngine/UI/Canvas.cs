@@ -29,7 +29,6 @@ namespace UnityEngine
         public bool overrideSorting { get => m_OverrideSorting; set => m_OverrideSorting = value; }
         public int sortingOrder { get => isRootCanvas || m_OverrideSorting ? m_SortingOrder : rootCanvas.sortingOrder; set => m_SortingOrder = value; }
         public int sortingLayerID { get => m_SortingLayerID; set => m_SortingLayerID = value; }
-        public string sortingLayerName { get => SortingLayer.IDToName(m_SortingLayerID); set => m_SortingLayerID = SortingLayer.NameToID(value); }
 
         Canvas ParentCanvas()
         {
@@ -137,8 +136,6 @@ namespace UnityEngine
             localPoint = rect.InverseTransformPoint(world);
             return true;
         }
-
-        public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => RectangleContainsScreenPoint(rect, screenPoint, null);
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint, Camera cam)
             => ScreenPointToLocalPointInRectangle(rect, screenPoint, cam, out Vector2 local) && rect.rect.Contains(local);
 

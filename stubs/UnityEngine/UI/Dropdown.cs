@@ -21,32 +21,17 @@ namespace UnityEngine.UI
             public Sprite image { get => m_Image; set => m_Image = value; }
             public OptionData() { }
             public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
-
-        [SerializeField] RectTransform m_Template;
         [SerializeField] Text m_CaptionText;
         [SerializeField] Image m_CaptionImage;
-        [SerializeField] Text m_ItemText;
-        [SerializeField] Image m_ItemImage;
         [SerializeField] int m_Value;
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
         [NonSerialized] bool m_Expanded;
-
-        public RectTransform template { get => m_Template; set => m_Template = value; }
         public Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public Text itemText { get => m_ItemText; set => m_ItemText = value; }
-        public Image itemImage { get => m_ItemImage; set => m_ItemImage = value; }
-        public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public int value { get => m_Value; set => Set(value); }
-        public bool IsExpanded => m_Expanded;
-
-        public void SetValueWithoutNotify(int input) => Set(input, false);
 
         void Set(int value, bool sendCallback = true)
         {
@@ -62,11 +47,7 @@ namespace UnityEngine.UI
             if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
             if (m_CaptionImage != null) { m_CaptionImage.sprite = data?.image; m_CaptionImage.enabled = m_CaptionImage.sprite != null; }
         }
-
-        public void AddOptions(List<OptionData> options) { m_Options.AddRange(options); RefreshShownValue(); }
         public void AddOptions(List<string> options) { foreach (var s in options) m_Options.Add(new OptionData(s)); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { foreach (var s in options) m_Options.Add(new OptionData(s)); RefreshShownValue(); }
-        public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
 
         public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
         public void Hide() => m_Expanded = false;
@@ -88,33 +69,15 @@ namespace TMPro
             public string text { get => m_Text; set => m_Text = value; }
             public Sprite image { get => m_Image; set => m_Image = value; }
             public OptionData() { }
-            public OptionData(string text) { m_Text = text; }
-            public OptionData(Sprite image) { m_Image = image; }
-            public OptionData(string text, Sprite image) { m_Text = text; m_Image = image; }
         }
         [Serializable] public class DropdownEvent : UnityEvent<int> { }
-
-        [SerializeField] RectTransform m_Template;
         [SerializeField] TMP_Text m_CaptionText;
         [SerializeField] UnityEngine.UI.Image m_CaptionImage;
-        [SerializeField] TMP_Text m_ItemText;
-        [SerializeField] UnityEngine.UI.Image m_ItemImage;
         [SerializeField] int m_Value;
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
         [SerializeField] DropdownEvent m_OnValueChanged = new DropdownEvent();
         [NonSerialized] bool m_Expanded;
-
-        public RectTransform template { get => m_Template; set => m_Template = value; }
-        public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
-        public UnityEngine.UI.Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
-        public TMP_Text itemText { get => m_ItemText; set => m_ItemText = value; }
-        public UnityEngine.UI.Image itemImage { get => m_ItemImage; set => m_ItemImage = value; }
-        public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
-        public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public int value { get => m_Value; set => Set(value); }
-        public bool IsExpanded => m_Expanded;
-
-        public void SetValueWithoutNotify(int input) => Set(input, false);
 
         void Set(int value, bool sendCallback = true)
         {
@@ -130,11 +93,6 @@ namespace TMPro
             if (m_CaptionText != null) m_CaptionText.text = data?.text ?? "";
             if (m_CaptionImage != null) { m_CaptionImage.sprite = data?.image; m_CaptionImage.enabled = m_CaptionImage.sprite != null; }
         }
-
-        public void AddOptions(List<OptionData> options) { m_Options.AddRange(options); RefreshShownValue(); }
-        public void AddOptions(List<string> options) { foreach (var s in options) m_Options.Add(new OptionData(s)); RefreshShownValue(); }
-        public void AddOptions(List<Sprite> options) { foreach (var s in options) m_Options.Add(new OptionData(s)); RefreshShownValue(); }
-        public void ClearOptions() { m_Options.Clear(); m_Value = 0; RefreshShownValue(); }
 
         public void Show() { if (IsActive() && IsInteractable()) m_Expanded = true; }
         public void Hide() => m_Expanded = false;

@@ -43,8 +43,6 @@ namespace UnityEngine.EventSystems
 
         public bool sendNavigationEvents { get => m_sendNavigationEvents; set => m_sendNavigationEvents = value; }
         public int pixelDragThreshold { get => m_DragThreshold; set => m_DragThreshold = value; }
-        public BaseInputModule currentInputModule => m_CurrentInputModule;
-        public GameObject firstSelectedGameObject { get => m_FirstSelected; set => m_FirstSelected = value; }
         public GameObject currentSelectedGameObject => m_CurrentSelected;
         public bool alreadySelecting => m_SelectionGuard;
 
@@ -93,10 +91,6 @@ namespace UnityEngine.EventSystems
             if (lhs.distance != rhs.distance) return lhs.distance.CompareTo(rhs.distance);
             return lhs.index.CompareTo(rhs.index);
         }
-
-        public bool IsPointerOverGameObject() => IsPointerOverGameObject(-1);
-        public bool IsPointerOverGameObject(int pointerId)
-            => m_CurrentInputModule != null ? m_CurrentInputModule.IsPointerOverGameObject(pointerId) : UIInput.IsPointerOverGameObject(pointerId);
 
         public void UpdateModules()
         {
@@ -155,7 +149,6 @@ namespace UnityEngine.EventSystems
         public virtual bool ShouldActivateModule() => enabled && gameObject.activeInHierarchy;
         public virtual void ActivateModule() { }
         public virtual void DeactivateModule() { }
-        public virtual bool IsPointerOverGameObject(int pointerId) => UIInput.IsPointerOverGameObject(pointerId);
     }
 
     public abstract class BaseRaycaster : UIBehaviour

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.UI.Graphic, MaskableGraphic, Image, RawImage, Mask and RectMask2D:
+// Stand-in for UnityEngine.UI.Graphic, MaskableGraphic, Image and RawImage:
 // colour, material, sprite and fill values as set; Raycast honours CanvasGroup.blocksRaycasts and
 // masks up the hierarchy as Unity does. Nothing is drawn.
 using UnityEngine.EventSystems;
@@ -20,7 +20,6 @@ namespace UnityEngine.UI
         public virtual Color color { get => m_Color; set => m_Color = value; }
         public virtual bool raycastTarget { get => m_RaycastTarget; set => m_RaycastTarget = value; }
         public virtual Material material { get => m_Material; set => m_Material = value; }
-        public virtual Texture mainTexture => null;
         public RectTransform rectTransform => transform as RectTransform;
 
         /// <summary>The nearest enabled Canvas at or above this graphic.</summary>
@@ -38,10 +37,6 @@ namespace UnityEngine.UI
         }
 
         public virtual void SetNativeSize() { }
-        public virtual void SetAllDirty() { }
-        public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
-        public virtual void SetLayoutDirty() { }
 
         /// <summary>Whether a hit at the screen point passes every raycast filter up the hierarchy.</summary>
         public virtual bool Raycast(Vector2 sp, Camera eventCamera)
@@ -73,35 +68,22 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic
     {
-        [SerializeField] bool m_Maskable = true;
-        public bool maskable { get => m_Maskable; set => m_Maskable = value; }
     }
 
     public class Image : MaskableGraphic, ICanvasRaycastFilter, ILayoutElement
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
-        public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
 
         [SerializeField] Sprite m_Sprite;
         [System.NonSerialized] Sprite m_OverrideSprite;
         [SerializeField] Type m_Type = Type.Simple;
-        [SerializeField] bool m_PreserveAspect;
-        [SerializeField] FillMethod m_FillMethod = FillMethod.Radial360;
         [SerializeField] float m_FillAmount = 1f;
-        [SerializeField] bool m_FillClockwise = true;
-        [SerializeField] int m_FillOrigin;
         [SerializeField] float m_PixelsPerUnitMultiplier = 1f;
 
         public Sprite sprite { get => m_Sprite; set => m_Sprite = value; }
-        public Sprite overrideSprite { get => activeSprite; set => m_OverrideSprite = value; }
         Sprite activeSprite => m_OverrideSprite != null ? m_OverrideSprite : m_Sprite;
         public Type type { get => m_Type; set => m_Type = value; }
-        public bool preserveAspect { get => m_PreserveAspect; set => m_PreserveAspect = value; }
-        public FillMethod fillMethod { get => m_FillMethod; set => m_FillMethod = value; }
         public float fillAmount { get => m_FillAmount; set => m_FillAmount = Mathf.Clamp01(value); }
-        public bool fillClockwise { get => m_FillClockwise; set => m_FillClockwise = value; }
-        public int fillOrigin { get => m_FillOrigin; set => m_FillOrigin = value; }
-        public float pixelsPerUnitMultiplier { get => m_PixelsPerUnitMultiplier; set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value); }
 
         public float pixelsPerUnit
         {
@@ -144,29 +126,7 @@ namespace UnityEngine.UI
     public class RawImage : MaskableGraphic
     {
         [SerializeField] Texture m_Texture;
-        [SerializeField] Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
         public Texture texture { get => m_Texture; set => m_Texture = value; }
-        public Rect uvRect { get => m_UVRect; set => m_UVRect = value; }
-        public override Texture mainTexture => m_Texture;
-    }
-
-    /// <summary>Clips raycasts (and drawing) of the graphics below it to its rect.</summary>
-    [RequireComponent(typeof(RectTransform))]
-    public class Mask : UIBehaviour, ICanvasRaycastFilter
-    {
-        [SerializeField] bool m_ShowMaskGraphic = true;
-        public bool showMaskGraphic { get => m_ShowMaskGraphic; set => m_ShowMaskGraphic = value; }
-        public RectTransform rectTransform => transform as RectTransform;
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
-            => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
-    }
-
-    [RequireComponent(typeof(RectTransform))]
-    public class RectMask2D : UIBehaviour, ICanvasRaycastFilter
-    {
-        public RectTransform rectTransform => transform as RectTransform;
-        public virtual bool IsRaycastLocationValid(Vector2 sp, Camera eventCamera)
-            => !isActiveAndEnabled || RectTransformUtility.RectangleContainsScreenPoint(rectTransform, sp, eventCamera);
     }
 }

@@ -9,13 +9,8 @@ namespace UnityEngine.UI
     [RequireComponent(typeof(Canvas))]
     public class GraphicRaycaster : BaseRaycaster
     {
-        public enum BlockingObjects { None, TwoD, ThreeD, All }
 
         [SerializeField] bool m_IgnoreReversedGraphics = true;
-        [SerializeField] BlockingObjects m_BlockingObjects = BlockingObjects.None;
-
-        public bool ignoreReversedGraphics { get => m_IgnoreReversedGraphics; set => m_IgnoreReversedGraphics = value; }
-        public BlockingObjects blockingObjects { get => m_BlockingObjects; set => m_BlockingObjects = value; }
 
         Canvas canvas => GetComponent<Canvas>();
         public override Camera eventCamera => canvas != null ? canvas.EventCamera : null;
@@ -106,12 +101,6 @@ namespace UnityEngine.UI
         [SerializeField] Vector2 m_ReferenceResolution = new Vector2(800f, 600f);
         [SerializeField] ScreenMatchMode m_ScreenMatchMode = ScreenMatchMode.MatchWidthOrHeight;
         [SerializeField] float m_MatchWidthOrHeight;
-
-        public ScaleMode uiScaleMode { get => m_UiScaleMode; set { m_UiScaleMode = value; Handle(); } }
-        public float referencePixelsPerUnit { get => m_ReferencePixelsPerUnit; set => m_ReferencePixelsPerUnit = value; }
-        public float scaleFactor { get => m_ScaleFactor; set { m_ScaleFactor = Mathf.Max(0.01f, value); Handle(); } }
-        public Vector2 referenceResolution { get => m_ReferenceResolution; set { m_ReferenceResolution = value; Handle(); } }
-        public ScreenMatchMode screenMatchMode { get => m_ScreenMatchMode; set { m_ScreenMatchMode = value; Handle(); } }
         public float matchWidthOrHeight { get => m_MatchWidthOrHeight; set { m_MatchWidthOrHeight = value; Handle(); } }
 
         protected override void OnEnable() { base.OnEnable(); Handle(); }

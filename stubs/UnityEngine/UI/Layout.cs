@@ -15,9 +15,7 @@ namespace UnityEngine
     {
         [SerializeField] int m_Left, m_Right, m_Top, m_Bottom;
         public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { m_Left = left; m_Right = right; m_Top = top; m_Bottom = bottom; }
         public int left { get => m_Left; set => m_Left = value; }
-        public int right { get => m_Right; set => m_Right = value; }
         public int top { get => m_Top; set => m_Top = value; }
         public int bottom { get => m_Bottom; set => m_Bottom = value; }
         public int horizontal => m_Left + m_Right;
@@ -89,15 +87,6 @@ namespace UnityEngine.UI
             Control(layoutRoot, c => c.SetLayoutHorizontal());
             Calculate(layoutRoot, e => e.CalculateLayoutInputVertical());
             Control(layoutRoot, c => c.SetLayoutVertical());
-        }
-
-        /// <summary>Lays out the layout root above the rect (Unity: before the next render; here: now).</summary>
-        public static void MarkLayoutForRebuild(RectTransform rect)
-        {
-            if (rect == null) return;
-            RectTransform root = rect;
-            while (root.parent is RectTransform p && HasGroup(p)) root = p;
-            ForceRebuildLayoutImmediate(root);
         }
 
         static bool HasGroup(RectTransform rt)
@@ -249,7 +238,6 @@ namespace UnityEngine.UI
         public bool childForceExpandHeight { get => m_ChildForceExpandHeight; set => m_ChildForceExpandHeight = value; }
         public bool childControlWidth { get => m_ChildControlWidth; set => m_ChildControlWidth = value; }
         public bool childControlHeight { get => m_ChildControlHeight; set => m_ChildControlHeight = value; }
-        public bool reverseArrangement { get => m_ReverseArrangement; set => m_ReverseArrangement = value; }
 
         void GetChildSizes(RectTransform child, int axis, out float min, out float preferred, out float flexible)
         {
@@ -356,23 +344,11 @@ namespace UnityEngine.UI
     /// <summary>Cells of cellSize in rows from the upper left (the start corner and axis this game leaves at their defaults).</summary>
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Corner { UpperLeft = 0, UpperRight = 1, LowerLeft = 2, LowerRight = 3 }
-        public enum Axis { Horizontal = 0, Vertical = 1 }
         public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
-
-        [SerializeField] protected Corner m_StartCorner = Corner.UpperLeft;
-        [SerializeField] protected Axis m_StartAxis = Axis.Horizontal;
         [SerializeField] protected Vector2 m_CellSize = new Vector2(100f, 100f);
         [SerializeField] protected Vector2 m_Spacing = Vector2.zero;
         [SerializeField] protected Constraint m_Constraint = Constraint.Flexible;
         [SerializeField] protected int m_ConstraintCount = 2;
-
-        public Corner startCorner { get => m_StartCorner; set => m_StartCorner = value; }
-        public Axis startAxis { get => m_StartAxis; set => m_StartAxis = value; }
-        public Vector2 cellSize { get => m_CellSize; set => m_CellSize = value; }
-        public Vector2 spacing { get => m_Spacing; set => m_Spacing = value; }
-        public Constraint constraint { get => m_Constraint; set => m_Constraint = value; }
-        public int constraintCount { get => m_ConstraintCount; set => m_ConstraintCount = Mathf.Max(1, value); }
 
         int Columns()
         {

@@ -9,7 +9,6 @@ namespace UnityEngine
 {
     public sealed partial class RectTransform
     {
-        public enum Edge { Left = 0, Right = 1, Top = 2, Bottom = 3 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
 
         [SerializeField] Vector2 m_AnchorMin = new Vector2(0.5f, 0.5f);
@@ -42,40 +41,10 @@ namespace UnityEngine
             set { Vector2 r = AnchorReference(); localPosition = new Vector3(value.x + r.x, value.y + r.y, localPosition.z); }
         }
 
-        public Vector3 anchoredPosition3D
-        {
-            get { Vector2 a = anchoredPosition; return new Vector3(a.x, a.y, localPosition.z); }
-            set { anchoredPosition = new Vector2(value.x, value.y); Vector3 lp = localPosition; lp.z = value.z; localPosition = lp; }
-        }
-
         public Vector2 anchorMin { get => m_AnchorMin; set => Change(() => m_AnchorMin = value); }
         public Vector2 anchorMax { get => m_AnchorMax; set => Change(() => m_AnchorMax = value); }
         public Vector2 pivot { get => m_Pivot; set => Change(() => m_Pivot = value); }
         public Vector2 sizeDelta { get => m_SizeDelta; set => Change(() => m_SizeDelta = value); }
-
-        public Vector2 offsetMin
-        {
-            get => anchoredPosition - Vector2.Scale(m_SizeDelta, m_Pivot);
-            set
-            {
-                Vector2 offset = value - offsetMin;
-                Vector2 ap = anchoredPosition + Vector2.Scale(offset, Vector2.one - m_Pivot);
-                sizeDelta -= offset;
-                anchoredPosition = ap;
-            }
-        }
-
-        public Vector2 offsetMax
-        {
-            get => anchoredPosition + Vector2.Scale(m_SizeDelta, Vector2.one - m_Pivot);
-            set
-            {
-                Vector2 offset = value - offsetMax;
-                Vector2 ap = anchoredPosition + Vector2.Scale(offset, m_Pivot);
-                sizeDelta += offset;
-                anchoredPosition = ap;
-            }
-        }
 
         /// <summary>Applies a change of anchors, pivot or size keeping every anchoredPosition below.</summary>
         void Change(Action apply)
@@ -123,20 +92,5 @@ namespace UnityEngine
             sd[i] = size - ParentRect.size[i] * (m_AnchorMax[i] - m_AnchorMin[i]);
             sizeDelta = sd;
         }
-
-        public void SetInsetAndSizeFromParentEdge(Edge edge, float inset, float size)
-        {
-            int axis = edge == Edge.Top || edge == Edge.Bottom ? 1 : 0;
-            bool end = edge == Edge.Top || edge == Edge.Right;
-            float anchorValue = end ? 1f : 0f;
-            Vector2 a = m_AnchorMin; a[axis] = anchorValue; anchorMin = a;
-            a = m_AnchorMax; a[axis] = anchorValue; anchorMax = a;
-            Vector2 sd = m_SizeDelta; sd[axis] = size; sizeDelta = sd;
-            Vector2 ap = anchoredPosition;
-            ap[axis] = end ? -inset - size * (1f - m_Pivot[axis]) : inset + size * m_Pivot[axis];
-            anchoredPosition = ap;
-        }
-
-        public void ForceUpdateRectTransforms() { }
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for UnityEngine.UI.ScrollRect: the content moves inside the viewport by drag and scroll
-// wheel; normalizedPosition is computed from the content and view bounds as in Unity, and setting
+// Stand-in for UnityEngine.UI.ScrollRect: the content moves inside the viewport by drag;
+// normalizedPosition is computed from the content and view bounds as in Unity, and setting
 // it moves the content. Clamped and Elastic movement keep the content inside (Elastic snaps back
 // at once), inertia glides with decelerationRate, onValueChanged fires after the content moved.
 using System;
@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 namespace UnityEngine.UI
 {
     [RequireComponent(typeof(RectTransform))]
-    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler, IScrollHandler
+    public class ScrollRect : UIBehaviour, IInitializePotentialDragHandler, IBeginDragHandler, IEndDragHandler, IDragHandler
     {
         public enum MovementType { Unrestricted, Elastic, Clamped }
         [Serializable] public class ScrollRectEvent : UnityEvent<Vector2> { }
@@ -18,10 +18,8 @@ namespace UnityEngine.UI
         [SerializeField] bool m_Horizontal = true;
         [SerializeField] bool m_Vertical = true;
         [SerializeField] MovementType m_MovementType = MovementType.Elastic;
-        [SerializeField] float m_Elasticity = 0.1f;
         [SerializeField] bool m_Inertia = true;
         [SerializeField] float m_DecelerationRate = 0.135f;
-        [SerializeField] float m_ScrollSensitivity = 1f;
         [SerializeField] RectTransform m_Viewport;
         [SerializeField] Scrollbar m_HorizontalScrollbar;
         [SerializeField] Scrollbar m_VerticalScrollbar;
@@ -32,22 +30,9 @@ namespace UnityEngine.UI
         [NonSerialized] Bounds m_ContentBounds, m_ViewBounds;
 
         public RectTransform content { get => m_Content; set => m_Content = value; }
-        public bool horizontal { get => m_Horizontal; set => m_Horizontal = value; }
-        public bool vertical { get => m_Vertical; set => m_Vertical = value; }
-        public MovementType movementType { get => m_MovementType; set => m_MovementType = value; }
-        public float elasticity { get => m_Elasticity; set => m_Elasticity = value; }
-        public bool inertia { get => m_Inertia; set => m_Inertia = value; }
-        public float decelerationRate { get => m_DecelerationRate; set => m_DecelerationRate = value; }
-        public float scrollSensitivity { get => m_ScrollSensitivity; set => m_ScrollSensitivity = value; }
         public RectTransform viewport { get => m_Viewport; set => m_Viewport = value; }
-        public Scrollbar horizontalScrollbar { get => m_HorizontalScrollbar; set => m_HorizontalScrollbar = value; }
-        public Scrollbar verticalScrollbar { get => m_VerticalScrollbar; set => m_VerticalScrollbar = value; }
-        public ScrollRectEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
-        public Vector2 velocity { get => m_Velocity; set => m_Velocity = value; }
 
         RectTransform viewRect => m_Viewport != null ? m_Viewport : (RectTransform)transform;
-
-        public void StopMovement() => m_Velocity = Vector2.zero;
 
         // ---------------- bounds and normalized position ----------------
         void UpdateBounds()
@@ -131,20 +116,6 @@ namespace UnityEngine.UI
             if (!m_Horizontal) position.x = m_Content.anchoredPosition.x;
             if (!m_Vertical) position.y = m_Content.anchoredPosition.y;
             if (position != m_Content.anchoredPosition) { m_Content.anchoredPosition = position; UpdateBounds(); }
-        }
-
-        // ---------------- input ----------------
-        public virtual void OnScroll(PointerEventData data)
-        {
-            if (!IsActive() || m_Content == null) return;
-            UpdateBounds();
-            Vector2 delta = data.scrollDelta;
-            delta.y *= -1f;
-            if (m_Vertical && !m_Horizontal) { if (Mathf.Abs(delta.x) > Mathf.Abs(delta.y)) delta.y = delta.x; delta.x = 0f; }
-            if (m_Horizontal && !m_Vertical) { if (Mathf.Abs(delta.y) > Mathf.Abs(delta.x)) delta.x = delta.y; delta.y = 0f; }
-            Vector2 position = m_Content.anchoredPosition + delta * m_ScrollSensitivity;
-            position += CalculateOffset(position - m_Content.anchoredPosition);
-            SetContentAnchoredPosition(position);
         }
 
         public virtual void OnInitializePotentialDrag(PointerEventData eventData)

@@ -64,7 +64,6 @@ namespace UnityEngine.UI
         [SerializeField] int m_FontSize = 14;
         [SerializeField] bool m_BestFit;
         [SerializeField] int m_MaxSize = 40;
-        [SerializeField] TextAnchor m_Alignment = TextAnchor.UpperLeft;
         [SerializeField] bool m_RichText = true;
         [SerializeField] HorizontalWrapMode m_HorizontalOverflow = HorizontalWrapMode.Wrap;
         [SerializeField] float m_LineSpacing = 1f;
@@ -75,10 +74,7 @@ namespace UnityEngine.UI
         public int fontSize { get => m_FontSize; set => m_FontSize = value; }
         public bool resizeTextForBestFit { get => m_BestFit; set => m_BestFit = value; }
         public int resizeTextMaxSize { get => m_MaxSize; set => m_MaxSize = value; }
-        public TextAnchor alignment { get => m_Alignment; set => m_Alignment = value; }
         public bool supportRichText { get => m_RichText; set => m_RichText = value; }
-        public HorizontalWrapMode horizontalOverflow { get => m_HorizontalOverflow; set => m_HorizontalOverflow = value; }
-        public float lineSpacing { get => m_LineSpacing; set => m_LineSpacing = value; }
 
         public virtual void CalculateLayoutInputHorizontal() { }
         public virtual void CalculateLayoutInputVertical() { }

@@ -1,6 +1,6 @@
 // Stand-in helper (not a Unity type) that gives UI input as Unity's pointer/navigation input module
 // does: pointer hover (enter/exit), press/release/click with selection, drag (initialize, begin, drag,
-// end, drop) past the EventSystem's drag threshold, scroll, and submit/cancel/move to the selected
+// end, drop) past the EventSystem's drag threshold, and submit/cancel to the selected
 // object, all through ExecuteEvents. The host and tests call it; an input module's Process() may too.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -29,7 +29,6 @@ namespace UnityEngine.EventSystems
         }
 
         static EventSystem es => EventSystem.current;
-        public static Vector2 PointerPosition => pointerPosition;
 
         static PointerEventData Data(PointerEventData.InputButton button)
         {
@@ -53,13 +52,6 @@ namespace UnityEngine.EventSystems
                 results.Sort((a, b) => b.depth.CompareTo(a.depth));
             }
             return results;
-        }
-
-        /// <summary>The topmost UI object under the screen point (null: none).</summary>
-        public static GameObject Raycast(Vector2 screenPosition)
-        {
-            var hits = RaycastAll(screenPosition);
-            return hits.Count > 0 ? hits[0].gameObject : null;
         }
 
         /// <summary>The screen point at the centre of a UI object's rect (its position for other objects).</summary>
@@ -250,17 +242,6 @@ namespace UnityEngine.EventSystems
             finally { forcedTarget = null; }
         }
 
-        /// <summary>Puts the pointer over the screen point (enter/exit as the raycast finds).</summary>
-        public static void Hover(Vector2 screenPosition) => PointerMove(screenPosition);
-
-        /// <summary>Puts the pointer over the object itself, at its centre.</summary>
-        public static void Hover(GameObject target)
-        {
-            forcedTarget = target;
-            try { PointerMove(ScreenCenter(target)); }
-            finally { forcedTarget = null; }
-        }
-
         /// <summary>Presses at one point, moves in steps to the other and releases there (raycasting on the way).</summary>
         public static void Drag(Vector2 from, Vector2 to, int steps = 5, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
         {
@@ -285,23 +266,6 @@ namespace UnityEngine.EventSystems
             finally { forcedTarget = null; }
         }
 
-        /// <summary>Scrolls the wheel over the screen point (the scroll handler up from the hit gets it).</summary>
-        public static void Scroll(Vector2 screenPosition, Vector2 scrollDelta)
-        {
-            PointerMove(screenPosition);
-            var data = Data(PointerEventData.InputButton.Left);
-            data.scrollDelta = scrollDelta;
-            GameObject over = data.pointerCurrentRaycast.gameObject;
-            ExecuteEvents.ExecuteHierarchy(over, data, ExecuteEvents.scrollHandler);
-            data.scrollDelta = Vector2.zero;
-        }
-
-        internal static bool IsPointerOverGameObject(int pointerId)
-        {
-            foreach (var d in buttons.Values) if ((pointerId < 0 || d.pointerId == pointerId) && d.pointerEnter != null) return true;
-            return false;
-        }
-
         // ---------------- navigation ----------------
         /// <summary>Submit on the selected object (a Button clicks). Tells whether it had a submit handler.</summary>
         public static bool Submit()
@@ -317,16 +281,6 @@ namespace UnityEngine.EventSystems
             if (es == null || !es.sendNavigationEvents || es.currentSelectedGameObject == null) return false;
             var data = new BaseEventData(es);
             return ExecuteEvents.Execute(es.currentSelectedGameObject, data, ExecuteEvents.cancelHandler);
-        }
-
-        /// <summary>A navigation move on the selected object (selection moves to the neighbour it finds).</summary>
-        public static bool Move(MoveDirection direction)
-        {
-            if (es == null || !es.sendNavigationEvents || es.currentSelectedGameObject == null || direction == MoveDirection.None) return false;
-            Vector2 v = direction == MoveDirection.Left ? Vector2.left : direction == MoveDirection.Right ? Vector2.right
-                : direction == MoveDirection.Up ? Vector2.up : Vector2.down;
-            var data = new AxisEventData(es) { moveDir = direction, moveVector = v };
-            return ExecuteEvents.Execute(es.currentSelectedGameObject, data, ExecuteEvents.moveHandler);
         }
     }
 }
