@@ -584,7 +584,7 @@ namespace Game.Tests
             {
                 var relic = Object.Instantiate(SceneBuilder.Gpc.relicPrefab, hero.transform.position, Quaternion.identity);
                 relic.GetComponent<RelicContainer>().Initialize(Content.MeatCan);
-                relic.GetComponent<BeOperational>().DoOption(hero.gameObject);
+                WorldJobTests.PressE(hero, relic);
                 GameHost.Run(0.2f);
             }
             var icon = Assert.Single(hud.relicHUD.GetComponentsInChildren<PauseRelicOne>());
@@ -592,7 +592,7 @@ namespace Game.Tests
             Assert.Same(Content.MeatCan.icon, icon.relicImage.sprite);
 
             var potion = Object.Instantiate(SceneBuilder.Gpc.itemContainerPrefab, hero.transform.position, Quaternion.identity);
-            potion.GetComponent<BeOperational>().DoOption(hero.gameObject);   // an item in the bag: its icon in the first slot, the keys under it
+            WorldJobTests.PressE(hero, potion);              // an item in the bag: its icon in the first slot, the keys under it
             GameHost.Run(0.3f);
             var slot = hud.itemUI[0];
             Assert.True(slot.image.gameObject.activeSelf);
