@@ -521,31 +521,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J14_a_locked_mutation_is_bought_with_research_points_in_the_camp()
-        {
-            MenuPlayer.BootWithSave(("beginner", 1), ("GrowPoint", 100));
-            MenuPlayer.ToMenu();
-            MenuPlayer.StartRun(players: 1);
-            var unlocks = UnlockDataManager.Instance;
-            var locked = Tables.Master().Where(r => r.Type == "Mutation" && !unlocks.IsUnlockedByAddress(r.SOAddress)).ToList();
-            Assert.NotEmpty(locked);
-            // E at the research building, then the locked card beside the unlocked ones, held (Enter) until it is bought
-            var lab = Object.FindObjectsOfType<BuildingInteractController>().Single(b => b.uiType == InGameUIManager.BuildingUIType.SkillGrowth);
-            WorldJobTests.PressE(GamePlaySettings.mapScr.hero1Scr, lab.gameObject);
-            GameHost.Run(1f);
-            var node = SceneBuilder.SkillTreePanel.GetComponentsInChildren<UnlockNodeUI>().First(n => locked.Any(r => r.SOAddress == n.soAddress) && n.canBeUnlocked);
-            int price = unlocks.GetPriceByAddress(node.soAddress);
-            EventSystem.current.SetSelectedGameObject(node.gameObject);
-            InputTestDriver.Press(Key.Enter);
-            GameHost.Run(1.6f);
-            InputTestDriver.Release(Key.Enter);
-            GameHost.Run(0.2f);
-            Assert.True(unlocks.IsUnlockedByAddress(node.soAddress));
-            Assert.Equal(100 - price, unlocks.currentGrowPoints);
-            Assert.True(price > 0, "a locked card has its price");
-        }
-
-        [Fact]
         public void J26_the_hud_texts_and_bars_follow_the_hero_the_enemies_and_the_damage()
         {
             var hero = InGamePlay.StartRun();

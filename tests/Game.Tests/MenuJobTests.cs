@@ -254,11 +254,11 @@ namespace Game.Tests
             GameHost.RunUntil(() => MenuPlayer.Gpc.state == 1 && GamePlaySettings.mapScr.heroP1 == last.heroOBJ && last.heroOBJ.activeInHierarchy, 30f, "the run");
         }
 
-        /// <summary>Needs the World, Heroes, InGame and Items areas (the camp, the weapon data).</summary>
+        /// <summary>Needs the World, Heroes, InGame and Items areas (the camp, the weapon data, the mutations).</summary>
         [Fact]
-        public void J22_a_weapon_unlocked_with_points_in_the_camp_is_saved_and_badges_show_new_items()
+        public void J22_a_weapon_and_a_locked_mutation_unlocked_with_points_in_the_camp_are_saved_and_badges_show_new_items()
         {
-            MenuPlayer.BootWithSave(("beginner", 1), ("GrowPoint", 150));
+            MenuPlayer.BootWithSave(("beginner", 1), ("GrowPoint", 190));
             MenuPlayer.ToMenu();
             MenuPlayer.StartRun(players: 1);
             var unlocks = UnlockDataManager.Instance;
@@ -267,27 +267,42 @@ namespace Game.Tests
             var buildings = Object.FindObjectsOfType<BuildingInteractController>();
             GameHost.Run(1f);
             Assert.True(buildings.Single(b => b.uiType == InGameUIManager.BuildingUIType.Warehouse).newNotifier.activeSelf);
+            void HoldEnter(GameObject card)               // a card is held (Enter) until it is bought
+            {
+                EventSystem.current.SetSelectedGameObject(card);
+                InputTestDriver.Press(Key.Enter);
+                GameHost.Run(1.6f);
+                InputTestDriver.Release(Key.Enter);
+                GameHost.Run(0.2f);
+            }
+            UnlockNodeUI mutation = null;
+            int price = 0;
             foreach (var type in new[] { InGameUIManager.BuildingUIType.SkillGrowth, InGameUIManager.BuildingUIType.RelicGrowth, InGameUIManager.BuildingUIType.Warehouse })
             {                                           // E at each building of the camp opens its screen; Escape closes it
                 Assert.False(ui.IsAnyBuildingUIOpen());
                 WorldJobTests.PressE(GamePlaySettings.mapScr.hero1Scr, buildings.Single(b => b.uiType == type).gameObject);
                 GameHost.Run(1f);
                 Assert.True(ui.GetBuildingUI(type).canvas.enabled && ui.GetBuildingUI(type).gameObject.activeInHierarchy);
+                if (type == InGameUIManager.BuildingUIType.SkillGrowth)
+                {                                       // a locked mutation beside the unlocked ones
+                    mutation = SceneBuilder.SkillTreePanel.GetComponentsInChildren<UnlockNodeUI>().First(n => n.canBeUnlocked && !unlocks.IsUnlockedByAddress(n.soAddress));
+                    price = unlocks.GetPriceByAddress(mutation.soAddress);
+                    Assert.True(price > 0, "a locked card has its price");
+                    HoldEnter(mutation.gameObject);
+                    Assert.Equal(190 - price, unlocks.currentGrowPoints);
+                }
                 if (type != InGameUIManager.BuildingUIType.Warehouse) { MenuPlayer.Tap(Key.Escape); GameHost.Run(1f); }
             }
             var panel = SceneBuilder.WarehousePanel.transform;
             Assert.True(panel.Find("WeaponTab/NewBadge").gameObject.activeSelf && !panel.Find("ModTab/NewBadge").gameObject.activeSelf);
 
-            EventSystem.current.SetSelectedGameObject(panel.Find("WeaponPage/Card_SMG").gameObject);
-            InputTestDriver.Press(Key.Enter);           // hold to unlock
-            GameHost.Run(1.5f);
-            InputTestDriver.Release(Key.Enter);
-            GameHost.Run(0.2f);
-            Assert.Equal(("50", 50), (GamePlaySettings.GetSettingValue("GrowPoint"), unlocks.currentGrowPoints));
+            HoldEnter(panel.Find("WeaponPage/Card_SMG").gameObject);
+            int left = 190 - price - 100;
+            Assert.Equal((left.ToString(), left), (GamePlaySettings.GetSettingValue("GrowPoint"), unlocks.currentGrowPoints));
 
             GameHost.Boot(wipeSaves: false);
-            Assert.True(UnlockDataManager.Instance.IsUnlockedByAddress("Weapon/SMG"));
-            Assert.Equal(50, UnlockDataManager.Instance.currentGrowPoints);
+            Assert.True(UnlockDataManager.Instance.IsUnlockedByAddress("Weapon/SMG") && UnlockDataManager.Instance.IsUnlockedByAddress(mutation.soAddress));
+            Assert.Equal(left, UnlockDataManager.Instance.currentGrowPoints);
         }
 
         [Fact]
