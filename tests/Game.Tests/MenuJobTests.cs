@@ -25,7 +25,7 @@ namespace Game.Tests
         public static void Click(GameObject go) { UIInput.Click(go); GameHost.Run(0.1f); }
         public static void Tap(Key key) { InputTestDriver.Tap(key); GameHost.Run(0.1f); }
         /// <summary>A key, pad button or stick direction held for a moment: the UI's navigation reads it while held.</summary>
-        public static void Hold(ButtonControl button) { InputTestDriver.Press(button); GameHost.Run(0.1f); InputTestDriver.Release(button); GameHost.Run(0.1f); }
+        public static void Hold(ButtonControl button) { HeroPlayer.Hold(button, 0.1f); GameHost.Run(0.05f); }
         public static void Hold(Key key) => Hold(InputTestDriver.keyboard[key]);
 
         /// <summary>The mouse grips the slider's handle and drags it along its slide area to the value.</summary>
@@ -270,10 +270,8 @@ namespace Game.Tests
             void HoldEnter(GameObject card)               // a card is held (Enter) until it is bought
             {
                 EventSystem.current.SetSelectedGameObject(card);
-                InputTestDriver.Press(Key.Enter);
-                GameHost.Run(1.6f);
-                InputTestDriver.Release(Key.Enter);
-                GameHost.Run(0.2f);
+                HeroPlayer.Hold(InputTestDriver.keyboard[Key.Enter], 1.6f);
+                GameHost.Run(0.15f);
             }
             UnlockNodeUI mutation = null;
             int price = 0;

@@ -16,7 +16,7 @@ namespace UnityEngine.InputSystem.UI
         const float moveRepeatDelay = 0.5f, moveRepeatRate = 0.1f;
 
         InputActionAsset m_ActionsAsset;
-        InputActionReference m_MoveAction, m_SubmitAction, m_CancelAction;
+        InputAction m_MoveAction, m_SubmitAction, m_CancelAction;
         readonly List<InputAction> m_EnabledByModule = new List<InputAction>();
         MoveDirection m_LastMoveDirection;
         int m_ConsecutiveMoveCount;
@@ -30,17 +30,11 @@ namespace UnityEngine.InputSystem.UI
                 if (value == m_ActionsAsset) return;
                 DisableAllActions();
                 m_ActionsAsset = value;
-                m_MoveAction = Reference("UI/Navigate");
-                m_SubmitAction = Reference("UI/Submit");
-                m_CancelAction = Reference("UI/Cancel");
+                m_MoveAction = m_ActionsAsset?.FindAction("UI/Navigate");
+                m_SubmitAction = m_ActionsAsset?.FindAction("UI/Submit");
+                m_CancelAction = m_ActionsAsset?.FindAction("UI/Cancel");
                 if (isActiveAndEnabled) EnableAllActions();
             }
-        }
-
-        InputActionReference Reference(string path)
-        {
-            var action = m_ActionsAsset?.FindAction(path);
-            return action != null ? InputActionReference.Create(action) : null;
         }
 
         protected override void OnEnable() { base.OnEnable(); EnableAllActions(); }
@@ -48,9 +42,8 @@ namespace UnityEngine.InputSystem.UI
 
         void EnableAllActions()
         {
-            foreach (var r in new[] { m_MoveAction, m_SubmitAction, m_CancelAction })
+            foreach (var action in new[] { m_MoveAction, m_SubmitAction, m_CancelAction })
             {
-                var action = r?.action;
                 if (action == null || action.enabled) continue;
                 action.Enable();
                 m_EnabledByModule.Add(action);
@@ -67,7 +60,7 @@ namespace UnityEngine.InputSystem.UI
         {
             if (!eventSystem.sendNavigationEvents) return;
             var selected = eventSystem.currentSelectedGameObject;
-            Vector2 move = m_MoveAction?.action?.ReadValue<Vector2>() ?? Vector2.zero;
+            Vector2 move = m_MoveAction?.ReadValue<Vector2>() ?? Vector2.zero;
             var dir = MoveDirection.None;
             if (move.sqrMagnitude > 0f)
                 dir = Mathf.Abs(move.x) > Mathf.Abs(move.y) ? (move.x > 0 ? MoveDirection.Right : MoveDirection.Left) : (move.y > 0 ? MoveDirection.Up : MoveDirection.Down);
@@ -89,9 +82,9 @@ namespace UnityEngine.InputSystem.UI
             selected = eventSystem.currentSelectedGameObject;
             if (selected == null) return;
             var data = new BaseEventData(eventSystem);
-            if (m_CancelAction?.action != null && m_CancelAction.action.WasPerformedThisFrame())
+            if (m_CancelAction != null && m_CancelAction.WasPerformedThisFrame())
                 ExecuteEvents.Execute(selected, data, ExecuteEvents.cancelHandler);
-            if (!data.used && m_SubmitAction?.action != null && m_SubmitAction.action.WasPerformedThisFrame())
+            if (!data.used && m_SubmitAction != null && m_SubmitAction.WasPerformedThisFrame())
                 ExecuteEvents.Execute(selected, data, ExecuteEvents.submitHandler);
         }
     }
