@@ -304,6 +304,7 @@ namespace Play
             ButtonOn(homeGo, "RestartButton", () => Gpc.Restart());
             ButtonOn(homeGo, "MenuButton", () => Gpc.InGameToMenu());
             MenuParts.Stack(homeGo);
+            ((RectTransform)homeGo.transform).anchoredPosition = new Vector2(-300f, 0f);
             // The options in a run: the main menu's, on their own OptionManager (filled from the save when shown). On the
             // tabs Escape is the pause key, which the pause keeps from resuming while they are open (PauseBack).
             home.optionUI = UI(pause, "PauseOptions", typeof(CanvasGroup), typeof(OptionManager));
@@ -345,7 +346,10 @@ namespace Play
             relics.container = relics.transform;
             relics.uiOverlayContainer = overlay;
             var mods = UI(pause, "Mods", typeof(WeaponMod_Display_Manager)).GetComponent<WeaponMod_Display_Manager>();
-            mods.modIconPrefab = UIPrefab("PauseWeaponModOne", typeof(Image), typeof(PauseWeaponModOne));
+            // the mods in a row above the weapons' slots; each is selectable, so the pad's navigation reaches them
+            MenuParts.Stack(mods.gameObject, row: true);
+            ((RectTransform)mods.transform).anchoredPosition = new Vector2(200f, 100f);
+            mods.modIconPrefab = UIPrefab("PauseWeaponModOne", typeof(Image), typeof(Selectable), typeof(PauseWeaponModOne));
             var modOne = mods.modIconPrefab.GetComponent<PauseWeaponModOne>();
             modOne.modImage = mods.modIconPrefab.GetComponent<Image>();
             modOne.countText = Label(mods.modIconPrefab, "Count");

@@ -260,7 +260,7 @@ namespace Play
                 if (entry.weaponScr == null) entry.weaponScr = pauseInfo;
                 for (int i = 0; i < 4; i++)
                 {
-                    var slot = UI(root, "ModSlot" + i, typeof(Image), typeof(UI_WeaponModSlot)).GetComponent<UI_WeaponModSlot>();
+                    var slot = UI(root, "ModSlot" + i, typeof(Image), typeof(Selectable), typeof(UI_WeaponModSlot)).GetComponent<UI_WeaponModSlot>();
                     slot.parentWeaponUI = entry;
                     slot.slotIndex = i;
                     slot.modIcon = UI<Image>(slot.gameObject, "ModIcon");

@@ -197,7 +197,18 @@ namespace Game.Tests
         [Fact]
         public void J17_mods_are_bought_dragged_or_submitted_into_a_weapon_and_taken_out_and_each_changes_the_shots()
         {
-            var hero = HeroPlayer.StartRun();
+            // a player on the pad from the title on (the menus, and so the pause menu, follow it), the mouse beside it
+            MenuPlayer.BootWithSave(("beginner", 1));
+            var pad = InputTestDriver.AddGamepad();
+            GameHost.RunUntil(() => InGameData.nowProgress == 1, 5f, "the any-key screen");
+            MenuPlayer.Hold(pad.buttonSouth);
+            GameHost.RunUntil(() => MenuPlayer.Selected == "StartButton", 2f, "the main menu");
+            MenuPlayer.Hold(pad.buttonSouth);
+            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.Hold(pad.buttonSouth);
+            MenuPlayer.Hold(pad.buttonSouth);
+            MenuPlayer.WaitForRun();
+            var hero = ItemPlayer.Map.hero1Scr;
             ItemPlayer.Seed();
             var pack = hero.backPackScr;
             pack.coin = 1000;
@@ -221,12 +232,16 @@ namespace Game.Tests
             Assert.Equal(12, shotgun.Dofire.ammoRoom);
             Assert.Equal(new[] { Content.HomingChip }, pack.ownedWeaponMods);
 
-            // gamepad: submit on the chip jumps to the first free slot, submit there installs it
-            var pad = InputTestDriver.AddGamepad();
-            EventSystem.current.SetSelectedGameObject(Icon(Content.HomingChip).gameObject);
-            UIInput.Submit();
+            // gamepad: the pause menu again on Start, right from Resume to the chip; A on it jumps to the first free slot, A there installs it
+            HeroPlayer.Press(Key.Escape);
+            GameHost.RunUntil(() => !GamePlaySettings.isPause, 1f, "the game again");
+            MenuPlayer.Hold(pad.startButton);
+            GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
+            MenuPlayer.Hold(pad.dpad.right);
+            Assert.Equal(Icon(Content.HomingChip).gameObject, EventSystem.current.currentSelectedGameObject);
+            MenuPlayer.Hold(pad.buttonSouth);
             var chipSlot = EventSystem.current.currentSelectedGameObject.GetComponent<UI_WeaponModSlot>();
-            UIInput.Submit();
+            MenuPlayer.Hold(pad.buttonSouth);
             var chipped = chipSlot.GetWeapon();
             Assert.Equal(Content.HomingChip, chipped._modManager.slots[chipSlot.slotIndex]);
             Assert.Empty(pack.ownedWeaponMods);
@@ -255,12 +270,12 @@ namespace Game.Tests
             Assert.All(ItemPlayer.Map.bullets.GetComponentsInChildren<Bullet_Basic>(), b => Assert.True(b.isTracking));
 
             // gamepad X on a filled slot takes the mod back out: the magazine is as before
-            HeroPlayer.Press(Key.Escape);
+            MenuPlayer.Hold(pad.startButton);
             GameHost.RunUntil(() => GamePlaySettings.isPause, 1f, "the pause menu");
-            EventSystem.current.SetSelectedGameObject(Slot(1, 0).gameObject);
-            InputTestDriver.Press(pad.buttonWest);
-            GameHost.Run(0.05f);
-            InputTestDriver.Release(pad.buttonWest);
+            MenuPlayer.Hold(pad.dpad.right);
+            MenuPlayer.Hold(pad.dpad.down);
+            Assert.Equal(Slot(1, 0).gameObject, EventSystem.current.currentSelectedGameObject);
+            MenuPlayer.Hold(pad.buttonWest);
             Assert.Null(shotgun._modManager.slots[0]);
             Assert.Equal(8, shotgun.Dofire.ammoRoom);
             Assert.Equal(new[] { Content.TwinBarrel }, pack.ownedWeaponMods);

@@ -54,6 +54,13 @@ namespace Game.Tests
             GameHost.RunUntil(() => Selected == "StartButton", 2f, "the main menu");
         }
 
+        /// <summary>A click opens the dropdown's list, a click on the item picks it.</summary>
+        public static void Pick(string dropdown, int item)
+        {
+            Click(dropdown);
+            Click(Script.FindActive(dropdown).transform.Find("Dropdown List").GetChild(item).gameObject);
+        }
+
         /// <summary>Options → the page's tab.</summary>
         public static void OpenOptions(string page)
         {
@@ -93,10 +100,15 @@ namespace Game.Tests
             MenuPlayer.ToMenu();
             var o = MenuPlayer.Options;
             MenuPlayer.OpenOptions("Display");
-            o.languageDropdown.value = 0;               // the dropdown's item picked
+            MenuPlayer.Pick("LanguageDropdown", 0);
+            MenuPlayer.Pick("ResolutionDropdown", 5);
+            MenuPlayer.Hold(Key.DownArrow);             // the keys: down to the FPS list, open, up from 144 to 60, pick
+            MenuPlayer.Hold(Key.DownArrow);
+            MenuPlayer.Hold(Key.Enter);
+            MenuPlayer.Hold(Key.UpArrow);
+            MenuPlayer.Hold(Key.UpArrow);
+            MenuPlayer.Hold(Key.Enter);
             MenuPlayer.Click("FullscreenToggle");
-            o.resolutionDropdown.value = 5;
-            o.fpsDropdown.value = 1;
             MenuPlayer.Click("VSyncToggle");
             MenuPlayer.Click("CameraShakeToggle");
             Assert.True(Screen.width == 1280 && !Screen.fullScreen);
@@ -140,7 +152,7 @@ namespace Game.Tests
 
             MenuPlayer.ToMenu();
             MenuPlayer.OpenOptions("Display");
-            MenuPlayer.Options.languageDropdown.value = 2;
+            MenuPlayer.Pick("LanguageDropdown", 2);
             Assert.Equal(("Start", "Wanderer", "Title_English"), (start.text, heroName.text, title.sprite.name));
             MenuPlayer.Tap(Key.Escape);
             MenuPlayer.Tap(Key.Escape);
