@@ -80,6 +80,7 @@ namespace Play
 
             var stageShow = UI(canvasGo, "StageShow");
             ui.stageShowText = Label(stageShow, "StageShowText");
+            ui.stageShowText.raycastTarget = false;     // the stage's title takes no clicks
             ui.stageShowManager = MenuAnim(stageShow, "StageShow");
 
             // boss panel, KO banner
@@ -257,6 +258,7 @@ namespace Play
             mng.hero2Image = UI<Image>(up, "Hero2Image");
             mng.strainSprite = new[] { Placeholders.Sprite("Strain_Red"), Placeholders.Sprite("Strain_Blue"), Placeholders.Sprite("Strain_Green") };
             var reroll = ButtonOn(up, "RerollButton", () => mng.MoneyFreshPool());
+            ((RectTransform)reroll.transform).anchoredPosition = new Vector2(0f, -350f);
             mng.FreshText = Label(reroll.gameObject, "RerollText");
             mng.skillPannels = new SkillPannel[3];
             for (int i = 0; i < 3; i++) mng.skillPannels[i] = Card(up, i, mng);
@@ -267,6 +269,7 @@ namespace Play
         static SkillPannel Card(GameObject parent, int i, UpgradeManager mng)
         {
             var go = UI(parent, "SkillCard" + i, typeof(Image), typeof(Button), typeof(SkillPannel), typeof(InstantButtonTrigger), typeof(ButtonManager));
+            ((RectTransform)go.transform).anchoredPosition = new Vector2((i - 1) * 320f, 0f);   // the three cards side by side
             var trig = go.GetComponent<InstantButtonTrigger>();
             trig.normalClip = Placeholders.Anim("Card_Normal", 0.2f, true);
             trig.highlightedClip = Placeholders.Anim("Card_Highlighted", 0.2f, true);
@@ -360,6 +363,8 @@ namespace Play
             skillOne.skillImage = skillOne.GetComponent<Image>();
             skillOne.levelImage = Enumerable.Range(0, 3).Select(k => UI<Image>(skillOne.gameObject, "Pip" + k)).ToArray();
             skillOne.tipPanelPrefab = TipPrefab();
+            home.optionUI.transform.SetAsLastSibling();     // the options and the skill list open over the rest
+            pm.skillPanel.transform.SetAsLastSibling();
             pause.SetActive(false);
         }
 

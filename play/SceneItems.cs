@@ -109,6 +109,7 @@ namespace Play
                 m.uiSlots = slots;
                 m.titleText = Label(m.gameObject, "Title");
                 m.recycleButton = ButtonOn(m.gameObject, "Recycle", null);
+                ((RectTransform)m.recycleButton.transform).anchoredPosition = new Vector2(0f, -350f);
                 m.recycleButtonText = Label(m.recycleButton.gameObject, "RecycleText");
             });
             RelicSlotMachineUI = RewardUI<RelicStoreManager>("RelicSlotMachine", (m, slots) =>
@@ -426,9 +427,11 @@ namespace Play
             for (int i = 0; i < 3; i++)
             {
                 var card = UI(root, "Card" + i, typeof(Image), typeof(RewardUISlot));
+                ((RectTransform)card.transform).anchoredPosition = new Vector2((i - 1) * 320f, 0f);   // the three cards side by side
                 slots[i] = card.GetComponent<RewardUISlot>();
                 slots[i].backgroundImage = card.GetComponent<Image>();
                 slots[i].selectButton = ButtonOn(card, "Select", null);
+                ((RectTransform)slots[i].selectButton.transform).anchoredPosition = new Vector2(0f, -150f);   // under the card's texts
                 ClickWire.On(slots[i].selectButton, slots[i], nameof(RewardUISlot.OnSlotClicked));
             }
             set(root.GetComponent<T>(), slots);

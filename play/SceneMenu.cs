@@ -184,6 +184,7 @@ namespace Play
             MenuButton(main, "QQButton", "QQ", -1, links.OnClickQQ);
             MenuButton(main, "QuitButton", "Quit", -1, gpc.quitGame);
             Stack(main);
+            ((RectTransform)main.transform).anchoredPosition = new Vector2(-600f, 0f);   // to the left, clear of hero select
 
             home.homeCanvasGroup = main.GetComponent<CanvasGroup>();
             home.homeOptionUi = options.gameObject;
@@ -243,7 +244,10 @@ namespace Play
             var smu = controls.AddComponent<SettingsMenuUI>();
             smu.P1UI = (RectTransform)MenuButton(controls, "P1Tab", "P1", -1, smu.SwitchToPlayer1).transform;
             smu.P2UI = (RectTransform)MenuButton(controls, "P2Tab", "P2", -1, smu.SwitchToPlayer2).transform;
-            var rows = UI(controls, "Rows", typeof(VerticalLayoutGroup));
+            var rows = UI(controls, "Rows", typeof(LayoutElement));   // a column of its own, right of the page's controls
+            rows.GetComponent<LayoutElement>().ignoreLayout = true;
+            Stack(rows);
+            ((RectTransform)rows.transform).anchoredPosition = new Vector2(400f, 0f);
             MenuButton(controls, "ResetButton", "Reset", -1, smu.OnResetButtonClicked);
             SetField(smu, "contentParent", rows.transform);
             SetField(smu, "rebindRowPrefab", RebindRow());
@@ -350,6 +354,8 @@ namespace Play
             SetField(r, "waitingText", Label(waiting, "WaitingText"));
             SetField(r, "waitingForInputOverlay", waiting);
             waiting.SetActive(false);
+            foreach (RectTransform t in row.transform) t.sizeDelta = new Vector2(140f, 40f);
+            Stack(row, row: true);                      // the button beside the key texts and the action's name, in a low row
             return row;
         }
 
@@ -400,6 +406,7 @@ namespace Play
             hcm.heroLock.SetActive(false);
             hcm.p1Marker = (RectTransform)UI(hs, "P1Marker", typeof(Image)).transform;
             hcm.p2Marker = (RectTransform)UI(hs, "P2Marker", typeof(Image)).transform;
+            hcm.p1Marker.GetComponent<Image>().raycastTarget = hcm.p2Marker.GetComponent<Image>().raycastTarget = false;   // they follow the selection and take no clicks
 
             var p2 = Label(hs, "P2JoinText").gameObject.AddComponent<P2JoinTextController>();
             p2.heroChooseManager = hcm;
@@ -472,6 +479,8 @@ namespace Play
                 card.tipPanelPrefab = tip;
                 card.uiOverlayContainer = (RectTransform)WarehousePanel.transform;
             }
+            Stack(weaponPage, row: true);
+            Stack(modPage, row: true);
             Tab(WarehousePanel.gameObject, "WeaponTab", "Weapon", weaponPage, modPage);
             Tab(WarehousePanel.gameObject, "ModTab", "WeaponMod", modPage, weaponPage);
             modPage.SetActive(false);
@@ -489,6 +498,7 @@ namespace Play
                 card.uiOverlayContainer = (RectTransform)RelicResearchPanel.transform;
                 if (RelicResearchPanel.firstButton == null) RelicResearchPanel.firstButton = card.gameObject;
             }
+            Stack(relicPage, row: true);
             Tab(RelicResearchPanel.gameObject, "RelicTab", "Relic", relicPage, null);
         }
 
@@ -511,6 +521,10 @@ namespace Play
             Label(go, "Points").gameObject.AddComponent<ResearchPointsTextUpdater>()._textComponent = go.transform.Find("Points").GetComponent<Text>();
             var back = MenuButton(go, "BackButton", "Back", -1, p.ClosePanel);
             back.gameObject.AddComponent<CancelButtonHandler>();
+            // the header and points above the cards, Back below them
+            ((RectTransform)header.transform).anchoredPosition = new Vector2(0f, 450f);
+            ((RectTransform)go.transform.Find("Points")).anchoredPosition = new Vector2(0f, 380f);
+            ((RectTransform)back.transform).anchoredPosition = new Vector2(0f, -450f);
             return p;
         }
 
@@ -519,6 +533,7 @@ namespace Play
         {
             CategoryTabNotifier n = null;
             var b = MenuButton(panel, name, type, -1, () => n.OnTabSelected());
+            ((RectTransform)b.transform).anchoredPosition = new Vector2(panel.GetComponentsInChildren<CategoryTabNotifier>(true).Length * 120f - 60f, 280f);   // the tabs in a row above the page
             n = b.gameObject.AddComponent<CategoryTabNotifier>();
             n.targetTypes = new List<string> { type };
             n.newNotifier = UI(b.gameObject, "NewBadge", typeof(Image));

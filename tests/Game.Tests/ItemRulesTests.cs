@@ -87,15 +87,22 @@ namespace Game.Tests
             Assert.Equal((4, 1000), (held.Dofire.level, pack.coin));
             Assert.Contains("is at max quality", station.GetComponent<BeOperational>().actionCondition);
 
-            // a table chest that rolls a weapon the hero holds (shotgun, rifle) makes it one quality better
+            // a table chest that rolls a weapon the hero holds (shotgun, rifle) makes it one quality better (chests are
+            // opened until one rolls a held weapon; the others are taken away)
             held.ChangeQuality(2);
             hero.weapon_Scr[1].ChangeQuality(1);
-            var chest = ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["DataTableChest"]);
-            var only = chest.GetComponent<DataTableChest>();
-            only.dropRelic = only.dropMod = only.dropUsable = false;
-            ItemPlayer.Use(hero, chest);
-            GameHost.Run(1.5f);
-            var upgraded = ItemPlayer.Map.dropThings.GetComponentsInChildren<Item_Weapon>().Single();
+            Item_Weapon upgraded = null;
+            for (int i = 0; i < 20 && upgraded == null; i++)
+            {
+                var chest = ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["DataTableChest"]);
+                var only = chest.GetComponent<DataTableChest>();
+                only.dropRelic = only.dropMod = only.dropUsable = false;
+                ItemPlayer.Use(hero, chest);
+                GameHost.Run(1.5f);
+                var rolled = ItemPlayer.Map.dropThings.GetComponentsInChildren<Item_Weapon>().Single();
+                if (hero.weapon_Scr.Any(w => w.weaponID == rolled.weaponData.id)) upgraded = rolled;
+                else { Object.Destroy(rolled.gameObject); GameHost.Run(0.05f); }
+            }
             Assert.Equal(hero.weapon_Scr.First(w => w.weaponID == upgraded.weaponData.id).Dofire.level + 1, upgraded.level);
 
             // holding E on a weapon on the ground recycles it for 80% of its table price (shotgun 120 → 96, rifle 150 → 120)

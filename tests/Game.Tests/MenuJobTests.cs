@@ -279,10 +279,11 @@ namespace Game.Tests
             var buildings = Object.FindObjectsOfType<BuildingInteractController>();
             GameHost.Run(1f);
             Assert.True(buildings.Single(b => b.uiType == InGameUIManager.BuildingUIType.Warehouse).newNotifier.activeSelf);
-            void HoldEnter(GameObject card)               // a card is held (Enter) until it is bought
+            void HoldOn(GameObject card)                  // the mouse holds a card down until it is bought
             {
-                EventSystem.current.SetSelectedGameObject(card);
-                HeroPlayer.Hold(InputTestDriver.keyboard[Key.Enter], 1.6f);
+                UIInput.PointerDown(UIInput.ScreenCenter(card));
+                GameHost.Run(1.6f);
+                UIInput.PointerUp(UIInput.ScreenCenter(card));
                 GameHost.Run(0.15f);
             }
             UnlockNodeUI mutation = null;
@@ -298,7 +299,7 @@ namespace Game.Tests
                     mutation = SceneBuilder.SkillTreePanel.GetComponentsInChildren<UnlockNodeUI>().First(n => n.canBeUnlocked && !unlocks.IsUnlockedByAddress(n.soAddress));
                     price = unlocks.GetPriceByAddress(mutation.soAddress);
                     Assert.True(price > 0, "a locked card has its price");
-                    HoldEnter(mutation.gameObject);
+                    HoldOn(mutation.gameObject);
                     Assert.Equal(190 - price, unlocks.currentGrowPoints);
                 }
                 if (type != InGameUIManager.BuildingUIType.Warehouse) { MenuPlayer.Tap(Key.Escape); GameHost.Run(1f); }
@@ -306,7 +307,7 @@ namespace Game.Tests
             var panel = SceneBuilder.WarehousePanel.transform;
             Assert.True(panel.Find("WeaponTab/NewBadge").gameObject.activeSelf && !panel.Find("ModTab/NewBadge").gameObject.activeSelf);
 
-            HoldEnter(panel.Find("WeaponPage/Card_SMG").gameObject);
+            HoldOn(panel.Find("WeaponPage/Card_SMG").gameObject);
             int left = 190 - price - 100;
             Assert.Equal((left.ToString(), left), (GamePlaySettings.GetSettingValue("GrowPoint"), unlocks.currentGrowPoints));
 

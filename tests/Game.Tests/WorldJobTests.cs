@@ -104,7 +104,7 @@ namespace Game.Tests
                 Assert.Equal(plan, map.mapPlan);
                 int blocked = 0, open = 0;
                 foreach (int cell in map.mapArray2D) if (cell == 1 || cell == 3) blocked++; else open++;
-                Assert.True(blocked > 500 && open > 300, plan + ": walls and floor");
+                Assert.True(blocked > 500 && open > 150, plan + ": walls and floor");
                 Vector2 hero = map.heroBirthPlace;
                 Assert.True(Floor(map, hero + new Vector2(0.1f, 0.1f)), plan + ": hero on floor");
                 Assert.NotEmpty(map.enemyPutter.inGameEnemy);

@@ -1,9 +1,10 @@
 // Stand-in for UnityEngine.UI.Dropdown and TMPro.TMP_Dropdown: the options, the chosen value (kept in
 // range; setting the same value, or any value with no options, does nothing, as in Unity),
 // onValueChanged, and the caption text/image showing the chosen option. A click or submit opens the
-// list: one toggle item per option (its label the option's text) in a column under the dropdown, the
-// chosen one on and selected, up/down stepping through them; a click or submit on an item chooses it
-// and closes the list, cancel closes it. TMP_Dropdown keeps only whether its list is open.
+// list on its own canvas above the screen: one toggle item per option (its label the option's text)
+// in a column under the dropdown, the chosen one on and selected, up/down stepping through them; a
+// click or submit on an item chooses it and closes the list, cancel closes it. TMP_Dropdown keeps
+// only whether its list is open.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -54,8 +55,11 @@ namespace UnityEngine.UI
         public void Show()
         {
             if (!IsActive() || !IsInteractable() || m_Dropdown != null) return;
-            m_Dropdown = new GameObject("Dropdown List", typeof(RectTransform));
+            m_Dropdown = new GameObject("Dropdown List", typeof(RectTransform), typeof(Canvas), typeof(GraphicRaycaster));
             m_Dropdown.transform.SetParent(transform, false);
+            var canvas = m_Dropdown.GetComponent<Canvas>();     // drawn, and hit, above the rest of the screen
+            canvas.overrideSorting = true;
+            canvas.sortingOrder = 30000;
             var size = ((RectTransform)transform).rect.size;
             var items = new List<Toggle>();
             for (int i = 0; i < m_Options.Count; i++)

@@ -13,7 +13,6 @@ namespace UnityEngine.EventSystems
         static readonly Dictionary<PointerEventData.InputButton, PointerEventData> buttons = new Dictionary<PointerEventData.InputButton, PointerEventData>();
         static readonly HashSet<PointerEventData.InputButton> held = new HashSet<PointerEventData.InputButton>();
         static Vector2 pointerPosition;
-        static GameObject forcedTarget;
 
 #pragma warning disable CA2255 // the stand-in clears its UI state on EngineLoop.Reset
         [ModuleInitializer]
@@ -22,7 +21,7 @@ namespace UnityEngine.EventSystems
 
         static void Reset()
         {
-            buttons.Clear(); held.Clear(); pointerPosition = Vector2.zero; forcedTarget = null;
+            buttons.Clear(); held.Clear(); pointerPosition = Vector2.zero;
             EventSystem.ResetAll();
             Selectable.ResetAll();
             BaseRaycaster.all.Clear();
@@ -71,12 +70,6 @@ namespace UnityEngine.EventSystems
 
         static RaycastResult CurrentRaycast(Vector2 pos)
         {
-            if (forcedTarget != null)
-            {
-                var canvas = forcedTarget.GetComponentInParent<Canvas>();
-                BaseRaycaster module = canvas != null ? canvas.GetComponent<BaseRaycaster>() : null;
-                return new RaycastResult { gameObject = forcedTarget, module = module, screenPosition = pos, worldPosition = forcedTarget.transform.position };
-            }
             var hits = RaycastAll(pos);
             return hits.Count > 0 ? hits[0] : default;
         }
@@ -234,13 +227,9 @@ namespace UnityEngine.EventSystems
             PointerUp(screenPosition, button);
         }
 
-        /// <summary>Clicks on the object itself, at its centre, as if the raycast hit it (no object above can block it).</summary>
+        /// <summary>Clicks at the centre of the object, as a player clicks where it shows: whatever the raycast hits there gets it.</summary>
         public static void Click(GameObject target, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            forcedTarget = target;
-            try { Click(ScreenCenter(target), button); }
-            finally { forcedTarget = null; }
-        }
+            => Click(ScreenCenter(target), button);
 
         /// <summary>Presses at one point, moves in steps to the other and releases there (raycasting on the way).</summary>
         public static void Drag(Vector2 from, Vector2 to, int steps = 5, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
@@ -250,21 +239,9 @@ namespace UnityEngine.EventSystems
             PointerUp(to, button);
         }
 
-        /// <summary>Drags from one object's centre to another's: the first is pressed, the second gets the drop.</summary>
+        /// <summary>Drags from one object's centre to another's.</summary>
         public static void Drag(GameObject from, GameObject to, int steps = 5, PointerEventData.InputButton button = PointerEventData.InputButton.Left)
-        {
-            Vector2 a = ScreenCenter(from), b = ScreenCenter(to);
-            forcedTarget = from;
-            try
-            {
-                PointerDown(a, button);
-                for (int i = 1; i < steps; i++) PointerMove(Vector2.Lerp(a, b, i / (float)steps));
-                forcedTarget = to;
-                PointerMove(b);
-                PointerUp(b, button);
-            }
-            finally { forcedTarget = null; }
-        }
+            => Drag(ScreenCenter(from), ScreenCenter(to), steps, button);
 
         // ---------------- navigation ----------------
         /// <summary>Submit on the selected object (a Button clicks). Tells whether it had a submit handler.</summary>
