@@ -62,6 +62,18 @@ namespace Game.Tests
         public static UI_WeaponModSlot ModSlot(int weapon, int index) => UnityEngine.Object.FindObjectsOfType<UI_WeaponModSlot>().First(x => x.parentWeaponUI.number == weapon && x.slotIndex == index);
         public static PauseWeaponModOne ModIcon(WeaponModSO m) => UnityEngine.Object.FindObjectsOfType<PauseWeaponModOne>().First(i => i.GetModData() == m);
 
+        /// <summary>The trigger pulled again (up to five times) until a shot has the effect: the shotgun's pellets fan out with a
+        /// random turn, so a far enemy is not hit by every pull.</summary>
+        public static void ShootUntil(Func<bool> seen, string what)
+        {
+            for (int i = 0; i < 5 && !seen(); i++)
+            {
+                HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+                EngineLoop.RunUntil(seen, 0.7f);
+            }
+            Assert.True(seen(), what);
+        }
+
         /// <summary>A mod put on the ground for sale (as shops and chests put it: given its mod at once) and bought with E.</summary>
         public static void BuyMod(Basic_CharactorController hero, WeaponModSO mod)
         {
@@ -257,7 +269,8 @@ namespace Game.Tests
             Assert.Equal(ammo - 2, shotgun.Dofire.ammoRoomNow);
 
             // drill: a pellet that hits stays in the enemy (off the map) and bites it again every 0.25 s
-            GameHost.RunUntil(() => enemy.healthReal < 2000, 1f, "a pellet to hit");
+            EngineLoop.RunUntil(() => enemy.healthReal < 2000, 1f);
+            ItemPlayer.ShootUntil(() => enemy.healthReal < 2000, "a pellet to hit");
             Assert.Contains(ItemPlayer.Map.bullets.GetComponentsInChildren<Bullet_Basic>(), b => b.transform.position.x == -999f);
             int hp = enemy.healthReal;
             GameHost.Run(0.6f);
@@ -349,11 +362,9 @@ namespace Game.Tests
 
             // on a hit: split shots that spare the enemy hit, a gravity shot at the hit point with the action's damage
             Install("Mod_AssassinAmmo");
-            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
-            GameHost.RunUntil(() => Spawned(b => b.ignoreTargetOnce == enemy.gameObject && b.isChildBullet), 1f, "a split shot");
+            ItemPlayer.ShootUntil(() => Spawned(b => b.ignoreTargetOnce == enemy.gameObject && b.isChildBullet), "a split shot");
             var gravity = Install("Mod_GravitySuppression").effectGroups.SelectMany(g => g.actions).Single(a => a.type == ModActionType.CustomLogic);
-            HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
-            GameHost.RunUntil(() => Spawned(b => b.Damage == (int)gravity.value && b.scale == 0.5f && b.isChildBullet), 1f, "a gravity shot");
+            ItemPlayer.ShootUntil(() => Spawned(b => b.Damage == (int)gravity.value && b.scale == 0.5f && b.isChildBullet), "a gravity shot");
 
             // with the twin barrel, homing chip and drill of the test above, every Mod_ logic of the game
             var logics = typeof(IWeaponModLogic).Assembly.GetTypes().Where(t => t.Name.StartsWith("Mod_")).Select(t => t.Name);
