@@ -376,6 +376,7 @@ namespace Play
             g.winTitle = Label(go, "WinTitle", "Victory").gameObject;
             g.firstSelect = ButtonOn(go, "RestartButton", () => Gpc.Restart()).gameObject;
             ButtonOn(go, "MenuButton", () => Gpc.InGameToMenu());
+            MenuParts.Stack(go);
             go.SetActive(false);
         }
 

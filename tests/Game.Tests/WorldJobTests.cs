@@ -426,7 +426,7 @@ namespace Game.Tests
             var ev = gpc.inGameEvents;
             map.hero1Scr.healthReal = 0;
             GameHost.RunUntil(() => ev.isGameOver && ev.GameOverMenu.activeSelf, 5, "the game-over screen");
-            gpc.InGameToMenu();
+            UnityEngine.EventSystems.UIInput.Click(ev.GameOverMenu.transform.Find("MenuButton").gameObject);
             GameHost.RunUntil(() => gpc.state == 0 && !gpc.inGameRoot.activeSelf && gpc.outGameRoot.activeSelf, 3, "the menu");
             Assert.Empty(map.enemyPutter.inGameEnemy);
             Assert.Equal(-1, cm.currentChapter);
