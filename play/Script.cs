@@ -177,11 +177,12 @@ namespace Play
                     break;
                 case "type":
                     var text = string.Join(" ", w.Skip(1));
+                    float start = Time.realtimeSinceStartup;        // now, as hold counts: a repeat or a walk may have made the step late
                     for (int i = 0; i < text.Length; i++)
                     {
                         var k = ParseKey(text[i] == ' ' ? "Space" : char.IsDigit(text[i]) ? "Digit" + text[i] : text[i].ToString());
-                        pending.Add((step.time + i * 0.1f, () => InputTestDriver.Press(k)));
-                        pending.Add((step.time + i * 0.1f + 0.05f, () => InputTestDriver.Release(k)));
+                        pending.Add((start + i * 0.1f, () => InputTestDriver.Press(k)));
+                        pending.Add((start + i * 0.1f + 0.05f, () => InputTestDriver.Release(k)));
                     }
                     break;
                 case "mouse": InputTestDriver.MoveMouse(new Vector2(F(w[1]), F(w[2]))); break;
