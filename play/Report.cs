@@ -1,5 +1,5 @@
 // The start's screen: nothing is drawn, so it prints what a player would see — the texts on the
-// active canvases, the menus shown, and the units of a run (name, position, HP, ammo) — and the
+// active canvases (not those a faded-out canvas group hides), the menus shown, and the units of a run (name, position, HP, ammo) — and the
 // game's own log where the game has it on.
 using System.Linq;
 using System.Text;
@@ -15,8 +15,8 @@ namespace Play
         {
             var sb = new StringBuilder();
             sb.AppendLine($"=== t={Time.realtimeSinceStartup:0.0}s {title} | progress {InGameData.nowProgress} | state {(GlobalSettings.GamePlaySettings.gameProgressScr != null ? GlobalSettings.GamePlaySettings.gameProgressScr.state : -1)}");
-            var texts = Object.FindObjectsOfType<Text>().Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}")
-                .Concat(Object.FindObjectsOfType<TMP_Text>().Where(t => t.enabled && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}"))
+            var texts = Object.FindObjectsOfType<Text>().Where(t => t.enabled && Seen(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}")
+                .Concat(Object.FindObjectsOfType<TMP_Text>().Where(t => t.enabled && Seen(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}"))
                 .Distinct().Take(40).ToList();
             if (texts.Count > 0) sb.AppendLine("  texts: " + string.Join(" | ", texts));
             if (GUI.drawn.Count > 0) sb.AppendLine("  GUI: " + string.Join(" | ", GUI.drawn.Select(Clean)));
@@ -36,6 +36,13 @@ namespace Play
                 sb.AppendLine($"  unit {u.name} team {u.team} at ({p.x:0.0},{p.y:0.0}) HP {u.healthReal}/{u.healthMax}{ammo}");
             }
             return sb.ToString();
+        }
+
+        internal static bool Seen(Component c)
+        {
+            for (var t = c.transform; t != null; t = t.parent)
+                if (t.GetComponent<CanvasGroup>() is CanvasGroup g && g.alpha <= 0f) return false;
+            return true;
         }
 
         static string Clean(string s) => s.Replace("\n", " ").Length > 60 ? s.Replace("\n", " ").Substring(0, 60) + "…" : s.Replace("\n", " ");

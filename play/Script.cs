@@ -1,6 +1,7 @@
 // The start's player: a script of timed inputs, fed to the stand-in's input devices and UI as a
 // player's hands would. One command a line: "<seconds> <command> [args]", '#' starts a comment.
-//   press|release|tap <Key>            a keyboard key (Key names: Space, W, Escape, Enter, Digit1...)
+//   press|release|tap <Key>            a keyboard key (Key names: Space, W, Escape, Enter, Digit1...); tap
+//                                      releases it 0.05 s later, as a finger does
 //   hold <Key> <seconds>               press now, release after the seconds
 //   type <text>                        types the text (letters, digits, spaces), a key every 0.1 s
 //   mouse <x> <y>                      move the mouse to a screen point
@@ -8,6 +9,8 @@
 //   button <left|right|middle> [up]    press (or release) a mouse button
 //   pad <control> [value]              gamepad button/trigger press (value 0 releases)
 //   click <object name>                a UI click on the active object of that name
+//   drag <object name> <object name|dx dy>  a UI drag with the mouse from the object's centre to the
+//                                      other's (or by dx dy screen pixels)
 //   select <object name>               the EventSystem selects it
 //   submit | cancel                    UI submit / cancel on the selected object
 //   show                               prints what the player sees
@@ -87,8 +90,8 @@ namespace Play
         {
             "foe" => Foe() != null,
             "nofoe" => Foe() == null,
-            "text" => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.enabled ? t.text : "")
-                .Concat(UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.enabled ? t.text : "")).Any(t => t != null && t.Contains(string.Join(" ", c.Skip(1)))),
+            "text" => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.enabled && Report.Seen(t) ? t.text : "")
+                .Concat(UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.enabled && Report.Seen(t) ? t.text : "")).Any(t => t != null && t.Contains(string.Join(" ", c.Skip(1)))),
             _ => throw new FormatException("unknown condition: " + c[0]),
         };
 
@@ -169,11 +172,11 @@ namespace Play
             {
                 case "press": InputTestDriver.Press(ParseKey(arg)); break;
                 case "release": InputTestDriver.Release(ParseKey(arg)); break;
-                case "tap": InputTestDriver.Tap(ParseKey(arg)); break;
+                case "tap":
                 case "hold":
                     var key = ParseKey(arg);
                     InputTestDriver.Press(key);
-                    pending.Add((Time.realtimeSinceStartup + float.Parse(w[2], CultureInfo.InvariantCulture), () => InputTestDriver.Release(key)));
+                    pending.Add((Time.realtimeSinceStartup + (w[0] == "tap" ? 0.05f : F(w[2])), () => InputTestDriver.Release(key)));
                     break;
                 case "type":
                     var text = string.Join(" ", w.Skip(1));
@@ -201,6 +204,10 @@ namespace Play
                     if (foe != null) InputTestDriver.MoveMouse(GlobalSettings.GamePlaySettings.camera.WorldToScreenPoint(foe.transform.position));
                     break;
                 case "click": UIInput.Click(FindActive(arg)); break;
+                case "drag":
+                    var from = UIInput.ScreenCenter(FindActive(arg));
+                    UIInput.Drag(from, w.Length > 3 ? from + new Vector2(F(w[2]), F(w[3])) : UIInput.ScreenCenter(FindActive(w[2])));
+                    break;
                 case "select": EventSystem.current.SetSelectedGameObject(FindActive(arg)); break;
                 case "submit": UIInput.Submit(); break;
                 case "cancel": UIInput.Cancel(); break;
