@@ -7,7 +7,8 @@
 //   mouse <x> <y>                      move the mouse to a screen point
 //   aim                                move the mouse onto the nearest enemy of the first hero
 //   button <left|right|middle> [up]    press (or release) a mouse button
-//   pad <control> [value]              gamepad button/trigger press (value 0 releases)
+//   pad <control> [value]              gamepad button/trigger press (value 0 releases); a stick's or the
+//                                      dpad's direction as leftStick.down, dpad.right
 //   click <object name>                a UI click on the active object of that name
 //   drag <object name> <object name|dx dy>  a UI drag with the mouse from the object's centre to the
 //                                      other's (or by dx dy screen pixels)
@@ -195,7 +196,9 @@ namespace Play
                     break;
                 case "pad":
                     var pad = Gamepad.current ?? InputTestDriver.AddGamepad();
-                    var control = pad.GetType().GetProperty(arg)?.GetValue(pad) as UnityEngine.InputSystem.Controls.ButtonControl;
+                    object part = pad;                              // buttonSouth, dpad.right, leftStick.down ...
+                    foreach (var name in arg.Split('.')) part = part?.GetType().GetProperty(name)?.GetValue(part);
+                    var control = part as UnityEngine.InputSystem.Controls.ButtonControl;
                     float v = w.Length > 2 ? F(w[2]) : 1f;
                     if (control != null) { if (v > 0) InputTestDriver.Press(control); else InputTestDriver.Release(control); }
                     break;
