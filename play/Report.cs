@@ -1,6 +1,7 @@
 // The start's screen: nothing is drawn, so it prints what a player would see — the texts on the
-// active canvases (not those a faded-out canvas group hides), the menus shown, and the units of a run (name, position, HP, ammo) — and the
-// game's own log where the game has it on.
+// active canvases (not those a faded-out canvas group hides), the menus shown, and the units of a
+// run (name, position, HP, ammo) — and the game's own log where the game has it on.
+using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using UnityEngine;
@@ -15,9 +16,7 @@ namespace Play
         {
             var sb = new StringBuilder();
             sb.AppendLine($"=== t={Time.realtimeSinceStartup:0.0}s {title} | progress {InGameData.nowProgress} | state {(GlobalSettings.GamePlaySettings.gameProgressScr != null ? GlobalSettings.GamePlaySettings.gameProgressScr.state : -1)}");
-            var texts = Object.FindObjectsOfType<Text>().Where(t => t.enabled && Seen(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}")
-                .Concat(Object.FindObjectsOfType<TMP_Text>().Where(t => t.enabled && Seen(t) && !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}"))
-                .Distinct().Take(40).ToList();
+            var texts = Texts().Where(t => !string.IsNullOrWhiteSpace(t.text)).Select(t => $"{t.name}: {Clean(t.text)}").Distinct().Take(40).ToList();
             if (texts.Count > 0) sb.AppendLine("  texts: " + string.Join(" | ", texts));
             if (GUI.drawn.Count > 0) sb.AppendLine("  GUI: " + string.Join(" | ", GUI.drawn.Select(Clean)));
             var menus = Object.FindObjectsOfType<MenuAnimaController>()
@@ -38,7 +37,12 @@ namespace Play
             return sb.ToString();
         }
 
-        internal static bool Seen(Component c)
+        /// <summary>The texts a player sees: enabled, and under no faded-out canvas group.</summary>
+        internal static IEnumerable<(string name, string text)> Texts() =>
+            Object.FindObjectsOfType<Text>().Where(t => t.enabled && Seen(t)).Select(t => (t.name, t.text))
+                .Concat(Object.FindObjectsOfType<TMP_Text>().Where(t => t.enabled && Seen(t)).Select(t => (t.name, t.text)));
+
+        static bool Seen(Component c)
         {
             for (var t = c.transform; t != null; t = t.parent)
                 if (t.GetComponent<CanvasGroup>() is CanvasGroup g && g.alpha <= 0f) return false;

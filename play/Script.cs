@@ -91,8 +91,7 @@ namespace Play
         {
             "foe" => Foe() != null,
             "nofoe" => Foe() == null,
-            "text" => UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.enabled && Report.Seen(t) ? t.text : "")
-                .Concat(UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.enabled && Report.Seen(t) ? t.text : "")).Any(t => t != null && t.Contains(string.Join(" ", c.Skip(1)))),
+            "text" => Report.Texts().Any(t => t.text != null && t.text.Contains(string.Join(" ", c.Skip(1)))),
             _ => throw new FormatException("unknown condition: " + c[0]),
         };
 
