@@ -41,10 +41,7 @@ namespace Game.Tests
             var getter = hero.GetComponent<Item_Getter>();
             bool shown = EngineLoop.RunUntil(() => getter.item == obj && getter.promptTextFather.gameObject.activeSelf, 3);
             Assert.True(shown, $"the prompt of {obj.name} (seen: {getter.item?.name}, hero unoperable {hero.unoperable}, paused {hero.isPause})");
-            InputTestDriver.Press(Key.E);
-            GameHost.Run(0.05f);
-            InputTestDriver.Release(Key.E);
-            GameHost.Run(0.05f);
+            InGamePlay.Tap(Key.E);
         }
 
         /// <summary>The hero steps through the map's portal with E; waits for the next map.</summary>
