@@ -77,7 +77,7 @@ namespace Game.Tests
 
         /// <summary>Holds a mouse button (left: fire, right: Skill1) for the seconds given.</summary>
         public static void Hold(UnityEngine.InputSystem.Controls.ButtonControl b, float seconds) { InputTestDriver.Press(b); GameHost.Run(seconds); InputTestDriver.Release(b); GameHost.Run(0.05f); }
-        public static void Press(Key key) { InputTestDriver.Press(key); GameHost.Run(0.05f); InputTestDriver.Release(key); GameHost.Run(0.05f); }
+        public static void Press(Key key) => InGamePlay.Tap(key);
         public static UnityEngine.InputSystem.Controls.ButtonControl Fire => Mouse.current.leftButton;
         public static UnityEngine.InputSystem.Controls.ButtonControl Skill1 => Mouse.current.rightButton;
     }

@@ -267,7 +267,6 @@ namespace UnityEngine.InputSystem
                         float neg = PartValue("negative", out c1), pos = PartValue("positive", out c2);
                         float min = Param("minValue", -1f), max = Param("maxValue", 1f);
                         int wins = (int)Param("whichSideWins", 0);
-                        float pp = InputSystem.DefaultButtonPressPoint;
                         bool n = Mathf.Abs(neg) > 0f, p = Mathf.Abs(pos) > 0f;
                         float mid = (min + max) / 2f;
                         float value;
