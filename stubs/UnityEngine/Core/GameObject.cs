@@ -39,7 +39,6 @@ namespace UnityEngine
         public bool CompareTag(string tag) => tagValue == tag;
         public bool activeSelf => selfActive;
         public bool activeInHierarchy => !destroyed && selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
         public Scene scene => sceneValue;
 
         public void SetActive(bool value)
@@ -205,7 +204,7 @@ namespace UnityEngine
         // ---------------- clone / destroy ----------------
         internal static GameObject CloneHierarchy(GameObject src, Dictionary<Object, Object> map)
         {
-            var g = new GameObject(true) { name = src.name, selfActive = src.selfActive, layerValue = src.layerValue, tagValue = src.tagValue, isStatic = src.isStatic };
+            var g = new GameObject(true) { name = src.name, selfActive = src.selfActive, layerValue = src.layerValue, tagValue = src.tagValue };
             g.sceneValue = SceneManager.GetActiveScene();
             g.selfActive = src.selfActive;
             map[src] = g;

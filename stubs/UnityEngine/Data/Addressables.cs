@@ -96,7 +96,7 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<IList<IResourceLocation>> LoadResourceLocationsAsync(object key, Type type = null)
         {
             var found = Matching(key).Where(e => type == null || type.IsInstanceOfType(e.asset))
-                .Select(e => (IResourceLocation)new ResourceLocation { PrimaryKey = e.address, InternalId = e.address, ResourceType = e.asset.GetType() })
+                .Select(e => (IResourceLocation)new ResourceLocation())
                 .ToList();
             return Start<IList<IResourceLocation>>($"LoadResourceLocations({key})", op => found);
         }

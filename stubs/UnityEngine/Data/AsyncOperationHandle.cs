@@ -172,15 +172,12 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
 namespace UnityEngine.ResourceManagement.ResourceLocations
 {
-    /// <summary>Where an asset of the registry is found: its address and type.</summary>
+    /// <summary>A place of an asset of the registry; the game only counts them.</summary>
     public interface IResourceLocation
     {
     }
 
     internal sealed class ResourceLocation : IResourceLocation
     {
-        public string PrimaryKey { get; internal set; }
-        public string InternalId { get; internal set; }
-        public Type ResourceType { get; internal set; }
     }
 }

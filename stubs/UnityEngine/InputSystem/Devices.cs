@@ -223,10 +223,6 @@ namespace UnityEngine.InputSystem
         public StickControl leftStick { get; }
         public StickControl rightStick { get; }
         public DpadControl dpad { get; }
-        public ButtonControl aButton => buttonSouth;
-        public ButtonControl bButton => buttonEast;
-        public ButtonControl xButton => buttonWest;
-        public ButtonControl yButton => buttonNorth;
 
         internal float m_LowMotor, m_HighMotor;
 

@@ -12,9 +12,7 @@ namespace UnityEngine.InputSystem.Users
 {
     public enum InputUserChange
     {
-        Added, Removed, DevicePaired, DeviceUnpaired, DeviceLost, DeviceRegained,
-        AccountChanged, AccountNameChanged, AccountSelectionInProgress, AccountSelectionCanceled, AccountSelectionComplete,
-        ControlSchemeChanged, ControlsChanged
+        Added, Removed, DevicePaired, DeviceUnpaired, ControlSchemeChanged, ControlsChanged
     }
 
     [Flags]
@@ -35,7 +33,7 @@ namespace UnityEngine.InputSystem.Users
 
         static readonly List<UserData> s_Users = new List<UserData>();
         static uint s_NextId = 1;
-        /// <summary>PlayerInput's own listener; kept when onChange is cleared.</summary>
+        /// <summary>PlayerInput's own listener to the users' changes.</summary>
         internal static Action<InputUser, InputUserChange, InputDevice> s_PlayerInputHook;
 
         readonly uint m_Id;
@@ -47,16 +45,12 @@ namespace UnityEngine.InputSystem.Users
         public int index { get { uint id = m_Id; return s_Users.FindIndex(u => u.id == id); } }
         public ReadOnlyArray<InputDevice> pairedDevices => new ReadOnlyArray<InputDevice>(Data?.devices.ToArray() ?? new InputDevice[0]);
         public InputControlScheme? controlScheme => Data?.scheme;
-        public static event Action<InputUser, InputUserChange, InputDevice> onChange;
         public static event Action<InputControl, InputEventPtr> onUnpairedDeviceUsed;
         public static int listenForUnpairedDeviceActivity { get; set; }
 
         static void Notify(InputUser user, InputUserChange change, InputDevice device)
         {
             s_PlayerInputHook?.Invoke(user, change, device);
-            if (onChange == null) return;
-            foreach (Action<InputUser, InputUserChange, InputDevice> h in onChange.GetInvocationList())
-                try { h(user, change, device); } catch (Exception e) { EngineLoop.ReportException(e); }
         }
 
         public static InputUser CreateUserWithoutPairedDevices()
@@ -161,7 +155,6 @@ namespace UnityEngine.InputSystem.Users
         {
             s_Users.Clear();
             s_NextId = 1;
-            onChange = null;
             onUnpairedDeviceUsed = null;
             listenForUnpairedDeviceActivity = 0;
         }

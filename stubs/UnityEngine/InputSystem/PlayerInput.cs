@@ -18,8 +18,6 @@ namespace UnityEngine.InputSystem
 
     public class PlayerInput : MonoBehaviour
     {
-        public const string DeviceLostMessage = "OnDeviceLost";
-        public const string DeviceRegainedMessage = "OnDeviceRegained";
         public const string ControlsChangedMessage = "OnControlsChanged";
 
         [SerializeField] InputActionAsset m_Actions;
@@ -38,8 +36,6 @@ namespace UnityEngine.InputSystem
 
         public event Action<InputAction.CallbackContext> onActionTriggered;
         public event Action<PlayerInput> onControlsChanged;
-        public event Action<PlayerInput> onDeviceLost;
-        public event Action<PlayerInput> onDeviceRegained;
 
         static PlayerInput() { InputUser.s_PlayerInputHook += OnUserChange; }
 
@@ -239,8 +235,6 @@ namespace UnityEngine.InputSystem
             {
                 if (p.m_InputUser != user) continue;
                 if (change == InputUserChange.ControlsChanged) p.Notify(ControlsChangedMessage, p.onControlsChanged);
-                else if (change == InputUserChange.DeviceLost) p.Notify(DeviceLostMessage, p.onDeviceLost);
-                else if (change == InputUserChange.DeviceRegained) p.Notify(DeviceRegainedMessage, p.onDeviceRegained);
             }
         }
 

@@ -30,10 +30,6 @@ namespace UnityEngine.SceneManagement
         internal static readonly List<int> loaded = new List<int>();
         static int active;
 
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
-
         /// <summary>The start registers each scene of the build in order, with the code that builds it.</summary>
         public static void RegisterScene(string name, Action build)
         {
@@ -57,18 +53,14 @@ namespace UnityEngine.SceneManagement
             if (mode == LoadSceneMode.Single)
             {
                 foreach (var g in GameObject.All.Where(g => g.transform.parent == null && !g.dontDestroy).ToArray()) Object.Destroy(g);
-                foreach (var h in loaded.ToArray()) sceneUnloaded?.Invoke(new Scene { handle = h });
                 loaded.Clear();
             }
-            int previous = active;
             if (!loaded.Contains(handle)) loaded.Add(handle);
             if (mode == LoadSceneMode.Single) active = handle;
             int keep = active; active = handle;
             buildScenes[handle - 1].build?.Invoke();
             active = keep;
             Time.LevelLoaded();
-            sceneLoaded?.Invoke(new Scene { handle = handle }, mode);
-            if (previous != active) activeSceneChanged?.Invoke(new Scene { handle = previous }, GetActiveScene());
         }
 
         static void Unload(Scene scene)
@@ -77,7 +69,6 @@ namespace UnityEngine.SceneManagement
             foreach (var g in scene.GetRootGameObjects()) Object.Destroy(g);
             loaded.Remove(scene.handle);
             if (active == scene.handle) active = loaded.FirstOrDefault();
-            sceneUnloaded?.Invoke(scene);
         }
     }
 }

@@ -132,8 +132,6 @@ namespace UnityEngine.EventSystems
                 chosen?.ActivateModule();
             }
             if (m_CurrentInputModule != null) m_CurrentInputModule.Process();
-            else if (m_CurrentSelected != null)
-                ExecuteEvents.Execute(m_CurrentSelected, new BaseEventData(this), ExecuteEvents.updateSelectedHandler);
         }
     }
 

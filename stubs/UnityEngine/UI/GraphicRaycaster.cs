@@ -77,13 +77,10 @@ namespace UnityEngine.UI
                     module = this,
                     distance = 0f,
                     screenPosition = pos,
-                    displayIndex = 0,
                     index = resultAppendList.Count,
                     depth = depth,
                     sortingLayer = cv.sortingLayerID,
                     sortingOrder = cv.sortingOrder,
-                    worldPosition = g.transform.position,
-                    worldNormal = -(g.transform.rotation * Vector3.forward),
                 });
             }
         }

@@ -33,7 +33,7 @@ namespace UnityEngine.EventSystems
         {
             if (!buttons.TryGetValue(button, out var d) || d.eventSystem != es)
             {
-                d = new PointerEventData(es) { button = button, pointerId = -1 - (int)button, position = pointerPosition };
+                d = new PointerEventData(es) { button = button, position = pointerPosition };
                 buttons[button] = d;
             }
             return d;
@@ -147,7 +147,6 @@ namespace UnityEngine.EventSystems
                     ExecuteEvents.Execute(data.pointerPress, data, ExecuteEvents.pointerUpHandler);
                     data.eligibleForClick = false;
                     data.pointerPress = null;
-                    data.rawPointerPress = null;
                 }
                 ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.dragHandler);
             }
@@ -181,7 +180,6 @@ namespace UnityEngine.EventSystems
             data.clickTime = time;
 
             data.pointerPress = newPressed;
-            data.rawPointerPress = currentOverGo;
             data.pointerClick = newClick;
             data.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(currentOverGo);
             if (data.pointerDrag != null) ExecuteEvents.Execute(data.pointerDrag, data, ExecuteEvents.initializePotentialDrag);
@@ -204,7 +202,6 @@ namespace UnityEngine.EventSystems
 
             data.eligibleForClick = false;
             data.pointerPress = null;
-            data.rawPointerPress = null;
             data.pointerClick = null;
 
             if (data.pointerDrag != null && data.dragging)
