@@ -108,7 +108,7 @@ namespace Play
             w.multibullets = bullets;
             w.bulletDamage = damage;
             w.damageType = DamageType.Firearm;
-            w.strkRt = 0.05f;
+            w.strkRt = 5f;
             w.strkAmt = 1.5f;
             w.fireValue = 1f;
             w.enemyPretect = 0.1f;
