@@ -68,12 +68,15 @@ namespace Play
             fire.SetActive(false);
 
             var mainGo = UI(menuGo, "MainMenu", typeof(CanvasGroup), typeof(HomeUIManager), typeof(CommunityLinks), typeof(SteamStoreOpener));
-            var heroGo = UI(menuGo, "HeroSelect", typeof(CanvasGroup), typeof(HeroChooseManager));
+            // Hero select is shown by its menu's clips, which set the screen active only while it is in (so its
+            // scripts' OnEnable and OnDisable run as it opens and closes).
+            var heroMenuGo = UI(menuGo, "HeroSelectMenu", typeof(CanvasGroup));
+            var heroGo = UI(heroMenuGo, "HeroSelect", typeof(HeroChooseManager));
             var optionGo = UI(menuGo, "OptionUI", typeof(CanvasGroup), typeof(OptionManager));
             optionGo.SetActive(false);
             OptionUI = optionGo;
             var mainGroup = mainGo.GetComponent<CanvasGroup>();
-            var heroGroup = heroGo.GetComponent<CanvasGroup>();
+            var heroGroup = heroMenuGo.GetComponent<CanvasGroup>();
             mainGroup.interactable = heroGroup.interactable = false;
 
             MainMenuPage(gpc, mainGo, optionGo);
@@ -82,7 +85,7 @@ namespace Play
             mainGo.transform.Find("OptionsButton").gameObject.AddComponent<UIButtonMenuSwitcher>().firstButton = optionFirst;
             HeroSelect(gpc, heroGo);
             SceneBuilder.MainMenu = Menu(mainGo, mainGo.transform.Find("StartButton").gameObject, mainGroup, heroGroup);
-            HeroSelectMenu = Menu(heroGo, HeroSlots[0].gameObject, heroGroup, mainGroup);
+            HeroSelectMenu = Menu(heroMenuGo, HeroSlots[0].gameObject, heroGroup, mainGroup, heroGo);
             foreach (var s in HeroSlots) s.myMenuAnimaController = HeroSelectMenu;
             heroGo.GetComponent<HeroChooseManager>().heroMainUI = HeroSelectMenu;
             gpc.mainMenuRoot = mainGo;
@@ -560,8 +563,9 @@ namespace Play
 
         // ---------------- helpers ----------------
         /// <summary>A menu animated in and out: idle out of sight by default; the in clips end by selecting its
-        /// first button, the out clip by going idle (animation events).</summary>
-        static MenuAnimaController Menu(GameObject go, GameObject firstButton, CanvasGroup group, CanvasGroup anti)
+        /// first button, the out clip by going idle (animation events). A screen (a child of go) is active from the in
+        /// clips to the end of the out clip (curves).</summary>
+        static MenuAnimaController Menu(GameObject go, GameObject firstButton, CanvasGroup group, CanvasGroup anti, GameObject screen = null)
         {
             var m = go.AddComponent<MenuAnimaController>();
             string n = go.name;
@@ -576,6 +580,9 @@ namespace Play
                 m.inClip.WithEvent(0.3f, "SetFirstButton");
                 m.quickInClip.WithEvent(0.1f, "SetFirstButton");
             }
+            if (screen != null)
+                foreach (var c in new[] { m.outIdleClip, m.inClip, m.quickInClip, m.outClip, m.freshClip })
+                    c.SetCurve(screen.name, typeof(GameObject), "m_IsActive", new AnimationCurve(new Keyframe(0f, c == m.outIdleClip ? 0f : 1f)));
             m.myCanvasGroup = group;
             m.antiCanvasGroup = anti;
             m.animator = AnimatorWith(go, m.outIdleClip, m.inClip, m.quickInClip, m.outClip, m.freshClip);

@@ -148,15 +148,18 @@ namespace Game.Tests
             var heroName = SceneBuilder.HeroSlots[0].NameText;
             var title = Script.FindActive("TitleLogo").GetComponent<Image>();
             Assert.Equal(("开始", "徘徊者", "Title_简体中文"), (start.text, heroName.text, title.sprite.name));
-            Assert.Equal("按右Shift加入玩家2", Script.FindActive("P2JoinText").GetComponent<Text>().text);
 
             MenuPlayer.ToMenu();
+            MenuPlayer.Click("StartButton");
+            Assert.Equal("按右Shift加入玩家2", Script.FindActive("P2JoinText").GetComponent<Text>().text);
+            MenuPlayer.Tap(Key.Escape);
             MenuPlayer.OpenOptions("Display");
             MenuPlayer.Pick("LanguageDropdown", 2);
-            Assert.Equal(("Start", "Wanderer", "Title_English"), (start.text, heroName.text, title.sprite.name));
+            Assert.Equal(("Start", "Title_English"), (start.text, title.sprite.name));
             MenuPlayer.Tap(Key.Escape);
             MenuPlayer.Tap(Key.Escape);
-            MenuPlayer.Click("StartButton");
+            MenuPlayer.Click("StartButton");            // hero select shows its names in the new language as it opens
+            Assert.Equal("Wanderer", heroName.text);
             MenuPlayer.Tap(Key.RightShift);
             Assert.Contains("Press R-Shift to remove Player 2", Script.FindActive("P2JoinText").GetComponent<Text>().text);
         }
@@ -225,7 +228,9 @@ namespace Game.Tests
             MenuPlayer.Hold(pad.leftStick.down);
             Assert.Equal("OptionsButton", MenuPlayer.Selected);
             MenuPlayer.Hold(pad.leftStick.up);
-            MenuPlayer.Hold(pad.buttonSouth);
+            MenuPlayer.Tap(Key.RightShift);             // the keyboard now: hidden hero select neither joins player 2 nor takes the selection
+            Assert.Equal(("StartButton", true), (MenuPlayer.Selected, MenuPlayer.Gpc.isSinglePlayer));
+            MenuPlayer.Hold(Key.Enter);
             GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
             MenuPlayer.Tap(Key.RightShift);             // player 2 joins
             MenuPlayer.Hold(pad.buttonSouth);           // player 1 takes the first hero and goes on

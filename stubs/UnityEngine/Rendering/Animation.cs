@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Animator, AnimatorStateInfo, AnimationClip and RuntimeAnimatorController:
-// nothing is animated. A controller's states are its clips (state name = clip name, the first clip
+// nothing is drawn, and of a clip's curves only a GameObject's "m_IsActive" is applied (an object a
+// menu's clips show and hide). A controller's states are its clips (state name = clip name, the first clip
 // is the default state); an Animator knows its current state, which Play switches, and that
 // state's time, which the frame loop advances by dt * speed (unscaled dt for UnscaledTime).
 using System;
@@ -20,6 +21,27 @@ namespace UnityEngine
         public bool isLooping { get => m_Loop; set => m_Loop = value; }
 
         [SerializeField] List<AnimationEvent> m_Events = new List<AnimationEvent>();
+        [SerializeField] List<string> m_ActivePaths = new List<string>();
+        [SerializeField] List<AnimationCurve> m_ActiveCurves = new List<AnimationCurve>();
+
+        /// <summary>Only a GameObject's "m_IsActive" is kept: the object at relativePath is active while the curve is above 0.</summary>
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve)
+        {
+            if (type != typeof(GameObject) || propertyName != "m_IsActive") return;
+            m_ActivePaths.Add(relativePath);
+            m_ActiveCurves.Add(curve);
+        }
+
+        /// <summary>Writes the clip's m_IsActive curves at the state's time to the objects under root.</summary>
+        internal void Sample(Transform root, float time)
+        {
+            if (m_Loop && length > 0f) time %= length;
+            for (int i = 0; i < m_ActivePaths.Count; i++)
+            {
+                var t = root.Find(m_ActivePaths[i]);
+                if (t != null) t.gameObject.SetActive(m_ActiveCurves[i].Evaluate(time) > 0f);
+            }
+        }
         public void AddEvent(AnimationEvent evt) { m_Events.Add(evt); m_Events.Sort((a, b) => a.time.CompareTo(b.time)); }
 
         /// <summary>Sends the events whose time the state passed going from time a to time b.</summary>
@@ -162,7 +184,7 @@ namespace UnityEngine
             states = new AnimationClip[] { m_Controller != null ? m_Controller.DefaultState : null };
             times = new float[1];
         }
-        /// <summary>Advances the current state by deltaTime * speed.</summary>
+        /// <summary>Advances the current state by deltaTime * speed, sends the events passed, then writes the state's curves.</summary>
         public void Update(float deltaTime)
         {
             for (int i = 0; i < states.Length; i++)
@@ -172,6 +194,7 @@ namespace UnityEngine
                 float from = times[i];
                 times[i] += deltaTime * m_Speed;
                 clip.FireEvents(this, from, times[i]);
+                states[i]?.Sample(transform, times[i]);
             }
         }
 
