@@ -564,7 +564,7 @@ namespace Play
         // ---------------- helpers ----------------
         /// <summary>A menu animated in and out: idle out of sight by default; the in clips end by selecting its
         /// first button, the out clip by going idle (animation events). A screen (a child of go) is active from the in
-        /// clips to the end of the out clip (curves).</summary>
+        /// clips until shortly before the out clip ends (curves).</summary>
         static MenuAnimaController Menu(GameObject go, GameObject firstButton, CanvasGroup group, CanvasGroup anti, GameObject screen = null)
         {
             var m = go.AddComponent<MenuAnimaController>();
@@ -581,8 +581,12 @@ namespace Play
                 m.quickInClip.WithEvent(0.1f, "SetFirstButton");
             }
             if (screen != null)
-                foreach (var c in new[] { m.outIdleClip, m.inClip, m.quickInClip, m.outClip, m.freshClip })
-                    c.SetCurve(screen.name, typeof(GameObject), "m_IsActive", new AnimationCurve(new Keyframe(0f, c == m.outIdleClip ? 0f : 1f)));
+            {
+                void Shown(AnimationClip c, params Keyframe[] keys) => c.SetCurve(screen.name, typeof(GameObject), "m_IsActive", new AnimationCurve(keys));
+                foreach (var c in new[] { m.inClip, m.quickInClip, m.freshClip }) Shown(c, new Keyframe(0f, 1f));
+                Shown(m.outIdleClip, new Keyframe(0f, 0f));
+                Shown(m.outClip, new Keyframe(0f, 1f), new Keyframe(0.2f, 0f)); // gone before the other menu's in clip selects its first button
+            }
             m.myCanvasGroup = group;
             m.antiCanvasGroup = anti;
             m.animator = AnimatorWith(go, m.outIdleClip, m.inClip, m.quickInClip, m.outClip, m.freshClip);

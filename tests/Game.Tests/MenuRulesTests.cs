@@ -1,5 +1,6 @@
 // The rules and error paths the menu jobs rest on: save migration and bad saves, missing settings
-// and strings, rebinding cancel/reset and the player-2 page, the pity unlock.
+// and strings, rebinding cancel/reset and the player-2 page, leaving hero select with player 2
+// half joined, the pity unlock.
 using System.IO;
 using GlobalSettings;
 using Play;
@@ -75,6 +76,20 @@ namespace Game.Tests
             GameHost.Run(0.1f);
             Assert.Equal(before, Reload().keyboardText.text);
             Assert.False(PlayerPrefs.HasKey("inputRebinds"));
+        }
+
+        [Fact]
+        public void Leaving_hero_select_drops_a_half_joined_player_2_and_the_main_menu_keeps_the_selection()
+        {
+            MenuPlayer.BootWithSave(("beginner", 1));
+            MenuPlayer.ToMenu();
+            MenuPlayer.Hold(Key.Enter);
+            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.Tap(Key.RightShift);
+            Assert.False(MenuPlayer.Gpc.isSinglePlayer);
+            MenuPlayer.Tap(Key.Escape);
+            GameHost.Run(0.5f);
+            Assert.Equal((true, "StartButton"), (MenuPlayer.Gpc.isSinglePlayer, MenuPlayer.Selected));
         }
 
         [Fact]
