@@ -373,6 +373,7 @@ namespace Play
             c.healthMax = 60;
             c.healthReal = 60;
             c.slashOffSet = 2f;
+            c.bladeGiveRate = 1f;
             c.bossState = 1;
             c.UISprite = Placeholders.Sprite(name + "_UI");
             c.icon = Placeholders.Sprite(name + "_Icon");

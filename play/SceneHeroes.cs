@@ -581,7 +581,7 @@ namespace Play
             Buff<HealthBuff>("HealthBuff", "Heal", 0.1f, b => b.healthToRestore = 10);
             Buff<ArmorBuff>("ArmorBuff", "Armor", 0.1f, b => b.armorToRestore = 1);
             Buff<AddAmmoBuff>("AddAmmoBuff", "AddAmmo", 0.1f, b => { b.ammoRestore = 25; b.coinRestore = 1; });
-            Buff<BurningBuff>("BurningBuff", "Burn", 3f, b => { b.damagePerTick = 5; b.tickInterval = 1f; b.spreadRadius = 3f; b.targetLayerMask = alive; }, true);
+            Buff<BurningBuff>("BurningBuff", "BurningDeBuff", 3f, b => { b.damagePerTick = 5; b.tickInterval = 1f; b.spreadRadius = 3f; b.targetLayerMask = alive; }, true);
             var freeze = Buff<FreezeBuff>("FreezeBuff", "FreezeDebuff", 1.5f, b => { b.bossFreezeTime = 1f; b.heroFreezeTime = 0.5f; }, true);
             Buff<ValueBuff>("ValueBuff_FreezeLowSpeed", "FreezeLowSpeedBuff", 2f, b =>
             {
@@ -597,7 +597,7 @@ namespace Play
                 b.currentHealthDamagePercent = 0.1f; b.jumpsLeft = 3; b.damageDecay = 0.9f; b.spreadRadius = 12f; b.targetLayerMask = alive;
                 b.stackingBehavior = Basic_Buff.StackingBehavior.Independent;
             }, true);
-            Buff<NucDebuff>("NucDebuff", "Nuclear", 6f, b => { b.damagePerStack = 5; b.tickInterval = 2f; b.MaxStacks = 5; }, true);
+            Buff<NucDebuff>("NucDebuff", "NucDebuff", 6f, b => { b.damagePerStack = 5; b.tickInterval = 2f; b.MaxStacks = 5; }, true);
             Buff<Buff_FadingForce>("Buff_FadingForce", "Force", 0.25f, b => { b.allowedTargetState = Basic_Buff.TargetStateCondition.Both; b.startForceMagnitude = 20f; });
             Buff<ValueBuff>("ValueBuff_LevelUp", "LevelUp", 1.5f);
             Buff<ValueBuff>("ValueBuff_ChopSlow", "ChopSlow", 0.3f, b => b.Modifiers = new[] { Mod(StatType.SpeedRate, ModifierType.PercentMultiply, 0.6f) });

@@ -587,6 +587,7 @@ namespace Play
                 case "Weaponeer": Set(s, "addRate", new[] { 20f, 30f, 40f }); Set(s, "killCountMax", 3); break;
                 case "FlameExecution": Set(s, "pathFireDuration", new[] { 2f, 3f, 4f }); Set(s, "targetLayer", (LayerMask)LayerMask.GetMask("Alive")); break;
                 case "MagneticCircuit": Set(s, "itemLayer", (LayerMask)LayerMask.GetMask("Item")); break;
+                case "CorrosionBurst": Set(s, "corrosionBuffId", "NucDebuff"); break;
                 case "OpportunisticLoot": if (Gpc.burnBuff != null) Set(s, "targetBuffName", Gpc.burnBuff.name); break;
             }
         }

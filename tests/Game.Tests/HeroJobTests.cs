@@ -153,7 +153,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void J8_a_chop_hits_then_two_staggered_enemies_are_executed_in_one_chain_and_the_combo_counts_two()
+        public void J8_a_chop_hits_two_staggered_enemies_are_executed_in_one_chain_the_combo_counts_two_and_hits_fill_the_gauge()
         {
             var hero = HeroPlayer.StartRun();
             var a = HeroPlayer.Enemy(hero, 7f, hp: 30);
@@ -185,6 +185,23 @@ namespace Game.Tests
             Assert.Equal(2, GamePlaySettings.inGameEvents.slashs);
             Assert.Equal("2", slash.charScr.playerUIManager.slashComboUIMng.textShower._legacyText.text);
             Assert.False(slash.isSlash);
+
+            // each hit on an enemy gives the hero blade energy, until the gauge is full; a chop on the full gauge fires the full wave
+            var c = HeroPlayer.Enemy(hero, 7f, hp: 1000);
+            for (int i = 0; i < 10 && slash.slashEnergy < slash.slashEnergyMax; i++)
+            {
+                HeroPlayer.Aim(c.transform.position);
+                HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
+                GameHost.Run(0.2f);
+            }
+            Assert.Equal(slash.slashEnergyMax, slash.slashEnergy);
+            bool fullWave = false;
+            slash.onFullEnergyChopCreated += _ => fullWave = true;
+            int hp = c.healthReal;
+            HeroPlayer.Aim(c.transform.position);
+            HeroPlayer.Press(Key.Space);
+            GameHost.RunUntil(() => c.healthReal < hp, 1f, "the full chop to hit");
+            Assert.True(fullWave, "the full gauge's wave");
         }
 
         [Fact]
