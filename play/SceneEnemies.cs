@@ -572,16 +572,20 @@ namespace Play
             return d;
         }
 
-        /// <summary>A shot: the pooled emitter group the weapon spawns (BulletsCreate with one BulletCreate).</summary>
-        public static GameObject Launcher(string name, GameObject bullet) => Once("launcher:" + name, () =>
+        /// <summary>A shot: the pooled emitter group the weapon spawns (BulletsCreate with one BulletCreate, or several spread all round).</summary>
+        public static GameObject Launcher(string name, GameObject bullet, int around = 1) => Once("launcher:" + name, () =>
         {
             var go = WorldParts.Prefab(name, typeof(BulletsCreate), typeof(RecyclableObject));
             var group = go.GetComponent<BulletsCreate>();
             group.bullets = new List<GameObject>();
             group.bounceTime = -1;
-            var emitter = SceneBuilder.Child(go, "Emitter", typeof(BulletCreate)).GetComponent<BulletCreate>();
-            emitter.fatherScr = group;
-            emitter.bullet = bullet;
+            for (int i = 0; i < around; i++)
+            {
+                var emitter = SceneBuilder.Child(go, "Emitter", typeof(BulletCreate)).GetComponent<BulletCreate>();
+                emitter.transform.localRotation = Quaternion.Euler(0f, 0f, i * 360f / around);
+                emitter.fatherScr = group;
+                emitter.bullet = bullet;
+            }
             return go;
         });
 

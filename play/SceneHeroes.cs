@@ -511,7 +511,7 @@ namespace Play
         }
 
         /// <summary>The world's pooled bullet (WorldEnemies.Bullet) with a light push, a short pool time and the hero's damage type.</summary>
-        static GameObject Bullet(string name, float speed, float radius, float flyTime, DamageType type)
+        public static GameObject Bullet(string name, float speed, float radius, float flyTime, DamageType type)
         {
             var b = WorldEnemies.Bullet(name, speed, radius, flyTime).GetComponent<Bullet_Basic>();
             b.pushForce = 0.05f;

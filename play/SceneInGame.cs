@@ -615,13 +615,49 @@ namespace Play
             if (lf.Contains("dropweapon")) return Gpc.weaponPrefab;
             if (lf.StartsWith("ammo") || lf.StartsWith("health") || lf.StartsWith("shield") || lf.StartsWith("crystal") || lf.StartsWith("drop"))
                 return PerkDrop(name, lf.StartsWith("health") ? typeof(HeartPickup) : typeof(Ammo_Basic));
+            if (aimedShots.Contains(perk) || waves.Contains(perk)) return PerkShot(name, ElementOf(perk), waves.Contains(perk) ? 12 : 1);
             var fx = ShelfPrefab(name, typeof(RecyclableObject), typeof(FxLifeTime), typeof(SpriteRenderer));
             fx.GetComponent<FxLifeTime>().lifeTime = 0.5f;
-            if (perk == "ElectromagneticRetribution") fx.AddComponent<LightningGenerator>();
-            else if (perk == "Intimidation") fx.AddComponent<Fear_Effect>();
+            if (perk == "ElectromagneticRetribution") fx.AddComponent<LightningGenerator>().targetLayerMask = LayerMask.GetMask("Alive");
+            else if (perk == "Intimidation") fx.AddComponent<Fear_Effect>().aliveMask = LayerMask.GetMask("Alive");
             else if (perk == "WarCry") fx.AddComponent<WarCry_Effect>();
-            else fx.AddComponent<Basic_OwnerCreate>();
+            else if (lf.EndsWith("fx") || lf.StartsWith("groundfire")) fx.AddComponent<Basic_OwnerCreate>();   // only shown: the code hands it no owner
+            else PerkBlast(fx, ElementOf(perk));
             return fx;
+        }
+
+        /// <summary>The skills whose effect slots the code fires as shots (it sets up the BulletsCreate it spawns): along the aim, or all round (waves, whirls).</summary>
+        static readonly string[] aimedShots = { "BlazingShockwave", "ElectricGathering", "FinalSweep", "FrostBurst", "FrostSlam", "LightningExecution", "PursuitLightning", "StormChainBurst", "WrathfulStrike" };
+        static readonly string[] waves = { "CorrosiveWhirl", "Rebirth", "StormBurst", "StormExecution" };
+
+        /// <summary>A skill's shot: the World area's emitter group with the heroes' bullet, carrying the skill's element.</summary>
+        static GameObject PerkShot(string name, ElementType element, int around)
+        {
+            var bullet = HeroParts.Bullet("PerkBullet", 45f, 1f, 0.8f, DamageType.Energy);
+            var group = WorldEnemies.Launcher(name, bullet, around).GetComponent<BulletsCreate>();
+            group.Damage = 10;
+            if (around > 1) group.penetrateTime = 5;   // a wave goes on through the enemies in its way
+            group.burnRate = element == ElementType.Burn ? 1f : 0f;
+            group.iceRate = element == ElementType.Ice ? 1f : 0f;
+            group.lightRate = element == ElementType.Lightning ? 1f : 0f;
+            group.nucRate = element == ElementType.Nuclear ? 1f : 0f;
+            return group.gameObject;
+        }
+
+        /// <summary>
+        /// A blast or field the skill hands its owner (BufferExplode reads it): it hurts the other team in its reach once,
+        /// then gives them the skill's element for as long as it lasts.
+        /// </summary>
+        static void PerkBlast(GameObject fx, ElementType element)
+        {
+            fx.GetComponent<FxLifeTime>().lifeTime = 1f;
+            var b = fx.AddComponent<BufferExplode>();
+            b.maxRadius = b.explosionRadius = 5f; b.fieldDuration = 0.2f; b.reapplyInterval = 0.5f;
+            b.isKeepEffect = b.applyInitialDamage = true; b.damageAmount = 10;
+            b.forceAmount = b.pauseTime = 0f;      // no push out of its reach, no hit stop
+            b.destroyWall = false;
+            b.element = element;
+            b.targetLayerMask = LayerMask.GetMask("Alive");
         }
 
         /// <summary>The buff a skill gives: its kind and the stats it changes (the skill's values fill them in order).</summary>

@@ -170,11 +170,11 @@ namespace Game.Tests
         /// <summary>Enemies around the hero, each in its own direction.</summary>
         public static Basic_CharactorController[] Ring(int n) => Enumerable.Range(0, n).Select(i => Enemy(5f, 30, i * 360 / n)).ToArray();
 
-        /// <summary>The sword gauge full (as after enough hits): energy at its maximum, held for its save time.</summary>
-        public static void FullEnergy()
+        /// <summary>The sword gauge filled as in a run: the hero shoots the enemy until the hits have filled it.</summary>
+        public static void FullEnergy(Basic_CharactorController target)
         {
-            Slash.slashEnergy = Slash.slashEnergyMax;
-            Slash.slashEnergyFreshTime = Slash.slashEnergySaveTime;
+            for (int i = 0; i < 15 && Slash.slashEnergy < Slash.slashEnergyMax; i++) InGamePlay.ShootAt(target.transform.position, 0.05f);
+            if (Slash.slashEnergy < Slash.slashEnergyMax) throw new System.Exception($"the gauge at {Slash.slashEnergy} of {Slash.slashEnergyMax} after 15 shots");
         }
 
         /// <summary>The hero takes the start's rifle from its drop (E) into the second slot, in hand.</summary>
@@ -209,7 +209,7 @@ namespace Game.Tests
     }
 
 
-    /// <summary>Every perk: its trigger played and its effect seen (a buff, a spawned effect, a unit, a stat, a drop).</summary>
+    /// <summary>Every perk: its trigger played and its effect seen (a buff, the damage and element its effect gives an enemy, a unit, a stat, a drop).</summary>
     static class PerkCases
     {
         static Basic_CharactorController Hero => PerkPlay.Hero;
@@ -224,6 +224,31 @@ namespace Game.Tests
             GameHost.Run(0.3f);
             return PerkPlay.Clones(Fx(perk, field)) > n;
         }
+
+        /// <summary>Plays act: whether one of the enemies lost HP meanwhile, and whether the hero gave one of them the debuff of that id.</summary>
+        static (bool hurt, bool given) Effect(string buffId, System.Action act, params Basic_CharactorController[] enemies)
+        {
+            var hp = enemies.Select(e => e.healthReal).ToArray();
+            bool given = false;
+            System.Action<Basic_Buff, Basic_CharactorController> seen = (b, on) => given |= b.buffId == buffId && enemies.Contains(on);
+            Hero.onGiveBuff += seen;
+            act();
+            GameHost.Run(0.5f);
+            Hero.onGiveBuff -= seen;
+            return (enemies.Where((e, i) => e.healthReal < hp[i]).Any(), given);
+        }
+
+        /// <summary>An enemy staggered 5 units away, another 2.5 units behind it on the same line, then the execution: its effect on the second.</summary>
+        static (bool hurt, bool given) Execution(string buffId)
+        {
+            var far = PerkPlay.Enemy(7.5f);
+            var d = (Vector2)(far.transform.position - Hero.transform.position);
+            var victim = PerkPlay.Enemy(5f, angle: Mathf.RoundToInt(Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg));
+            PerkPlay.Hit(victim, dmg: victim.healthReal - 5, teeter: true);
+            return Effect(buffId, () => PerkPlay.Execute(victim), far);
+        }
+
+        static bool HasId(Basic_CharactorController c, string id) => c.buffManager.GetActiveBuffs().Any(b => b != null && b.buffId == id);
 
         static bool Buffs(Basic_CharactorController on, string perk, string field, System.Action act)
         {
@@ -267,48 +292,58 @@ namespace Game.Tests
             ["AmmoOverflow"] = s => Buffs(Hero, "AmmoOverflow", "atkBuffPrefab", () => Events.CallAmmoGained(Hero)),
             ["AmmoScavenger"] = s => { Set(s, "dropChances", new[] { 1f, 1f, 1f }); var e = E(); return Spawns("AmmoScavenger", "ammoPackagePrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
             ["BladeParry"] = s => NextChop(() => PerkPlay.Chop(E().transform.position))?.canBeatBullet == true,
-            ["BlazingEdge"] = s => { var e = E(); return Until(() => HasGlobal(e, Gpc.burnBuff), () => PerkPlay.Hit(e)); },
-            ["BlazingShockwave"] = s => Slash.chopCreateFullEnergy.name == Fx("BlazingShockwave", "blazingChopPrefabs"),
+            ["BlazingEdge"] = s =>
+            {
+                PerkPlay.Give("BlazingEdge"); PerkPlay.Give("BlazingEdge");   // level 3: a burning enemy's death blows up on the ones by it
+                var e = E(); var by = InGamePlay.Enemy(e, 5f);
+                return Until(() => HasId(e, "BurningDeBuff"), () => PerkPlay.Hit(e)) && Effect("BurningDeBuff", () => PerkPlay.Kill(e), by) is (true, true);
+            },
+            ["BlazingShockwave"] = s => { var e = E(); PerkPlay.FullEnergy(e); return Effect("BurningDeBuff", () => PerkPlay.Chop(e.transform.position), e).given; },
             ["BlightedBlade"] = s => { var e = E(); PerkPlay.Execute(e); return NextChop(() => PerkPlay.Chop(E().transform.position))?.nucRate == 1f; },
-            ["CorrosionBurst"] = s => { var e = E(); return Spawns("CorrosionBurst", "poisonFogPrefab", () => PerkPlay.Hit(e, strike: true)); },
+            ["CorrosionBurst"] = s => { var e = E(); var by = InGamePlay.Enemy(e, 3f); return Effect("NucDebuff", () => PerkPlay.Hit(e, strike: true), by) is (true, true); },
             ["CorrosionExecution"] = s => { var e = E(); return CallsAllies(() => PerkPlay.Execute(e)); },
             ["CorrosiveHusk"] = s => { Set(s, "triggerChances", new[] { 100f, 100f, 100f }); return CallsAllies(() => Events.CallInteraction(Hero, Hero.transform.position, 18)); },
             ["CorrosiveOutbreak"] = s => { var l = PerkPlay.Ring(3); return CallsAllies(() => PerkPlay.Execute(l)); },
-            ["CorrosiveWhirl"] = s => { var e = E(); return Spawns("CorrosiveWhirl", "scytheBulletPrefabs", () => PerkPlay.Execute(e)); },
+            ["CorrosiveWhirl"] = s => Execution("NucDebuff") is (true, true),
             ["DeathRejection"] = s => { PerkPlay.Hurt(99999, E()); return Hero.isAlive && Hero.healthReal == 1; },
             ["DoubleGuard"] = s => { Hero.skillMng.skills[1].currentCooldown = 0f; return Buffs(Hero, "DoubleGuard", "invincibleBuffPrefab", () => Press(Key.LeftShift)); },
-            ["DragonsEmber"] = s => { var e = E(); GameHost.Run(0.2f); PerkPlay.EmptyMagazine(e.transform.position);
-                return Hero.weapon_Scr[Hero.weapon_Active].Dofire.nowBulletLuncher.GetComponent<BulletsCreate>().bulletCreateVFX?.name == Fx("DragonsEmber", "emberExplosionPrefabs"); },
+            ["DragonsEmber"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("BurningDeBuff", () => PerkPlay.EmptyMagazine(e.transform.position), e).given; },
             ["EchoesOfDeath"] = s => { var e = E(); int n = PerkPlay.Clones(Slash.chopCreateFullEnergy.name); PerkPlay.Execute(e); return PerkPlay.Clones(Slash.chopCreateFullEnergy.name) > n; },
-            ["ElectricGathering"] = s => { E(); return Spawns("ElectricGathering", "normalBoltPrefab", () => Events.CallAmmoGained(Hero)); },
-            ["ElectromagneticRetribution"] = s => { var e = E(); GameHost.Run(0.2f); return Spawns("ElectromagneticRetribution", "lightningVfxPrefabs", () => PerkPlay.Hurt(Hero.armorReal + 1, e)); },
+            ["ElectricGathering"] = s => { var e = E(); return Effect("Lightning", () => Events.CallAmmoGained(Hero), e) is (true, true); },
+            ["ElectromagneticRetribution"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("Lightning", () => PerkPlay.Hurt(Hero.armorReal + 1, e), e) is (true, true); },
             ["EmberShield"] = s => { var e = E(); int hp = e.healthReal; PerkPlay.Hurt(5, e); return e.healthReal < hp && HasGlobal(e, Gpc.burnBuff); },
             ["EmergencyHeal"] = s => { var e = E(); PerkPlay.Hurt(Hero.healthReal - 10, e); return Spawns("EmergencyHeal", "healthPackPrefab", () => PerkPlay.Execute(E())); },
             ["EmergencyResponse"] = s => { PerkPlay.Hurt(Hero.healthReal - 10, E()); return Buffs(Hero, "EmergencyResponse", "SpeedBuffPrefab", () => GameHost.Run(1.2f)); },
             ["EnergySiphon"] = s => Buffs(Hero, "EnergySiphon", "shieldRegenBuffPrefab", () => Events.CallAmmoGained(Hero)),
             ["Evasion"] = s => Buffs(Hero, "Evasion", "dodgeBuffPrefab", () => { }) && Hero.buffManager.dodgeTotalRate >= 10f,
-            ["FinalSweep"] = s => { var l = PerkPlay.Ring(3); return Spawns("FinalSweep", "sweepPrefabs", () => PerkPlay.Execute(l)); },
-            ["FlameBurst"] = s => { var e = E(); return Spawns("FlameBurst", "groundFirePrefab", () => PerkPlay.Hit(e, strike: true)); },
-            ["FlameChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("FlameChainBurst", "flamePrefabs", () => PerkPlay.Execute(l)); },
-            ["FlameExecution"] = s => { var e = PerkPlay.Enemy(8f); return Spawns("FlameExecution", "flameTrailPrefab", () => PerkPlay.Execute(e)); },
+            ["FinalSweep"] = s => { Set(s, "minComboTrigger", 1); return Execution(null).hurt; },
+            ["FlameBurst"] = s => { PerkPlay.Give("FlameBurst"); var e = E(); var by = InGamePlay.Enemy(e, 3f); return Effect("BurningDeBuff", () => PerkPlay.Hit(e, strike: true), by) is (true, true); },
+            ["FlameChainBurst"] = s => { Set(s, "minComboTrigger", 1); return Execution("BurningDeBuff") is (true, true); },
+            ["FlameExecution"] = s => Execution("BurningDeBuff") is (true, true),
             ["FlamePulse"] = s => { PerkPlay.Hurt(20, E()); return Buffs(Hero, "FlamePulse", "heatwaveBuffPrefabs", () => Hero.healHP(5)); },
             ["Fortitude"] = s => Hero.buffManager.moreHp == 2,
-            ["FrostAura"] = s => Buffs(Hero, "FrostAura", "heroAuraBuffPrefabs", () => PerkPlay.FullEnergy()),
+            ["FrostAura"] = s => { var e = PerkPlay.Enemy(3f); return Effect("FreezeLowSpeedBuff", () => PerkPlay.FullEnergy(e), e).given; },
             ["FrostBurst"] = s => { var e = E(); PerkPlay.Hit(e, strike: true); return HasGlobal(e, Gpc.icefrozenBuff); },
-            ["FrostChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("FrostChainBurst", "frostEffectPrefabs", () => PerkPlay.Execute(l)); },
-            ["FrostExecution"] = s => { var e = E(); return Spawns("FrostExecution", "frostAreaPrefabs", () => PerkPlay.Execute(e)); },
-            ["FrostSlam"] = s => { var e = E(); GameHost.Run(0.2f); return Spawns("FrostSlam", "iceBallPrefabs", () => PerkPlay.EmptyMagazine(e.transform.position)); },
-            ["FrostSurge"] = s => { var e = E(); return Spawns("FrostSurge", "icePillarPrefab", () => PerkPlay.Graze(e)); },
+            ["FrostChainBurst"] = s => { Set(s, "minComboTrigger", 1); return Execution("FreezeLowSpeedBuff") is (true, true); },
+            ["FrostExecution"] = s => Execution("FreezeLowSpeedBuff") is (true, true),
+            ["FrostSlam"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("FreezeLowSpeedBuff", () => PerkPlay.EmptyMagazine(e.transform.position), e).given; },
+            ["FrostSurge"] = s => { Set(s, "spawnRadius", 1f); var e = PerkPlay.Enemy(4f); return Effect("FreezeLowSpeedBuff", () => PerkPlay.Graze(e), e) is (true, true); },
             ["Galeblade"] = s => Slash.bulletScale == 1.2f,
             ["HeavySupply"] = s => Spawns("HeavySupply", "ammoPackagePrefab", () => Hero.AddArmor(5)),
-            ["InfectedWound"] = s => Spawns("InfectedWound", "venomVfxPrefabs", () => PerkPlay.Hurt(1, E())),
+            ["InfectedWound"] = s => { var e = PerkPlay.Enemy(4f); return Effect("NucDebuff", () => PerkPlay.Hurt(1, e), e) is (true, true); },
             ["InfiniteFirepower"] = s => { var l = PerkPlay.Ring(3); return Buffs(Hero, "InfiniteFirepower", "infiniteAmmoBuffPrefab", () => PerkPlay.Execute(l)); },
             ["InstantReflex"] = s => { var e = E(); Slash.slashEnergy = 0; PerkPlay.Graze(e); return Slash.slashEnergy >= Slash.slashEnergyMax; },
-            ["Intimidation"] = s => { var e = PerkPlay.Enemy(6f, 30); PerkPlay.Hit(e, dmg: 25); return Spawns("Intimidation", "fearPrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
+            ["Intimidation"] = s =>
+            {
+                var e = PerkPlay.Enemy(6f, 30); var by = InGamePlay.Enemy(e, 3f, 30);
+                PerkPlay.Hit(e, dmg: 25); PerkPlay.Hit(by, dmg: 20);
+                InGamePlay.ShootAt(e.transform.position, 0.05f);    // e staggers; the fear staggers the weakened one by it
+                return e.teetered && by.teetered;
+            },
             ["LastStand"] = s => Hero.weapon_Scr[0].Dofire.weaponData == null && Buffs(Hero, "LastStand", "atkBuffPrefab", () => { }),
             ["LightningBurst"] = s => { var e = E(); PerkPlay.Hit(e, strike: true); return HasGlobal(e, Gpc.lightBuff); },
-            ["LightningChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("LightningChainBurst", "stormPrefabs", () => PerkPlay.Execute(l)); },
-            ["LightningExecution"] = s => { var e = E(); return Spawns("LightningExecution", "lightningBallPrefabs", () => PerkPlay.Execute(e)); },
+            ["LightningChainBurst"] = s => { Set(s, "minComboTrigger", 1); return Execution("Lightning") is (true, true); },
+            ["LightningExecution"] = s => Execution("Lightning") is (true, true),
             ["LoneRanger"] = s => !Hero.weapon_Scr[2].canUse && Hero.buffManager.ammoTotalRate > 1f,
             ["MagneticCircuit"] = s =>
             {
@@ -316,7 +351,7 @@ namespace Game.Tests
                 var at = InGamePlay.Spot(Hero.transform.position, 5f);
                 var item = ObjectPoolManager.Instance.GetObject(pickup, at, Quaternion.identity).GetComponent<DropItemController>();
                 item.transform.SetParent(InGamePlay.Map.dropThings.transform);
-                PerkPlay.FullEnergy();
+                PerkPlay.FullEnergy(E());
                 PerkPlay.Chop(at);                                 // out of the hero's reach, pulled in by the full-energy wave
                 return item.target == Hero.transform;
             },
@@ -324,15 +359,15 @@ namespace Game.Tests
             ["OpportunisticLoot"] = s => { Set(s, "dropProbabilities", new[] { 100f, 100f, 100f }); var e = E(); CharatorController2D.Battle.GiveBuff(Gpc.burnBuff, Hero, e);
                 return Spawns("OpportunisticLoot", "dropPrefabs", () => PerkPlay.Hit(e)); },
             ["PiercingWindblade"] = s => Slash.penetrateTime == 2,
-            ["PursuitLightning"] = s => Spawns("PursuitLightning", "lightningBallPrefabs", () => { PerkPlay.FullEnergy(); GameHost.Run(0.5f); }),
-            ["RebelConversion"] = s => { var l = PerkPlay.Ring(2); PerkPlay.Hit(l[0], teeter: true); PerkPlay.Execute(l[0]); return l[1].team == 1; },
+            ["PursuitLightning"] = s => { Set(s, "bulletCounts", new[] { 12, 12, 12 }); var e = E(); return Effect("Lightning", () => { PerkPlay.FullEnergy(e); GameHost.Run(4f); }, e).given; },
+            ["RebelConversion"] = s => { var e = E(); var by = InGamePlay.Enemy(e, 3f); PerkPlay.Execute(e); return by.team == 1; },   // the one nearest the executed (not the keeper)
             ["Rebirth"] = s => { PerkPlay.Hurt(99999, E()); EngineLoop.RunUntil(() => Hero.isAlive, 5f); return Hero.isAlive && !Hero.isRevive && Hero.healthReal >= 30 && Hero.healthReal < Hero.healthMax; },
             ["ShadowCloak"] = s => { var e = E(); GameHost.Run(0.2f); PerkPlay.EmptyMagazine(e.transform.position); return Hero.gameObject.layer == LayerMask.NameToLayer("Unbeatable"); },
             ["ShockwaveAftermath"] = s => Slash.shockwaveCount == 2,
             ["Singlehanded"] = s => Hero.buffManager.ammoTotalRate > 1f && Hero.weapon_Scr[2].weaponID == -1,
-            ["StormBurst"] = s => { var e = E(); return Spawns("StormBurst", "whirlwindPrefabs", () => PerkPlay.Hit(e, strike: true)); },
-            ["StormChainBurst"] = s => { var l = PerkPlay.Ring(3); return Spawns("StormChainBurst", "stormPrefabs", () => PerkPlay.Execute(l)); },
-            ["StormExecution"] = s => { var e = E(); return Spawns("StormExecution", "shockwavePrefabs", () => PerkPlay.Execute(e)); },
+            ["StormBurst"] = s => { var e = E(); return Effect("Lightning", () => PerkPlay.Hit(e, strike: true), e).given; },
+            ["StormChainBurst"] = s => { Set(s, "minComboTrigger", 1); return Execution("Lightning") is (true, true); },
+            ["StormExecution"] = s => Execution("Lightning") is (true, true),
             ["StormOverflow"] = s => { var e = E(); return Buffs(Hero, "StormOverflow", "stormBuffPrefab", () => PerkPlay.Hit(e, strike: true)); },
             ["SwiftSlay"] = s => NextChop(() => PerkPlay.Chop(E().transform.position))?.ExcuteLowHp == true,
             ["SynchroRepair"] = s => { var e = E(); GameHost.Run(0.2f); InGamePlay.ShootAt(e.transform.position, 0.05f); PerkPlay.Hurt(5, e);
@@ -352,7 +387,14 @@ namespace Game.Tests
             ["VitalityEvolution"] = s => { Hero.healHP(10); GameHost.Run(0.2f); return Hero.buffManager.moreHp == 10; },
             ["VitalityOverload"] = s => { int c = Hero.backPackScr.coin; Hero.healHP(10); return Hero.backPackScr.coin > c; },
             ["VoidDash"] = s => { var l = PerkPlay.Ring(3); PerkPlay.Execute(l); return Time.timeScale < 1f; },
-            ["WarCry"] = s => Spawns("WarCry", "warCryPrefab", () => { PerkPlay.FullEnergy(); GameHost.Run(1.5f); }),
+            ["WarCry"] = s =>
+            {
+                var e = E(); var weak = PerkPlay.Enemy(4f, 100, 180);
+                PerkPlay.Hit(weak, dmg: 60);
+                PerkPlay.FullEnergy(e);                             // the cry raises the stagger mark of the enemies about: the weakened one staggers
+                GameHost.Run(1.5f);
+                return weak.teetered;
+            },
             ["WarIntent"] = s => { var e = PerkPlay.Enemy(5f, 5); return Buffs(Hero, "WarIntent", "speedBuffPrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
             ["WeaponSpecialist"] = s => Spawns("WeaponSpecialist", "ammoPrefab", () => { for (int i = 0; i < 5; i++) InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, i * 70).transform.position, 0.05f); }),
             ["Weaponeer"] = s =>
@@ -364,7 +406,13 @@ namespace Game.Tests
                 return Hero.weapon_Scr[1].Dofire.ammoRoomNow > before;
             },
             ["WildHuntHarvest"] = s => { var l = PerkPlay.Ring(3); return Spawns("WildHuntHarvest", "dropItemPrefabs", () => PerkPlay.Execute(l)); },
-            ["WrathfulStrike"] = s => { PerkPlay.FullEnergy(); return Spawns("WrathfulStrike", "wrathShockwavePrefabs", () => PerkPlay.Chop(E().transform.position)); },
+            ["WrathfulStrike"] = s =>
+            {
+                Set(s, "damagePercents", new[] { 1000f, 1000f, 1000f });   // the wrath wave hurts far more than the two chop waves
+                var e = PerkPlay.Enemy(6f, 2000); PerkPlay.FullEnergy(e); int hp = e.healthReal;   // too strong to stagger at once (no execution)
+                PerkPlay.Chop(e.transform.position);
+                return e.healthReal <= hp - 100;
+            },
         };
     }
 
