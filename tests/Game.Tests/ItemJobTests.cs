@@ -216,7 +216,7 @@ namespace Game.Tests
             MenuPlayer.Hold(pad.buttonSouth);
             GameHost.RunUntil(() => MenuPlayer.Selected == "StartButton", 2f, "the main menu");
             MenuPlayer.Hold(pad.buttonSouth);
-            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.WaitForHeroSelect();
             MenuPlayer.Hold(pad.buttonSouth);
             MenuPlayer.Hold(pad.buttonSouth);
             MenuPlayer.WaitForRun();

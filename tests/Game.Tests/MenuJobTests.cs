@@ -71,7 +71,7 @@ namespace Game.Tests
         public static void StartRun(int players)
         {
             Click("StartButton");
-            GameHost.RunUntil(() => Selected == "HeroSlot_1", 2f, "hero select");
+            WaitForHeroSelect();
             if (players == 2) Tap(Key.RightShift);
             for (int p = 0; p < players; p++)
             {
@@ -79,6 +79,13 @@ namespace Game.Tests
                 Click("GoButton");
             }
             WaitForRun();
+        }
+
+        /// <summary>Hero select open: its first slot selected (as it opens) and its in clip played.</summary>
+        public static void WaitForHeroSelect()
+        {
+            GameHost.RunUntil(() => Selected == "HeroSlot_1", 2f, "hero select");
+            GameHost.Run(0.3f);
         }
 
         public static void WaitForRun()
@@ -231,7 +238,7 @@ namespace Game.Tests
             MenuPlayer.Tap(Key.RightShift);             // the keyboard now: hidden hero select neither joins player 2 nor takes the selection
             Assert.Equal(("StartButton", true), (MenuPlayer.Selected, MenuPlayer.Gpc.isSinglePlayer));
             MenuPlayer.Hold(Key.Enter);
-            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.WaitForHeroSelect();
             MenuPlayer.Tap(Key.RightShift);             // player 2 joins
             MenuPlayer.Hold(pad.buttonSouth);           // player 1 takes the first hero and goes on
             MenuPlayer.Hold(pad.buttonSouth);
@@ -252,7 +259,7 @@ namespace Game.Tests
             MenuPlayer.BootWithSave(("beginner", 1), ("farLevel", 2));
             MenuPlayer.ToMenu();
             MenuPlayer.Click("StartButton");
-            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.WaitForHeroSelect();
             // each hero the progress reaches (its level in the table) shows its name and two skills; the others the lock and no GO
             var hcm = MenuPlayer.Gpc.outUIMng.heroChooseMng;
             var slots = SceneBuilder.HeroSlots;

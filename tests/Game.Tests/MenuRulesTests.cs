@@ -84,7 +84,7 @@ namespace Game.Tests
             MenuPlayer.BootWithSave(("beginner", 1));
             MenuPlayer.ToMenu();
             MenuPlayer.Hold(Key.Enter);
-            GameHost.RunUntil(() => MenuPlayer.Selected == "HeroSlot_1", 2f, "hero select");
+            MenuPlayer.WaitForHeroSelect();
             MenuPlayer.Tap(Key.RightShift);
             Assert.False(MenuPlayer.Gpc.isSinglePlayer);
             MenuPlayer.Tap(Key.Escape);
