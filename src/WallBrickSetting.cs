@@ -1226,14 +1226,14 @@ public class WallBrickSetting : MonoBehaviour
         isCol = !icheck;
         facadeThing.SetActive(!icheck);
         shadowThing.SetActive(!icheck);
-        if (!icheck && !hide && gameObject.activeSelf)
+        if (!icheck && !hide && !isPlatform && gameObject.activeSelf)
         {
             // Closing the grid is delayed by 0.5 s. BrickDestroy_NoUpdate cancels it, and
             // GridClose checks hide again before acting.
             Invoke("GridClose", 0.5f);
         }
-        // A platform never keeps a collider and is drawn on the BaseGround layer, whatever the
-        // mask result above.
+        // A platform never keeps a collider (nor closes the grid above) and is drawn on the
+        // BaseGround layer, whatever the mask result above.
         if (isPlatform)
         {
             //抬升列     
