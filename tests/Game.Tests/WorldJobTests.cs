@@ -91,14 +91,21 @@ namespace Game.Tests
         public void J6_each_map_plan_gives_walls_and_a_walkable_grid_joining_the_hero_to_the_enemies_with_chests_on_the_ground()
         {
             var map = StartStage();
-            var chapter = SceneBuilder.Gpc.chapterManager.chapterData[0];
-            foreach (var plan in new[] { "cave", "skybridge", "caveboss", "dungeon", "goldendesert" })
+            var chapters = SceneBuilder.Gpc.chapterManager;
+            int flooded = System.Array.FindIndex(chapters.chapterData, c => c.mapSeedNormal == "cave" && c.isWaterGround);
+            // chapter 0 takes each plan; then the Flooded Caves chapter (cave with pools) at its store (stage 0) and at stage 1
+            foreach (var (plan, stage) in new[] { ("cave", -1), ("skybridge", -1), ("caveboss", -1), ("dungeon", -1), ("goldendesert", -1), ("cave", 0), ("cave", 1) })
             {
-                chapter.mapSeedNormal = plan;
-                SceneBuilder.Gpc.chapterManager.enemyValue = 0;
+                if (stage < 0) chapters.chapterData[0].mapSeedNormal = plan;
+                else (chapters.currentChapter, chapters.currentStage) = (flooded, stage);
+                chapters.enemyValue = 0;
                 map.Restart();
                 GameHost.RunUntil(() => map.isMapDone && map.enemyPutDone, 30, plan);
+                map.enemyPutter.enemies.SetActive(false);   // held where they were put while the bricks close their grid nodes (0.5 s after ColliderCheck)
+                GameHost.Run(1f);
                 Assert.Equal(plan, map.mapPlan);
+                Assert.True(stage < 0 || map.waterNodes.Count > 0, plan + ": pools");
+                Assert.Equal(stage == 0, map.createStore);
                 int blocked = 0, open = 0;
                 foreach (int cell in map.mapArray2D) if (cell == 1 || cell == 3) blocked++; else open++;
                 Assert.True(blocked > 500 && open > 150, plan + ": walls and floor");
