@@ -188,13 +188,7 @@ namespace Game.Tests
 
             // each hit on an enemy gives the hero blade energy, until the gauge is full; a chop on the full gauge fires the full wave
             var c = HeroPlayer.Enemy(hero, 7f, hp: 1000);
-            for (int i = 0; i < 10 && slash.slashEnergy < slash.slashEnergyMax; i++)
-            {
-                HeroPlayer.Aim(c.transform.position);
-                HeroPlayer.Hold(HeroPlayer.Fire, 0.05f);
-                GameHost.Run(0.2f);
-            }
-            Assert.Equal(slash.slashEnergyMax, slash.slashEnergy);
+            PerkPlay.FullEnergy(c);
             bool fullWave = false;
             slash.onFullEnergyChopCreated += _ => fullWave = true;
             int hp = c.healthReal;
