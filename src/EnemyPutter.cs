@@ -333,8 +333,8 @@ public class EnemyPutter : MonoBehaviour
     }
 
     /// <summary>
-    /// Picks up to count random cells (world positions) whose own kind is mapType and not notType,
-    /// whose four neighbours meet surround (checkType: 0 all four, 1 at least one, 2..5 only the
+    /// Picks up to count random cells (world positions) whose own kind is mapType (ground: with a
+    /// clear 3x3 around it) and not notType, whose four neighbours meet surround (checkType: 0 all four, 1 at least one, 2..5 only the
     /// cell above, below, left, right), at a cell distance from center between minDis and maxDis
     /// (maxDis 0 for no limit), and at least selfDis cells from one another.
     /// </summary>
@@ -352,6 +352,8 @@ public class EnemyPutter : MonoBehaviour
             for (int j = 1; j < mapCreator.mapWidth - 1; j++)
             {
                 if (!CellIs(i, j, mapType)) continue;
+                // as the map's spawn points (Find_Points): a wall brick closes the A* nodes beside it
+                if (mapType == 0 && !mapCreator.Is3x3AreaWalkable(new Vector2((i + 0.5f) * cw, (j + 0.5f) * cw))) continue;
                 if (notType != -1 && notType != mapType && CellIs(i, j, notType)) continue;
                 if (!SurroundOk(i, j, surround, checkType)) continue;
                 float d = Vector2.Distance(new Vector2(i, j), centerCell);

@@ -88,7 +88,7 @@ namespace Game.Tests
         // ---------------- J6 ----------------
         /// <summary>The chests are the Items area's (put through SceneBuilder.ChestData).</summary>
         [Fact]
-        public void J6_each_map_plan_gives_walls_and_a_walkable_grid_joining_the_hero_to_the_enemies_with_chests_on_the_ground()
+        public void J6_each_map_plan_gives_walls_and_a_walkable_grid_joining_the_hero_to_the_enemies_chests_and_portal()
         {
             var map = StartStage();
             var chapters = SceneBuilder.Gpc.chapterManager;
@@ -113,16 +113,17 @@ namespace Game.Tests
                 Assert.True(Floor(map, hero + new Vector2(0.1f, 0.1f)), plan + ": hero on floor");
                 Assert.NotEmpty(map.enemyPutter.inGameEnemy);
                 var seeker = map.enemyPutter.inGameEnemy[0].GetComponent<Seeker>();
-                foreach (var e in map.enemyPutter.inGameEnemy)
+                // the enemies, the chapter's chests and the portal a clear puts by the hero stand on open ground that A* joins to the birth
+                Assert.NotEmpty(map.enemyPutter.inGameChest);
+                map.enemyPutter.putDoors(1, new List<Vector2>());
+                var door = map.environments.GetComponentsInChildren<Door_Basic>().Last();
+                foreach (var e in map.enemyPutter.inGameEnemy.Concat(map.enemyPutter.inGameChest).Append(door.gameObject))
                 {
-                    Assert.True(Floor(map, e.transform.position), plan + ": enemy on floor");
+                    Assert.True(Floor(map, e.transform.position), plan + ": on floor " + e.name);
                     var path = PathBetween(seeker, hero, e.transform.position);
                     Assert.True(path != null && Vector2.Distance(path.endPoint, e.transform.position) < map.cellWidth, plan + ": path to " + e.name);
                     foreach (var node in path.path) Assert.True(node.Walkable);
                 }
-                // the chapter's chests stand on open ground
-                Assert.NotEmpty(map.enemyPutter.inGameChest);
-                Assert.All(map.enemyPutter.inGameChest, c => Assert.True(Floor(map, c.transform.position), plan + ": chest on floor"));
                 // the hero's 3x3 birth area is clear ground; the fog mask (twice the map) is on the fog's material
                 Assert.True(Vector2.Distance(map.heroBirthPlace, map.heroP1.transform.position) < map.cellWidth);
                 Assert.True(map.Is3x3AreaWalkable(map.heroBirthPlace));
