@@ -614,7 +614,7 @@ namespace Play
             if (lf.Contains("worm")) return AllyUnit();
             if (lf.Contains("dropweapon")) return Gpc.weaponPrefab;
             if (lf.StartsWith("ammo") || lf.StartsWith("health") || lf.StartsWith("shield") || lf.StartsWith("crystal") || lf.StartsWith("drop"))
-                return PerkDrop(name, lf.StartsWith("health") ? typeof(HeartPickup) : typeof(Ammo_Basic));
+                return PerkDrop(name, lf.StartsWith("health") ? typeof(HeartPickup) : lf.StartsWith("shield") ? typeof(InstantBuffPickup) : typeof(Ammo_Basic));
             if (aimedShots.Contains(perk) || waves.Contains(perk)) return PerkShot(name, ElementOf(perk), waves.Contains(perk) ? 12 : 1);
             var fx = ShelfPrefab(name, typeof(RecyclableObject), typeof(FxLifeTime), typeof(SpriteRenderer));
             fx.GetComponent<FxLifeTime>().lifeTime = 0.5f;
@@ -702,7 +702,7 @@ namespace Play
             return data != null && data.Length > 0 && data[0]?.enemyData?.enemiesSet?.Length > 0 ? data[0].enemyData.enemiesSet[0].enmeyType : null;
         }
 
-        /// <summary>A drop package that scatters a pickup (ammo or a heart) where the skill drops it.</summary>
+        /// <summary>A drop package that scatters a pickup (ammo, or a shield that gives armour) where the skill drops it; a health pack is the heart pickup itself.</summary>
         static GameObject PerkDrop(string name, Type kind)
         {
             var pickup = ShelfPrefab(name + "_Pickup", typeof(DropItemController), typeof(RecyclableObject), typeof(SpriteRenderer), typeof(Rigidbody2D), typeof(CircleCollider2D), kind);
@@ -726,7 +726,11 @@ namespace Play
                 hb.healthToRestore = 10;
                 hb.Modifiers = new StatModifier[0];
                 h.healingBuffPrefab = heal;
+                var rb = pickup.GetComponent<Rigidbody2D>();
+                rb.mass = 30f; rb.drag = 5f;
+                return pickup;                     // a health pack is thrown as it is (EmergencyHeal pushes it), not scattered from a package
             }
+            if (pickup.TryGetComponent<InstantBuffPickup>(out var shield)) { shield.dropScr = d; shield.buffPrefab = BuffPrefabs["ArmorBuff"]; }
             var go = ShelfPrefab(name, typeof(DropPackage), typeof(RecyclableObject));
             go.GetComponent<DropPackage>().dropSet = new[]
             {

@@ -209,7 +209,7 @@ namespace Game.Tests
     }
 
 
-    /// <summary>Every perk: its trigger played and its effect seen (a buff, the damage and element its effect gives an enemy, a unit, a stat, a drop).</summary>
+    /// <summary>Every perk: its trigger played and its effect seen (a buff, the damage and element its effect gives an enemy, a unit, a stat, what its drops give the hero).</summary>
     static class PerkCases
     {
         static Basic_CharactorController Hero => PerkPlay.Hero;
@@ -217,13 +217,28 @@ namespace Game.Tests
         static InGameEvents Events => InGamePlay.Events;
         static string Fx(string perk, string field) => "Perk_" + perk + "_" + field;
 
-        static bool Spawns(string perk, string field, System.Action act)
+        /// <summary>
+        /// Plays act, then frame by frame while the pickups that the perk's drop in that slot scattered fly to the hero (who
+        /// keeps half of each magazine spent meanwhile): whether what the hero has of what they give (ammo, health, armour)
+        /// rose as one was taken.
+        /// </summary>
+        static bool Collects(string perk, string field, System.Func<int> has, System.Action act)
         {
-            int n = PerkPlay.Clones(Fx(perk, field));
             act();
-            GameHost.Run(0.3f);
-            return PerkPlay.Clones(Fx(perk, field)) > n;
+            var pickups = Object.FindObjectsOfType<DropItemController>().Where(d => d.name.StartsWith(Fx(perk, field))).ToList();
+            int Left() => pickups.Count(d => d != null && d.gameObject.activeInHierarchy);   // taken: recycled or destroyed
+            bool gave = false;
+            for (int f = 0; f < 180 && Left() > 0; f++)
+            {
+                foreach (var w in Hero.weapon_Scr.Where(w => w != null && w.weaponID > 0)) w.Dofire.ammoRoomNow = Mathf.Min(w.Dofire.ammoRoomNow, w.Dofire.ammoRoom / 2);
+                int before = has(), left = Left();
+                GameHost.Run(1f / 60f);
+                gave |= Left() < left && has() > before;
+            }
+            return gave;
         }
+
+        static int Ammo() => Hero.weapon_Scr.Where(w => w != null && w.weaponID > 0).Sum(w => w.Dofire.ammoRoomNow);
 
         /// <summary>Plays act: whether one of the enemies lost HP meanwhile, and whether the hero gave one of them the debuff of that id.</summary>
         static (bool hurt, bool given) Effect(string buffId, System.Action act, params Basic_CharactorController[] enemies)
@@ -290,7 +305,7 @@ namespace Game.Tests
         {
             ["AdrenalineRush"] = s => { var e = E(); return Buffs(Hero, "AdrenalineRush", "adrenalineBuffPrefab", () => PerkPlay.Execute(e)); },
             ["AmmoOverflow"] = s => Buffs(Hero, "AmmoOverflow", "atkBuffPrefab", () => Events.CallAmmoGained(Hero)),
-            ["AmmoScavenger"] = s => { Set(s, "dropChances", new[] { 1f, 1f, 1f }); var e = E(); return Spawns("AmmoScavenger", "ammoPackagePrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
+            ["AmmoScavenger"] = s => { Set(s, "dropChances", new[] { 1f, 1f, 1f }); var e = E(); return Collects("AmmoScavenger", "ammoPackagePrefab", Ammo, () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
             ["BladeParry"] = s => NextChop(() => PerkPlay.Chop(E().transform.position))?.canBeatBullet == true,
             ["BlazingEdge"] = s =>
             {
@@ -312,7 +327,7 @@ namespace Game.Tests
             ["ElectricGathering"] = s => { var e = E(); return Effect("Lightning", () => Events.CallAmmoGained(Hero), e) is (true, true); },
             ["ElectromagneticRetribution"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("Lightning", () => PerkPlay.Hurt(Hero.armorReal + 1, e), e) is (true, true); },
             ["EmberShield"] = s => { var e = E(); int hp = e.healthReal; PerkPlay.Hurt(5, e); return e.healthReal < hp && HasGlobal(e, Gpc.burnBuff); },
-            ["EmergencyHeal"] = s => { var e = E(); PerkPlay.Hurt(Hero.healthReal - 10, e); return Spawns("EmergencyHeal", "healthPackPrefab", () => PerkPlay.Execute(E())); },
+            ["EmergencyHeal"] = s => { var e = E(); PerkPlay.Hurt(Hero.healthReal - 10, e); return Collects("EmergencyHeal", "healthPackPrefab", () => Hero.healthReal, () => PerkPlay.Execute(E())); },
             ["EmergencyResponse"] = s => { PerkPlay.Hurt(Hero.healthReal - 10, E()); return Buffs(Hero, "EmergencyResponse", "SpeedBuffPrefab", () => GameHost.Run(1.2f)); },
             ["EnergySiphon"] = s => Buffs(Hero, "EnergySiphon", "shieldRegenBuffPrefab", () => Events.CallAmmoGained(Hero)),
             ["Evasion"] = s => Buffs(Hero, "Evasion", "dodgeBuffPrefab", () => { }) && Hero.buffManager.dodgeTotalRate >= 10f,
@@ -329,7 +344,7 @@ namespace Game.Tests
             ["FrostSlam"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("FreezeLowSpeedBuff", () => PerkPlay.EmptyMagazine(e.transform.position), e).given; },
             ["FrostSurge"] = s => { Set(s, "spawnRadius", 1f); var e = PerkPlay.Enemy(4f); return Effect("FreezeLowSpeedBuff", () => PerkPlay.Graze(e), e) is (true, true); },
             ["Galeblade"] = s => Slash.bulletScale == 1.2f,
-            ["HeavySupply"] = s => Spawns("HeavySupply", "ammoPackagePrefab", () => Hero.AddArmor(5)),
+            ["HeavySupply"] = s => Collects("HeavySupply", "ammoPackagePrefab", Ammo, () => Hero.AddArmor(5)),
             ["InfectedWound"] = s => { var e = PerkPlay.Enemy(4f); return Effect("NucDebuff", () => PerkPlay.Hurt(1, e), e) is (true, true); },
             ["InfiniteFirepower"] = s => { var l = PerkPlay.Ring(3); return Buffs(Hero, "InfiniteFirepower", "infiniteAmmoBuffPrefab", () => PerkPlay.Execute(l)); },
             ["InstantReflex"] = s => { var e = E(); Slash.slashEnergy = 0; PerkPlay.Graze(e); return Slash.slashEnergy >= Slash.slashEnergyMax; },
@@ -357,7 +372,7 @@ namespace Game.Tests
             },
             ["MagneticProbe"] = s => true,
             ["OpportunisticLoot"] = s => { Set(s, "dropProbabilities", new[] { 100f, 100f, 100f }); var e = E(); CharatorController2D.Battle.GiveBuff(Gpc.burnBuff, Hero, e);
-                return Spawns("OpportunisticLoot", "dropPrefabs", () => PerkPlay.Hit(e)); },
+                return Collects("OpportunisticLoot", "dropPrefabs", Ammo, () => PerkPlay.Hit(e)); },
             ["PiercingWindblade"] = s => Slash.penetrateTime == 2,
             ["PursuitLightning"] = s => { Set(s, "bulletCounts", new[] { 12, 12, 12 }); var e = E(); return Effect("Lightning", () => { PerkPlay.FullEnergy(e); GameHost.Run(4f); }, e).given; },
             ["RebelConversion"] = s => { var e = E(); var by = InGamePlay.Enemy(e, 3f); PerkPlay.Execute(e); return by.team == 1; },   // the one nearest the executed (not the keeper)
@@ -383,7 +398,7 @@ namespace Game.Tests
             },
             ["ThunderboltBlade"] = s => { var e = E(); return Until(() => HasGlobal(e, Gpc.lightBuff), () => PerkPlay.Hit(e)); },
             ["ToxicArmament"] = s => { var e = E(); Events.CallAmmoGained(Hero); PerkPlay.Hit(e); return HasGlobal(e, Gpc.nucBuff); },
-            ["ViolenceLooting"] = s => { var e = E(); return Spawns("ViolenceLooting", "shieldPrefab", () => PerkPlay.Hit(e, strike: true)); },
+            ["ViolenceLooting"] = s => { var e = E(); PerkPlay.Hurt(1, e); return Collects("ViolenceLooting", "shieldPrefab", () => Hero.armorReal, () => PerkPlay.Hit(e, strike: true)); },
             ["VitalityEvolution"] = s => { Hero.healHP(10); GameHost.Run(0.2f); return Hero.buffManager.moreHp == 10; },
             ["VitalityOverload"] = s => { int c = Hero.backPackScr.coin; Hero.healHP(10); return Hero.backPackScr.coin > c; },
             ["VoidDash"] = s => { var l = PerkPlay.Ring(3); PerkPlay.Execute(l); return Time.timeScale < 1f; },
@@ -396,7 +411,7 @@ namespace Game.Tests
                 return weak.teetered;
             },
             ["WarIntent"] = s => { var e = PerkPlay.Enemy(5f, 5); return Buffs(Hero, "WarIntent", "speedBuffPrefab", () => InGamePlay.ShootAt(e.transform.position, 0.05f)); },
-            ["WeaponSpecialist"] = s => Spawns("WeaponSpecialist", "ammoPrefab", () => { for (int i = 0; i < 5; i++) InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, i * 70).transform.position, 0.05f); }),
+            ["WeaponSpecialist"] = s => Collects("WeaponSpecialist", "ammoPrefab", Ammo, () => { for (int i = 0; i < 5; i++) InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, i * 70).transform.position, 0.05f); }),
             ["Weaponeer"] = s =>
             {
                 PerkPlay.Rifle();
@@ -405,7 +420,7 @@ namespace Game.Tests
                 InGamePlay.ShootAt(PerkPlay.Enemy(5f, 5, 240).transform.position, 0.05f);
                 return Hero.weapon_Scr[1].Dofire.ammoRoomNow > before;
             },
-            ["WildHuntHarvest"] = s => { var l = PerkPlay.Ring(3); return Spawns("WildHuntHarvest", "dropItemPrefabs", () => PerkPlay.Execute(l)); },
+            ["WildHuntHarvest"] = s => { var l = PerkPlay.Ring(3); return Collects("WildHuntHarvest", "dropItemPrefabs", Ammo, () => PerkPlay.Execute(l)); },
             ["WrathfulStrike"] = s =>
             {
                 Set(s, "damagePercents", new[] { 1000f, 1000f, 1000f });   // the wrath wave hurts far more than the two chop waves
