@@ -230,7 +230,7 @@ namespace Game.Tests
             bool gave = false;
             for (int f = 0; f < 180 && Left() > 0; f++)
             {
-                foreach (var w in Hero.weapon_Scr.Where(w => w != null && w.weaponID > 0)) w.Dofire.ammoRoomNow = Mathf.Min(w.Dofire.ammoRoomNow, w.Dofire.ammoRoom / 2);
+                foreach (var w in Guns()) w.Dofire.ammoRoomNow = Mathf.Min(w.Dofire.ammoRoomNow, w.Dofire.ammoRoom / 2);
                 int before = has(), left = Left();
                 GameHost.Run(1f / 60f);
                 gave |= Left() < left && has() > before;
@@ -238,7 +238,8 @@ namespace Game.Tests
             return gave;
         }
 
-        static int Ammo() => Hero.weapon_Scr.Where(w => w != null && w.weaponID > 0).Sum(w => w.Dofire.ammoRoomNow);
+        static IEnumerable<Basic_Weapon> Guns() => Hero.weapon_Scr.Where(w => w != null && w.weaponID > 0);   // the weapons a pickup refills (Battle.AddAmmo)
+        static int Ammo() => Guns().Sum(w => w.Dofire.ammoRoomNow);
 
         /// <summary>Plays act: whether one of the enemies lost HP meanwhile, and whether the hero gave one of them the debuff of that id.</summary>
         static (bool hurt, bool given) Effect(string buffId, System.Action act, params Basic_CharactorController[] enemies)
