@@ -402,14 +402,14 @@ namespace Game.Tests
             Assert.Equal(points + 1, GamePlaySettings.inGameEvents.rPointSave);
 
             // the challenge chest: E calls the chapter's elites; once they and every living body near it (the hero too:
-            // one layer holds heroes and enemies) are dead or gone, it opens by itself
+            // one layer holds heroes and enemies; the stage's enemies too, as any may walk in) are dead or gone, it opens by itself
             var challenge = ItemPlayer.Put(hero, SceneBuilder.ChestPrefabs["ChestChallenge"]);
             int enemies = map.enemyPutter.inGameEnemy.Count;
             ItemPlayer.Use(hero, challenge);
             Assert.Empty(ItemPlayer.DroppedIds());
             Assert.Equal(enemies + 6, map.enemyPutter.inGameEnemy.Count);
             Assert.All(map.enemyPutter.inGameEnemy.Skip(enemies), e => Assert.Equal(Basic_CharactorController.unitType.Elite, e.GetComponent<Basic_CharactorController>().myUnitType));
-            foreach (var e in map.enemyPutter.inGameEnemy.Where(e => e != null && Vector2.Distance(e.transform.position, challenge.transform.position) < 16f).ToList())
+            foreach (var e in map.enemyPutter.inGameEnemy.Where(e => e != null).ToList())
                 WorldJobTests.HitUntil(e.GetComponent<Basic_CharactorController>(), () => !e.GetComponent<Basic_CharactorController>().isAlive);
             hero.transform.position = HeroPlayer.Spot(challenge.transform.position, 17f);
             GameHost.RunUntil(() => challenge.GetComponent<ChestChallenge>().isFinished, 2f, "the challenge to end");
