@@ -523,9 +523,9 @@ public class AIUnit_Basic : MonoBehaviour
             if (searchParent == null) return;
         }
 
-        // This is added once per search tick, not once per frame, so the cooldown counts ticks of
-        // deltaTime rather than real seconds.
-        _lastSwitchTimer += Time.deltaTime;
+        // This is added once per search tick, not once per frame, so it advances by the tick
+        // interval and the cooldown counts seconds.
+        _lastSwitchTimer += Mathf.Max(0.05f, searchTime);
 
         float bestScore = -1f;
         GameObject bestCandidate = null;
