@@ -944,6 +944,8 @@ public class AudioManager : MonoBehaviour
         if (currentFadeCoroutine != null) {
             StopCoroutine(currentFadeCoroutine);
             currentFadeCoroutine = null;
+            AudioSource otherBgmSource = (activeBgmSource == bgmSourceA) ? bgmSourceB : bgmSourceA;
+            if (otherBgmSource != null && otherBgmSource.isPlaying) otherBgmSource.Stop();
         }
 
         // #核心修正：停止时线性淡出
