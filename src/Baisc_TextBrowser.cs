@@ -11,7 +11,7 @@ public class Baisc_TextBrowser : MonoBehaviour
 {
     [Header("基础设定")]
     [Tooltip("设定表")]
-    string settingPath = Path.Combine(Application.streamingAssetsPath, "Table/GlobalSetting.json");
+    string settingPath;
 
     [Tooltip("字符表路径")]
     string filePath;
