@@ -550,6 +550,7 @@ public class Basic_CharactorController : MonoBehaviour
         {
             hpBar.lifeTime = 0f;
             Destroy(hpBar.gameObject);
+            hpBar = null;
         }
 
         shieldRegenCooldownTimer = 0f;
@@ -772,9 +773,12 @@ public class Basic_CharactorController : MonoBehaviour
                 1f);
         }
 
-        AudioManager.Instance.PlaySFXAtPosition(
-            excuteKilledAudio[UnityEngine.Random.Range(0, excuteKilledAudio.Length)], transform.position,
-            1f);
+        if (excuteKilledAudio.Length > 0)
+        {
+            AudioManager.Instance.PlaySFXAtPosition(
+                excuteKilledAudio[UnityEngine.Random.Range(0, excuteKilledAudio.Length)], transform.position,
+                1f);
+        }
 
         if (excuteFx)
         {
@@ -1970,7 +1974,7 @@ public class Basic_CharactorController : MonoBehaviour
                     {
                         if (myUnitType == unitType.Boss && bossState == 1 &&
                             healthReal <= healthMax * teeterHPRate * thisRate &&
-                            boss2rdState.isChangingPhase)
+                            boss2rdState != null && boss2rdState.isChangingPhase)
                         {
                         }
                         else if (boss2rdState == null)
