@@ -1013,8 +1013,8 @@ public class Basic_Weapon : MonoBehaviour
                                 {
                                     CreateBullet(Self, FireRandomRange);
                                     // The test runs before the decrement, so the buffered press is
-                                    // cleared on the burst's second round, not its first.
-                                    if (CurrentBurstCount == BurstCount - 1)
+                                    // cleared on the burst's first round.
+                                    if (CurrentBurstCount == BurstCount)
                                     {
                                         BasicWp.hasBufferedInput = false;
                                     }
@@ -1364,7 +1364,7 @@ public class Basic_Weapon : MonoBehaviour
         onFire?.Invoke(); // 触发“开火后”事件
 
         // For AI, a finished burst ends the current attack.
-        if (aiBasic != null && Dofire.FireMode == 3 && Dofire.CurrentBurstCount == 0)
+        if (aiBasic != null && Dofire.FireMode == 3 && Dofire.CurrentBurstCount <= 1)
         {
             SetAttackFalse();
         }
@@ -1570,7 +1570,7 @@ public class Basic_Weapon : MonoBehaviour
 
     public void UpdateHandsAndObject(bool bl)
     {
-        if (controllerScript.weapon_Scr[controllerScript.weapon_Active] = this)
+        if (controllerScript.weapon_Scr[controllerScript.weapon_Active] == this)
         {
             hindRealHands = bl;
             // true shows this weapon with its bound hands and hides the real ones. false does the
@@ -1938,6 +1938,11 @@ public class Basic_Weapon : MonoBehaviour
         }
     }
 
+    private void OnReloadKey()
+    {
+        Dofire.ReloadAmmo();
+    }
+
     private void SetAttackFalse()
     {
         if (aiBasic)
@@ -2032,7 +2037,7 @@ public class Basic_Weapon : MonoBehaviour
         {
             // Subscribed on every enable and removed in OnDisable, so the reload handler is never
             // attached twice.
-            controllerScript.keyListener.reload += Dofire.ReloadAmmo;
+            controllerScript.keyListener.reload += OnReloadKey;
         }
         // 启用时，设置品质描边
         if (_qualityShine != null)
@@ -2060,7 +2065,7 @@ public class Basic_Weapon : MonoBehaviour
 
         if (controllerScript.keyListener != null)
         {
-            controllerScript.keyListener.reload -= Dofire.ReloadAmmo;
+            controllerScript.keyListener.reload -= OnReloadKey;
         }
         fireKey1Shot = false;
         fireKey = false;
@@ -2567,7 +2572,7 @@ public class Basic_Weapon : MonoBehaviour
         if (controllerScript.keyListener)
         {
             controllerScript.keyListener.getFireKey -= listenKeys;
-            controllerScript.keyListener.reload -= Dofire.ReloadAmmo;
+            controllerScript.keyListener.reload -= OnReloadKey;
         }
     }
 }
