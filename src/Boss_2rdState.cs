@@ -166,8 +166,7 @@ public class Boss_2rdState : MonoBehaviour
                 controllerScript.aniManager.isWeaponRootOpen = true;
             }
 
-            // aiBasic is used here before its own null check below.
-            if (aiBasic.aiSkillManager != null)
+            if (aiBasic != null && aiBasic.aiSkillManager != null)
             {
                 aiBasic.aiSkillManager.CancelAllSkills();
                 aiBasic.aiSkillManager.enabled = true;
@@ -297,7 +296,7 @@ public class Boss_2rdState : MonoBehaviour
 
 
         ProcessHidableParts();
-        if (aiBasic.aiSkillManager != null)
+        if (aiBasic != null && aiBasic.aiSkillManager != null)
         {
             aiBasic.aiSkillManager.CancelAllSkills();
             aiBasic.aiSkillManager.enabled = false;
