@@ -160,6 +160,14 @@ public class Buff_ScrapStorm : Basic_Buff
         // Removal is deferred because the dictionary cannot change while being enumerated.
         foreach (var item in toRemove)
         {
+            var fx = _capturedItems[item].fx;
+            if (item != null) item.enabled = true;
+            // A pickup already recycles the item's children; only an fx still on this item is taken back here.
+            if (fx != null && item != null && fx.transform.parent == item.transform)
+            {
+                if (fx.TryGetComponent<RecyclableObject>(out var recycle)) recycle.Recycle();
+                else Destroy(fx);
+            }
             _capturedItems.Remove(item);
         }
     }
