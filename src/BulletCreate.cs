@@ -77,6 +77,18 @@ public class BulletCreate : MonoBehaviour
     /// </summary>
     void AddFatherList()
     {
+        if (fatherScr == null)
+        {
+            fatherScr = GetComponent<BulletsCreate>();
+            if (fatherScr == null)
+            {
+                fatherScr = GetComponentInParent<BulletsCreate>();
+            }
+        }
+        if (fatherScr == null)
+        {
+            return;
+        }
         if (!fatherScr.bullets.Contains(gameObject))
         {
             fatherScr.bullets.Add(gameObject);
@@ -272,10 +284,14 @@ public class BulletCreate : MonoBehaviour
 
                 //  ---- 穿透逻辑开始 -----
                 // 检查 Bullets 爹是否有强制的穿透设置
-                if (fatherScr.penetrateTime == 0)
+                if (fatherScr.penetrateTime <= 0)
                 {
                     // 如果没有强制修改设置，则读武器
                     bBasic.penetrateTime = fatherScr.weaponScr.Dofire.penetrateTime;
+                }
+                else
+                {
+                    bBasic.penetrateTime = fatherScr.penetrateTime;
                 }
 
                 bBasic.penetrateDmgRate = fatherScr.weaponScr.Dofire.PdamageRate;
@@ -398,7 +414,7 @@ public class BulletCreate : MonoBehaviour
             }
             if (bBasic.mad)
             {
-                if (fatherScr.slashManager.penetrateTime == -1)
+                if (fatherScr.slashManager.penetrateTime != -1)
                 {
                     bBasic.penetrateTime = fatherScr.slashManager.penetrateTime;
                 }
