@@ -318,6 +318,7 @@ public class Bullet_Basic : MonoBehaviour
     private static HashSet<Collider2D> _laserExcludedColliders = new HashSet<Collider2D>();
     private static HashSet<GameObject> _laserPrimaryObjects = new HashSet<GameObject>();
     private static List<RaycastHit2D> _laserPrimaryHits = new List<RaycastHit2D>(10);
+    private static List<int> _laserPrimaryDamages = new List<int>(10);
     private static Collider2D[] _laserRadiusBuffer = new Collider2D[30];
     private static List<RaycastHit2D> _laserSortList = new List<RaycastHit2D>(50);
     private static List<Basic_OwnerCreate> _componentsCache = new List<Basic_OwnerCreate>(10);
@@ -401,8 +402,8 @@ public class Bullet_Basic : MonoBehaviour
         this.isSticked = false;
 
         // The private damage and specialDamage fields hold the pool-time base values, and the
-        // public Damage fields are reset from them. Penetration and bounces scale the private
-        // damage field, not Damage.
+        // public Damage fields are reset from them. Penetration and bounces scale Damage, not the
+        // private damage field.
         this.Damage = this.damage;
         this.SpecialDamage = this.specialDamage;
         this.penetrateTime = initialPenetrateTime;
@@ -753,8 +754,8 @@ public class Bullet_Basic : MonoBehaviour
     /// <summary>
     /// Used for laser direct hits and laser splash hits. Crit roll: a value in [0, 100] is compared
     /// with the bullet's crit chance plus the owner's buff crit chance, so both are percentages. On
-    /// a crit the result is based on the Damage field, not hitDamge. Example: strkAmt 1.5 plus a
-    /// buff of 0.5 with Damage 10 gives ceil(2.0 × 10) = 20.
+    /// a crit the result is based on hitDamge. Example: strkAmt 1.5 plus a
+    /// buff of 0.5 with hitDamge 10 gives ceil(2.0 × 10) = 20.
     /// </summary>
     public void DamageTarget(Basic_CharactorController basicChr,int hitDamge)
     {
@@ -766,7 +767,7 @@ public class Bullet_Basic : MonoBehaviour
         // 计算数值
         if (rst <= strkRt + ownerBasicChr.buffManager.strikeRate)
         {
-            calcDamge = Mathf.CeilToInt((strkAmt + ownerBasicChr.buffManager.strikeAmountRate) * Damage);
+            calcDamge = Mathf.CeilToInt((strkAmt + ownerBasicChr.buffManager.strikeAmountRate) * hitDamge);
 
             isStrike = true;
         }
@@ -1025,12 +1026,12 @@ public class Bullet_Basic : MonoBehaviour
                 StartCoroutine(DelayedRemove(isCheck.gameObject));// 子弹未击杀的目标备注标记两秒，防止反复撞击（个人认为自动绕行会更好）
                 return;
             }
-            // Each pierce scales speed and the private base damage. Example: damage 10 with
-            // penetrateDmgRate 0.5 gives 5, then 2 after the next pierce (int truncation). Public
-            // Damage is not changed here.
+            // Each pierce scales speed and Damage. Example: Damage 10 with
+            // penetrateDmgRate 0.5 gives 5, then 2 after the next pierce (int truncation). The
+            // private base damage is not changed here.
             penetrateTime--;// 穿透--
             speedScale *= penetrateSpdRate; // 穿透后速度衰减
-            damage = (int)(penetrateDmgRate * damage); // 穿透后伤害衰减
+            Damage = (int)(penetrateDmgRate * Damage); // 穿透后伤害衰减
             if (weaponScr) { weaponScr.DeliverOnHitEnemy(baseScr, this);
                 weaponScr.DeliverOnHitAll();
             }
@@ -1166,11 +1167,11 @@ public class Bullet_Basic : MonoBehaviour
         }
 
 
-        // Each bounce slows the bullet. Damage is floored at 1. Example: damage 3 with jumpDmgRate
+        // Each bounce slows the bullet. Damage is floored at 1. Example: Damage 3 with jumpDmgRate
         // 0.8 gives 2.4, truncated to 2.
         speedScale *= jumpReduceRate;               // 速度衰减
 
-        damage = Mathf.Max(1, (int)(jumpDmgRate * damage));
+        Damage = Mathf.Max(1, (int)(jumpDmgRate * Damage));
     }
 
     /// <summary>
@@ -1717,6 +1718,7 @@ public class Bullet_Basic : MonoBehaviour
         _laserExcludedColliders.Clear();
         _laserPrimaryObjects.Clear();
         _laserPrimaryHits.Clear();
+        _laserPrimaryDamages.Clear();
 
         Vector2 curStart = start;
         float remainingDist = distance;
@@ -1747,7 +1749,7 @@ public class Bullet_Basic : MonoBehaviour
 
                 // 墙壁无论命中与否，只要比现有的近，就作为当前段终点
                 bool isWall = (wallMask.value & (1 << col.gameObject.layer)) != 0;
-                if (isWall || (!_laserExcludedColliders.Contains(col) && !IsAlreadyHitted(col)))
+                if (isWall || (!_laserExcludedColliders.Contains(col) && !IsAlreadyHitted(col) && (penetrateTime <= 0 || !enemy.Contains(col.gameObject))))
                 {
                     // 1. 验证生物体
                     if (col.TryGetComponent<Basic_CharactorController>(out var baseScr))
@@ -1793,8 +1795,9 @@ public class Bullet_Basic : MonoBehaviour
             // 仅放行活体：处理穿透
             if (penetrateTime > 0)
             {
+                _laserPrimaryDamages.Add(Damage); // 该目标承受衰减前的伤害
                 penetrateTime--;
-                damage = Mathf.Max(1, (int)(penetrateDmgRate * damage));
+                Damage = Mathf.Max(1, (int)(penetrateDmgRate * Damage));
                 speedScale *= penetrateSpdRate;
                 
                 _laserPrimaryHits.Add(bestHit); // 收集到统一伤害列表
@@ -1860,7 +1863,7 @@ public class Bullet_Basic : MonoBehaviour
         // 1. 本体（贯穿过程中的敌人）的原装伤害
         for (int i = 0; i < _laserPrimaryHits.Count; i++)
         {
-            ApplyLaserDirectDamage(_laserPrimaryHits[i]);
+            ApplyLaserDirectDamage(_laserPrimaryHits[i], _laserPrimaryDamages[i]);
         }
         
         // 2. 终点单体的原装伤害 (墙体反弹/生物命中)
@@ -1939,13 +1942,14 @@ public class Bullet_Basic : MonoBehaviour
         _laserExcludedColliders.Clear(); // 清除当次的排除表，防止下一帧无法打上该怪
         _laserPrimaryObjects.Clear();
         _laserPrimaryHits.Clear();
+        _laserPrimaryDamages.Clear();
         return returnValue;
     }
 
     /// <summary>
     /// 对激光本体（贯穿过程中命中的生物或物体）施加完整伤害
     /// </summary>
-    private void ApplyLaserDirectDamage(RaycastHit2D hit)
+    private void ApplyLaserDirectDamage(RaycastHit2D hit, int hitDamage)
     {
         var col = hit.collider;
         if (col == null) return;
@@ -1957,7 +1961,7 @@ public class Bullet_Basic : MonoBehaviour
             if (basicChr.team != team && basicChr.healthReal > 0)
             {
                 FreshAddPool(col.gameObject); // 加入本体冷却池防二次伤害
-                DamageTarget(basicChr, Damage); // 调用 DamageTarget，暴击/踉跄等照常处理
+                DamageTarget(basicChr, hitDamage); // 调用 DamageTarget，暴击/踉跄等照常处理
                 if (stopFrame > 0)
                     HitStopController.TriggerHitStop(stopFrame, true);
                 SetHitEnemyEf(basicChr.transform.position);
@@ -1969,7 +1973,7 @@ public class Bullet_Basic : MonoBehaviour
             if (lvObj.team != team && lvObj.healthReal > 0)
             {
                 FreshAddPool(col.gameObject);
-                int laserDamage = Damage > 0 ? Damage : 1;
+                int laserDamage = hitDamage > 0 ? hitDamage : 1;
                 lvObj.TakeDamage(laserDamage, transform.right.normalized * pushForce);
                 SetDust(hitPoint);
             }
