@@ -62,6 +62,7 @@ public class Bullet_PathTrailCreator : MonoBehaviour
         if (_distanceAccumulator >= spacing)
         {
             Vector2 pureDir = (currentPos - lastPos).normalized;
+            lastPos -= pureDir * (_distanceAccumulator - distance);
 
             while (_distanceAccumulator >= spacing)
             {
