@@ -231,6 +231,7 @@ public class ButtonManager : MonoBehaviour,
         // --- 第二步：仅在确认准入后记录时间 ---
         // 只有符合响应条件的操作才算作一次“有效点击”，从而开启时间锁
         lastClickTime = Time.time;
+        ButtonManager previousActive = currentlyActiveButton;
 
         // --- 第三步：执行其余逻辑 ---
         if (keepLock) // 锁定模式（如页签）
@@ -256,10 +257,10 @@ public class ButtonManager : MonoBehaviour,
         PlayOnClick();
         if (buttonTrigger) buttonTrigger.OnPointerDown();
         // A normal button stays active only for this call, so it never keeps the shared slot after
-        // its click.
+        // its click, and the previous holder gets the slot back.
         if (currentlyActiveButton == this && !keepLock)
         {
-            currentlyActiveButton = null;
+            currentlyActiveButton = previousActive != this ? previousActive : null;
         }
     }
     /// <summary>
