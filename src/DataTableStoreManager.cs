@@ -232,14 +232,16 @@ public class DataTableStoreManager : MonoBehaviour
             _filteredPool = filteredPoolNoLevel;
         }
 
-        // 仍然不够填满所有格子时，直接结束
-        if (_filteredPool.Count < uiSlots.Length)
+        // 一个可抽的物品都没有时，恢复游戏并结束；不够填满格子时由下方重复抽取补足
+        if (_filteredPool.Count == 0)
         {
+            ResumeGameEnvironment();
             yield break;
         }
 
-        // 5. 按权重抽样：每抽出一个物品就移除同 SOID 的条目，保证 3 个物品互不相同
+        // 5. 按权重抽样：每抽出一个物品就移除同 SOID 的条目，尽量保证 3 个物品互不相同
         List<MasterDatabaseEntry> finalEntries = PickDiverseEntries(_filteredPool, uiSlots.Length);
+        while (finalEntries.Count < uiSlots.Length) finalEntries.Add(GetWeightedItemFromPool(_filteredPool));
 
         // 根据最终选出的 3 个物品计算动态回收金额
         CalculateDynamicRecycleValue(finalEntries);
