@@ -266,9 +266,9 @@ public class EnemyHPBar : MonoBehaviour
         {
             lifeTime -= Time.deltaTime;
 
-            // Only bosses pulse out; the pulse takes disappearAnimationStartTime to finish, then
-            // recycles the bar.
-            if (lifeTime <= disappearAnimationStartTime && !isAnimatingDisappearance && bindScr.myUnitType == Basic_CharactorController.unitType.Boss)
+            // Only bosses pulse out, unless teetering or weak (their bar is kept); the pulse takes
+            // disappearAnimationStartTime to finish, then recycles the bar.
+            if (lifeTime <= disappearAnimationStartTime && !isAnimatingDisappearance && bindScr.myUnitType == Basic_CharactorController.unitType.Boss && !bindScr.teetered && !bindScr.isWeak)
             {
                 if (disappearCoroutine != null) StopCoroutine(disappearCoroutine);
                 disappearCoroutine = StartCoroutine(PulseAndDestroy());
