@@ -63,8 +63,11 @@ public class FreezeBuff : Basic_Buff
     {
         if (target != null)
         {
-            // Zeroes unoperable outright, which also clears stuns from other sources.
-            target.unoperable = 0f;
+            // Clears unoperable only when it does not outlast the remaining freeze, so longer stuns from other sources stay.
+            if (target.unoperable <= Mathf.Max(0f, this.duration - this.currentTime))
+            {
+                target.unoperable = 0f;
+            }
             if (target._animator != null)
             {
                 target._animator.speed = 1f;
