@@ -349,6 +349,10 @@ public class HeroSkillManager : MonoBehaviour
     {
         if (InputManager.Instance != null)
             InputManager.Instance.onBindingsChanged -= OnBindingsChanged;
+        // A disabled hero stops its skill coroutines without their finally blocks, so each skill
+        // is cancelled here.
+        foreach (var config in skills)
+            if (config != null && config.skill != null) config.skill.CancelSkill(gameObject);
     }
 
     // 回调函数，当 InputManager 触发更改时被调用

@@ -90,7 +90,8 @@ public class HeroSkill_ArmorBurst : SkillBase
         }
 
         // The coroutine runs on the character, not on this asset, so it stops if the character is
-        // disabled; the finally block then clears the dictionary entry.
+        // disabled; HeroSkillManager's OnDisable then cancels it, which restores state and clears
+        // the dictionary entry.
         Coroutine routine = chrScr.StartCoroutine(SkillLifecycleCoroutine(chrScr, isLowArmorMode));
         _activeCoroutines[caller.GetInstanceID()] = routine;
     }
