@@ -38,6 +38,7 @@ public class HeroSkill_CycloneBurst : SkillBase
     /// One sweep per caller, keyed by instance ID, since one asset instance serves every caster.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeEnumerators = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
     {
@@ -45,9 +46,12 @@ public class HeroSkill_CycloneBurst : SkillBase
 
         var chrScr = caller.GetComponent<Basic_CharactorController>();
         if (chrScr == null || !chrScr.isAlive || chrScr.isPause || GlobalSettings.GamePlaySettings.isPause) return;
+        if (chrScr.weapon_Scr.Length == 0 || chrScr.weapon_Scr[0] == null) return;
 
-        Coroutine routine = chrScr.StartCoroutine(SkillLifecycleCoroutine(chrScr));
+        IEnumerator enumerator = SkillLifecycleCoroutine(chrScr);
+        Coroutine routine = chrScr.StartCoroutine(enumerator);
         _activeCoroutines[caller.GetInstanceID()] = routine;
+        _activeEnumerators[caller.GetInstanceID()] = enumerator;
     }
 
     private IEnumerator SkillLifecycleCoroutine(Basic_CharactorController chrScr)
@@ -151,6 +155,7 @@ public class HeroSkill_CycloneBurst : SkillBase
                 chrScr.stopRightNow -= stopCallback;
             }
             if (_activeCoroutines.ContainsKey(callerId)) _activeCoroutines.Remove(callerId);
+            _activeEnumerators.Remove(callerId);
         }
     }
 
@@ -207,9 +212,11 @@ public class HeroSkill_CycloneBurst : SkillBase
             Basic_CharactorController chrScr = caller.GetComponent<Basic_CharactorController>();
             if (chrScr != null)
             {
-                // Stops only the main sweep; the finally block of the stopped routine still
-                // restores the weapon and unsubscribes.
+                // Stops only the main sweep; disposing the stopped routine runs its finally block,
+                // which restores the weapon and unsubscribes.
                 chrScr.StopCoroutine(routine);
+                if (_activeEnumerators.TryGetValue(callerId, out IEnumerator enumerator))
+                    (enumerator as System.IDisposable)?.Dispose();
                 chrScr.canMove = true;
                 chrScr.SetAction(false);
             }
