@@ -28,6 +28,7 @@ public class HeroSkill_DashFire : SkillBase
     /// One three-shot sequence per caller, keyed by instance ID, because the asset is shared.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeIterators = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
     {
@@ -36,8 +37,12 @@ public class HeroSkill_DashFire : SkillBase
         var chrScr = caller.GetComponent<Basic_CharactorController>();
         if (chrScr == null || chrScr.healthReal <= 0 || chrScr.isPause || GlobalSettings.GamePlaySettings.isPause) return;
 
-        Coroutine routine = chrScr.StartCoroutine(SkillLifecycleCoroutine(chrScr));
+        if (chrScr.weapon_Scr.Length == 0) return;
+
+        IEnumerator iterator = SkillLifecycleCoroutine(chrScr);
+        Coroutine routine = chrScr.StartCoroutine(iterator);
         _activeCoroutines[caller.GetInstanceID()] = routine;
+        _activeIterators[caller.GetInstanceID()] = iterator;
     }
 
     private IEnumerator SkillLifecycleCoroutine(Basic_CharactorController chrScr)
@@ -121,6 +126,7 @@ public class HeroSkill_DashFire : SkillBase
                 chrScr.stopRightNow -= stopCallback;
             }
             if (_activeCoroutines.ContainsKey(callerId)) _activeCoroutines.Remove(callerId);
+            _activeIterators.Remove(callerId);
         }
     }
 
@@ -178,6 +184,8 @@ public class HeroSkill_DashFire : SkillBase
             if (chrScr != null)
             {
                 chrScr.StopCoroutine(routine);
+                if (_activeIterators.TryGetValue(callerId, out IEnumerator iterator))
+                    (iterator as System.IDisposable)?.Dispose();
                 chrScr.canMove = true;
                 chrScr.SetAction(false);
             }
@@ -185,5 +193,5 @@ public class HeroSkill_DashFire : SkillBase
         }
     }
 
-    public override void Reset() { _activeCoroutines.Clear(); }
+    public override void Reset() { _activeCoroutines.Clear(); _activeIterators.Clear(); }
 }
