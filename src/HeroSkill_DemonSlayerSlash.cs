@@ -34,8 +34,8 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
 
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
     /// <summary>
-    /// Holds the slash values read before the skill overwrote them, so the finally block can put
-    /// them back.
+    /// Holds the slash values read before the skill overwrote them, so the finally block or
+    /// CancelSkill can put them back.
     /// </summary>
     private readonly Dictionary<int, SkillStateData> _activeStates = new Dictionary<int, SkillStateData>();
 
@@ -176,6 +176,26 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
         _activeStates.Remove(callerId);
     }
 
+    private void RestoreForCaller(Basic_CharactorController chrScr, int callerId)
+    {
+        if (chrScr != null)
+        {
+            chrScr.SetAction(false);
+            chrScr.canMove = true;
+            chrScr.aniManager.isWeaponRootOpen = true;
+            if (_activeStates.TryGetValue(callerId, out SkillStateData stateData))
+            {
+                chrScr.slashManager.quickSlashArea = stateData.slashArea;
+                chrScr.slashManager.slashEnergyReduce = stateData.slashEnergyReduce;
+                if (stateData.appliedBuff != null && chrScr.buffManager != null)
+                {
+                    chrScr.buffManager.RemoveBuff(stateData.appliedBuff);
+                }
+            }
+        }
+        CleanupForCaller(callerId);
+    }
+
     public override void Reset() => Cleanup();
 
     public override void Cleanup()
@@ -195,20 +215,20 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
         if (caller == null) return;
         int callerId = caller.GetInstanceID();
 
-        // On a successful StopCoroutine, the coroutine's finally block does the restore and the
-        // cleanup; CleanupForCaller here only handles the case where the host can no longer run
-        // it.
+        // StopCoroutine does not run the coroutine's finally block, so the restore and the
+        // cleanup are done here in both branches.
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine routine))
         {
-            var chrScr = caller.GetComponent<MonoBehaviour>();
+            var chrScr = caller.GetComponent<Basic_CharactorController>();
             if (chrScr != null && chrScr.isActiveAndEnabled)
             {
                 chrScr.StopCoroutine(routine);
+                RestoreForCaller(chrScr, callerId);
             }
             // 添加else分支作为后备：如果自身无法响应协程，则直接执行清理
             else
             {
-                CleanupForCaller(callerId);
+                RestoreForCaller(chrScr, callerId);
             }
         }
     }
