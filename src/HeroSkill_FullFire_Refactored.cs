@@ -59,9 +59,9 @@ public class HeroSkill_FullFire_Refactored : SkillBase
             return;
         }
 
-        // The coroutine runs on the caller's own controller, so disabling or destroying the hero
-        // also stops it; the finally block in SkillExecutionCoroutine is what releases the lock.
-        chrScr.StartCoroutine(SkillExecutionCoroutine(chrScr));
+        // The coroutine runs on the AudioManager rather than the hero, so disabling the hero does not
+        // stop it; the finally block in SkillExecutionCoroutine is what releases the lock.
+        AudioManager.Instance.StartCoroutine(SkillExecutionCoroutine(chrScr));
     }
 
     #endregion
