@@ -209,7 +209,7 @@ public class HeroSkill_RaiseShield : SkillBase
         int callerId = caller.GetInstanceID();
         if (_activeSkills.TryGetValue(callerId, out var skillData))
         {
-            var refCaller = caller.GetComponent<MonoBehaviour>(); // 使用 MonoBehaviour 更通用
+            var refCaller = caller.GetComponent<Basic_CharactorController>(); // 协程由角色控制器启动
             // 停止正在运行的技能协程
             if (refCaller != null && refCaller.isActiveAndEnabled)
             {
