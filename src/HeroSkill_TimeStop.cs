@@ -130,11 +130,14 @@ public class HeroSkill_TimeStop : SkillBase
         if (_activeCoroutines.TryGetValue(id, out Coroutine routine))
         {
             // 尝试停止角色拥有的协程（如果是挂在角色身上的）
-            var owner = caller.GetComponent<MonoBehaviour>();
-            // GetComponent<MonoBehaviour> returns the first behaviour found, which may not be the
-            // character that started the coroutine; StopCoroutine only works on the starter. The
-            // action lock and buff are not restored here.
-            if (owner != null) owner.StopCoroutine(routine);
+            var owner = caller.GetComponent<Basic_CharactorController>();
+            // The coroutine is stopped on the character that started it, and the action lock is
+            // released here. The buff is not restored here.
+            if (owner != null)
+            {
+                owner.StopCoroutine(routine);
+                owner.SetAction(false);
+            }
             
             // 从列表移除
             _activeCoroutines.Remove(id);
