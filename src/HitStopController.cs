@@ -225,7 +225,7 @@ public class HitStopController : MonoBehaviour
             // Example: 0.15 s freeze gives factor 3.5 and 0.043 s of fast playback; scaled time
             // gained is about 0.15 s, making up most of the freeze.
             float comp_duration = freezeDuration / speedFactor;
-            ApplyTimeScale(speedFactor);
+            if (!isHardFreezing) ApplyTimeScale(speedFactor);
 
             elapsed = 0f;
             while (elapsed < comp_duration)
@@ -235,7 +235,7 @@ public class HitStopController : MonoBehaviour
             }
         }
 
-        ApplyTimeScale(currentBaseTimeScale);
+        if (!isHardFreezing) ApplyTimeScale(currentBaseTimeScale);
         isProcessingNormalHitStop = false;
         activeNormalHitStopCoroutine = null;
     }
