@@ -285,11 +285,22 @@ public class InGameEvents : MonoBehaviour
 #region 游戏生命周期：重置与结束 (Lifecycle: Reset & GameOver)
     /// <summary>
     /// Prepares a new run. StopAllCoroutines also ends any bullet time, pause fade, boss or death
-    /// sequence still running on this object.
+    /// sequence still running on this object; a bullet time stopped here is undone (target scale
+    /// and, unless paused, timeScale back to 1).
     /// </summary>
     public void Reset()
     {
         StopAllCoroutines(); // 停止所有可能存在的计时或震动协程
+        if (_bulletTimeCoroutine != null)
+        {
+            GlobalSettings.GamePlaySettings.bulletTimeTargetScale = 1.0f;
+            if (!isPause)
+            {
+                Time.timeScale = 1.0f;
+                Time.fixedDeltaTime = 0.02f;
+            }
+            _bulletTimeCoroutine = null;
+        }
 
         // 我们去源头 Camera 对象上找 Basic_Camera 组件
         if (GlobalSettings.GamePlaySettings.camera != null)
@@ -1224,7 +1235,7 @@ public class InGameEvents : MonoBehaviour
                     );
 
                     // 执行寻路请求
-                    unitScr.aIBasic.seeker.StartPath((Vector2)this.transform.position, targetStartPoint, unitScr.aIBasic.OnPathComplete);
+                    unitScr.aIBasic.seeker.StartPath((Vector2)unit.transform.position, targetStartPoint, unitScr.aIBasic.OnPathComplete);
                 }
             }
 
