@@ -61,7 +61,7 @@ public class InstantBuffPickup : MonoBehaviour
         Basic_Buff targetBuff = Battle.GiveBuff(buffPrefab, target, target);
         
         // 额外赋值持续时间
-        targetBuff.duration = duration;
+        if (duration != 0f) targetBuff.duration = duration;
 
         // 4. 取消订阅，防止重复触发
         if (dropScr != null)
