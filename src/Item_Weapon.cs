@@ -190,6 +190,7 @@ public class Item_Weapon : MonoBehaviour
             }
         }
 
+        UpdateAmmoMaxWithMods();
         DataSet();
         UpdateQualityEffect();
         // Start returns early once this flag is set, so it never rolls a fresh quality over the
@@ -396,6 +397,7 @@ public class Item_Weapon : MonoBehaviour
         writeDamageSpecial = pSWD;
         level = pLevel;
         modSlots = nModSlots;
+        UpdateAmmoMaxWithMods();
 
         DataSet();
         UpdateQualityEffect();
