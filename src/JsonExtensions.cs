@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using LitJson;
 using UnityEngine;
 public static class JsonExtensions
@@ -21,9 +22,9 @@ public static class JsonExtensions
             }
             catch { return defaultValue; }
         }
-        // Parsed with the current culture, so a "1,5" versus "1.5" format depends on the machine
+        // Parsed with the invariant culture, so "1.5" reads the same regardless of the machine
         // locale.
-        if (val.IsString && float.TryParse((string)val, out float result)) return result;
+        if (val.IsString && float.TryParse((string)val, NumberStyles.Float, CultureInfo.InvariantCulture, out float result)) return result;
 
         return defaultValue;
     }
