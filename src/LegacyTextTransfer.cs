@@ -28,6 +28,10 @@ public class LegacyTextTransfer : MonoBehaviour
     void Awake()
     {
         _legacyText = GetComponent<Text>();
+        if (shadowTex)
+        {
+            shadowOffSet = shadowTex.GetComponent<RectTransform>().anchoredPosition - GetComponent<RectTransform>().anchoredPosition;
+        }
     }
 
     void OnEnable()
