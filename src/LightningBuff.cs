@@ -45,6 +45,8 @@ public class LightningBuff : Basic_Buff
     /// </summary>
     private static List<int> _tempHistoryTransfer;
     private static Vector3 _tempOriginPos;
+    private static int _tempJumpsLeft = -1;
+    private static float _tempDamagePercent;
 
     private Vector3 _myOriginPos;
 
@@ -62,6 +64,12 @@ public class LightningBuff : Basic_Buff
             // mutate an earlier one.
             _chainHitHistory.AddRange(_tempHistoryTransfer);
             _tempHistoryTransfer = null;
+        }
+        if (_tempJumpsLeft >= 0)
+        {
+            jumpsLeft = _tempJumpsLeft;
+            currentHealthDamagePercent = _tempDamagePercent;
+            _tempJumpsLeft = -1;
         }
         base.OnApply();
 
@@ -179,17 +187,20 @@ public class LightningBuff : Basic_Buff
         // call.
         _tempHistoryTransfer = _chainHitHistory;
         _tempOriginPos = target.transform.position;
+        _tempJumpsLeft = this.jumpsLeft - 1;
+        _tempDamagePercent = this.currentHealthDamagePercent * damageDecay;
 
         Basic_Buff newLightning = CharatorController2D.Battle.GiveBuff(this.gameObject, owner, nextTarget);
+        _tempJumpsLeft = -1;
 
         if (newLightning != null && newLightning is LightningBuff newS)
         {
             // 强制缩放为1，防止缩放叠加
             if (newS.root != null) newS.root.localScale = Vector3.one;
 
-            // These values are written after GiveBuff returns, so the new buff's first strike and
-            // its own jump already ran with its prefab defaults; these settings only matter for
-            // later use of that instance.
+            // These values are written after GiveBuff returns; jumpsLeft and the damage percent
+            // were already handed over through the static slots before the first strike, and the
+            // rest only matter for later use of that instance.
             newS.jumpsLeft = this.jumpsLeft - 1;
             // Example: 0.10 decays to 0.09 and then to 0.081 over two hops.
             newS.currentHealthDamagePercent = this.currentHealthDamagePercent * damageDecay;
