@@ -192,7 +192,7 @@ public class LiveObject : MonoBehaviour
                 drop.transform.SetParent(GlobalSettings.GamePlaySettings.mapScr.VFX.transform);
             }
 
-            if (drop.TryGetComponent(out DropPackage dropPackage))
+            if (drop && drop.TryGetComponent(out DropPackage dropPackage))
             {
                 dropPackage.InitAndDrop(); //触发掉落脚本
             }
