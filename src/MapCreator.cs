@@ -772,7 +772,7 @@ private Color32[] maskPixels;               // 像素缓存（建议使用 Color
     {
         if (gridX < 0 || gridX >= mapLength || gridY < 0 || gridY >= mapWidth) return;
 
-        maskPixels[gridY * mapLength + gridX] = new Color32(
+        maskPixels[(gridY + mapWidth / 2) * (mapLength * 2) + gridX + mapLength / 2] = new Color32(
             hasFog ? (byte)255 : (byte)0,
             0, 0, 255);
 
@@ -3312,6 +3312,7 @@ public void MapClear()
     {
         for (int i = 0; i < enemyPutter.inGameEnemy.Count; i++)
         {
+            if (enemyPutter.inGameEnemy[i] == null) continue;
             Basic_CharactorController ch = enemyPutter.inGameEnemy[i].GetComponent<Basic_CharactorController>();
             // 除boss外其他怪物
             if (ch.healthReal > 0 && ch.isAlive && ch.myUnitType != Basic_CharactorController.unitType.Boss)
