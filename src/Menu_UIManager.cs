@@ -44,6 +44,7 @@ public class Menu_UIManager : MonoBehaviour
     public InputActionAsset playerInputActions;
     public InputAction anyKeyAction;
     public bool mapIsSet;
+    private bool fightStarted;
     [System.Obsolete]
     public void LoadInGameScence(){
 
@@ -73,7 +74,8 @@ public class Menu_UIManager : MonoBehaviour
             loadText.text = "Map is generating";
         }
         // The key is polled here every frame; the performed callback does nothing.
-        if(anyKeyAction.ReadValue<float>() > 0 && mapIsSet){
+        if(anyKeyAction.ReadValue<float>() > 0 && mapIsSet && !fightStarted){
+            fightStarted = true;
             MapCreator mapCreator = FindObjectOfType<MapCreator>();
             if(mapCreator != null){
                 // Unsubscribing first stops later map resets from reaching OnMapReset and hiding
