@@ -161,8 +161,15 @@ public class MerchantVoice : MonoBehaviour
 
         if (handle.Status == AsyncOperationStatus.Succeeded && audioToPlay != null)
         {
-            currentPlayingVoiceSource = AudioManager.Instance.PlayVoiceAtPosition(audioToPlay, transform.position, 10f);
-            // The handle is released right after playback begins.
+            AudioSource playingSource = AudioManager.Instance.PlayVoiceAtPosition(audioToPlay, transform.position, 10f);
+            currentPlayingVoiceSource = playingSource;
+            // The handle is released once the source has stopped playing this clip.
+            while (playingSource != null && playingSource.clip == audioToPlay &&
+                   (playingSource.isPlaying || playingSource.time > 0f))
+            {
+                await Task.Yield();
+            }
+
             Addressables.Release(handle);
         }
         else
