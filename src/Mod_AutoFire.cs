@@ -6,7 +6,7 @@ using UnityEngine;
 public class Mod_AutoFire : MonoBehaviour, IWeaponModLogic 
 {
     /// <summary>
-    /// Never assigned here, so OnUninstall writes back the default 0 values.
+    /// Recorded in OnInstall, so OnUninstall writes back the weapon's values at install time.
     /// </summary>
     private int _originalMode;
     private float _originalChargeTime;
@@ -17,6 +17,8 @@ public class Mod_AutoFire : MonoBehaviour, IWeaponModLogic
     /// </summary>
     public void OnInstall(Basic_Weapon weapon) {
         // 射击模式由优先级仲裁决定，本插件只负责记录
+        _originalMode = weapon.Dofire.FireMode;
+        _originalChargeTime = weapon.Dofire.ChargeTime;
         Debug.Log($"[插件] {weapon.weaponName} 已由优先级系统强制转为全自动");
     }
 
