@@ -6,13 +6,15 @@ public class Mod_ChargeBurstSeven : MonoBehaviour, IWeaponModLogic
 {
     private Basic_Weapon _w;
     /// <summary>
-    /// Never assigned, so uninstall sets FireMode and ChargeTime to their defaults.
+    /// Saved at install, so uninstall restores FireMode and ChargeTime to their values at install time.
     /// </summary>
     private int _originalMode;
     private float _originalChargeTime;
     
     public void OnInstall(Basic_Weapon weapon) {
         _w = weapon;
+        _originalMode = _w.Dofire.FireMode;
+        _originalChargeTime = _w.Dofire.ChargeTime;
 
         // 保底逻辑：蓄力模式下若武器原本没有蓄力时间，给它 1 秒蓄力时间
         if (_w.Dofire.FireMode >= 6 && _w.Dofire.ChargeTime <= 0f) {
