@@ -7,6 +7,8 @@ public class Mod_ChargeConverter : MonoBehaviour, IWeaponModLogic
     private float _originalChargeTime;
 
     public void OnInstall(Basic_Weapon weapon) {
+        _originalMode = weapon.Dofire.FireMode;
+        _originalChargeTime = weapon.Dofire.ChargeTime;
         // Non-charge modes are left untouched.
         if (weapon.Dofire.FireMode >= 6) {
             if (weapon.Dofire.ChargeTime <= 0f) {
