@@ -8,6 +8,8 @@ public class Mod_Gatlin : MonoBehaviour, IWeaponModLogic
     private float _originalChargeTime;
 
     public void OnInstall(Basic_Weapon weapon) {
+        _originalMode = weapon.Dofire.FireMode;
+        _originalChargeTime = weapon.Dofire.ChargeTime;
         // 假如属于 5(加特林持续扫射)，则保证有蓄力时间并同步到 ChargeTimeNow
         if (weapon.Dofire.FireMode == 5) {
             if (weapon.Dofire.ChargeTime <= 0f) {
@@ -22,7 +24,7 @@ public class Mod_Gatlin : MonoBehaviour, IWeaponModLogic
 
     public void OnUninstall(Basic_Weapon weapon) {
         if (weapon != null) {
-            // _originalMode and _originalChargeTime are never set, so this writes defaults.
+            // Restores _originalMode and _originalChargeTime recorded at install.
             weapon.Dofire.FireMode = _originalMode;
             weapon.Dofire.ChargeTime = _originalChargeTime;
         }
