@@ -53,13 +53,12 @@ public class NearestObjectDetector : MonoBehaviour
     {
         int count = Physics2D.OverlapCircleNonAlloc(centerPos, detectionRadius, _overlapResults, targetLayers);
 
-        // With no overlaps the previous nearest object and distance are kept, so the plant stays
-        // bent after the object leaves.
+        // With no overlaps the nearest object and distance are cleared, so the plant returns
+        // upright after the object leaves.
+        nearestDistance = float.MaxValue;
+        nearestObject = null;
         if (count > 0)
         {
-            nearestDistance = float.MaxValue;
-            nearestObject = null;
-
             for (int i = 0; i < count; i++)
             {
                 // Skips this object's own collider so it never counts as its own nearest target.
@@ -128,10 +127,10 @@ public class NearestObjectDetector : MonoBehaviour
     {
         if (isOvershooting)
         {
-            // 检查是否完成初始过冲
-            if (Mathf.Abs(currentRotation - targetRotation) >
-               Mathf.Abs(adjustedTargetRotation - targetRotation)
-                || Mathf.Sign(currentRotation - targetRotation) !=
+            // 检查是否完成初始过冲：已越过目标并接近过冲峰值
+            if (Mathf.Abs(currentRotation - targetRotation) >=
+               0.9f * Mathf.Abs(adjustedTargetRotation - targetRotation)
+                && Mathf.Sign(currentRotation - targetRotation) ==
                 Mathf.Sign(adjustedTargetRotation - targetRotation)
             )
             {
