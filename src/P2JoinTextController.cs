@@ -21,6 +21,7 @@ public class P2JoinTextController : MonoBehaviour
     private bool isP2Joined = false; // P2 是否已加入
     private bool isUsingGamepad = false; // 当前是否使用手柄
     private int lastHeroInt;
+    private bool? lastSinglePlayerMode; // 上次刷新时的单人/双人模式
     public AudioClip activeAudioClip;
     public AudioClip disactiveAudioClip;
     // --- 生命周期 ---
@@ -41,6 +42,7 @@ public class P2JoinTextController : MonoBehaviour
             unityPlayerInput.onControlsChanged += OnControlsChanged;
 
         // 3. 初始化 UI
+        lastSinglePlayerMode = null;
         RefreshUI();
         heroChooseManager.OnChooseOnHero();
     }
@@ -207,13 +209,18 @@ public class P2JoinTextController : MonoBehaviour
         {
             return;
         }
-        // Every refresh in single-player mode also clears the hero choice and resets the selection
-        // pointer, not only the text.
+        // Entering single-player mode (or enabling the screen) also clears the hero choice and resets
+        // the selection pointer, not only the text.
+        bool modeChanged = lastSinglePlayerMode != GlobalSettings.GamePlaySettings.gameProgressScr.isSinglePlayer;
+        lastSinglePlayerMode = GlobalSettings.GamePlaySettings.gameProgressScr.isSinglePlayer;
         if (GlobalSettings.GamePlaySettings.gameProgressScr.isSinglePlayer)
         {
-            heroChooseManager.ClearHeroChoose();
-            heroChooseManager.OnChooseOnHero();
-            ResetToSinglePlayer();
+            if (modeChanged)
+            {
+                heroChooseManager.ClearHeroChoose();
+                heroChooseManager.OnChooseOnHero();
+                ResetToSinglePlayer();
+            }
         }
         else
         {
