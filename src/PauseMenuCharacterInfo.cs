@@ -138,10 +138,10 @@ public class PauseMenuCharacterInfo : MonoBehaviour
             {
                 // 如果角色没有这个技能，隐藏对应的UI
                 if (display.skillIcon != null) display.skillIcon.gameObject.SetActive(false);
-                // The name and content texts here are used without null checks, unlike the filled
+                // The name and content texts here are null-checked, like the filled
                 // branch.
-                display.skillNameText.GetComponent<LegacyTextTransfer>().SetString("");
-                display.skillContentText.GetComponent<LegacyTextTransfer>().SetString("");
+                if (display.skillNameText != null) display.skillNameText.GetComponent<LegacyTextTransfer>().SetString("");
+                if (display.skillContentText != null) display.skillContentText.GetComponent<LegacyTextTransfer>().SetString("");
 
             }
         }
