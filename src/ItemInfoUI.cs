@@ -261,16 +261,19 @@ public class ItemInfoUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHandl
 
         Vector3[] corners = new Vector3[4];
         rt.GetWorldCorners(corners);
+        corners[0] = RectTransformUtility.WorldToScreenPoint(cam, corners[0]);
+        corners[2] = RectTransformUtility.WorldToScreenPoint(cam, corners[2]);
+        float worldPerPixel = myCanvas.transform.lossyScale.x / myCanvas.scaleFactor;
         float screenWidth = Screen.width;
-        // Corners 0 and 2 are bottom-left and top-right; an overflowing side is pushed back in by
-        // a 20-unit gap, treating world x as screen pixels.
+        // Corners 0 and 2 are bottom-left and top-right in screen pixels; an overflowing side is
+        // pushed back in by a 20-pixel gap.
         if (corners[0].x < 0)
         {
-            rt.position += new Vector3(-corners[0].x + 20, 0, 0);
+            rt.position += new Vector3((-corners[0].x + 20) * worldPerPixel, 0, 0);
         }
         else if (corners[2].x > screenWidth)
         {
-            rt.position -= new Vector3(corners[2].x - screenWidth + 20, 0, 0);
+            rt.position -= new Vector3((corners[2].x - screenWidth + 20) * worldPerPixel, 0, 0);
         }
     }
 

@@ -144,11 +144,15 @@ public class PauseRelicOne : MonoBehaviour, IPointerEnterHandler, IPointerExitHa
 
         Vector3[] corners = new Vector3[4];
         rt.GetWorldCorners(corners);
+        Camera cam = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
+        corners[0] = RectTransformUtility.WorldToScreenPoint(cam, corners[0]);
+        corners[2] = RectTransformUtility.WorldToScreenPoint(cam, corners[2]);
+        float worldPerPixel = canvas.transform.lossyScale.x / canvas.scaleFactor;
         float screenWidth = Screen.width;
-        // Corner 0 is bottom-left and 2 is top-right; overflow is pushed back with a 20 pixel
-        // margin.
-        if (corners[0].x < 0) rt.position += new Vector3(-corners[0].x + 20, 0, 0);
-        else if (corners[2].x > screenWidth) rt.position -= new Vector3(corners[2].x - screenWidth + 20, 0, 0);
+        // Corner 0 is bottom-left and 2 is top-right in screen pixels; overflow is pushed back
+        // with a 20 pixel margin.
+        if (corners[0].x < 0) rt.position += new Vector3((-corners[0].x + 20) * worldPerPixel, 0, 0);
+        else if (corners[2].x > screenWidth) rt.position -= new Vector3((corners[2].x - screenWidth + 20) * worldPerPixel, 0, 0);
     }
 
     private void DestroyTipPanel()

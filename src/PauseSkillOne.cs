@@ -255,11 +255,13 @@ public class PauseSkillOne : MonoBehaviour ,IPointerEnterHandler, IPointerExitHa
             LayoutRebuilder.ForceRebuildLayoutImmediate(tipRt);
             Vector3[] cornersCheck = new Vector3[4];
             tipRt.GetWorldCorners(cornersCheck);
+            cornersCheck[0] = RectTransformUtility.WorldToScreenPoint(cam, cornersCheck[0]);
+            cornersCheck[2] = RectTransformUtility.WorldToScreenPoint(cam, cornersCheck[2]);
             float screenWidth = Screen.width;
             float margin = 20f; // 最小贴边距
             float deltaX = 0f;
             
-            // Keeps a 20-unit gap from each screen edge, treating world x as screen pixels.
+            // Keeps a 20-pixel gap from each screen edge, using the corners' screen-space x.
             if (cornersCheck[0].x < margin)
             {
                 deltaX = margin - cornersCheck[0].x;

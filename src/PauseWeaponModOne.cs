@@ -161,11 +161,15 @@ public class PauseWeaponModOne : MonoBehaviour,
 
         Vector3[] corners = new Vector3[4];
         rt.GetWorldCorners(corners);
+        Camera cam = canvas.renderMode == RenderMode.ScreenSpaceOverlay ? null : canvas.worldCamera;
+        corners[0] = RectTransformUtility.WorldToScreenPoint(cam, corners[0]);
+        corners[2] = RectTransformUtility.WorldToScreenPoint(cam, corners[2]);
+        float worldPerPixel = canvas.transform.lossyScale.x / canvas.scaleFactor;
         float width = Screen.width;
-        // Corners 0 and 2 are bottom-left and top-right; an overflow on either side is shifted
-        // back with 20 units of extra padding.
-        if (corners[0].x < 0) rt.position += new Vector3(-corners[0].x + 20f, 0, 0);
-        else if (corners[2].x > width) rt.position -= new Vector3(corners[2].x - width + 20f, 0, 0);
+        // Corners 0 and 2 are bottom-left and top-right in screen pixels; an overflow on either
+        // side is shifted back with 20 pixels of extra padding.
+        if (corners[0].x < 0) rt.position += new Vector3((-corners[0].x + 20f) * worldPerPixel, 0, 0);
+        else if (corners[2].x > width) rt.position -= new Vector3((corners[2].x - width + 20f) * worldPerPixel, 0, 0);
     }
 
     void DestroyTipPanel()
