@@ -388,7 +388,14 @@ public class PlayerUIManager : MonoBehaviour
                     break;
                 }
                 else
+                {
                     heroGrowthScr.lvNow = heroGrowthScr.lvMax;
+                    if (i == heroGrowthScr.lvMax - 2 && heroGrowthScr.lvMax > lvNowRecord)
+                    {
+                        heroGrowthScr.LvUp(heroGrowthScr.lvMax - lvNowRecord);
+                        Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.lvUpBuff, controllerScr, controllerScr);
+                    }
+                }
             }
 
             lvText.text = (heroGrowthScr.lvNow).ToString();
