@@ -117,15 +117,17 @@ public class RelicStoreManager : MonoBehaviour {
         isRolling = true;
         foreach(var slot in uiSlots) slot.SetInteractable(false);
 
-        // With fewer pool entries than slots, the sequence stops early. Slots then stay
-        // non-interactive and isRolling stays true, so nothing can be claimed.
-        if(combinedPool.Count < uiSlots.Length) {
+        // With fewer pool entries than slots, only that many slots roll and the rest stay
+        // non-interactive. With an empty pool, the game resumes with no reward.
+        if(combinedPool.Count == 0) {
+            yield return null;
+            ResumeGameEnvironment();
             yield break;
         }
 
         List<RewardItem> finalResults = PickWeightedResults(uiSlots.Length);
 
-        for(int i = 0; i < uiSlots.Length; i++) {
+        for(int i = 0; i < finalResults.Count; i++) {
             StartCoroutine(RollSlotRoutine(uiSlots[i], finalResults[i], totalRollDuration));
         }
 
@@ -134,7 +136,7 @@ public class RelicStoreManager : MonoBehaviour {
         yield return new WaitForSeconds(totalRollDuration);
         if(stopSound) AudioManager.Instance.PlaySFX(stopSound.name, 0.7f);
         isRolling = false;
-        foreach(var slot in uiSlots) slot.SetInteractable(true);
+        for(int i = 0; i < finalResults.Count; i++) uiSlots[i].SetInteractable(true);
     }
 
     /// <summary>
