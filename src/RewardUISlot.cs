@@ -301,14 +301,16 @@ public class RewardUISlot : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
         if (isTooCloseToBottom)
         {
             anchorWorldPos = (cardCorners[1] + cardCorners[2]) * 0.5f;
-            // Pivot and anchors at bottom centre make the tip grow upward from the top edge; the
-            // else branch grows it downward.
-            tipRt.pivot = tipRt.anchorMax = tipRt.anchorMin = new Vector2(0.5f, 0f);
+            // A pivot at bottom centre makes the tip grow upward from the top edge; the else
+            // branch grows it downward. Anchors sit on the container pivot to match local points.
+            tipRt.pivot = new Vector2(0.5f, 0f);
+            tipRt.anchorMax = tipRt.anchorMin = uiOverlayContainer.pivot;
         }
         else
         {
             anchorWorldPos = cardTopCenterWorld;
-            tipRt.pivot = tipRt.anchorMax = tipRt.anchorMin = new Vector2(0.5f, 1f);
+            tipRt.pivot = new Vector2(0.5f, 1f);
+            tipRt.anchorMax = tipRt.anchorMin = uiOverlayContainer.pivot;
         }
 
         Vector2 anchorLocalPos;

@@ -403,8 +403,10 @@ public class UnlockNodeUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHan
         // 5. 坐标锁定
         Vector2 inv = showTipAbove ? new Vector2(0.5f, 0f) : new Vector2(0.5f, 1f);
         // The pivot sits on the edge facing the node, so the anchored position places that edge
-        // tipMargin away from the node's top or bottom.
-        tipRect.pivot = tipRect.anchorMax = tipRect.anchorMin = inv;
+        // tipMargin away from the node's top or bottom. Anchors sit on the container pivot to
+        // match local points.
+        tipRect.pivot = inv;
+        tipRect.anchorMax = tipRect.anchorMin = uiOverlayContainer.pivot;
 
         Vector3 worldTargetPos = transform.position + targetOffset;
         Vector2 screenPos = RectTransformUtility.WorldToScreenPoint(cam, worldTargetPos);
