@@ -55,7 +55,7 @@ public class ShockwaveExpander : MonoBehaviour
             waveSprite.localScale = Vector3.one * currentMultiplier;
 
             // 3. 第二步：驱动伤害判定变大 (修改 R)
-            bulletScript.R = startR * currentMultiplier * Mathf.Abs(transform.localScale.x);
+            bulletScript.R = startR * currentMultiplier;
 
             yield return null; 
         }
@@ -66,7 +66,7 @@ public class ShockwaveExpander : MonoBehaviour
         waveSprite.localScale = Vector3.one * scaleMultiplier;
         // Final values are written after the loop so the last frame's overshoot or shortfall in
         // percent never leaves a partial size.
-        bulletScript.R = startR * scaleMultiplier * Mathf.Abs(transform.localScale.x);
+        bulletScript.R = startR * scaleMultiplier;
     }
 
     void OnDisable()
