@@ -317,7 +317,7 @@ public class FxLifeTime : MonoBehaviour
     }
 
     // 当到达消亡时间时调用此函数
-    void SelfDestroy()
+    public void SelfDestroy()
     {
         // 如果定义有死亡联动特效，由对象池生成并保留创造者上下文
         if (deadCreate)

@@ -395,14 +395,11 @@ public class CheckGroundLegal : MonoBehaviour
         // 统一销毁链路
         if (_fxLifeTime != null)
         {
-            // Zeroing lifeTime makes FxLifeTime's next Update take its dying branch, which spawns
-            // deadCreate before recycling.
-            _fxLifeTime.lifeTime = 0; 
             if (triggerFxDeadCreate)
             {
-                // Re-enabling ensures that dying branch actually runs even if the component was
-                // turned off.
-                _fxLifeTime.enabled = true; 
+                // FxLifeTime's dying path spawns deadCreate, then recycles once.
+                _fxLifeTime.SelfDestroy();
+                return;
             }
             else
             {
@@ -415,8 +412,7 @@ public class CheckGroundLegal : MonoBehaviour
 
         if (_recyclableObj != null)
         {
-            // When FxLifeTime is present with triggerFxDeadCreate set, this recycles at once, and
-            // FxLifeTime's pending Update can then also run its dying path.
+            // Reached only when no FxLifeTime is present, so the object is recycled here once.
             _recyclableObj.Recycle();
         }
         else if (_fxLifeTime == null)
