@@ -132,6 +132,8 @@ public class Skill_AI_ThrowGrenade_V2 : SkillBase
         {
             caller.GetComponent<Basic_CharactorController>().StopCoroutine(c);
             caller.GetComponent<Basic_CharactorController>().aniManager.isWeaponRootOpen = true;
+            caller.GetComponent<Basic_CharactorController>().SetAction(false);
+            caller.GetComponent<Basic_CharactorController>().canMove = true;
             _activeCoroutines.Remove(id);
         }
             
