@@ -43,6 +43,7 @@ public class Skill_AdvancedBladeStorm : SkillBase
     /// so each caller can have at most one running storm.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
@@ -60,8 +61,10 @@ public class Skill_AdvancedBladeStorm : SkillBase
         Basic_Weapon weapon = (basChr.weapon_Scr != null && basChr.weapon_Scr.Length > 0) ? basChr.weapon_Scr[basChr.weapon_Active] : null;
         if (weapon == null || aiBasic.target == null) return;
 
-        Coroutine routine = basChr.StartCoroutine(BladeStormRoutine(caller, basChr, aiBasic, rb, weapon));
+        IEnumerator enumerator = BladeStormRoutine(caller, basChr, aiBasic, rb, weapon);
+        Coroutine routine = basChr.StartCoroutine(enumerator);
         _activeCoroutines[instanceId] = routine;
+        _activeRoutines[instanceId] = enumerator;
     }
 
     private IEnumerator BladeStormRoutine(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Rigidbody2D rb, Basic_Weapon weapon)
@@ -190,6 +193,7 @@ public class Skill_AdvancedBladeStorm : SkillBase
                 aiBasic.isAttack = false;
             // Removing the entry lets this caller cast the skill again.
             _activeCoroutines.Remove(id);
+            _activeRoutines.Remove(id);
         }
     }
 
@@ -212,10 +216,14 @@ public class Skill_AdvancedBladeStorm : SkillBase
         int instanceId = caller.GetInstanceID();
         if (_activeCoroutines.TryGetValue(instanceId, out var routine))
         {
-            // Stops the coroutine on the first MonoBehaviour found on the caller.
-            if (caller.TryGetComponent<MonoBehaviour>(out var mb))
+            // Stops the coroutine on the controller that started it, then disposes the iterator so
+            // its finally block restores the caller.
+            if (caller.TryGetComponent<Basic_CharactorController>(out var mb))
                 mb.StopCoroutine(routine);
+            if (_activeRoutines.TryGetValue(instanceId, out var enumerator))
+                (enumerator as System.IDisposable)?.Dispose();
             _activeCoroutines.Remove(instanceId);
+            _activeRoutines.Remove(instanceId);
         }
     }
 
