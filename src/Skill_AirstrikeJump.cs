@@ -48,6 +48,7 @@ public class Skill_AirstrikeJump : SkillBase
     /// Keyed by caller instance ID; one airstrike can run per caller at a time.
     /// </summary>
     private Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private Dictionary<int, IEnumerator> _activeBodies = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
     {
@@ -63,8 +64,10 @@ public class Skill_AirstrikeJump : SkillBase
         // lockout.
         if (basChr.isAction || basChr.unoperable > 0) return;
 
-        Coroutine routine = basChr.StartCoroutine(LifecycleCoroutine(caller, basChr, aiBasic));
+        IEnumerator body = LifecycleCoroutine(caller, basChr, aiBasic);
+        Coroutine routine = basChr.StartCoroutine(body);
         _activeCoroutines[instanceId] = routine;
+        _activeBodies[instanceId] = body;
     }
 
     private IEnumerator LifecycleCoroutine(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic)
@@ -118,13 +121,14 @@ public class Skill_AirstrikeJump : SkillBase
         }
         finally
         {
-            // Runs on normal completion and on yield break, releasing the stop hook, the landing
-            // warning and the action lock.
+            // Runs on normal completion, on yield break and on CancelSkill, which disposes the
+            // routine, releasing the stop hook, the landing warning and the action lock.
             basChr.stopRightNow -= stopCallback;
             if (landAlert != null) Destroy(landAlert);
             basChr.SetAction(false);
             basChr.canMove = true;
             _activeCoroutines.Remove(id);
+            _activeBodies.Remove(id);
         }
     }
 
@@ -324,6 +328,11 @@ public class Skill_AirstrikeJump : SkillBase
             var charActor = caller.GetComponent<Basic_CharactorController>();
             if (charActor != null) charActor.StopCoroutine(routine);
             _activeCoroutines.Remove(instanceId);
+            if (_activeBodies.TryGetValue(instanceId, out var body))
+            {
+                _activeBodies.Remove(instanceId);
+                (body as System.IDisposable)?.Dispose();
+            }
         }
 
         // Cancelling mid-flight restores the grounded state here, which covers the restore the
