@@ -26,7 +26,7 @@ public class Skill_AmmoOverflow : UpgradeSkill_Basic
     public override string SetContext(int type)
     {
         // Clamping keeps the text key and the arrays in range when level is above the last entry;
-        // ApplyAmmoOverflowBuff indexes without clamping.
+        // ApplyAmmoOverflowBuff clamps the same way.
         int idx = Mathf.Clamp(level, 0, atkBoostValues.Length - 1);
         int targetKey = (3000 + skillNum) * 10 + idx;
 
@@ -146,12 +146,12 @@ public class Skill_AmmoOverflow : UpgradeSkill_Basic
             atkBuffPrefab,
             bdHero,
             bdHero,
-            new float[] { atkBoostValues[level] }
+            new float[] { atkBoostValues[Mathf.Clamp(level, 0, atkBoostValues.Length - 1)] }
         );
 
         if (newBuff != null)
         {
-            newBuff.duration = durations[level];
+            newBuff.duration = durations[Mathf.Clamp(level, 0, durations.Length - 1)];
         }
 
         // Floating text uses key 2000 + skillNum, separate from the 3000-range description keys.
