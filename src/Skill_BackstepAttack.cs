@@ -124,9 +124,9 @@ public class Skill_BackstepAttack : SkillBase
                 ExecuteShoot(basChr, aiBasic.target.transform.position);
 
             // 4. 冲刺
-            Vector2 backDir = (caller.transform.position - aiBasic.target.transform.position).normalized;
-            // Caster and target on the same spot give a zero vector; fall back to the caster's
-            // facing reversed.
+            Vector2 backDir = aiBasic.target != null ? (Vector2)(caller.transform.position - aiBasic.target.transform.position).normalized : Vector2.zero;
+            // Caster and target on the same spot, or a lost target, give a zero vector; fall back
+            // to the caster's facing reversed.
             if (backDir == Vector2.zero) backDir = -caller.transform.right;
 
             if (dashClip != null) Controller2D.QuickChangeAnimation(basChr, dashClip, basChr._animator, 0f, 0);
