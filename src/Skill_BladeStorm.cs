@@ -33,6 +33,7 @@ public class Skill_BladeStorm : SkillBase
 
     // ------------------ 内部管理 ------------------
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
@@ -66,8 +67,10 @@ public class Skill_BladeStorm : SkillBase
             return;
         }
 
-        Coroutine co = basChr.StartCoroutine(BladeStormCoroutine(caller, basChr, aiBasic, rb, weapon));
+        IEnumerator routine = BladeStormCoroutine(caller, basChr, aiBasic, rb, weapon);
+        Coroutine co = basChr.StartCoroutine(routine);
         _activeCoroutines[id] = co;
+        _activeRoutines[id] = routine;
     }
 
     private IEnumerator BladeStormCoroutine(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Rigidbody2D rb, Basic_Weapon weapon)
@@ -198,6 +201,7 @@ public class Skill_BladeStorm : SkillBase
 
             // Removal happens on every exit path so the caster can cast again.
             _activeCoroutines.Remove(id);
+            _activeRoutines.Remove(id);
         }
     }
 
@@ -213,6 +217,10 @@ public class Skill_BladeStorm : SkillBase
             if (basChr != null)
             {
                 basChr.StopCoroutine(co);
+            }
+            if (_activeRoutines.TryGetValue(id, out IEnumerator routine))
+            {
+                (routine as System.IDisposable)?.Dispose();
             }
             _activeCoroutines.Remove(id);
         }
