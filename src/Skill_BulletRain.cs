@@ -11,6 +11,7 @@ public class Skill_BulletRain : SkillBase
 {
     // 用于存储所有正在运行的技能协程
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     #region Inspectors
@@ -73,8 +74,10 @@ public class Skill_BulletRain : SkillBase
             return;
         }
 
-        Coroutine co = basChr.StartCoroutine(SkillLifecycleCoroutine(caller, basChr, aiBasic));
+        IEnumerator routine = SkillLifecycleCoroutine(caller, basChr, aiBasic);
+        Coroutine co = basChr.StartCoroutine(routine);
         _activeCoroutines[callerId] = co;
+        _activeRoutines[callerId] = routine;
     }
 
     /// <summary>
@@ -301,19 +304,25 @@ public class Skill_BulletRain : SkillBase
         int callerId = caller.GetInstanceID();
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine co))
         {
-            MonoBehaviour mono = caller.GetComponent<MonoBehaviour>();
+            MonoBehaviour mono = caller.GetComponent<Basic_CharactorController>();
             // The coroutine is stopped only on an active, enabled component, but the entry is
             // removed regardless.
             if (mono != null && mono.isActiveAndEnabled)
             {
                 mono.StopCoroutine(co);
             }
+            // StopCoroutine skips the finally block; Dispose runs it.
+            if (_activeRoutines.TryGetValue(callerId, out IEnumerator routine))
+            {
+                _activeRoutines.Remove(callerId);
+                (routine as System.IDisposable)?.Dispose();
+            }
             _activeCoroutines.Remove(callerId);
         }
     }
 
     public override void Initialize(GameObject caller) { }
-    public override void Cleanup() { _activeCoroutines.Clear(); }
+    public override void Cleanup() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
     /// <summary>
     /// True while any caster is running this skill, not one particular caller.
     /// </summary>
