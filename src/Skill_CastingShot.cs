@@ -8,6 +8,7 @@ public class Skill_CastingShot : SkillBase
 {
     // 存储所有活跃技能的协程，以Caller的ID为键
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     #region Inspectors
@@ -67,8 +68,10 @@ public class Skill_CastingShot : SkillBase
         }
         
         // 由角色控制器作为协程的宿主
-        Coroutine co = basChr.StartCoroutine(SkillLifecycleCoroutine(caller, basChr, aiBasic));
+        IEnumerator routine = SkillLifecycleCoroutine(caller, basChr, aiBasic);
+        Coroutine co = basChr.StartCoroutine(routine);
         _activeCoroutines[callerId] = co;
+        _activeRoutines[callerId] = routine;
     }
 
     /// <summary>
@@ -193,10 +196,16 @@ public class Skill_CastingShot : SkillBase
 
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine co))
         {
-            MonoBehaviour mono = caller.GetComponent<MonoBehaviour>();
+            MonoBehaviour mono = caller.GetComponent<Basic_CharactorController>();
             if(mono != null)
             {
                 mono.StopCoroutine(co);
+            }
+            // StopCoroutine skips the finally block; Dispose runs it.
+            if (_activeRoutines.TryGetValue(callerId, out IEnumerator routine))
+            {
+                _activeRoutines.Remove(callerId);
+                (routine as System.IDisposable)?.Dispose();
             }
             _activeCoroutines.Remove(callerId);
         }
@@ -204,6 +213,6 @@ public class Skill_CastingShot : SkillBase
 
     public override bool IsActive() => _activeCoroutines.Count > 0;
     public override void Initialize(GameObject caller) { }
-    public override void Cleanup() { _activeCoroutines.Clear(); }
-    public override void Reset() { _activeCoroutines.Clear(); }
+    public override void Cleanup() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
+    public override void Reset() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
 }
