@@ -78,8 +78,9 @@ public class Skill_ChargedBurstShot : SkillBase
 
         // The coroutine runs on the caster's own controller, so it is tied to that object's
         // lifetime rather than to this asset.
+        _activeCoroutines[callerId] = null;
         Coroutine co = basChr.StartCoroutine(SkillLifecycle(caller, basChr, aiBasic, weapon));
-        _activeCoroutines[callerId] = co;
+        if (_activeCoroutines.ContainsKey(callerId)) _activeCoroutines[callerId] = co;
     }
 
     private IEnumerator SkillLifecycle(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Basic_Weapon weapon)
@@ -324,7 +325,7 @@ public class Skill_ChargedBurstShot : SkillBase
         // 强行打断协程，并恢复角色状态
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine co))
         {
-            if (caller.TryGetComponent<MonoBehaviour>(out var mb)) mb.StopCoroutine(co);
+            if (co != null && caller.TryGetComponent<Basic_CharactorController>(out var owner)) owner.StopCoroutine(co);
             _activeCoroutines.Remove(callerId);
         }
         if (caller.TryGetComponent<Basic_CharactorController>(out var basChr))
