@@ -24,6 +24,8 @@ public class Skill_CommandAttack : SkillBase
 
     private readonly Dictionary<int, List<Coroutine>> _activeCoroutines = 
         new Dictionary<int, List<Coroutine>>();
+    private readonly Dictionary<int, System.Action> _stopCallbacks =
+        new Dictionary<int, System.Action>();
     
     public override void DoSkill(GameObject caller,InputAction action = null)
     {
@@ -49,13 +51,13 @@ public class Skill_CommandAttack : SkillBase
         int id = caller.GetInstanceID();
         System.Action stopCallback = () => CancelSkill(caller);
 
-        // The finally also runs when the coroutine is stopped, except StopCoroutine skips it;
-        // CancelSkill removes the entry itself.
+        // StopCoroutine skips the finally; CancelSkill repeats its reset and removes the entry.
         try
         {
             basChr.SetAction(true);
             basChr.unoperable = wholeTime;
             basChr.stopRightNow += stopCallback;
+            _stopCallbacks[id] = stopCallback;
 
             if (castClip != null)
             {
@@ -92,6 +94,7 @@ public class Skill_CommandAttack : SkillBase
                 basChr.SetUpZero();
                 basChr.IntoWeak(3f);
             }
+            _stopCallbacks.Remove(id);
             _activeCoroutines.Remove(id);
         }
     }
@@ -187,16 +190,21 @@ public class Skill_CommandAttack : SkillBase
         int id = caller.GetInstanceID();
         if (_activeCoroutines.TryGetValue(id, out var list))
         {
-            // Coroutines were started on the controller; the first MonoBehaviour found here is
-            // used to stop them.
-            var mono = caller.GetComponent<MonoBehaviour>();
+            // Coroutines were started on the controller, so they are stopped through it.
+            var mono = caller.GetComponent<Basic_CharactorController>();
             if (mono != null)
             {
                 foreach (var co in list)
                 {
                     if (co != null) mono.StopCoroutine(co);
                 }
+                if (_stopCallbacks.TryGetValue(id, out var stopCallback))
+                    mono.stopRightNow -= stopCallback;
+                mono.SetAction(false);
+                mono.SetUpZero();
+                mono.IntoWeak(3f);
             }
+            _stopCallbacks.Remove(id);
             _activeCoroutines.Remove(id);
         }
     }
