@@ -214,7 +214,7 @@ public class Skill_DragSwordSlash : SkillBase
             Vector2 currentPos = new Vector2(state.caller.transform.position.x, state.caller.transform.position.y);
             float totalDistance = Vector2.Distance(currentPos, state.targetPosition);
             float distanceToTravel = Mathf.Max(0f, totalDistance - targetStopDistance);
-            state.dynamicSprintTime = (distanceToTravel / sprintSpeed) * sprintTimeFactor;
+            state.dynamicSprintTime = (Mathf.Min(distanceToTravel, maxSprintDistance) / sprintSpeed) * sprintTimeFactor;
             state.dynamicSprintTime = Mathf.Max(0f, state.dynamicSprintTime);
             state.currentDirection = (state.targetPosition - currentPos).normalized;
             state.basChr.ForceChangeXScale((Vector2)state.aiBasic.target.transform.position);
@@ -242,7 +242,7 @@ public class Skill_DragSwordSlash : SkillBase
                 float angleToTarget = Vector2.SignedAngle(state.currentDirection, desiredDirection); // 范围 -180~180
 
                 // 本帧最大允许转动角度
-                float maxTurnThisFrame = turnSpeed * Time.fixedDeltaTime;
+                float maxTurnThisFrame = turnSpeed * Time.deltaTime;
                 if (Mathf.Abs(angleToTarget) > maxTurnThisFrame)
                 {
                     // 需要转弯，按最大角速度旋转
@@ -261,9 +261,9 @@ public class Skill_DragSwordSlash : SkillBase
             // full sprintSpeed.
             state.rb.velocity = state.currentDirection * sprintSpeed;
 
-            // The timer advances by fixedDeltaTime per loop rather than by real elapsed time. The
-            // dash length therefore depends on how often _waitForUnpause resumes.
-            sprintTimer += Time.fixedDeltaTime;
+            // The timer advances by the elapsed frame time per loop, so the dash length does not
+            // depend on how often _waitForUnpause resumes.
+            sprintTimer += Time.deltaTime;
             yield return _waitForUnpause; // 每帧检查暂停
         }
 
