@@ -35,6 +35,7 @@ public class Skill_EdgeBombardment : SkillBase
     /// The list holds every coroutine started for that cast so that cancel can stop them all.
     /// </summary>
     private Dictionary<int, List<Coroutine>> _activeCoroutines = new Dictionary<int, List<Coroutine>>();
+    private Dictionary<int, IEnumerator> _lifecycles = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, UnityEngine.InputSystem.InputAction action = null)
     {
@@ -48,8 +49,10 @@ public class Skill_EdgeBombardment : SkillBase
 
         _activeCoroutines[callerId] = new List<Coroutine>();
         // The coroutines run on the caller's character controller. Cancel stops them through the
-        // first MonoBehaviour on the caller, so the two must be the same component.
-        Coroutine coroutine = basChr.StartCoroutine(MainLifecycle(caller, basChr, aiBasic));
+        // same component.
+        IEnumerator lifecycle = MainLifecycle(caller, basChr, aiBasic);
+        _lifecycles[callerId] = lifecycle;
+        Coroutine coroutine = basChr.StartCoroutine(lifecycle);
         _activeCoroutines[callerId].Add(coroutine);
     }
 
@@ -259,13 +262,19 @@ public class Skill_EdgeBombardment : SkillBase
         int id = caller.GetInstanceID();
         if (_activeCoroutines.TryGetValue(id, out List<Coroutine> coroutines))
         {
-            MonoBehaviour runner = caller.GetComponent<MonoBehaviour>();
+            MonoBehaviour runner = caller.GetComponent<Basic_CharactorController>();
             if (runner != null)
             {
                 foreach (var coro in coroutines)
                     if (coro != null) runner.StopCoroutine(coro);
             }
             _activeCoroutines.Remove(id);
+            if (_lifecycles.TryGetValue(id, out IEnumerator lifecycle))
+            {
+                _lifecycles.Remove(id);
+                // Runs the lifecycle's finally block, which a stopped coroutine skips.
+                (lifecycle as System.IDisposable)?.Dispose();
+            }
         }
     }
 
