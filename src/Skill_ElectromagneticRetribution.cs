@@ -110,12 +110,11 @@ public class Skill_ElectromagneticRetribution : UpgradeSkill_Basic
                 lightning.chainCount = chainCounts[level];
 
                 // 应用等级增量配置与分支效果
-                if (level == 1)
+                // The spread radius is rebuilt from the prefab's value on each use and widened by
+                // rangeBonusPercent, so a pooled instance does not carry over an earlier bonus.
+                if (level < rangeBonusPercent.Length && lightningVfxPrefabs[level].TryGetComponent<LightningGenerator>(out LightningGenerator prefabLightning))
                 {
-                    // Level 1 widens the spread by a fixed 1.3x rather than reading
-                    // rangeBonusPercent; since instances come from a pool, this multiplies
-                    // whatever radius the pooled object already carries.
-                    lightning.spreadRadius *= 1.3f;
+                    lightning.spreadRadius = prefabLightning.spreadRadius * (1f + rangeBonusPercent[level] / 100f);
                 }
                 if (level >= 2)
                 {
