@@ -29,13 +29,13 @@ public class Skill_EnergySiphon : UpgradeSkill_Basic
 
         if (level < 2) // LV1 和 LV2
         {
-            // The stored boosts are already percents such as 50, and they are multiplied by 100
+            // The stored boosts are already percents such as 50, and they are shown as they are
             // here for display.
-            return string.Format(skillContent, regenSpeedBoosts[valueLv] * 100f, durations[valueLv]);
+            return string.Format(skillContent, regenSpeedBoosts[valueLv], durations[valueLv]);
         }
         else // Lv3
         {
-            return string.Format(skillContent, instantRestorePercents[valueLv] * 100f);
+            return string.Format(skillContent, instantRestorePercents[valueLv]);
         }
     }
 
