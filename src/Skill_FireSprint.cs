@@ -31,6 +31,7 @@ public class Skill_FireSprint : SkillBase
     public AudioClip rushAudio;
 
     private readonly System.Collections.Generic.Dictionary<int, Coroutine> _activeCoroutines = new System.Collections.Generic.Dictionary<int, Coroutine>();
+    private readonly System.Collections.Generic.Dictionary<int, IEnumerator> _activeRoutines = new System.Collections.Generic.Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     /// <summary>
@@ -55,7 +56,9 @@ public class Skill_FireSprint : SkillBase
 
         // The coroutine runs on the caller's controller, so stopping or destroying that controller
         // stops the skill too. The handle is stored so CancelSkill can stop it.
-        Coroutine skillCoroutine = basChr.StartCoroutine(FireSprintCoroutine(caller, basChr, aiBasic, rb));
+        IEnumerator routine = FireSprintCoroutine(caller, basChr, aiBasic, rb);
+        _activeRoutines[callerID] = routine;
+        Coroutine skillCoroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[callerID] = skillCoroutine;
     }
 
@@ -190,6 +193,7 @@ public class Skill_FireSprint : SkillBase
 
             // Removing the entry here lets this caller use the skill again.
             if (_activeCoroutines.ContainsKey(id)) _activeCoroutines.Remove(id);
+            _activeRoutines.Remove(id);
         }
     }
 
@@ -211,8 +215,8 @@ public class Skill_FireSprint : SkillBase
     }
 
     /// <summary>
-    /// Stopping the coroutine this way still runs its finally block, which also removes the
-    /// dictionary entry.
+    /// Stopping the coroutine and disposing its routine runs its finally block, which also removes
+    /// the dictionary entry.
     /// </summary>
     public override void CancelSkill(GameObject caller)
     {
@@ -222,6 +226,7 @@ public class Skill_FireSprint : SkillBase
         {
             Basic_CharactorController basChr = caller.GetComponent<Basic_CharactorController>();
             if (basChr != null) basChr.StopCoroutine(co);
+            if (_activeRoutines.TryGetValue(id, out IEnumerator routine)) (routine as System.IDisposable)?.Dispose();
             _activeCoroutines.Remove(id);
         }
         
@@ -229,7 +234,7 @@ public class Skill_FireSprint : SkillBase
         if (aiBasic != null) aiBasic.isAttack = false;
     }
 
-    public override void Cleanup() => _activeCoroutines.Clear();
+    public override void Cleanup() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
     public override void Reset() => Cleanup();
     public override bool IsActive(GameObject caller) => caller != null && _activeCoroutines.ContainsKey(caller.GetInstanceID());
 }
