@@ -52,8 +52,8 @@ public class Skill_FishJump : SkillBase
 
     public override void DoSkill(GameObject caller, UnityEngine.InputSystem.InputAction action = null)
     {
-        // State is created once per caller and cached. The components are looked up only at that
-        // first call.
+        // A state is made per cast and stored only once the cast starts; EndSkill and
+        // ForceInterrupt remove it.
         if (!stateMap.TryGetValue(caller, out FishSwarmState state))
         {
             state = new FishSwarmState
@@ -64,10 +64,10 @@ public class Skill_FishJump : SkillBase
                 rb = caller.GetComponent<Rigidbody2D>(),
                 transChild = caller.transform.Find(TRANS_CHILD_NAME)
             };
-            stateMap.Add(caller, state);
         }
 
         if (state.basChr.isAction || state.basChr.unoperable > 0) return;
+        stateMap[caller] = state;
 
         // A new handler is made on every cast. ResetState unsubscribes the current one, so the
         // subscription count stays at one.
