@@ -275,7 +275,7 @@ public class Skill_FlameMultiSlash : SkillBase
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine coroutine))
         {
             // 直接调用宿主组件的 StopCoroutine
-            caller.GetComponent<MonoBehaviour>().StopCoroutine(coroutine);
+            caller.GetComponent<Basic_CharactorController>().StopCoroutine(coroutine);
             _activeCoroutines.Remove(callerId);
         }
 
@@ -284,6 +284,7 @@ public class Skill_FlameMultiSlash : SkillBase
         if (basChr)
         {
             basChr.SetAction(false);
+            basChr.canMove = true;
             basChr.aniManager.isWeaponRootOpen = true;
             if (basChr.rig2D) basChr.rig2D.velocity = Vector2.zero;
             if (basChr.aIBasic) basChr.aIBasic.isAttack = false;
