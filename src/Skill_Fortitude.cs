@@ -15,6 +15,8 @@ public class Skill_Fortitude : UpgradeSkill_Basic
     [Tooltip("增加最大生命值的永久 Buff (Modifier需设为 MoreHp)")]
     public GameObject hpBuffPrefab; 
 
+    private bool effectApplied;
+
     public override string SetContext(int type)
     {
         // Level is clamped to the value array so a level past its end still formats with the last
@@ -68,8 +70,8 @@ public class Skill_Fortitude : UpgradeSkill_Basic
             GlobalSettings.GamePlaySettings.languageChange -= SetValue;
             GlobalSettings.GamePlaySettings.languageChange += SetValue;
         }
-        // Runs on every enable, so each re-enable grants another buff and heal.
-        ApplyEffect();
+        // Applies only if this component has not granted its buff and heal yet.
+        if (!effectApplied) ApplyEffect();
     }
 
     void OnDisable()
@@ -84,6 +86,7 @@ public class Skill_Fortitude : UpgradeSkill_Basic
     public void ApplyEffect()
     {
         if (bdHero == null || hpBuffPrefab == null) return;
+        effectApplied = true;
 
         // The boost amount is passed to the buff as its only parameter.
         var buff = CharatorController2D.Battle.GiveBuff(hpBuffPrefab, bdHero, bdHero, new float[] { hpBoostValues[level] });

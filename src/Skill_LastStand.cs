@@ -8,6 +8,7 @@ public class Skill_LastStand : UpgradeSkill_Basic
     [Header("数值配置")] public float[] atkBoosts = { 20f, 40f, 60f };
     public GameObject atkBuffPrefab;
 
+    private bool effectApplied;
 
     #region 核心表现与几何修复
     public override string SetContext(int type)
@@ -96,9 +97,8 @@ public class Skill_LastStand : UpgradeSkill_Basic
             pointerSrc.skillPannelScr.SkillChoose += GiveSkill;
         }
 
-        // Runs on every enable, so the attack buff is given again each time the component is
-        // re-enabled.
-        ApplyEffect();
+        // Applies only if this component has not granted its effect yet.
+        if (!effectApplied) ApplyEffect();
     }
 
     private void OnDisable()
@@ -127,6 +127,7 @@ public class Skill_LastStand : UpgradeSkill_Basic
     public void ApplyEffect()
     {
         if (bdHero == null) return;
+        effectApplied = true;
 
         DoDropPistol(bdHero);
 

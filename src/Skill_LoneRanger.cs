@@ -16,6 +16,8 @@ public class Skill_LoneRanger : UpgradeSkill_Basic
     [Tooltip("丢弃武器时生成的地面物品预制体 (需挂有 Item_Weapon 脚本)")]
     public GameObject dropWeaponPrefab;
 
+    private bool effectApplied;
+
     public override string SetContext(int type)
     {
         if (this == null) return "";
@@ -70,9 +72,8 @@ public class Skill_LoneRanger : UpgradeSkill_Basic
             pointerSrc.skillPannelScr.SkillChoose += GiveSkill;
         }
 
-        // The effect runs on every enable, so the drop and the buff are applied again each time
-        // the component is enabled.
-        ApplyEffect();
+        // Applies only if this component has not granted its effect yet.
+        if (!effectApplied) ApplyEffect();
     }
 
     private void OnDisable()
@@ -110,6 +111,7 @@ public class Skill_LoneRanger : UpgradeSkill_Basic
     public void ApplyEffect()
     {
         if (bdHero == null) return;
+        effectApplied = true;
 
         // 1. 丢弃第三把枪
         DoDropAndDisableWeapon(bdHero);
