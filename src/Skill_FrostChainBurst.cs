@@ -99,7 +99,7 @@ public class Skill_FrostChainBurst : UpgradeSkill_Basic
         bdHero.onGiveBuff -= HandleFreezeSuccess;
         bdHero.onGiveBuff += HandleFreezeSuccess;
 
-        _isRegistered = true;
+        _isRegistered = _mng != null;
     }
 
     void UnregisterEvents()
