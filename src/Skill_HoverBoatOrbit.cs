@@ -28,6 +28,7 @@ public class Skill_HoverBoatOrbit : SkillBase
 
     // 使用字典进行实例隔离
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
     {
@@ -47,7 +48,9 @@ public class Skill_HoverBoatOrbit : SkillBase
         // 若已有动作在执行或没有目标则返回
         if (basChr.isAction || aiBasic.target == null) return;
 
-        Coroutine newCoroutine = basChr.StartCoroutine(BoatLifecycleCoroutine(caller, basChr, aiBasic, rb));
+        IEnumerator routine = BoatLifecycleCoroutine(caller, basChr, aiBasic, rb);
+        _activeRoutines[callerId] = routine;
+        Coroutine newCoroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[callerId] = newCoroutine;
     }
 
@@ -88,6 +91,7 @@ public class Skill_HoverBoatOrbit : SkillBase
                 // The yield comes first, so the first frame only waits and the loop ends once the
                 // target is lost.
                 yield return _waitForUnpause; // 挂起点，适配 Pause 与游戏时间流逝
+                if (aiBasic.target == null) break;
 
                 float deltaTime = Time.deltaTime;
                 timer += deltaTime;
@@ -143,13 +147,14 @@ public class Skill_HoverBoatOrbit : SkillBase
             {
                 rb.velocity = Vector2.zero;
                 basChr.SetAction(false);
-                basChr.unoperable = 0f;
+                basChr.SetUpZero();
                 basChr.stopRightNow -= stopCallback;
             }
             if (_activeCoroutines.ContainsKey(callerId))
             {
                 _activeCoroutines.Remove(callerId);
             }
+            _activeRoutines.Remove(callerId);
         }
     }
 
@@ -181,14 +186,18 @@ public class Skill_HoverBoatOrbit : SkillBase
         if (caller == null) return;
         int callerId = caller.GetInstanceID();
 
-        // Unlike the other skills, this cancel resets nothing on the caster; a stopped coroutine
-        // skips finally, so action and unoperable stay set.
+        // The stopped coroutine is disposed so its finally block resets the caster.
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine coroutine))
         {
-            MonoBehaviour mb = caller.GetComponent<MonoBehaviour>();
+            MonoBehaviour mb = caller.GetComponent<Basic_CharactorController>();
             if (mb != null && mb.isActiveAndEnabled)
             {
                 mb.StopCoroutine(coroutine);
+            }
+            if (_activeRoutines.TryGetValue(callerId, out IEnumerator routine))
+            {
+                _activeRoutines.Remove(callerId);
+                (routine as System.IDisposable)?.Dispose();
             }
             _activeCoroutines.Remove(callerId);
         }
