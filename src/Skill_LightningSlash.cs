@@ -29,6 +29,7 @@ public class Skill_LightningSlash : SkillBase
     public int animationLayer;
 
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
@@ -47,7 +48,9 @@ public class Skill_LightningSlash : SkillBase
         // Casting needs an idle, unlocked character whose AI currently has a target.
         if (basChr.isAction || basChr.unoperable > 0f || aiBasic.target == null) return;
 
-        Coroutine c = basChr.StartCoroutine(LightningLifecycleCoroutine(caller, basChr, aiBasic, rb));
+        IEnumerator routine = LightningLifecycleCoroutine(caller, basChr, aiBasic, rb);
+        _activeRoutines[id] = routine;
+        Coroutine c = basChr.StartCoroutine(routine);
         _activeCoroutines[id] = c;
     }
 
@@ -171,7 +174,7 @@ public class Skill_LightningSlash : SkillBase
                 if (basChr != null)
                 {
                     basChr.SetAction(false);
-                    basChr.unoperable = 0f;
+                    basChr.SetUpZero();
                     basChr.stopRightNow -= stopCallback;
                 }
             }
@@ -181,6 +184,7 @@ public class Skill_LightningSlash : SkillBase
             {
                 _activeCoroutines.Remove(callerId);
             }
+            _activeRoutines.Remove(callerId);
         }
     }
 
@@ -227,12 +231,17 @@ public class Skill_LightningSlash : SkillBase
         int id = caller.GetInstanceID();
         if (_activeCoroutines.TryGetValue(id, out var c))
         {
-            var mono = caller.GetComponent<MonoBehaviour>();
+            var mono = caller.GetComponent<Basic_CharactorController>();
             // The entry is removed even when the coroutine can't be stopped, so a new cast is
             // allowed.
             if (mono != null && mono.isActiveAndEnabled)
             {
                 mono.StopCoroutine(c);
+            }
+            if (_activeRoutines.TryGetValue(id, out var routine))
+            {
+                _activeRoutines.Remove(id);
+                (routine as System.IDisposable)?.Dispose();
             }
             _activeCoroutines.Remove(id);
         }
