@@ -32,6 +32,8 @@ public class Skill_LobsterPincerWave : SkillBase
 
     // 存储活动协程
     private Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    // 存储每个调用者的停止回调
+    private Dictionary<int, System.Action> _stopCallbacks = new Dictionary<int, System.Action>();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
     {
@@ -55,8 +57,9 @@ public class Skill_LobsterPincerWave : SkillBase
     {
         int id = caller.GetInstanceID();
         System.Action stopCallback = () => CancelSkill(caller);
-        // Subscribed before the try block, so the finally block always unsubscribes it.
+        // Subscribed before the try block; the finally block or CancelSkill unsubscribes it.
         basChr.stopRightNow += stopCallback;
+        _stopCallbacks[id] = stopCallback;
 
         try
         {
@@ -100,6 +103,7 @@ public class Skill_LobsterPincerWave : SkillBase
             basChr.SetAction(false);
             basChr.canMove = true;
             _activeCoroutines.Remove(id);
+            _stopCallbacks.Remove(id);
         }
     }
 
@@ -153,6 +157,11 @@ public class Skill_LobsterPincerWave : SkillBase
         {
             caller.GetComponent<Basic_CharactorController>().StopCoroutine(c);
             _activeCoroutines.Remove(id);
+            if (_stopCallbacks.TryGetValue(id, out System.Action cb))
+            {
+                caller.GetComponent<Basic_CharactorController>().stopRightNow -= cb;
+                _stopCallbacks.Remove(id);
+            }
         }
         
         var basChr = caller.GetComponent<Basic_CharactorController>();
