@@ -31,6 +31,7 @@ public class Skill_MachineGunSweep : SkillBase
     public AudioClip[] fireAudio;
     
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
@@ -87,8 +88,10 @@ public class Skill_MachineGunSweep : SkillBase
 
         AudioManager.Instance.PlaySFXAtPosition(actionAudio, basChr.transform.position);
 
-        Coroutine c = basChr.StartCoroutine(SkillLifecycleCoroutine(caller, basChr, weapon));
+        IEnumerator routine = SkillLifecycleCoroutine(caller, basChr, weapon);
+        Coroutine c = basChr.StartCoroutine(routine);
         _activeCoroutines[id] = c;
+        _activeRoutines[id] = routine;
     }
 
     private IEnumerator SkillLifecycleCoroutine(GameObject caller, Basic_CharactorController basChr, Basic_Weapon weapon)
@@ -155,6 +158,7 @@ public class Skill_MachineGunSweep : SkillBase
             {
                 _activeCoroutines.Remove(callerId);
             }
+            _activeRoutines.Remove(callerId);
         }
     }
 
@@ -177,20 +181,26 @@ public class Skill_MachineGunSweep : SkillBase
         int id = caller.GetInstanceID();
         if (_activeCoroutines.TryGetValue(id, out var c))
         {
-            var mono = caller.GetComponent<MonoBehaviour>();
+            var mono = caller.GetComponent<Basic_CharactorController>();
             if (mono != null && mono.isActiveAndEnabled)
             {
                 mono.StopCoroutine(c);
             }
             _activeCoroutines.Remove(id);
+            if (_activeRoutines.TryGetValue(id, out var routine))
+            {
+                _activeRoutines.Remove(id);
+                // Disposing the stopped iterator runs its finally block.
+                ((System.IDisposable)routine).Dispose();
+            }
         }
     }
     
     public override void Initialize(GameObject caller) {}
-    public override void Cleanup() { _activeCoroutines.Clear(); }
+    public override void Cleanup() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
     /// <summary>
     /// Reports true if any caller is mid-cast.
     /// </summary>
     public override bool IsActive() { return _activeCoroutines.Count > 0; }
-    public override void Reset() { _activeCoroutines.Clear(); }
+    public override void Reset() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
 }
