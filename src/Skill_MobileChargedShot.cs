@@ -24,6 +24,7 @@ public class Skill_MobileChargedShot : SkillBase
 
     // 独立管理每个角色的协程与特效
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private readonly Dictionary<int, GameObject> _activeEffects = new Dictionary<int, GameObject>();
 
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
@@ -47,8 +48,11 @@ public class Skill_MobileChargedShot : SkillBase
             return;
         }
 
-        Coroutine co = basChr.StartCoroutine(SkillLifecycle(caller, basChr, aiBasic, weapon));
-        _activeCoroutines[callerId] = co;
+        _activeCoroutines[callerId] = null;
+        IEnumerator routine = SkillLifecycle(caller, basChr, aiBasic, weapon);
+        _activeRoutines[callerId] = routine;
+        Coroutine co = basChr.StartCoroutine(routine);
+        if (_activeCoroutines.ContainsKey(callerId)) _activeCoroutines[callerId] = co;
     }
 
     private IEnumerator SkillLifecycle(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Basic_Weapon weapon)
@@ -143,12 +147,13 @@ public class Skill_MobileChargedShot : SkillBase
             }
 
             _activeCoroutines.Remove(id);
+            _activeRoutines.Remove(id);
         }
     }
 
     /// <summary>
-    /// The effect is destroyed before the coroutine is stopped, so it is gone even if the
-    /// coroutine's finally never runs.
+    /// The effect is destroyed before the coroutine is stopped; Dispose then runs the
+    /// coroutine's finally.
     /// </summary>
     public override void CancelSkill(GameObject caller)
     {
@@ -163,8 +168,14 @@ public class Skill_MobileChargedShot : SkillBase
         }
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine co))
         {
-            if (caller.TryGetComponent<MonoBehaviour>(out var mb)) mb.StopCoroutine(co);
+            if (co != null && caller.TryGetComponent<Basic_CharactorController>(out var mb)) mb.StopCoroutine(co);
             _activeCoroutines.Remove(callerId);
+            // StopCoroutine skips the finally block; Dispose runs it.
+            if (_activeRoutines.TryGetValue(callerId, out IEnumerator routine))
+            {
+                _activeRoutines.Remove(callerId);
+                (routine as System.IDisposable)?.Dispose();
+            }
         }
     }
 
@@ -177,6 +188,7 @@ public class Skill_MobileChargedShot : SkillBase
             if (effect != null) Object.Destroy(effect);
         _activeEffects.Clear();
         _activeCoroutines.Clear();
+        _activeRoutines.Clear();
     }
 
     public override void Reset()
