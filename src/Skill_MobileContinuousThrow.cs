@@ -35,6 +35,7 @@ public class Skill_MobileContinuousThrow : SkillBase
     /// uses it; an entry exists only while that caller's throw sequence runs.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, bool> _savedMoveFromAct = new Dictionary<int, bool>();
 
     #region 核心逻辑
 
@@ -53,8 +54,9 @@ public class Skill_MobileContinuousThrow : SkillBase
 
         // The coroutine runs on the caller's controller, so destroying or disabling the caller
         // stops it along with any pending launches.
+        _activeCoroutines[id] = null;
         Coroutine co = basChr.StartCoroutine(ThrowSequence(caller, basChr, aiBasic));
-        _activeCoroutines[id] = co;
+        if (_activeCoroutines.ContainsKey(id)) _activeCoroutines[id] = co;
     }
 
     private IEnumerator ThrowSequence(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic)
@@ -63,6 +65,7 @@ public class Skill_MobileContinuousThrow : SkillBase
 
         if (bombPrefab == null)
         {
+            _activeCoroutines.Remove(id);
             yield break;
         }
 
@@ -75,6 +78,7 @@ public class Skill_MobileContinuousThrow : SkillBase
             aiBasic.isAttack = true;
             // Lets the caster keep moving while throwing; each bomb launches from the body
             // position at launch time, not at throw time.
+            _savedMoveFromAct[id] = basChr.canMovefromAct;
             basChr.canMovefromAct = true;
 
             var pmTemplate = bombPrefab.GetComponent<ProjectileMotion>();
@@ -157,6 +161,7 @@ public class Skill_MobileContinuousThrow : SkillBase
                 // Runs on normal completion and on break; a dead caster is left without the
                 // recovery and weak state below.
                 basChr.stopRightNow -= stopCallback;
+                if (_savedMoveFromAct.Remove(id, out bool moveFromAct)) basChr.canMovefromAct = moveFromAct;
                 if (basChr.isAlive)
                 {
                     // 确保最终归还动画权
@@ -247,7 +252,7 @@ public class Skill_MobileContinuousThrow : SkillBase
         // Stopping here skips the finally block, so the recovery below is done by hand.
         if (_activeCoroutines.TryGetValue(id, out Coroutine co))
         {
-            if (caller.TryGetComponent<MonoBehaviour>(out var mb))
+            if (co != null && caller.TryGetComponent<Basic_CharactorController>(out var mb))
             {
                 mb.StopCoroutine(co);
             }
@@ -259,6 +264,7 @@ public class Skill_MobileContinuousThrow : SkillBase
         {
             basChr.SetAction(false);
             basChr.canMove = true;
+            if (_savedMoveFromAct.Remove(id, out bool moveFromAct)) basChr.canMovefromAct = moveFromAct;
         }
 
         if (caller.TryGetComponent<AIUnit_Basic>(out var ai))
