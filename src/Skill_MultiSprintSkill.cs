@@ -75,7 +75,6 @@ public class Skill_MultiSprintSkill : SkillBase
                 aiBasic = caller.GetComponent<AIUnit_Basic>(),
                 rb = caller.GetComponent<Rigidbody2D>()
             };
-            stateMap.Add(caller, state);
         }
         
         // 1. 基础检查：动作进行中或不可操作时，禁止发动下一次技能
@@ -86,6 +85,8 @@ public class Skill_MultiSprintSkill : SkillBase
         
         // 3. AI检查
         if (state.aiBasic == null || state.aiBasic.target == null) return;
+
+        stateMap[caller] = state;
 
         // A fresh delegate each cast, so ResetState unsubscribes exactly the one added here.
         state.stopDelegate = () => ForceInterrupt(caller);
