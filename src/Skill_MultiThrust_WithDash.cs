@@ -50,6 +50,7 @@ public class Skill_MultiThrust_WithDash : SkillBase
     /// CancelSkill.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new();
 
     private static readonly WaitForUnpause _waitForUnpause = new();
     /// <summary>
@@ -81,7 +82,9 @@ public class Skill_MultiThrust_WithDash : SkillBase
 
         // The coroutine runs on the character's own MonoBehaviour, so it stops if that character
         // is disabled or destroyed.
-        var coroutine = basChr.StartCoroutine(ThrustLifecycle(caller, basChr, aiBasic, rb, weapon));
+        var routine = ThrustLifecycle(caller, basChr, aiBasic, rb, weapon);
+        _activeRoutines[id] = routine;
+        var coroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[id] = coroutine;
     }
 
@@ -93,7 +96,7 @@ public class Skill_MultiThrust_WithDash : SkillBase
         System.Action stopCallback = () => CancelSkill(caller);
 
         // The finally block restores state on normal completion, on break, and when the coroutine
-        // is stopped through CancelSkill, since Unity disposes a stopped iterator.
+        // is stopped through CancelSkill, since CancelSkill disposes the stopped iterator.
         try
         {
             // ====== 开始施法 ======
@@ -271,6 +274,7 @@ public class Skill_MultiThrust_WithDash : SkillBase
             // Removing here too is harmless after CancelSkill, since Remove on a missing key does
             // nothing.
             _activeCoroutines.Remove(id);
+            _activeRoutines.Remove(id);
         }
     }
 
@@ -417,6 +421,11 @@ public class Skill_MultiThrust_WithDash : SkillBase
                 basChr.StopCoroutine(coroutine);
             }
             _activeCoroutines.Remove(id);
+            if (_activeRoutines.TryGetValue(id, out var routine))
+            {
+                _activeRoutines.Remove(id);
+                (routine as System.IDisposable)?.Dispose();
+            }
         }
     }
 
