@@ -32,6 +32,7 @@ public class Skill_RocketLauncher : SkillBase
     /// second cast.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, InputAction action = null)
     {
@@ -72,8 +73,10 @@ public class Skill_RocketLauncher : SkillBase
 
         // The coroutine runs on the character, so it stops if that object is disabled or
         // destroyed.
-        Coroutine skillCoroutine = basChr.StartCoroutine(this.SkillLifecycleCoroutine(caller, basChr, aiBasic, weapon));
+        IEnumerator routine = this.SkillLifecycleCoroutine(caller, basChr, aiBasic, weapon);
+        Coroutine skillCoroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[callerId] = skillCoroutine;
+        _activeRoutines[callerId] = routine;
     }
 
     private IEnumerator SkillLifecycleCoroutine(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Basic_Weapon weapon)
@@ -83,8 +86,8 @@ public class Skill_RocketLauncher : SkillBase
         // The current sprite is saved before the swap so the finally block can put it back.
         Sprite originalWeaponSprite = weapon.gunRdr.sprite;
 
-        // The finally block also runs when the coroutine is stopped or its object is destroyed, so
-        // the sprite, action flag and subscription are restored on every exit path.
+        // The finally block runs on completion and, through Dispose, when the cast is cancelled, so
+        // the sprite, action flag and subscription are restored on those exit paths.
         try
         {
             basChr.stopRightNow += stopCallback;
@@ -111,16 +114,18 @@ public class Skill_RocketLauncher : SkillBase
             float timer = 0f;
             while (timer < preparationTime)
             {
-                // The target is read through the character's own AI reference, which has to stay
-                // set for the whole windup.
-                basChr.weaponToPos = basChr.aIBasic.target.transform.position; // 持续面向目标
+                // The target is read through the character's own AI reference; a lost target
+                // keeps the last aim.
+                if (basChr.aIBasic.target != null)
+                    basChr.weaponToPos = basChr.aIBasic.target.transform.position; // 持续面向目标
                 basChr.AllTurn();
                 timer += Time.deltaTime;
                 yield return _waitForUnpause; // 等待时间/暂停解除
             }
 
             // --- 开火 ---
-            basChr.weaponToPos = basChr.aIBasic.target.transform.position; // 最后一次锁定目标位置
+            if (basChr.aIBasic.target != null)
+                basChr.weaponToPos = basChr.aIBasic.target.transform.position; // 最后一次锁定目标位置
             basChr.AllTurn();
             FireBullet(weapon);
             if (actionAudio)
@@ -158,6 +163,7 @@ public class Skill_RocketLauncher : SkillBase
             {
                 _activeCoroutines.Remove(callerId);
             }
+            _activeRoutines.Remove(callerId);
         }
     }
     
@@ -181,12 +187,17 @@ public class Skill_RocketLauncher : SkillBase
 
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine coroutine))
         {
-            MonoBehaviour runner = caller.GetComponent<MonoBehaviour>();
+            MonoBehaviour runner = caller.GetComponent<Basic_CharactorController>();
             // StopCoroutine is skipped on an inactive runner, and the entry is removed in either
             // case so the caller can cast again.
             if (runner != null && runner.isActiveAndEnabled)
             {
                 runner.StopCoroutine(coroutine);
+            }
+            if (_activeRoutines.TryGetValue(callerId, out IEnumerator routine))
+            {
+                _activeRoutines.Remove(callerId);
+                (routine as IDisposable)?.Dispose();
             }
             _activeCoroutines.Remove(callerId);
         }
@@ -200,6 +211,7 @@ public class Skill_RocketLauncher : SkillBase
     public override void Cleanup()
     {
         _activeCoroutines.Clear();
+        _activeRoutines.Clear();
     }
 
     public override bool IsActive()
@@ -212,5 +224,6 @@ public class Skill_RocketLauncher : SkillBase
     {
         // 防御性编程，确保所有残留的技能被清理
         _activeCoroutines.Clear();
+        _activeRoutines.Clear();
     }
 }
