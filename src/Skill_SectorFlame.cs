@@ -104,7 +104,7 @@ public class Skill_SectorFlame : SkillBase
         }
 
         // --- 3. 发射阶段 (瞬间扇形发射) ---
-        if (state.basChr.isAlive && state.basChr.isAction)
+        if (state.basChr.isAlive && state.basChr.isAction && state.aiBasic.target != null)
         {
             ExecuteInstantFire(state);
         }
@@ -128,7 +128,7 @@ public class Skill_SectorFlame : SkillBase
     {
         // 1. 计算基准参数
         Vector3 basePos = state.basChr.transform.position;
-        // Aims once at fire time. If the target has become null the next line throws.
+        // Aims once at fire time. The caller skips the volley when the target has become null.
         Vector3 targetDir = (state.aiBasic.target.transform.position - basePos).normalized;
         float baseAngle = Mathf.Atan2(targetDir.y, targetDir.x) * Mathf.Rad2Deg;
 
