@@ -81,8 +81,9 @@ public class Skill_SequentialPhasedShot : SkillBase
         Basic_Weapon weapon = (basChr.weapon_Scr != null && basChr.weapon_Scr.Length > 0) ? basChr.weapon_Scr[basChr.weapon_Active] : null;
         if (aiBasic.target == null || weapon == null) return;
 
+        _activeCoroutines[callerID] = null;
         Coroutine coroutine = basChr.StartCoroutine(SkillLifecycle(caller, basChr, aiBasic, weapon));
-        _activeCoroutines[callerID] = coroutine;
+        if (_activeCoroutines.ContainsKey(callerID)) _activeCoroutines[callerID] = coroutine;
     }
 
     private IEnumerator SkillLifecycle(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Basic_Weapon weapon)
@@ -372,7 +373,7 @@ public class Skill_SequentialPhasedShot : SkillBase
         if (_activeCoroutines.TryGetValue(id, out var coroutine))
         {
             var runner = caller.GetComponent<Basic_CharactorController>();
-            if (runner != null) runner.StopCoroutine(coroutine);
+            if (runner != null && coroutine != null) runner.StopCoroutine(coroutine);
             _activeCoroutines.Remove(id);
         }
         var basChr = caller.GetComponent<Basic_CharactorController>();
