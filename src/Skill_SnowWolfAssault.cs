@@ -36,6 +36,7 @@ public class Skill_SnowWolfAssault : SkillBase
     /// on the same caller while the first still runs.
     /// </summary>
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
 
     public override void DoSkill(GameObject caller, UnityEngine.InputSystem.InputAction action = null)
@@ -54,8 +55,10 @@ public class Skill_SnowWolfAssault : SkillBase
         // previous unoperable time.
         if (basChr.isAction || basChr.unoperable > 0f) return;
 
-        Coroutine coroutine = basChr.StartCoroutine(WolfAssaultRoutine(caller, basChr, aiBasic, rb));
+        IEnumerator routine = WolfAssaultRoutine(caller, basChr, aiBasic, rb);
+        Coroutine coroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[id] = coroutine;
+        _activeRoutines[id] = routine;
     }
 
     private IEnumerator WolfAssaultRoutine(GameObject caller, Basic_CharactorController basChr, AIUnit_Basic aiBasic, Rigidbody2D rb)
@@ -148,19 +151,19 @@ public class Skill_SnowWolfAssault : SkillBase
         }
         finally
         {
-            // Runs on normal end, on yield break and when StopCoroutine ends the routine, and
+            // Runs on normal end, on yield break and when CancelSkill disposes the routine, and
             // releases every lock taken at the start.
             if (caller != null)
             {
                 rb.velocity = Vector2.zero;
                 basChr.SetAction(false);
                 basChr.canMove = true;
-                basChr.unoperable = 0f;
                 basChr.stopRightNow -= stopCallback;
                 basChr.SetUpZero();
             }
             // Removing the key lets the same caller start the skill again.
             _activeCoroutines.Remove(id);
+            _activeRoutines.Remove(id);
         }
     }
 
@@ -179,13 +182,14 @@ public class Skill_SnowWolfAssault : SkillBase
         // Reached through stopRightNow as well as by direct calls; an unknown caller is a no-op.
         if (caller != null && _activeCoroutines.TryGetValue(caller.GetInstanceID(), out Coroutine coroutine))
         {
-            MonoBehaviour runner = caller.GetComponent<MonoBehaviour>();
+            MonoBehaviour runner = caller.GetComponent<Basic_CharactorController>();
             if (runner != null && runner.isActiveAndEnabled) runner.StopCoroutine(coroutine);
+            if (_activeRoutines.TryGetValue(caller.GetInstanceID(), out IEnumerator routine)) ((System.IDisposable)routine).Dispose();
             _activeCoroutines.Remove(caller.GetInstanceID());
         }
     }
 
-    public override void Cleanup() { _activeCoroutines.Clear(); }
+    public override void Cleanup() { _activeCoroutines.Clear(); _activeRoutines.Clear(); }
     public override void Reset() { Cleanup(); }
     public override bool IsActive(GameObject caller) => caller != null && _activeCoroutines.ContainsKey(caller.GetInstanceID());
 }
