@@ -41,6 +41,7 @@ public class Skill_SprintSkill : SkillBase
 
     // 实例级别的协程管理
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
 
     public override void DoSkill(GameObject caller, UnityEngine.InputSystem.InputAction action = null)
     {
@@ -56,7 +57,9 @@ public class Skill_SprintSkill : SkillBase
         if (basChr == null || aiBasic == null || rb == null) return;
         if (basChr.isAction || basChr.unoperable > 0f || aiBasic.target == null) return;
 
-        Coroutine coroutine = basChr.StartCoroutine(SkillLifecycleCoroutine(caller, basChr, aiBasic, rb));
+        IEnumerator routine = SkillLifecycleCoroutine(caller, basChr, aiBasic, rb);
+        _activeRoutines[callerId] = routine;
+        Coroutine coroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[callerId] = coroutine;
     }
 
@@ -169,11 +172,12 @@ public class Skill_SprintSkill : SkillBase
                 if (basChr != null)
                 {
                     basChr.SetAction(false);
-                    basChr.unoperable = 0;
+                    basChr.SetUpZero();
                     basChr.stopRightNow -= stopCallback;
                 }
             }
 
+            _activeRoutines.Remove(callerId);
             // The key may already have been removed by CancelSkill.
             if (_activeCoroutines.ContainsKey(callerId)) 
                 _activeCoroutines.Remove(callerId);
@@ -209,10 +213,14 @@ public class Skill_SprintSkill : SkillBase
         // A caller not found in the dictionary is left untouched.
         if (_activeCoroutines.TryGetValue(callerId, out var coroutine))
         {
-            var runner = caller.GetComponent<MonoBehaviour>();
+            var runner = caller.GetComponent<Basic_CharactorController>();
             if (runner != null && runner.isActiveAndEnabled)
             {
                 runner.StopCoroutine(coroutine);
+            }
+            if (_activeRoutines.TryGetValue(callerId, out var routine) && routine is System.IDisposable disposable)
+            {
+                disposable.Dispose();
             }
             _activeCoroutines.Remove(callerId);
         }
