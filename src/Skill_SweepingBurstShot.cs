@@ -241,7 +241,7 @@ public class Skill_SweepingBurstShot : SkillBase
         {
             if (state.coroutine != null)
             {
-                var mono = caller.GetComponent<MonoBehaviour>();
+                var mono = caller.GetComponent<Basic_CharactorController>();
                 if (mono != null) mono.StopCoroutine(state.coroutine);
             }
             CleanupState(caller, caller.GetComponent<Basic_CharactorController>(), caller.GetComponent<AIUnit_Basic>(), state);
