@@ -31,6 +31,7 @@ public class Skill_TripleRocketLauncher : SkillBase
 
     // 存储当前角色正在运行的协程，使用实例ID作为键值防止重复释放
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, IEnumerator> _activeRoutines = new Dictionary<int, IEnumerator>();
 
     // 复用WaitForUnpause对象，避免GC
     private static readonly WaitForUnpause _waitForUnpause = new WaitForUnpause();
@@ -88,7 +89,9 @@ public class Skill_TripleRocketLauncher : SkillBase
         }
 
         // 启动新的协程
-        Coroutine coroutine = basChr.StartCoroutine(SkillLifecycleCoroutine(caller, basChr, aiBasic, weaponToUse));
+        IEnumerator routine = SkillLifecycleCoroutine(caller, basChr, aiBasic, weaponToUse);
+        _activeRoutines[callerId] = routine;
+        Coroutine coroutine = basChr.StartCoroutine(routine);
         _activeCoroutines[callerId] = coroutine;
     }
 
@@ -165,6 +168,7 @@ public class Skill_TripleRocketLauncher : SkillBase
             {
                 _activeCoroutines.Remove(callerId);
             }
+            _activeRoutines.Remove(callerId);
         }
     }
     
@@ -176,7 +180,8 @@ public class Skill_TripleRocketLauncher : SkillBase
         // 如果等待时间无效，直接开火
         if (waitTime <= 0)
         {
-            basChr.weaponToPos = basChr.aIBasic.target.transform.position;
+            if (basChr.aIBasic.target != null)
+                basChr.weaponToPos = basChr.aIBasic.target.transform.position;
             FireBullet(weapon);
             AudioManager.Instance.PlaySFXAtPosition(say2, basChr.transform.position);
             yield break; // 结束子协程
@@ -192,7 +197,8 @@ public class Skill_TripleRocketLauncher : SkillBase
             if (basChr != null)
             {
                 basChr.aniManager.isWeaponRootOpen = false; // 保持隐藏
-                basChr.weaponToPos = basChr.aIBasic.target.transform.position; // 持续瞄准
+                if (basChr.aIBasic.target != null)
+                    basChr.weaponToPos = basChr.aIBasic.target.transform.position; // 持续瞄准
                 basChr.AllTurn(); // 更新朝向
             }
 
@@ -234,20 +240,24 @@ public class Skill_TripleRocketLauncher : SkillBase
         if (caller == null) return; // 对象已被销毁，无需处理
         
         int callerId = caller.GetInstanceID();
-        // The weapon root is restored before the coroutine is stopped. Stopping the coroutine also
-        // triggers the finally block, which sets it again.
+        // The weapon root is restored before the coroutine is stopped. Disposing the routine
+        // afterwards triggers the finally block, which sets it again.
         caller.GetComponent<Basic_CharactorController>().aniManager.isWeaponRootOpen = true;
         // 尝试从字典中获取并停止协程
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine coroutine))
         {
             // StopCoroutine is only called while the component is active. The coroutine was
-            // started on basChr, but it is stopped through the first MonoBehaviour found on the
-            // object.
-            if (caller.TryGetComponent<MonoBehaviour>(out var monoBehaviour) && monoBehaviour.isActiveAndEnabled)
+            // started on basChr, and it is stopped through the same controller.
+            if (caller.TryGetComponent<Basic_CharactorController>(out var monoBehaviour) && monoBehaviour.isActiveAndEnabled)
             {
                 monoBehaviour.StopCoroutine(coroutine);
             }
             _activeCoroutines.Remove(callerId);
+        }
+        if (_activeRoutines.TryGetValue(callerId, out IEnumerator routine))
+        {
+            _activeRoutines.Remove(callerId);
+            (routine as System.IDisposable)?.Dispose();
         }
     }
 
