@@ -34,6 +34,7 @@ public class Skill_UltimateJump : SkillBase
     [Tooltip("落地音效")] public AudioClip landSFX;
 
     private readonly Dictionary<int, Coroutine> _activeCoroutines = new Dictionary<int, Coroutine>();
+    private readonly Dictionary<int, System.Action> _stopCallbacks = new Dictionary<int, System.Action>();
 
     /// <summary>
     /// Each caller gets at most one running jump, keyed by instance ID. Inactive objects are
@@ -59,6 +60,7 @@ public class Skill_UltimateJump : SkillBase
         int id = caller.GetInstanceID();
         
         System.Action stopCallback = () => CancelSkill(caller);
+        _stopCallbacks[id] = stopCallback;
 
         try
         {
@@ -258,7 +260,7 @@ public class Skill_UltimateJump : SkillBase
         {
             #region 7. 绝对安全的收尾
             // 无论技能是正常结束、被斩杀打断(OnDestroy)、还是出错(Error)
-            // 这个块内的代码【保证执行】，除非 Unity 应用程序崩溃。
+            // 这个块内的代码都会执行；只有 CancelSkill 的 StopCoroutine 会跳过它，所以 CancelSkill 自己解绑并恢复 canMove。
 
             // 确保 basChr 引用有效且 GameObject 未被销毁
         if (basChr != null)
@@ -278,6 +280,7 @@ public class Skill_UltimateJump : SkillBase
         }
         
         _activeCoroutines.Remove(id);
+        _stopCallbacks.Remove(id);
             #endregion
         }
     }
@@ -292,11 +295,18 @@ public class Skill_UltimateJump : SkillBase
         // 1. 停止协程
         if (_activeCoroutines.TryGetValue(id, out Coroutine coroutine))
         {
+            var owner = caller.GetComponent<Basic_CharactorController>();
             // 只有在对象还激活时才尝试 StopCoroutine，防止报错
-            if (caller.activeInHierarchy)
+            if (caller.activeInHierarchy && owner)
             {
-                caller.GetComponent<MonoBehaviour>().StopCoroutine(coroutine);
+                owner.StopCoroutine(coroutine);
             }
+            if (owner)
+            {
+                if (_stopCallbacks.TryGetValue(id, out var cb)) owner.stopRightNow -= cb;
+                if (owner.isAlive) owner.canMove = true;
+            }
+            _stopCallbacks.Remove(id);
             _activeCoroutines.Remove(id);
         }
 
