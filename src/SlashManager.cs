@@ -212,8 +212,8 @@ public class SlashManager : MonoBehaviour
     // 核心辅助方法：智能获取当前场景或区域内基础的光照强度
     private float GetCurrentSceneBaseIntensity(GameObject lightObj, Light2D light2D)
     {
-        // The area manager value is used only when it is positive. Otherwise the Light2D's current
-        // intensity is returned, which may already be a dimmed value. If neither exists, the
+        // The area manager value is used only when it is positive. Otherwise the Light2D's
+        // intensity from before the first dim is returned. If neither exists, the
         // result is 1.
         if (lightObj != null)
         {
@@ -226,7 +226,11 @@ public class SlashManager : MonoBehaviour
         }
 
         // 兜底读取 Light2D 组件当前的强度
-        return light2D != null ? light2D.intensity : 1f;
+        if (_originalLightIntensity < 0f && light2D != null)
+        {
+            _originalLightIntensity = light2D.intensity;
+        }
+        return _originalLightIntensity >= 0f ? _originalLightIntensity : 1f;
     }
 
     // 构建连斩链条（先模拟落点再选目标）
@@ -481,6 +485,7 @@ public class SlashManager : MonoBehaviour
                 }
                 areaLight.intensity = baseIntensity;
                 _globalLightCoroutine = null;
+                _originalLightIntensity = -1f;
             }
             else
             {
@@ -538,6 +543,10 @@ public class SlashManager : MonoBehaviour
         }
         light2D.intensity = endIntensity;
         _globalLightCoroutine = null;
+        if (targetMultiplier >= 1f)
+        {
+            _originalLightIntensity = -1f;
+        }
     }
 
     void SetSlashUI()
@@ -1124,6 +1133,7 @@ public class SlashManager : MonoBehaviour
     private void SlashPre()
     {
         slashCombo = 0;
+        comboTime = 0;
         BuildSlashChain();
         _activeSlashCount++;
 
@@ -2440,7 +2450,7 @@ public class SlashManager : MonoBehaviour
     private static int _activeSlashCount = 0;
 
 
-    private float _originalLightIntensity = -1f;
+    private static float _originalLightIntensity = -1f;
 
     /// <summary>
     /// 连斩链条
