@@ -343,9 +343,17 @@ public class TutorialManager : MonoBehaviour
         }
 
         // Melee stays locked until EventCheck unlocks it, either in a KillEnemyWithMelee step with
-        // typeID 1 or in the ExecuteEnemy step.
+        // typeID 1 or in the ExecuteEnemy step. A resumed run past such a step keeps it unlocked.
+        bool meleeUnlocked = false;
+        for (int i = 0; i < startFromIndex && i < tutorialSteps.Length; i++)
+        {
+            TutorialStep s = tutorialSteps[i];
+            if (s.taskType == TutorialTaskType.ExecuteEnemy ||
+                (s.taskType == TutorialTaskType.KillEnemyWithMelee && s.typeID == 1))
+                meleeUnlocked = true;
+        }
         if (GlobalSettings.GamePlaySettings.mapScr?.hero1Scr?.slashManager != null)
-            GlobalSettings.GamePlaySettings.mapScr.hero1Scr.slashManager.canUse = false;
+            GlobalSettings.GamePlaySettings.mapScr.hero1Scr.slashManager.canUse = meleeUnlocked;
 
         yield return PausableCoroutine.WaitForSeconds(0.1f);
 
