@@ -347,7 +347,7 @@ public class UnlockDataManager : MonoBehaviour
                 for (int i = 0; i < data.Count; i++)
                 {
                     var dict = data[i] as System.Collections.IDictionary;
-                    string key = data[i]["SOAddress"]?.ToString();
+                    string key = (dict != null && dict.Contains("SOAddress")) ? data[i]["SOAddress"]?.ToString() : null;
 
                     if (!string.IsNullOrEmpty(key))
                     {
