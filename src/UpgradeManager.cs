@@ -57,6 +57,7 @@ public class UpgradeManager : MonoBehaviour
     public Image hero1Image;
     public Image hero2Image;
     private Coroutine _heroFadeCoroutine = null;
+    private Coroutine _delayFreshCoroutine = null;
 
     /// <summary>
     /// Price by number of paid rerolls for this hero: 20, 40, 80, 120, 200, then 200 for every
@@ -185,10 +186,10 @@ public class UpgradeManager : MonoBehaviour
             _refreshCount++;
 
             GlobalSettings.GamePlaySettings.mapScr.inGameScr.UpUIAnima.ShowFresh();
-            // Stops any pending delayed redraw by name before starting a new one. Only one redraw
+            // Stops any pending delayed redraw before starting a new one. Only one redraw
             // should run after quick repeated rerolls.
-            StopCoroutine("DelayFresh");
-            StartCoroutine(DelayFresh(0.2f));
+            if (_delayFreshCoroutine != null) StopCoroutine(_delayFreshCoroutine);
+            _delayFreshCoroutine = StartCoroutine(DelayFresh(0.2f));
             AudioManager.Instance.PlaySFX(freshPoolAudio.name, 1f);
             UpdateRefreshButtonUI(src);
         }
