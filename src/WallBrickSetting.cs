@@ -118,10 +118,11 @@ public class WallBrickSetting : MonoBehaviour
             // value 2 in mapArray2D and 10 in mapArray2DFunc, and isPlatform is set.
             mapScr.mapArray2D[(int)mapXY.x, (int)mapXY.y] = 2;
             mapScr.mapArray2DFunc[(int)mapXY.x, (int)mapXY.y] = 10;
-            BrickChange(2);
             isPlatform = true;
+            BrickChange(2);
             if (SpritePackage.deadEffect) Instantiate(SpritePackage.deadEffect, transform.position, Quaternion.identity);
             GridOpen();
+            ColliderCheck();
         }
     }
     /// <summary>
