@@ -117,9 +117,9 @@ public class WeaponInfoUI : MonoBehaviour
         // Uses the localized type name when there is a localization ID above 0, otherwise the enum
         // name.
         string typeName = (typeLocId > 0) ? GlobalSettings.GamePlaySettings.GetGameString(typeLocId) : type.ToString();
-        GlobalSettings.GamePlaySettings.GetGameString(weaponID);
+        string weaponName = GlobalSettings.GamePlaySettings.GetGameString(weaponID);
 
-        string combinedText = TYPE_TAG_START + typeName + TYPE_TAG_END;
+        string combinedText = weaponName + " " + TYPE_TAG_START + typeName + TYPE_TAG_END;
 
         return combinedText;
     }
