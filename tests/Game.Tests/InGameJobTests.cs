@@ -691,6 +691,14 @@ namespace Game.Tests
             InGamePlay.Tap(Key.Enter);
             Assert.True(InGameLogDisplay.Instance.showLog);
             Assert.DoesNotContain("debugshow", GUI.drawn);
+
+            ev.DoBulletTime(0.25f, 5f);                      // a slow motion still running when the player leaves for the menu ends with the run
+            GameHost.Run(0.1f);
+            InGamePlay.Tap(Key.Escape);
+            InGamePlay.Click("MenuButton");
+            GameHost.Run(1f);
+            Assert.Equal(1f, GamePlaySettings.bulletTimeTargetScale);
+            Assert.Equal(1f, Time.timeScale);
         }
     }
 }

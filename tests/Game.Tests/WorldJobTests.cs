@@ -166,6 +166,12 @@ namespace Game.Tests
             e2.excuteKilled(hero);
             GameHost.RunUntil(() => hero.weapon_Scr[0].Dofire.ammoRoomNow > 1 && hero.healthReal > hero.healthMax / 2, 5, "ammo and heart picked up");
             Assert.True(hero.heroGrowthScr.lvNow > 1);
+            // experience past the last level's mark: the top level, with a pick for each level gained
+            var growth = hero.heroGrowthScr;
+            int lv = growth.lvNow, pending = growth.isHeroUpgrade;
+            growth.expNow = growth.expLv.Take(growth.lvMax - 1).Sum();
+            GameHost.RunUntil(() => growth.lvNow == growth.lvMax, 2, "the top level");
+            Assert.Equal(pending + growth.lvMax - lv, growth.isHeroUpgrade);
         }
 
         // ---------------- J10 ----------------
@@ -267,6 +273,7 @@ namespace Game.Tests
                 SkillBase cast = null;
                 skills.OnBossSkillCast += (g, k) => cast = k;
                 var left = Carried(unit).ToList();
+                var stopped = new HashSet<string>();
                 while (left.Count > 0)
                 {
                     // a boss's second-phase skills once its first phase's are done: the hero's hits bring it to its mark
@@ -292,6 +299,15 @@ namespace Game.Tests
                     }, 10, unit.name + " to cast");
                     string name = cast.name.Replace("(Clone)", "");
                     cast = null;
+                    // its first cast is broken off as a boss's phase change does: the caster is free again
+                    if (stopped.Add(name))
+                    {
+                        GameHost.Run(0.3f);
+                        skills.CancelAllSkills();
+                        GameHost.Run(0.5f);
+                        Assert.True(c.canMove && !c.isAction && !skills.IsAnySkillRunning, name + " stopped mid-cast leaves its caster free");
+                        continue;
+                    }
                     // its run: followed until the caster is free again, then half a second more for late shots
                     Vector2 from = caster.transform.position;
                     float moved = 0f, quiet = 0f;
