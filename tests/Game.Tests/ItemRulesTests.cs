@@ -1,5 +1,5 @@
 // Rules, branches and error paths of the Items area's jobs (J15-J20), grouped by subject, each
-// through the start's scene; and issue 7's chest item read from the master table.
+// through the start's scene; and a chest's item read from the master table.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -25,7 +25,7 @@ namespace Game.Tests
     {
         static void Clear() { foreach (Transform t in ItemPlayer.Map.dropThings.transform) Object.Destroy(t.gameObject); GameHost.Run(0.05f); }
 
-        /// <summary>Issue 7: what a chest throws out is a row of the master table, loaded by its SOAddress.</summary>
+        /// <summary>What a chest throws out is a row of the master table, loaded by its SOAddress.</summary>
         [Fact]
         public void A_table_chest_throws_out_the_asset_its_master_table_row_names()
         {
