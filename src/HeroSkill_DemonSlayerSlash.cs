@@ -145,28 +145,10 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
         }
         finally
         {
-            if (chrScr != null)
-            {
-                chrScr.SetAction(false);
-                chrScr.canMove = true;
-                chrScr.aniManager.isWeaponRootOpen = true;
-                // The restore only happens when a saved state exists, so a run that ended before
-                // the snapshot was taken leaves the slash values as they are.
-                if (_activeStates.TryGetValue(callerId, out SkillStateData stateData))
-                {
-                    // 恢复攻击参数
-                    chrScr.slashManager.quickSlashArea = stateData.slashArea;
-                    chrScr.slashManager.slashEnergyReduce = stateData.slashEnergyReduce;
-
-                    // 移除Buff
-                    if (stateData.appliedBuff != null && chrScr.buffManager != null)
-                    {
-                        chrScr.buffManager.RemoveBuff(stateData.appliedBuff);
-                    }
-                }
-            }
-            // Runs even if the character is gone, so the caller ID never stays blocked.
-            CleanupForCaller(callerId);
+            // The restore only happens when a saved state exists, so a run that ended before the
+            // snapshot was taken leaves the slash values as they are. The caller ID is cleared even
+            // if the character is gone, so it never stays blocked.
+            RestoreForCaller(chrScr, callerId);
         }
     }
 
@@ -185,8 +167,11 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
             chrScr.aniManager.isWeaponRootOpen = true;
             if (_activeStates.TryGetValue(callerId, out SkillStateData stateData))
             {
+                // 恢复攻击参数
                 chrScr.slashManager.quickSlashArea = stateData.slashArea;
                 chrScr.slashManager.slashEnergyReduce = stateData.slashEnergyReduce;
+
+                // 移除Buff
                 if (stateData.appliedBuff != null && chrScr.buffManager != null)
                 {
                     chrScr.buffManager.RemoveBuff(stateData.appliedBuff);
@@ -216,20 +201,15 @@ public class HeroSkill_DemonSlayerSlash : SkillBase
         int callerId = caller.GetInstanceID();
 
         // StopCoroutine does not run the coroutine's finally block, so the restore and the
-        // cleanup are done here in both branches.
+        // cleanup are done here, also when the character can no longer run the coroutine.
         if (_activeCoroutines.TryGetValue(callerId, out Coroutine routine))
         {
             var chrScr = caller.GetComponent<Basic_CharactorController>();
             if (chrScr != null && chrScr.isActiveAndEnabled)
             {
                 chrScr.StopCoroutine(routine);
-                RestoreForCaller(chrScr, callerId);
             }
-            // 添加else分支作为后备：如果自身无法响应协程，则直接执行清理
-            else
-            {
-                RestoreForCaller(chrScr, callerId);
-            }
+            RestoreForCaller(chrScr, callerId);
         }
     }
 
