@@ -230,8 +230,6 @@ public class WeaponUnlockNodeUI : MonoBehaviour, IPointerDownHandler, IPointerUp
 
         // 呼叫父级 Canvas (BuildingUIPanelController) 的运行状态网关——如果父级Canvas当前已经被隐藏，直接拒绝所有处理逻辑
         // 【核心防线】：核查父级 Panel，如果父级 Canvas 都已经关闭，彻底中止子节点逻辑
-        if (_parentPanel != null && !_parentPanel.canvas.enabled) { if (currentHoldTimer > 0f) StopChargeSound(); return; }
-
         // 【物理斩断拦截层】：如果自身的父级容器 Canvas 已被核心坞站隐藏（即用户按了 Esc 取消选择），彻底斩断子级逻辑
         if (_parentPanel != null && !_parentPanel.canvas.enabled)
         {
