@@ -89,9 +89,7 @@ public static class EnemyTableManager
         // Example: HP 200 with a 1.35 scale gives 270.
         int finalHP = Mathf.RoundToInt((float)(entry.HP * hpScale));
         controller.UpdateBaseHealth(finalHP);
-        // The attack rate is the scale rounded to a whole number, so 1.4 becomes 1 and 1.6 becomes
-        // 2.
-        int finalAtk = Mathf.RoundToInt((float)(1.0f * atkScale));
+        float finalAtk = (float)(1.0f * atkScale);
         controller.buffManager.atkTotalRate = finalAtk;
         controller.buffManager.atkTotalRateBase = finalAtk;
 
@@ -99,7 +97,6 @@ public static class EnemyTableManager
         // 覆盖经验倍率，使用JSON读取的值
         controller.expRate = (float)expScale;
 
-        // Logs the rounded attack rate, not the raw scale.
         Debug.Log($"[数值注入] {controller.gameObject.name} (Level:{targetLevel}): HP x{hpScale}={finalHP}, ATK x{atkScale}={controller.buffManager.atkTotalRate}");
     }
 }

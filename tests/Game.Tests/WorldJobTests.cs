@@ -443,6 +443,9 @@ namespace Game.Tests
             cm.currentChapter = 1;
             grunt = map.enemyPutter.putAEnemyByType(SceneBuilder.EnemyPrefabs[1001], map.heroBirthPlace);
             Assert.Equal(78, grunt.GetComponent<Basic_CharactorController>().healthMax);
+            cm.currentChapter = 2;                            // level 3: small attack x1.2
+            grunt = map.enemyPutter.putAEnemyByType(SceneBuilder.EnemyPrefabs[1001], map.heroBirthPlace);
+            Assert.Equal(1.2f, grunt.GetComponent<Basic_CharactorController>().buffManager.atkTotalRate, 3);
             // the hero falls: game over, then back to the menu
             var ev = gpc.inGameEvents;
             map.hero1Scr.healthReal = 0;
