@@ -516,9 +516,8 @@ namespace GlobalSettings
                 // 如果玩家存档里没有这个设置，说明是新增的，需要添加
                 if (!foundInPlayerSave)
                 {
-                    // Adds the same JsonData node that the default table holds, not a copy.
-                    // Editing this value in the save also changes the cached default.
-                    _playerSettingsData.Add(defaultItem);
+                    // A copy, so editing this value in the save leaves the cached default as it is.
+                    _playerSettingsData.Add(JsonMapper.ToObject(defaultItem.ToJson()));
                     madeChanges = true;
                     UnityEngine.Debug.Log($"存档升级：已从默认配置中添加新字段 '{key}'。");
                 }

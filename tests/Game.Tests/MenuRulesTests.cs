@@ -27,6 +27,9 @@ namespace Game.Tests
             Assert.DoesNotContain("OldKey", save);
             Assert.Contains("GrowPoint", save);
             Assert.False(UnlockDataManager.Instance.IsUnlockedByAddress("Weapon/SMG"));
+            GamePlaySettings.WriteSetting("music", "0.3");   // a key the migration added, changed, then the save reset: its default again
+            SceneBuilder.Gpc.DeletePlayerSave();
+            Assert.Equal("0.8", GamePlaySettings.GetSettingValue("music"));
         }
 
         [Fact]
