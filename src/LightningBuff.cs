@@ -50,6 +50,18 @@ public class LightningBuff : Basic_Buff
 
     private Vector3 _myOriginPos;
 
+    /// <summary>
+    /// Values given to GiveBuff, in place before OnApply strikes: jumps left, then spread radius
+    /// and damage percent.
+    /// </summary>
+    public override void ApplyDynamicValues(float[] values)
+    {
+        if (values == null) return;
+        if (values.Length > 0) jumpsLeft = (int)values[0];
+        if (values.Length > 1) spreadRadius = values[1];
+        if (values.Length > 2) currentHealthDamagePercent = values[2];
+    }
+
     protected override void OnApply()
     {
         // 接收传递的数据

@@ -75,10 +75,11 @@ public class LightningGenerator : Basic_OwnerCreate
         Basic_Buff startBuff = CharatorController2D.Battle.GiveBuff(
             GlobalSettings.GamePlaySettings.gameProgressScr.lightBuff,
             owner,
-            firstVictim);
+            firstVictim,
+            chainCount, spreadRadius, damagePercent);
 
-        // Chain parameters are only written when the global light buff is actually a
-        // LightningBuff.
+        // The chain parameters go in through GiveBuff, as the buff strikes and jumps within that
+        // call; they are written here too only when the global light buff is a LightningBuff.
         if (startBuff != null && startBuff is LightningBuff lightningBuff)
         {
             lightningBuff.jumpsLeft = chainCount;

@@ -132,9 +132,9 @@ public class Skill_LightningBurst : UpgradeSkill_Basic
             return;
         }
 
-        // The buff carries the chain; jumpsLeft sets how many times it may jump for the current
-        // level.
-        Basic_Buff buffObj = CharatorController2D.Battle.GiveBuff(lightBuffPrefab, bdHero, victim);
+        // The buff carries the chain; the jump count for the current level goes in through GiveBuff,
+        // as the buff jumps within that call.
+        Basic_Buff buffObj = CharatorController2D.Battle.GiveBuff(lightBuffPrefab, bdHero, victim, chainCount[level]);
         if (buffObj.TryGetComponent(out LightningBuff lightBuff))
         {
             lightBuff.jumpsLeft = chainCount[level];

@@ -117,7 +117,7 @@ public class Skill_ThunderboltBlade : UpgradeSkill_Basic
 		// triggers.
 		if (dmgType == DamageType.Firearm && Random.value <= trigRate[level])
 		{
-            Basic_Buff newBuff = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.lightBuff, bdHero, basScr);
+            Basic_Buff newBuff = CharatorController2D.Battle.GiveBuff(GlobalSettings.GamePlaySettings.gameProgressScr.lightBuff, bdHero, basScr, linkTime[level]);
 
             //初始化 Buff
             if (newBuff != null)

@@ -326,7 +326,12 @@ namespace Game.Tests
             ["DragonsEmber"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("BurningDeBuff", () => PerkPlay.EmptyMagazine(e.transform.position), e).given; },
             ["EchoesOfDeath"] = s => { var e = E(); int n = PerkPlay.Clones(Slash.chopCreateFullEnergy.name); PerkPlay.Execute(e); return PerkPlay.Clones(Slash.chopCreateFullEnergy.name) > n; },
             ["ElectricGathering"] = s => { var e = E(); return Effect("Lightning", () => Events.CallAmmoGained(Hero), e) is (true, true); },
-            ["ElectromagneticRetribution"] = s => { var e = E(); GameHost.Run(0.2f); return Effect("Lightning", () => PerkPlay.Hurt(Hero.armorReal + 1, e), e) is (true, true); },
+            ["ElectromagneticRetribution"] = s =>
+            {
+                var e = E(); var away = (Vector2)(e.transform.position - Hero.transform.position);   // one beyond the effect's spread radius of 5
+                var far = InGamePlay.Enemy(e, 8f, angle: (int)(Mathf.Atan2(away.y, away.x) * Mathf.Rad2Deg));
+                GameHost.Run(0.2f); return Effect("Lightning", () => PerkPlay.Hurt(Hero.armorReal + 1, e), e) is (true, true) && far.healthReal == far.healthMax;
+            },
             ["EmberShield"] = s => { var e = E(); int hp = e.healthReal; PerkPlay.Hurt(5, e); return e.healthReal < hp && HasGlobal(e, Gpc.burnBuff); },
             ["EmergencyHeal"] = s => { var e = E(); PerkPlay.Hurt(Hero.healthReal - 10, e); return Collects("EmergencyHeal", "healthPackPrefab", () => Hero.healthReal, () => PerkPlay.Execute(E())); },
             ["EmergencyResponse"] = s => { PerkPlay.Hurt(Hero.healthReal - 10, E()); return Buffs(Hero, "EmergencyResponse", "SpeedBuffPrefab", () => GameHost.Run(1.2f)); },
@@ -357,7 +362,11 @@ namespace Game.Tests
                 return e.teetered && by.teetered;
             },
             ["LastStand"] = s => Hero.weapon_Scr[0].Dofire.weaponData == null && Buffs(Hero, "LastStand", "atkBuffPrefab", () => { }),
-            ["LightningBurst"] = s => { var e = E(); PerkPlay.Hit(e, strike: true); return HasGlobal(e, Gpc.lightBuff); },
+            ["LightningBurst"] = s =>
+            {
+                var e = E(); foreach (int a in new[] { 0, 120, 240 }) InGamePlay.Enemy(e, 3f, angle: a);   // level 1 jumps twice: three struck in all
+                PerkPlay.Hit(e, strike: true); return HasGlobal(e, Gpc.lightBuff) && Object.FindObjectsOfType<Basic_CharactorController>().Count(c => HasGlobal(c, Gpc.lightBuff)) == 3;
+            },
             ["LightningChainBurst"] = s => { Set(s, "minComboTrigger", 1); return Execution("Lightning") is (true, true); },
             ["LightningExecution"] = s => Execution("Lightning") is (true, true),
             ["LoneRanger"] = s => !Hero.weapon_Scr[2].canUse && Hero.buffManager.ammoTotalRate > 1f,
