@@ -348,6 +348,7 @@ namespace Game.Tests
                     GameHost.RunUntil(acted, 1.5f, name + " to act");
                     InputTestDriver.Release(button);
                     Assert.True(n + 1 == casts, $"{name} cast once");
+                    Assert.False(skills.skills[slot].hasBufferedInput, name + ": the press is not kept to cast again");
                     float cooldown = skills.skills[slot].currentCooldown;
                     Assert.True(cooldown > 0f && cooldown <= skills.skills[slot].cooldownTime, name + " cooling down");
                     GameHost.Run(0.3f);
