@@ -57,7 +57,8 @@ public class UIButtonMenuSwitcher : MonoBehaviour
             // 核心控制：如果是UI面板，必须保证动画在打开之前就计算过一次
             targetAnimator.updateMode = AnimatorUpdateMode.UnscaledTime; // 动画强制不受游戏时间暂停影响
             // 补丁：如果目标面板是非激活状态，Animator不会播放，
-            // 所以我们先强制Animator播放，让动画计算走起来。
+            // 所以要打开的面板先激活，再强制Animator播放，让动画计算走起来。
+            if (panelsToOpen != null && panelsToOpen.Contains(targetAnimator.gameObject)) targetAnimator.gameObject.SetActive(true);
             AnimatorStateInfo animState = targetAnimator.GetCurrentAnimatorStateInfo(layerIndex);
             // 只有在当前动画不是目标动画时才去切，防止下滑菜单切完还要瞬间复位
             if (!animState.IsName(targetClip.name))
