@@ -3340,6 +3340,7 @@ public void MapClear()
         {
             inGameTime += Time.deltaTime;
         }
+        ScanFresh();
     }
 
     /// <summary>
@@ -3370,7 +3371,7 @@ public void MapClear()
     }
 
     /// <summary>
-    /// Requests a full rescan 2 seconds after ScanFresh starts ticking. A new request restarts the
+    /// Requests a full rescan 2 seconds later (Update ticks ScanFresh). A new request restarts the
     /// timer.
     /// </summary>
     public void ScanReset()
