@@ -17,9 +17,9 @@ public class GlobalListener:MonoBehaviour
     public GameInput PlayerInput;
     [Tooltip("按下任意键音效")]
     public AudioClip anyKeyAudio;
-    [Tooltip("任意键事件")]
+    [field: Tooltip("任意键事件")]
     public event Action getAnyKey;
-    [Tooltip("空白键事件")]
+    [field: Tooltip("空白键事件")]
     public event Action getSpaceKey;
     public InputAction anyKeyAction;
     public GameObject menuListObject;

@@ -29,6 +29,6 @@ public abstract class ItemUse : MonoBehaviour
     /// <summary>
     /// 指示此道具是否需要在场景中创建实体（如炸弹、冰弹）
     /// </summary>
-    [Tooltip("此道具在使用时是否需要在场景中创建一个实例？（如手雷）\n如果只是消耗品（如药水），则取消勾选。")]
+    // 此道具在使用时是否需要在场景中创建一个实例？（如手雷）如果只是消耗品（如药水），则返回 false。
     public virtual bool needInstance => true;
 }
